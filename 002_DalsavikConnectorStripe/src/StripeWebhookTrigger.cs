@@ -1,0 +1,92 @@
+using System.Runtime.CompilerServices;
+using System.Threading.Channels;
+using Dalsavik.Core.Connectors;
+using Dalsavik.Core.Triggers;
+
+namespace Dalsavik.Connector.Stripe;
+
+/// <summary>
+/// Push trigger fired by <c>POST /webhooks/stripe</c>.
+/// Routes one HTTP request to the listener that claimed its account by
+/// signing secret.
+/// </summary>
+public sealed class StripeWebhookTrigger : ITrigger, IStripeWebhookDispatcher
+{
+    public string TypeId => "stripe.webhookEvent";
+    public string Title => "Stripe Webhook";
+    public string Icon => "💳";
+    public string Color => "#635BFF";
+    public string Description => "Fires when Stripe POSTs an event to /webhooks/stripe.";
+
+    public IEnumerable<SettingDefinition> Properties =>
+    [
+        new SettingDefinition
+        {
+            Name = "webhookSigningSecret",
+            Label = "Webhook Signing Secret",
+            Type = "text",
+            Required = true,
+            IsSecret = true,
+        },
+        new SettingDefinition
+        {
+            Name = "eventTypeFilter",
+            Label = "Event Type Filter",
+            Type = "text",
+            Required = false,
+            Placeholder = "payment_intent.succeeded",
+        },
+    ];
+
+    // Channel per active listener, keyed by the signing secret the
+    // dispatcher routes on.
+    private readonly Dictionary<string, Channel<StripeWebhookPayload>> _channels
+        = new(StringComparer.Ordinal);
+    /// <summary>
+    /// This guards _channels, because Dispatch runs on request threads while listeners register and
+    /// deregister.
+    /// </summary>
+    private readonly object _lock = new();
+
+    public async IAsyncEnumerable<TriggerEvent> ListenAsync(
+        Dictionary<string, object> config,
+        [EnumeratorCancellation] CancellationToken cancellationToken = default)
+    {
+        var signingSecret = config.GetValueOrDefault("webhookSigningSecret")?.ToString();
+        if (string.IsNullOrWhiteSpace(signingSecret))
+            throw new ArgumentException("stripe.webhookEvent requires 'webhookSigningSecret'.");
+
+        var channel = Channel.CreateUnbounded<StripeWebhookPayload>();
+        // A second listener with the same secret replaces the first one's channel. The first then
+        // stops receiving events.
+        lock (_lock) _channels[signingSecret] = channel;
+
+        try
+        {
+            // The channel is unbounded, so a slow consumer lets queued events grow without limit
+            // instead of blocking Dispatch.
+            await foreach (var payload in channel.Reader.ReadAllAsync(cancellationToken))
+            {
+                yield return new TriggerEvent { Payload = payload, TriggerTypeId = TypeId };
+            }
+        }
+        finally
+        {
+            // This removes the key even if a newer listener has replaced this channel under the
+            // same secret.
+            lock (_lock) _channels.Remove(signingSecret);
+            // Completing the writer makes any TryWrite that raced the removal return false, so the
+            // event is not left stranded.
+            channel.Writer.TryComplete();
+        }
+    }
+
+    public bool Dispatch(string signingSecret, StripeWebhookPayload payload)
+    {
+        Channel<StripeWebhookPayload>? channel;
+        // Only the lookup is locked. The write happens outside the lock because channel writes are
+        // thread-safe.
+        lock (_lock) _channels.TryGetValue(signingSecret, out channel);
+        return channel?.Writer.TryWrite(payload) ?? false;
+    }
+}

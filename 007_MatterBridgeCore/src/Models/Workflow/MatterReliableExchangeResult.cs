@@ -1,0 +1,12 @@
+namespace MatterBridge.Core.Models.Workflow;
+
+/// <summary>
+/// Represents the result of a reliable workflow exchange.
+/// </summary>
+public sealed record MatterReliableExchangeResult(
+    bool IsSuccess,
+    int Attempts,
+    TransportResponse? LastSend,
+    TransportReceiveResult? LastReceive,
+    MatterDecodedMessage? Response,
+    string? Error = null);

@@ -1,0 +1,25 @@
+namespace Dalsavik.MachineLearning.Chat.Models;
+
+public enum ConversationState
+{
+    Initial,
+    ClarifyingIntent,
+    FillingSlots,
+    Confirming,
+    Generating,
+    Complete
+}
+
+public enum IntentLabel
+{
+    MonitorDevice,
+    ProcessFile,
+    ScheduleTask,
+    SendNotification,
+    AnalyzeWithAI,
+    SaveToDatabase,
+    ConditionalLogic,
+    DataTransform,
+    MultiStep,
+    Unknown
+}

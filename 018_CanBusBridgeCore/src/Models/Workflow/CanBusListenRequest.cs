@@ -1,0 +1,22 @@
+namespace CanBusBridge.Core.Models.Workflow;
+
+public sealed record CanBusListenRequest
+{
+    public required string InterfaceName { get; init; }
+    public IReadOnlyList<CanBusIdFilter>? IdFilters { get; init; }
+    public bool AcceptExtendedIds { get; init; } = true;
+    public bool AcceptRemoteFrames { get; init; }
+    public bool UseCanFd { get; init; }
+    /// <summary>
+    /// Defaults come from shared constants, so changing those constants changes every request that
+    /// omits these values.
+    /// </summary>
+    public int ReceiveBufferSize { get; init; } = CanBusWorkflowOptions.DefaultReceiveBufferSize;
+    public int ReceiveQueueCapacity { get; init; } = CanBusListenSession.DefaultQueueCapacity;
+    /// <summary>
+    /// ReconnectDelay is the starting wait and MaxReconnectDelay the upper bound; nothing here
+    /// enforces that the first is not larger.
+    /// </summary>
+    public TimeSpan ReconnectDelay { get; init; } = CanBusListenSession.DefaultReconnectDelay;
+    public TimeSpan MaxReconnectDelay { get; init; } = CanBusListenSession.DefaultMaxReconnectDelay;
+}

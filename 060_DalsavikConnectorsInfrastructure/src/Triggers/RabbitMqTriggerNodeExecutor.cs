@@ -1,0 +1,24 @@
+using Dalsavik.Core.Connectors;
+using Dalsavik.Core.Engine;
+using Dalsavik.Core.Triggers;
+using ExecutionContext = Dalsavik.Core.Engine.ExecutionContext;
+
+namespace Dalsavik.Connectors.Infrastructure.Triggers;
+
+public sealed class RabbitMqTriggerNodeExecutor : CapabilityExecutor
+{
+    public override string ConnectorId => "trigger";
+    public override string CapabilityId => "rabbitmq";
+
+    public override Task<StepOutcome> ExecuteAsync(
+        NodeInstance node,
+        DeviceInstance? device,
+        ExecutionContext context,
+        CancellationToken ct)
+    {
+        // Passes the incoming message data through; without it, a timestamp tagged "rabbitmq" lets
+        // downstream steps tell the source apart.
+        var payload = context.TriggerPayload ?? new { Timestamp = DateTime.UtcNow, Source = "rabbitmq" };
+        return Task.FromResult(StepOutcome.Ok(node.NodeId, node.NodeType, node.Label, payload));
+    }
+}

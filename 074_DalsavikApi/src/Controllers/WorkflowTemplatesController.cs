@@ -1,0 +1,113 @@
+using Microsoft.AspNetCore.Mvc;
+using Dalsavik.Api.Data;
+using Dalsavik.Core.Engine;
+using Dalsavik.Core.Templates;
+
+namespace Dalsavik.Api.Controllers;
+
+[ApiController]
+[Route("api/workflow-templates")]
+public class WorkflowTemplatesController : ControllerBase
+{
+    private readonly ITemplateRepository _templates;
+    private readonly IUserSessionService _sessions;
+    private readonly INodeRegistry       _registry;
+
+    public WorkflowTemplatesController(
+        ITemplateRepository templates,
+        IUserSessionService sessions,
+        INodeRegistry       nodeRegistry)
+    {
+        _templates  = templates;
+        _sessions   = sessions;
+        _registry   = nodeRegistry;
+    }
+
+    [HttpGet]
+    public async Task<IActionResult> List(
+        [FromQuery] int    page     = 1,
+        [FromQuery] int    pageSize = 20,
+        [FromQuery] string search   = "",
+        [FromQuery] string category = "",
+        [FromQuery] string sort     = "name")
+    {
+        var result = await _templates.ListAsync(page, pageSize, search, category, sort);
+        return Ok(new
+        {
+            total    = result.TotalCount,
+            page     = result.Page,
+            pageSize = result.PageSize,
+            items    = result.Items.Select(MapSummary)
+        });
+    }
+
+    [HttpGet("categories")]
+    public async Task<IActionResult> Categories()
+    {
+        var cats = await _templates.GetCategoriesAsync();
+        return Ok(cats);
+    }
+
+    [HttpGet("{id:int}")]
+    public async Task<IActionResult> GetOne(int id)
+    {
+        var template = await _templates.GetByIdAsync(id);
+        if (template is not null)
+        {
+            return Ok(new
+            {
+                id           = template.Id,
+                name         = template.Name,
+                description  = template.Description,
+                category     = template.Category,
+                tags         = template.Tags,
+                graphJson    = template.GraphJson,
+                createdAt    = template.CreatedAt,
+                updatedAt    = template.UpdatedAt,
+                onPremOnly   = template.OnPremOnly,
+                cloudReady   = ComputeCloudReady(template)
+            });
+        }
+
+        // Fallback: serve from the built-in templates
+        var builtIn = BuiltInTemplates.All.FirstOrDefault(b => b.Id == id);
+        if (builtIn is null) return NotFound();
+
+        return Ok(new
+        {
+            id           = builtIn.Id,
+            name         = builtIn.Name,
+            description  = builtIn.Description,
+            category     = builtIn.Category,
+            tags         = Array.Empty<string>(),
+            graphJson    = builtIn.GraphJson,
+            createdAt    = (string?)null,
+            updatedAt    = (string?)null,
+            onPremOnly   = builtIn.OnPremOnly,
+            cloudReady   = ComputeCloudReady(builtIn.Id, builtIn.OnPremOnly, builtIn.GraphJson)
+        });
+    }
+
+    private object MapSummary(WorkflowTemplateSummary s) => new
+    {
+        id          = s.Id,
+        name        = s.Name,
+        description = s.Description,
+        category    = s.Category,
+        createdAt   = s.CreatedAt,
+        onPremOnly  = s.OnPremOnly,
+        cloudReady  = ComputeCloudReady(s.Id, s.OnPremOnly)
+    };
+
+    private bool ComputeCloudReady(WorkflowTemplate t) =>
+        ComputeCloudReady(t.Id, t.OnPremOnly, t.GraphJson);
+
+    private bool ComputeCloudReady(int id, bool onPremOnly, string? graphJson = null)
+    {
+        if (onPremOnly) return false;
+        var graph = graphJson
+            ?? BuiltInTemplates.All.FirstOrDefault(t => t.Id == id)?.GraphJson
+            ?? "{}";
+        return TemplateGraphEvaluator.IsCloudReady(graph, _registry);
+    }
+}

@@ -1,0 +1,36 @@
+using Microsoft.Extensions.Logging;
+using Dalsavik.Core.Connectors;
+
+namespace Dalsavik.Core.Engine;
+
+public class CapabilityExecutorResolver : ICapabilityExecutorResolver
+{
+    private readonly IReadOnlyDictionary<string, ICapabilityExecutor> _executors;
+
+    public CapabilityExecutorResolver(IEnumerable<ICapabilityExecutor> executors, ILoggerFactory loggerFactory)
+    {
+        foreach (var executor in executors)
+        {
+            if (executor is CapabilityExecutor typedExecutor)
+            {
+                // loggerType is computed but not used; the logger comes from CreateLogger(Type)
+                // instead.
+                var loggerType = typeof(ILogger<>).MakeGenericType(executor.GetType());
+                // Only inject a logger if the executor has a Logger property assignment available (always true for CapabilityExecutor)
+                // We use CreateLogger(executor.GetType()) which returns ILogger
+                var logger = loggerFactory.CreateLogger(executor.GetType());
+                typedExecutor.Logger = logger;
+            }
+        }
+
+        // Keys have the form "connectorId.capabilityId"; a duplicate key makes ToDictionary throw,
+        // so construction fails.
+        _executors = executors.ToDictionary(e => $"{e.ConnectorId}.{e.CapabilityId}");
+    }
+
+    public ICapabilityExecutor? Resolve(string nodeType)
+    {
+        // Lookup is exact and case-sensitive; an unknown node type returns null.
+        return _executors.TryGetValue(nodeType, out var executor) ? executor : null;
+    }
+}

@@ -1,0 +1,12 @@
+namespace Dalsavik.Core.Engine;
+
+/// <summary>
+/// Lifecycle states are listed from Draft to Active. SetLifecycleStateAsync persists them.
+/// </summary>
+public enum LifecycleState
+{
+    Draft,
+    Validated,
+    Approved,
+    Active
+}

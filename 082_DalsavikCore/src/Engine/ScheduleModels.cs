@@ -1,0 +1,29 @@
+namespace Dalsavik.Core.Engine;
+
+/// <summary>
+/// Unknown covers runs whose outcome was never classified, such as runs recorded through the
+/// DateTime-only overload.
+/// </summary>
+public enum LastRunResult
+{
+    Unknown,
+    Success,
+    Failed,
+    Cancelled
+}
+
+/// <summary>
+/// Chooses what happens to a scheduled time that passed without a run.
+/// </summary>
+public enum MissedRunPolicy
+{
+    Skip,
+    RunImmediately,
+    MarkMissed
+}
+
+public enum ScheduleType
+{
+    OneTime,
+    Recurring
+}
