@@ -148,7 +148,7 @@ public sealed class SqliteAgentTokenStore : IAgentTokenStore
 	}
 
 	/// <summary>Issue a new per-export token for the calling studio user.</summary>
-	public (string TokenId, string Token) IssueToken(
+	public (string TokenId, string Secret) IssueToken(
 		int? workflowId = null,
 		string? bundleId = null)
 	{

@@ -473,7 +473,7 @@ ON CONFLICT(Key) DO UPDATE SET Value = excluded.Value;
 
     /// <summary>
     /// Expects columns in the order Id, Name, Description, Category, CreatedAt, OnPremOnly.
-    /// CloudExecutable is always the inverse of OnPremOnly.
+    /// CloudReady is always the inverse of OnPremOnly.
     /// </summary>
     private static WorkflowTemplateSummary ReadSummary(SqliteDataReader r)
 
@@ -495,7 +495,7 @@ ON CONFLICT(Key) DO UPDATE SET Value = excluded.Value;
 
             OnPremOnly:  onPremOnly,
 
-            CloudExecutable: !onPremOnly);
+            CloudReady: !onPremOnly);
 
     }
 

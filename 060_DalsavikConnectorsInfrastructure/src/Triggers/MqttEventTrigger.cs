@@ -2,7 +2,6 @@ using System.Runtime.CompilerServices;
 using System.Text;
 using System.Threading.Channels;
 using MQTTnet;
-using MQTTnet.Client;
 using MQTTnet.Protocol;
 using Dalsavik.Core.Connectors;
 using Dalsavik.Core.Triggers;
@@ -46,14 +45,14 @@ public class MqttEventTrigger : ITrigger
         // behind, queued events keep growing in memory.
         var channel = Channel.CreateUnbounded<TriggerEvent>();
 
-        var factory = new MqttFactory();
+        var factory = new MqttClientFactory();
         using var mqttClient = factory.CreateMqttClient();
 
         mqttClient.ApplicationMessageReceivedAsync += e =>
         {
             // The payload is always decoded as UTF-8, so binary payloads come out as replacement
             // characters rather than causing an error.
-            var payload = Encoding.UTF8.GetString(e.ApplicationMessage.PayloadSegment);
+            var payload = Encoding.UTF8.GetString(e.ApplicationMessage.Payload);
             channel.Writer.TryWrite(new TriggerEvent
             {
                 Payload = new

@@ -1,6 +1,5 @@
 using Dalsavik.Core.Connectors;
 using Dalsavik.Core.Engine;
-using Dalsavik.Core.Nodes;
 using Dalsavik.Core.Triggers;
 using System.Threading.Channels;
 

@@ -13,4 +13,5 @@ public enum DeviceHealthStatus
     Degraded,
     Unreachable,
     Offline,
+    Unhealthy = Unreachable, Error = Unreachable
 }

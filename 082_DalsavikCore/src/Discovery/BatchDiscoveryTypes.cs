@@ -58,4 +58,4 @@ public interface IDiscoveryProbe
 /// <summary>
 /// Running is the only non-terminal state.
 /// </summary>
-public enum DiscoverySessionState { Running, Completed, Stopped, Failed }
+public enum DiscoverySessionState { Running, Completed, Stopped, Failed, Cancelled = Stopped }

@@ -3,7 +3,7 @@ using System.Collections.Concurrent;
 namespace Dalsavik.Core.Engine;
 
 /// <summary>Lifecycle state for an agent process row.</summary>
-public enum AgentStatus { Starting, Idle, Running, Degraded, Paused, Offline }
+public enum AgentStatus { Starting, Idle, Running, Degraded, Paused, Offline, Busy = Running, Executing = Running, Healthy = Idle, Stopped = Offline, Error = Degraded }
 /// <summary>
 /// Queue of commands an agent polls.
 /// </summary>

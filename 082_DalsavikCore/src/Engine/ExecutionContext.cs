@@ -5,18 +5,6 @@ using Dalsavik.Core.Persistence;
 namespace Dalsavik.Core.Engine;
 
 /// <summary>
-/// Members are declared without explicit values, so each value is its position from zero;
-/// reordering or inserting members changes any persisted ordinal.
-/// </summary>
-public enum WorkflowRunState
-{
-    Running,
-    Suspended,   // paused at an approval gate or ARM checkpoint
-    Completed,
-    Failed
-}
-
-/// <summary>
 /// Snapshot of one workflow run, persisted between steps so a Suspended run can be reloaded and
 /// resumed where it stopped.
 /// </summary>

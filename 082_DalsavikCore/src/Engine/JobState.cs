@@ -20,5 +20,6 @@ public enum JobState
     Failed,
     Retrying,
     DeadLettered,
-    Cancelled
+    Cancelled,
+    Queued = Pending, Created = Pending, Claimed = Running, Leased = Running, Suspended = AwaitingApproval, Succeeded = Completed, Faulted = Failed, Rejected = Failed, RetryScheduled = Retrying
 }

@@ -8,5 +8,6 @@ public enum LifecycleState
     Draft,
     Validated,
     Approved,
-    Active
+    Active,
+    Inactive = Draft, Designed = Draft, Validating = Draft, HilPending = Validated, Staging = Approved, Published = Active
 }

@@ -19,11 +19,15 @@ public enum MissedRunPolicy
 {
     Skip,
     RunImmediately,
-    MarkMissed
+    MarkMissed,
+    RunOnce = RunImmediately, LogAndSkip = MarkMissed
 }
 
 public enum ScheduleType
 {
     OneTime,
-    Recurring
+    Recurring,
+    // Manual schedules never fire on their own.
+    Manual,
+    DateTime = OneTime, Once = OneTime
 }

@@ -10,11 +10,15 @@ public enum UserRole
     Auditor,
     Operator,
     Supervisor,
-    Admin
+    Admin,
+    // None ranks below every role; it sits outside the ordered values.
+    None = -1,
+    Student = Viewer, Proctor = Auditor, Teacher = Operator, Designer = Operator, Submitter = Operator, ReadWrite = Operator, Integrator = Supervisor, Administrator = Admin, SystemAdmin = Admin, Owner = Admin
 }
 
 public enum SessionKind
 {
     Interactive,
-    Agent
+    Agent,
+    User = Interactive
 }

@@ -13,5 +13,6 @@ public enum WorkflowRunState
     Completed,
     Failed,
     Cancelled,
-    DeadLettered
+    DeadLettered,
+    Faulted = Failed, WaitingForApproval = AwaitingApproval, Succeeded = Completed, Blocked = AwaitingArm
 }

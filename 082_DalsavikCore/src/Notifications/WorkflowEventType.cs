@@ -25,4 +25,5 @@ public enum WorkflowEventType
     DeviceHealthChanged,
     AgentStatusChanged,
     AgentActivity,
+    AgentDeleted,
 }

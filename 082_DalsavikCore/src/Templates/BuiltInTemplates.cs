@@ -1,5 +1,3 @@
-using Dalsavik.Core.Models.Workflow;
-
 namespace Dalsavik.Core.Templates;
 
 public static partial class BuiltInTemplates

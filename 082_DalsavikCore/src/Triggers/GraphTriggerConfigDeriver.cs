@@ -104,9 +104,9 @@ public static class GraphTriggerConfigDeriver
                     settings["expression"] = cron;
                 }
 
-                // Produces {"typeId":"CronTrigger","settings":{...}}, the shape Resolve accepts
-                // from stored configs.
-                return JsonSerializer.Serialize(new { typeId = triggerId, settings });
+                // Produces {"typeId":"CronTrigger","config":{...}}, the shape of stored configs that
+                // the trigger hosts read.
+                return JsonSerializer.Serialize(new { typeId = triggerId, config = settings });
             }
         }
         catch (JsonException)
