@@ -6,7 +6,6 @@ using Dalsavik.Connectors.Infrastructure;
 using Dalsavik.Core.Connectors;
 using Dalsavik.Core.Deployment;
 using Dalsavik.Core.Engine;
-using Dalsavik.Core.Execution;
 using Dalsavik.Core.Notifications;
 using Dalsavik.Core.Persistence;
 using Dalsavik.Core.Security;
@@ -68,7 +67,7 @@ public static class CloudEngineServiceCollectionExtensions
         {
             var catalog = sp.GetRequiredService<BuiltInConnectorCatalog>();
             // Built-in executors come first, and plugin executors from DI are appended after them.
-            var runtime = catalog.GetExecutors(sp, includeSpecial: false);
+            var runtime = catalog.GetExecutors(sp, cache: false);
             var plugins = sp.GetServices<ICapabilityExecutor>();
             return new CapabilityExecutorResolver(
                 runtime.Concat(plugins),

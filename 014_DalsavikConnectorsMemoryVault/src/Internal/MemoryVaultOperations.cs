@@ -84,7 +84,7 @@ internal static class MemoryVaultOperations
 
         var primaryText = primary.ExtractedText ?? string.Empty;
         var structuredDict = StructuredDocumentData.BuildExtractionObject(primary, runtime.Options.SensitiveDataKeyBase64);
-        var extractedJson = StructuredDocumentData.ToExtractionJson(primary, runtime.Options.SensitiveDataKeyBase64, pretty: true);
+        var extractedJson = StructuredDocumentData.ToExtractionJson(primary, runtime.Options.SensitiveDataKeyBase64, indented: true);
 
         var outputs = new Dictionary<string, object?>
         {
@@ -321,7 +321,7 @@ internal static class MemoryVaultOperations
         var profile = ReadString(context, "modelProfile", "profile") ?? "default";
         var result = await ModelCatalogDownloader.EnsureProfileModelsAsync(
             profile,
-            onProgress: null,
+            progress: null,
             cancellationToken: cancellationToken).ConfigureAwait(false);
 
         var ok = result.Error is null && !result.NeedsDownload;
@@ -720,7 +720,7 @@ internal static class MemoryVaultOperations
                 // Scope=trash always targets soft-deleted rows regardless of includeDeleted.
                 Deleted = trashScope
                     ? global::MemoryVault.Core.Models.DeletedItemsFilter.Only
-                    : (includeDeleted ? global::MemoryVault.Core.Models.DeletedItemsFilter.Include : global::MemoryVault.Core.Models.DeletedItemsFilter.ActiveOnly),
+                    : (includeDeleted ? global::MemoryVault.Core.Models.DeletedItemsFilter.Include : global::MemoryVault.Core.Models.DeletedItemsFilter.Exclude),
             },
             cancellationToken).ConfigureAwait(false);
         var filesOnly = !string.Equals(ReadString(context, "filesOnly"), "false", StringComparison.OrdinalIgnoreCase);

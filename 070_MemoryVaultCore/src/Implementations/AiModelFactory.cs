@@ -159,13 +159,12 @@ public sealed class AiModelFactory : IAiModelFactory
             {
                 foreach (var item in arr.EnumerateArray())
                 {
-                    // GetProperty throws on a missing id, fileName or role, so one malformed entry
-                    // aborts loading the whole catalog.
-                    var id = item.GetProperty("id").GetString();
-                    var fileName = item.GetProperty("fileName").GetString();
-                    var roleText = item.GetProperty("role").GetString();
-                    // Entries with a blank id or file name, or an unknown role, are skipped
+                    // Entries of other catalogs sharing the folder may lack these keys. Entries with
+                    // a missing or blank id or file name, or a missing or unknown role, are skipped
                     // silently.
+                    var id = item.TryGetProperty("id", out var idEl) ? idEl.GetString() : null;
+                    var fileName = item.TryGetProperty("fileName", out var fileEl) ? fileEl.GetString() : null;
+                    var roleText = item.TryGetProperty("role", out var roleEl) ? roleEl.GetString() : null;
                     if (string.IsNullOrWhiteSpace(id) || string.IsNullOrWhiteSpace(fileName) || !Enum.TryParse<AiModelRole>(roleText, ignoreCase: true, out var role))
                     {
                         continue;

@@ -137,11 +137,11 @@ public static class ConversationIntentParser
         // is not a correction.
         if (string.IsNullOrWhiteSpace(message)) return false;
         var parsed = ExtractFieldCorrection(message);
-        return !string.IsNullOrWhiteSpace(parsed.field) && !string.IsNullOrWhiteSpace(parsed.newValue);
+        return !string.IsNullOrWhiteSpace(parsed.Field) && !string.IsNullOrWhiteSpace(parsed.Value);
     }
 
     /// <summary>Extracts (fieldKey, newValue) from natural language such as "total is 500", "CNP: 1990101123456", "not 650 but 500".</summary>
-    public static (string? field, string? newValue) ExtractFieldCorrection(string message)
+    public static (string? Field, string? Value) ExtractFieldCorrection(string message)
     {
         if (string.IsNullOrWhiteSpace(message)) return (null, null);
         // The field name must come first, then up to 40 characters, then a linking word in English

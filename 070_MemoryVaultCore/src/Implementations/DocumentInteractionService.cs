@@ -53,7 +53,7 @@ public sealed class DocumentInteractionService
             return NotFound(documentRef, "preview");
         }
 
-        var chunks = await _search.LoadDocumentChunksAsync(userId, workspaceId, item, maxChunks: 12, cancellationToken: cancellationToken)
+        var chunks = await _search.LoadDocumentChunksAsync(userId, workspaceId, item, topN: 12, cancellationToken: cancellationToken)
             .ConfigureAwait(false);
         var excerpts = chunks.Select(h => (h.Snippet ?? string.Empty).Trim()).Where(t => t.Length > 0).ToList();
         // Falls back to the whole extracted text only when no chunk produced a non-blank snippet.
@@ -108,7 +108,7 @@ public sealed class DocumentInteractionService
             return NotFound(documentRef, "summary");
         }
 
-        var chunks = await _search.LoadDocumentChunksAsync(userId, workspaceId, item, maxChunks: 8, cancellationToken: cancellationToken)
+        var chunks = await _search.LoadDocumentChunksAsync(userId, workspaceId, item, topN: 8, cancellationToken: cancellationToken)
             .ConfigureAwait(false);
         // Notes are wrapped as hits with a fixed score of 0.95 and reason "note_on", so the prompt
         // builder treats them as excerpts.

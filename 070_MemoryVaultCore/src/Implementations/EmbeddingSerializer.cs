@@ -19,7 +19,7 @@ internal static class EmbeddingSerializer
         }
 
         var bytes = new byte[vector.Length * 4];
-        var span = MemoryMarshal.Cast<byte, float>(bytes);
+        var span = MemoryMarshal.Cast<byte, float>(bytes.AsSpan());
         vector.AsSpan().CopyTo(span);
         // On big-endian hosts the raw copy above is in the wrong byte order, so every float is
         // rewritten in little-endian.

@@ -12,20 +12,22 @@ public sealed class ExtractiveModelProvider : IModelProvider
     public Task<string> GenerateAsync(string prompt, CancellationToken cancellationToken = default)
         => GenerateAsync("You are a helpful assistant that only uses the provided memories.", prompt, cancellationToken);
 
+    private const string SourceLine = @"^\[(\d+)\] (?<title>.+?)(?:, page=\d+| \(id=[a-f0-9]+.*)?";
+
     public Task<string> GenerateAsync(string systemPrompt, string userPrompt, CancellationToken cancellationToken = default)
     {
         cancellationToken.ThrowIfCancellationRequested();
 
         var titles = new List<string>();
-        // Collects titles from lines shaped "[n] title (id=hex". A prompt without such lines
-        // yields an empty list.
-        foreach (Match m in Regex.Matches(userPrompt, @"\[(\d+)\] (?<title>.+?) \(id=(?<id>[a-f0-9]+)", RegexOptions.IgnoreCase))
+        // Collects titles from the source lines RagPrompt writes: "[n] title", "[n] title, page=p"
+        // or "[n] title (id=hex)". A prompt without such lines yields an empty list.
+        foreach (Match m in Regex.Matches(userPrompt, SourceLine + @"\r?$", RegexOptions.IgnoreCase | RegexOptions.Multiline))
         {
             titles.Add(m.Groups["title"].Value.Trim());
         }
 
         // The excerpt is the line that follows the "[1]" entry.
-        var first = Regex.Match(userPrompt, @"\[1\] (?<title>.+?) \(id=(?<id>[a-f0-9]+).*\r?\n(?<excerpt>.*)", RegexOptions.IgnoreCase);
+        var first = Regex.Match(userPrompt, @"^\[1\] (?<title>.+?)(?:, page=\d+| \(id=[a-f0-9]+.*)?\r?\n(?<excerpt>.*)", RegexOptions.IgnoreCase | RegexOptions.Multiline);
         var excerpt = first.Success ? first.Groups["excerpt"].Value.Trim() : string.Empty;
         // The title falls back from the "[1]" match, to the first collected title, to the literal
         // "stored memory".

@@ -37,7 +37,18 @@ public static class LlamaNativeSetup
 
             // Auto fallback lets loading fall back to CPU when the requested GPU backend cannot
             // load.
-            NativeLibraryConfig.All.WithCuda(cuda).WithVulkan(vulkan).WithAutoFallback(true);
+            try
+            {
+                NativeLibraryConfig.All.WithCuda(cuda).WithVulkan(vulkan).WithAutoFallback(true);
+            }
+            catch (InvalidOperationException ex)
+            {
+                // Another part of the process (the chat assistant's model) loaded llama.cpp
+                // first; the library already in use is kept.
+                logger.Info($"AI backend already loaded in this process; keeping it ({ex.Message}).");
+                _applied = true;
+                return;
+            }
             logger.Info($"AI backend: gpuBackend={backend} gpuLayerCount={options.EffectiveGpuLayers} (cuda={cuda}, vulkan={vulkan}, fallback=CPU).");
             _applied = true;
         }

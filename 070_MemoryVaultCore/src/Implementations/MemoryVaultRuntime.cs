@@ -204,7 +204,7 @@ public sealed class MemoryVaultRuntime : IDisposable
 
         // This blocks on the async call so the default workspace exists before the runtime is
         // returned.
-        _ = workspaces.EnsureAsync(config.DefaultUserId, config.DefaultWorkspaceId, "Personal").GetAwaiter().GetResult();
+        workspaces.EnsureAsync(config.DefaultUserId, config.DefaultWorkspaceId, "Personal").GetAwaiter().GetResult();
 
         return new MemoryVaultRuntime(
             config,

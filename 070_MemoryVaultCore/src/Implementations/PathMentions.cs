@@ -12,7 +12,7 @@ public static class PathMentions
     /// <summary>Max files returned per resolve call (each turn can resume from cursor).</summary>
     public const int IngestScanCap = 500;
 
-    public static (string? Doc, string? Body) ExtractAnnotationParts(string message)
+    public static (string? Document, string? Note) ExtractAnnotationParts(string message)
     {
         if (string.IsNullOrWhiteSpace(message))
             return (null, null);

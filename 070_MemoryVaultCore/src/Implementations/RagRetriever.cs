@@ -167,7 +167,7 @@ public sealed class RagRetriever : IRetriever
         if (docRef is null)
             return Array.Empty<RetrievalHit>();
 
-        var matches = await _search.FindByDocumentRefAsync(userId, workspaceId, docRef, limit: 3, cancellationToken)
+        var matches = await _search.FindByDocumentRefAsync(userId, workspaceId, docRef, topN: 3, cancellationToken)
             .ConfigureAwait(false);
         if (matches.Count == 0)
             return Array.Empty<RetrievalHit>();
@@ -181,7 +181,7 @@ public sealed class RagRetriever : IRetriever
                 userId,
                 workspaceId,
                 candidate,
-                maxChunks: 8,
+                topN: 8,
                 cancellationToken).ConfigureAwait(false);
             hits.AddRange(chunkHits);
         }

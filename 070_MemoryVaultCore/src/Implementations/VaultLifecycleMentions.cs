@@ -151,7 +151,7 @@ public static class VaultLifecycleMentions
         return match.Success ? CleanDoc(match.Groups["name"].Value) : MemorySearchService.ExtractDocumentRef(message);
     }
 
-    public static (string? Doc, string? NewName) ExtractRenameParts(string message)
+    public static (string? From, string? To) ExtractRenameParts(string message)
     {
         if (string.IsNullOrWhiteSpace(message))
         {
@@ -170,7 +170,7 @@ public static class VaultLifecycleMentions
             : (null, null);
     }
 
-    public static (string? Doc, string? NoteBody) ExtractUpdateNoteParts(string message)
+    public static (string? Document, string? Note) ExtractUpdateNoteParts(string message)
     {
         if (string.IsNullOrWhiteSpace(message))
         {
@@ -240,7 +240,7 @@ public static class VaultLifecycleMentions
         return MemorySearchService.ExtractDocumentRef(message);
     }
 
-    public static (string? Doc, string? DestinationPath) ExtractDownloadParts(string message)
+    public static (string? Document, string? Destination) ExtractDownloadParts(string message)
     {
         if (string.IsNullOrWhiteSpace(message))
         {

@@ -10,5 +10,6 @@ public enum MemoryItemType
     /// The numeric values are fixed.
     /// </summary>
     Structured = 0,
-    Unstructured = 1
+    Unstructured = 1,
+    Note = 2
 }
