@@ -11,5 +11,5 @@ public interface IOutputDestinationCatalog
 
     string BuildModelVocabulary(int max = 40);
 
-    IReadOnlyList<(string Id, string Name)> SuggestAlternatives(string? nodeType, int max = 5);
+    IReadOnlyList<(string NodeType, string DisplayName)> SuggestAlternatives(string? nodeType, int max = 5);
 }

@@ -4393,7 +4393,7 @@ public static class PlatformKnowledgeBase
                 "Every simulated output includes `__dryRun: true`.\n\n" +
                 "Click **⚗️ Start Dry-Run** below to begin.",
                 ["What is Dry-Run?", "How to view run results?"],
-                Action: "dry_run_workflow");
+                ActionIntent: "dry_run_workflow");
         }
 
         // Run the current workflow
@@ -4431,7 +4431,7 @@ public static class PlatformKnowledgeBase
                     $"**{wfName}** is in **Active** state and ready to run. " +
                     "Click **▶ Run Workflow** below to start it.",
                     ["What is Dry-Run?", "How to view run results?"],
-                    Action: "run_workflow");
+                    ActionIntent: "run_workflow");
             }
 
             // A null state is reported as "Draft" in the text. Either way, the reply lists the
@@ -4464,7 +4464,7 @@ public static class PlatformKnowledgeBase
                 "Put your device into pairing mode now (usually by holding a button for 5 seconds). " +
                 "Click **Start Pairing** below.",
                 ["What devices are supported?", "How to pair a Zigbee device?"],
-                Action: "pair_device");
+                ActionIntent: "pair_device");
         }
 
         // Start device discovery scan (on-prem only)
@@ -4481,7 +4481,7 @@ public static class PlatformKnowledgeBase
                 "I'll start a device discovery scan across all available protocols.\n\n" +
                 "Click **Start Scan** below — discovered devices will appear in the Discovery panel.",
                 ["What protocols are supported?", "How to add a device to canvas?"],
-                Action: "start_discovery");
+                ActionIntent: "start_discovery");
         }
 
         // Start Zigbee service (on-prem only)
@@ -4494,7 +4494,7 @@ public static class PlatformKnowledgeBase
             return new KnowledgeAnswer(
                 "I'll start the Zigbee service for you.\n\nClick **Start Service** below.",
                 ["How to pair a device?", "What is Zigbee?"],
-                Action: "start_zigbee_service");
+                ActionIntent: "start_zigbee_service");
         }
 
         // Stop Zigbee service (on-prem only)
@@ -4507,7 +4507,7 @@ public static class PlatformKnowledgeBase
                 "I'll stop the Zigbee service.\n\nClick **Stop Service** below. " +
                 "Paired devices will remain configured.",
                 ["How to start the service again?"],
-                Action: "stop_zigbee_service");
+                ActionIntent: "stop_zigbee_service");
         }
 
         // "save" as a standalone command (not "save to")
@@ -4532,7 +4532,7 @@ public static class PlatformKnowledgeBase
             return new KnowledgeAnswer(
                 $"I'll save **{ctx?.SelectedWorkflowName ?? "the current workflow"}**.\n\nClick **Save** below.",
                 ["How does the lifecycle work?"],
-                Action: "save_workflow");
+                ActionIntent: "save_workflow");
         }
 
         // Activate lifecycle
@@ -4552,7 +4552,7 @@ public static class PlatformKnowledgeBase
                 $"I'll activate **{ctx?.SelectedWorkflowName ?? "this workflow"}**.\n\n" +
                 "Click **Activate** below to make it runnable.",
                 ["What is the lifecycle?", "How to schedule?"],
-                Action: "activate_workflow");
+                ActionIntent: "activate_workflow");
         }
 
         // Delete
@@ -4574,7 +4574,7 @@ public static class PlatformKnowledgeBase
                 $"⚠️ Are you sure you want to delete **{ctx?.SelectedWorkflowName ?? "this workflow"}**?\n\n" +
                 "This action cannot be undone. Click **Delete** below to confirm.",
                 ["Cancel"],
-                Action: "delete_workflow");
+                ActionIntent: "delete_workflow");
         }
 
         // No command matched, so TryAnswer goes on to the build filter and the FAQ lookup.

@@ -1,5 +1,3 @@
-using Dalsavik.Core.Messages;
-using Dalsavik.Core.Meta;
 
 namespace Dalsavik.MachineLearning.Chat
 {

@@ -7,7 +7,9 @@ public enum ConversationState
     FillingSlots,
     Confirming,
     Generating,
-    Complete
+    Complete,
+    TemplateList,
+    TemplateSearch
 }
 
 public enum IntentLabel

@@ -169,7 +169,7 @@ public sealed class TemplateAssistantHandler
     {
         var context = ConversationDialogContext.BuildSearchContext(session, userMessage);
         return _recommender.RecommendForWorkflowAsync(
-            userMessage, isCloud, session.DetectedIntent, context, maxCount: 5, cancellationToken);
+            userMessage, isCloud, session.DetectedIntent, context, maxResults: 5, cancellationToken);
     }
 
     public Task<IReadOnlyList<TemplateRecommendation>> RecommendForWorkflowAsync(
@@ -180,7 +180,7 @@ public sealed class TemplateAssistantHandler
     {
         var context = ConversationDialogContext.BuildSearchContext(session, userMessage);
         return _recommender.RecommendForWorkflowAsync(
-            userMessage, isCloud, session.DetectedIntent, context, maxCount: 5, cancellationToken);
+            userMessage, isCloud, session.DetectedIntent, context, maxResults: 5, cancellationToken);
     }
 
     private async Task<BotResponse> BuildSearchResponseAsync(
@@ -199,7 +199,7 @@ public sealed class TemplateAssistantHandler
             : await _recommender.RecommendForWorkflowAsync(
                 userMessage, isCloud, session.DetectedIntent,
                 ConversationDialogContext.BuildSearchContext(session, userMessage),
-                maxCount: 5, cancellationToken);
+                maxResults: 5, cancellationToken);
 
         // Overwritten on every search, including empty results, so later "load it" or "similar
         // templates" turns act on this list alone.
