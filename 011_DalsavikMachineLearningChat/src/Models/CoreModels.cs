@@ -9,7 +9,9 @@ public enum ConversationState
     Generating,
     Complete,
     TemplateList,
-    TemplateSearch
+    TemplateSearch,
+    WorkflowConfirmed,
+    Confirmed = WorkflowConfirmed
 }
 
 public enum IntentLabel
