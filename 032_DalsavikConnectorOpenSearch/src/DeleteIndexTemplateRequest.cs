@@ -1,5 +1,3 @@
-using Dalsavik.Core.Elastic.Api.Data;
-
 namespace Dalsavik.Connector.OpenSearch;
 
 /// <summary>

@@ -4,7 +4,7 @@ using System.Net.Http;
 using System.Text.Json;
 using Dalsavik.Core.Connectors;
 using Dalsavik.Core.Engine;
-using Dalsavik.Core.Providers;
+using ExecutionContext = Dalsavik.Core.Engine.ExecutionContext;
 
 namespace Dalsavik.Connector.OpenSearch;
 
@@ -264,27 +264,27 @@ internal static class OpenSearchExecutorHelpers
                 ExecutorOutcomeHelper.FailUser(
                     executor.Logger, executor.ConnectorId, executor.CapabilityId, node,
                     userMessage: "The requested document was not found. Check the index and document ID.",
-                    exception: ex),
+                    ex: ex),
             OpenSearchApiException api when api.StatusCode is not null =>
                 ExecutorOutcomeHelper.FailUser(
                     executor.Logger, executor.ConnectorId, executor.CapabilityId, node,
                     userMessage: ExecutorOutcomeHelper.HttpUserMessage(
                         (HttpStatusCode)api.StatusCode.Value, "complete the OpenSearch request"),
-                    exception: ex),
+                    ex: ex),
             JsonException =>
                 ExecutorOutcomeHelper.FailUser(
                     executor.Logger, executor.ConnectorId, executor.CapabilityId, node,
                     userMessage: "Invalid JSON in request settings. Please check your configuration.",
-                    exception: ex),
+                    ex: ex),
             HttpRequestException or TaskCanceledException =>
                 ExecutorOutcomeHelper.FailUser(
                     executor.Logger, executor.ConnectorId, executor.CapabilityId, node,
                     userMessage: "Unable to reach the OpenSearch cluster. Please check the connection and try again.",
-                    exception: ex),
+                    ex: ex),
             _ => ExecutorOutcomeHelper.FailUser(
                 executor.Logger, executor.ConnectorId, executor.CapabilityId, node,
                 userMessage: "An unexpected error occurred while processing the OpenSearch request. Please try again.",
-                exception: ex)
+                ex: ex)
         };
     }
 

@@ -37,6 +37,9 @@ public sealed class AzureAdInviteUserExecutor : CapabilityExecutor
         // A missing or non-numeric timeout falls back to 20000 ms. A value of 0 or below is passed
         // through to the HttpClient.Timeout setter.
         var timeoutMs = int.TryParse(s.GetValueOrDefault("timeoutMs")?.ToString(), out var parsedTimeout) ? parsedTimeout : 20000;
+        // Optional address overrides (sovereign clouds, proxies); empty keeps the public endpoints.
+        var loginUrl = (s.GetValueOrDefault("loginUrl")?.ToString() is { Length: > 0 } lu ? lu : "https://login.microsoftonline.com").TrimEnd('/');
+        var graphUrl = (s.GetValueOrDefault("graphUrl")?.ToString() is { Length: > 0 } gu ? gu : "https://graph.microsoft.com").TrimEnd('/');
 
         // Validation runs before the dry-run check, so a dry run still fails when required fields
         // are missing.
@@ -64,7 +67,7 @@ public sealed class AzureAdInviteUserExecutor : CapabilityExecutor
             // pooled across executions. The timeout covers each request separately, so the token
             // call and the invite each get the full budget.
             using var http = new HttpClient(SharedHttpHandler.Instance, disposeHandler: false) { Timeout = TimeSpan.FromMilliseconds(timeoutMs) };
-            var accessToken = await GetAccessTokenAsync(http, tenantId, clientId, clientSecret, ct);
+            var accessToken = await GetAccessTokenAsync(http, loginUrl, tenantId, clientId, clientSecret, ct);
             // The token must be set on the default headers before the invite POST, because that
             // request carries no header of its own.
             http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", accessToken);
@@ -78,7 +81,7 @@ public sealed class AzureAdInviteUserExecutor : CapabilityExecutor
             };
 
             using var content = new StringContent(JsonSerializer.Serialize(inviteBody), Encoding.UTF8, "application/json");
-            using var resp = await http.PostAsync("https://graph.microsoft.com/v1.0/invitations", content, ct);
+            using var resp = await http.PostAsync($"{graphUrl}/v1.0/invitations", content, ct);
             var raw = await resp.Content.ReadAsStringAsync(ct);
 
             if (!resp.IsSuccessStatusCode)
@@ -111,9 +114,9 @@ public sealed class AzureAdInviteUserExecutor : CapabilityExecutor
     /// reports the error.
     /// </summary>
     private static async Task<string> GetAccessTokenAsync(
-        HttpClient http, string tenantId, string clientId, string clientSecret, CancellationToken ct)
+        HttpClient http, string loginUrl, string tenantId, string clientId, string clientSecret, CancellationToken ct)
     {
-        var tokenUrl = $"https://login.microsoftonline.com/{tenantId}/oauth2/v2.0/token";
+        var tokenUrl = $"{loginUrl}/{tenantId}/oauth2/v2.0/token";
         var form = new Dictionary<string, string>
         {
             ["grant_type"] = "client_credentials",

@@ -48,7 +48,9 @@ public sealed class IdentityConnectorDefinition : DeviceConnectorDefinition
                 new() { Name = "email",        Label = "User Email",            Type = "text",   Required = true  },
                 new() { Name = "displayName",  Label = "Display Name",          Type = "text",   Required = true  },
                 new() { Name = "redirectUrl",  Label = "Invite Redirect URL",   Type = "text",   DefaultValue = "https://myapps.microsoft.com", Placeholder = "https://myapps.microsoft.com" },
-                new() { Name = "timeoutMs",    Label = "Timeout (ms)",          Type = "number", DefaultValue = "20000" }
+                new() { Name = "timeoutMs",    Label = "Timeout (ms)",          Type = "number", DefaultValue = "20000" },
+                new() { Name = "loginUrl",     Label = "Login Endpoint",        Type = "text",   DefaultValue = "https://login.microsoftonline.com", Placeholder = "https://login.microsoftonline.com" },
+                new() { Name = "graphUrl",     Label = "Graph Endpoint",        Type = "text",   DefaultValue = "https://graph.microsoft.com", Placeholder = "https://graph.microsoft.com" }
             ],
             OutputsSchema = new Dictionary<string, object?>
             {
