@@ -54,7 +54,7 @@ public class IdentityConnectorTests
         idp.AzureClients["app-1"] = "s3cret";
         using var h = new EngineHarness();
 
-        var ctx = await h.RunNoRetryAsync(EngineHarness.Chain(("identity.azureAdInviteUser", new()
+        var ctx = await h.RunOnceAsync(EngineHarness.Chain(("identity.azureAdInviteUser", new()
         {
             ["tenantId"] = "contoso", ["clientId"] = "app-1", ["clientSecret"] = "wrong",
             ["email"] = "guest@partner.example", ["displayName"] = "Guest",
@@ -63,7 +63,7 @@ public class IdentityConnectorTests
         Assert.Equal(WorkflowRunState.DeadLettered, ctx.State);
         Assert.Empty(idp.Invitations);
 
-        ctx = await h.RunNoRetryAsync(EngineHarness.Chain(("identity.oktaCreateUser", new()
+        ctx = await h.RunOnceAsync(EngineHarness.Chain(("identity.oktaCreateUser", new()
         {
             ["apiToken"] = idp.OktaToken, ["email"] = "a@b.example", ["firstName"] = "A", ["lastName"] = "B"
         })));

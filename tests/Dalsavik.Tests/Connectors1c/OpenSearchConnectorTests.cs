@@ -167,14 +167,14 @@ public class OpenSearchConnectorTests
         await using var os = await StartAsync();
         using var h = new EngineHarness();
 
-        var ctx = await h.RunNoRetryAsync(EngineHarness.Chain(("openSearch.getClusterHealth", Node(os, ("password", "wrong")))));
+        var ctx = await h.RunOnceAsync(EngineHarness.Chain(("openSearch.getClusterHealth", Node(os, ("password", "wrong")))));
         Assert.Equal(WorkflowRunState.DeadLettered, ctx.State);
 
-        ctx = await h.RunNoRetryAsync(EngineHarness.Chain(("openSearch.getDocument", Node(os, ("index", "orders"), ("id", "nope")))));
+        ctx = await h.RunOnceAsync(EngineHarness.Chain(("openSearch.getDocument", Node(os, ("index", "orders"), ("id", "nope")))));
         Assert.Equal(WorkflowRunState.DeadLettered, ctx.State);
         Assert.Contains("not found", ctx.ErrorMessage);
 
-        ctx = await h.RunNoRetryAsync(EngineHarness.Chain(("openSearch.getClusterHealth", Node(os, ("url", "http://127.0.0.1:1")))));
+        ctx = await h.RunOnceAsync(EngineHarness.Chain(("openSearch.getClusterHealth", Node(os, ("url", "http://127.0.0.1:1")))));
         Assert.Equal(WorkflowRunState.DeadLettered, ctx.State);
         Assert.Contains("Unable to reach", ctx.ErrorMessage);
     }

@@ -62,6 +62,12 @@ public sealed class EngineHarness : IDisposable
         ExecutionMode mode = ExecutionMode.Real, CancellationToken ct = default) =>
         Engine.RunAsync(Engine.ParseWorkflow(graphJson), payload, new ExecutionPolicy { Mode = mode }, ct: ct);
 
+    /// <summary>Runs the graph with no step retries, so a failing step dead-letters at once.</summary>
+    public Task<ExecutionContext> RunOnceAsync(string graphJson, object? payload = null,
+        ExecutionMode mode = ExecutionMode.Real, CancellationToken ct = default) =>
+        Engine.RunAsync(Engine.ParseWorkflow(graphJson), payload,
+            new ExecutionPolicy { Mode = mode, Retry = new RetryPolicy { MaxAttempts = 1 } }, ct: ct);
+
     /// <summary>A graph <c>trigger.manual → each node in order</c>, in the designer's JSON shape.</summary>
     public static string Chain(params (string NodeType, Dictionary<string, object?> Settings)[] nodes)
     {
@@ -80,6 +86,13 @@ public sealed class EngineHarness : IDisposable
         Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
         try { Directory.Delete(DataDir, recursive: true); } catch (IOException) { }
     }
+}
+
+public static class ExecutionContextExtensions
+{
+    /// <summary>A node's output as JSON, whatever CLR shape the executor returned.</summary>
+    public static System.Text.Json.JsonElement Out(this ExecutionContext ctx, string nodeId) =>
+        System.Text.Json.JsonSerializer.SerializeToElement(ctx.NodeOutputs[nodeId]);
 }
 
 /// <summary>Keeps the engine's step notifications so tests can read them.</summary>
