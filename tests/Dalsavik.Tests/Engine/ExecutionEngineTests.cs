@@ -147,6 +147,24 @@ public class ExecutionEngineTests
     }
 
     [Fact]
+    public async Task Dry_run_does_not_execute_side_effects()
+    {
+        using var h = new EngineHarness();
+        var assignee = $"dry-{Guid.NewGuid():N}@plant.example";
+        var create = ("taskManager.createTask", new Dictionary<string, object?> { ["title"] = "Inspect pump", ["assignee"] = assignee });
+        var list = ("taskManager.listTasks", new Dictionary<string, object?> { ["filterAssignee"] = assignee });
+
+        var dry = await h.RunAsync(EngineHarness.Chain(create), mode: ExecutionMode.DryRun);
+        var afterDry = await h.RunAsync(EngineHarness.Chain(list));
+        var real = await h.RunAsync(EngineHarness.Chain(create, list));
+
+        Assert.Equal(WorkflowRunState.Completed, dry.State);
+        Assert.True(dry.Out("n1").GetProperty("dryRun").GetBoolean());
+        Assert.Equal(0, afterDry.Out("n1").GetProperty("count").GetInt32());
+        Assert.Equal(1, real.Out("n2").GetProperty("count").GetInt32());
+    }
+
+    [Fact]
     public async Task Dangerous_node_suspends_for_approval_and_runs_once_approved()
     {
         using var h = NewHarness();
