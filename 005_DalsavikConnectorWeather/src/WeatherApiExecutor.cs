@@ -31,6 +31,8 @@ public sealed class WeatherApiExecutor : CapabilityExecutor
         string units    = settings.GetValueOrDefault("units")?.ToString()    ?? "celsius";
         // A missing or non-integer timeoutMs falls back to 10 000 ms.
         int timeoutMs   = int.TryParse(settings.GetValueOrDefault("timeoutMs")?.ToString(), out int t) ? t : 10_000;
+        // Optional address setting: one base URL for every provider call; blank keeps each provider's own host.
+        string? baseUrl = settings.GetValueOrDefault("baseUrl")?.ToString()?.TrimEnd('/') is { Length: > 0 } b ? b : null;
 
         // No location configured ? skip, produce unavailable envelope.
         if (string.IsNullOrWhiteSpace(location))
@@ -54,7 +56,7 @@ public sealed class WeatherApiExecutor : CapabilityExecutor
         WeatherReading? reading;
         try
         {
-            reading = await CallProviderAsync(provider, location, apiKey, units, cts.Token).ConfigureAwait(false);
+            reading = await CallProviderAsync(provider, location, apiKey, units, cts.Token, baseUrl).ConfigureAwait(false);
             // "partial" means the provider answered without a usable reading (geocode found no
             // place, or no "current" block). Any exception, including the timeout or a non-success
             // HTTP status, becomes "unavailable". The step always returns Ok.
@@ -97,7 +99,7 @@ public sealed class WeatherApiExecutor : CapabilityExecutor
     // ?? Provider calls ????????????????????????????????????????????????????????
 
     private static async Task<WeatherReading?> CallProviderAsync(
-        string provider, string location, string apiKey, string units, CancellationToken ct)
+        string provider, string location, string apiKey, string units, CancellationToken ct, string? baseUrl = null)
     {
         // The shared handler must outlive this per-call client, so disposing the client here
         // leaves it open for other calls.
@@ -108,25 +110,25 @@ public sealed class WeatherApiExecutor : CapabilityExecutor
         // string, falls to Open-Meteo, which ignores apiKey.
         return provider switch
         {
-            "openweathermap" => await CallOpenWeatherMapAsync(http, location, apiKey, units, ct).ConfigureAwait(false),
-            "weatherapi"     => await CallWeatherApiAsync(http, location, apiKey, ct).ConfigureAwait(false),
-            _                => await CallOpenMeteoAsync(http, location, units, ct).ConfigureAwait(false),
+            "openweathermap" => await CallOpenWeatherMapAsync(http, location, apiKey, units, ct, baseUrl).ConfigureAwait(false),
+            "weatherapi"     => await CallWeatherApiAsync(http, location, apiKey, ct, baseUrl).ConfigureAwait(false),
+            _                => await CallOpenMeteoAsync(http, location, units, ct, baseUrl).ConfigureAwait(false),
         };
     }
 
     // Open-Meteo: https://open-meteo.com/ (no key required)
     // We need lat/long first via geocoding; this uses their geocoding API if location is a city/address.
     private static async Task<WeatherReading?> CallOpenMeteoAsync(
-        HttpClient http, string location, string units, CancellationToken ct)
+        HttpClient http, string location, string units, CancellationToken ct, string? baseUrl = null)
     {
         // Optional geocode pass
-        (string? lat, string? lon) = await ResolveLocationAsync(http, location, ct).ConfigureAwait(false);
+        (string? lat, string? lon) = await ResolveLocationAsync(http, location, ct, baseUrl).ConfigureAwait(false);
         if (lat is null || lon is null) return null;
 
         // Any units value other than "fahrenheit" requests Celsius.
         string tempUnit = units == "fahrenheit" ? "fahrenheit" : "celsius";
         string url =
-            $"https://api.open-meteo.com/v1/forecast" +
+            $"{baseUrl ?? "https://api.open-meteo.com"}/v1/forecast" +
             $"?latitude={lat}&longitude={lon}" +
             $"&current=temperature_2m,relative_humidity_2m,wind_speed_10m,precipitation,weather_code" +
             $"&temperature_unit={tempUnit}&wind_speed_unit=kmh" +
@@ -148,7 +150,7 @@ public sealed class WeatherApiExecutor : CapabilityExecutor
     }
 
     private static async Task<(string? lat, string? lon)> ResolveLocationAsync(
-        HttpClient http, string location, CancellationToken ct)
+        HttpClient http, string location, CancellationToken ct, string? baseUrl = null)
     {
         // If already a lat,lon pair, skip geocode.
         string[] parts = location.Split(',');
@@ -168,7 +170,7 @@ public sealed class WeatherApiExecutor : CapabilityExecutor
 
         // Escaping keeps spaces, '&' and '#' in a place name from breaking the query string.
         string encoded = Uri.EscapeDataString(location);
-        string geoUrl  = $"https://geocoding-api.open-meteo.com/v1/search?name={encoded}&count=1&language=en&format=json";
+        string geoUrl  = $"{baseUrl ?? "https://geocoding-api.open-meteo.com"}/v1/search?name={encoded}&count=1&language=en&format=json";
         string geoJson = await http.GetStringAsync(geoUrl, ct).ConfigureAwait(false);
         using var geoDoc = JsonDocument.Parse(geoJson);
 
@@ -186,11 +188,11 @@ public sealed class WeatherApiExecutor : CapabilityExecutor
 
     // OpenWeatherMap Current Weather (?units=metric|imperial)
     private static async Task<WeatherReading?> CallOpenWeatherMapAsync(
-        HttpClient http, string location, string apiKey, string units, CancellationToken ct)
+        HttpClient http, string location, string apiKey, string units, CancellationToken ct, string? baseUrl = null)
     {
         string unitParam = units == "fahrenheit" ? "imperial" : "metric";
         string encoded = Uri.EscapeDataString(location);
-        string url = $"https://api.openweathermap.org/data/2.5/weather" +
+        string url = $"{baseUrl ?? "https://api.openweathermap.org"}/data/2.5/weather" +
                      $"?q={encoded}&appid={apiKey}&units={unitParam}";
 
         string json = await http.GetStringAsync(url, ct).ConfigureAwait(false);
@@ -226,10 +228,10 @@ public sealed class WeatherApiExecutor : CapabilityExecutor
 
     // WeatherAPI.com: reads the Celsius fields of the current reading.
     private static async Task<WeatherReading?> CallWeatherApiAsync(
-        HttpClient http, string location, string apiKey, CancellationToken ct)
+        HttpClient http, string location, string apiKey, CancellationToken ct, string? baseUrl = null)
     {
         string encoded = Uri.EscapeDataString(location);
-        string url = $"https://api.weatherapi.com/v1/current.json?key={apiKey}&q={encoded}&aqi=no";
+        string url = $"{baseUrl ?? "https://api.weatherapi.com"}/v1/current.json?key={apiKey}&q={encoded}&aqi=no";
 
         string json = await http.GetStringAsync(url, ct).ConfigureAwait(false);
         using var doc = JsonDocument.Parse(json);

@@ -99,6 +99,13 @@ namespace Dalsavik.Connector.Weather
                         Label = "Timeout (ms)",
                         Type = "number",
                         DefaultValue = "10000"
+                    },
+                    new SettingDefinition
+                    {
+                        Name = "baseUrl",
+                        Label = "API Base URL (optional)",
+                        Type = "text",
+                        Placeholder = "Leave empty for the provider's own address"
                     }
                 },
                 OutputsSchema = new Dictionary<string, object?>

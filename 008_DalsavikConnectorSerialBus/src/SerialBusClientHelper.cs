@@ -7,6 +7,7 @@ using System.Text.Json;
 using Microsoft.Extensions.Logging;
 using Dalsavik.Core.Connectors;
 using Dalsavik.Core.Engine;
+using Dalsavik.Connector.FileSystem;
 using ExecutionContext = Dalsavik.Core.Engine.ExecutionContext;
 
 internal static class SerialBusClientHelper

@@ -52,8 +52,7 @@ public sealed class InfluxDbConnectorDefinition : DeviceConnectorDefinition
     ];
 
     /// <summary>
-    /// Must equal the ConnectorId returned by the executors; the match is case-sensitive as
-    /// written, so "influxdb" and "influxDb" are different strings.
+    /// Must equal the ConnectorId returned by the executors; the match is case-sensitive.
     /// </summary>
     public override string ConnectorId => "influxdb";
     public override string DisplayName => "InfluxDB";
@@ -68,7 +67,7 @@ public sealed class InfluxDbConnectorDefinition : DeviceConnectorDefinition
 
     /// <summary>
     /// Each CapabilityId here is paired with an executor whose CapabilityId returns the same
-    /// string; only "writePoint" and "queryFlux" are declared.
+    /// string.
     /// </summary>
     public override IReadOnlyList<CapabilityContract> Capabilities =>
     [
@@ -164,6 +163,44 @@ public sealed class InfluxDbConnectorDefinition : DeviceConnectorDefinition
                 ["ok"]           = "boolean — true when the write succeeded",
                 ["bucket"]       = "string  — target bucket",
                 ["lineProtocol"] = "string  — line protocol payload sent",
+            },
+        },
+        new CapabilityContract
+        {
+            CapabilityId     = "writeLineProtocol",
+            DisplayName      = "Write Line Protocol",
+            Icon             = "✏️",
+            Color            = "#22ADF6",
+            Category         = "integration",
+            CapabilityType   = CapabilityType.WriteData,
+            SecurityLevel    = SecurityLevel.Write,
+            HasInput         = true,
+            HasOutput        = true,
+            IsSideEffectFree = false,
+            CloudCompatible  = true,
+            Description      = "Writes a raw line-protocol payload (one or more lines) to an InfluxDB bucket via POST /api/v2/write.",
+            Settings =
+            [
+                ..ConnectionSettings,
+                new SettingDefinition { Name = "bucket", Label = "Bucket", Type = "text", Required = true, Placeholder = "sensors" },
+                new SettingDefinition { Name = "lineProtocol", Label = "Line Protocol", Type = "textarea", Required = true, Placeholder = "temperature,room=lab value=23.5" },
+                new SettingDefinition
+                {
+                    Name = "precision", Label = "Timestamp Precision", Type = "select", DefaultValue = "ns",
+                    Options =
+                    [
+                        new SettingOption { Value = "ns", Label = "Nanoseconds" },
+                        new SettingOption { Value = "us", Label = "Microseconds" },
+                        new SettingOption { Value = "ms", Label = "Milliseconds" },
+                        new SettingOption { Value = "s",  Label = "Seconds" },
+                    ],
+                },
+            ],
+            OutputsSchema = new Dictionary<string, object>
+            {
+                ["success"]    = "boolean — true when the write succeeded",
+                ["statusCode"] = "number  — HTTP status returned by InfluxDB",
+                ["bucket"]     = "string  — target bucket",
             },
         },
         new CapabilityContract

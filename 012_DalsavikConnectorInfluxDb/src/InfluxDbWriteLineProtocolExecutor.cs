@@ -3,6 +3,7 @@ using System.Text;
 using Microsoft.Extensions.Logging;
 using Dalsavik.Core.Connectors;
 using Dalsavik.Core.Engine;
+using ExecutionContext = Dalsavik.Core.Engine.ExecutionContext;
 
 namespace Dalsavik.Connector.InfluxDb;
 
@@ -12,18 +13,14 @@ namespace Dalsavik.Connector.InfluxDb;
 /// </summary>
 public sealed class InfluxDbWriteLineProtocolExecutor : CapabilityExecutor
 {
-    /// <summary>
-    /// This ConnectorId differs in case from "influxdb", and "writeLineProtocol" is not declared in
-    /// the connector definition.
-    /// </summary>
-    public override string ConnectorId => "influxDb";
+    public override string ConnectorId => "influxdb";
     public override string CapabilityId => "writeLineProtocol";
 
     public override async Task<StepOutcome> ExecuteAsync(
         NodeInstance node, DeviceInstance device, ExecutionContext ctx, CancellationToken ct)
     {
-        // Uses the indexer, not GetValueOrDefault, and values are not trimmed, unlike the
-        // helper-based executors.
+        // Uses the indexer (precision excepted), not GetValueOrDefault, and values are not
+        // trimmed, unlike the helper-based executors.
         var url        = node.Settings["url"]?.ToString();
         var token      = node.Settings["token"]?.ToString();
         var org        = node.Settings["org"]?.ToString();
@@ -31,7 +28,7 @@ public sealed class InfluxDbWriteLineProtocolExecutor : CapabilityExecutor
         var lineProto  = node.Settings["lineProtocol"]?.ToString();
         // Falls back to nanoseconds only when the setting is missing or null, not when it is
         // blank.
-        var precision  = node.Settings["precision"]?.ToString() ?? "ns";
+        var precision  = node.Settings.GetValueOrDefault("precision")?.ToString() ?? "ns";
 
         if (string.IsNullOrWhiteSpace(url))   return StepOutcome.Fail(node.NodeId, node.NodeType, node.Label, "InfluxDB URL is required.");
         if (string.IsNullOrWhiteSpace(token)) return StepOutcome.Fail(node.NodeId, node.NodeType, node.Label, "Token is required.");

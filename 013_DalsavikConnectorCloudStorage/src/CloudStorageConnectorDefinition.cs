@@ -99,7 +99,9 @@ public sealed class CloudStorageConnectorDefinition : DeviceConnectorDefinition
         new SettingDefinition { Name = "secretKey", Label = "Secret Key (S3/GCS only)", Type = "password",
             IsSecret = true, Placeholder = "Secret access key for S3 or GCS" },
         new SettingDefinition { Name = "region", Label = "Region (cloud only)", Type = "text",
-            Placeholder = "us-east-1 / westeurope" }
+            Placeholder = "us-east-1 / westeurope" },
+        new SettingDefinition { Name = "endpointUrl", Label = "Endpoint URL (S3/GCS, optional)", Type = "text",
+            Placeholder = "Leave empty for https://{bucket}.s3.amazonaws.com or https://storage.googleapis.com" }
     };
 
     /// <summary>

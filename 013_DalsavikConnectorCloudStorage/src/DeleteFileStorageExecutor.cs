@@ -80,9 +80,11 @@ public sealed class DeleteFileStorageExecutor : CapabilityExecutor
 
             var url = provider switch
             {
-                "s3"    => $"https://{containerBucket}.s3.amazonaws.com/{Uri.EscapeDataString(filePath)}",
+                "s3"    => UploadFileExecutor.Endpoint(node) is { } s3Endpoint
+                               ? $"{s3Endpoint}/{containerBucket}/{Uri.EscapeDataString(filePath)}"
+                               : $"https://{containerBucket}.s3.amazonaws.com/{Uri.EscapeDataString(filePath)}",
                 "azure" => $"{accessKey.TrimEnd('/')}/{containerBucket}/{Uri.EscapeDataString(filePath)}",
-                "gcs"   => $"https://storage.googleapis.com/storage/v1/b/{containerBucket}/o/{Uri.EscapeDataString(filePath)}",
+                "gcs"   => $"{UploadFileExecutor.Endpoint(node) ?? "https://storage.googleapis.com"}/storage/v1/b/{containerBucket}/o/{Uri.EscapeDataString(filePath)}",
                 _       => throw new NotSupportedException($"Unknown provider: {provider}")
             };
 
@@ -115,7 +117,7 @@ public sealed class DeleteFileStorageExecutor : CapabilityExecutor
         {
             return FailUser(node,
                 "Unable to delete the file. Check credentials, bucket, and object key.",
-                ex, logLevel: Microsoft.Extensions.Logging.LogLevel.Warning);
+                ex, level: Microsoft.Extensions.Logging.LogLevel.Warning);
         }
     }
 }

@@ -104,9 +104,11 @@ public sealed class DownloadFileExecutor : CapabilityExecutor
 
             var url = provider switch
             {
-                "s3"    => $"https://{(containerBucket)}.s3.amazonaws.com/{Uri.EscapeDataString(remotePath)}",
+                "s3"    => UploadFileExecutor.Endpoint(node) is { } s3Endpoint
+                               ? $"{s3Endpoint}/{containerBucket}/{Uri.EscapeDataString(remotePath)}"
+                               : $"https://{(containerBucket)}.s3.amazonaws.com/{Uri.EscapeDataString(remotePath)}",
                 "azure" => $"{accessKey.TrimEnd('/')}/{(containerBucket)}/{Uri.EscapeDataString(remotePath)}",
-                "gcs"   => $"https://storage.googleapis.com/storage/v1/b/{(containerBucket)}/o/{Uri.EscapeDataString(remotePath)}?alt=media",
+                "gcs"   => $"{UploadFileExecutor.Endpoint(node) ?? "https://storage.googleapis.com"}/storage/v1/b/{(containerBucket)}/o/{Uri.EscapeDataString(remotePath)}?alt=media",
                 _       => throw new NotSupportedException($"Unknown provider: {provider}")
             };
 
@@ -156,7 +158,7 @@ public sealed class DownloadFileExecutor : CapabilityExecutor
         {
             return FailUser(node,
                 "Unable to download the file. Check credentials, bucket, and object key.",
-                ex, logLevel: Microsoft.Extensions.Logging.LogLevel.Warning);
+                ex, level: Microsoft.Extensions.Logging.LogLevel.Warning);
         }
     }
 

@@ -112,7 +112,7 @@ public sealed class ListFilesStorageExecutor : CapabilityExecutor
         {
             return Task.FromResult(FailUser(node,
                 "Unable to list files. Check credentials and bucket configuration.",
-                ex, logLevel: Microsoft.Extensions.Logging.LogLevel.Warning));
+                ex, level: Microsoft.Extensions.Logging.LogLevel.Warning));
         }
     }
 }

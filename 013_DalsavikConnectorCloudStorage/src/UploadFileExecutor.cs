@@ -166,7 +166,9 @@ public sealed class UploadFileExecutor : CapabilityExecutor
         switch (provider)
         {
             case "s3":
-                var s3Url = $"https://{bucket}.s3.amazonaws.com/{Uri.EscapeDataString(dest)}";
+                var s3Url = Endpoint(node) is { } s3Endpoint
+                    ? $"{s3Endpoint}/{bucket}/{Uri.EscapeDataString(dest)}"
+                    : $"https://{bucket}.s3.amazonaws.com/{Uri.EscapeDataString(dest)}";
                 uploadUrl = s3Url;
                 request = new HttpRequestMessage(HttpMethod.Put, uploadUrl)
                 {
@@ -186,7 +188,7 @@ public sealed class UploadFileExecutor : CapabilityExecutor
                 break;
 
             case "gcs":
-                var gcsUrl = $"https://storage.googleapis.com/upload/storage/v1/b/{bucket}/o?uploadType=media&name={Uri.EscapeDataString(dest)}";
+                var gcsUrl = $"{Endpoint(node) ?? "https://storage.googleapis.com"}/upload/storage/v1/b/{bucket}/o?uploadType=media&name={Uri.EscapeDataString(dest)}";
                 uploadUrl = gcsUrl;
                 request = new HttpRequestMessage(HttpMethod.Put, uploadUrl)
                 {
@@ -222,6 +224,13 @@ public sealed class UploadFileExecutor : CapabilityExecutor
                   fileSizeKb = Math.Round(fileBytes.Length / 1024.0, 1),
                   uploadedAt = DateTime.UtcNow.ToString("o"), ok = true });
     }
+
+    /// <summary>
+    /// The optional endpointUrl setting: the S3 or GCS address to call instead of the public one
+    /// (S3 then takes path-style URLs, {endpoint}/{bucket}/{key}). Blank keeps the public address.
+    /// </summary>
+    internal static string? Endpoint(NodeInstance node) =>
+        node.Settings.GetValueOrDefault("endpointUrl")?.ToString()?.TrimEnd('/') is { Length: > 0 } e ? e : null;
 
     internal static string SanitizePath(string path)
     {

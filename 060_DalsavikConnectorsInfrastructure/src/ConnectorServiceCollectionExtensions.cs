@@ -143,6 +143,10 @@ public static class ConnectorServiceCollectionExtensions
         // The lifetime parameter is not used; the catalog is always added as a singleton.
         services.AddConnectorHttpClients();
         services.TryAddSingleton<BuiltInConnectorCatalog>();
+        // Connector-local constructor helpers of executors (e.g. SpeechEngineHost) are registered as
+        // for triggers, so the catalog can build those executors.
+        foreach (var t in EnumerateConcreteSubtypes(typeof(ICapabilityExecutor)))
+            TryAddConnectorLocalHelpers(services, t);
         return services;
     }
 

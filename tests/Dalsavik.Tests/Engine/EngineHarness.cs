@@ -68,6 +68,13 @@ public sealed class EngineHarness : IDisposable
         Engine.RunAsync(Engine.ParseWorkflow(graphJson), payload,
             new ExecutionPolicy { Mode = mode, Retry = new RetryPolicy { MaxAttempts = 1 } }, ct: ct);
 
+    /// <summary>As an operator does for a run waiting at an approval gate: approve, then continue it.</summary>
+    public async Task<ExecutionContext> ApproveAsync(string graphJson, ExecutionContext waiting)
+    {
+        await Engine.ResumeAsync(waiting.RunId, waiting.PendingApprovalNodeId, "operator-1");
+        return await Engine.ContinueAsync(Engine.ParseWorkflow(graphJson), waiting.RunId);
+    }
+
     /// <summary>A graph <c>trigger.manual → each node in order</c>, in the designer's JSON shape.</summary>
     public static string Chain(params (string NodeType, Dictionary<string, object?> Settings)[] nodes)
     {

@@ -8,7 +8,6 @@ using global::Dalsavik.Core.Engine;
 using Microsoft.Extensions.Logging;
 
 using MQTTnet;
-using MQTTnet.Client;
 using MQTTnet.Protocol;
 
 /// <summary>
@@ -44,7 +43,7 @@ public sealed class MqttSubscribeExecutor : CapabilityExecutor
             return StepOutcome.Ok(node.NodeId, node.NodeType, node.Label,
                 new { topic, payload = (object?)null, raw = "", received_at = DateTime.UtcNow, mocked = true });
 
-        var factory = new MqttFactory();
+        var factory = new MqttClientFactory();
         using var client = factory.CreateMqttClient();
 
         try

@@ -9,7 +9,6 @@ using global::Dalsavik.Core.Engine;
 using Microsoft.Extensions.Logging;
 
 using MQTTnet;
-using MQTTnet.Client;
 using MQTTnet.Protocol;
 
 /// <summary>
@@ -74,7 +73,7 @@ public sealed class MqttPublishExecutor : CapabilityExecutor
             return StepOutcome.Ok(node.NodeId, node.NodeType, node.Label,
                 new { topic, payload, retain, as_of = DateTime.UtcNow, mocked = true });
 
-        var factory = new MqttFactory();
+        var factory = new MqttClientFactory();
         // A fresh client per run with a random client id, so concurrent runs never share a broker
         // session.
         using var client = factory.CreateMqttClient();
