@@ -154,9 +154,10 @@ internal static class LdapClient
         CancellationToken cancellationToken) => Task.Run(() =>
         {
             using var connection = CreateBoundConnection(options);
-            // A null newRdn becomes an empty string. DeleteOldRdn drops the old RDN value from the
-            // entry.
-            var request = new ModifyDNRequest(distinguishedName, newParentDn, newRdn ?? string.Empty)
+            // A null newRdn keeps the entry's own RDN (the DN up to its first unescaped comma), as
+            // LDAP needs one. DeleteOldRdn drops the old RDN value from the entry.
+            var request = new ModifyDNRequest(distinguishedName, newParentDn,
+                newRdn ?? System.Text.RegularExpressions.Regex.Split(distinguishedName, @"(?<!\\),")[0])
             {
                 DeleteOldRdn = true
             };
@@ -260,6 +261,8 @@ internal static class LdapClient
         {
             AuthType = AuthType.Basic
         };
+        // LDAPv3: OpenLDAP refuses the v2 bind the Linux client would otherwise send.
+        connection.SessionOptions.ProtocolVersion = 3;
         if (options.UseSsl)
         {
             connection.SessionOptions.SecureSocketLayer = true;

@@ -15,8 +15,8 @@ internal static class LdapExecutorHelpers
     /// </summary>
     public static Dictionary<string, object?> MergeSettings(NodeInstance node, DeviceInstance device)
     {
-        var values = new Dictionary<string, object?>(node.SettingValues ?? new Dictionary<string, object?>());
-        var deviceLevel = device.SettingValues;
+        var values = new Dictionary<string, object?>(node.Settings ?? new Dictionary<string, object?>());
+        var deviceLevel = device.Configuration;
         if (deviceLevel is null) return values;
         foreach ((string key, object? value) in deviceLevel)
             if (!values.ContainsKey(key) || values[key] is null)
@@ -94,25 +94,40 @@ internal static class LdapExecutorHelpers
         return string.Equals(Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture), "true", StringComparison.OrdinalIgnoreCase);
     }
 
-    /// <summary>
-    /// Missing connector or capability ids on the node become empty strings, so the outcome never
-    /// carries null ids.
-    /// </summary>
-    public static StepOutcome Ok(NodeInstance node, object result) => new()
-    {
-        NodeInstanceId = node.Id,
-        ConnectorId = node.ConnectorId ?? "",
-        CapabilityId = node.CapabilityId ?? "",
-        Success = true,
-        Result = result
-    };
+    public static StepOutcome Ok(NodeInstance node, object result) =>
+        StepOutcome.Ok(node.NodeId, node.NodeType, node.Label, result);
 
-    public static StepOutcome Fail(NodeInstance node, string error) => new()
+    public static StepOutcome Fail(NodeInstance node, string error) =>
+        StepOutcome.Fail(node.NodeId, node.NodeType, node.Label, error);
+
+    /// <summary>
+    /// The objectClasses setting split on commas or semicolons, trimmed, blanks dropped; the
+    /// default is the inetOrgPerson chain the definition declares.
+    /// </summary>
+    public static string[] ParseObjectClasses(Dictionary<string, object?> settings) =>
+        Get(settings, "objectClasses", "top,person,organizationalPerson,inetOrgPerson")
+            .Split(',', ';').Select(c => c.Trim()).Where(c => c.Length > 0).ToArray();
+
+    /// <summary>
+    /// attributesJson (a JSON object of attribute name to a value or an array of values) as
+    /// attribute values; blank gives none. Same rules as ActiveDirectoryExecutorHelpers.ParseAttributesJson (043).
+    /// </summary>
+    public static Dictionary<string, string[]> ParseAttributesJson(string json)
     {
-        NodeInstanceId = node.Id,
-        ConnectorId = node.ConnectorId ?? "",
-        CapabilityId = node.CapabilityId ?? "",
-        Success = false,
-        ErrorMessage = error
-    };
+        if (string.IsNullOrWhiteSpace(json))
+            return new Dictionary<string, string[]>(StringComparer.OrdinalIgnoreCase);
+        var parsed = System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, System.Text.Json.JsonElement>>(json)
+                     ?? throw new InvalidOperationException("attributesJson is not valid JSON.");
+        var attrs = new Dictionary<string, string[]>(StringComparer.OrdinalIgnoreCase);
+        foreach (var property in parsed)
+            attrs[property.Key] = property.Value.ValueKind switch
+            {
+                System.Text.Json.JsonValueKind.Array => property.Value.EnumerateArray().Select(e => e.ToString()).ToArray(),
+                System.Text.Json.JsonValueKind.String => [property.Value.GetString() ?? string.Empty],
+                System.Text.Json.JsonValueKind.True => ["TRUE"],
+                System.Text.Json.JsonValueKind.False => ["FALSE"],
+                _ => [property.Value.ToString()]
+            };
+        return attrs;
+    }
 }

@@ -2,7 +2,6 @@ using System.Text;
 using Microsoft.Extensions.Logging;
 using Dalsavik.Core.Connectors;
 using Dalsavik.Core.Engine;
-using Dalsavik.Core.Errors;
 using RabbitMQ.Client;
 using ExecutionContext = Dalsavik.Core.Engine.ExecutionContext;
 

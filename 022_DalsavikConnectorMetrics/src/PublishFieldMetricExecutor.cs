@@ -123,7 +123,8 @@ public sealed class PublishFieldMetricExecutor : CapabilityExecutor
             // tries "payload.power" then "power".
             foreach (var segment in new[] { path, path.StartsWith("payload.", StringComparison.OrdinalIgnoreCase) ? path : "payload." + path, path.Replace("payload.", "", StringComparison.OrdinalIgnoreCase) }.Distinct(StringComparer.OrdinalIgnoreCase))
             {
-                if (Navigate(doc.RootElement, segment, out el)) return true;
+                // Cloned, as the element must outlive the document disposed below.
+                if (Navigate(doc.RootElement, segment, out el)) { el = el.Clone(); return true; }
             }
             // Bindings often resolve to an outer envelope { topic, payload: "{\"power\":4.6}" }
             if (doc.RootElement.ValueKind == JsonValueKind.Object &&
@@ -135,7 +136,9 @@ public sealed class PublishFieldMetricExecutor : CapabilityExecutor
                 // "payload.power" becomes "power".
                 using var inner = JsonDocument.Parse(pl.GetString()!);
                 var rel = path.Replace("payload.", "", StringComparison.OrdinalIgnoreCase);
-                return Navigate(inner.RootElement, rel, out el);
+                if (!Navigate(inner.RootElement, rel, out el)) return false;
+                el = el.Clone();
+                return true;
             }
             return false;
         }

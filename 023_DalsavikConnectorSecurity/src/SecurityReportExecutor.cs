@@ -123,7 +123,8 @@ public sealed class SecurityReportExecutor : CapabilityExecutor
 
         // A string input is treated as JSON text. Any other object is serialized first, so both
         // shapes go through the same JsonDocument path.
-        var json = input is string s ? s : JsonSerializer.Serialize(input);
+        // Web options give the camelCase names read below (upstream steps return PascalCase objects).
+        var json = input is string s ? s : JsonSerializer.Serialize(input, JsonSerializerOptions.Web);
         using var doc = JsonDocument.Parse(json);
         var root = doc.RootElement;
 

@@ -87,7 +87,8 @@ public sealed class VulnCheckExecutor : CapabilityExecutor
     private static List<VulnerabilityDatabase.HostResult> DeserializeHosts(object? input)
     {
         if (input is null) return [];
-        var json = input is string s ? s : JsonSerializer.Serialize(input);
+        // Web options give the camelCase names read below (upstream steps return PascalCase objects).
+        var json = input is string s ? s : JsonSerializer.Serialize(input, JsonSerializerOptions.Web);
         using var doc = JsonDocument.Parse(json);
         var root  = doc.RootElement;
 

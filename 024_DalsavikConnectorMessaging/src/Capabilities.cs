@@ -88,9 +88,9 @@ public sealed class SendRichMessageExecutor : CapabilityExecutor
                 // expect an ID here rather than a display name.
                 string url = platform switch
                 {
-                    "discord" => $"https://discord.com/api/v10/channels/{channel}/messages",
-                    "teams" => $"https://graph.microsoft.com/v1.0/teams/{channel}/channels/messages",
-                    _ => "https://slack.com/api/chat.postMessage",
+                    "discord" => $"{MessagingApi.BaseUrl(s, platform)}/channels/{channel}/messages",
+                    "teams" => $"{MessagingApi.BaseUrl(s, platform)}/teams/{channel}/channels/messages",
+                    _ => $"{MessagingApi.BaseUrl(s, platform)}/chat.postMessage",
                 };
                 var req = new HttpRequestMessage(HttpMethod.Post, url);
                 req.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", apiToken);
@@ -301,9 +301,9 @@ public sealed class GetChannelHistoryExecutor : CapabilityExecutor
             // uses the OData "$top".
             string url = platform switch
             {
-                "discord" => $"https://discord.com/api/v10/channels/{channel}/messages?limit={limit}",
-                "teams" => $"https://graph.microsoft.com/v1.0/teams/{channel}/channels/messages?$top={limit}",
-                _ => $"https://slack.com/api/conversations.history?channel={channel}&limit={limit}",
+                "discord" => $"{MessagingApi.BaseUrl(s, platform)}/channels/{channel}/messages?limit={limit}",
+                "teams" => $"{MessagingApi.BaseUrl(s, platform)}/teams/{channel}/channels/messages?$top={limit}",
+                _ => $"{MessagingApi.BaseUrl(s, platform)}/conversations.history?channel={channel}&limit={limit}",
             };
 
             var request = new HttpRequestMessage(HttpMethod.Get, url);
@@ -450,15 +450,15 @@ public sealed class CreateChannelExecutor : CapabilityExecutor
             switch (platform)
             {
                 case "discord":
-                    url = "https://discord.com/api/v10/guilds/{guildId}/channels";
+                    url = MessagingApi.BaseUrl(s, platform) + "/guilds/{guildId}/channels";
                     body = new { name = channelName, type = isPrivate ? 0 : 0, topic = topic };
                     break;
                 case "teams":
-                    url = "https://graph.microsoft.com/v1.0/teams/{teamId}/channels";
+                    url = MessagingApi.BaseUrl(s, platform) + "/teams/{teamId}/channels";
                     body = new { displayName = channelName, description = topic, membershipType = isPrivate ? "private" : "standard" };
                     break;
                 default:
-                    url = "https://slack.com/api/conversations.create";
+                    url = $"{MessagingApi.BaseUrl(s, platform)}/conversations.create";
                     // The topic is left out of this body because Slack sets it in a separate call
                     // below.
                     body = new { name = channelName, is_private = isPrivate };
@@ -483,7 +483,7 @@ public sealed class CreateChannelExecutor : CapabilityExecutor
             // set it in a follow-up call so the requested topic actually lands.
             if (platform == "slack" && !string.IsNullOrEmpty(topic) && !string.IsNullOrEmpty(chId))
             {
-                var topicReq = new HttpRequestMessage(HttpMethod.Post, "https://slack.com/api/conversations.setTopic");
+                var topicReq = new HttpRequestMessage(HttpMethod.Post, $"{MessagingApi.BaseUrl(s, platform)}/conversations.setTopic");
                 topicReq.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", apiToken);
                 topicReq.Content = JsonContent.Create(new { channel = chId, topic });
                 using var topicResp = await http.SendAsync(topicReq, ct);

@@ -84,6 +84,11 @@ public sealed class MessagingConnectorDefinition : DeviceConnectorDefinition
         {
             Name = "apiToken", Label = "API Token (for API calls)", Type = "password", IsSecret = true,
             Placeholder = "xoxb-... (Slack) or Bot token (Discord)"
+        },
+        new SettingDefinition
+        {
+            Name = "apiBaseUrl", Label = "API Base URL (optional)", Type = "text",
+            Placeholder = "https://slack.com/api, https://discord.com/api/v10 or https://graph.microsoft.com/v1.0"
         }
     };
 

@@ -151,18 +151,18 @@ public sealed class SendMessageExecutor : CapabilityExecutor
             case "discord":
                 // The channel value is inserted into the URL path without escaping, so it must
                 // already be a bare channel ID.
-                url = $"https://discord.com/api/v10/channels/{channel}/messages";
+                url = $"{MessagingApi.BaseUrl(node.Settings, platform)}/channels/{channel}/messages";
                 payload = new { content = message };
                 break;
             case "teams":
                 // For Teams the channel setting fills the team segment of the Graph path.
-                url = $"https://graph.microsoft.com/v1.0/teams/{channel}/channels/messages";
+                url = $"{MessagingApi.BaseUrl(node.Settings, platform)}/teams/{channel}/channels/messages";
                 payload = new { body = new { contentType = "text", content = message } };
                 break;
             // Any platform value other than discord or teams, including an empty one, is treated
             // as Slack.
             default: // slack
-                url = "https://slack.com/api/chat.postMessage";
+                url = $"{MessagingApi.BaseUrl(node.Settings, platform)}/chat.postMessage";
                 payload = new { channel, text = message, username };
                 break;
         }

@@ -75,6 +75,27 @@ public sealed class EngineHarness : IDisposable
         return await Engine.ContinueAsync(Engine.ParseWorkflow(graphJson), waiting.RunId);
     }
 
+    /// <summary>Runs the graph without retries, approving each node that waits for approval as an operator would.</summary>
+    public async Task<ExecutionContext> RunApprovedAsync(string graphJson, object? payload = null)
+    {
+        var workflow = Engine.ParseWorkflow(graphJson);
+        var ctx = await Engine.RunAsync(workflow, payload, new ExecutionPolicy { Retry = new RetryPolicy { MaxAttempts = 1 } });
+        for (var i = 0; i < 10 && ctx.State == WorkflowRunState.AwaitingApproval; i++)
+        {
+            await Engine.ResumeAsync(ctx.RunId, ctx.PendingApprovalNodeId!, "operator-1");
+            ctx = await Engine.ContinueAsync(workflow, ctx.RunId);
+        }
+        return ctx;
+    }
+
+    /// <summary>Like <see cref="Chain"/>, but every node hangs off the start node, so each sees the trigger payload.</summary>
+    public static string Fan(params (string NodeType, Dictionary<string, object?> Settings)[] nodes)
+    {
+        var graph = System.Text.Json.Nodes.JsonNode.Parse(Chain(nodes))!;
+        foreach (var edge in graph["edges"]!.AsArray()) edge!["source"] = "start";
+        return graph.ToJsonString();
+    }
+
     /// <summary>A graph <c>trigger.manual → each node in order</c>, in the designer's JSON shape.</summary>
     public static string Chain(params (string NodeType, Dictionary<string, object?> Settings)[] nodes)
     {

@@ -5,6 +5,7 @@ using Microsoft.Extensions.Logging;
 using Dalsavik.Connectors.Grafana;
 using Dalsavik.Core.Connectors;
 using Dalsavik.Core.Engine;
+using ExecutionContext = Dalsavik.Core.Engine.ExecutionContext;
 
 namespace Dalsavik.Connector.Grafana;
 
