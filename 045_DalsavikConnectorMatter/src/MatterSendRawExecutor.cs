@@ -76,8 +76,8 @@ public sealed class MatterSendRawExecutor : CapabilityExecutor
                 var err = response.Error ?? "unknown transport error";
                 return FailUser(node,
                     "Unable to send the Matter payload. Check the device address, port, and network path.",
-                    error: null,
-                    level: Microsoft.Extensions.Logging.LogLevel.Warning, detail: err);
+                    ex: null,
+                    level: Microsoft.Extensions.Logging.LogLevel.Warning, technicalDetail: err);
             }
 
             return StepOutcome.Ok(node.NodeId, node.NodeType, node.Label, new

@@ -114,7 +114,7 @@ public sealed class CanDiscoveryBridge : ICanDiscoveryBridge
         {
             await socket.OpenAsync(
                 interfaceName,
-                new CanSocketOpenOptions { Filters = CanFilterBuilder.Build(request.IdFilters, allowAll: true) },
+                new CanSocketOpenOptions { Filters = CanFilterBuilder.Build(request.IdFilters, acceptExtendedIds: true) },
                 cancellationToken).ConfigureAwait(false);
 
             // The deadline is fixed once, so time spent handling frames counts against the listen

@@ -123,10 +123,10 @@ internal static class ModbusTcpClientHelper
         // reassemble as float bits 0x40490000.
         if (order is "wordswap" or "midlittle" or "cdab")
         {
-            b0 = unchecked((byte)(registers[1] & 0xFF));
-            b1 = unchecked((byte)(registers[1] >> 8));
-            b2 = unchecked((byte)(registers[0] & 0xFF));
-            b3 = unchecked((byte)(registers[0] >> 8));
+            b0 = unchecked((byte)(registers[1] >> 8));
+            b1 = unchecked((byte)(registers[1] & 0xFF));
+            b2 = unchecked((byte)(registers[0] >> 8));
+            b3 = unchecked((byte)(registers[0] & 0xFF));
         }
         else if (order is "little" or "littleendian")
         {
@@ -143,9 +143,9 @@ internal static class ModbusTcpClientHelper
             b3 = unchecked((byte)(registers[1] & 0xFF));
         }
 
-        // b0..b3 are ordered so that BitConverter on a little-endian host yields the intended
-        // value.
-        return BitConverter.ToInt32(new[] { b0, b1, b2, b3 }, 0);
+        // b0..b3 run from the most significant byte down, so they are reversed for BitConverter
+        // on a little-endian host.
+        return BitConverter.ToInt32(new[] { b3, b2, b1, b0 }, 0);
     }
 
     internal static StepOutcome DryRunOk(NodeInstance node, object payload) =>

@@ -57,7 +57,7 @@ public sealed class BacnetDiscoveryProbe : IDiscoveryProbe, IDiscoveryProbeMetad
 
         try
         {
-            var transport = new System.IO.BACnet.BacnetIpUdpProtocolTransport((short)port, false);
+            var transport = new System.IO.BACnet.BacnetIpUdpProtocolTransport(port, false);
             client = new System.IO.BACnet.BacnetClient(transport, 1000, 3);
             client.Start();
 

@@ -4,7 +4,6 @@ using System.Text;
 using System.Text.Json;
 using Microsoft.Extensions.Logging;
 using MQTTnet;
-using MQTTnet.Client;
 using Dalsavik.Core.Discovery;
 
 namespace Dalsavik.Connector.Discovery;
@@ -98,7 +97,7 @@ public sealed class ZigBeeDiscoveryProbe : IDiscoveryProbe, IDiscoveryProbeMetad
 
         // The random client id keeps this session from colliding with another client that uses the
         // same id. A clean session leaves no subscription behind on the broker.
-        var factory = new MqttFactory();
+        var factory = new MqttClientFactory();
         using var client = factory.CreateMqttClient();
 
         var mqttOptions = new MqttClientOptionsBuilder()
@@ -131,7 +130,7 @@ public sealed class ZigBeeDiscoveryProbe : IDiscoveryProbe, IDiscoveryProbeMetad
             {
                 try
                 {
-                    var payload = Encoding.UTF8.GetString(e.ApplicationMessage.PayloadSegment);
+                    var payload = Encoding.UTF8.GetString(e.ApplicationMessage.Payload);
                     var devices = JsonSerializer.Deserialize<Z2MDevice[]>(payload);
                     // TrySetResult means the first bridge/devices message wins and later
                     // republishes are ignored without throwing. A JSON payload of null yields a

@@ -11,5 +11,5 @@ public sealed record TransportReceiveResult(
     int RemotePort,
     ReadOnlyMemory<byte> Payload,
     DateTimeOffset ReceivedAt,
-    bool IsSuccess,
+    bool IsSuccess = true,
     string? Error = null);

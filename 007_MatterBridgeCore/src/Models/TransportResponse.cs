@@ -8,5 +8,5 @@ namespace MatterBridge.Core.Models;
 public sealed record TransportResponse(
     int BytesSent,
     DateTimeOffset SentAt,
-    bool IsSuccess,
+    bool IsSuccess = true,
     string? Error = null);

@@ -403,8 +403,8 @@ namespace MatterBridge.Integration.Communication
             // message counter.
             MatterExchangeContext ackExchange = new MatterExchangeContext(
                 ExchangeId: incoming.ExchangeId,
-                ProtocolId: (uint)Core.Constants.MatterProtocolId.SecureChannel,
-                Opcode: (byte)Core.Constants.MatterSecureChannelOpcode.StandaloneAck,
+                ProtocolId: (uint)MatterBridge.Protocol.Messages.MatterSecureChannelProtocol.ProtocolId,
+                Opcode: MatterBridge.Protocol.Messages.MatterSecureChannelProtocol.MrpStandaloneAckOpcode,
                 MessageCounter: NextAckMessageCounter(),
                 IsInitiator: !incomingInitiatorFlag,
                 PayloadFlags: AcknowledgementMessageFlag,

@@ -31,19 +31,19 @@ public static class MatterPbkdf
         byte[] salt = [];
 
         TlvElement element = default;
-        if (!reader.TryRead(ref element) || element.ElementType != TlvElementType.Structure)
+        if (!reader.TryRead(out element) || element.ElementType != TlvElementType.Structure)
         {
             return (iterations, saltLength, RandomNumberGenerator.GetBytes(16));
         }
 
-        while (reader.TryRead(ref element))
+        while (reader.TryRead(out element))
         {
             if (element.ElementType == TlvElementType.EndOfContainer)
             {
                 break;
             }
 
-            if (element.Tag.Control != TlvTagControl.Context)
+            if (element.Tag.Control != TlvTagControl.ContextSpecific)
             {
                 reader.SkipCurrentElement();
                 continue;

@@ -248,13 +248,13 @@ public sealed class MatterCaseProtocol : IMatterCaseProtocol
 
         TlvReader reader = new(payload.ToArray());
         TlvElement root = default;
-        if (!reader.TryRead(ref root) || root.ElementType != TlvElementType.Structure)
+        if (!reader.TryRead(out root) || root.ElementType != TlvElementType.Structure)
         {
             return false;
         }
 
         TlvElement element = default;
-        while (reader.TryRead(ref element))
+        while (reader.TryRead(out element))
         {
             if (element.ElementType == TlvElementType.EndOfContainer)
             {
@@ -361,13 +361,13 @@ public sealed class MatterCaseProtocol : IMatterCaseProtocol
 
         TlvReader reader = new(payload.ToArray());
         TlvElement root = default;
-        if (!reader.TryRead(ref root) || root.ElementType != TlvElementType.Structure)
+        if (!reader.TryRead(out root) || root.ElementType != TlvElementType.Structure)
         {
             return false;
         }
 
         TlvElement element = default;
-        while (reader.TryRead(ref element))
+        while (reader.TryRead(out element))
         {
             if (element.ElementType == TlvElementType.EndOfContainer)
             {

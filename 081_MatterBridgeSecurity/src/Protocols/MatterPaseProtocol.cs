@@ -246,7 +246,7 @@ public sealed class MatterPaseProtocol : IMatterPaseProtocol
             ProtocolId: 0u,
             Opcode: 34,
             MessageCounter: session.MessageCounter,
-            Initiator: true);
+            IsInitiator: true);
 
     private static bool TryReadPake2(ReadOnlySpan<byte> payload, out byte[] pB, out byte[] cB)
     {
@@ -254,19 +254,19 @@ public sealed class MatterPaseProtocol : IMatterPaseProtocol
         cB = [];
         var reader = new TlvReader(payload.ToArray());
         TlvElement element = default;
-        if (!reader.TryRead(ref element) || element.ElementType != TlvElementType.Structure)
+        if (!reader.TryRead(out element) || element.ElementType != TlvElementType.Structure)
         {
             return false;
         }
 
-        while (reader.TryRead(ref element))
+        while (reader.TryRead(out element))
         {
             if (element.ElementType == TlvElementType.EndOfContainer)
             {
                 break;
             }
 
-            if (element.Tag.Control != TlvTagControl.Context)
+            if (element.Tag.Control != TlvTagControl.ContextSpecific)
             {
                 continue;
             }

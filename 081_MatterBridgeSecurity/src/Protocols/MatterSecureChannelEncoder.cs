@@ -29,8 +29,8 @@ internal static class MatterSecureChannelEncoder
         var message = new MatterMessageContext(
             Session: updatedSession,
             Exchange: updatedExchange,
-            SecurityContext: null,
-            ReceivedAt: DateTimeOffset.UtcNow);
+            Security: null!,
+            CreatedAt: DateTimeOffset.UtcNow, MessageFlags: 0, SecurityFlags: 0);
 
         return codec.EncodeMessage(ref message, tlvPayload);
     }

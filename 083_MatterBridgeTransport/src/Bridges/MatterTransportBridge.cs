@@ -61,10 +61,10 @@ namespace MatterBridge.Transport.Bridges
 			if (payload.Length == 0)
 			{
 				return new TransportResponse(
-					bytesSent: 0,
-					completedAtUtc: DateTimeOffset.UtcNow,
-					success: false,
-					error: "Payload is empty.");
+					BytesSent: 0,
+					SentAt: DateTimeOffset.UtcNow,
+					IsSuccess: false,
+					Error: "Payload is empty.");
 			}
 
 			var destination = new IPEndPoint(address, port);
@@ -114,10 +114,10 @@ namespace MatterBridge.Transport.Bridges
 					ex);
 
 				return new TransportResponse(
-					bytesSent: 0,
-					completedAtUtc: DateTimeOffset.UtcNow,
-					success: false,
-					error: ex.Message);
+					BytesSent: 0,
+					SentAt: DateTimeOffset.UtcNow,
+					IsSuccess: false,
+					Error: ex.Message);
 			}
 			catch (SocketException ex)
 			{
@@ -132,10 +132,10 @@ namespace MatterBridge.Transport.Bridges
 					});
 
 				return new TransportResponse(
-					bytesSent: 0,
-					completedAtUtc: DateTimeOffset.UtcNow,
-					success: false,
-					error: ex.Message);
+					BytesSent: 0,
+					SentAt: DateTimeOffset.UtcNow,
+					IsSuccess: false,
+					Error: ex.Message);
 			}
 		}
 
@@ -178,25 +178,25 @@ namespace MatterBridge.Transport.Bridges
 				if (received.ReceivedBytes <= 0)
 				{
 					return new TransportReceiveResult(
-						receivedBytes: 0,
-						remoteAddress: IPAddress.None,
-						remotePort: 0,
-						payload: ReadOnlyMemory<byte>.Empty,
-						completedAtUtc: DateTimeOffset.UtcNow,
-						success: false,
-						error: "No data received.");
+						BytesReceived: 0,
+						RemoteAddress: IPAddress.None,
+						RemotePort: 0,
+						Payload: ReadOnlyMemory<byte>.Empty,
+						ReceivedAt: DateTimeOffset.UtcNow,
+						IsSuccess: false,
+						Error: "No data received.");
 				}
 
 				if (received.RemoteEndPoint is not IPEndPoint remote)
 				{
 					return new TransportReceiveResult(
-						receivedBytes: 0,
-						remoteAddress: IPAddress.None,
-						remotePort: 0,
-						payload: ReadOnlyMemory<byte>.Empty,
-						completedAtUtc: DateTimeOffset.UtcNow,
-						success: false,
-						error: "Remote endpoint is missing.");
+						BytesReceived: 0,
+						RemoteAddress: IPAddress.None,
+						RemotePort: 0,
+						Payload: ReadOnlyMemory<byte>.Empty,
+						ReceivedAt: DateTimeOffset.UtcNow,
+						IsSuccess: false,
+						Error: "Remote endpoint is missing.");
 				}
 
 				// Copying out of the buffer gives the result a payload sized exactly to the
@@ -215,11 +215,11 @@ namespace MatterBridge.Transport.Bridges
 					});
 
 				return new TransportReceiveResult(
-					receivedBytes: received.ReceivedBytes,
-					remoteAddress: remote.Address,
-					remotePort: remote.Port,
-					payload: payload,
-					completedAtUtc: DateTimeOffset.UtcNow);
+					BytesReceived: received.ReceivedBytes,
+					RemoteAddress: remote.Address,
+					RemotePort: remote.Port,
+					Payload: payload,
+					ReceivedAt: DateTimeOffset.UtcNow);
 			}
 			catch (OperationCanceledException)
 			{
@@ -233,13 +233,13 @@ namespace MatterBridge.Transport.Bridges
 					});
 
 				return new TransportReceiveResult(
-					receivedBytes: 0,
-					remoteAddress: IPAddress.None,
-					remotePort: 0,
-					payload: ReadOnlyMemory<byte>.Empty,
-					completedAtUtc: DateTimeOffset.UtcNow,
-					success: false,
-					error: "Receive timed out or cancelled.");
+					BytesReceived: 0,
+					RemoteAddress: IPAddress.None,
+					RemotePort: 0,
+					Payload: ReadOnlyMemory<byte>.Empty,
+					ReceivedAt: DateTimeOffset.UtcNow,
+					IsSuccess: false,
+					Error: "Receive timed out or cancelled.");
 			}
 			catch (SocketException ex)
 			{
@@ -253,13 +253,13 @@ namespace MatterBridge.Transport.Bridges
 					});
 
 				return new TransportReceiveResult(
-					receivedBytes: 0,
-					remoteAddress: IPAddress.None,
-					remotePort: 0,
-					payload: ReadOnlyMemory<byte>.Empty,
-					completedAtUtc: DateTimeOffset.UtcNow,
-					success: false,
-					error: ex.Message);
+					BytesReceived: 0,
+					RemoteAddress: IPAddress.None,
+					RemotePort: 0,
+					Payload: ReadOnlyMemory<byte>.Empty,
+					ReceivedAt: DateTimeOffset.UtcNow,
+					IsSuccess: false,
+					Error: ex.Message);
 			}
 		}
 	}

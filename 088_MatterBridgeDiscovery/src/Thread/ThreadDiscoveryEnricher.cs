@@ -68,7 +68,7 @@ public sealed class ThreadDiscoveryEnricher
             Capabilities: capabilities,
             ActiveDataset: active,
             PendingDataset: pending,
-            BorderRouter: borderRouter);
+            AssociatedBorderRouter: borderRouter);
 
         // The input record is not modified; a copy with the metadata is returned.
         return device with { ThreadMetadata = metadata };

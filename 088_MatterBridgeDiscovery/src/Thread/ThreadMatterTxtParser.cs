@@ -63,9 +63,9 @@ public static class ThreadMatterTxtParser
         return new ThreadDeviceCapabilities(
             SupportsThread: isBorderRouter || isMeshcop,
             IsBorderRouterAdvertisement: isMeshcop,
-            IsMatterOverThreadInfrastructure: isMeshcop,
+            IsMeshCoPService: isMeshcop,
             LongDiscriminator: longDiscriminator,
-            CommissioningMode: commissioningMode,
+            ThreadTxtFlag: commissioningMode,
             NetworkName: networkName,
             ExtendedPanId: extendedPanId);
     }
@@ -84,7 +84,7 @@ public static class ThreadMatterTxtParser
         }
 
         return new ThreadBorderRouterInfo(
-            InstanceName: device.InstanceName,
+            ServiceInstance: device.InstanceName,
             HostName: device.HostName,
             Address: device.Address,
             Port: device.Port,

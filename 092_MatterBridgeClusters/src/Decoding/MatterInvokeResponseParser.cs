@@ -31,7 +31,7 @@ public static class MatterInvokeResponseParser
         TlvElement outerStructure = default;
 
         // Anything that does not open with a structure is reported as a parse failure.
-        if (!reader.TryRead(ref outerStructure) ||
+        if (!reader.TryRead(out outerStructure) ||
             outerStructure.ElementType != TlvElementType.Structure)
         {
             return false;
@@ -47,8 +47,8 @@ public static class MatterInvokeResponseParser
         TlvElement invokeResponseList = default;
 
         while (
-            reader.TryRead(ref tag) &&
-            tag.ElementType != TlvElementType.EndContainer)
+            reader.TryRead(out tag) &&
+            tag.ElementType != TlvElementType.EndOfContainer)
         {
             // Only lists are looked at; other top-level elements are passed over without being
             // skipped explicitly.
@@ -68,7 +68,7 @@ public static class MatterInvokeResponseParser
                 // Only the first entry of the list is read; a response carrying several commands
                 // yields just the first one.
                 if (reader.TryRead(
-                        ref invokeResponseList) &&
+                        out invokeResponseList) &&
                     invokeResponseList.ElementType ==
                         TlvElementType.Structure)
                 {
@@ -107,8 +107,8 @@ public static class MatterInvokeResponseParser
         TlvElement element = default;
 
         while (
-            reader.TryRead(ref element) &&
-            element.ElementType != TlvElementType.EndContainer)
+            reader.TryRead(out element) &&
+            element.ElementType != TlvElementType.EndOfContainer)
         {
             // Elements without a context tag are skipped whole so that their contents are not read
             // as fields.

@@ -12,7 +12,8 @@ using ExecutionContext = Dalsavik.Core.Engine.ExecutionContext;
 namespace Dalsavik.Tests.Engine;
 
 /// <summary>
-/// The engine wired as the programs wire it (030 Program.cs): catalog, executors, triggers, node
+/// The engine wired as the programs wire it (030 Program.cs, with CanBus:ForceSimulation=true):
+/// catalog, optional connectors, executors, triggers, node
 /// registry, resolver and ExecutionEngine, with the Api's SQLite job and variable stores in a
 /// temporary folder. Tests add the services a connector needs through <c>configure</c>.
 /// </summary>
@@ -34,6 +35,11 @@ public sealed class EngineHarness : IDisposable
         services.AddSingleton<IExecutionNotifier>(Notifier);
         services.AddSingleton<IMessageBus, InMemoryMessageBus>();
         services.AddAllConnectorDefinitions();
+        services.TryAddCanBusConnector(forceSimulation: true, enableSimulator: false, simulatedInterface: "vcan0");
+        services.TryAddOptionalConnector("Dalsavik.Connector.Ldap",
+            "Dalsavik.Connectors.Ldap.LdapConnectorServiceCollectionExtensions", "AddLdapConnector");
+        services.TryAddOptionalConnector("Dalsavik.Connector.ActiveDirectory",
+            "Dalsavik.Connectors.ActiveDirectory.ActiveDirectoryConnectorServiceCollectionExtensions", "AddActiveDirectoryConnector");
         services.AddAllCapabilityExecutors(ServiceLifetime.Singleton);
         services.AddLoadedConnectorTriggers();
         services.AddSingleton(new PluginConnectorIds(new HashSet<string>(StringComparer.OrdinalIgnoreCase)));

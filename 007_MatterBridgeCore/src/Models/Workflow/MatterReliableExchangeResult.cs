@@ -6,7 +6,7 @@ namespace MatterBridge.Core.Models.Workflow;
 public sealed record MatterReliableExchangeResult(
     bool IsSuccess,
     int Attempts,
-    TransportResponse? LastSend,
-    TransportReceiveResult? LastReceive,
+    TransportResponse? Send,
+    TransportReceiveResult? Receive,
     MatterDecodedMessage? Response,
     string? Error = null);

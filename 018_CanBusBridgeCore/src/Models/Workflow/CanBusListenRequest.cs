@@ -11,12 +11,12 @@ public sealed record CanBusListenRequest
     /// Defaults come from shared constants, so changing those constants changes every request that
     /// omits these values.
     /// </summary>
-    public int ReceiveBufferSize { get; init; } = CanBusWorkflowOptions.DefaultReceiveBufferSize;
-    public int ReceiveQueueCapacity { get; init; } = CanBusListenSession.DefaultQueueCapacity;
+    public int ReceiveBufferSize { get; init; } = CanBusBridge.Core.Common.CanBusProtocolDefaults.DefaultReceiveBufferSize;
+    public int ReceiveQueueCapacity { get; init; } = CanBusBridge.Core.Common.CanBusProtocolDefaults.DefaultReceiveQueueCapacity;
     /// <summary>
     /// ReconnectDelay is the starting wait and MaxReconnectDelay the upper bound; nothing here
     /// enforces that the first is not larger.
     /// </summary>
-    public TimeSpan ReconnectDelay { get; init; } = CanBusListenSession.DefaultReconnectDelay;
-    public TimeSpan MaxReconnectDelay { get; init; } = CanBusListenSession.DefaultMaxReconnectDelay;
+    public TimeSpan ReconnectDelay { get; init; } = TimeSpan.FromMilliseconds(CanBusBridge.Core.Common.CanBusProtocolDefaults.DefaultReconnectDelayMs);
+    public TimeSpan MaxReconnectDelay { get; init; } = TimeSpan.FromMilliseconds(CanBusBridge.Core.Common.CanBusProtocolDefaults.MaxReconnectDelayMs);
 }

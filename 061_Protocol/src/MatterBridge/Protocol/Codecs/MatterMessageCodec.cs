@@ -44,7 +44,7 @@ public sealed partial class MatterMessageCodec : IMatterMessageCodec
                 MessageCounter: messageCounter,
                 SessionKey: ReadOnlyMemory<byte>.Empty,
                 LocalNodeId: 0,
-                RemoteNodeId: 0,
+                PeerNodeId: 0,
                 CreatedAt: DateTimeOffset.UtcNow),
             Exchange: new MatterExchangeContext(
                 ExchangeId: exchangeId,
@@ -113,11 +113,11 @@ public sealed partial class MatterMessageCodec : IMatterMessageCodec
             ExchangeId: protocolHeader.ExchangeId,
             ProtocolId: protocolHeader.ProtocolId,
             Opcode: protocolHeader.Opcode,
-            ExchangeFlags: protocolHeader.ExchangeFlags,
+            PayloadFlags: protocolHeader.ExchangeFlags,
             AckMessageCounter: protocolHeader.AckMessageCounter,
             SecurityFlags: packetHeader.SecurityFlags,
             MessageFlags: packetHeader.MessageFlags,
-            ApplicationPayload: applicationPayload.ToArray());
+            Payload: applicationPayload.ToArray());
         return true;
     }
 

@@ -1,0 +1,103 @@
+using Dalsavik.Connector.Discovery;
+using Dalsavik.Core.Connectors;
+using Dalsavik.Core.Discovery;
+using Dalsavik.Core.Engine;
+using Dalsavik.Stubs.MatterPeer;
+using Dalsavik.Tests.Engine;
+using Microsoft.Extensions.Logging.Abstractions;
+
+namespace Dalsavik.Tests.Bridges;
+
+/// <summary>
+/// matter.* through the engine against stubs/matter-peer: its mDNS responder on a port of the
+/// test's own (multicast 224.0.0.251 on the default interface) and its UDP peer on 127.0.0.1.
+/// </summary>
+public class MatterConnectorTests
+{
+    private static readonly Dictionary<string, string> Txt = new() { ["D"] = "3840", ["CM"] = "1", ["DN"] = "Test Light", ["VP"] = "65521+32768" };
+
+    private static int FreeUdpPort()
+    {
+        using var s = new System.Net.Sockets.UdpClient(0);
+        return ((System.Net.IPEndPoint)s.Client.LocalEndPoint!).Port;
+    }
+
+    [Fact]
+    public async Task Discover_finds_the_peer_and_raw_datagrams_go_both_ways()
+    {
+        int mdnsPort = FreeUdpPort(), listenPort = FreeUdpPort();
+        using var peer = new MatterPeer("dalsavik-light", mdnsPort, Txt);
+        using var h = new EngineHarness();
+
+        var discovered = await h.RunOnceAsync(EngineHarness.Chain(
+            ("matter.discoverDevices", new() { ["mdnsPort"] = mdnsPort.ToString(), ["timeoutMs"] = "1000", ["serviceQueries"] = "_matterc._udp.local" }),
+            ("matter.sendRaw", new() { ["address"] = "127.0.0.1", ["port"] = peer.UdpPort.ToString(), ["payloadHex"] = "0x15 30-01" })));
+
+        var receive = h.RunOnceAsync(EngineHarness.Chain(("matter.receiveRaw", new() { ["listenPort"] = listenPort.ToString(), ["timeoutMs"] = "3000" })));
+        for (var i = 0; i < 20 && !receive.IsCompleted; i++)
+        {
+            await peer.SendAsync(listenPort, [0x04, 0x00, 0xAB]);
+            await Task.WhenAny(receive, Task.Delay(100));
+        }
+        var received = await receive;
+
+        Assert.Equal(WorkflowRunState.Completed, discovered.State);
+        var device = Assert.Single(discovered.Out("n1").GetProperty("devices").EnumerateArray());
+        Assert.Equal("dalsavik-light._matterc._udp.local", device.GetProperty("instanceName").GetString());
+        Assert.Equal("127.0.0.1", device.GetProperty("address").GetString());
+        Assert.Equal(peer.UdpPort, device.GetProperty("port").GetInt32());
+        Assert.Equal("3840", device.GetProperty("txtRecords").GetProperty("D").GetString());
+        Assert.Equal("Test Light", device.GetProperty("txtRecords").GetProperty("DN").GetString());
+        Assert.Equal(3, discovered.Out("n2").GetProperty("byteSent").GetInt32());
+        lock (peer.Received) Assert.Contains(peer.Received, d => d.SequenceEqual(new byte[] { 0x15, 0x30, 0x01 }));
+        Assert.Equal(WorkflowRunState.Completed, received.State);
+        Assert.Equal("0400ab", received.Out("n1").GetProperty("payloadHex").GetString());
+        Assert.Equal(peer.UdpPort, received.Out("n1").GetProperty("remotePort").GetInt32());
+    }
+
+    [Fact]
+    public async Task Probe_and_heartbeat_report_the_peer_until_it_stops()
+    {
+        int mdnsPort = FreeUdpPort();
+        var peer = new MatterPeer("dalsavik-plug", mdnsPort, Txt);
+        var found = new List<DiscoveredDevice>();
+        await new MatterDiscoveryProbe(NullLogger<MatterDiscoveryProbe>.Instance).ProbeAsync(new DiscoveryOptions
+        {
+            Protocols = ["matter"],
+            TimeoutSeconds = 1,
+            ExtraOptions = new() { ["matter.mdnsPort"] = mdnsPort.ToString() },
+        }, d => { lock (found) found.Add(d); }, CancellationToken.None);
+
+        var device = Assert.Single(found);
+        Assert.Equal(peer.UdpPort.ToString(), device.Metadata["port"]);
+        var adapter = new MatterReachabilityAdapter("matter-1", new Dictionary<string, object?>
+        {
+            ["heartbeat:matter:address"] = "127.0.0.1",
+            ["heartbeat:matter:port"] = peer.UdpPort.ToString(),
+            ["heartbeat:matter:instanceName"] = device.Metadata["instanceName"],
+            ["heartbeat:matter:mdnsPort"] = mdnsPort.ToString(),
+            ["heartbeat:intervalSeconds"] = "1",
+        });
+        await adapter.SyncReachabilityAsync(CancellationToken.None);
+        var seenAt = adapter.LastHeartbeatAt;
+        Assert.Equal(DeviceHealthStatus.Healthy, adapter.EvaluateHealth(DateTime.UtcNow));
+
+        peer.Dispose();
+        await adapter.SyncReachabilityAsync(CancellationToken.None);
+        Assert.Equal(seenAt, adapter.LastHeartbeatAt);
+        Assert.Equal(DeviceHealthStatus.Offline, adapter.EvaluateHealth(seenAt!.Value.AddSeconds(3)));
+    }
+
+    [Fact]
+    public async Task Send_raw_with_a_bad_address_or_payload_fails()
+    {
+        using var h = new EngineHarness();
+        var badAddress = await h.RunOnceAsync(EngineHarness.Chain(("matter.sendRaw", new() { ["address"] = "not-an-ip", ["payloadHex"] = "01" })));
+        var badPayload = await h.RunOnceAsync(EngineHarness.Chain(("matter.sendRaw", new() { ["address"] = "127.0.0.1", ["payloadHex"] = "123" })));
+
+        Assert.Equal(WorkflowRunState.DeadLettered, badAddress.State);
+        Assert.Contains("Invalid device address", badAddress.ErrorMessage);
+        Assert.Equal(WorkflowRunState.DeadLettered, badPayload.State);
+        Assert.Contains("Invalid payloadHex", badPayload.ErrorMessage);
+    }
+}
