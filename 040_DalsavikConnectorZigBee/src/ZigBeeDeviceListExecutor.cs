@@ -1,10 +1,11 @@
 using System.Text.Json;
 using Microsoft.Extensions.Logging;
 using MQTTnet;
-using MQTTnet.Client;
 using MQTTnet.Protocol;
 using Dalsavik.Core.Connectors;
+using Dalsavik.Connectors.Infrastructure;
 using Dalsavik.Core.Engine;
+using ExecutionContext = Dalsavik.Core.Engine.ExecutionContext;
 
 namespace Dalsavik.Connector.ZigBee;
 
@@ -33,7 +34,7 @@ public sealed class ZigBeeDeviceListExecutor : CapabilityExecutor
         if (ctx.ExecutionMode == ExecutionMode.DryRun)
             return StepOutcome.Ok(node.NodeId, node.NodeType, node.Label, new { devices = Array.Empty<object>(), dryRun = true });
 
-        var factory = new MqttFactory();
+        var factory = new MqttClientFactory();
         using var client = factory.CreateMqttClient();
 
         try
@@ -90,7 +91,7 @@ public sealed class ZigBeeDeviceListExecutor : CapabilityExecutor
             return FailUser(node,
                 "Unable to complete the MQTT operation. Check broker settings and device connectivity.",
                 ex,
-                logLevel: LogLevel.Warning);
+                level: LogLevel.Warning);
         }
     }
 }

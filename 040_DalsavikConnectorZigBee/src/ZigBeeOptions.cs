@@ -1,5 +1,5 @@
 using System.Net.Sockets;
-using MQTTnet.Client;
+using MQTTnet;
 using Dalsavik.Core.Connectors;
 
 namespace Dalsavik.Connector.ZigBee;

@@ -1,10 +1,11 @@
 using System.Text.Json;
 using Microsoft.Extensions.Logging;
 using MQTTnet;
-using MQTTnet.Client;
 using MQTTnet.Protocol;
 using Dalsavik.Core.Connectors;
+using Dalsavik.Connectors.Infrastructure;
 using Dalsavik.Core.Engine;
+using ExecutionContext = Dalsavik.Core.Engine.ExecutionContext;
 
 namespace Dalsavik.Connector.ZigBee;
 
@@ -55,7 +56,7 @@ public sealed class ZigBeeReadSensorExecutor : CapabilityExecutor
 
         var stateTopic = $"zigbee2mqtt/{deviceName}";
 
-        var factory = new MqttFactory();
+        var factory = new MqttClientFactory();
         // A fresh client per call, disposed on every return path by the using declaration.
         using var client = factory.CreateMqttClient();
 
@@ -150,7 +151,7 @@ public sealed class ZigBeeReadSensorExecutor : CapabilityExecutor
             return FailUser(node,
                 $"Unable to complete the MQTT operation. Check broker settings and device connectivity.",
                 ex,
-                logLevel: LogLevel.Warning);
+                level: LogLevel.Warning);
         }
     }
 }

@@ -1,10 +1,10 @@
 using System.Text;
 using System.Text.Json;
 using MQTTnet;
-using MQTTnet.Client;
 using MQTTnet.Protocol;
 using Microsoft.Extensions.Logging;
 using Dalsavik.Core.Connectors;
+using Dalsavik.Connectors.Infrastructure;
 using Dalsavik.Core.Engine;
 using ExecutionContext = Dalsavik.Core.Engine.ExecutionContext;
 
@@ -96,7 +96,7 @@ public sealed class ZigBeeSendCommandExecutor : CapabilityExecutor
             }
         }
 
-        var factory = new MqttFactory();
+        var factory = new MqttClientFactory();
         using var client = factory.CreateMqttClient();
 
         try

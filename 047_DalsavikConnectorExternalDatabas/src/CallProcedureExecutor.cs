@@ -72,7 +72,7 @@ public sealed class CallProcedureExecutor : CapabilityExecutor
             // a null output.
             var result = await cmd.ExecuteScalarAsync(ct);
             return StepOutcome.Ok(node.NodeId, node.NodeType, node.Label,
-                new { output = result == DBNull.Value ? null : result, rowsAffected = 0, simulated = true });
+                new { output = result == DBNull.Value ? null : result, rowsAffected = 0, simulated = false });
         }
         catch (Exception ex)
         {

@@ -42,7 +42,7 @@ public sealed class TestConnectionExecutor : CapabilityExecutor
                 success        = true,
                 serverVersion  = conn.ServerVersion,
                 elapsedMs      = sw.ElapsedMilliseconds,
-                simulated      = true
+                simulated      = false
             });
         }
         catch (Exception ex)

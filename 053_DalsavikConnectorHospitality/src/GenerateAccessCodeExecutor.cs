@@ -32,6 +32,8 @@ public sealed class GenerateAccessCodeExecutor : CapabilityExecutor
 
         // Override from pipeline payload
         var fromPayload = ResolveInput(node, ctx);
+        // An upstream step's output arrives as its own object in-process; read it as JSON like a persisted one.
+        if (fromPayload is not null and not System.Text.Json.JsonElement and not string) fromPayload = System.Text.Json.JsonSerializer.SerializeToElement(fromPayload);
         if (fromPayload is System.Text.Json.JsonElement je && je.ValueKind == System.Text.Json.JsonValueKind.Object)
         {
             // The payload only fills gaps. A guest name still at the "Guest" default counts as
@@ -78,6 +80,7 @@ public sealed class GenerateAccessCodeExecutor : CapabilityExecutor
             req.Headers.TryAddWithoutValidation("Authorization", $"Bearer {apiToken}");
             req.Content = System.Net.Http.Json.JsonContent.Create(new
             {
+                codeId      = codeId,
                 name        = guestName,
                 pin         = pin,
                 validFrom   = validFrom,

@@ -4,6 +4,7 @@ using System.Text;
 using System.Text.Json;
 using Dalsavik.Core.Connectors;
 using Dalsavik.Core.Engine;
+using ExecutionContext = Dalsavik.Core.Engine.ExecutionContext;
 
 namespace Dalsavik.Connector.Hospitality;
 
@@ -28,6 +29,8 @@ public sealed class GetGuestDetailsExecutor : CapabilityExecutor
 
         // Try to get booking ID from upstream input
         var upstreamInput = ResolveInput(node, ctx);
+        // An upstream step's output arrives as its own object in-process; read it as JSON like a persisted one.
+        if (upstreamInput is not null and not JsonElement and not string) upstreamInput = JsonSerializer.SerializeToElement(upstreamInput);
         // A bookingId set in settings takes precedence; upstream input is consulted only when the
         // setting is empty, and only if it is a JSON object.
         if (string.IsNullOrEmpty(bookingId) && upstreamInput is JsonElement jsonInput)

@@ -26,6 +26,8 @@ public sealed class RevokeAccessCodeExecutor : CapabilityExecutor
         var codeId      = settings.GetValueOrDefault("codeId")?.ToString() ?? "";
 
         var fromPayload = ResolveInput(node, ctx);
+        // An upstream step's output arrives as its own object in-process; read it as JSON like a persisted one.
+        if (fromPayload is not null and not System.Text.Json.JsonElement and not string) fromPayload = System.Text.Json.JsonSerializer.SerializeToElement(fromPayload);
         // A codeId set on the node wins. The payload is consulted only when the setting is empty,
         // so a chained generate step supplies it.
         if (string.IsNullOrEmpty(codeId) && fromPayload is System.Text.Json.JsonElement je &&

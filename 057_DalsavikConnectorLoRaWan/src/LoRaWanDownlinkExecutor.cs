@@ -1,7 +1,7 @@
 using System.Net.Sockets;
 using System.Text;
 using Microsoft.Extensions.Logging;
-using MQTTnet.Client;
+using MQTTnet;
 using Dalsavik.Core.Connectors;
 using ExecutionContext = Dalsavik.Core.Engine.ExecutionContext;
 
@@ -156,7 +156,7 @@ public sealed class LoRaWanDownlinkExecutor : CapabilityExecutor
         // so the unused one is passed as an empty string.
         var topic = LoRaWanShared.BuildDownlinkMqttTopic(provider, applicationId!, tenantId, deviceId ?? "", devEui ?? "");
 
-        var mqttFactory = new MQTTnet.MqttFactory();
+        var mqttFactory = new MQTTnet.MqttClientFactory();
         using var client = mqttFactory.CreateMqttClient();
 
         var optionsBuilder = new MqttClientOptionsBuilder()

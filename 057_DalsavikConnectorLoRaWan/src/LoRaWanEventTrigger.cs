@@ -5,7 +5,6 @@ using System.Threading.Channels;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 using MQTTnet;
-using MQTTnet.Client;
 using MQTTnet.Protocol;
 using Dalsavik.Core.Connectors;
 using Dalsavik.Core.Triggers;
@@ -90,7 +89,7 @@ public sealed class LoRaWanEventTrigger : ITrigger
         // unread events pile up in memory.
         var handler = (MqttApplicationMessageReceivedEventArgs e) =>
         {
-            var payload = Encoding.UTF8.GetString(e.ApplicationMessage.PayloadSegment);
+            var payload = e.ApplicationMessage.ConvertPayloadToString();
             object parsedPayload = payload;
             JsonElement? rootOpt = null;
 
@@ -129,7 +128,7 @@ public sealed class LoRaWanEventTrigger : ITrigger
             return Task.CompletedTask;
         };
 
-        using var mqttClient = new MqttFactory().CreateMqttClient();
+        using var mqttClient = new MqttClientFactory().CreateMqttClient();
 
         try
         {

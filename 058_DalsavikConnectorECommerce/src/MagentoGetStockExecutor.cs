@@ -1,5 +1,6 @@
 using Dalsavik.Core.Connectors;
 using Dalsavik.Core.Engine;
+using ExecutionContext = Dalsavik.Core.Engine.ExecutionContext;
 
 namespace Dalsavik.Connector.ECommerce;
 
@@ -65,12 +66,15 @@ public sealed class MagentoGetStockExecutor : CapabilityExecutor
             return StepOutcome.Fail(node.NodeId, node.NodeType, node.Label,
                 $"Magento getStockLevel failed — {error}");
 
-        // The quantity output carries the HTTP status from the call, not a stock count, and
-        // inStock is always true on success; any stock figure is only in data.
+        // quantity and inStock come from the stock item's qty and is_in_stock fields.
+        var item = data is System.Text.Json.JsonElement el && el.ValueKind == System.Text.Json.JsonValueKind.Object ? el : default;
         return StepOutcome.Ok(node.NodeId, node.NodeType, node.Label, new
         {
             platform = "magento",
-            sku, quantity = status, data, inStock = true
+            sku,
+            quantity = item.ValueKind != default && item.TryGetProperty("qty", out var q) && q.TryGetDouble(out var qd) ? qd : 0d,
+            data,
+            inStock = item.ValueKind != default && item.TryGetProperty("is_in_stock", out var st) && st.ValueKind == System.Text.Json.JsonValueKind.True
         });
     }
 }

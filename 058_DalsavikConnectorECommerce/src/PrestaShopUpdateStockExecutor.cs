@@ -2,6 +2,7 @@ using System.Text.Json;
 using Microsoft.Extensions.Logging;
 using Dalsavik.Core.Connectors;
 using Dalsavik.Core.Engine;
+using ExecutionContext = Dalsavik.Core.Engine.ExecutionContext;
 
 namespace Dalsavik.Connector.ECommerce;
 
@@ -71,7 +72,7 @@ public sealed class PrestaShopUpdateStockExecutor : CapabilityExecutor
         // The Webservice key is sent through Basic auth rather than a custom header.
         var (findOk, _, findData, findError) = await ECommerceHttpHelper.SendAsync(
             "GET", searchUrl, null,
-            c => ECommerceHttpHelper.ApplyBasicAuth(c, apiKey!),
+            c => ECommerceHttpHelper.ApplyBasicAuth(c, apiKey!, ""),
             timeoutMs, ct);
 
         if (!findOk)
@@ -121,7 +122,7 @@ public sealed class PrestaShopUpdateStockExecutor : CapabilityExecutor
         var updateBody = new { stock_available = new { quantity = finalQuantity } };
         var (ok, statusCode, data, error) = await ECommerceHttpHelper.SendAsync(
             "PUT", updateUrl, updateBody,
-            c => ECommerceHttpHelper.ApplyBasicAuth(c, apiKey!),
+            c => ECommerceHttpHelper.ApplyBasicAuth(c, apiKey!, ""),
             timeoutMs, ct);
 
         if (!ok)
@@ -189,7 +190,7 @@ public sealed class PrestaShopGetStockExecutor : CapabilityExecutor
                   $"&output_format=JSON";
         var (ok, statusCode, data, error) = await ECommerceHttpHelper.SendAsync(
             "GET", url, null,
-            c => ECommerceHttpHelper.ApplyBasicAuth(c, apiKey!),
+            c => ECommerceHttpHelper.ApplyBasicAuth(c, apiKey!, ""),
             timeoutMs, ct);
 
         if (!ok)

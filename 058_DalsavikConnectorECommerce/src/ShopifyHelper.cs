@@ -5,8 +5,9 @@ namespace Dalsavik.Connector.ECommerce;
 
 internal static class ShopifyHelper
 {
+    // A shopDomain given with its scheme (e.g. http://127.0.0.1:5000 for a local shop) is used as written.
     internal static string BaseUrl(string domain, string version) =>
-        $"https://{domain.TrimEnd('/')}/admin/api/{version}";
+        $"{(domain.Contains("://") ? "" : "https://")}{domain.TrimEnd('/')}/admin/api/{version}";
 
     /// <summary>
     /// Adds the token header without validating it. Because this goes on DefaultRequestHeaders, the

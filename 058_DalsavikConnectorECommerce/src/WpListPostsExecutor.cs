@@ -1,5 +1,4 @@
 using Dalsavik.Core.Connectors;
-using Dalsavik.Core.Domain;
 using Dalsavik.Core.Engine;
 using ExecutionContext = Dalsavik.Core.Engine.ExecutionContext;
 

@@ -81,14 +81,14 @@ public sealed class EngineHarness : IDisposable
         return await Engine.ContinueAsync(Engine.ParseWorkflow(graphJson), waiting.RunId);
     }
 
-    /// <summary>Runs the graph without retries, approving each node that waits for approval as an operator would.</summary>
+    /// <summary>Runs the graph without retries; each approval or arm gate it stops at is passed as an operator would.</summary>
     public async Task<ExecutionContext> RunApprovedAsync(string graphJson, object? payload = null)
     {
         var workflow = Engine.ParseWorkflow(graphJson);
         var ctx = await Engine.RunAsync(workflow, payload, new ExecutionPolicy { Retry = new RetryPolicy { MaxAttempts = 1 } });
-        for (var i = 0; i < 10 && ctx.State == WorkflowRunState.AwaitingApproval; i++)
+        for (var i = 0; i < 10 && ctx.State is WorkflowRunState.AwaitingApproval or WorkflowRunState.AwaitingArm; i++)
         {
-            await Engine.ResumeAsync(ctx.RunId, ctx.PendingApprovalNodeId!, "operator-1");
+            await Engine.ResumeAsync(ctx.RunId, null, "operator-1");
             ctx = await Engine.ContinueAsync(workflow, ctx.RunId);
         }
         return ctx;

@@ -79,7 +79,7 @@ public sealed class IoTHubSendExecutor : CapabilityExecutor
         {
             Logger.LogError(ex, "[iothub.send] IoT Hub send error for node '{NodeId}'.", node.NodeId);
             // The user sees a generic message; the exception detail goes only to the log.
-            return FailUser(node, $"IoT Hub send error. Unable to complete the operation.", ex, logLevel: LogLevel.Warning);
+            return FailUser(node, $"IoT Hub send error. Unable to complete the operation.", ex, level: LogLevel.Warning);
         }
     }
 
