@@ -1,6 +1,7 @@
 using System.Text.Json;
 using Microsoft.Extensions.Logging;
 using Dalsavik.Core.Connectors;
+using Dalsavik.Core.Engine;
 using EngineCtx = Dalsavik.Core.Engine.ExecutionContext;
 
 namespace Dalsavik.Connector.Prometheus;

@@ -2,6 +2,7 @@ using System.Text.Json;
 using Microsoft.Extensions.Logging;
 using Dalsavik.Core.Connectors;
 using Dalsavik.Core.Engine;
+using ExecutionContext = Dalsavik.Core.Engine.ExecutionContext;
 
 namespace Dalsavik.Connector.Prometheus;
 
@@ -83,7 +84,7 @@ public sealed class PrometheusQueryPromQLExecutor : CapabilityExecutor
                     "[prometheus.queryPromQL] Prometheus API returned error for node '{NodeId}': {Error}",
                     node.NodeId, err);
                 return FailUser(node, "Prometheus rejected the query. Check the PromQL expression and server configuration.",
-                    level: LogLevel.Warning, technical: err);
+                    level: LogLevel.Warning, technicalDetail: err);
             }
 
             var data = root.GetProperty("data");

@@ -4,6 +4,7 @@ using Dalsavik.Core.Connectors;
 using Dalsavik.Core.Engine;
 using Amazon.Lambda;
 using Amazon.Lambda.Model;
+using ExecutionContext = Dalsavik.Core.Engine.ExecutionContext;
 
 namespace Dalsavik.Connector.Aws;
 
@@ -114,12 +115,12 @@ public sealed class AwsLambdaInvokeExecutor : CapabilityExecutor
                 Logger.LogWarning(
                     "[aws.lambdaInvoke] Lambda function error for node '{NodeId}': {FunctionError}",
                     node.NodeId, response.FunctionError);
-                // The raw FunctionError goes only into the diagnostic detail and log; the user
+                // The raw FunctionError goes only into the technical detail and log; the user
                 // sees a generic message.
                 return FailUser(node,
                     "The Lambda function returned an error. Check function logs for details.",
                     level: LogLevel.Warning,
-                    diagnosticDetail: response.FunctionError);
+                    technicalDetail: response.FunctionError);
             }
 
             return StepOutcome.Ok(node.NodeId, node.NodeType, node.Label, new

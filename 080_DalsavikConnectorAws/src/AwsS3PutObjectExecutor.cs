@@ -4,6 +4,7 @@ using Dalsavik.Core.Connectors;
 using Dalsavik.Core.Engine;
 using Amazon.S3;
 using Amazon.S3.Model;
+using ExecutionContext = Dalsavik.Core.Engine.ExecutionContext;
 
 namespace Dalsavik.Connector.Aws;
 

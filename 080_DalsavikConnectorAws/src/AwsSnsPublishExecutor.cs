@@ -4,6 +4,7 @@ using Dalsavik.Core.Connectors;
 using Dalsavik.Core.Engine;
 using Amazon.SimpleNotificationService;
 using Amazon.SimpleNotificationService.Model;
+using ExecutionContext = Dalsavik.Core.Engine.ExecutionContext;
 
 namespace Dalsavik.Connector.Aws;
 

@@ -7,7 +7,7 @@ namespace Dalsavik.Connector.Tuya
     /// Owns one <see cref="TuyaDeviceConnection"/> per device ID. Channel factories
     /// fetch-or-create here so all channels targeting the same physical device share one TCP connection.
     /// </summary>
-    public sealed class TuyaConnectionManager : IAsyncDisposable
+    public sealed class TuyaConnectionManager : IAsyncDisposable, IDisposable
     {
         private readonly ILogger<TuyaConnectionManager> _log;
         private readonly ConcurrentDictionary<string, TuyaDeviceConnection> _connections = new();
@@ -87,5 +87,8 @@ namespace Dalsavik.Connector.Tuya
             }
             _connections.Clear();
         }
+
+        /// <summary>A container disposed synchronously (not only the host's async shutdown) can dispose the manager too.</summary>
+        public void Dispose() => DisposeAsync().AsTask().GetAwaiter().GetResult();
     }
 }

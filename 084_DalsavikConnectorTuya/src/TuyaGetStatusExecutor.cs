@@ -66,7 +66,7 @@ public sealed class TuyaGetStatusExecutor : CapabilityExecutor
             // The user sees a generic hint, and the device's own error goes only into the
             // technical details.
             return FailUser(node, "Unable to read Tuya device status. Check device IP, local key, and network.",
-                            null, LogLevel.Warning, technicalDetails: response.ErrorMessage);
+                            null, LogLevel.Warning, technicalDetail: response.ErrorMessage);
         }
 
         // Extract known DPs into a convenient summary

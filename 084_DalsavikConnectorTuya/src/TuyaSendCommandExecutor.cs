@@ -91,13 +91,13 @@ public sealed class TuyaSendCommandExecutor : CapabilityExecutor
         if (!response.Ok)
         {
             Logger.LogWarning("[tuya.sendCommand] Device {Ip} error: {Error}", ip, response.ErrorMessage);
-            // The device error goes to the extra field and the warning log, while the message
+            // The device error goes to the technical detail and the warning log, while the message
             // shown stays generic.
             return FailUser(node,
                 "Unable to send the Tuya command. Check device IP, local key, and DP settings.",
-                technical: null,
+                ex: null,
                 level: Microsoft.Extensions.Logging.LogLevel.Warning,
-                extra: response.ErrorMessage);
+                technicalDetail: response.ErrorMessage);
         }
 
         var output = new { dps = response.Dps, WasValidated = true, ValidationReason = (string?)null };

@@ -71,7 +71,7 @@ internal static class OpcUaClientHelper
                 {
                     endpoint = cfg.EndpointUrl,
                     nodeId = id.ToString(),
-                    value = DecodeVariant(dataValue),
+                    value = DecodeVariant(dataValue.WrappedValue),
                     statusCode = dataValue.StatusCode.ToString(),
                     sourceTimestamp = dataValue.SourceTimestamp.ToUniversalTime().ToString("O"),
                     serverTimestamp = dataValue.ServerTimestamp.ToUniversalTime().ToString("O")

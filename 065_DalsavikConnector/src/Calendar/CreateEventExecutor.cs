@@ -95,14 +95,14 @@ public sealed class CreateEventExecutor : CapabilityExecutor
             // Any provider value other than exactly "google" is sent to Microsoft Graph, including
             // misspellings or different casing.
             return provider == "google"
-                ? await CreateGoogleEvent(node, token, calendarId, title, startTime, endTime, location, description, attendeesStr, reminderMin, isAllDay, ct)
+                ? await CreateGoogleEvent(node, apiBaseUrl, token, calendarId, title, startTime, endTime, location, description, attendeesStr, reminderMin, isAllDay, ct)
                 : await CreateMicrosoftEvent(node, apiBaseUrl, token, title, startTime, endTime, location, description, attendeesStr, reminderMin, isAllDay, ct);
         }
         catch (Exception ex)
         {
             return FailUser(node,
                 "Unable to create the calendar event. Check your access token, provider settings, and event details.",
-                ex, logLevel: LogLevel.Warning);
+                ex, level: LogLevel.Warning);
         }
     }
 
@@ -169,7 +169,7 @@ public sealed class CreateEventExecutor : CapabilityExecutor
     // ── Google Calendar ──
 
     private async Task<StepOutcome> CreateGoogleEvent(
-        NodeInstance node, string token, string calendarId,
+        NodeInstance node, string apiBaseUrl, string token, string calendarId,
         string title, string startTime, string endTime, string location,
         string description, string attendeesStr, int reminderMin,
         bool isAllDay, CancellationToken ct)
@@ -194,7 +194,7 @@ public sealed class CreateEventExecutor : CapabilityExecutor
 
         // The calendar id is escaped because ids can contain characters such as '@' that are not
         // path-safe.
-        var url = $"https://www.googleapis.com/calendar/v3/calendars/{Uri.EscapeDataString(calendarId)}/events";
+        var url = $"{(string.IsNullOrEmpty(apiBaseUrl) ? "https://www.googleapis.com/calendar/v3" : apiBaseUrl.TrimEnd('/'))}/calendars/{Uri.EscapeDataString(calendarId)}/events";
 
         using var req = new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Post, url)
         {

@@ -89,7 +89,7 @@ public sealed class GetEventsExecutor : CapabilityExecutor
             {
                 // singleEvents=true expands recurring events into individual instances, which
                 // Google requires before orderBy=startTime is accepted.
-                url = $"https://www.googleapis.com/calendar/v3/calendars/{Uri.EscapeDataString(calendarId)}/events" +
+                url = $"{(string.IsNullOrEmpty(apiBaseUrl) ? "https://www.googleapis.com/calendar/v3" : apiBaseUrl.TrimEnd('/'))}/calendars/{Uri.EscapeDataString(calendarId)}/events" +
                       $"?timeMin={Uri.EscapeDataString(startDate)}" +
                       (string.IsNullOrEmpty(endDate) ? "" : $"&timeMax={Uri.EscapeDataString(endDate)}") +
                       $"&maxResults={maxResults}&singleEvents=true&orderBy=startTime" +
@@ -173,7 +173,7 @@ public sealed class GetEventsExecutor : CapabilityExecutor
         {
             return FailUser(node,
                 "Unable to retrieve calendar events. Check your access token, date range, and provider settings.",
-                ex, logLevel: LogLevel.Warning);
+                ex, level: LogLevel.Warning);
         }
     }
 

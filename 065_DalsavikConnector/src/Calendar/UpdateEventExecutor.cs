@@ -75,7 +75,7 @@ public sealed class UpdateEventExecutor : CapabilityExecutor
 
             if (provider == "google")
             {
-                url = $"https://www.googleapis.com/calendar/v3/calendars/{Uri.EscapeDataString(calendarId)}/events/{Uri.EscapeDataString(eventId)}";
+                url = $"{(string.IsNullOrEmpty(apiBaseUrl) ? "https://www.googleapis.com/calendar/v3" : apiBaseUrl.TrimEnd('/'))}/calendars/{Uri.EscapeDataString(calendarId)}/events/{Uri.EscapeDataString(eventId)}";
 
                 // Only non-empty fields are added, so PATCH leaves every omitted field unchanged;
                 // an empty setting cannot clear a field.
@@ -139,7 +139,7 @@ public sealed class UpdateEventExecutor : CapabilityExecutor
         {
             return FailUser(node,
                 "Unable to update the calendar event. Check the event ID, access token, and provider settings.",
-                ex, logLevel: LogLevel.Warning);
+                ex, level: LogLevel.Warning);
         }
     }
 }

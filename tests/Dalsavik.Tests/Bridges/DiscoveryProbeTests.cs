@@ -12,6 +12,7 @@ using MQTTnet;
 namespace Dalsavik.Tests.Bridges;
 
 /// <summary>The other 093 probes, each against its loopback stand-in (mosquitto and coap-server for MQTT and CoAP).</summary>
+[Collection("BACnet client port")]
 public class DiscoveryProbeTests
 {
     private static async Task<List<DiscoveredDevice>> ProbeAsync(IDiscoveryProbe probe, DiscoveryOptions options, int maxSeconds = 15)

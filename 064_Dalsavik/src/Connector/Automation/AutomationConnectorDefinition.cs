@@ -4,8 +4,6 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using Microsoft.Extensions.Logging;
 using Dalsavik.Core.Connectors;
-using Dalsavik.Core.Flow;
-using Dalsavik.Core.Models;
 
 namespace Dalsavik.Connector.Automation;
 

@@ -4,6 +4,7 @@ using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.Logging;
 using Dalsavik.Core.Connectors;
 using Dalsavik.Core.Engine;
+using ExecutionContext = Dalsavik.Core.Engine.ExecutionContext;
 
 namespace Dalsavik.Connector.Automation;
 

@@ -1,8 +1,8 @@
 using System.Text.Json;
 using Microsoft.Extensions.Logging;
-using Dalsavik.Connector.Automation.Helpers;
 using Dalsavik.Core.Connectors;
 using Dalsavik.Core.Engine;
+using ExecutionContext = Dalsavik.Core.Engine.ExecutionContext;
 
 namespace Dalsavik.Connector.Automation;
 
@@ -314,7 +314,7 @@ public sealed class ForEachExecutor : CapabilityExecutor
 
         try
         {
-            // A single attempt per item; the run id is unique per item, for example
+            // A single attempt per item; the idempotency key is unique per item, for example
             // "r1:forEach:n3:4" for item 4.
             var childCtx = await _engine.Value.RunAsync(
                 childDef,
@@ -324,7 +324,7 @@ public sealed class ForEachExecutor : CapabilityExecutor
                     Retry = new RetryPolicy { MaxAttempts = 1 },
                     Mode = parentCtx.ExecutionMode,
                 },
-                runId: $"{parentCtx.RunId}:forEach:{nodeId}:{index}",
+                idempotencyKey: $"{parentCtx.RunId}:forEach:{nodeId}:{index}",
                 ct);
 
             // Take the last node's output as the item result

@@ -25,6 +25,7 @@ public sealed class PushNotificationExecutor : CapabilityExecutor
         var topic = s.GetValueOrDefault("topic")?.ToString() ?? "";
         var priority = s.GetValueOrDefault("priority")?.ToString() ?? "high";
         var data = s.GetValueOrDefault("data")?.ToString() ?? "";
+        var apiBaseUrl = (s.GetValueOrDefault("apiBaseUrl")?.ToString() is { Length: > 0 } ab ? ab : "https://fcm.googleapis.com").TrimEnd('/');
         var input = ResolveInput(node, ctx);
 
         // Template substitution
@@ -88,7 +89,7 @@ public sealed class PushNotificationExecutor : CapabilityExecutor
             var json = System.Text.Json.JsonSerializer.Serialize(payload);
 
             var req = new HttpRequestMessage(HttpMethod.Post,
-                "https://fcm.googleapis.com/fcm/send")
+                $"{apiBaseUrl}/fcm/send")
             {
                 Content = new StringContent(json, System.Text.Encoding.UTF8, "application/json")
             };

@@ -23,6 +23,7 @@ namespace Dalsavik.Connector.Automation
             var accountSid = s.GetValueOrDefault("accountSid")?.ToString() ?? "";
             var authToken  = s.GetValueOrDefault("authToken")?.ToString() ?? "";
             var input      = ResolveInput(node, ctx);
+            var apiBaseUrl = s.GetValueOrDefault("apiBaseUrl")?.ToString()?.TrimEnd('/') is { Length: > 0 } ab ? ab : null;
 
             if (string.IsNullOrWhiteSpace(to) || string.IsNullOrWhiteSpace(message))
                 return StepOutcome.Fail(node.NodeId, node.NodeType, node.Label,
@@ -41,8 +42,8 @@ namespace Dalsavik.Connector.Automation
             {
                 // For Vonage, accountSid and authToken are sent as api_key and api_secret.
                 var (success, statusCode, body) = provider == "vonage"
-                    ? await SendVonageAsync(accountSid, authToken, from, to, message, ct)
-                    : await SendTwilioAsync(accountSid, authToken, from, to, message, ct);
+                    ? await SendVonageAsync(accountSid, authToken, from, to, message, ct, apiBaseUrl ?? "https://rest.nexmo.com")
+                    : await SendTwilioAsync(accountSid, authToken, from, to, message, ct, apiBaseUrl ?? "https://api.twilio.com");
 
                 if (!success)
                     return FailHttp(node, (HttpStatusCode)statusCode, body, HttpUserMessage((HttpStatusCode)statusCode, "send the SMS alert"));
@@ -55,9 +56,9 @@ namespace Dalsavik.Connector.Automation
             }
         }
         private static async Task<(bool success, int statusCode, string body)> SendTwilioAsync(
-            string sid, string token, string from, string to, string message, CancellationToken ct)
+            string sid, string token, string from, string to, string message, CancellationToken ct, string baseUrl)
         {
-            var url    = $"https://api.twilio.com/2010-04-01/Accounts/{sid}/Messages.json";
+            var url    = $"{baseUrl}/2010-04-01/Accounts/{sid}/Messages.json";
             var params_ = new FormUrlEncodedContent(new Dictionary<string, string>
             {
                 ["To"]   = to,
@@ -76,9 +77,9 @@ namespace Dalsavik.Connector.Automation
             return (response.IsSuccessStatusCode, (int)response.StatusCode, body);
         }
         private static async Task<(bool success, int statusCode, string body)> SendVonageAsync(
-            string apiKey, string apiSecret, string from, string to, string message, CancellationToken ct)
+            string apiKey, string apiSecret, string from, string to, string message, CancellationToken ct, string baseUrl)
         {
-            var url    = "https://rest.nexmo.com/sms/json";
+            var url    = $"{baseUrl}/sms/json";
             var params_ = new FormUrlEncodedContent(new Dictionary<string, string>
             {
                 ["api_key"]    = apiKey,

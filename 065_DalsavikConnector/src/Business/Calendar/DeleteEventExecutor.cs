@@ -69,7 +69,7 @@ public sealed class DeleteEventExecutor : CapabilityExecutor
       {
         // On Google the calendarId (default "primary") is part of the path. Both path segments are
         // escaped, so IDs containing '/' or '@' stay single segments.
-        url = $"https://www.googleapis.com/calendar/v3/calendars/{Uri.EscapeDataString(calendarId)}/events/{Uri.EscapeDataString(eventId)}";
+        url = $"{(string.IsNullOrEmpty(apiBaseUrl) ? "https://www.googleapis.com/calendar/v3" : apiBaseUrl.TrimEnd('/'))}/calendars/{Uri.EscapeDataString(calendarId)}/events/{Uri.EscapeDataString(eventId)}";
       }
       else
       {

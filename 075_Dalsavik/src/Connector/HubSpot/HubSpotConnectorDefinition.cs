@@ -203,6 +203,14 @@ public sealed class HubSpotConnectorDefinition : DeviceConnectorDefinition
             IsSecret = true,
             HelpText = "HubSpot Private App access token (Settings → Integrations → Private Apps)."
         },
+        new SettingDefinition
+        {
+            Name         = "apiBaseUrl",
+            Label        = "API Base URL",
+            Type         = "text",
+            DefaultValue = "https://api.hubapi.com",
+            HelpText     = "Optional; the HubSpot API address."
+        },
     ];
 
     /// <summary>

@@ -62,6 +62,8 @@ public sealed class HubSpotCreateContactExecutor(IHttpClientFactory httpFactory)
                 }));
 
         var client = httpFactory.CreateClient("hubspot");
+        // Optional apiBaseUrl replaces the named client's fixed https://api.hubapi.com.
+        if (S(node, "apiBaseUrl") is { Length: > 0 } apiBaseUrl) client.BaseAddress = new Uri(apiBaseUrl);
         var result = await HubSpotApiHelper.CreateObjectAsync(client, token, "contacts", properties, null, ct);
 
         // The user sees a generic message, and the service's error text is passed only as the log
@@ -74,7 +76,7 @@ public sealed class HubSpotCreateContactExecutor(IHttpClientFactory httpFactory)
                     ["id"]         = result.Id,
                     ["properties"] = result.Properties,
                 }))
-            : FailUser(node, "Unable to create the HubSpot contact. Please verify the access token and contact properties.", logMessage: result.ErrorMessage);
+            : FailUser(node, "Unable to create the HubSpot contact. Please verify the access token and contact properties.", technicalDetail: result.ErrorMessage);
     }
 
     // ── helpers ───────────────────────────────────────────────────────────────

@@ -65,6 +65,8 @@ public sealed class HubSpotCreateDealExecutor(IHttpClientFactory httpFactory)
         }
 
         var http = httpFactory.CreateClient("hubspot");
+        // Optional apiBaseUrl replaces the named client's fixed https://api.hubapi.com.
+        if (S(node, "apiBaseUrl") is { Length: > 0 } apiBaseUrl) http.BaseAddress = new Uri(apiBaseUrl);
         // A blank contact id is passed as null, which makes the body omit the associations array
         // entirely.
         var result = await HubSpotApiHelper.CreateObjectAsync(http, accessToken, "deals",
@@ -80,7 +82,7 @@ public sealed class HubSpotCreateDealExecutor(IHttpClientFactory httpFactory)
             : FailUser(node,
                 "Unable to create the HubSpot deal. Please verify the access token and deal properties.",
                 level: LogLevel.Warning,
-                detail: result.ErrorMessage);
+                technicalDetail: result.ErrorMessage);
     }
 
     /// <summary>

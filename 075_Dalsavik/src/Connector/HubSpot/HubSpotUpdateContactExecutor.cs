@@ -69,6 +69,8 @@ public sealed class HubSpotUpdateContactExecutor(IHttpClientFactory httpFactory)
         }
 
         var http = httpFactory.CreateClient("hubspot");
+        // Optional apiBaseUrl replaces the named client's fixed https://api.hubapi.com.
+        if (S(node, "apiBaseUrl") is { Length: > 0 } apiBaseUrl) http.BaseAddress = new Uri(apiBaseUrl);
 
         string contactId;
         if (lookupBy == "email")
@@ -100,7 +102,7 @@ public sealed class HubSpotUpdateContactExecutor(IHttpClientFactory httpFactory)
             : FailUser(node,
                 "Unable to update the HubSpot contact. Please verify the contact ID and properties.",
                 level: Microsoft.Extensions.Logging.LogLevel.Warning,
-                detail: result.ErrorMessage);
+                technicalDetail: result.ErrorMessage);
     }
 
     private static string S(NodeInstance n, string key, string fallback = "")

@@ -68,6 +68,9 @@ public sealed class ExcelWriteFileExecutor : CapabilityExecutor
         if (input is null) return null;
         if (input is string s) return s;
         if (input is System.Collections.IDictionary d && d.Contains("content")) return d["content"]?.ToString();
+        // The generate steps output an object with a content field, which is not a dictionary.
+        if (System.Text.Json.JsonSerializer.SerializeToElement(input) is { ValueKind: System.Text.Json.JsonValueKind.Object } el
+            && el.TryGetProperty("content", out var contentEl)) return contentEl.ToString();
         return input.ToString();
     }
 }

@@ -51,8 +51,8 @@ public sealed class CsvWriteFileExecutor : CapabilityExecutor
     }
 
     /// <summary>
-    /// Settings content wins over pipeline input. A dictionary input supplies its "content" field,
-    /// which matches the generate output. Any other object falls back to ToString().
+    /// Settings content wins over pipeline input. A dictionary or object input (such as the generate
+    /// output) supplies its "content" field; any other input falls back to ToString().
     /// </summary>
     private string? ResolveFileContent(NodeInstance node, Core.Engine.ExecutionContext ctx)
     {
@@ -65,6 +65,9 @@ public sealed class CsvWriteFileExecutor : CapabilityExecutor
         if (input is string s) return s;
         if (input is IDictionary dict && dict.Contains("content"))
             return dict["content"]?.ToString();
+        // The generate steps output an object with a content field, which is not a dictionary.
+        if (System.Text.Json.JsonSerializer.SerializeToElement(input) is { ValueKind: System.Text.Json.JsonValueKind.Object } el
+            && el.TryGetProperty("content", out var contentEl)) return contentEl.ToString();
         return input.ToString();
     }
 }

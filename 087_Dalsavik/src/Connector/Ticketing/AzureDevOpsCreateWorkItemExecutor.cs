@@ -50,7 +50,8 @@ public sealed class AzureDevOpsCreateWorkItemExecutor : CapabilityExecutor
 
         // Each path segment is escaped so spaces or slashes in names cannot break the route; the
         // "$" before the type is literal in the URL, not interpolation.
-        var endpoint = $"https://dev.azure.com/{Uri.EscapeDataString(organization)}/{Uri.EscapeDataString(project)}/_apis/wit/workitems/${Uri.EscapeDataString(workItemType)}?api-version=7.0";
+        var apiBaseUrl = s.GetValueOrDefault("apiBaseUrl")?.ToString()?.TrimEnd('/') is { Length: > 0 } ab ? ab : "https://dev.azure.com";
+        var endpoint = $"{apiBaseUrl}/{Uri.EscapeDataString(organization)}/{Uri.EscapeDataString(project)}/_apis/wit/workitems/${Uri.EscapeDataString(workItemType)}?api-version=7.0";
         // The body is a JSON Patch list of add operations, which is why the content type below is
         // application/json-patch+json rather than plain JSON.
         var operations = new object[]

@@ -48,7 +48,8 @@ public sealed class GitHubCreateIssueExecutor : CapabilityExecutor
             return StepOutcome.Ok(node.NodeId, node.NodeType, node.Label,
                 new { owner, repo, title, testMode = true });
 
-        var endpoint = $"https://api.github.com/repos/{Uri.EscapeDataString(owner)}/{Uri.EscapeDataString(repo)}/issues";
+        var apiBaseUrl = s.GetValueOrDefault("apiBaseUrl")?.ToString()?.TrimEnd('/') is { Length: > 0 } ab ? ab : "https://api.github.com";
+        var endpoint = $"{apiBaseUrl}/repos/{Uri.EscapeDataString(owner)}/{Uri.EscapeDataString(repo)}/issues";
         // Splitting drops empty and whitespace-only entries, e.g. "bug, ,ui," gives ["bug","ui"].
         var labels   = string.IsNullOrWhiteSpace(labelsCsv) ? Array.Empty<string>() : labelsCsv.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
         var payload  = new Dictionary<string, object?> { ["title"] = title, ["body"] = body };

@@ -63,6 +63,7 @@ public class TicketingConnectorDefinition : DeviceConnectorDefinition
                 new() { Name="title",     Label="Title",      Type="text",     Required=true },
                 new() { Name="body",      Label="Body",       Type="textarea" },
                 new() { Name="labels",    Label="Labels (comma)",Type="text",  Placeholder="bug,priority:high" },
+                new() { Name="apiBaseUrl", Label="API Base URL", Type="text", DefaultValue="https://api.github.com" },
                 new() { Name="timeoutMs", Label="Timeout (ms)",Type="number",  DefaultValue="15000" }
             ]
         },
@@ -84,6 +85,7 @@ public class TicketingConnectorDefinition : DeviceConnectorDefinition
                 new() { Name="workItemType",       Label="Work Item Type",Type="select",  DefaultValue="Task", Options = [new() { Value="Task", Label="Task" }, new() { Value="Bug", Label="Bug" }, new() { Value="User Story", Label="User Story" }, new() { Value="Issue", Label="Issue" }] },
                 new() { Name="title",              Label="Title",        Type="text",     Required=true },
                 new() { Name="description",        Label="Description",  Type="textarea" },
+                new() { Name="apiBaseUrl", Label="API Base URL", Type="text", DefaultValue="https://dev.azure.com" },
                 new() { Name="timeoutMs",          Label="Timeout (ms)", Type="number",   DefaultValue="15000" }
             ]
         },
@@ -105,6 +107,7 @@ public class TicketingConnectorDefinition : DeviceConnectorDefinition
                 new() { Name="subject",     Label="Subject",    Type="text",     Required=true },
                 new() { Name="body",        Label="Body",       Type="textarea" },
                 new() { Name="requesterEmail",Label="Requester Email",Type="text"},
+                new() { Name="apiBaseUrl", Label="API Base URL", Type="text", DefaultValue="https://{subdomain}.zendesk.com" },
                 new() { Name="priority",    Label="Priority",   Type="select",  DefaultValue="normal", Options = [new() { Value="low", Label="Low" }, new() { Value="normal", Label="Normal" }, new() { Value="high", Label="High" }, new() { Value="urgent", Label="Urgent" }] },
                 new() { Name="timeoutMs",   Label="Timeout (ms)",Type="number", DefaultValue="15000" }
             ]

@@ -52,7 +52,8 @@ public sealed class ZendeskCreateTicketExecutor : CapabilityExecutor
 
         // Only this URL trims the subdomain; the test and result URLs use it untrimmed, so stray
         // whitespace would appear in ticketUrl.
-        var endpoint = $"https://{subdomain.Trim()}.zendesk.com/api/v2/tickets.json";
+        var apiBaseUrl = s.GetValueOrDefault("apiBaseUrl")?.ToString()?.TrimEnd('/') is { Length: > 0 } ab ? ab : $"https://{subdomain.Trim()}.zendesk.com";
+        var endpoint = $"{apiBaseUrl}/api/v2/tickets.json";
         var ticketPayload = new Dictionary<string, object>
         {
             ["subject"] = subject,
