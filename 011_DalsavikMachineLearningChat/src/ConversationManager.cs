@@ -93,6 +93,10 @@ public sealed partial class ConversationManager : IConversationManager
             return await NextStepAsync(session, isCloud).ConfigureAwait(false);
         }
 
+        // "Yes, generate it" answers the preview: the session stays as it is for the caller to build.
+        if (session.State == ConversationState.Confirming && session.IsComplete && ConfirmPattern().IsMatch(lower))
+            return await NextStepAsync(session, isCloud).ConfigureAwait(false);
+
         if (PlatformKnowledgeBase.LooksLikeHelpQuestion(message))
         {
             var answer = PlatformKnowledgeBase.TryAnswer(message, hints);
@@ -204,6 +208,9 @@ public sealed partial class ConversationManager : IConversationManager
         }
 
         var key = slot == "output_destination" ? "output_type" : slot;
+        // The destination question offers phrases ("send HTTP webhook"); the graph builder reads their keys ("http").
+        if (slot == "output_destination")
+            answer = DestinationKeys.FirstOrDefault(d => answer.Contains(d.Word, StringComparison.OrdinalIgnoreCase)).Key ?? answer;
         var extracted = new Dictionary<string, string> { [key] = answer };
         if (StudioConversationAssist.MergeExtractedSlots(slots, extracted, _destinations) > 0) return;
         // Slot ids without an entry in the assistant's key map name the property in snake case.
@@ -211,6 +218,12 @@ public sealed partial class ConversationManager : IConversationManager
         if (StudioConversationAssist.MergeExtractedSlots(slots, new Dictionary<string, string> { [pascal] = answer }, _destinations) == 0)
             _logger.LogDebug("Chat answer for slot {Slot} matched no slot property.", slot);
     }
+
+    private static readonly (string Word, string Key)[] DestinationKeys =
+    [
+        ("sftp", "sftp"), ("slack", "slack"), ("telegram", "telegram"), ("email", "email"), ("mail", "email"),
+        ("database", "database"), ("webhook", "http"), ("http", "http"), ("file", "file"),
+    ];
 
     /// <summary>"every 30 minutes" / "every hour" become an interval; "daily at 8am" a cron expression.</summary>
     private static void StoreSchedule(WorkflowSlots slots, string answer)
@@ -247,6 +260,9 @@ public sealed partial class ConversationManager : IConversationManager
         IsInformational = true,
         ActionIntent = actionIntent,
     };
+
+    [GeneratedRegex(@"^(yes|y|ok|okay|sure|confirm|confirmed|generate|do it|da)\b")]
+    private static partial Regex ConfirmPattern();
 
     [GeneratedRegex(@"every\s+(?:(?<n>\d+)\s+)?(?<unit>second|sec|minute|min|hour|day)s?\b")]
     private static partial Regex EveryPattern();

@@ -15,7 +15,7 @@ public static class GraphEmailReader
 
     private sealed class TokenResponse
     {
-        public string? AccessToken { get; init; }
+        [JsonPropertyName("access_token")] public string? AccessToken { get; init; }
     }
 
     private sealed class GraphMessagesEnvelope
@@ -84,7 +84,7 @@ public static class GraphEmailReader
         var top = Math.Clamp(options.MaxCount, 1, 50);
 
         var url =
-            $"https://graph.microsoft.com/v1.0/users/{Uri.EscapeDataString(connection.MailboxUser)}/mailFolders/{Uri.EscapeDataString(folder)}/messages?$top={top}&$orderby=receivedDateTime desc{filterQuery}";
+            $"{connection.GraphBaseUrl.TrimEnd('/')}/v1.0/users/{Uri.EscapeDataString(connection.MailboxUser)}/mailFolders/{Uri.EscapeDataString(folder)}/messages?$top={top}&$orderby=receivedDateTime desc{filterQuery}";
         using var response = await http.GetAsync(url, cancellationToken).ConfigureAwait(false);
         response.EnsureSuccessStatusCode();
         await using var stream = await response.Content.ReadAsStreamAsync(cancellationToken).ConfigureAwait(false);
@@ -133,7 +133,7 @@ public static class GraphEmailReader
             // above was already built, so it keeps IsRead false.
             if (!options.MarkAsRead || m.Id is null || m.IsRead is not false)
                 continue;
-            using var patch = new HttpRequestMessage(HttpMethod.Patch, $"https://graph.microsoft.com/v1.0/users/{Uri.EscapeDataString(connection.MailboxUser)}/messages/{m.Id}");
+            using var patch = new HttpRequestMessage(HttpMethod.Patch, $"{connection.GraphBaseUrl.TrimEnd('/')}/v1.0/users/{Uri.EscapeDataString(connection.MailboxUser)}/messages/{m.Id}");
             patch.Content = JsonContent.Create(new { isRead = true });
             await http.SendAsync(patch, cancellationToken).ConfigureAwait(false);
             // Continue even if individual patch calls fail.
@@ -157,7 +157,7 @@ public static class GraphEmailReader
         };
 
         using var response = await http.PostAsync(
-            $"https://login.microsoftonline.com/{connection.TenantId}/oauth2/v2.0/token",
+            $"{connection.LoginBaseUrl.TrimEnd('/')}/{connection.TenantId}/oauth2/v2.0/token",
             new FormUrlEncodedContent(form!),
             cancellationToken).ConfigureAwait(false);
         response.EnsureSuccessStatusCode();

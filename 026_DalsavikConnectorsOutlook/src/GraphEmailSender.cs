@@ -11,7 +11,7 @@ public static class GraphEmailSender
 
     private sealed class TokenResponse
     {
-        public string? AccessToken { get; init; }
+        [JsonPropertyName("access_token")] public string? AccessToken { get; init; }
     }
 
     /// <summary>Sends a message through mail sendMail endpoint.</summary>
@@ -46,7 +46,7 @@ public static class GraphEmailSender
             saveToSentItems = true
         };
 
-        var url = $"https://graph.microsoft.com/v1.0/users/{Uri.EscapeDataString(connection.MailboxUser)}/sendMail";
+        var url = $"{connection.GraphBaseUrl.TrimEnd('/')}/v1.0/users/{Uri.EscapeDataString(connection.MailboxUser)}/sendMail";
         using var response = await http.PostAsJsonAsync(url, payload, cancellationToken).ConfigureAwait(false);
         response.EnsureSuccessStatusCode();
         // The id is a locally generated GUID in "N" form (32 hex digits), not an identifier
@@ -78,7 +78,7 @@ public static class GraphEmailSender
         };
 
         using var response = await http.PostAsync(
-            $"https://login.microsoftonline.com/{connection.TenantId}/oauth2/v2.0/token",
+            $"{connection.LoginBaseUrl.TrimEnd('/')}/{connection.TenantId}/oauth2/v2.0/token",
             new FormUrlEncodedContent(form!),
             cancellationToken).ConfigureAwait(false);
         response.EnsureSuccessStatusCode();

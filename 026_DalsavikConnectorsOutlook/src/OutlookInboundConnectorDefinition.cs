@@ -89,6 +89,9 @@ internal static class OutlookInboundSettings
         new() { Name = "tenantId", Label = "Azure tenant ID (Graph)", Type = "text" },
         new() { Name = "clientId", Label = "App client ID (Graph)", Type = "text" },
         new() { Name = "clientSecret", Label = "App client secret (Graph)", Type = "text", IsSecret = true },
+        new() { Name = "imapHost", Label = "IMAP host", Type = "text", DefaultValue = "outlook.office365.com" },
+        new() { Name = "graphBaseUrl", Label = "Graph base URL", Type = "text", DefaultValue = "https://graph.microsoft.com" },
+        new() { Name = "loginBaseUrl", Label = "Login base URL", Type = "text", DefaultValue = "https://login.microsoftonline.com" },
         new() { Name = "password", Label = "Password / app password (IMAP)", Type = "text", IsSecret = true },
         .. EmailCapabilitySettings.ReadOperation
     ];

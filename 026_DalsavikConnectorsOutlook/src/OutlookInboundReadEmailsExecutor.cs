@@ -31,12 +31,13 @@ public sealed class OutlookInboundReadEmailsExecutor : CapabilityExecutor
             // Only "Imap" selects IMAP; a missing or unknown readMethod falls through to Graph.
             if (string.Equals(method, "Imap", StringComparison.OrdinalIgnoreCase))
             {
-                // On IMAP, mailboxUser serves as the login name, and host details come from the
-                // provider defaults.
+                // On IMAP, mailboxUser serves as the login name, and port and TLS come from the
+                // provider defaults (imapHost may override the host).
+                var imap = ProviderMailDefaults.OutlookImap(
+                    EmailExecutorHelpers.Require(s, "mailboxUser"),
+                    EmailExecutorHelpers.Require(s, "password"));
                 readResult = await ImapEmailReader.ReadAsync(
-                    ProviderMailDefaults.OutlookImap(
-                        EmailExecutorHelpers.Require(s, "mailboxUser"),
-                        EmailExecutorHelpers.Require(s, "password")),
+                    imap with { Host = EmailExecutorHelpers.Get(s, "imapHost", imap.Host) },
                     options,
                     "outlookInbound",
                     ct).ConfigureAwait(false);
@@ -49,7 +50,9 @@ public sealed class OutlookInboundReadEmailsExecutor : CapabilityExecutor
                         TenantId = EmailExecutorHelpers.Require(s, "tenantId"),
                         ClientId = EmailExecutorHelpers.Require(s, "clientId"),
                         ClientSecret = EmailExecutorHelpers.Require(s, "clientSecret"),
-                        MailboxUser = EmailExecutorHelpers.Require(s, "mailboxUser")
+                        MailboxUser = EmailExecutorHelpers.Require(s, "mailboxUser"),
+                        GraphBaseUrl = EmailExecutorHelpers.Get(s, "graphBaseUrl", "https://graph.microsoft.com"),
+                        LoginBaseUrl = EmailExecutorHelpers.Get(s, "loginBaseUrl", "https://login.microsoftonline.com")
                     },
                     options,
                     ct).ConfigureAwait(false);

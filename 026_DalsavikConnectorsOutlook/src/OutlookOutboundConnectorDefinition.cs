@@ -64,6 +64,9 @@ internal static class OutlookOutboundSettings
         new() { Name = "tenantId", Label = "Azure tenant ID (Graph)", Type = "text" },
         new() { Name = "clientId", Label = "App client ID (Graph)", Type = "text" },
         new() { Name = "clientSecret", Label = "App client secret (Graph)", Type = "text", IsSecret = true },
+        new() { Name = "smtpHost", Label = "SMTP host", Type = "text", DefaultValue = "smtp.office365.com" },
+        new() { Name = "graphBaseUrl", Label = "Graph base URL", Type = "text", DefaultValue = "https://graph.microsoft.com" },
+        new() { Name = "loginBaseUrl", Label = "Login base URL", Type = "text", DefaultValue = "https://login.microsoftonline.com" },
         new() { Name = "password", Label = "Password / app password (SMTP)", Type = "text", IsSecret = true },
         .. EmailCapabilitySettings.SendOperation
     ];

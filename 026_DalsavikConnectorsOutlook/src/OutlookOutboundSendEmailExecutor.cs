@@ -40,6 +40,7 @@ public sealed class OutlookOutboundSendEmailExecutor : CapabilityExecutor
                 var host = ProviderMailDefaults.OutlookSmtp(
                     EmailExecutorHelpers.Require(s, "mailboxUser"),
                     EmailExecutorHelpers.Require(s, "password"));
+                host = host with { Host = EmailExecutorHelpers.Get(s, "smtpHost", host.Host) };
                 result = await SmtpEmailSender.SendAsync(host, sendOptions, ct).ConfigureAwait(false);
             }
             else
@@ -50,6 +51,8 @@ public sealed class OutlookOutboundSendEmailExecutor : CapabilityExecutor
                     ClientId     = EmailExecutorHelpers.Require(s, "clientId"),
                     ClientSecret = EmailExecutorHelpers.Require(s, "clientSecret"),
                     MailboxUser  = EmailExecutorHelpers.Require(s, "mailboxUser"),
+                    GraphBaseUrl = EmailExecutorHelpers.Get(s, "graphBaseUrl", "https://graph.microsoft.com"),
+                    LoginBaseUrl = EmailExecutorHelpers.Get(s, "loginBaseUrl", "https://login.microsoftonline.com"),
                 };
                 result = await GraphEmailSender.SendAsync(conn, sendOptions, ct).ConfigureAwait(false);
             }

@@ -19,13 +19,14 @@ public static class Pop3EmailReader
 
         var keywords = EmailKeywordFilter.ParseKeywords(options.KeywordFilter);
         var matched = new List<EmailMessageDto>();
-        // POP3 numbers messages 1..Count, with higher numbers treated here as newer.
+        // POP3 numbers messages 1..Count (MailKit indexes them from 0), with higher numbers treated
+        // here as newer.
         var count = client.Count;
 
         // Walks from the highest number down and stops once MaxCount matches are collected.
         for (var i = count; i >= 1 && matched.Count < options.MaxCount; i--)
         {
-            var message = await client.GetMessageAsync(i, cancellationToken).ConfigureAwait(false);
+            var message = await client.GetMessageAsync(i - 1, cancellationToken).ConfigureAwait(false);
 
             // Date filter is applied locally on the message Date header, since this reader sends
             // no server-side search.

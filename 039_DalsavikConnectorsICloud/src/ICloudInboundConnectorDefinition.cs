@@ -97,6 +97,7 @@ internal static class ICloudInboundSettings
             Required = true,
             IsSecret = true
         },
+        new SettingDefinition { Name = "imapHost", Label = "IMAP host", Type = "text", DefaultValue = "imap.mail.me.com" },
         .. EmailCapabilitySettings.ReadOperation
     ];
 }

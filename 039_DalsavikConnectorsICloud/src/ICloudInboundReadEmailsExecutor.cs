@@ -34,11 +34,12 @@ public sealed class ICloudInboundReadEmailsExecutor : CapabilityExecutor
         // thrown out of the workflow.
         try
         {
-            // iCloud host and port defaults are supplied here; only the account name and app
-            // password come from settings.
+            // iCloud host and port defaults are supplied here; the account name, app password and
+            // an optional imapHost override come from settings.
             var opts = ProviderMailDefaults.ICloudImap(
                 EmailExecutorHelpers.Require(settings, "username"),
                 EmailExecutorHelpers.Require(settings, "appPassword"));
+            opts = opts with { Host = EmailExecutorHelpers.Get(settings, "imapHost", opts.Host) };
 
             var result = await ImapEmailReader.ReadAsync(opts, read, "iCloudInbound", ct)
                 .ConfigureAwait(false);

@@ -72,6 +72,7 @@ internal static class ICloudOutboundSettings
             Required = true,
             IsSecret = true
         },
+        new SettingDefinition { Name = "smtpHost", Label = "SMTP host", Type = "text", DefaultValue = "smtp.mail.me.com" },
         .. EmailCapabilitySettings.SendOperation
     ];
 }

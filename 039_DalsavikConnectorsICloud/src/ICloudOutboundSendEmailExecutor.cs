@@ -29,11 +29,12 @@ public sealed class ICloudOutboundSendEmailExecutor : CapabilityExecutor
             // The message is built before the SMTP options, so a bad message setting fails the
             // step before credentials are checked.
             var message = GenericEmailConnectionBuilder.BuildSendOptions(settings);
-            // Only the account name and app password are taken from settings; the server details
-            // come from the iCloud defaults.
+            // The account name, app password and an optional smtpHost override are taken from
+            // settings; the port and TLS mode come from the iCloud defaults.
             var smtp = ProviderMailDefaults.ICloudSmtp(
                 EmailExecutorHelpers.Require(settings, "username"),
                 EmailExecutorHelpers.Require(settings, "appPassword"));
+            smtp = smtp with { Host = EmailExecutorHelpers.Get(settings, "smtpHost", smtp.Host) };
 
             var result = await SmtpEmailSender.SendAsync(smtp, message, ct).ConfigureAwait(false);
 

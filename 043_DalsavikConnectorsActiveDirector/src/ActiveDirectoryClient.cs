@@ -284,10 +284,11 @@ internal static class ActiveDirectoryClient
         return Task.Run(() =>
         {
             using var connection = CreateBoundConnection(options);
-            // A null or blank newCn passes an empty new RDN, which asks for the entry to keep its
-            // current name under the new parent.
-            var cn = string.IsNullOrWhiteSpace(newCn) ? null : $"CN={newCn}";
-            var request = new ModifyDNRequest(userDn, newParentDn, cn ?? string.Empty)
+            // A null or blank newCn keeps the entry's current RDN under the new parent (the new
+            // RDN is required by LDAP, so it is passed as it stands).
+            var comma = userDn.IndexOf(',');
+            var cn = string.IsNullOrWhiteSpace(newCn) ? (comma > 0 ? userDn[..comma] : userDn) : $"CN={newCn}";
+            var request = new ModifyDNRequest(userDn, newParentDn, cn)
             {
                 DeleteOldRdn = true
             };
@@ -415,6 +416,9 @@ internal static class ActiveDirectoryClient
         {
             AuthType = AuthType.Basic
         };
+        // LDAPv3, as AD speaks it: on Linux the client would otherwise bind as v2, which has no
+        // new-superior rename (moveUser).
+        connection.SessionOptions.ProtocolVersion = 3;
 
         // Without UseSsl, basic auth sends bind passwords and the unicodePwd write in clear text,
         // and the server usually rejects the password write.

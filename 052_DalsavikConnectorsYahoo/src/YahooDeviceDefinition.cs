@@ -89,6 +89,7 @@ internal static class YahooInboundSettings
             Required = true,
             IsSecret = true
         },
+        new() { Name = "imapHost", Label = "IMAP host", Type = "text", DefaultValue = "imap.mail.yahoo.com" },
         .. EmailCapabilitySettings.ReadOperation
     ];
 }

@@ -35,6 +35,7 @@ public sealed class YahooInboundReadEmailsExecutor : CapabilityExecutor
             var connection = ProviderMailDefaults.YahooImap(
                 EmailExecutorHelpers.Require(settings, "username"),
                 EmailExecutorHelpers.Require(settings, "appPassword"));
+            connection = connection with { Host = EmailExecutorHelpers.Get(settings, "imapHost", connection.Host) };
             var result = await ImapEmailReader.ReadAsync(connection, options, "yahooInbound", ct).ConfigureAwait(false);
             return EmailExecutorHelpers.Ok(node, EmailExecutorHelpers.ToOutput(result));
         }

@@ -52,6 +52,7 @@ internal static class YahooOutboundSettings
         {
             Name = "appPassword", Label = "App password", Type = "text", Required = true, IsSecret = true,
         },
+        new SettingDefinition { Name = "smtpHost", Label = "SMTP host", Type = "text", DefaultValue = "smtp.mail.yahoo.com" },
         .. EmailCapabilitySettings.SendOperation,
     ];
 }

@@ -25,6 +25,7 @@ public sealed class YahooOutboundSendEmailExecutor : CapabilityExecutor
             var smtp = ProviderMailDefaults.YahooSmtp(
                 EmailExecutorHelpers.Require(settings, "username"),
                 EmailExecutorHelpers.Require(settings, "appPassword"));
+            smtp = smtp with { Host = EmailExecutorHelpers.Get(settings, "smtpHost", smtp.Host) };
 
             var result = await SmtpEmailSender.SendAsync(smtp, send, ct).ConfigureAwait(false);
             // A send that reports no success still returns Ok, with ok set to false.

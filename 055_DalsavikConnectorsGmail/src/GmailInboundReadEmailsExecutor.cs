@@ -31,10 +31,11 @@ public sealed class GmailInboundReadEmailsExecutor : CapabilityExecutor
         // step rather than thrown to the engine.
         try
         {
+            var imap = ProviderMailDefaults.GmailImap(
+                EmailExecutorHelpers.Require(merged, "username"),
+                EmailExecutorHelpers.Require(merged, "appPassword"));
             var result = await ImapEmailReader.ReadAsync(
-                ProviderMailDefaults.GmailImap(
-                    EmailExecutorHelpers.Require(merged, "username"),
-                    EmailExecutorHelpers.Require(merged, "appPassword")),
+                imap with { Host = EmailExecutorHelpers.Get(merged, "imapHost", imap.Host) },
                 options, "gmailInbound", ct).ConfigureAwait(false);
 
             return EmailExecutorHelpers.Ok(node, EmailExecutorHelpers.ToOutput(result));

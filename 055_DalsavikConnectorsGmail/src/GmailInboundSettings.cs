@@ -25,6 +25,7 @@ internal static class GmailInboundSettings
                 Required = true,
                 IsSecret = true
             },
+            new SettingDefinition { Name = "imapHost", Label = "IMAP host", Type = "text", DefaultValue = "imap.gmail.com" },
             .. EmailCapabilitySettings.ReadOperation
         ];
 }

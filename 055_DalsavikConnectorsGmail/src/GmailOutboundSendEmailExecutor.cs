@@ -34,10 +34,11 @@ public sealed class GmailOutboundSendEmailExecutor : CapabilityExecutor
                 return EmailExecutorHelpers.Fail(node, "bodyText or bodyHtml is required.");
             }
 
+            var smtp = ProviderMailDefaults.GmailSmtp(
+                EmailExecutorHelpers.Require(merged, "username"),
+                EmailExecutorHelpers.Require(merged, "appPassword"));
             var result = await SmtpEmailSender.SendAsync(
-                ProviderMailDefaults.GmailSmtp(
-                    EmailExecutorHelpers.Require(merged, "username"),
-                    EmailExecutorHelpers.Require(merged, "appPassword")),
+                smtp with { Host = EmailExecutorHelpers.Get(merged, "smtpHost", smtp.Host) },
                 options, ct).ConfigureAwait(false);
 
             // Success is taken from the sender's result, so a send that completes without throwing

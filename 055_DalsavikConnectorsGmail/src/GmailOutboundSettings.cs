@@ -25,6 +25,7 @@ internal static class GmailOutboundSettings
                 Required = true,
                 IsSecret = true
             },
+            new SettingDefinition { Name = "smtpHost", Label = "SMTP host", Type = "text", DefaultValue = "smtp.gmail.com" },
             .. EmailCapabilitySettings.SendOperation
         ];
 }

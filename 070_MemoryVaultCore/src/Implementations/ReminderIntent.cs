@@ -42,7 +42,7 @@ public static class ReminderIntent
     /// Due time is written in round-trip "O" format, e.g. "2024-05-01T09:00:00.0000000+00:00".
     /// </summary>
     public static string ToMetadataJson(DateTimeOffset dueUtc)
-        => JsonSerializer.Serialize(new { DueUtc = dueUtc.ToString("O"), State = "pending" });
+        => JsonSerializer.Serialize(new { dueDate = dueUtc.ToString("O"), status = "pending" });
 
     private static DateTimeOffset ParseDue(string text, TimeZoneInfo timeZone)
     {

@@ -7,7 +7,7 @@ namespace Dalsavik.Connector.FileSystem;
 
 // Trigger: fires when a file is created or changed in a watched folder.
 // Wraps a FileSystemWatcher and feeds the engine through a Channel<TriggerEvent>.
-// Event.Payload carries { path, changeType, timestamp, folder, filter }.
+// Event.Payload carries { path, filePath, fileName, changeType, timestamp, folder, filter }.
 public sealed class FileChangedTrigger : ITrigger
 {
     public string TypeId      => "FileChangedTrigger";
@@ -52,7 +52,7 @@ public sealed class FileChangedTrigger : ITrigger
             // dropped.
             channel.Writer.TryWrite(new TriggerEvent
             {
-                Payload         = new { path = fullPath, changeType, timestamp = DateTimeOffset.UtcNow.ToString("O"),
+                Payload         = new { path = fullPath, filePath = fullPath, fileName = Path.GetFileName(fullPath), changeType, timestamp = DateTimeOffset.UtcNow.ToString("O"),
                                         folder = path, filter },
                 TriggerTypeId   = TypeId
             });

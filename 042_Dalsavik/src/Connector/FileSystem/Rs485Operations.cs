@@ -16,7 +16,7 @@ namespace Dalsavik.Connector.FileSystem;
 /// <summary>
 /// Resolved serial port settings for an rs232/rs485 read or write.
 /// </summary>
-internal sealed record SerialBusSettings(
+public sealed record SerialBusSettings(
     string Port,
     string Interface,
     string Operation,
