@@ -23,9 +23,11 @@ internal static class StripeApiHelper
         string secretKey,
         string path,
         IEnumerable<(string Key, string Value)> fields,
-        CancellationToken ct)
+        CancellationToken ct,
+        string? baseUrl = null)
     {
-        using var request = new HttpRequestMessage(HttpMethod.Post, path);
+        using var request = new HttpRequestMessage(HttpMethod.Post,
+            string.IsNullOrWhiteSpace(baseUrl) ? path : baseUrl.TrimEnd('/') + path);
         request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", secretKey);
         request.Content = new FormUrlEncodedContent(fields.Select(f => new KeyValuePair<string, string>(f.Key, f.Value)));
 
@@ -66,7 +68,7 @@ internal static class StripeApiHelper
                 : null;
             LoggerExtensions.LogWarning(_log, "[stripe] HTTP {StatusCode}: {Body}",
                 (int)response.StatusCode,
-                ExecutorOutcomeHelper.TruncateForLog(providerMsg ?? body, maxLength: 2000));
+                ExecutorOutcomeHelper.TruncateForLog(providerMsg ?? body, maxLen: 2000));
             return StripeResult.Fail(ExecutorOutcomeHelper.HttpUserMessage(
                 response.StatusCode, "complete the Stripe request"));
         }

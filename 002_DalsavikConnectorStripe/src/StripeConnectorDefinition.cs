@@ -235,5 +235,11 @@ public sealed class StripeConnectorDefinition : DeviceConnectorDefinition
             IsSecret = true,
             HelpText = "Stripe API secret key (sk_live_… or sk_test_…).",
         },
+        new SettingDefinition
+        {
+            Name = "apiBaseUrl", Label = "API Base URL", Type = "text", Required = false,
+            DefaultValue = "https://api.stripe.com",
+            HelpText = "Stripe API address; leave empty for https://api.stripe.com.",
+        },
     ];
 }

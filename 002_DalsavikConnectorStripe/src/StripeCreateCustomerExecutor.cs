@@ -52,15 +52,15 @@ public sealed class StripeCreateCustomerExecutor(IHttpClientFactory http) : Capa
         body.AddRange(metaEntries);
 
         var client = http.CreateClient("stripe");
-        var result = await StripeApiHelper.PostAsync(client, secretKey, "/v1/customers", body, ct);
+        var result = await StripeApiHelper.PostAsync(client, secretKey, "/v1/customers", body, ct, S(node, "apiBaseUrl"));
 
         // The user sees a generic message. The service's own error text goes only to the log
         // detail, at Warning level.
         if (!result.Ok)
             return FailUser(node,
                 "Unable to create the Stripe customer. Please verify the secret key and customer details.",
-                logLevel: LogLevel.Warning,
-                detail: result.ErrorMessage);
+                level: LogLevel.Warning,
+                technicalDetail: result.ErrorMessage);
 
         return StepOutcome.Ok(node.NodeId, node.NodeType, node.Label, new
         {

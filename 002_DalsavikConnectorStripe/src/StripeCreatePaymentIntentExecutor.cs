@@ -54,13 +54,13 @@ public sealed class StripeCreatePaymentIntentExecutor(IHttpClientFactory http) :
         body.AddRange(metaEntries);
 
         var client = http.CreateClient("stripe");
-        var result = await StripeApiHelper.PostAsync(client, secretKey, "/v1/payment_intents", body, ct);
+        var result = await StripeApiHelper.PostAsync(client, secretKey, "/v1/payment_intents", body, ct, S(node, "apiBaseUrl"));
 
         if (!result.Ok)
             return FailUser(node,
                 "Unable to create the payment intent. Please verify the secret key and payment details.",
-                logLevel: LogLevel.Warning,
-                detail: result.ErrorMessage);
+                level: LogLevel.Warning,
+                technicalDetail: result.ErrorMessage);
 
         // The output uses the amount and currency the service returns, not the input values.
         return StepOutcome.Ok(node.NodeId, node.NodeType, node.Label, new

@@ -49,13 +49,13 @@ public sealed class StripeRefundPaymentExecutor(IHttpClientFactory http) : Capab
         if (!string.IsNullOrWhiteSpace(reason)) body.Add(("reason", reason));
 
         var client = http.CreateClient("stripe");
-        var result = await StripeApiHelper.PostAsync(client, secretKey, "/v1/refunds", body, ct);
+        var result = await StripeApiHelper.PostAsync(client, secretKey, "/v1/refunds", body, ct, S(node, "apiBaseUrl"));
 
         if (!result.Ok)
             return FailUser(node,
                 "Unable to refund the payment. Please verify the secret key and payment intent ID.",
-                logLevel: LogLevel.Warning,
-                detail: result.ErrorMessage);
+                level: LogLevel.Warning,
+                technicalDetail: result.ErrorMessage);
 
         return StepOutcome.Ok(node.NodeId, node.NodeType, node.Label, new
         {

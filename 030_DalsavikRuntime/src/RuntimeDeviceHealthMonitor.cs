@@ -2,11 +2,9 @@ using System.Net.Http;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using MQTTnet;
-using MQTTnet.Client;
 using Dalsavik.Core.Connectors;
 using Dalsavik.Core.Engine;
 using Dalsavik.Core.Notifications;
-using Dalsavik.Core.Protocols;
 using Dalsavik.Connector.Discovery;
 
 namespace Dalsavik.Runtime;
@@ -399,7 +397,7 @@ internal sealed class RuntimeMqttHeartbeatAdapter : HeartbeatAdapterBase
     {
         try
         {
-            var factory = new MqttFactory();
+            var factory = new MqttClientFactory();
             _client = factory.CreateMqttClient();
 
             _client.ApplicationMessageReceivedAsync += _ =>

@@ -82,7 +82,7 @@ public sealed class AgentPairingController : Controller
             return View("~/Views/Dashboard/Pair.cshtml");
         }
 
-        _auth.SetSessionCookie(HttpContext, session.Token, persistent: false);
+        _auth.SetSessionCookie(HttpContext, session.Token, rememberMe: false);
         TempData["ControlSuccess"] = "Agent linked to control plane. Dashboard is ready.";
         return Redirect("/");
     }
@@ -110,7 +110,7 @@ public sealed class AgentPairingController : Controller
         {
             if (!string.IsNullOrWhiteSpace(_agentSessions.Token))
             {
-                _auth.SetSessionCookie(HttpContext, _agentSessions.Token!, persistent: false);
+                _auth.SetSessionCookie(HttpContext, _agentSessions.Token!, rememberMe: false);
             }
 
             TempData["ControlSuccess"] = "Agent is already linked to the control plane.";
@@ -139,7 +139,7 @@ public sealed class AgentPairingController : Controller
             return View("~/Views/Dashboard/Pair.cshtml");
         }
 
-        _auth.SetSessionCookie(HttpContext, session.Token, persistent: false);
+        _auth.SetSessionCookie(HttpContext, session.Token, rememberMe: false);
         TempData["ControlSuccess"] = "Agent linked to control plane with your current account.";
         return Redirect("/");
     }

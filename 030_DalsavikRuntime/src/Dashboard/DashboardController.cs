@@ -1,6 +1,5 @@
 using System.Text.Json;
 using Microsoft.AspNetCore.Mvc;
-using DalsaVik.Infrastructure.Dashboard;
 using Dalsavik.Core.Dashboard;
 using Dalsavik.Core.Engine;
 using Dalsavik.Core.Persistence;
@@ -201,7 +200,7 @@ public sealed class DashboardController : Controller
     {
         ApplyDashboardPageContext();
         var normalized = string.IsNullOrWhiteSpace(status) ? "" : status.Trim().ToLowerInvariant();
-        var approvals = await ApprovalStore.Instance.ListAsync(status: normalized, limit: 100);
+        var approvals = await ApprovalStore.Instance.ListAsync(status: normalized, maxResults: 100);
         var vm = new ApprovalsViewModel
         {
             Workflow = _dashboard.GetWorkflowInfo(),
@@ -243,12 +242,12 @@ public sealed class DashboardController : Controller
                 user.Email,
                 user.DisplayName,
                 user.Role,
-                isDashboardSession: true,
-                allowAnonymous: false)
+                EnforceMatch: true,
+                Headless: false)
             : new ApproverDecisionContext(
                 null, null, null, null,
-                isDashboardSession: true,
-                allowAnonymous: true);
+                EnforceMatch: true,
+                Headless: true);
 
         try
         {
@@ -277,7 +276,7 @@ public sealed class DashboardController : Controller
         if (operatorDeny != null)
             return operatorDeny;
 
-        var runId = await _dashboard.TriggerManualRunAsync();
+        var runId = await _dashboard.TriggerManualRunAsync(dryRun: false);
         TempData["RunId"] = runId;
         TempData["DryRun"] = false;
         TempData["Launched"] = true;
@@ -653,7 +652,7 @@ public sealed class DashboardController : Controller
             return Unauthorized(new { error = "Supervisor role or higher is required to edit the schedule." });
 
         var user = RuntimeDashboardAccess.CurrentUser(HttpContext);
-        var (ok, error, item) = await _scheduleService.UpsertAsync(req, actingAs: user?.UserId ?? "dashboard");
+        var (ok, error, item) = await _scheduleService.UpsertAsync(req, updatedBy: user?.UserId ?? "dashboard");
         if (!ok) return BadRequest(new { error });
         return Ok(RuntimeDashboardScheduleService.ToDto(item!));
     }
@@ -665,7 +664,7 @@ public sealed class DashboardController : Controller
             return Unauthorized(new { error = "Supervisor role or higher is required to edit the schedule." });
 
         var user = RuntimeDashboardAccess.CurrentUser(HttpContext);
-        var (ok, error) = await _scheduleService.SetEnabledAsync(req.IsEnabled, actingAs: user?.UserId ?? "dashboard");
+        var (ok, error) = await _scheduleService.SetEnabledAsync(req.IsEnabled, updatedBy: user?.UserId ?? "dashboard");
         if (!ok) return BadRequest(new { error });
         return Ok(new { isEnabled = req.IsEnabled });
     }
@@ -696,7 +695,7 @@ public sealed class DashboardController : Controller
             MissedRunPolicy = missedRunPolicy,
             IsEnabled = isEnabled
         };
-        var (ok, error, _) = await _scheduleService.UpsertAsync(req, actingAs: user?.UserId ?? "dashboard");
+        var (ok, error, _) = await _scheduleService.UpsertAsync(req, updatedBy: user?.UserId ?? "dashboard");
         if (!ok)
             TempData["ControlError"] = error ?? "Failed to save schedule.";
         else

@@ -80,7 +80,7 @@ public sealed class RuntimeDashboardScheduleService
     {
         var wf = ResolveWorkflow(workflowId);
 
-        // Any type other than "Recurring" (case-insensitive) is stored as OneTime below.
+        // Any type other than "Recurring" or "Manual" (case-insensitive) is stored as OneTime below.
         if (req.ScheduleType.Equals("Recurring", StringComparison.OrdinalIgnoreCase)
             && string.IsNullOrWhiteSpace(req.CronExpression))
         {
@@ -111,7 +111,8 @@ public sealed class RuntimeDashboardScheduleService
             WorkflowId = wf.WorkflowId,
             IsEnabled = req.IsEnabled ?? true,
             ScheduleType = req.ScheduleType.Equals("Recurring", StringComparison.OrdinalIgnoreCase)
-                ? ScheduleType.Recurring : ScheduleType.OneTime,
+                ? ScheduleType.Recurring
+                : req.ScheduleType.Equals("Manual", StringComparison.OrdinalIgnoreCase) ? ScheduleType.Manual : ScheduleType.OneTime,
             StartDateTimeUtc = startUtc,
             TimeZone = string.IsNullOrWhiteSpace(req.TimeZone) ? "UTC" : req.TimeZone.Trim(),
             CronExpression = string.IsNullOrWhiteSpace(req.CronExpression) ? null : req.CronExpression.Trim(),
@@ -211,6 +212,9 @@ public sealed class RuntimeDashboardScheduleService
 
     private static DateTime? CalculateInitialNextRun(RuntimeScheduleUpdateRequest req, DateTime startUtc, DateTime now)
     {
+        // Manual schedules never fire on their own.
+        if (req.ScheduleType.Equals("Manual", StringComparison.OrdinalIgnoreCase))
+            return null;
         if (!req.ScheduleType.Equals("Recurring", StringComparison.OrdinalIgnoreCase)
             || string.IsNullOrWhiteSpace(req.CronExpression))
         {
@@ -232,6 +236,9 @@ public sealed class RuntimeDashboardScheduleService
 
     private static DateTime? CalculateNextRunAtFromSchedule(WorkflowSchedule s, DateTime fromUtc)
     {
+        // Manual schedules never fire on their own.
+        if (s.ScheduleType == ScheduleType.Manual)
+            return null;
         if (s.ScheduleType == ScheduleType.OneTime)
         {
             // For example, with a start of 14:00 and fromUtc of 15:00, this returns null and the

@@ -4,7 +4,6 @@ using Microsoft.Extensions.Logging;
 using Dalsavik.Core.Events;
 using Dalsavik.Core.Connectors;
 using Dalsavik.Core.Engine;
-using Dalsavik.Core.Recipes;
 using Dalsavik.Core.Security;
 using Dalsavik.Runtime.Dashboard;
 
@@ -196,12 +195,12 @@ public sealed class RuntimeEventRouter : IEventRouter
         {
             var ctx = await _engine.ResumeWithEventAsync(runId, eventName, ingress.Payload, ct);
             // Continuing runs in the background so the resume call returns at once. It only
-            // continues when the resumed context is Pending.
+            // continues when the resumed context is Running (the state ResumeWithEventAsync sets).
             _ = Task.Run(async () =>
             {
                 try
                 {
-                    if (ctx.State == WorkflowRunState.Pending)
+                    if (ctx.State == WorkflowRunState.Running)
                         await _engine.ContinueAsync(workflow, runId, CancellationToken.None);
                     _log.LogInformation("[EventRouter] Run {RunId} resumed with event '{EventName}'. State={State}",
                         runId, eventName, ctx.State);

@@ -4,7 +4,6 @@ using System.Text.Json;
 using Microsoft.AspNetCore.Http;
 using Dalsavik.Core;
 using Dalsavik.Core.Engine;
-using Dalsavik.Infrastructure.Security;
 
 namespace Dalsavik.Runtime.Security;
 

@@ -73,6 +73,9 @@ public class ActiveDirectoryTests
     public async Task User_and_group_changed_triggers_start_runs_for_changed_entries()
     {
         using var h = new EngineHarness();
+        // Directory timestamps have whole seconds: changes an earlier test made in the second the
+        // triggers start would count as new.
+        await Task.Delay(1100);
         // GraphTriggerConfigDeriver maps no activeDirectory.* node, so the workflows carry their trigger config.
         Task<Dalsavik.Core.Engine.ExecutionContext> Start(string node, string typeId) => TriggerHost.RunFirstEventAsync(h,
             TriggerHost.Graph(node, Conn()),

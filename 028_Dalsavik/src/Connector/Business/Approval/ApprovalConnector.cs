@@ -1,3 +1,4 @@
+using Dalsavik.Core.Engine;
 using Dalsavik.Core.Connectors;
 
 namespace Dalsavik.Connector.Business.Approval;
@@ -357,7 +358,7 @@ public sealed class RequestApprovalExecutor : CapabilityExecutor
             return FailUser(node,
                 "Unable to create the approval request. Check approver settings and request details.",
                 ex,
-                logLevel: Microsoft.Extensions.Logging.LogLevel.Warning);
+                level: Microsoft.Extensions.Logging.LogLevel.Warning);
         }
     }
 
@@ -433,7 +434,7 @@ public sealed class CheckApprovalExecutor : CapabilityExecutor
             return FailUser(node,
                 "Unable to check the approval status. Verify the approval ID and try again.",
                 ex,
-                logLevel: Microsoft.Extensions.Logging.LogLevel.Warning);
+                level: Microsoft.Extensions.Logging.LogLevel.Warning);
         }
     }
 }

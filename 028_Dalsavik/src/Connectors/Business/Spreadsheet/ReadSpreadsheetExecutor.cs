@@ -2,6 +2,7 @@ using System.Text;
 using Microsoft.Extensions.Logging;
 using Dalsavik.Core.Connectors;
 using Dalsavik.Core.Engine;
+using ExecutionContext = Dalsavik.Core.Engine.ExecutionContext;
 
 namespace Dalsavik.Connectors.Business.Spreadsheet;
 
