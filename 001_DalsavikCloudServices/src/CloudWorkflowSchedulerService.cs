@@ -1,4 +1,8 @@
+using System.Security.Claims;
+using Dalsavik.Cloud.Data;
 using Dalsavik.Cloud.Engine;
+using Microsoft.AspNetCore.Http;
+using Microsoft.EntityFrameworkCore;
 using Dalsavik.Cloud.Services.Audit;
 using Dalsavik.Core.Engine;
 using System;
@@ -81,6 +85,9 @@ public sealed class CloudWorkflowSchedulerService : BackgroundService
         // recalculation of the rest.
         foreach (var sched in await schedules.GetAllEnabledAsync())
         {
+            // Manual schedules never fire on their own, so no missed slot is run for them.
+            if (sched.ScheduleType == ScheduleType.Manual)
+                continue;
             try
             {
                 // Used both as the base for the next occurrence and as the cutoff for deciding a
@@ -173,7 +180,7 @@ public sealed class CloudWorkflowSchedulerService : BackgroundService
         {
             // Schedules without a NextRunAt, such as a finished one-off or an invalid cron, are
             // never fired by the tick.
-            if (!sched.NextRunAt.HasValue || sched.NextRunAt.Value > now)
+            if (sched.ScheduleType == ScheduleType.Manual || !sched.NextRunAt.HasValue || sched.NextRunAt.Value > now)
                 continue;
 
             // Capture the scheduled time before claiming; the atomic claim uses
@@ -227,8 +234,17 @@ public sealed class CloudWorkflowSchedulerService : BackgroundService
 
             var payload = new { Source = "Scheduled", ScheduledTime = scheduledTime, StartTime = startTime };
 
+            // The job store is owner-scoped through the request user; a scheduled run acts as the
+            // owner the workflow row holds.
+            var ownerId = await sp.GetRequiredService<DalsavikCloudDbContext>().CloudWorkflows
+                .Where(w => w.Id == workflowId).Select(w => w.OwnerId).FirstAsync();
+            sp.GetRequiredService<IHttpContextAccessor>().HttpContext = new DefaultHttpContext
+            {
+                User = new ClaimsPrincipal(new ClaimsIdentity([new Claim(ClaimTypes.NameIdentifier, ownerId)], "Scheduler"))
+            };
+
             var ctx  = await engine.RunAsync(
-                definition, payload, new ExecutionPolicy());
+                definition, payload, new ExecutionPolicy { OwnerUserId = ownerId });
             runId   = ctx.RunId;
             success = ctx.State == WorkflowRunState.Succeeded;
             error   = ctx.ErrorMessage;

@@ -187,18 +187,19 @@ public sealed class EfCoreWorkflowScheduleStore : IWorkflowScheduleStore
     private string? TryGetUserId() =>
         _http.HttpContext?.User?.FindFirstValue(ClaimTypes.NameIdentifier);
 
+    // MySQL datetime columns come back as Unspecified; they hold UTC, and the claim requires Kind Utc.
     private static WorkflowSchedule MapToDomain(CloudWorkflowSchedule row) => new()
     {
         WorkflowId = row.WorkflowId,
         IsEnabled = row.IsEnabled,
         ScheduleType = row.ScheduleType,
-        StartDateTimeUtc = row.StartDateTimeUtc,
+        StartDateTimeUtc = CloudDateTime.AsUtc(row.StartDateTimeUtc),
         TimeZone = row.TimeZone,
         CronExpression = row.CronExpression,
         MissedRunPolicy = row.MissedRunPolicy,
-        LastRunAt = row.LastRunAt,
+        LastRunAt = CloudDateTime.AsUtc(row.LastRunAt),
         LastRunResult = row.LastRunResult,
-        NextRunAt = row.NextRunAt,
+        NextRunAt = CloudDateTime.AsUtc(row.NextRunAt),
         CreatedAt = row.CreatedAt,
         UpdatedAt = row.UpdatedAt,
         CreatedBy = row.CreatedBy

@@ -185,7 +185,7 @@ public sealed class LicenseChangeService
 
             // The email tasks are discarded and not awaited, so a send failure does not fail the
             // request and is not seen here.
-            _ = _email.SendPlanChangeAdminNotificationAsync(name, email, current, requested, autoApproved: false);
+            _ = _email.SendPlanChangeAdminNotificationAsync(name, email, current, requested, requiresApproval: false);
             _ = _email.SendPlanChangeApprovedUserEmailAsync(name, email, requested, user.LicenseExpiresAt);
 
             _log.LogInformation("[License] Plan changed {From} → {To} for {Email} (auto-approved).",
@@ -202,7 +202,7 @@ public sealed class LicenseChangeService
         user.LicenseRenewedBy      = "plan-change-request";
         await _users.UpdateAsync(user);
 
-        _ = _email.SendPlanChangeAdminNotificationAsync(name, email, current, requested, autoApproved: true);
+        _ = _email.SendPlanChangeAdminNotificationAsync(name, email, current, requested, requiresApproval: true);
         _ = _email.SendPlanChangePendingUserEmailAsync(name, email, requested);
 
         _log.LogInformation("[License] Plan change requested {From} → {To} for {Email}.",

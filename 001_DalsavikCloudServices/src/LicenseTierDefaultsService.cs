@@ -65,7 +65,7 @@ public sealed class LicenseTierDefaultsService
     /// <summary>
     /// Order of precedence: a per-user override, then the database default, then TierLimits.
     /// </summary>
-    public async Task<int> ResolveMaxAgentsAsync(string? tier, int? userOverride)
+    public async Task<int> ResolveMaxAgentsAsync(string? tier, int? userOverride = null)
     {
         if (userOverride.HasValue)
             return userOverride.Value;

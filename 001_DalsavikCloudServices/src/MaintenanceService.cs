@@ -1,4 +1,5 @@
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
@@ -7,19 +8,21 @@ using Dalsavik.Cloud.Data;
 namespace Dalsavik.Cloud.Services;
 
 /// <summary>
-/// Runs every five minutes, expiring unclaimed commands and trimming heartbeat history.
+/// Runs every five minutes (Maintenance:IntervalSeconds), expiring unclaimed commands and trimming heartbeat history.
 /// </summary>
 public sealed class MaintenanceService : BackgroundService
 {
     private readonly IServiceProvider _services;
     private readonly ILogger<MaintenanceService> _log;
 
-    private static readonly TimeSpan Interval = TimeSpan.FromMinutes(5);
+    private readonly TimeSpan Interval;
 
+    // Maintenance:IntervalSeconds (default 300) sets the cycle, as Scheduler:PollIntervalSeconds does for the scheduler.
     public MaintenanceService(
         IServiceProvider services,
-        ILogger<MaintenanceService> log) =>
-        (_services, _log) = (services, log);
+        ILogger<MaintenanceService> log,
+        IConfiguration config) =>
+        (_services, _log, Interval) = (services, log, TimeSpan.FromSeconds(config.GetValue("Maintenance:IntervalSeconds", 300)));
 
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
     {

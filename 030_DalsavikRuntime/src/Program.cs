@@ -407,7 +407,7 @@ services.AddHostedService(sp => sp.GetRequiredService<RuntimeDeviceHealthMonitor
 
 services.AddSingleton<IStripeTriggerConfigProvider, ManifestStripeTriggerConfigProvider>();
 services.AddHostedService<RuntimeTriggerService>();
-services.AddHostedService<RuntimeApprovalTimeoutService>();
+services.AddHostedService<ApprovalTimeoutService>();
 services.AddHostedService<RuntimeSchedulerService>();
 // The webhook listener is hosted only when some workflow uses this trigger type; the type id is
 // compared case-sensitively.

@@ -1,5 +1,3 @@
-// One approval-timeout service for both programs (the Api registers it; 030's
-// ApprovalTimeoutService is the same logic under the Runtime's name).
 using System.Text.Json;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Hosting;

@@ -1,14 +1,53 @@
 using System.Collections.Concurrent;
+using System.Text.Json;
+using Dalsavik.Api.Data;
 using Dalsavik.Core.Engine;
 
 namespace Dalsavik.Api.Engine;
 
 /// <summary>
-/// Thread-safe singleton in-memory session store.
-/// Sessions are invalidated on server restart — this is intentional for the sprint.
+/// Thread-safe singleton session store. User sessions mirror Dalsavik Cloud tokens
+/// (<see cref="TryAdoptAuthJson"/>) and live in memory; agent sessions are also kept in
+/// <see cref="SqliteAgentSessionStore"/>, so paired runtimes survive a restart.
 /// </summary>
-public sealed class InMemoryUserSessionService : IUserSessionService
+public sealed class CloudMirroredSessionService : IUserSessionService
 {
+    private readonly SqliteAgentSessionStore _agentStore;
+
+    public CloudMirroredSessionService(SqliteAgentSessionStore agentStore) => _agentStore = agentStore;
+
+    /// <summary>
+    /// Adopts a Cloud auth response ({token, userId, displayName, role, expiresAt,
+    /// mustChangePassword}) as a user session keyed by the Cloud token. False when token or
+    /// userId is missing.
+    /// </summary>
+    public bool TryAdoptAuthJson(JsonElement body)
+    {
+        if (body.ValueKind != JsonValueKind.Object) return false;
+        string? Str(string name) => body.TryGetProperty(name, out var el) && el.ValueKind == JsonValueKind.String ? el.GetString() : null;
+        var token = Str("token");
+        var userId = Str("userId");
+        if (string.IsNullOrWhiteSpace(token) || string.IsNullOrWhiteSpace(userId)) return false;
+
+        var roleRaw = Str("role") ?? "Operator";
+        if (!Enum.TryParse<UserRole>(roleRaw, ignoreCase: true, out var role) || !Enum.IsDefined(role))
+            role = UserRole.Operator;
+        var expiresAt = DateTime.TryParse(Str("expiresAt"), null, System.Globalization.DateTimeStyles.AdjustToUniversal, out var exp)
+            ? exp : DateTime.MaxValue;
+
+        foreach (var old in _sessions.Values.Where(s => s.UserId == userId && s.Kind == SessionKind.User && s.Token != token).ToList())
+            _sessions.TryRemove(old.Token, out _);
+        var user = new User
+        {
+            UserId = userId,
+            Role = role,
+            DisplayName = Str("displayName") ?? userId,
+            MustChangePassword = body.TryGetProperty("mustChangePassword", out var mcp) && mcp.ValueKind == JsonValueKind.True,
+        };
+        InsertSession(user, SessionKind.User, boundAgentId: null, clientFingerprint: null, refreshToken: null, expiresAt, token);
+        return true;
+    }
+
     /// <summary>
     /// Keyed by the session token, so lookups, invalidation and revocation by token are single
     /// dictionary operations; user-wide operations scan all values.
@@ -61,6 +100,7 @@ public sealed class InMemoryUserSessionService : IUserSessionService
             clientFingerprint,
             refreshToken,
             expiresAt: DateTime.UtcNow.Add(AgentAuthPolicy.AccessTokenLifetime));
+        _agentStore.Save(session);
 
         return new AgentSessionPair { Session = session, RefreshToken = refreshToken };
     }
@@ -74,13 +114,15 @@ public sealed class InMemoryUserSessionService : IUserSessionService
         var existing = _sessions.Values.FirstOrDefault(s =>
             s.Kind == SessionKind.Agent &&
             s.RefreshToken == refreshToken.Trim() &&
-            s.BoundAgentId == agentId!.Trim());
+            s.BoundAgentId == agentId!.Trim())
+            ?? _agentStore.GetByRefreshToken(refreshToken, agentId);
         if (existing == null)
             return null;
 
         // The old session is removed before the new one is added, so each refresh token can be
         // redeemed once; presenting it again finds nothing.
         _sessions.TryRemove(existing.Token, out _);
+        _agentStore.DeleteByAccessToken(existing.Token);
 
         var newRefresh = Guid.NewGuid().ToString("N");
         // The user is rebuilt from the old session, so MustChangePassword falls back to the User
@@ -92,6 +134,7 @@ public sealed class InMemoryUserSessionService : IUserSessionService
             existing.ClientFingerprint,
             newRefresh,
             expiresAt: DateTime.UtcNow.Add(AgentAuthPolicy.AccessTokenLifetime));
+        _agentStore.Save(session);
 
         return new AgentSessionPair { Session = session, RefreshToken = newRefresh };
     }
@@ -102,13 +145,14 @@ public sealed class InMemoryUserSessionService : IUserSessionService
         string? boundAgentId,
         string? clientFingerprint,
         string? refreshToken,
-        DateTime expiresAt)
+        DateTime expiresAt,
+        string? token = null)
     {
         // CreatedAt and LastAccessAt come from separate UtcNow reads and can differ by a few
         // ticks.
         var session = new UserSession
         {
-            Token = Guid.NewGuid().ToString("N"),
+            Token = token ?? Guid.NewGuid().ToString("N"),
             UserId = user.UserId,
             Role = user.Role,
             DisplayName = user.DisplayName,
@@ -133,7 +177,12 @@ public sealed class InMemoryUserSessionService : IUserSessionService
         // Expired agent sessions are removed only here, when looked up; one never looked up again
         // stays in memory.
         if (!_sessions.TryGetValue(token, out var session))
-            return null;
+        {
+            // Agent sessions persisted before a restart are reloaded on first use.
+            session = _agentStore.GetByAccessToken(token);
+            if (session is null) return null;
+            _sessions[token] = session;
+        }
 
         // Agent sessions enforce TTL; user sessions don't expire mid-dev cycle
         if (session.Kind == SessionKind.Agent && session.ExpiresAt < DateTime.UtcNow)
@@ -150,7 +199,11 @@ public sealed class InMemoryUserSessionService : IUserSessionService
         return session;
     }
 
-    public void Invalidate(string token) => _sessions.TryRemove(token, out _);
+    public void Invalidate(string token)
+    {
+        _sessions.TryRemove(token, out _);
+        _agentStore.DeleteByAccessToken(token);
+    }
 
     /// <summary>
     /// Includes expired agent sessions that GetSession has not yet removed.
@@ -164,7 +217,7 @@ public sealed class InMemoryUserSessionService : IUserSessionService
     /// <summary>
     /// The session id is the token, so this matches Invalidate.
     /// </summary>
-    public void RevokeSession(string sessionId) => _sessions.TryRemove(sessionId, out _);
+    public void RevokeSession(string sessionId) => Invalidate(sessionId);
 
     public void RevokeAllSessionsForUser(string userId)
     {
@@ -173,6 +226,7 @@ public sealed class InMemoryUserSessionService : IUserSessionService
         var toRemove = _sessions.Values.Where(s => s.UserId == userId).ToList();
         foreach (var s in toRemove)
             _sessions.TryRemove(s.Token, out _);
+        _agentStore.DeleteForUser(userId);
     }
 
     /// <summary>

@@ -230,7 +230,7 @@ public class TriggerHostedService : IHostedService, IAsyncDisposable
 
                         await engine.RunAsync(wfDef,
                             eventPayload, policy,
-                            eventId: eventId,
+                            idempotencyKey: eventId,
                             ct: CancellationToken.None);
                     }
                     catch (Exception ex)

@@ -106,6 +106,7 @@ public sealed class WorkflowSchedulerService : BackgroundService
         var schedules = await _schedules.GetAllEnabledAsync();
         foreach (var sched in schedules)
         {
+            if (sched.ScheduleType == ScheduleType.Manual) continue; // Manual never fires on its own
             try
             {
                 var now        = DateTime.UtcNow;
@@ -208,6 +209,7 @@ public sealed class WorkflowSchedulerService : BackgroundService
 
         foreach (var sched in enabled)
         {
+            if (sched.ScheduleType == ScheduleType.Manual) continue; // Manual never fires on its own
             // A null NextRunAt means a fired OneTime schedule, a blank or invalid cron expression,
             // or no further occurrence; such schedules are skipped on every tick.
             if (!sched.NextRunAt.HasValue || sched.NextRunAt.Value > now)
@@ -296,7 +298,7 @@ public sealed class WorkflowSchedulerService : BackgroundService
             };
 
             var executionContext = await _engine.RunAsync(
-                definition, input, new ExecutionPolicy(), triggeredDefinitionJson: null, ct: CancellationToken.None);
+                definition, input, new ExecutionPolicy(), ct: CancellationToken.None);
 
             runId    = executionContext.RunId;
             success  = executionContext.State == WorkflowRunState.Completed;

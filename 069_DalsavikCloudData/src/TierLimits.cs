@@ -6,7 +6,7 @@ public static class TierLimits
     public const int ProTierMax = 25;
     public const int EnterpriseTierMax = int.MaxValue;
 
-    public static int GetMaxInstances(string tier, int? userOverride)
+    public static int GetMaxInstances(string tier, int? userOverride = null)
     {
         // A per-user override wins over the tier, even when lower than the tier's limit.
         if (userOverride.HasValue)

@@ -26,14 +26,14 @@ public static class AuthorizationHelper
 {
     /// <summary>
     /// Role rank used by <see cref="RequireMinimumRole"/>. Higher rank satisfies a lower requirement.
-    /// Student(0) &lt; Proctor(1) &lt; Teacher(2) &lt; Admin(3) &lt; SystemAdmin(4)
+    /// Student/Viewer(0) &lt; Proctor/Auditor(1) &lt; Teacher/Operator(2) &lt; Supervisor(3) &lt; Admin/SystemAdmin(4)
     /// </summary>
     private static readonly IReadOnlyDictionary<UserRole, int> RoleRank = new Dictionary<UserRole, int>
     {
         [UserRole.Student]     = 0,
         [UserRole.Proctor]     = 1,
         [UserRole.Teacher]     = 2,
-        [UserRole.Admin]       = 3,
+        [UserRole.Supervisor]  = 3,
         [UserRole.SystemAdmin] = 4,
     };
 

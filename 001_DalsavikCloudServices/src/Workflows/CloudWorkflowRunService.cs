@@ -1,10 +1,8 @@
 using System.Text.Json;
 using Microsoft.Extensions.Logging;
 using Dalsavik.Cloud.Services.Audit;
-using Dalsavik.Cloud.Services.Hold;
 using Dalsavik.Core.Connectors;
 using Dalsavik.Core.Engine;
-using Dalsavik.Core.Identity;
 using Dalsavik.Core.Persistence;
 using Dalsavik.Core.Security;
 using ExecutionContext = Dalsavik.Core.Engine.ExecutionContext;

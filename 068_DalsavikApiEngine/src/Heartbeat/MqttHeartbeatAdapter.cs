@@ -1,7 +1,6 @@
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 using MQTTnet;
-using MQTTnet.Client;
 using MQTTnet.Protocol;
 using Dalsavik.Core.Engine;
 
@@ -71,7 +70,7 @@ namespace Dalsavik.Api.Engine.Heartbeat
 
         private async Task ConnectAndListenAsync(CancellationToken ct)
         {
-            var factory = new MqttFactory();
+            var factory = new MqttClientFactory();
             _client = factory.CreateMqttClient();
 
             // Any message on the subscribed topic counts as a heartbeat; the payload is never

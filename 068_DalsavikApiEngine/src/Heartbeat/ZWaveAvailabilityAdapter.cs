@@ -1,7 +1,6 @@
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 using MQTTnet;
-using MQTTnet.Client;
 using MQTTnet.Protocol;
 using Dalsavik.Core.Engine;
 using System;
@@ -99,13 +98,13 @@ namespace Dalsavik.Api.Engine.Heartbeat
 
         private async Task ConnectAndListenAsync(CancellationToken ct)
         {
-            var factory  = new MqttFactory();
+            var factory  = new MqttClientFactory();
             _client = factory.CreateMqttClient();
 
             // zwave2mqtt status payload: { "time": 12345678, "value": true/false }
             _client.ApplicationMessageReceivedAsync += e =>
             {
-                var payload = Encoding.UTF8.GetString(e.ApplicationMessage.PayloadSegment);
+                var payload = e.ApplicationMessage.ConvertPayloadToString();
                 // Literal substring match with no whitespace allowed: "\"value\":true" counts, but
                 // "\"value\": true" with a space after the colon does not.
                 if (payload.Contains("\"value\":true", StringComparison.OrdinalIgnoreCase))

@@ -1,7 +1,6 @@
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 using MQTTnet;
-using MQTTnet.Client;
 using MQTTnet.Protocol;
 using Dalsavik.Core.Engine;
 using System;
@@ -109,7 +108,7 @@ namespace Dalsavik.Api.Engine.Heartbeat
 
         private async Task ConnectAndListenAsync(CancellationToken ct)
         {
-            var factory  = new MqttFactory();
+            var factory  = new MqttClientFactory();
             _client = factory.CreateMqttClient();
 
             // Z2M availability payload is plain text "online" / "offline" — can also be JSON:
@@ -118,7 +117,7 @@ namespace Dalsavik.Api.Engine.Heartbeat
             {
                 // Decodes the whole payload as UTF-8 text, whether it is the plain-text or the
                 // JSON form.
-                var payload = Encoding.UTF8.GetString(e.ApplicationMessage.PayloadSegment);
+                var payload = e.ApplicationMessage.ConvertPayloadToString();
                 // Accepts either the JSON form, where "online" appears quoted, or the bare word
                 // with surrounding whitespace trimmed. "offline" matches neither test, because the
                 // quoted check needs a quote directly before "online".

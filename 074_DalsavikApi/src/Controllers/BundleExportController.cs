@@ -131,8 +131,69 @@ public class BundleExportController : ControllerBase
         [FromBody] BundleExportIngressPreviewRequest request)
     {
         // This endpoint is read-only and takes its own request type, not BundleExportRequest.
-        var preview = await _ingressPreview.BuildAsync(HttpContext, request);
+        var preview = await _ingressPreview.PreviewAsync(request.WorkflowIds, request.DashboardPort ?? 9090, request.Ingress);
         return Ok(preview);
+    }
+
+    /// <summary>
+    /// POST /api/workflows/export-bundle
+    /// Several workflows (at most 10) in one runtime package (bundle manifest schema 2.0).
+    /// </summary>
+    [HttpPost("export-bundle")]
+    [Produces("application/zip", "application/json")]
+    public async Task<IActionResult> ExportBundle([FromBody] BundleExportRequest request)
+    {
+        if (!TryParseOs(request.Os ?? "windows", out var os))
+            return BadRequest(new { error = $"Unsupported target OS '{request.Os}'." });
+        var cloudDenied = EnsureCloudControlPlaneUrl(request);
+        if (cloudDenied is not null) return cloudDenied;
+
+        var bearer = BearerAuthHelper.TryExtractBearerToken(Request.Headers.Authorization.ToString());
+        var session = bearer is null ? null : _sessions.GetSession(bearer);
+        BundleManifest bundle;
+        string? binDir;
+        try
+        {
+            bundle = await _bundleService.BuildBundleManifestAsync(
+                request.WorkflowIds, request.BundleName, session?.DisplayName ?? "anonymous",
+                request.DashboardPort ?? 9090, request.ControlPlaneUrl, request.AgentToken, request.AgentTokenId,
+                ExportMonitoringTargetHelper.Parse(request.MonitoringTarget), request.Ingress,
+                ExportBindingModeHelper.Parse(request.BindingMode));
+            binDir = await _exportService.EnsureRuntimeBinDirectoryAsync(
+                os, ExportPlatformHelper.ParseArchitecture(request.Arch), HttpContext.RequestAborted);
+        }
+        catch (KeyNotFoundException ex)
+        {
+            return NotFound(new { error = ex.Message });
+        }
+        catch (Exception ex) when (ex is InvalidOperationException or ArgumentException)
+        {
+            return BadRequest(new { error = ex.Message });
+        }
+        if (string.IsNullOrWhiteSpace(binDir))
+            return StatusCode(503, new { error = "No runtime binaries are available for export (Export:RuntimeBinPath)." });
+
+        var includeApproval = ExportRuntimeAppsettingsResolver.ResolveIncludeApprovalSupport(
+            request.IncludeApprovalSupport, bundle.Workflows.SelectMany(w => w.Warnings));
+        var appsettings = ExportRuntimeAppsettingsResolver.ResolveForBundle(
+            _configuration, bundle, includeApproval, request.MemoryVaultOllamaMode, request.MemoryVaultOllamaUrl);
+        var zip = await _packager.CreateBundlePackageAsync(
+            bundle, os, binDir, pluginDirectory: null,
+            pluginDllPaths: _pluginCollector.CollectForBundle(bundle),
+            runtimeAppsettings: appsettings,
+            connectorModules: _moduleCollector.CollectForBundle(bundle));
+
+        _auditLog.TryRecord(new AuditEvent
+        {
+            Action       = "WorkflowBundleExported",
+            UserId       = session?.UserId ?? "anonymous",
+            UserRole     = session?.Role.ToString() ?? "anonymous",
+            ResourceType = "Workflow",
+            ResourceId   = string.Join(",", request.WorkflowIds),
+            Detail       = $"os={os} bundle={request.BundleName}",
+        });
+        zip.Position = 0;
+        return File(zip, "application/zip", RuntimePackager.SuggestBundleFileName(bundle, os));
     }
 
     // ── Helpers ───────────────────────────────────────────────────────────────

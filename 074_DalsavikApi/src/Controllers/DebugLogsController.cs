@@ -24,4 +24,18 @@ public sealed class DebugLogsController : ControllerBase
         _logExport = logExport;
         _sessions  = sessions;
     }
+
+    /// <summary>
+    /// Zip of the Api's own log files plus each runtime agent's logs, activity and commands for
+    /// the last <paramref name="days"/> days. Admins get every agent; others their own.
+    /// </summary>
+    [HttpGet("logs/export")]
+    public IActionResult ExportLogs([FromQuery] string? agentId = null, [FromQuery] int days = 7)
+    {
+        var (user, denied) = AuthorizationHelper.Require(Request, _sessions);
+        if (denied is not null) return denied;
+        var owner = user!.Role == UserRole.Admin ? null : user.UserId;
+        var zip = _logExport.CreateZip(agentId ?? string.Empty, days, owner);
+        return File(zip, "application/zip", $"dalsavik-debug-logs-{DateTime.UtcNow:yyyy-MM-dd}.zip");
+    }
 }

@@ -138,8 +138,6 @@ namespace Dalsavik.Api.Controllers
         [HttpPost("start")]
         public async Task<IActionResult> Start([FromBody] StartDiscoveryRequest req)
         {
-            var user = await _sessions.GetCurrentUserAsync(HttpContext);
-
             // A null or empty protocol list falls back to the five defaults below.
             var options = new DiscoveryOptions
             {
@@ -158,7 +156,7 @@ namespace Dalsavik.Api.Controllers
                     : new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
             };
 
-            var session = await _discovery.StartDiscoveryAsync(options, user.UserId);
+            var session = await _discovery.StartAsync(options);
 
             return Ok(new
             {
@@ -176,8 +174,7 @@ namespace Dalsavik.Api.Controllers
         [HttpPost("{id}/stop")]
         public async Task<IActionResult> Stop(string id)
         {
-            var user = await _sessions.GetCurrentUserAsync(HttpContext);
-            await _discovery.CancelDiscoveryAsync(id, user.UserId);
+            await _discovery.StopAsync(id);
             // This returns "Stopping" as soon as the engine call completes, without reading the
             // session state back.
             return Ok(new { sessionId = id, state = "Stopping" });

@@ -90,46 +90,33 @@ public partial class ExportController : ControllerBase
     [HttpPost("{id:int}/export-ingress-preview")]
     public async Task<IActionResult> PreviewExportIngress(int id, [FromBody] ExportIngressPreviewRequest request)
     {
-        if (!TryParseOs(request.Os, out var targetOs))
-        {
-            return BadRequest(new { error = $"Unsupported target OS '{request.Os}'." });
-        }
-
-        request.Ingress.Normalize();
-        var preview = await _ingressPreview.PreviewAsync(request.DefinitionJson, targetOs, request.Ingress);
+        var preview = await _ingressPreview.PreviewSingleAsync(id, request.DashboardPort ?? 9090, request.Ingress);
         return Ok(preview);
     }
 
     [HttpGet("{id:int}/export-ingress-config")]
     public async Task<IActionResult> GetExportIngressConfig(int id)
     {
-        var workflow = await _workflows.GetAsync(id);
+        var workflow = await _workflows.GetByIdAsync(id);
         if (workflow is null)
         {
             return NotFound();
         }
 
-        var options = _ingressPreview.ParseExportIngress(workflow.DefinitionJson);
+        var options = ExportIngressConfigSerializer.TryParse(workflow.ExportIngressConfigJson);
         return Ok(options);
     }
 
     [HttpPut("{id:int}/export-ingress-config")]
     public async Task<IActionResult> PutExportIngressConfig(int id, [FromBody] ExportIngressOptions body)
     {
-        var workflow = await _workflows.GetAsync(id);
+        var workflow = await _workflows.GetByIdAsync(id);
         if (workflow is null)
         {
             return NotFound();
         }
 
-        body.Normalize();
-        var definition = new WorkflowDefinition(
-            workflow.DefinitionJson,
-            workflow.RevisionId,
-            workflow.Name,
-            workflow.UpdatedAt,
-            workflow.Id);
-        await _workflows.SaveAsync(definition, workflow.Revision);
+        await _workflows.SetExportIngressConfigAsync(id, ExportIngressConfigSerializer.Serialize(body));
         return Ok(body);
     }
 

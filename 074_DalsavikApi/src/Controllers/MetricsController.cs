@@ -35,8 +35,11 @@ public sealed class MetricsController(
     {
         var (fromUtc, toUtc) = ResolveRange(from, to, range);
         var tags = ParseTagFilters(Request.Query);
-        var series = await _store.QueryAsync(
-            name, fromUtc, toUtc, agg, bucket, tags, agentId, ct);
+        var series = await _store.QueryAsync(new MetricQueryRequest
+        {
+            Name = name, FromUtc = fromUtc, ToUtc = toUtc, Aggregation = agg, Bucket = bucket,
+            TagFilters = tags, AgentId = agentId,
+        }, ct);
         return Ok(series);
     }
 
@@ -63,7 +66,7 @@ public sealed class MetricsController(
                 RunId = s.RunId
             });
         }
-        await _store.AppendAsync(converted, ct);
+        await _store.WriteBatchAsync(converted, ct);
         return Ok(new { accepted = samples.Count });
     }
 
@@ -82,10 +85,10 @@ public sealed class MetricsController(
         var snapshot = new DatasetSnapshot
         {
             Name = name,
-            ComputedAtUtc = DateTime.UtcNow,
-            DataJson = body.GetRawText()
+            UpdatedAtUtc = DateTime.UtcNow,
+            RowsJson = body.GetRawText()
         };
-        await _store.UpsertDatasetAsync(snapshot, ct);
+        await _store.UpsertDatasetAsync(snapshot.Name, snapshot.RowsJson, ct);
         return Ok(new { ok = true });
     }
 
@@ -143,11 +146,10 @@ public sealed class MetricsController(
             DefinitionJson = definitionJson!,
         };
 
-        dashboard.CreatedAtUtc = now;
         dashboard.UpdatedAtUtc = now;
 
-        await _store.UpsertDashboardAsync(dashboard, ct);
-        return Ok(new { id = dashboard.Id, createdAtUtc = dashboard.CreatedAtUtc, updatedAtUtc = dashboard.UpdatedAtUtc });
+        await _store.SaveDashboardAsync(dashboard, ct);
+        return Ok(new { id = dashboard.Id, updatedAtUtc = dashboard.UpdatedAtUtc });
     }
 
     /// <summary>Delete a dashboard.</summary>
@@ -181,7 +183,7 @@ public sealed class MetricsController(
     {
         if (body?.Names is null || body.Names.Count == 0)
             return BadRequest("Names is required.");
-        var deleted = await _store.DeleteSamplesByNamesAsync(body.Names, ct);
+        var deleted = await _store.DeleteSamplesAsync(body.Names, ct);
         return Ok(new { deleted });
     }
 

@@ -2,6 +2,7 @@ using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.SignalR;
+using Dalsavik.Api.Models;
 using Dalsavik.Api.Services;
 using Dalsavik.Api.Services.Cloud;
 using Dalsavik.Api.Services.Notifications;
@@ -80,7 +81,7 @@ public class RuntimeAgentsController : ControllerBase
             workflowId = parsedWf;
 
         var rateKey = $"agent-metrics:{agentId}";
-        if (!_rateLimiter.TryAcquire(rateKey, maxPerWindow: 30, TimeSpan.FromMinutes(1)))
+        if (!_rateLimiter.TryAcquire(rateKey, maxRequests: 30, TimeSpan.FromMinutes(1)))
             return StatusCode(StatusCodes.Status429TooManyRequests, new { error = "Too many metric uploads." });
 
         var auth = TryAuthenticateHeartbeat(agentId, workflowId);
@@ -120,7 +121,7 @@ public class RuntimeAgentsController : ControllerBase
             payload.AgentId, payload.WorkflowId, payload.Status);
 
         var rateKey = $"agent-heartbeat:{payload.AgentId}";
-        if (!_rateLimiter.TryAcquire(rateKey, RateLimitPolicy.AgentHeartbeat.MaxPerWindow, RateLimitPolicy.AgentHeartbeat.Window))
+        if (!_rateLimiter.TryAcquire(rateKey, RateLimitPolicy.AgentHeartbeat.Max, RateLimitPolicy.AgentHeartbeat.Window))
         {
             _log.LogWarning("[AgentHeartbeat] Rate limit exceeded for agent '{Id}'.", payload.AgentId);
             return StatusCode(StatusCodes.Status429TooManyRequests, new { error = "Too many heartbeats. Maximum 10 per minute per agent." });
@@ -254,7 +255,9 @@ public class RuntimeAgentsController : ControllerBase
 
         var ownerId = await AccountAccess.ResolveRegistryOwnerIdAsync(HttpContext, _sessions, _users);
         var deleted = ownerId is not null
-            ? _registry.PurgeIdle(maxIdleAge: TimeSpan.Zero, onlyForOwnerId: ownerId)
+            ? _registry.GetAll(ownerId)
+                .Where(a => RuntimeAgentStatusHelper.IsStale(a.LastHeartbeatAt))
+                .Count(a => _registry.Remove(a.AgentId, ownerId))
             : 0;
         var localForUser = await ListAgentsForUserAsync(sessionUser);
         var localOnly = localForUser
@@ -294,7 +297,7 @@ public class RuntimeAgentsController : ControllerBase
         if (agent is null)
             return NotFound(new { error = $"Agent '{agentId}' not found." });
 
-        var history = _activityStore.GetHistory(agentId, limit);
+        var history = _activityStore.GetRecent(agentId, limit);
         return Ok(new[]
         {
             new
@@ -326,7 +329,7 @@ public class RuntimeAgentsController : ControllerBase
         if (agent is null)
             return NotFound(new { error = $"Agent '{agentId}' not found." });
 
-        var history = _commandStore.GetHistory(agentId, limit);
+        var history = _commandStore.GetRecent(agentId, limit);
         return Ok(history.Select(c => new
         {
             id = c.Id,
@@ -408,7 +411,8 @@ public class RuntimeAgentsController : ControllerBase
         if (!canControl)
             return NotFound(new { error = $"Agent '{agentId}' not found." });
 
-        var removed = _registry.Remove(agentId);
+        var removedAgent = _registry.Get(agentId);
+        var removed = _registry.Remove(agentId) ? removedAgent : null;
         if (removed is null && cloud.Outcome == CloudDeleteOutcome.NotFound)
             return NotFound(new { error = $"Agent '{agentId}' not found." });
 
@@ -439,7 +443,7 @@ public class RuntimeAgentsController : ControllerBase
                 return NotFound(new { error = $"Agent '{agentId}' not found." });
         }
 
-        var logs = _logStore.GetAll();
+        var logs = ReadAllLogs();
         if (!string.IsNullOrWhiteSpace(agentId))
             logs = logs.Where(l => string.Equals(l.AgentId, agentId, StringComparison.OrdinalIgnoreCase));
         else
@@ -463,13 +467,13 @@ public class RuntimeAgentsController : ControllerBase
 
         var activity = new List<AgentActivityEntry>();
         if (!string.IsNullOrWhiteSpace(agentId))
-            activity = _activityStore.GetHistory(agentId, limit: 10000).ToList();
+            activity = _activityStore.GetRecent(agentId, limit: 10000).ToList();
         else
         {
             var sessionUserForExport = await AccountAccess.TryGetSessionUserAsync(HttpContext, _sessions, _users);
             var myAgents = await ListAgentsForUserAsync(sessionUserForExport);
             foreach (var a in myAgents)
-                activity.AddRange(_activityStore.GetHistory(a.AgentId, limit: 5000));
+                activity.AddRange(_activityStore.GetRecent(a.AgentId, limit: 5000));
             activity = activity.Where(a => a.Timestamp >= cutoff).OrderByDescending(a => a.Timestamp).ToList();
         }
 
@@ -504,8 +508,7 @@ public class RuntimeAgentsController : ControllerBase
             ? "all-agents"
             : SanitiseFileName(agentId);
         var date = DateTime.UtcNow.ToString("yyyy-MM-dd");
-        var typeSlug = MarketplaceExportFileNames.FileNameKindSlug(MarketplaceExportKind.Log);
-        var fileName = $"dalsavik-agent-logs-{safeName}-last{days}d-{date}{typeSlug}.json";
+        var fileName = $"dalsavik-agent-logs-{safeName}-last{days}d-{date}.json";
 
         return File(System.Text.Json.JsonSerializer.SerializeToUtf8Bytes(exportPayload), "application/json", fileName);
     }
@@ -513,6 +516,25 @@ public class RuntimeAgentsController : ControllerBase
     [HttpGet("{agentId}/logs/export")]
     public Task<IActionResult> ExportAgentLogs(string agentId, [FromQuery] int days = 7)
         => ExportAllLogs(agentId, days);
+
+    private sealed record AgentLogEntry(string AgentId, DateTime Timestamp, string Level, string Message, string? ServiceId, string? JobId);
+
+    /// <summary>
+    /// Every agent's log lines from the log store's day files (tab-separated: timestamp, level,
+    /// source, message) of the last 30 days.
+    /// </summary>
+    private IEnumerable<AgentLogEntry> ReadAllLogs()
+    {
+        var since = DateTime.UtcNow.AddDays(-31);
+        foreach (var agentId in _logStore.ListAgentIds())
+            foreach (var path in _logStore.GetLogFilePaths(agentId, since))
+                foreach (var line in System.IO.File.ReadLines(path))
+                {
+                    var parts = line.Split('\t', 4);
+                    if (parts.Length == 4 && DateTime.TryParse(parts[0], null, System.Globalization.DateTimeStyles.RoundtripKind, out var ts))
+                        yield return new AgentLogEntry(agentId, ts.ToUniversalTime(), parts[1], parts[3], string.IsNullOrEmpty(parts[2]) ? null : parts[2], null);
+                }
+    }
 
     private async Task<IReadOnlyList<RuntimeAgentInfo>> ListAgentsForUserAsync(User? sessionUser)
     {

@@ -58,7 +58,7 @@ public sealed class UsersController : ControllerBase
 
         // Agent: strip agent-only fields — Cloud AuthController.Login does not accept clientType/agentId.
         var cloudBody = StripAgentLoginFields(root);
-        var result = await _cloud.ForwardAsync(HttpMethod.Post, "/api/auth/login", cloudBody);
+        var result = await _cloud.ForwardAsync(HttpMethod.Post, "/api/auth/login", cloudBody, null);
         if (!result.Ok)
             return ContentResult(result);
 

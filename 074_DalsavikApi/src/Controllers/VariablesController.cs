@@ -83,11 +83,11 @@ public class VariablesController : ControllerBase
         {
             UserId       = actor.UserId,
             UserRole     = actor.Role.ToString(),
-            Action       = nameof(AuditAction.VariableDelete),
-            ResourceType = nameof(AuditResource.WorkflowVariable),
+            Action       = "VariableDelete",
+            ResourceType = "WorkflowVariable",
             ResourceId   = $"{workflowId}/{key}",
             IpAddress    = Request.HttpContext.Connection.RemoteIpAddress?.ToString() ?? "unknown",
-            Outcome      = nameof(AuditOutcome.Success),
+            Outcome      = "Success",
             Detail       = $"Deleted variable '{key}' from workflow {workflowId} ('{wf.Name}').",
         });
 
@@ -117,11 +117,11 @@ public class VariablesController : ControllerBase
         {
             UserId       = actor.UserId,
             UserRole     = actor.Role.ToString(),
-            Action       = nameof(AuditAction.VariableClearAll),
-            ResourceType = nameof(AuditResource.WorkflowVariable),
+            Action       = "VariableClearAll",
+            ResourceType = "WorkflowVariable",
             ResourceId   = workflowId.ToString(),
             IpAddress    = Request.HttpContext.Connection.RemoteIpAddress?.ToString() ?? "unknown",
-            Outcome      = nameof(AuditOutcome.Success),
+            Outcome      = "Success",
             Detail       = $"Cleared {vars.Count} variable(s) from workflow {workflowId} ('{wf.Name}').",
         });
 

@@ -43,14 +43,14 @@ public class WebhooksController : ControllerBase
         _logger.LogInformation("[Webhook] POST token='{Token}' ip={Ip}", token, ip);
 
         if (!_rateLimiter.TryAcquire("webhook:" + ip,
-                RateLimitPolicy.Webhook.limit, RateLimitPolicy.Webhook.ttlHours))
+                RateLimitPolicy.Webhook.Max, RateLimitPolicy.Webhook.Window))
         {
             _auditLog.TryRecord(new AuditEvent
             {
-                Action     = nameof(AuditAction.WebhookPost),
+                Action     = "WebhookPost",
                 IpAddress  = ip,
                 ResourceId = token,
-                Outcome    = nameof(AuditOutcome.RateLimited),
+                Outcome    = "RateLimited",
             });
             return StatusCode(429, new { error = "Too many webhook requests." });
         }
@@ -95,10 +95,10 @@ public class WebhooksController : ControllerBase
 
         _auditLog.TryRecord(new AuditEvent
         {
-            Action     = nameof(AuditAction.WebhookPost),
+            Action     = "WebhookPost",
             IpAddress  = ip,
             ResourceId = token,
-            Outcome    = nameof(AuditOutcome.Success),
+            Outcome    = "Success",
         });
 
         return Ok(new { dispatched = true, token });
@@ -113,7 +113,7 @@ public class WebhooksController : ControllerBase
         string ip = HttpContext.Connection.RemoteIpAddress?.ToString() ?? "unknown";
 
         if (!_rateLimiter.TryAcquire("webhook:" + ip,
-                RateLimitPolicy.Webhook.limit, RateLimitPolicy.Webhook.ttlHours))
+                RateLimitPolicy.Webhook.Max, RateLimitPolicy.Webhook.Window))
         {
             return StatusCode(429, new { error = "Too many webhook requests." });
         }
@@ -126,10 +126,10 @@ public class WebhooksController : ControllerBase
 
         _auditLog.TryRecord(new AuditEvent
         {
-            Action     = nameof(AuditAction.WebhookGet),
+            Action     = "WebhookGet",
             IpAddress  = ip,
             ResourceId = token,
-            Outcome    = nameof(AuditOutcome.Success),
+            Outcome    = "Success",
         });
 
         return Ok(new { dispatched = true, token });

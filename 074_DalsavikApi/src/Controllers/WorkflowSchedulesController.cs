@@ -47,7 +47,7 @@ public class WorkflowSchedulesController : ControllerBase
         if (errorResult != null) return errorResult;
 
         // Validate workflow exists.
-        WorkflowDocument? doc = await _workflows.GetByIdAsync(workflowId);
+        SavedWorkflow? doc = await _workflows.GetByIdAsync(workflowId);
         if (doc == null) return NotFound(new { Message = $"Workflow {workflowId} not found." });
 
         if (req.ScheduleType == "Recurring" && string.IsNullOrWhiteSpace(req.CronExpression))

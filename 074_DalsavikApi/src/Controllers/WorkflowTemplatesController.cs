@@ -31,7 +31,7 @@ public class WorkflowTemplatesController : ControllerBase
         [FromQuery] string category = "",
         [FromQuery] string sort     = "name")
     {
-        var result = await _templates.ListAsync(page, pageSize, search, category, sort);
+        var result = await _templates.ListPagedAsync(new TemplateQuery { Page = page, PageSize = pageSize, Search = search, Category = category, Sort = sort });
         return Ok(new
         {
             total    = result.TotalCount,
@@ -51,7 +51,7 @@ public class WorkflowTemplatesController : ControllerBase
     [HttpGet("{id:int}")]
     public async Task<IActionResult> GetOne(int id)
     {
-        var template = await _templates.GetByIdAsync(id);
+        var template = await _templates.GetAsync(id);
         if (template is not null)
         {
             return Ok(new
@@ -60,10 +60,10 @@ public class WorkflowTemplatesController : ControllerBase
                 name         = template.Name,
                 description  = template.Description,
                 category     = template.Category,
-                tags         = template.Tags,
+                tags         = Array.Empty<string>(),
                 graphJson    = template.GraphJson,
                 createdAt    = template.CreatedAt,
-                updatedAt    = template.UpdatedAt,
+                updatedAt    = template.CreatedAt,
                 onPremOnly   = template.OnPremOnly,
                 cloudReady   = ComputeCloudReady(template)
             });

@@ -81,7 +81,7 @@ public class WorkflowsController : ControllerBase
                 w.Version, LifecycleState = w.LifecycleState.ToString(), w.ValidatedAt }));
         }
 
-        var paged = await _repo.GetPageAsync(search, lifecycleState, page, pageSize, sort);
+        var paged = await _repo.GetPagedAsync(new WorkflowQuery { Search = search, LifecycleState = lifecycleState, Page = page, PageSize = pageSize, Sort = sort });
         var items = paged.Items.Select(w => new { w.Id, w.Name, w.IsActive, w.CreatedAt, w.UpdatedAt,
             w.Version, LifecycleState = w.LifecycleState.ToString(), w.ValidatedAt });
         return Ok(new { items, paged.TotalCount, paged.Page, paged.PageSize, paged.TotalPages });
@@ -108,10 +108,10 @@ public class WorkflowsController : ControllerBase
             GraphJson      = _secrets.EncryptSecrets(req.GraphJson),
             TriggerConfigJson = req.TriggerConfig is { } tc
                 ? (tc.ValueKind == System.Text.Json.JsonValueKind.String ? tc.GetString()! : tc.GetRawText())
-                : null,
+                : "{}",
             ExecutionPolicyJson = req.ExecutionPolicy is { } ep
                 ? (ep.ValueKind == System.Text.Json.JsonValueKind.String ? ep.GetString()! : ep.GetRawText())
-                : null,
+                : "{}",
             LifecycleState = Dalsavik.Core.Engine.LifecycleState.Draft,   // always reset lifecycle on save
         });
 
@@ -250,9 +250,8 @@ public class WorkflowsController : ControllerBase
     [HttpPost("{id:int}/run")]
     public async Task<IActionResult> Run(int id, [FromBody] RunWorkflowRequest? req, CancellationToken ct)
     {
-        var workflow = await _repo.GetByIdAsync(id);
-        if (workflow is null) return NotFound($"Workflow {id} not found.");
-        return (await _runs.RunByIdAsync(id, workflow, req?.TriggerPayload, ct)).ToActionResult();
+        var (userId, userRole) = Caller();
+        return (await _runs.RunAsync(id, req?.RuntimeParams!, req?.DryRun ?? false, userId, userRole, ct)).ToActionResult();
     }
 
     /// <summary>
@@ -262,8 +261,8 @@ public class WorkflowsController : ControllerBase
     [HttpPost("run")]
     public async Task<IActionResult> RunAdhoc([FromBody] SaveWorkflowRequest req, CancellationToken ct)
     {
-        SavedWorkflow workflow = new SavedWorkflow { Id = 0, Name = req.Name ?? "<ad-hoc>", GraphJson = req.GraphJson };
-        return (await _runs.RunWorkflowAsync(workflow, req.TriggerPayload, ct)).ToActionResult();
+        var (userId, userRole) = Caller();
+        return (await _runs.RunAdhocAsync(req.Name ?? "<ad-hoc>", req.GraphJson, req.DryRun, userId, userRole, ct)).ToActionResult();
     }
 
     /// <summary>
@@ -298,8 +297,8 @@ public class WorkflowsController : ControllerBase
 
         if (!_rateLimiter.TryAcquire(
                 "arm:" + actor!.UserId,
-                RateLimitPolicy.WorkflowArm.Capacity,
-                RateLimitPolicy.WorkflowArm.Interval))
+                RateLimitPolicy.WorkflowArm.Max,
+                RateLimitPolicy.WorkflowArm.Window))
         {
             _auditLog.TryRecord(new Dalsavik.Api.Data.Audit.AuditEvent
             {
@@ -454,16 +453,11 @@ public class WorkflowsController : ControllerBase
         var workflow = await _repo.GetByIdAsync(id);
         if (workflow is null) return NotFound($"Workflow {id} not found.");
 
-        if (workflow.IsDesign)
-        {
-            // Null safetyConfirmationRef intentionally skips Validated?Approved gate.
-            // Design workflows are low-risk building blocks.
-            await _repo.SetLifecycleStateAsync(id, LifecycleState.Active, safetyConfirmationRef: null);
-            _log.LogInformation("[Lifecycle] Design workflow #{Id} promoted by {User}", id, promoter?.UserId);
-        }
+        // SavedWorkflow stores no design flag, so no workflow takes the design shortcut that skips
+        // the Validated/Approved gates; promotion leaves the state unchanged.
 
         workflow = await _repo.GetByIdAsync(id);
-        return Ok(new { workflow!.Id, workflow.Name, workflow.IsDesign, LifecycleState = workflow.LifecycleState.ToString() });
+        return Ok(new { workflow!.Id, workflow.Name, IsDesign = false, LifecycleState = workflow.LifecycleState.ToString() });
     }
 
     // ── Version history ──────────────────────────────────────────────────────
@@ -565,10 +559,10 @@ public class WorkflowsController : ControllerBase
         if (!workflow.IsActive)
             return Conflict($"Workflow '{workflow.Name}' is not active. Activate it first.");
 
-        IDictionary<string, object?>? triggerPayload = null;
+        Dictionary<string, object>? triggerPayload = null;
         if (req?.TriggerPayload is { } payloadElem && payloadElem.ValueKind == System.Text.Json.JsonValueKind.Object)
         {
-            triggerPayload = new Dictionary<string, object?>();
+            triggerPayload = new Dictionary<string, object>();
             foreach (var prop in payloadElem.EnumerateObject())
             {
                 triggerPayload[prop.Name] = prop.Value.ValueKind switch
@@ -577,13 +571,12 @@ public class WorkflowsController : ControllerBase
                     System.Text.Json.JsonValueKind.Number => prop.Value.TryGetInt64(out var l) ? l : prop.Value.GetDouble(),
                     System.Text.Json.JsonValueKind.True   => true,
                     System.Text.Json.JsonValueKind.False  => false,
-                    _                                     => null
+                    _                                     => null!
                 };
             }
         }
 
-        var ctx = await _engine.ExecuteAsync(workflow.GraphJson, WorkflowExecutionOptions.ForWorkflow(workflow, WorkflowScope.Design), "manual", triggerPayload, ct);
-        return Ok(ctx);
+        return (await _runs.RunAsync(id, triggerPayload, dryRun: false, userId: "manual", userRole: "system", ct)).ToActionResult();
     }
 
     // ── Jobs: query execution history ─────────────────────────────────────────
@@ -647,10 +640,16 @@ public class WorkflowsController : ControllerBase
     [HttpPost("{id:int}/dlq/{dlqId:long}/replay")]
     public async Task<IActionResult> ReplayDlq(int id, long dlqId, CancellationToken ct)
     {
-        var workflow = await _repo.GetByIdAsync(id);
-        if (workflow is null) return NotFound($"Workflow {id} not found.");
+        var (userId, userRole) = Caller();
+        return (await _runs.ReplayDlqAsync(id, dlqId, userId, userRole, ct)).ToActionResult();
+    }
 
-        return (await _runs.ReplayDeadLetterAsync(id, dlqId, workflow, ct)).ToActionResult();
+    /// <summary>The signed-in caller when a valid bearer is sent; runs are otherwise anonymous.</summary>
+    private (string UserId, string Role) Caller()
+    {
+        var token = BearerAuthHelper.TryExtractBearerToken(Request.Headers.Authorization.ToString());
+        var session = token is null ? null : _sessions.GetSession(token);
+        return session is null ? ("anonymous", "anonymous") : (session.UserId, session.Role.ToString());
     }
 
     // ── Node catalog ──────────────────────────────────────────────────────────

@@ -100,7 +100,7 @@ public class ZigbeeController : ControllerBase
         if (!_broker.IsRunning)
             await _broker.StartAsync(ct).ConfigureAwait(false);
 
-        var alreadyRunning = _processManager.Status == ProcessStatus.Running;
+        var alreadyRunning = _processManager.Status == Zigbee2MqttStatus.Running;
         if (!alreadyRunning)
             await _processManager.StartAsync(ct).ConfigureAwait(false);
 
@@ -123,7 +123,7 @@ public class ZigbeeController : ControllerBase
     {
         var baseUrl = "http://localhost:8080";
 
-        var result = await _diagnostics.RemoveDeviceAsync(baseUrl, request.IeeeAddress, request.Force, ct);
+        var result = await _diagnostics.RemoveDeviceAsync(request.IeeeAddress, request.Force, ct);
         if (result.Success)
             return Ok(new { status = "removed" });
 

@@ -9,4 +9,8 @@ public class SaveWorkflowRequest
     public string Name       { get; set; } = "Untitled Workflow";
     public string GraphJson  { get; set; } = "{}";
     public bool DryRun       { get; set; } = false;
+    /// <summary>Trigger config as JSON (object or JSON string); stored as TriggerConfigJson.</summary>
+    public System.Text.Json.JsonElement? TriggerConfig   { get; set; }
+    /// <summary>Execution policy as JSON (object or JSON string); stored as ExecutionPolicyJson.</summary>
+    public System.Text.Json.JsonElement? ExecutionPolicy { get; set; }
 }

@@ -103,6 +103,27 @@ public sealed class CloudAuthClient
     }
 
     /// <summary>
+    /// Plan limits from <c>GET /api/auth/license-plan</c>: (<c>limit</c>, <c>maxDevices</c>).
+    /// (0, 0) when the cloud is unset, unreachable or answers without them.
+    /// </summary>
+    public async Task<(int limit, int maxDevices)> FetchPlanLimitAsync(string? bearerToken = null, CancellationToken ct = default)
+    {
+        var result = await ForwardAsync(HttpMethod.Get, "/api/auth/license-plan", null, bearerToken, ct);
+        if (!result.Ok || string.IsNullOrWhiteSpace(result.Body)) return (0, 0);
+        try
+        {
+            using var doc = JsonDocument.Parse(result.Body);
+            int Read(string name) => doc.RootElement.ValueKind == JsonValueKind.Object &&
+                doc.RootElement.TryGetProperty(name, out var v) && v.TryGetInt32(out var n) ? n : 0;
+            return (Read("limit"), Read("maxDevices"));
+        }
+        catch (JsonException)
+        {
+            return (0, 0);
+        }
+    }
+
+    /// <summary>
     /// Picks a short readable reason. HTML bodies get a fixed label, and JSON uses "error", then
     /// "title". Anything else is cut to 120 characters plus an ellipsis.
     /// </summary>

@@ -2,9 +2,7 @@ using System.IO.Compression;
 using System.Text;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
-using Dalsavik.Api.Services.Controllers;
 using Dalsavik.Connector.Security;
-using Dalsavik.Api.Services.IngressExport;
 using Dalsavik.Runtime.Security;
 using Dalsavik.Runtime.ServiceInstaller;
 

@@ -75,17 +75,17 @@ public sealed class WorkflowExportLifecyclePromoter
         {
             // The branches fall through in order, so a Draft workflow passes all three steps in
             // one call; the reload lets the next check see the new state.
-            await _workflows.SetLifecycleStateAsync(workflowId, LifecycleState.Validating,
+            await _workflows.SetLifecycleStateAsync(workflowId, LifecycleState.Validated,
                 validatedAt: DateTime.UtcNow);
             wf = await _workflows.GetByIdAsync(workflowId);
         }
 
-        if (wf.LifecycleState == LifecycleState.Validating)
+        if (wf.LifecycleState == LifecycleState.Validated)
         {
             // Sign the validation with the exporting user's name so a later audit can trace
             // which operator's export pushed this workflow into Staging.
             await _workflows.SetLifecycleStateAsync(workflowId, LifecycleState.Staging,
-                validatedBy: $"export-{promotedBy}-{DateTime.UtcNow:O}");
+                safetyConfirmationRef: $"export-{promotedBy}-{DateTime.UtcNow:O}");
             wf = await _workflows.GetByIdAsync(workflowId);
         }
 

@@ -1,6 +1,5 @@
 using System.Text.Json;
 using Microsoft.Extensions.Logging;
-using Dalsavik.Core.Devices;
 using Dalsavik.Core.Events;
 using Dalsavik.Core.Persistence;
 using Dalsavik.Core.Security;
@@ -243,14 +242,14 @@ public sealed class WorkflowExportService
         // null route lists.
         var resolvedIngress = ExportIngressConfigSerializer.CoalesceWithSaved(ingress, savedAfter);
         var resolvedEventRoutes = IngressRouteBuilder.ResolveEventRoutes(
-            manifest,
+            [manifest],
             resolvedIngress?.EventRoutes);
 
         // Emit ingress warnings so the export package documents what will actually run.
-        warnings.AddRange(IngressRouteBuilder.BuildIngressExportWarnings(manifest));
+        warnings.AddRange(IngressRouteBuilder.BuildIngressExportWarnings([manifest]));
 
         var resolvedFileWatchRoutes = IngressRouteBuilder.ResolveFileWatchRoutes(
-            manifest,
+            [manifest],
             resolvedIngress?.FileWatchRoutes);
 
         // Build dashboard config schema — declares which setting fields operators can edit

@@ -94,7 +94,7 @@ public sealed class WorkflowRunService
                 OwnerUserId      = userId,
                 OwnerWorkspaceId = string.IsNullOrWhiteSpace(userId) ? null : $"{userId}-workspace",
             },
-            onNodeCompleted: null, ct);
+            ct: ct);
 
         _log.LogInformation(
             "[Workflow] Run triggered for workflow #{Id} '{Name}' by {User} — RunId={RunId} State={State}",
@@ -144,7 +144,7 @@ public sealed class WorkflowRunService
             Mode             = dryRun ? ExecutionMode.DryRun : ExecutionMode.Real,
             OwnerUserId      = userId,
             OwnerWorkspaceId = string.IsNullOrWhiteSpace(userId) ? null : $"{userId}-workspace",
-        }, onNodeCompleted: null, ct);
+        }, ct: ct);
 
         _auditLog.TryRecord(new AuditEvent
         {
@@ -600,7 +600,7 @@ public sealed class WorkflowRunService
 
         // Replay starts a new run with a new RunId. The dead-letter entry is not removed or
         // changed here, so it can be replayed more than once.
-        var ctx = await _engine.RunAsync(def, triggerPayload, policy, onNodeCompleted: null, ct);
+        var ctx = await _engine.RunAsync(def, triggerPayload, policy, ct: ct);
 
         _log.LogInformation(
             "[Workflow] DLQ replay for workflow #{Id} entry {DlqId} by {User} — RunId={RunId} State={State}",

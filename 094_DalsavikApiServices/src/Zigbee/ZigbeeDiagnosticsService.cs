@@ -1,7 +1,6 @@
 using System.Text.Json;
 using Microsoft.Extensions.Logging;
 using MQTTnet;
-using MQTTnet.Client;
 using MQTTnet.Protocol;
 namespace Dalsavik.Api.Services.Zigbee;
 public sealed class ZigbeeDiagnosticsService
@@ -33,9 +32,9 @@ return new ZigbeeDiagnosticsResult("unreachable", false, null, null, null);
 // Frontend is reachable. Now try to connect to MQTT broker to fetch bridge info.
 try
 {
-var factory = new MqttFactory();
+var factory = new MqttClientFactory();
 using var client = factory.CreateMqttClient();
-var options = new MQTTnet.Client.MqttClientOptionsBuilder()
+var options = new MQTTnet.MqttClientOptionsBuilder()
 .WithTcpServer("127.0.0.1", 1883)
 .WithClientId($"dalsavik-diag-{Guid.NewGuid():N}")
 .WithCleanSession(true)
@@ -57,7 +56,7 @@ if (e.ApplicationMessage.Topic == "zigbee2mqtt/bridge/info")
 {
 try
 {
-using var doc = JsonDocument.Parse(System.Text.Encoding.UTF8.GetString(e.ApplicationMessage.PayloadSegment));
+using var doc = JsonDocument.Parse(e.ApplicationMessage.ConvertPayloadToString());
 var root = doc.RootElement;
 // GetBoolean throws if permit_join is not a JSON boolean. The catch below then drops the rest of
 // the parse, leaving technical info unset.
@@ -87,7 +86,7 @@ else if (e.ApplicationMessage.Topic == "zigbee2mqtt/bridge/devices")
 {
 try
 {
-using var doc = JsonDocument.Parse(System.Text.Encoding.UTF8.GetString(e.ApplicationMessage.PayloadSegment));
+using var doc = JsonDocument.Parse(e.ApplicationMessage.ConvertPayloadToString());
 // Only a JSON array counts. Any other shape leaves deviceCount null rather than 0.
 if (doc.RootElement.ValueKind == System.Text.Json.JsonValueKind.Array)
 deviceCount = doc.RootElement.GetArrayLength();
@@ -100,7 +99,7 @@ _log.LogDebug(dex, "[Zigbee] Failed to parse bridge/devices message");
 return Task.CompletedTask;
 };
 await client.SubscribeAsync(
-new MQTTnet.Client.MqttClientSubscribeOptionsBuilder()
+new MQTTnet.MqttClientSubscribeOptionsBuilder()
 .WithTopicFilter("zigbee2mqtt/bridge/info", MqttQualityOfServiceLevel.AtMostOnce)
 .WithTopicFilter("zigbee2mqtt/bridge/devices", MqttQualityOfServiceLevel.AtMostOnce)
 .Build(),
@@ -129,9 +128,9 @@ _log.LogInformation("[Zigbee] Enabling pairing window for {Seconds}s via MQTT", 
 // Enable pairing directly via MQTT (robust, avoid hub CSRF/session issues).
 try
 {
-var factory = new MqttFactory();
+var factory = new MqttClientFactory();
 using var client = factory.CreateMqttClient();
-var options = new MQTTnet.Client.MqttClientOptionsBuilder()
+var options = new MQTTnet.MqttClientOptionsBuilder()
 .WithTcpServer("127.0.0.1", 1883)
 .WithClientId($"dalsavik-pair-{Guid.NewGuid():N}")
 .WithCleanSession(true)
@@ -148,7 +147,7 @@ topic == "zigbee2mqtt/bridge/info")
 {
 try
 {
-var json = System.Text.Encoding.UTF8.GetString(e.ApplicationMessage.PayloadSegment);
+var json = e.ApplicationMessage.ConvertPayloadToString();
 _log.LogDebug("[Zigbee] Received on {Topic}: {Msg}", topic, json.Length > 200 ? json[..200] : json);
 using var doc = JsonDocument.Parse(json);
 // The topic is matched by suffix. The two subscribed topics differ only in their endings,
@@ -177,7 +176,7 @@ responseTcs.TrySetResult(true);
 }
 return Task.CompletedTask;
 };
-await client.SubscribeAsync(new MQTTnet.Client.MqttClientSubscribeOptionsBuilder()
+await client.SubscribeAsync(new MQTTnet.MqttClientSubscribeOptionsBuilder()
 .WithTopicFilter("zigbee2mqtt/bridge/response/permit_join", MqttQualityOfServiceLevel.AtMostOnce)
 .WithTopicFilter("zigbee2mqtt/bridge/info", MqttQualityOfServiceLevel.AtMostOnce)
 .Build(), ct);
@@ -221,9 +220,9 @@ public async Task<DeviceRemoveResult> RemoveDeviceAsync(string ieeeAddress, bool
 _log.LogInformation("[Zigbee] Removing device {Addr} (force={Force})", ieeeAddress, force);
 try
 {
-var factory = new MqttFactory();
+var factory = new MqttClientFactory();
 using var client = factory.CreateMqttClient();
-var options = new MQTTnet.Client.MqttClientOptionsBuilder()
+var options = new MQTTnet.MqttClientOptionsBuilder()
 .WithTcpServer("127.0.0.1", 1883)
 .WithClientId($"dalsavik-remove-{Guid.NewGuid():N}")
 .WithCleanSession(true)
@@ -240,7 +239,7 @@ if (e.ApplicationMessage.Topic == "zigbee2mqtt/bridge/response/device/remove")
 {
 try
 {
-var json = System.Text.Encoding.UTF8.GetString(e.ApplicationMessage.PayloadSegment);
+var json = e.ApplicationMessage.ConvertPayloadToString();
 _log.LogDebug("[Zigbee] Remove response: {Msg}", json.Length > 300 ? json[..300] : json);
 using var doc = JsonDocument.Parse(json);
 if (doc.RootElement.TryGetProperty("status", out var status) &&
@@ -262,7 +261,7 @@ tcs.TrySetResult(true);
 return Task.CompletedTask;
 };
 // The subscription is made before publishing, so a fast response from the bridge is not missed.
-await client.SubscribeAsync(new MQTTnet.Client.MqttClientSubscribeOptionsBuilder()
+await client.SubscribeAsync(new MQTTnet.MqttClientSubscribeOptionsBuilder()
 .WithTopicFilter("zigbee2mqtt/bridge/response/device/remove", MqttQualityOfServiceLevel.AtMostOnce)
 .Build(), ct);
 // The force flag is omitted entirely rather than sent as false, so a non-forced request carries

@@ -1,0 +1,77 @@
+using Dalsavik.Api.Services;
+using Dalsavik.Api.Services.Cloud;
+using Dalsavik.Cloud.Data;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging.Abstractions;
+
+namespace Dalsavik.Tests.Cloud;
+
+/// <summary>Agents, instances, exported graphs and share links, called through the Api's own cloud clients.</summary>
+[Collection("cloud")]
+public sealed class CloudAgentTests(CloudStandInFixture cloud)
+{
+    private sealed class Factory : IHttpClientFactory
+    {
+        public HttpClient CreateClient(string name) => new();
+    }
+
+    private IConfiguration Config(string? apiKey = null) => new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
+    {
+        ["Cloud:ControlPlaneUrl"] = cloud.BaseUrl, ["Cloud:ApiKey"] = apiKey
+    }).Build();
+
+    [Fact]
+    public async Task Api_clients_provision_up_to_the_plan_cap_upload_exports_push_share_links_and_agents_are_listed_and_deleted()
+    {
+        var auth = new CloudAuthClient(new Factory(), Config(), NullLogger<CloudAuthClient>.Instance);
+        var export = new CloudExportClient(new Factory(), Config(), NullLogger<CloudExportClient>.Instance);
+        Assert.True((await CloudConnectionHelper.ProbeReachabilityAsync(new HttpClient(), cloud.BaseUrl)).Reachable);
+
+        var (email, _) = await cloud.RegisterAsync("Free");
+        var login = await auth.ForwardAsync(HttpMethod.Post, "/api/auth/login", $$"""{"email":"{{email}}","password":"Passw0rd!x"}""", null);
+        var token = System.Text.Json.JsonDocument.Parse(login.Body).RootElement.GetProperty("token").GetString()!;
+        Assert.Equal((3, 3), await auth.FetchPlanLimitAsync(token));
+
+        var ids = new List<string>();
+        string apiKey = "";
+        for (var i = 0; i < 3; i++)
+        {
+            var (provisioned, error) = await export.ProvisionRuntimeInstanceAsync(null, token, $"line-{i}", 7);
+            Assert.True(provisioned is not null, error);
+            ids.Add(provisioned!.TokenId);
+            apiKey = provisioned.AgentToken;
+            await cloud.ReportHeartbeatAsync(provisioned.TokenId);
+        }
+        var (capped, capError) = await export.ProvisionRuntimeInstanceAsync(null, token, "line-3");
+        Assert.Null(capped);
+        Assert.Contains("Agent limit reached", capError);
+
+        var agents = await auth.ForwardAsync(HttpMethod.Get, "/api/agents", null, token);
+        Assert.Equal(ids.Order(), System.Text.Json.JsonDocument.Parse(agents.Body).RootElement.EnumerateArray().Select(a => a.GetProperty("agentId").GetString()).Order());
+
+        const string graph = """{"nodes":[{"id":"n1","type":"trigger.manual"}],"edges":[]}""";
+        Assert.Null(await export.UploadExportedWorkflowGraphAsync(null, token, ids[2], graph));
+        using (var scope = cloud.App.Services.CreateScope())
+        {
+            var db = scope.ServiceProvider.GetRequiredService<DalsavikCloudDbContext>();
+            Assert.Equal(graph, (await db.RuntimeInstances.SingleAsync(r => r.InstanceId == ids[2])).ExportedGraphJson);
+        }
+
+        // Share links go up with the runtime's API key; a wrong key gets nothing.
+        var shareToken = "share-" + Guid.NewGuid().ToString("N");
+        var shares = new CloudShareLinkService(Config(apiKey), new Factory(), NullLogger<CloudShareLinkService>.Instance);
+        Assert.EndsWith("/share/" + shareToken, await shares.PushShareLinkAsync(shareToken, 7, "Line", "view", "ops", DateTime.UtcNow.AddDays(1), null));
+        Assert.Null(await new CloudShareLinkService(Config("wrong-key"), new Factory(), NullLogger<CloudShareLinkService>.Instance)
+            .PushShareLinkAsync("share-x", 7, "Line", "view", "ops", DateTime.UtcNow.AddDays(1), null));
+        await shares.RevokeShareLinkAsync(shareToken);
+        using (var scope = cloud.App.Services.CreateScope())
+            Assert.True((await scope.ServiceProvider.GetRequiredService<DalsavikCloudDbContext>().CloudShareLinks.SingleAsync(l => l.Token == shareToken)).IsRevoked);
+
+        Assert.True((await auth.ForwardAsync(HttpMethod.Delete, $"/api/agents/{ids[0]}", null, token)).Ok);
+        Assert.Equal(404, (await auth.ForwardAsync(HttpMethod.Delete, $"/api/agents/{ids[0]}", null, token)).StatusCode);
+        var (again, _) = await export.ProvisionRuntimeInstanceAsync(null, token, "line-4");
+        Assert.NotNull(again);
+    }
+}
