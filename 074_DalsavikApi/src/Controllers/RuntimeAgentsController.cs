@@ -191,7 +191,7 @@ public class RuntimeAgentsController : ControllerBase
         {
             acknowledged = true,
             serverTime = DateTime.UtcNow,
-            commands = pending.Select(c => new { c.Id, c.CommandType, c.Payload }),
+            commands = pending.Select(c => new { c.Id, type = c.CommandType, c.Payload }),
         });
     }
 

@@ -11,7 +11,7 @@ using Microsoft.Extensions.DependencyInjection;
 namespace Dalsavik.Tests.Chat;
 
 /// <summary>
-/// The Workflow AI chat as the Api wires it: the chat lines of AddDalsavikApiServices (094), the
+/// The Workflow AI chat as the Api wires it: AddDalsavikApiServices (094), the
 /// Api data stores (091) and the on-prem deployment profile (068), over the engine harness. No model file.
 /// </summary>
 public sealed class ChatAssistantTests : IDisposable
@@ -29,18 +29,7 @@ public sealed class ChatAssistantTests : IDisposable
         {
             services.AddDalsavikApiData();
             services.AddSingleton<Dalsavik.Core.Deployment.IDeploymentProfile, Dalsavik.Core.Deployment.OnPremDeploymentProfile>();
-            // The chat registrations of 094 AddDalsavikApiServices, line for line.
-            services.AddSingleton<IntentClassifier>();
-            services.AddSingleton<IOutputDestinationCatalog, OutputDestinationCatalog>();
-            services.AddSingleton<SlotFiller>();
-            services.AddSingleton<ClarifyingQuestionBank>();
-            services.AddSingleton<IWorkflowNodeAvailability, WorkflowNodeAvailability>();
-            services.AddSingleton<WorkflowDeploymentGuard>();
-            services.AddSingleton<TemplateRecommendationService>();
-            services.AddSingleton<TemplateAssistantHandler>();
-            services.AddStudioLanguageModel(configuration);
-            services.AddSingleton<ConversationManager>();
-            services.AddSingleton<WorkflowGraphBuilder>();
+            Dalsavik.Api.Services.ApiServicesServiceCollectionExtensions.AddDalsavikApiServices(services, configuration);
         });
     }
 
