@@ -274,7 +274,7 @@ public sealed class ApiJobTests
         Assert.Contains("rt-1", agents.GetRawText());
         await api.JsonAsync(await api.Http.PostAsJsonAsync("/api/agents/rt-1/commands", new { commandType = "cancel" }));
         var next = await api.JsonAsync(await agent.PostAsJsonAsync("/api/agents/heartbeat", beat));
-        Assert.Equal("Cancel", next.GetProperty("commands")[0].GetProperty("commandType").GetString());
+        Assert.Equal("Cancel", next.GetProperty("commands")[0].GetProperty("type").GetString());
         Directory.Delete(bin, recursive: true);
     }
     [Fact]
