@@ -2,6 +2,7 @@ using System.Security.Claims;
 using Dalsavik.Cloud.Data;
 using Dalsavik.Cloud.Services.Workflows;
 using Dalsavik.Core.Engine;
+using Dalsavik.Stubs.ObjectStorage;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
@@ -14,12 +15,12 @@ public sealed class CloudWorkflowTests(CloudStandInFixture cloud)
 {
     private const string Schema = "{\"rpm\":{\"offset\":0,\"length\":2,\"type\":\"uint16\"}}";
 
-    private static string Graph(Dictionary<string, object?> decode) => System.Text.Json.JsonSerializer.Serialize(new
+    private static string Graph(Dictionary<string, object?> decode, string nodeType = "canBus.decode") => System.Text.Json.JsonSerializer.Serialize(new
     {
         nodes = new object[]
         {
             new { id = "start", position = new { x = 0, y = 0 }, data = new { nodeType = "trigger.manual", label = "start", settings = new Dictionary<string, object?>() } },
-            new { id = "n1", position = new { x = 200, y = 0 }, data = new { nodeType = "canBus.decode", label = "n1", settings = decode } }
+            new { id = "n1", position = new { x = 200, y = 0 }, data = new { nodeType, label = "n1", settings = decode } }
         },
         edges = new[] { new { id = "e0", source = "start", target = "n1" } }
     });
@@ -101,5 +102,41 @@ public sealed class CloudWorkflowTests(CloudStandInFixture cloud)
         Assert.Equal(200, (await runs.CancelJobAsync(id, queued.JobId)).StatusCode);
         Assert.Equal(JobState.Cancelled, (await jobs.GetAsync(queued.JobId))!.State);
         Assert.Equal(400, (await runs.CancelJobAsync(id, queued.JobId)).StatusCode);
+    }
+
+    [Fact]
+    public async Task Run_service_approves_a_dangerous_cloud_step_and_the_run_completes()
+    {
+        // cloudStorage.deleteFile is Dangerous and cloud-compatible; no cloud capability asks for arming.
+        await using var store = await ObjectStorageServer.StartAsync();
+        store.AcceptedKeys.Add("cloud-key");
+        store.Objects[("reports", "2026/old.csv")] = ("a,b"u8.ToArray(), "text/csv");
+        var (_, owner) = await cloud.RegisterAsync("Free");
+        using var scope = cloud.App.Services.CreateScope();
+        var sp = scope.ServiceProvider;
+        sp.GetRequiredService<IHttpContextAccessor>().HttpContext = new DefaultHttpContext
+        {
+            User = new ClaimsPrincipal(new ClaimsIdentity([new Claim(ClaimTypes.NameIdentifier, owner)], "test"))
+        };
+        var graph = Graph(new() { ["storageProvider"] = "s3", ["basePath"] = "reports", ["accessKey"] = "cloud-key", ["endpointUrl"] = store.BaseUrl }, "cloudStorage.deleteFile");
+        var id = await AddWorkflowAsync(sp, owner, graph);
+        var engine = sp.GetRequiredService<IExecutionEngine>();
+        var wf = engine.ParseWorkflow(graph);
+        wf.WorkflowId = id;
+
+        var waiting = await engine.RunAsync(wf, new { filePath = "2026/old.csv" }, new ExecutionPolicy { OwnerUserId = owner });
+        Assert.Equal(WorkflowRunState.AwaitingApproval, waiting.State);
+        Assert.Equal("n1", waiting.PendingApprovalNodeId);
+        Assert.True(store.Objects.ContainsKey(("reports", "2026/old.csv")));
+
+        var runs = sp.GetRequiredService<CloudWorkflowRunService>();
+        var approved = await runs.ApproveRunAsync(id, waiting.RunId, owner, "Admin", "ok", CancellationToken.None);
+        Assert.Equal(200, approved.StatusCode);
+        var body = System.Text.Json.JsonSerializer.Serialize(approved.Body);
+        Assert.Contains("\"state\":\"Completed\"", body);
+        Assert.Contains("\"armRequired\":false", body);
+        Assert.Empty(store.Objects);
+        var job = await sp.GetRequiredService<IJobStore>().GetByRunIdAsync(waiting.RunId);
+        Assert.Contains("2026/old.csv", job!.StepResults);
     }
 }
