@@ -106,12 +106,12 @@ public sealed class AgentMetricsReportingService : BackgroundService
             name      = s.Name,
             value     = s.Value,
             unit      = s.Unit,
-            tags      = s.TagsJson,
-            timestamp = s.TimestampUtc,
+            tagsJson  = s.TagsJson,
+            timestampUtc = s.TimestampUtc,
             // Prefer per-sample stamp, fall back to the current identity.
             agentId   = s.AgentId ?? _identity.AgentId,
-            workflow  = s.WorkflowId,
-            run       = s.RunId,
+            workflowId = s.WorkflowId,
+            runId     = s.RunId,
         }).ToList();
 
         var client = _http.CreateClient("AgentHeartbeat");

@@ -165,7 +165,7 @@ public sealed class RuntimeTriggerService : IHostedService, IAsyncDisposable
         {
             // A JSON null deserialises to null and falls back to defaults, the same as a parse
             // failure.
-            policy = JsonSerializer.Deserialize<ExecutionPolicy>(wf.ExecutionPolicyJson) ?? new ExecutionPolicy();
+            policy = JsonSerializer.Deserialize<ExecutionPolicy>(wf.ExecutionPolicyJson, new JsonSerializerOptions(JsonSerializerDefaults.Web)) ?? new ExecutionPolicy();
         }
         catch (Exception ex)
         {

@@ -458,7 +458,7 @@ public class DeviceHealthMonitor : BackgroundService, IDeviceHealthMonitor
         {
             if (device.Configuration.TryGetValue(key, out var val))
             {
-                var url = val as string;
+                var url = val?.ToString(); // a JSON-registered configuration holds JsonElement values
                 if (!string.IsNullOrWhiteSpace(url) && Uri.TryCreate(url, UriKind.Absolute, out var uri))
                 {
                     if (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps)

@@ -181,7 +181,7 @@ public class TriggerHostedService : IHostedService, IAsyncDisposable
         try
         {
             // A null or invalid policy falls back to defaults instead of stopping the trigger.
-            policy = JsonSerializer.Deserialize<ExecutionPolicy>(executionPolicyJson) ?? new ExecutionPolicy();
+            policy = JsonSerializer.Deserialize<ExecutionPolicy>(executionPolicyJson, new JsonSerializerOptions(JsonSerializerDefaults.Web)) ?? new ExecutionPolicy();
         }
         catch (Exception ex)
         {

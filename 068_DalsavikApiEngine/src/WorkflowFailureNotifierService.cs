@@ -122,9 +122,11 @@ public sealed class WorkflowFailureNotifierService : BackgroundService
         // newest first by UpdatedAt. The cap and the skip logic therefore favour the most recently
         // updated jobs.
         var cancelledJobs = await _jobs.ListAsync(state: JobState.Cancelled, limit: 200);
+        // A run whose step fails ends dead-lettered, which is a failed run too.
+        var deadLettered = await _jobs.ListAsync(state: JobState.DeadLettered, limit: 200);
 
         var candidates = failedJobs
-            .Concat(cancelledJobs)
+            .Concat(cancelledJobs).Concat(deadLettered)
             .OrderByDescending(j => j.UpdatedAt)
             .ToList();
 

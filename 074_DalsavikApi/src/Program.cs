@@ -97,8 +97,9 @@ public class Program
 
         // Replace the default logging pipeline with Serilog.
         // All ILogger<T> instances across the engine, services, and controllers
-        // now flow through Serilog.
-        builder.Host.UseSerilog();
+        // now flow through Serilog, and on to providers added later (the activity log).
+        builder.Host.UseSerilog((ctx, _, cfg) => cfg.ReadFrom.Configuration(ctx.Configuration)
+            .Enrich.WithProperty("MachineName", Environment.MachineName), writeToProviders: true);
 
         // Runs before the container exists, so it gets a separate console logger rather than
         // Serilog through DI.

@@ -146,7 +146,9 @@ public sealed class DatabaseBackupService
             }
 
             // Open connections to the live file may still see the old data, hence the restart
-            // message.
+            // message. The live file's write-ahead log must not be replayed onto the restored file.
+            Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+            foreach (var side in new[] { "-wal", "-shm" }) File.Delete(_dbPath + side);
             File.Move(tempPath, _dbPath, overwrite: true);
 
             _log.LogInformation("[DatabaseBackup] Database restored successfully. Restart required for full effect.");

@@ -55,7 +55,7 @@ public sealed class CloudWorkflowRunService
         try
         {
             using var doc = JsonDocument.Parse(d.Payload);
-            if (doc.RootElement.TryGetProperty("triggerPayload", out JsonElement tp))
+            if (doc.RootElement.TryGetProperty("triggerPayload", out JsonElement tp) || doc.RootElement.TryGetProperty("originalTriggerPayload", out tp))
                 input = JsonSerializer.Deserialize<object>(tp.GetRawText());
             else
                 input = JsonSerializer.Deserialize<object>(d.Payload);

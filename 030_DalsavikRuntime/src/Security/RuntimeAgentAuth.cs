@@ -30,7 +30,8 @@ public sealed class RuntimeAgentAuthService(
                 await TryRefreshAsync(ct);
             return sessions.Token ?? session.Token;
         }
-        return string.IsNullOrWhiteSpace(heartbeat.AgentToken) ? null : heartbeat.AgentToken;
+        // Without a session the callers send the export token as X-Agent-Token instead.
+        return null;
     }
 
     public async Task<bool> TryRefreshAsync(CancellationToken ct)

@@ -550,9 +550,9 @@ public sealed class WorkflowRunService
         try
         {
             using var doc = JsonDocument.Parse(entry.Payload);
-            // Payloads wrapped as {"triggerPayload": ...} are unwrapped. Any other JSON is
-            // replayed whole, and non-JSON is passed on as the raw string.
-            if (doc.RootElement.TryGetProperty("triggerPayload", out var tp))
+            // Payloads wrapped as {"triggerPayload": ...} or the engine's {"originalTriggerPayload": ...}
+            // are unwrapped. Any other JSON is replayed whole, and non-JSON is passed on as the raw string.
+            if (doc.RootElement.TryGetProperty("triggerPayload", out var tp) || doc.RootElement.TryGetProperty("originalTriggerPayload", out tp))
                 triggerPayload = JsonSerializer.Deserialize<object>(tp.GetRawText());
             else
                 triggerPayload = JsonSerializer.Deserialize<object>(entry.Payload);
