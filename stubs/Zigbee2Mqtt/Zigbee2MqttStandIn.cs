@@ -3,8 +3,11 @@
 //   zigbee2mqtt/{dev}/set                  -> merges the JSON into the state ("TOGGLE" flips ON/OFF), publishes zigbee2mqtt/{dev}
 //   zigbee2mqtt/{dev}/get                  -> publishes the current state on zigbee2mqtt/{dev}
 //   zigbee2mqtt/bridge/request/devices/get -> publishes the device list on zigbee2mqtt/bridge/devices
+// On start it publishes, retained, zigbee2mqtt/bridge/info and the device list on zigbee2mqtt/bridge/devices
+// (cleared again on dispose), as the diagnostics of the Api (094) read them.
 // Devices it does not know get no answer, as with a real bridge.
 // StartFrontendAsync adds the HTTP frontend paths the Hospitality sensors (053) read:
+//   GET /                    -> a page listing the devices
 //   GET /api/devices/{dev}   -> the device state        GET /api/mqtt/last/{dev} -> last payload seen on zigbee2mqtt/{dev}
 using System.Collections.Concurrent;
 using System.Text.Json;
@@ -29,6 +32,8 @@ public sealed class Zigbee2MqttStandIn : IAsyncDisposable
         var builder = WebApplication.CreateSlimBuilder();
         builder.WebHost.UseUrls($"http://127.0.0.1:{port}");
         _frontend = builder.Build();
+        _frontend.MapGet("/", () => Results.Content(
+            "<html><body><h1>zigbee2mqtt</h1><ul>" + string.Concat(Devices.Keys.Order().Select(d => $"<li>{System.Net.WebUtility.HtmlEncode(d)}</li>")) + "</ul></body></html>", "text/html"));
         _frontend.MapGet("/api/devices/{dev}", (string dev) =>
         {
             if (!Devices.TryGetValue(dev, out var state)) return Results.NotFound();
@@ -46,6 +51,10 @@ public sealed class Zigbee2MqttStandIn : IAsyncDisposable
         z._client.ApplicationMessageReceivedAsync += e => z.OnMessageAsync(e.ApplicationMessage.Topic, e.ApplicationMessage.ConvertPayloadToString());
         await z._client.ConnectAsync(new MqttClientOptionsBuilder().WithTcpServer(host, port).WithClientId($"z2m-standin-{Guid.NewGuid():N}").Build());
         await z._client.SubscribeAsync("zigbee2mqtt/#");
+        var info = new { version = typeof(Zigbee2MqttStandIn).Assembly.GetName().Version?.ToString(), permit_join = false,
+            coordinator = new { type = "stand-in", ieee_address = "0x00124b0000000000" } };
+        await z.PublishAsync("zigbee2mqtt/bridge/info", JsonSerializer.Serialize(info), retain: true);
+        await z.PublishAsync("zigbee2mqtt/bridge/devices", z.DeviceListJson(), retain: true);
         return z;
     }
 
@@ -53,12 +62,7 @@ public sealed class Zigbee2MqttStandIn : IAsyncDisposable
     {
         if (topic == "zigbee2mqtt/bridge/request/devices/get")
         {
-            var list = Devices.Keys.Order().Select((name, i) => new
-            {
-                ieee_address = $"0x00124b00{i + 1:x8}", friendly_name = name, type = "EndDevice",
-                supported = true, definition = new { exposes = Devices[name].Select(kv => kv.Key).ToArray() },
-            });
-            await PublishAsync("zigbee2mqtt/bridge/devices", JsonSerializer.Serialize(list));
+            await PublishAsync("zigbee2mqtt/bridge/devices", DeviceListJson(), retain: true);
             return;
         }
         var parts = topic.Split('/');
@@ -78,13 +82,25 @@ public sealed class Zigbee2MqttStandIn : IAsyncDisposable
         await PublishAsync($"zigbee2mqtt/{parts[1]}", json);
     }
 
-    private Task PublishAsync(string topic, string payload) =>
-        _client.PublishAsync(new MqttApplicationMessageBuilder().WithTopic(topic).WithPayload(payload).Build());
+    private string DeviceListJson() => JsonSerializer.Serialize(Devices.Keys.Order().Select((name, i) => new
+    {
+        ieee_address = $"0x00124b00{i + 1:x8}", friendly_name = name, type = "EndDevice",
+        supported = true, definition = new { exposes = Devices[name].Select(kv => kv.Key).ToArray() },
+    }));
+
+    private Task PublishAsync(string topic, string payload, bool retain = false) =>
+        _client.PublishAsync(new MqttApplicationMessageBuilder().WithTopic(topic).WithPayload(payload).WithRetainFlag(retain).Build());
 
     public async ValueTask DisposeAsync()
     {
         if (_frontend is not null) { await _frontend.StopAsync(); await _frontend.DisposeAsync(); }
-        if (_client.IsConnected) await _client.DisconnectAsync();
+        if (_client.IsConnected)
+        {
+            // An empty retained message clears the retained bridge state for the next subscriber.
+            await PublishAsync("zigbee2mqtt/bridge/info", "", retain: true);
+            await PublishAsync("zigbee2mqtt/bridge/devices", "", retain: true);
+            await _client.DisconnectAsync();
+        }
         _client.Dispose();
     }
 }

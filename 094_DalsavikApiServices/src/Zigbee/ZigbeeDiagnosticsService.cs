@@ -98,10 +98,11 @@ _log.LogDebug(dex, "[Zigbee] Failed to parse bridge/devices message");
 }
 return Task.CompletedTask;
 };
+// The broker sends retained messages in filter order: bridge/devices first, so it is counted before bridge/info ends the wait.
 await client.SubscribeAsync(
 new MQTTnet.MqttClientSubscribeOptionsBuilder()
-.WithTopicFilter("zigbee2mqtt/bridge/info", MqttQualityOfServiceLevel.AtMostOnce)
 .WithTopicFilter("zigbee2mqtt/bridge/devices", MqttQualityOfServiceLevel.AtMostOnce)
+.WithTopicFilter("zigbee2mqtt/bridge/info", MqttQualityOfServiceLevel.AtMostOnce)
 .Build(),
 ct);
 // Give retained messages a moment to arrive; bridge/info is the single

@@ -79,12 +79,14 @@ public sealed class ApiCloudAuthTests(CloudStandInFixture cloud)
     [Fact]
     public async Task Cloud_status_and_version_come_from_the_stand_in()
     {
-        await using var api = await ApiHost.StartAsync($"Cloud:ControlPlaneUrl={cloud.BaseUrl}");
-        var (_, status) = await SendAsync(api, HttpMethod.Get, "/api/cloud/status");
-        Assert.True(status.GetProperty("connected").GetBoolean(), status.GetRawText());
-        var (vs, version) = await SendAsync(api, HttpMethod.Get, "/api/version/latest");
-        Assert.Equal(HttpStatusCode.OK, vs);
-        Assert.Equal(typeof(Dalsavik.Cloud.Services.CloudSessionService).Assembly.GetName().Version!.ToString(), version.GetProperty("version").GetString());
+        await using (var api = await ApiHost.StartAsync($"Cloud:ControlPlaneUrl={cloud.BaseUrl}"))
+        {
+            var (_, status) = await SendAsync(api, HttpMethod.Get, "/api/cloud/status");
+            Assert.True(status.GetProperty("connected").GetBoolean(), status.GetRawText());
+            var (vs, version) = await SendAsync(api, HttpMethod.Get, "/api/version/latest");
+            Assert.Equal(HttpStatusCode.OK, vs);
+            Assert.Equal(typeof(Dalsavik.Cloud.Services.CloudSessionService).Assembly.GetName().Version!.ToString(), version.GetProperty("version").GetString());
+        }
 
         await using var down = await ApiHost.StartAsync();
         var (_, off) = await SendAsync(down, HttpMethod.Get, "/api/cloud/status");

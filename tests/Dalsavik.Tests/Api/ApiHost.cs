@@ -18,26 +18,39 @@ public sealed class ApiHost : IAsyncDisposable
     public WebApplication App { get; private set; } = null!;
     public HttpClient Http { get; private set; } = null!;
 
+    // One Api at a time in this process: the program sets Serilog's static logger, so two hosts
+    // running side by side would write into each other's activity logs.
+    private static readonly SemaphoreSlim OneAtATime = new(1, 1);
+
     public static async Task<ApiHost> StartAsync(params string[] settings)
     {
-        var host = new ApiHost();
-        var args = new List<string>
+        await OneAtATime.WaitAsync();
+        try
         {
-            "--environment=Development", $"--contentRoot={host.DataDir}", "--urls=http://127.0.0.1:0",
-            // Controllers are found from the application assembly, which under a test host is not the entry one.
-            $"--applicationName={typeof(Dalsavik.Api.Program).Assembly.GetName().Name}",
-            $"--Sqlite:Path={Path.Combine(host.DataDir, "dalsavik.db")}",
-            "--Cloud:ControlPlaneUrl=http://127.0.0.1:9", "--Runtime:ControlPlaneUrl=http://127.0.0.1:9",
-            "--CanBus:ForceSimulation=true", "--Zigbee2Mqtt:AutoStart=false", "--WorkflowAi:AllowBootstrapDownload=false",
-            $"--Runtime:AgentLogsDirectory={Path.Combine(host.DataDir, "agent-logs")}",
-            $"--Plugins:CustomDirectory={Path.Combine(host.DataDir, "plugins")}",
-        };
-        args.AddRange(settings.Select(s => "--" + s));
-        host.App = Dalsavik.Api.Program.BuildApp(args.ToArray());
-        host.App.Services.GetRequiredService<ITemplateRepository>();
-        await host.App.StartAsync();
-        host.Http = new HttpClient { BaseAddress = new Uri(host.App.Urls.First()), Timeout = TimeSpan.FromSeconds(30) };
-        return host;
+            var host = new ApiHost();
+            var args = new List<string>
+            {
+                "--environment=Development", $"--contentRoot={host.DataDir}", "--urls=http://127.0.0.1:0",
+                // Controllers are found from the application assembly, which under a test host is not the entry one.
+                $"--applicationName={typeof(Dalsavik.Api.Program).Assembly.GetName().Name}",
+                $"--Sqlite:Path={Path.Combine(host.DataDir, "dalsavik.db")}",
+                "--Cloud:ControlPlaneUrl=http://127.0.0.1:9", "--Runtime:ControlPlaneUrl=http://127.0.0.1:9",
+                "--CanBus:ForceSimulation=true", "--Zigbee2Mqtt:AutoStart=false", "--WorkflowAi:AllowBootstrapDownload=false",
+                $"--Runtime:AgentLogsDirectory={Path.Combine(host.DataDir, "agent-logs")}",
+                $"--Plugins:CustomDirectory={Path.Combine(host.DataDir, "plugins")}",
+            };
+            args.AddRange(settings.Select(s => "--" + s));
+            host.App = Dalsavik.Api.Program.BuildApp(args.ToArray());
+            host.App.Services.GetRequiredService<ITemplateRepository>();
+            await host.App.StartAsync();
+            host.Http = new HttpClient { BaseAddress = new Uri(host.App.Urls.First()), Timeout = TimeSpan.FromSeconds(30) };
+            return host;
+        }
+        catch
+        {
+            OneAtATime.Release();
+            throw;
+        }
     }
 
     /// <summary>
@@ -72,5 +85,6 @@ public sealed class ApiHost : IAsyncDisposable
         await App.DisposeAsync();
         Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
         try { Directory.Delete(DataDir, recursive: true); } catch (IOException) { }
+        OneAtATime.Release();
     }
 }

@@ -11,6 +11,7 @@ namespace Dalsavik.Tests.Connectors2b;
 /// zigbee/mqtt sensor protocols, the zigbee2mqtt frontend the code calls at localhost:8080 (stubs/Zigbee2Mqtt
 /// on the Debian mosquitto).
 /// </summary>
+[Collection("zigbee2mqtt")] // the bridge stand-ins share the retained zigbee2mqtt/bridge/* topics on one broker
 public class HospitalityConnectorTests
 {
     private const string Token = "pms-token";

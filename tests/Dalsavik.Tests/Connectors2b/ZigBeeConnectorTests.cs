@@ -6,6 +6,7 @@ using Dalsavik.Tests.Engine;
 namespace Dalsavik.Tests.Connectors2b;
 
 /// <summary>ZigBee nodes against the Debian mosquitto (127.0.0.1:1883) and the stubs/Zigbee2Mqtt bridge stand-in.</summary>
+[Collection("zigbee2mqtt")] // the bridge stand-ins share the retained zigbee2mqtt/bridge/* topics on one broker
 public class ZigBeeConnectorTests
 {
     [Fact]
