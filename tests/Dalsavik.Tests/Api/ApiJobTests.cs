@@ -94,6 +94,37 @@ public sealed class ApiJobTests
     }
 
     [Fact]
+    public async Task Workflow_is_exported_imported_versioned_promoted_and_deactivated()
+    {
+        await using var api = await ApiHost.StartAsync();
+        api.SignIn("admin@example.test");
+        var id = await ActiveWorkflowAsync(api);
+        await api.JsonAsync(await api.Http.PostAsJsonAsync("/api/workflows", new { id, name = "Barcode check v2", graphJson = BarcodeGraph() }));
+
+        var versions = await api.JsonAsync(await api.Http.GetAsync($"/api/workflows/{id}/versions"));
+        // The history keeps the version the save replaced.
+        Assert.Contains(versions.EnumerateArray(), v => v.GetProperty("version").GetInt32() == 1 && v.GetProperty("name").GetString() == "Barcode check");
+
+        var exported = await api.JsonAsync(await api.Http.GetAsync($"/api/workflows/{id}/export-json"));
+        Assert.Equal("Barcode check v2", exported.GetProperty("workflow").GetProperty("name").GetString());
+        var imported = await api.JsonAsync(await api.Http.PostAsync("/api/workflows/import",
+            new StringContent(exported.GetRawText(), System.Text.Encoding.UTF8, "application/json")));
+        var importedId = imported.GetProperty("id").GetInt32();
+        Assert.NotEqual(id, importedId);
+        var copy = await api.JsonAsync(await api.Http.GetAsync($"/api/workflows/{importedId}"));
+        Assert.Contains("barcode.barcodeParse", copy.GetProperty("graphJson").GetString());
+
+        await api.JsonAsync(await api.Http.PostAsJsonAsync($"/api/workflows/{id}/lifecycle/validate", new { }));
+        var promoted = await api.JsonAsync(await api.Http.PostAsJsonAsync($"/api/workflows/{id}/lifecycle/promote", new { }));
+        Assert.Equal("Validated", promoted.GetProperty("lifecycleState").GetString());
+        await api.JsonAsync(await api.Http.PostAsJsonAsync($"/api/workflows/{id}/lifecycle/approve", new { safetyConfirmationRef = "checklist-2" }));
+        await api.JsonAsync(await api.Http.PostAsJsonAsync($"/api/workflows/{id}/lifecycle/activate", new { }));
+        var off = await api.JsonAsync(await api.Http.PostAsJsonAsync($"/api/workflows/{id}/lifecycle/deactivate", new { }));
+        Assert.Equal("Draft", off.GetProperty("lifecycleState").GetString());
+        Assert.Equal(HttpStatusCode.Conflict, (await api.Http.PostAsJsonAsync($"/api/workflows/{id}/run", new { })).StatusCode);
+    }
+
+    [Fact]
     public async Task Licence_gate_refuses_a_pending_registration_and_passes_an_approved_user()
     {
         await using var api = await ApiHost.StartAsync();
