@@ -207,7 +207,16 @@ public sealed partial class ConversationManager : IConversationManager
             return;
         }
 
-        var key = slot == "output_destination" ? "output_type" : slot;
+        // Coordinate answers ("44.4268, 26.1025") fill their latitude and longitude slots in order.
+        if (SlotKeys.TryGetValue(slot, out var keys) && keys.Length > 1)
+        {
+            var numbers = NumberPattern().Matches(answer);
+            if (numbers.Count == keys.Length)
+                StudioConversationAssist.MergeExtractedSlots(slots, keys.Zip(numbers).ToDictionary(p => p.First, p => p.Second.Value), _destinations);
+            return;
+        }
+
+        var key = keys?[0] ?? slot;
         // The destination question offers phrases ("send HTTP webhook"); the graph builder reads their keys ("http").
         if (slot == "output_destination")
             answer = DestinationKeys.FirstOrDefault(d => answer.Contains(d.Word, StringComparison.OrdinalIgnoreCase)).Key ?? answer;
@@ -219,13 +228,31 @@ public sealed partial class ConversationManager : IConversationManager
             _logger.LogDebug("Chat answer for slot {Slot} matched no slot property.", slot);
     }
 
+    /// <summary>Slot ids whose answer goes to a property of another name: the one the slot's check reads.</summary>
+    private static readonly Dictionary<string, string[]> SlotKeys = new()
+    {
+        ["output_destination"] = ["output_type"],
+        ["threshold_value"] = ["condition_value"],
+        ["hubspot_contact_email"] = [nameof(WorkflowSlots.HubSpotEmail)],
+        ["stripe_webhook_secret"] = [nameof(WorkflowSlots.StripeWebhookSigningSecret)],
+        ["aws_lambda_function"] = [nameof(WorkflowSlots.AwsLambdaFunctionName)],
+        ["lorawan_device"] = [nameof(WorkflowSlots.LoRaWanDeviceId)],
+        ["geo_point"] = [nameof(WorkflowSlots.GeoLat), nameof(WorkflowSlots.GeoLon)],
+        ["geo_center"] = [nameof(WorkflowSlots.GeoCenterLat), nameof(WorkflowSlots.GeoCenterLon)],
+        ["geo_coordinates"] = [nameof(WorkflowSlots.GeoLat1), nameof(WorkflowSlots.GeoLon1), nameof(WorkflowSlots.GeoLat2), nameof(WorkflowSlots.GeoLon2)],
+    };
+
     private static readonly (string Word, string Key)[] DestinationKeys =
     [
         ("sftp", "sftp"), ("slack", "slack"), ("telegram", "telegram"), ("email", "email"), ("mail", "email"),
         ("database", "database"), ("webhook", "http"), ("http", "http"), ("file", "file"),
     ];
 
-    /// <summary>"every 30 minutes" / "every hour" become an interval; "daily at 8am" a cron expression.</summary>
+    /// <summary>
+    /// "every 30 minutes" / "every hour" become an interval; "daily at 8am" a cron expression.
+    /// Other text is kept only when the scheduler's cron parser (Cronos, standard format) accepts it,
+    /// so "go" leaves the slot empty and the question is asked again.
+    /// </summary>
     private static void StoreSchedule(WorkflowSlots slots, string answer)
     {
         var lower = answer.ToLowerInvariant();
@@ -250,7 +277,8 @@ public sealed partial class ConversationManager : IConversationManager
             return;
         }
 
-        slots.CronExpression = answer.Trim();
+        if (Cronos.CronExpression.TryParse(answer.Trim(), Cronos.CronFormat.Standard, out _))
+            slots.CronExpression = answer.Trim();
     }
 
     private static BotResponse Informational(string text, IEnumerable<string> suggestions, string? actionIntent = null) => new()
@@ -266,6 +294,9 @@ public sealed partial class ConversationManager : IConversationManager
 
     [GeneratedRegex(@"every\s+(?:(?<n>\d+)\s+)?(?<unit>second|sec|minute|min|hour|day)s?\b")]
     private static partial Regex EveryPattern();
+
+    [GeneratedRegex(@"-?\d+(?:\.\d+)?")]
+    private static partial Regex NumberPattern();
 
     [GeneratedRegex(@"(?:daily|every day)\s+at\s+(?:(?<midnight>midnight)|(?<h>\d{1,2})(?::(?<m>\d{2}))?\s*(?:(?<am>am)|(?<pm>pm))?)")]
     private static partial Regex DailyPattern();

@@ -66,6 +66,52 @@ public sealed class ChatAssistantTests : IDisposable
         Assert.Equal(graph.Nodes.Count - 1, graph.Edges.Count);
     }
 
+    /// <summary>
+    /// Slots the language model would have extracted are set beforehand; the answer must land in
+    /// the property that the slot's check reads, so the question is not asked again.
+    /// </summary>
+    [Theory]
+    [InlineData(IntentLabel.ConditionalLogic, "threshold_value", "OutputType=email", "30", "ConditionValue=30")]
+    [InlineData(IntentLabel.SendNotification, "hubspot_contact_email", "OutputType=hubspotContact", "lead@example.com", "HubSpotEmail=lead@example.com")]
+    [InlineData(IntentLabel.SendNotification, "aws_lambda_function", "OutputType=awsLambdaInvoke", "process-webhook", "AwsLambdaFunctionName=process-webhook")]
+    [InlineData(IntentLabel.SaveToDatabase, "stripe_webhook_secret", "OutputType=email;TriggerType=stripeWebhook", "whsec_1", "StripeWebhookSigningSecret=whsec_1")]
+    [InlineData(IntentLabel.SaveToDatabase, "lorawan_device", "OutputType=lorawanDownlink", "sensor-01", "LoRaWanDeviceId=sensor-01")]
+    [InlineData(IntentLabel.SaveToDatabase, "geo_point", "OutputType=email;GeoOperation=geofence", "44.4268, 26.1025", "GeoLat=44.4268;GeoLon=26.1025")]
+    [InlineData(IntentLabel.SaveToDatabase, "geo_center", "OutputType=email;GeoOperation=geofence;GeoLat=1;GeoLon=2", "51.5074, -0.1278", "GeoCenterLat=51.5074;GeoCenterLon=-0.1278")]
+    [InlineData(IntentLabel.SaveToDatabase, "geo_coordinates", "OutputType=email;GeoOperation=distance;SlaOperation=startTimer", "44.4268,26.1025 and 44.4378,26.0979", "GeoLat1=44.4268;GeoLon1=26.1025;GeoLat2=44.4378;GeoLon2=26.0979")]
+    public async Task Slot_answer_fills_the_property_its_check_reads(IntentLabel intent, string slot, string given, string answer, string expected)
+    {
+        static IEnumerable<(string Name, string Value)> Pairs(string text) =>
+            text.Split(';').Select(p => (p[..p.IndexOf('=')], p[(p.IndexOf('=') + 1)..]));
+        var session = new ConversationSession { DetectedIntent = intent, IntentConfidence = 1f, State = ConversationState.FillingSlots };
+        foreach (var (name, value) in Pairs(given))
+            typeof(WorkflowSlots).GetProperty(name)!.SetValue(session.Slots, value);
+        Get<SlotFiller>().RefreshMissingSlots(session.Slots, intent);
+        Assert.Equal(slot, session.Slots.MissingRequiredSlots.FirstOrDefault());
+
+        var reply = await Get<ConversationManager>().ProcessMessageAsync(answer, session);
+
+        Assert.NotEqual(slot, reply.MissingSlot);
+        foreach (var (name, value) in Pairs(expected))
+            Assert.Equal(value, typeof(WorkflowSlots).GetProperty(name)!.GetValue(session.Slots));
+    }
+
+    [Fact]
+    public async Task Schedule_answer_that_is_no_schedule_gets_the_question_again()
+    {
+        var chat = Get<ConversationManager>();
+        var session = new ConversationSession();
+
+        var first = await chat.ProcessMessageAsync("Run a task on a schedule", session);
+        var again = await chat.ProcessMessageAsync("go", session);
+        var next = await chat.ProcessMessageAsync("0 9 * * 1-5", session);
+
+        Assert.Equal(("schedule", "schedule"), (first.MissingSlot, again.MissingSlot));
+        Assert.Equal(first.Message, again.Message);
+        Assert.Equal("output_destination", next.MissingSlot);
+        Assert.Equal("0 9 * * 1-5", session.Slots.CronExpression);
+    }
+
     [Fact]
     public async Task Help_question_is_answered_from_the_knowledge_base()
     {
