@@ -1,6 +1,7 @@
 // Stand-in for the Slack Web API (chat.postMessage, conversations.history/create/setTopic), the
 // Discord channel-messages API and incoming chat webhooks, serving only the calls that
-// Dalsavik.Connector.Messaging makes. Channels and messages live in memory; Kestrel on 127.0.0.1.
+// Dalsavik.Connector.Messaging makes. Channels and messages live in memory, each message as sent (Slack
+// blocks and attachments, Discord embeds) and read back so; Kestrel on 127.0.0.1.
 using System.Collections.Concurrent;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -13,7 +14,16 @@ using Microsoft.Extensions.DependencyInjection;
 
 namespace Stubs.ChatPlatforms;
 
-public sealed record ChatMessage(string Id, string Author, string Text);
+public sealed record ChatMessage(string Id, string Author, string Text, JsonObject? Sent = null)
+{
+    /// <summary>The message as sent, with the platform's own id, author and text fields set over it (a null field is left out).</summary>
+    internal JsonObject Read(params (string Key, JsonNode? Value)[] fields)
+    {
+        var m = (JsonObject?)Sent?.DeepClone() ?? new JsonObject();
+        foreach (var (k, v) in fields) { if (v is null) m.Remove(k); else m[k] = v; }
+        return m;
+    }
+}
 
 public sealed class ChatPlatformServer : IAsyncDisposable
 {
@@ -48,7 +58,7 @@ public sealed class ChatPlatformServer : IAsyncDisposable
             if (!Authed(c)) return NotAuthed();
             var body = (await JsonNode.ParseAsync(c.Request.Body))!;
             var channel = body["channel"]?.GetValue<string>() ?? "";
-            var msg = new ChatMessage($"1700000000.{NextId()}", body["username"]?.GetValue<string>() ?? "bot", body["text"]?.GetValue<string>() ?? "");
+            var msg = new ChatMessage($"1700000000.{NextId()}", body["username"]?.GetValue<string>() ?? "bot", body["text"]?.GetValue<string>() ?? "", body.AsObject());
             lock (Channels) Channel(channel).Add(msg);
             return Results.Json(new { ok = true, channel, ts = msg.Id });
         });
@@ -57,7 +67,7 @@ public sealed class ChatPlatformServer : IAsyncDisposable
             if (!Authed(c)) return NotAuthed();
             ChatMessage[] list;
             lock (Channels) list = Channel(channel).TakeLast(limit).Reverse().ToArray();
-            return Results.Json(new { ok = true, messages = list.Select(m => new { ts = m.Id, user = m.Author, text = m.Text }) });
+            return Results.Json(new { ok = true, messages = list.Select(m => m.Read(("type", "message"), ("ts", m.Id), ("user", m.Author), ("text", m.Text), ("channel", null))) });
         });
         _app.MapPost("/conversations.create", async (HttpContext c) =>
         {
@@ -77,19 +87,22 @@ public sealed class ChatPlatformServer : IAsyncDisposable
         _app.MapPost("/channels/{id}/messages", async (HttpContext c, string id) =>
         {
             if (!Authed(c)) return NotAuthed();
-            var content = (await JsonNode.ParseAsync(c.Request.Body))!["content"]?.GetValue<string>() ?? "";
-            var msg = new ChatMessage(NextId(), "bot", content);
+            var body = (await JsonNode.ParseAsync(c.Request.Body))!.AsObject();
+            var msg = new ChatMessage(NextId(), "bot", body["content"]?.GetValue<string>() ?? "", body);
             lock (Channels) Channel(id).Add(msg);
-            return Results.Json(new { id = msg.Id, channel_id = id, content });
+            return Results.Json(Discord(msg, id));
         });
         _app.MapGet("/channels/{id}/messages", (HttpContext c, string id, int limit) =>
         {
             if (!Authed(c)) return NotAuthed();
             ChatMessage[] list;
             lock (Channels) list = Channel(id).TakeLast(limit).Reverse().ToArray();
-            return Results.Json(list.Select(m => new { id = m.Id, content = m.Text, author = new { username = m.Author } }));
+            return Results.Json(list.Select(m => Discord(m, id)));
         });
     }
+
+    private static JsonObject Discord(ChatMessage m, string channel) =>
+        m.Read(("id", m.Id), ("channel_id", channel), ("content", m.Text), ("author", new JsonObject { ["username"] = m.Author }));
 
     /// <summary>Starts the server on a free 127.0.0.1 port; API calls must carry "Bearer {token}".</summary>
     public static async Task<ChatPlatformServer> StartAsync(string token)

@@ -7,6 +7,7 @@
 //   WordPress    /wp-json/wp/v2/posts[/{id}], /pages, /media           (Basic user:appPassword)
 //   Shopify      /admin/api/{v}/products.json, /products/{id}.json, /orders.json, /inventory_levels/set.json (X-Shopify-Access-Token)
 using System.Collections.Concurrent;
+using System.Globalization;
 using System.Text;
 using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Builder;
@@ -26,7 +27,12 @@ public sealed class ShopProduct
     public string Description { get; set; } = "";
 }
 
-public sealed record ShopOrder(long Id, string Status, string Total, string Email);
+public sealed record ShopOrder(long Id, string Status, string Total, string Email, string Currency = "EUR")
+{
+    public DateTimeOffset CreatedAt { get; init; } = DateTimeOffset.UtcNow;
+    /// <summary>Shopify's financial_status, from the order's status: paid once processing or completed.</summary>
+    public string FinancialStatus => Status switch { "processing" or "completed" => "paid", "refunded" => "refunded", "cancelled" => "voided", _ => "pending" };
+}
 
 public sealed class ECommerceShopServer : IAsyncDisposable
 {
@@ -97,7 +103,7 @@ public sealed class ECommerceShopServer : IAsyncDisposable
         });
         _app.MapGet("/wp-json/wc/v3/orders", (string? status, int? per_page) =>
             Results.Json(Orders.Where(o => status is null || o.Status == status).Take(per_page ?? 10)
-                .Select(o => new { id = o.Id, status = o.Status, total = o.Total, currency = "EUR", billing = new { email = o.Email }, date_created = "2026-01-01T00:00:00" })));
+                .Select(o => new { id = o.Id, status = o.Status, total = o.Total, currency = o.Currency, billing = new { email = o.Email }, date_created = o.CreatedAt.UtcDateTime.ToString("s") })));
 
         // ── Magento ──
         _app.MapGet("/rest/V1/products/{sku}/stockItems/1", (string sku) => BySku(sku) is { } p ? Results.Json(MagentoStock(p)) : NotFound());
@@ -181,9 +187,12 @@ public sealed class ECommerceShopServer : IAsyncDisposable
             if (pr["body_html"] is { } h) p.Description = h.ToString();
             return Results.Json(new { product = Shopify(p) });
         });
-        _app.MapGet("/admin/api/{v}/orders.json", (string? status, int? limit) =>
-            Results.Json(new { orders = Orders.Where(o => status is null or "any" || o.Status == status).Take(limit ?? 50)
-                .Select(o => new { id = o.Id, name = $"#{o.Id}", email = o.Email, total_price = o.Total, financial_status = "paid", fulfillment_status = (string?)null, created_at = "2026-01-01T00:00:00Z", currency = "EUR" }) }));
+        _app.MapGet("/admin/api/{v}/orders.json", (string? status, string? financial_status, DateTimeOffset? created_at_min, int? limit) =>
+            Results.Json(new { orders = Orders.Where(o => status is null or "any" || o.Status == status)
+                .Where(o => financial_status is null or "any" || o.FinancialStatus == financial_status)
+                .Where(o => created_at_min is null || o.CreatedAt >= created_at_min).Take(limit ?? 50)
+                .Select(o => new { id = o.Id, name = $"#{o.Id}", email = o.Email, total_price = o.Total, financial_status = o.FinancialStatus, fulfillment_status = (string?)null,
+                    created_at = o.CreatedAt.ToString("yyyy-MM-dd'T'HH:mm:sszzz", CultureInfo.InvariantCulture), currency = o.Currency }) }));
         _app.MapPost("/admin/api/{v}/inventory_levels/set.json", (JsonObject b) =>
         {
             var item = b["inventory_item_id"]!.GetValue<long>();
@@ -211,11 +220,12 @@ public sealed class ECommerceShopServer : IAsyncDisposable
     {
         var id = Interlocked.Increment(ref _nextId);
         var title = b["title"]?.ToString() ?? "";
+        var now = DateTimeOffset.Now;
         var post = new JsonObject
         {
             ["id"] = id, ["type"] = type, ["status"] = b["status"]?.ToString() ?? "draft", ["slug"] = title.ToLowerInvariant().Replace(' ', '-'),
             ["title"] = new JsonObject { ["rendered"] = title }, ["content"] = new JsonObject { ["rendered"] = b["content"]?.ToString() ?? "" },
-            ["link"] = $"{BaseUrl}/?p={id}", ["date"] = "2026-01-01T00:00:00", ["parent"] = b["parent"]?.DeepClone(),
+            ["link"] = $"{BaseUrl}/?p={id}", ["date"] = now.DateTime.ToString("s"), ["date_gmt"] = now.UtcDateTime.ToString("s"), ["parent"] = b["parent"]?.DeepClone(),
         };
         Posts[id] = post;
         return post;

@@ -1,7 +1,8 @@
 // Stand-in for an Azure IoT Hub's service endpoint (device registry, twins, direct methods, cloud-to-device
 // queue), used by the IoT Hub connector (051) through stubs/Microsoft.Azure.Devices. Plain HTTP on 127.0.0.1.
 // Every request must carry a SAS token signed with the hub's policy key. Devices answer a direct method
-// by echoing its name and payload (status 200); a device marked offline makes the hub answer 404.
+// by echoing its name and payload (status 200); a device marked offline makes the hub answer 404. A device's
+// lastActivityTime is when it was added or last answered a method, took a twin update or a message while online.
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using System.Text;
@@ -20,6 +21,7 @@ public sealed class IoTHubServiceServer : IAsyncDisposable
         public bool Online { get; set; } = true;
         public JsonObject Desired { get; set; } = new();
         public int Version { get; set; } = 1;
+        public DateTime LastActivityTime { get; set; } = DateTime.UtcNow;
         public List<(string Body, Dictionary<string, string> Properties)> CloudToDevice { get; } = new();
     }
 
@@ -49,7 +51,7 @@ public sealed class IoTHubServiceServer : IAsyncDisposable
             return Results.Json(all.Skip(skip).Take(page).Select(d => new
             {
                 deviceId = d.Key, status = d.Value.Status, connectionState = d.Value.Online ? "Connected" : "Disconnected",
-                lastActivityTime = "2026-01-01T00:00:00Z",
+                lastActivityTime = d.Value.LastActivityTime.ToString("O"),
             }));
         });
         _app.MapGet("/twins/{id}", (string id) => Devices.TryGetValue(id, out var d) ? Results.Text(Twin(id, d), "application/json") : Results.NotFound());
@@ -62,6 +64,7 @@ public sealed class IoTHubServiceServer : IAsyncDisposable
                 if (c.Request.Headers.IfMatch.ToString().Trim('"') != $"AAAA{d.Version}") return Results.StatusCode(412);
                 foreach (var (k, v) in patch["properties"]!["desired"]!.AsObject()) d.Desired[k] = v?.DeepClone();
                 d.Version++;
+                Touch(d);
                 return Results.Text(Twin(id, d), "application/json");
             }
         });
@@ -69,6 +72,7 @@ public sealed class IoTHubServiceServer : IAsyncDisposable
         {
             if (!Devices.TryGetValue(id, out var d) || !d.Online) return Results.Json(new { message = "device not online" }, statusCode: 404);
             var req = JsonNode.Parse(await new StreamReader(c.Request.Body).ReadToEndAsync())!;
+            Touch(d);
             return Results.Json(new { status = 200, payload = new JsonObject { ["method"] = req["methodName"]!.DeepClone(), ["received"] = req["payload"]?.DeepClone() } });
         });
         _app.MapPost("/devices/{id}/messages/deviceBound", async (HttpContext c, string id) =>
@@ -77,10 +81,12 @@ public sealed class IoTHubServiceServer : IAsyncDisposable
             var props = c.Request.Headers.Where(h => h.Key.StartsWith("iothub-app-", StringComparison.OrdinalIgnoreCase))
                 .ToDictionary(h => h.Key["iothub-app-".Length..], h => h.Value.ToString());
             var body = await new StreamReader(c.Request.Body).ReadToEndAsync();
-            lock (d) d.CloudToDevice.Add((body, props));
+            lock (d) { d.CloudToDevice.Add((body, props)); Touch(d); }
             return Results.NoContent();
         });
     }
+
+    private static void Touch(HubDevice d) { if (d.Online) d.LastActivityTime = DateTime.UtcNow; }
 
     private static string Twin(string id, HubDevice d)
     {

@@ -1,7 +1,9 @@
 // Stands in for Opc.Ua.Client (OPCFoundation.NetStandard.Opc.Ua.Client, not served here): endpoint
 // selection and a Session that reads, writes and browses the nodes of an in-process address space.
-// An AddressSpace is registered under its endpoint URL (opc.tcp://host:port); Session.Create to a URL
-// with no registered address space fails with BadNotConnected, as a refused connection would.
+// An AddressSpace is registered under its endpoint URL (opc.tcp://host:port). A loopback URL that nothing
+// registered is the device on this machine: its session gets an address space of its own, kept in the
+// process, whose variables are the nodes written through it. Any other URL with no registered address
+// space fails with BadNotConnected, as a refused connection would.
 using System.Collections.Concurrent;
 
 namespace Opc.Ua.Client;
@@ -19,12 +21,18 @@ public sealed class AddressSpace : IDisposable
     internal sealed record Node(NodeId Id, string Name, NodeClass Class, NodeId Parent) { public object? Value; public DateTime Timestamp; }
     internal readonly ConcurrentDictionary<NodeId, Node> Nodes = new();
     public string EndpointUrl { get; }
+    /// <summary>True for the address space made for an unregistered loopback endpoint: a write to an unknown node adds it.</summary>
+    internal bool AddsWrittenNodes { get; private init; }
     public NamespaceTable NamespaceUris { get; } = ["http://opcfoundation.org/UA/", "urn:dalsavik:standin"];
 
     private AddressSpace(string url) => EndpointUrl = url;
 
     public static AddressSpace Register(string endpointUrl) => Endpoints[endpointUrl.TrimEnd('/')] = new AddressSpace(endpointUrl.TrimEnd('/'));
     internal static AddressSpace? Find(string endpointUrl) => Endpoints.GetValueOrDefault(endpointUrl.TrimEnd('/'));
+    internal static AddressSpace? FindOrAddLoopback(string endpointUrl) =>
+        Find(endpointUrl) ?? (Uri.TryCreate(endpointUrl, UriKind.Absolute, out var uri) && uri.IsLoopback
+            ? Endpoints.GetOrAdd(endpointUrl.TrimEnd('/'), url => new AddressSpace(url) { AddsWrittenNodes = true })
+            : null);
 
     public AddressSpace AddObject(string nodeId, string name, string parentNodeId = "i=85") => Add(nodeId, name, NodeClass.Object, parentNodeId, null);
     public AddressSpace AddVariable(string nodeId, string name, object? value, string parentNodeId = "i=85") => Add(nodeId, name, NodeClass.Variable, parentNodeId, value);
@@ -44,6 +52,7 @@ public sealed class AddressSpace : IDisposable
 
 public sealed class Session : IDisposable
 {
+    private static readonly NodeId ObjectsFolder = new(85u);
     private readonly AddressSpace _space;
     private bool _closed;
 
@@ -54,7 +63,7 @@ public sealed class Session : IDisposable
     public static Task<Session> Create(ApplicationConfiguration configuration, ConfiguredEndpoint endpoint, bool updateBeforeConnect,
         bool checkDomain, string sessionName, uint sessionTimeout, UserIdentity identity, IList<string>? preferredLocales, CancellationToken ct = default)
     {
-        var space = AddressSpace.Find(endpoint.Description.EndpointUrl)
+        var space = AddressSpace.FindOrAddLoopback(endpoint.Description.EndpointUrl)
             ?? throw new ServiceResultException(StatusCodes.BadNotConnected, $"Could not connect to {endpoint.Description.EndpointUrl}.");
         return Task.FromResult(new Session(space));
     }
@@ -75,6 +84,8 @@ public sealed class Session : IDisposable
         diagnosticInfos = [];
         foreach (var w in nodesToWrite)
         {
+            if (w.NodeId is not null && _space.AddsWrittenNodes && w.AttributeId == Attributes.Value)
+                _space.Nodes.TryAdd(w.NodeId, new AddressSpace.Node(w.NodeId, w.NodeId.Identifier.ToString()!, NodeClass.Variable, ObjectsFolder));
             if (w.NodeId is null || !_space.Nodes.TryGetValue(w.NodeId, out var node)) { results.Add(StatusCodes.BadNodeIdUnknown); continue; }
             if (node.Class != NodeClass.Variable || w.AttributeId != Attributes.Value) { results.Add(StatusCodes.BadNotWritable); continue; }
             var value = w.Value?.Value;

@@ -48,7 +48,8 @@ public sealed class OpcUaTests : IDisposable
         var unknown = await RunOnceAsync(_h, EngineHarness.Chain(("opcUa.read", At(("nodeId", "ns=2;s=Nope")))), new { });
         Assert.Equal(WorkflowRunState.DeadLettered, unknown.State);
         var settings = At(("nodeId", "ns=2;s=Tank1.Level"));
-        settings["endpointUrl"] = $"opc.tcp://127.0.0.1:{LocalServer.FreePort()}";
+        // A loopback endpoint that nothing registered gets an address space of its own; any other host is unreachable.
+        settings["endpointUrl"] = "opc.tcp://plc.invalid:4840";
         var unreachable = await RunOnceAsync(_h, EngineHarness.Chain(("opcUa.read", settings)), new { });
         Assert.Equal(WorkflowRunState.DeadLettered, unreachable.State);
     }
