@@ -16,6 +16,8 @@ namespace Stubs.ChatPlatforms;
 
 public sealed record ChatMessage(string Id, string Author, string Text, JsonObject? Sent = null)
 {
+    public DateTimeOffset SentAt { get; init; } = DateTimeOffset.UtcNow;
+
     /// <summary>The message as sent, with the platform's own id, author and text fields set over it (a null field is left out).</summary>
     internal JsonObject Read(params (string Key, JsonNode? Value)[] fields)
     {
@@ -58,7 +60,8 @@ public sealed class ChatPlatformServer : IAsyncDisposable
             if (!Authed(c)) return NotAuthed();
             var body = (await JsonNode.ParseAsync(c.Request.Body))!;
             var channel = body["channel"]?.GetValue<string>() ?? "";
-            var msg = new ChatMessage($"1700000000.{NextId()}", body["username"]?.GetValue<string>() ?? "bot", body["text"]?.GetValue<string>() ?? "", body.AsObject());
+            // A Slack ts is the send time in epoch seconds; the sequence after the dot keeps it unique.
+            var msg = new ChatMessage($"{DateTimeOffset.UtcNow.ToUnixTimeSeconds()}.{NextId().PadLeft(6, '0')}", body["username"]?.GetValue<string>() ?? "bot", body["text"]?.GetValue<string>() ?? "", body.AsObject());
             lock (Channels) Channel(channel).Add(msg);
             return Results.Json(new { ok = true, channel, ts = msg.Id });
         });
@@ -102,7 +105,7 @@ public sealed class ChatPlatformServer : IAsyncDisposable
     }
 
     private static JsonObject Discord(ChatMessage m, string channel) =>
-        m.Read(("id", m.Id), ("channel_id", channel), ("content", m.Text), ("author", new JsonObject { ["username"] = m.Author }));
+        m.Read(("id", m.Id), ("channel_id", channel), ("content", m.Text), ("author", new JsonObject { ["username"] = m.Author }), ("timestamp", m.SentAt.ToString("O")));
 
     /// <summary>Starts the server on a free 127.0.0.1 port; API calls must carry "Bearer {token}".</summary>
     public static async Task<ChatPlatformServer> StartAsync(string token)

@@ -141,7 +141,8 @@ public class ServiceResult
 
 public sealed class ServiceResultException : Exception
 {
-    public ServiceResultException(uint statusCode, string message) : base(message) => StatusCode = statusCode;
+    /// <summary>The message leads with the status's symbolic name, e.g. "[BadNodeIdUnknown] Node ns=2;s=X is unknown.".</summary>
+    public ServiceResultException(uint statusCode, string message) : base($"[{new StatusCode(statusCode)}] {message}") => StatusCode = statusCode;
     public uint StatusCode { get; }
 }
 
