@@ -422,7 +422,7 @@ public static class CloudEndpoints
         WithUserAsync(ctx, users, (u, s) => Task.FromResult(f(u, s)));
 
     /// <summary>Resolves the bearer session's user; the licence gate applies unless the route is for fixing the licence.</summary>
-    private static async Task<IResult> WithUserAsync(HttpContext ctx, UserManager<CloudUser> users,
+    internal static async Task<IResult> WithUserAsync(HttpContext ctx, UserManager<CloudUser> users,
         Func<CloudUser, CloudSession, Task<IResult>> f, bool requireLicence = true)
     {
         if (Session(ctx) is not { } session)

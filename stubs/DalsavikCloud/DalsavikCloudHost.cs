@@ -66,6 +66,7 @@ public static class DalsavikCloudHost
         });
 
         CloudEndpoints.Map(app);
+        CloudServiceEndpoints.Map(app);
         return app;
     }
 }
