@@ -1,6 +1,4 @@
 using System.Text.Json;
-using Dalsavik.Cloud.Services.AiAssistant;
-using Microsoft.Extensions.DependencyInjection;
 
 namespace Dalsavik.Tests.Cloud;
 
@@ -11,22 +9,22 @@ public sealed class CloudAiAssistantTests(CloudStandInFixture cloud)
     [Fact]
     public async Task Conversation_becomes_a_cloud_graph_only_once_confirmed()
     {
-        var ai = cloud.App.Services.GetRequiredService<CloudAiAssistantService>();
-        Assert.Equal(400, (await ai.ProcessMessageAsync(new CloudChatMessageRequest { Message = " " })).Error!.StatusCode);
+        var token = await cloud.AdminTokenAsync();
+        Assert.Equal(400, (await cloud.SendAsync(HttpMethod.Post, "/api/chat/message", new { message = " " }, token)).Status);
 
-        string? session = null;
-        CloudChatMessageResponse? last = null;
+        string? sessionId = null;
+        JsonElement last = default;
         foreach (var message in new[] { "When an email arrives, send it to a webhook", "https://hooks.example.test/line7", "send HTTP webhook" })
         {
-            last = (await ai.ProcessMessageAsync(new CloudChatMessageRequest { Message = message, SessionId = session })).Response!;
-            session = last.SessionId;
+            last = (await cloud.SendAsync(HttpMethod.Post, "/api/chat/message", new { message, sessionId }, token)).Body;
+            sessionId = last.GetProperty("sessionId").GetString();
         }
-        Assert.True(last!.ReadyToGenerate);
-        Assert.Null(last.GeneratedGraph);
+        Assert.True(last.GetProperty("readyToGenerate").GetBoolean());
+        Assert.Equal(JsonValueKind.Null, last.GetProperty("generatedGraph").ValueKind);
 
-        var done = (await ai.ProcessMessageAsync(new CloudChatMessageRequest { Message = "yes", SessionId = session, Confirmed = true })).Response!;
-        Assert.True(done.AiGeneratedDraft);
-        var graph = JsonSerializer.Serialize(done.GeneratedGraph);
+        var done = (await cloud.SendAsync(HttpMethod.Post, "/api/chat/message", new { message = "yes", sessionId, confirmed = true }, token)).Body;
+        Assert.True(done.GetProperty("aiGeneratedDraft").GetBoolean());
+        var graph = done.GetProperty("generatedGraph").GetRawText();
         Assert.Contains("http.postRequest", graph);
         Assert.Contains("https://hooks.example.test/line7", graph);
     }

@@ -1,7 +1,5 @@
 using Dalsavik.Cloud.Data;
-using Dalsavik.Cloud.Services;
 using Dalsavik.Core.Engine;
-using Dalsavik.Core.Metrics;
 using Dalsavik.Core.Templates;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
@@ -15,7 +13,7 @@ public sealed class CloudPlatformTests(CloudStandInFixture cloud)
     [Fact]
     public async Task Maintenance_expires_stale_commands_metrics_are_ingested_and_queried_and_templates_are_cloud_filtered()
     {
-        var (_, owner) = await cloud.RegisterAsync("Free");
+        var (email, _) = await cloud.RegisterAsync("Free");
         using var scope = cloud.App.Services.CreateScope();
         var sp = scope.ServiceProvider;
         var db = sp.GetRequiredService<DalsavikCloudDbContext>();
@@ -34,18 +32,18 @@ public sealed class CloudPlatformTests(CloudStandInFixture cloud)
         Assert.Contains("expired", result);
         Assert.Null(await db.CommandQueue.AsNoTracking().Where(c => c.Id == fresh.Id).Select(c => c.PickedUpAt).SingleAsync());
 
-        var metrics = sp.GetRequiredService<CloudMetricService>();
+        var token = (await cloud.LoginAsync(email, "Passw0rd!x")).GetProperty("token").GetString();
         var t0 = DateTime.UtcNow.AddMinutes(-1);
-        await metrics.IngestAsync(owner,
-        [
-            new MetricSample { Name = "line.temp", Value = 20, Unit = "C", AgentId = "a1", TimestampUtc = t0 },
-            new MetricSample { Name = "line.temp", Value = 30, Unit = "C", AgentId = "a1", TimestampUtc = t0.AddSeconds(10) },
-            new MetricSample { Name = "line.temp", Value = 99, Unit = "C", AgentId = "a2", TimestampUtc = t0.AddSeconds(20) }
-        ]);
-        var series = await metrics.QueryAsync(owner, new MetricQueryRequest { Name = "line.temp", AgentId = "a1", FromUtc = t0.AddMinutes(-1), ToUtc = DateTime.UtcNow.AddMinutes(1), Aggregation = "AVG" });
-        Assert.Equal("C", series!.Unit);
-        Assert.Equal(25, series.Points.Single().Value);
-        Assert.Empty((await metrics.QueryAsync("someone-else", new MetricQueryRequest { Name = "line.temp", FromUtc = t0.AddMinutes(-1), ToUtc = DateTime.UtcNow.AddMinutes(1) }))!.Points);
+        Assert.Equal(200, (await cloud.SendAsync(HttpMethod.Post, "/api/metrics/samples", new object[]
+        {
+            new { name = "line.temp", value = 20, unit = "C", agentId = "a1", timestampUtc = t0 },
+            new { name = "line.temp", value = 30, unit = "C", agentId = "a1", timestampUtc = t0.AddSeconds(10) },
+            new { name = "line.temp", value = 99, unit = "C", agentId = "a2", timestampUtc = t0.AddSeconds(20) }
+        }, token)).Status);
+        var (_, series) = await cloud.SendAsync(HttpMethod.Get, "/api/metrics/query?name=line.temp&agentId=a1", bearer: token);
+        Assert.Equal("C", series.GetProperty("unit").GetString());
+        Assert.Equal(25, series.GetProperty("points")[0].GetProperty("value").GetDouble());
+        Assert.Empty((await cloud.SendAsync(HttpMethod.Get, "/api/metrics/query?name=line.temp", bearer: await cloud.AdminTokenAsync())).Body.GetProperty("points").EnumerateArray());
 
         // The catalog only offers templates whose nodes the cloud registry holds.
         var catalog = sp.GetRequiredService<ITemplateCatalog>();

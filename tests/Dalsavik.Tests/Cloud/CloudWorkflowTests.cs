@@ -105,38 +105,35 @@ public sealed class CloudWorkflowTests(CloudStandInFixture cloud)
     }
 
     [Fact]
-    public async Task Run_service_approves_a_dangerous_cloud_step_and_the_run_completes()
+    public async Task A_schedule_made_through_the_routes_fires_and_its_run_is_approved_through_the_route_and_completes()
     {
         // cloudStorage.deleteFile is Dangerous and cloud-compatible; no cloud capability asks for arming.
         await using var store = await ObjectStorageServer.StartAsync();
         store.AcceptedKeys.Add("cloud-key");
         store.Objects[("reports", "2026/old.csv")] = ("a,b"u8.ToArray(), "text/csv");
-        var (_, owner) = await cloud.RegisterAsync("Free");
-        using var scope = cloud.App.Services.CreateScope();
-        var sp = scope.ServiceProvider;
-        sp.GetRequiredService<IHttpContextAccessor>().HttpContext = new DefaultHttpContext
-        {
-            User = new ClaimsPrincipal(new ClaimsIdentity([new Claim(ClaimTypes.NameIdentifier, owner)], "test"))
-        };
-        var graph = Graph(new() { ["storageProvider"] = "s3", ["basePath"] = "reports", ["accessKey"] = "cloud-key", ["endpointUrl"] = store.BaseUrl }, "cloudStorage.deleteFile");
-        var id = await AddWorkflowAsync(sp, owner, graph);
-        var engine = sp.GetRequiredService<IExecutionEngine>();
-        var wf = engine.ParseWorkflow(graph);
-        wf.WorkflowId = id;
+        var (email, _) = await cloud.RegisterAsync("Free");
+        var token = (await cloud.LoginAsync(email, "Passw0rd!x")).GetProperty("token").GetString();
+        var graph = Graph(new() { ["storageProvider"] = "s3", ["basePath"] = "reports", ["accessKey"] = "cloud-key", ["endpointUrl"] = store.BaseUrl, ["filePath"] = "2026/old.csv" }, "cloudStorage.deleteFile");
+        var id = (await cloud.SendAsync(HttpMethod.Post, "/api/workflows", new { name = "old reports", graphJson = graph }, token)).Body.GetProperty("id").GetInt32();
+        Assert.Equal(200, (await cloud.SendAsync(HttpMethod.Post, $"/api/workflows/{id}/activate", new { }, token)).Status);
+        var schedule = new { scheduleType = "OneTime", startDateTimeUtc = DateTime.UtcNow.AddSeconds(1).ToString("O") };
+        Assert.Equal(200, (await cloud.SendAsync(HttpMethod.Post, $"/api/workflows/{id}/schedule", schedule, token)).Status);
 
-        var waiting = await engine.RunAsync(wf, new { filePath = "2026/old.csv" }, new ExecutionPolicy { OwnerUserId = owner });
-        Assert.Equal(WorkflowRunState.AwaitingApproval, waiting.State);
-        Assert.Equal("n1", waiting.PendingApprovalNodeId);
+        string? runId = null;
+        for (var i = 0; i < 100 && runId is null; i++)
+        {
+            await Task.Delay(200);
+            var (_, jobs) = await cloud.SendAsync(HttpMethod.Get, $"/api/workflows/{id}/jobs", bearer: token);
+            runId = jobs.EnumerateArray().Where(j => j.GetProperty("pendingApprovalNodeId").GetString() == "n1")
+                .Select(j => j.GetProperty("jobId").GetString()).FirstOrDefault();
+        }
+        Assert.NotNull(runId);
         Assert.True(store.Objects.ContainsKey(("reports", "2026/old.csv")));
 
-        var runs = sp.GetRequiredService<CloudWorkflowRunService>();
-        var approved = await runs.ApproveRunAsync(id, waiting.RunId, owner, "Admin", "ok", CancellationToken.None);
-        Assert.Equal(200, approved.StatusCode);
-        var body = System.Text.Json.JsonSerializer.Serialize(approved.Body);
-        Assert.Contains("\"state\":\"Completed\"", body);
-        Assert.Contains("\"armRequired\":false", body);
+        var (status, approved) = await cloud.SendAsync(HttpMethod.Post, $"/api/workflows/{id}/runs/{runId}/approve", new { comment = "ok" }, token);
+        Assert.Equal(200, status);
+        Assert.Equal("Completed", approved.GetProperty("state").GetString());
+        Assert.False(approved.GetProperty("armRequired").GetBoolean());
         Assert.Empty(store.Objects);
-        var job = await sp.GetRequiredService<IJobStore>().GetByRunIdAsync(waiting.RunId);
-        Assert.Contains("2026/old.csv", job!.StepResults);
     }
 }
