@@ -30,6 +30,8 @@ public static class DalsavikCloudHost
         builder.Services.AddDalsavikExternalAuthCore(cfg);
         builder.Services.AddCloudWorkflowCatalog();
         builder.Services.AddDalsavikCloudServices(cfg);
+        // Enums travel as names, as the Api's JSON sends them (job and lifecycle states).
+        builder.Services.ConfigureHttpJsonOptions(o => o.SerializerOptions.Converters.Add(new System.Text.Json.Serialization.JsonStringEnumConverter()));
 
         var app = builder.Build();
 
