@@ -25,6 +25,7 @@ using Dalsavik.Runtime.Plugins;
 using Dalsavik.Runtime.Security;
 using Dalsavik.Runtime.Stripe;
 using Dalsavik.Connector.Stripe;
+using Dalsavik.Connector.Business.FormInput;
 using Dalsavik.Api.Data;
 using Serilog;
 
@@ -571,6 +572,7 @@ app.UseMiddleware<RuntimeDashboardAuthMiddleware>();
 app.UseRuntimeSwagger();
 app.MapControllers();
 StripeWebhookEndpoint.Map(app);
+FormEndpoints.Map(app);
 app.MapControllerRoute(
     name:    "default",
     pattern: "{controller=Dashboard}/{action=Index}/{id?}");

@@ -143,13 +143,16 @@ public class TriggerHostedService : IHostedService, IAsyncDisposable
         var secrets  = _sp.GetRequiredService<IWorkflowSecretService>();
         var engine   = _sp.GetRequiredService<IExecutionEngine>();
 
+        // Decrypt secrets once at loop start; the trigger config and all runs share the decrypted graph.
+        var decryptedGraph = secrets.DecryptSecrets(graphJson);
+
         string triggerTypeId;
         Dictionary<string, object> triggerConfigObj;
         try
         {
             // A trigger config derived from the graph can stand in for a missing stored one; an
             // empty result means the workflow has no trigger.
-            var resolvedTriggerJson = GraphTriggerConfigDeriver.Resolve(triggerConfigJson, graphJson);
+            var resolvedTriggerJson = GraphTriggerConfigDeriver.Resolve(triggerConfigJson, decryptedGraph);
             if (string.IsNullOrWhiteSpace(resolvedTriggerJson))
             {
                 _logger.LogWarning("Workflow {Id} has no trigger config — skipping.", workflowId);
@@ -188,9 +191,6 @@ public class TriggerHostedService : IHostedService, IAsyncDisposable
             _logger.LogWarning(ex, "Workflow {Id}: corrupt ExecutionPolicy JSON, using defaults.", workflowId);
             policy = new ExecutionPolicy();
         }
-
-        // Decrypt secrets once at loop start; all runs share the same decrypted graph.
-        var decryptedGraph = secrets.DecryptSecrets(graphJson);
 
         _logger.LogInformation(
             "Workflow {Id} ({Name}) — trigger '{T}' listening.",

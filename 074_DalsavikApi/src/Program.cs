@@ -10,6 +10,7 @@ using Dalsavik.Api.Services;
 using Dalsavik.Api.Services.Activity;
 using Dalsavik.Api.Services.Notifications;
 using Dalsavik.Api.Services.Workflows;
+using Dalsavik.Connector.Business.FormInput;
 using Dalsavik.Cloud.Services.Auth;
 using Microsoft.AspNetCore.Cors.Infrastructure;
 using Microsoft.AspNetCore.Mvc;
@@ -245,6 +246,7 @@ public class Program
         app.UseAuthorization();
         app.MapControllers();
         app.MapHub<WorkflowHub>("/hubs/workflow");
+        FormEndpoints.Map(app);
 
         // Liveness/readiness probe for Docker HEALTHCHECK and orchestrators.
         // Anonymous-access — no workflow data, just "process is up."

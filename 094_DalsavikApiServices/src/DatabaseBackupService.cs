@@ -185,7 +185,8 @@ public sealed class DatabaseBackupService
     {
         try
         {
-            using var conn = new SqliteConnection($"Data Source={path};Mode=ReadOnly");
+            // Unpooled: a pooled handle would keep a refused upload's staging file open for the next one.
+            using var conn = new SqliteConnection($"Data Source={path};Mode=ReadOnly;Pooling=False");
             conn.Open();
 
             using var cmd = conn.CreateCommand();

@@ -188,9 +188,14 @@ public sealed class ApiMoreJobTests
         var audit = await api.JsonAsync(await api.Http.GetAsync($"/api/audit?action=WorkflowRun&resourceId={id}"));
         Assert.Equal("admin@example.test", Assert.Single(audit.EnumerateArray()).GetProperty("userId").GetString());
 
+        // Every account owner is an Admin: the export holds the agents of the caller's account only.
+        var registry = api.App.Services.GetRequiredService<Dalsavik.Core.Engine.IRuntimeAgentRegistry>();
+        registry.RecordHeartbeat(new() { AgentId = "own-rt", WorkflowId = id }, "admin@example.test");
+        registry.RecordHeartbeat(new() { AgentId = "their-rt", WorkflowId = id }, "other@example.test");
         var zipResp = await api.Http.GetAsync("/api/debug/logs/export");
         Assert.Equal(HttpStatusCode.OK, zipResp.StatusCode);
         using var zip = new System.IO.Compression.ZipArchive(await zipResp.Content.ReadAsStreamAsync());
+        Assert.Equal(["own-rt"], JsonDocument.Parse(zip.GetEntry("manifest.json")!.Open()).RootElement.GetProperty("agentIds").EnumerateArray().Select(a => a.GetString()));
         using var ui = new StreamReader(zip.GetEntry("api/ui-activity.json")!.Open());
         Assert.Contains(actionId, await ui.ReadToEndAsync());
         using var auditJson = new StreamReader(zip.GetEntry("api/audit.json")!.Open());
@@ -221,11 +226,31 @@ public sealed class ApiMoreJobTests
         }
         using var junk = new MultipartFormDataContent { { new ByteArrayContent(new byte[200]), "file", "x.db" } };
         Assert.Equal(HttpStatusCode.BadRequest, (await api.Http.PostAsync("/api/database/restore", junk)).StatusCode);
+        using var again = new MultipartFormDataContent { { new ByteArrayContent(backup), "file", "dalsavik.db" } };
+        Assert.Equal(HttpStatusCode.OK, (await api.Http.PostAsync("/api/database/restore", again)).StatusCode);
 
         await api.JsonAsync(await api.Http.PostAsync("/api/database/auto-backup", null));
         var status = await api.JsonAsync(await api.Http.GetAsync("/api/database/status"));
         Assert.True(status.GetProperty("exists").GetBoolean() && status.GetProperty("backupExists").GetBoolean(), status.GetRawText());
         Assert.True(status.GetProperty("size").GetInt64() > 0);
+    }
+
+    [Fact]
+    public async Task Form_created_in_a_run_takes_submissions_over_http()
+    {
+        await using var api = await ApiHost.StartAsync();
+        var created = await api.JsonAsync(await api.Http.PostAsJsonAsync("/api/workflows/run", new { name = "form", graphJson = Graph(("trigger.manual", new { }),
+            ("formInput.createForm", new { title = "Lunch order", fields = "[{\"name\":\"dish\",\"type\":\"text\"}]" })) }));
+        var form = created.GetProperty("nodeOutputs").GetProperty("n1");
+        var formUrl = form.GetProperty("formUrl").GetString()!;
+        Assert.Equal("dish", (await api.JsonAsync(await api.Http.GetAsync(formUrl))).GetProperty("definition").GetProperty("fields")[0].GetProperty("name").GetString());
+        foreach (var dish in new[] { "soup", "salad" })
+            await api.JsonAsync(await api.Http.PostAsJsonAsync(formUrl, new { data = new { dish }, submitterName = "Ann" }));
+
+        var read = await api.JsonAsync(await api.Http.PostAsJsonAsync("/api/workflows/run", new { name = "read", graphJson = Graph(("trigger.manual", new { }),
+            ("formInput.getSubmissions", new { formId = form.GetProperty("formId").GetString() })) }));
+        var submissions = read.GetProperty("nodeOutputs").GetProperty("n1").GetProperty("submissions");
+        Assert.Equal(["salad", "soup"], submissions.EnumerateArray().Select(x => x.GetProperty("data").GetProperty("dish").GetString()));
     }
 
     [Fact]

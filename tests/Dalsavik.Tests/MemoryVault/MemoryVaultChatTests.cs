@@ -54,9 +54,6 @@ public class MemoryVaultChatTests
     public async Task Pdf_note_and_image_are_stored_with_their_fields_and_text()
     {
         using var h = new EngineHarness();
-        // The vault finds tesseract's language data in tessdata/ beside the app (Debian tesseract-ocr-eng).
-        var tessdata = Path.Combine(AppContext.BaseDirectory, "tessdata");
-        if (!Directory.Exists(tessdata)) Directory.CreateSymbolicLink(tessdata, "/usr/share/tesseract-ocr/5/tessdata");
         File.WriteAllText(Path.Combine(h.DataDir, "permit.txt"), "Parking permit 8842 Oak Street");
         using (var render = System.Diagnostics.Process.Start("text2image",
                    $"--text {h.DataDir}/permit.txt --outputbase {h.DataDir}/permit --font \"DejaVu Sans\" --fonts_dir /usr/share/fonts --xsize 800 --ysize 200 --margin 20")!)

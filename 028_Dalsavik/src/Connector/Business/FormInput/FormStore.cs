@@ -103,6 +103,32 @@ VALUES (@formId, @title, @definition, @expiresAt, @maxSubmissions, @createdAt)";
             });
         }
 
+        /// <summary>
+        /// Stores one submission with a new id, stamped like CreatedAt in ISO 8601 "o" text so that
+        /// GetSubmissionsAsync's sinceDate filter and ordering compare like values.
+        /// </summary>
+        public Task<string> SaveSubmissionAsync(string formId, string data, string? submitterName)
+        {
+            return Task.Run(() =>
+            {
+                lock (_lock)
+                {
+                    var submissionId = "sub-" + Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(8)).ToLowerInvariant();
+                    using var conn = Open();
+                    using var cmd = conn.CreateCommand();
+                    cmd.CommandText = @"INSERT INTO FormSubmissions (SubmissionId, FormId, Data, SubmitterName, SubmittedAt)
+VALUES (@submissionId, @formId, @data, @submitterName, @submittedAt)";
+                    cmd.Parameters.AddWithValue("@submissionId", submissionId);
+                    cmd.Parameters.AddWithValue("@formId", formId);
+                    cmd.Parameters.AddWithValue("@data", data);
+                    cmd.Parameters.AddWithValue("@submitterName", (object?)submitterName ?? DBNull.Value);
+                    cmd.Parameters.AddWithValue("@submittedAt", DateTime.UtcNow.ToString("o"));
+                    cmd.ExecuteNonQuery();
+                    return submissionId;
+                }
+            });
+        }
+
         public Task<List<object>> GetSubmissionsAsync(string formId, string sinceDate, int maxResults)
         {
             return Task.Run(() =>
@@ -168,7 +194,7 @@ ORDER BY SubmittedAt DESC LIMIT @maxResults";
                 {
                     using var conn = Open();
                     using var cmd = conn.CreateCommand();
-                    cmd.CommandText = "SELECT Title, ExpiresAt, MaxSubmissions, CreatedAt FROM Forms WHERE FormId = @formId";
+                    cmd.CommandText = "SELECT Title, ExpiresAt, MaxSubmissions, CreatedAt, Definition FROM Forms WHERE FormId = @formId";
                     cmd.Parameters.AddWithValue("@formId", formId);
 
                     using var reader = cmd.ExecuteReader();
@@ -180,6 +206,7 @@ ORDER BY SubmittedAt DESC LIMIT @maxResults";
                     var expiresAt = reader.IsDBNull(1) ? "" : reader.GetString(1);
                     var maxSubs = reader.GetInt32(2);
                     var createdAt = reader.GetString(3);
+                    var definition = JsonSerializer.Deserialize<object>(reader.GetString(4));
 
                     // Count submissions
                     reader.Close();
@@ -206,6 +233,7 @@ ORDER BY SubmittedAt DESC LIMIT @maxResults";
                         submissionCount,
                         createdAt,
                         expiresAt,
+                        definition,
                         ok = true
                     };
                 }
