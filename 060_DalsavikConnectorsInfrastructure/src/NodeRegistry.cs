@@ -86,7 +86,7 @@ public class NodeRegistry : INodeRegistry
                     HasOutput            = contract.HasOutput,
                     IsSideEffectFree     = contract.IsSideEffectFree,
                     MaintainsState       = contract.MaintainsState,
-                    RequiresArming       = contract.RequiresArming,
+                    RequiresArming       = contract.RequiresArming || contract.SecurityLevel == SecurityLevel.ArmedRequired,
                     OutputBranches       = contract.OutputBranches,
                     Settings             = settingsList,
                     SettingsSchema       = contract.SettingsSchema.Count > 0 ? contract.SettingsSchema

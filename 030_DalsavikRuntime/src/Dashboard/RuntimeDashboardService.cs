@@ -201,7 +201,7 @@ public sealed class RuntimeDashboardService
             return raws?.Select(r => new StepResultEntry
             {
                 NodeId    = r.NodeId ?? string.Empty,
-                NodeLabel = r.NodeLabel ?? r.NodeId ?? string.Empty,
+                NodeLabel = r.NodeName ?? r.NodeId ?? string.Empty,
                 Status    = r.Status ?? "Unknown",
                 Output    = r.Output != null ? JsonSerializer.Serialize(r.Output, _jsonOpts) : null,
                 Error     = r.Error,
@@ -329,8 +329,8 @@ public sealed class RuntimeDashboardService
     /// <summary>
     /// Approve a run that is paused at an approval checkpoint: passes the operator
     /// and comment to <see cref="IExecutionEngine.ResumeAsync"/> in the background.
-    /// If the node does not require arming, also continues the run; otherwise the
-    /// run remains in <c>AwaitingArm</c> for a follow-up <see cref="ArmRunAsync"/> call.
+    /// It then continues the run, which stops in <c>AwaitingArm</c> for a follow-up
+    /// <see cref="ArmRunAsync"/> call when the node requires arming.
     ///
     /// Returns empty on success, or a human-readable failure message.
     /// </summary>
@@ -361,10 +361,6 @@ public sealed class RuntimeDashboardService
 
         var wf = ResolveWorkflow(job.WorkflowId);
         var workflow = ParseWorkflow(wf);
-        var node = workflow.Nodes.FirstOrDefault(n => n.NodeId == nodeId);
-        var descriptor = node is not null ? _registry.Get(node.NodeType) : null;
-        var requiresArm = descriptor?.RequiresArming ?? false;
-
         var trimmedOperator = operatorId.Trim();
         var trimmedComment  = string.IsNullOrWhiteSpace(comment)
             ? "Approved via runtime dashboard."
@@ -379,17 +375,13 @@ public sealed class RuntimeDashboardService
         {
             try
             {
-                var resumed = await _engine.ResumeAsync(runId, nodeId,
+                await _engine.ResumeAsync(runId, nodeId,
                     trimmedOperator, trimmedComment, "Operator", CancellationToken.None);
 
-                // If there is no second-factor arm, continue to the next safe
-                // checkpoint or completion transition automatically.
-                var effective = resumed;
-                if (!requiresArm)
-                {
-                    effective = await _engine.ContinueAsync(
-                        workflow, runId, CancellationToken.None);
-                }
+                // Continue to the next safe checkpoint (the arm gate of a node that
+                // requires arming) or completion transition automatically.
+                var effective = await _engine.ContinueAsync(
+                    workflow, runId, CancellationToken.None);
 
                 _log.LogInformation(
                     "[Dashboard] Run {RunId} approved. Final state: {State}",
@@ -633,7 +625,7 @@ public sealed class StepResultEntry
 private sealed class StepResultRaw
 {
     public string? NodeId { get; set; }
-    public string? NodeLabel { get; set; }
+    public string? NodeName { get; set; }
     public string? Status { get; set; }
     public object? Output { get; set; }
     public string? Error { get; set; }

@@ -131,7 +131,8 @@ public sealed class RuntimeDashboardAuthMiddleware(RequestDelegate next, ILogger
 {
     private static readonly string[] ExemptPrefixes =
     [
-        "/login", "/register", "/auth/", "/pair", "/api/auth/me", "/api/agent/", "/api/business-approvals",
+        "/login", "/register", "/auth/", "/pair", "/api/auth/me", "/api/agent/event", "/api/agent/in", "/api/agent/resume",
+        "/api/agent/pair", "/api/business-approvals",
         "/api/runtime/info", "/webhooks/stripe", "/swagger", "/css/", "/js/", "/lib/", "/favicon",
     ];
 

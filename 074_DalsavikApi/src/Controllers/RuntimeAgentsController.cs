@@ -357,22 +357,15 @@ public class RuntimeAgentsController : ControllerBase
         var canControl = sessionUser is not null && AccountAccess.CanControlAgent(sessionUser, agent);
 
         var normalized = body.CommandType.Trim();
-        var matchedCommand = normalized.Equals("Cancel", StringComparison.OrdinalIgnoreCase) ? "Cancel"
-            : normalized.Equals("Pause", StringComparison.OrdinalIgnoreCase) ? "Pause"
-            : normalized.Equals("Resume", StringComparison.OrdinalIgnoreCase) ? "Resume"
-            : normalized.Equals("Shutdown", StringComparison.OrdinalIgnoreCase) ? "Shutdown"
-            : null;
+        var matchedCommand = AllowedCommands.FirstOrDefault(c => c.Equals(normalized, StringComparison.OrdinalIgnoreCase));
 
-        if (matchedCommand is null
-            || !AllowedCommands.Contains(matchedCommand))
+        if (matchedCommand is null)
             return BadRequest(new { error = "Unsupported command t", allowed = AllowedCommands.ToArray() });
 
         if (!canControl && LifecycleCommands.Contains(matchedCommand))
             return StatusCode(StatusCodes.Status403Forbidden, new { error = "Only the agent owner can send lifecycle commands." });
 
         var commandId = _commandStore.Enqueue(agentId, matchedCommand, body.Payload);
-        if (RuntimeAgentStatusHelper.GetEffectiveStatus(agent) == AgentStatus.Idle)
-            _commandStore.MarkPickedUp(commandId);
 
         _activityStore.Record(
             agentId,

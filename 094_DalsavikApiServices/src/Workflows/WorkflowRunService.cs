@@ -239,18 +239,16 @@ public sealed class WorkflowRunService
         // Resolve whether the approved node still requires a separate arm step.
         var graphJson = _secrets.DecryptSecrets(wf.GraphJson);
         // The node is looked up in the current saved graph, not the graph the run started with. If
-        // the node is no longer present or its type is unregistered, requiresArm is false and the
-        // run continues without an arm step.
+        // the node is no longer present or its type is unregistered, requiresArm is false.
         nodeInstance  = _engine.ParseWorkflow(graphJson).Nodes.FirstOrDefault(n => n.NodeId == nodeId);
         def_node      = nodeInstance != null ? _registry.Get(nodeInstance.NodeType) : null;
-        // This flag decides the path below: false continues execution right after approval, true
-        // returns the resumed context so the run waits for ArmRunAsync.
+        // When true, continuing stops again at the node's arm gate, so the run waits for ArmRunAsync.
         bool requiresArm = def_node?.RequiresArming ?? false;
 
         try
         {
-            // ResumeAsync marks AwaitingArm if the approved node has RequiresArming=true.
-            var resumedCtx = await _engine.ResumeAsync(runId, nodeId, operatorId, comment, operatorRole, ct);
+            // ResumeAsync records the approval; ContinueAsync below stops at AwaitingArm if the node has RequiresArming=true.
+            await _engine.ResumeAsync(runId, nodeId, operatorId, comment, operatorRole, ct);
 
             // Notify SignalR clients that this step was approved.
             await _notifier.StepApprovedAsync(runId, nodeId, operatorId, requiresArm);
@@ -265,33 +263,25 @@ public sealed class WorkflowRunService
                 Detail       = $"WorkflowId={workflowId} NodeId={nodeId} requiresArm={requiresArm}",
             });
 
-            ExecutionContext after;
-            if (!requiresArm)
+            Dalsavik.Core.Connectors.WorkflowDefinition defContinue;
+            try
             {
-                Dalsavik.Core.Connectors.WorkflowDefinition defContinue;
-                try
-                {
-                    defContinue = _engine.ParseWorkflow(_secrets.DecryptSecrets(wf.GraphJson));
-                }
-                catch (Exception ex)
-                {
-                    _log.LogWarning(ex, "Workflow {Id}: graph parse error on continue after approve, RunId={RunId}",
-                        workflowId, runId);
-                    return ServiceResult.BadRequest(new { error = "Graph parse error on continue: " + ex.Message });
-                }
-
-                defContinue.WorkflowId = workflowId;
-                defContinue.Name       = wf.Name;
-                defContinue.Version    = wf.Version;
-
-                // ContinueAsync receives a freshly parsed definition because ResumeAsync only
-                // updates the persisted context and takes no graph.
-                after = await _engine.ContinueAsync(defContinue, runId, ct);
+                defContinue = _engine.ParseWorkflow(_secrets.DecryptSecrets(wf.GraphJson));
             }
-            else
+            catch (Exception ex)
             {
-                after = resumedCtx;
+                _log.LogWarning(ex, "Workflow {Id}: graph parse error on continue after approve, RunId={RunId}",
+                    workflowId, runId);
+                return ServiceResult.BadRequest(new { error = "Graph parse error on continue: " + ex.Message });
             }
+
+            defContinue.WorkflowId = workflowId;
+            defContinue.Name       = wf.Name;
+            defContinue.Version    = wf.Version;
+
+            // ContinueAsync receives a freshly parsed definition because ResumeAsync only
+            // updates the persisted context and takes no graph.
+            var after = await _engine.ContinueAsync(defContinue, runId, ct);
 
             return ServiceResult.Ok(new
             {
