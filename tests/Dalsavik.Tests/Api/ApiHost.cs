@@ -57,13 +57,13 @@ public sealed class ApiHost : IAsyncDisposable
     /// Adopts a cloud auth answer the way a cloud login does (CloudAuthMirror), and sends its token
     /// from then on. Real sign-in needs the cloud stand-in.
     /// </summary>
-    public string SignIn(string userId, string role = "Admin", string approval = "Approved", string? pendingReason = null)
+    public string SignIn(string userId, string role = "Admin", string approval = "Approved", string? pendingReason = null, string? ownerUserId = null)
     {
         var token = Guid.NewGuid().ToString("N");
         var body = JsonSerializer.Serialize(new
         {
             token, userId, displayName = userId, role, licenseTier = "Pro", licenseApprovalStatus = approval,
-            licensePendingReason = pendingReason, licenseExpiresAt = DateTime.UtcNow.AddDays(30).ToString("O"),
+            licensePendingReason = pendingReason, ownerUserId, licenseExpiresAt = DateTime.UtcNow.AddDays(30).ToString("O"),
         });
         CloudAuthMirror.Adopt(App.Services.GetRequiredService<CloudMirroredSessionService>(),
             App.Services.GetRequiredService<CloudMirroredUserRegistry>(), body);

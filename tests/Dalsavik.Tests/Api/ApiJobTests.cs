@@ -294,8 +294,8 @@ public sealed class ApiJobTests
         var token = (await ExportLinuxAsync(api, id)).GetProperty("agentToken").GetString();
 
         using var agent = new HttpClient { BaseAddress = api.Http.BaseAddress };
-        // A runtime busy with a job: commands wait for its next heartbeat.
-        var beat = new { agentId = "rt-1", displayName = "Line 1", workflowId = id, workflowName = "Barcode check", status = "Running", activeJobId = "job-1" };
+        // An online, idle runtime: commands wait for its next heartbeat.
+        var beat = new { agentId = "rt-1", displayName = "Line 1", workflowId = id, workflowName = "Barcode check", status = "Idle" };
         Assert.Equal(HttpStatusCode.Unauthorized, (await agent.PostAsJsonAsync("/api/agents/heartbeat", beat)).StatusCode);
         agent.DefaultRequestHeaders.Add("X-Agent-Token", token);
         await api.JsonAsync(await agent.PostAsJsonAsync("/api/agents/heartbeat", beat));
@@ -303,9 +303,9 @@ public sealed class ApiJobTests
         // The exporting user sees the agent and queues a command; the next heartbeat carries it.
         var agents = await api.JsonAsync(await api.Http.GetAsync("/api/agents"));
         Assert.Contains("rt-1", agents.GetRawText());
-        await api.JsonAsync(await api.Http.PostAsJsonAsync("/api/agents/rt-1/commands", new { commandType = "cancel" }));
+        await api.JsonAsync(await api.Http.PostAsJsonAsync("/api/agents/rt-1/commands", new { commandType = "run" }));
         var next = await api.JsonAsync(await agent.PostAsJsonAsync("/api/agents/heartbeat", beat));
-        Assert.Equal("Cancel", next.GetProperty("commands")[0].GetProperty("type").GetString());
+        Assert.Equal("Run", next.GetProperty("commands")[0].GetProperty("type").GetString());
         Directory.Delete(bin, recursive: true);
     }
     [Fact]

@@ -88,6 +88,28 @@ public sealed class ApiMoreJobTests
     }
 
     [Fact]
+    public async Task Approved_zwave_command_waits_to_be_armed_by_another_operator()
+    {
+        await using var hub = await Dalsavik.Stubs.ZWaveJsUi.ZWaveJsUiServer.StartAsync();
+        hub.Nodes[5] = new Dalsavik.Stubs.ZWaveJsUi.ZWaveJsUiServer.ZNode { Id = 5, Name = "Lock" };
+        await using var api = await ApiHost.StartAsync();
+        api.SignIn("ops@example.test");
+        var id = await ActiveAsync(api, Graph(("trigger.manual", new { }),
+            ("zwave.sendCommand", new { apiUrl = hub.BaseUrl, nodeId = "5", commandClass = "98", property = "targetMode", value = "255" })));
+        var runId = (await api.JsonAsync(await api.Http.PostAsJsonAsync($"/api/workflows/{id}/run", new { }))).GetProperty("runId").GetString();
+
+        var approved = await api.JsonAsync(await api.Http.PostAsJsonAsync($"/api/workflows/{id}/runs/{runId}/approve", new { comment = "go" }));
+        Assert.Equal(("AwaitingArm", "n1"), (approved.GetProperty("state").GetString(), approved.GetProperty("pendingArmNodeId").GetString()));
+        Assert.Equal(HttpStatusCode.Conflict, (await api.Http.PostAsJsonAsync($"/api/workflows/{id}/runs/{runId}/arm", new { confirmationText = "ARM" })).StatusCode);
+        Assert.Empty(hub.Nodes[5].Values);
+
+        api.SignIn("shift@example.test", role: "Operator", ownerUserId: "ops@example.test");
+        var armed = await api.JsonAsync(await api.Http.PostAsJsonAsync($"/api/workflows/{id}/runs/{runId}/arm", new { confirmationText = "ARM" }));
+        Assert.Equal("Completed", armed.GetProperty("state").GetString());
+        Assert.Equal(255, hub.Nodes[5].Values["98-0-targetMode"].GetInt32());
+    }
+
+    [Fact]
     public async Task Node_palette_connectors_validation_and_safety_analysis()
     {
         await using var api = await ApiHost.StartAsync();

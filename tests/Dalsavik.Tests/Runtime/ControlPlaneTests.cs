@@ -69,6 +69,7 @@ public sealed class ControlPlaneTests(CloudStandInFixture cloud)
         await using (var rt = await RuntimeHost.StartAsync(dir, args))
         {
             Assert.Contains("/login", (await rt.Http.GetAsync("/")).RequestMessage!.RequestUri!.ToString());
+            Assert.Equal(HttpStatusCode.Unauthorized, (await rt.Http.PostAsync("/api/agent/unpair", null)).StatusCode);
             // Sign-in goes Runtime -> Api -> cloud stand-in, and pairs the agent in the same request.
             var wrong = await rt.PostFormAsync("/auth/login", new() { ["email"] = email, ["password"] = "wrong-pass", ["returnUrl"] = "/" }, "/login");
             Assert.Contains("action=\"/auth/login\"", wrong);

@@ -24,7 +24,7 @@ public sealed class RuntimeDashboardTests(RuntimeFixture fx)
             return list.Count >= before + 2 && list.Take(2).All(j => j.GetProperty("state").GetString() == "Completed") ? list : null;
         });
         var activity = await Host.Http.GetStringAsync($"/activity?jobId={jobs[0].GetProperty("jobId").GetString()}");
-        Assert.Contains("greet", activity);
+        Assert.Contains("font-weight:500;\">Store greeting</div>", activity);
         Assert.Contains("&quot;key&quot;:&quot;greeting&quot;", activity);
     }
 
