@@ -1,11 +1,12 @@
 // Stand-in for the Dalsavik cloud control plane: the routes the Api's CloudAuthClient, CloudExportClient,
-// CloudShareLinkService and CloudConnectionHelper call, plus the admin licence approval. Each one hands
+// CloudShareLinkService and CloudConnectionHelper call, the Runtime's heartbeats and the admin licence approval. Each one hands
 // the request to the 001 service (or Identity) that does the work.
 using System.Security.Cryptography;
 using System.Text.Json;
 using Dalsavik.Cloud.Data;
 using Dalsavik.Cloud.Services;
 using Dalsavik.Cloud.Services.Auth;
+using Dalsavik.Core.Engine;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.EntityFrameworkCore;
 
@@ -316,7 +317,8 @@ public static class CloudEndpoints
                 }));
             }));
 
-        app.MapDelete("/api/agents/{id}", async (HttpContext ctx, string id, UserManager<CloudUser> users, DalsavikCloudDbContext db) =>
+        app.MapDelete("/api/agents/{id}", async (HttpContext ctx, string id, UserManager<CloudUser> users, DalsavikCloudDbContext db,
+            CloudSessionService sessions) =>
             await WithUserAsync(ctx, users, async (user, _) =>
             {
                 var row = await db.RuntimeInstances.FirstOrDefaultAsync(i => i.InstanceId == id && i.OwnerId == OwnerOf(user) && i.IsActive);
@@ -325,9 +327,44 @@ public static class CloudEndpoints
                 row.IsActive = false;
                 await db.CloudAgentSessions.Where(s => s.BoundAgentId == id && !s.IsRevoked)
                     .ExecuteUpdateAsync(s => s.SetProperty(x => x.IsRevoked, true));
+                // The agent's cached sessions go too, so its access token no longer passes.
+                foreach (var agent in sessions.GetAllSessions().Where(s => s.IsAgentSession && s.BoundAgentId == id))
+                    sessions.RemoveSession(agent.Token);
                 await db.SaveChangesAsync();
                 return Results.Ok(new { ok = true });
             }));
+
+        // A Runtime with Runtime:MonitoringTarget=cloud reports here with its paired agent session (or its
+        // instance API key in X-Agent-Token); the binding service keeps the agent bound under the plan cap,
+        // and the report replaces the instance's RuntimeSnapshot, which the stale purge reads.
+        app.MapPost("/api/agents/heartbeat", async (HttpContext ctx, JsonElement body, UserManager<CloudUser> users,
+            AgentInstanceBindingService binding, DalsavikCloudDbContext db) =>
+        {
+            var beat = body.Deserialize<RuntimeAgentHeartbeat>(HeartbeatJson.Options) ?? new();
+            var keyed = await RuntimeInstanceTokenValidator.FindByTokenAsync(db.RuntimeInstances,
+                ctx.Request.Headers["X-Agent-Token"].ToString());
+            var (owner, agentId) = Session(ctx) is { IsAgentSession: true } s && s.BoundAgentId == beat.AgentId
+                ? (await users.FindByIdAsync(s.UserId), s.BoundAgentId)
+                : (keyed?.Owner, keyed?.InstanceId);
+            if (owner is null || agentId is null)
+                return Results.Json(new { error = "Agent session required. Pair the agent again at /pair." }, statusCode: 401);
+            var bound = await binding.EnsureBoundAsync(owner, agentId, beat.DisplayName, beat.PackageId, beat.BindingMode);
+            if (bound.Instance is null)
+                return Results.Json(new { error = bound.Error, used = bound.Used, limit = bound.Limit }, statusCode: bound.StatusCode);
+            var snap = await db.RuntimeSnapshots.FindAsync(agentId);
+            if (snap is null) db.RuntimeSnapshots.Add(snap = new RuntimeSnapshot { InstanceId = agentId });
+            (snap.Status, snap.WorkflowName, snap.WorkflowId, snap.WorkflowVersion) = (beat.Status.ToString(), beat.WorkflowName, beat.WorkflowId, beat.WorkflowVersion);
+            (snap.ActiveJobId, snap.ActiveJobStartedAt, snap.DashboardUrl) = (beat.ActiveJobId, beat.ActiveJobStartedAt, beat.DashboardUrl);
+            (snap.DeviceHealthyCount, snap.DeviceAttentionCount, snap.DeviceTotalCount) =
+                (beat.DeviceHealth?.Healthy ?? 0, beat.DeviceHealth?.Attention ?? 0, beat.DeviceHealth?.Total ?? 0);
+            snap.LastHeartbeatAt = DateTime.UtcNow;
+            await db.SaveChangesAsync();
+            return Results.Ok(new
+            {
+                acknowledged = true, serverTime = DateTime.UtcNow,
+                licenseValid = owner.IsLicenseValid, licenseExpiresAt = owner.LicenseExpiresAt, licenseTier = owner.LicenseTier
+            });
+        });
 
         // Provisions a runtime instance for the user (plan cap enforced by the binding service) and
         // issues its API key; only the key's hash is stored.
@@ -377,11 +414,11 @@ public static class CloudEndpoints
             var link = new CloudShareLink
             {
                 Token = Str(body, "token") ?? "", InstanceId = inst.InstanceId,
-                WorkflowId = body.TryGetProperty("workflowId", out var w) && w.ValueKind == JsonValueKind.Number ? w.GetInt32() : 0,
+                WorkflowId = Prop(body, "workflowId") is { ValueKind: JsonValueKind.Number } w ? w.GetInt32() : 0,
                 WorkflowName = Str(body, "workflowName") ?? "", Scope = Str(body, "scope") ?? "view",
                 Label = Str(body, "label"),
-                ExpiresAt = body.TryGetProperty("expiresAt", out var e) && e.ValueKind == JsonValueKind.String && e.TryGetDateTime(out var exp) ? exp.ToUniversalTime() : DateTime.UtcNow.AddDays(7),
-                MaxAccesses = body.TryGetProperty("maxAccesses", out var m) && m.ValueKind == JsonValueKind.Number ? m.GetInt32() : null
+                ExpiresAt = Prop(body, "expiresAt") is { ValueKind: JsonValueKind.String } e && e.TryGetDateTime(out var exp) ? exp.ToUniversalTime() : DateTime.UtcNow.AddDays(7),
+                MaxAccesses = Prop(body, "maxAccesses") is { ValueKind: JsonValueKind.Number } m ? m.GetInt32() : null
             };
             if (string.IsNullOrWhiteSpace(link.Token)) return Results.Json(new { error = "Token is required." }, statusCode: 400);
             db.CloudShareLinks.Add(link);
@@ -504,9 +541,12 @@ public static class CloudEndpoints
         Results.Json(new { error = string.Join(" ", r.Errors.Select(e => e.Description)) }, statusCode: 400);
 
     private static string? Str(JsonElement body, string name) =>
-        body.ValueKind == JsonValueKind.Object && body.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String
-            ? v.GetString() : null;
+        Prop(body, name) is { ValueKind: JsonValueKind.String } v ? v.GetString() : null;
 
-    private static bool Bool(JsonElement body, string name) =>
-        body.ValueKind == JsonValueKind.Object && body.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.True;
+    private static bool Bool(JsonElement body, string name) => Prop(body, name)?.ValueKind == JsonValueKind.True;
+
+    /// <summary>A body property, named without regard to case as an ASP.NET Core host binds it (the Api forwards PascalCase).</summary>
+    private static JsonElement? Prop(JsonElement body, string name) => body.ValueKind == JsonValueKind.Object
+        ? body.EnumerateObject().Where(p => p.Name.Equals(name, StringComparison.OrdinalIgnoreCase)).Select(p => (JsonElement?)p.Value).FirstOrDefault()
+        : null;
 }

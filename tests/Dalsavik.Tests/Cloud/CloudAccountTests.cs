@@ -1,5 +1,7 @@
+using System.Net.Http.Json;
 using System.Text.Json;
 using Dalsavik.Cloud.Services;
+using Dalsavik.Tests.Api;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace Dalsavik.Tests.Cloud;
@@ -42,6 +44,16 @@ public sealed class CloudAccountTests(CloudStandInFixture cloud)
         (s, body) = await cloud.SendAsync(HttpMethod.Post, "/api/auth/login", new { email = ent, password = Password });
         Assert.Equal(403, s);
         Assert.Equal("Rejected", body.GetProperty("licenseApprovalStatus").GetString());
+    }
+
+    [Fact]
+    public async Task Registration_forwarded_by_the_api_in_pascal_case_waits_for_the_admin()
+    {
+        await using var api = await ApiHost.StartAsync($"Cloud:ControlPlaneUrl={cloud.BaseUrl}");
+        var email = $"pro-{Guid.NewGuid():N}@example.test";
+        var reg = await api.JsonAsync(await api.Http.PostAsJsonAsync("/api/cloud/register", new { email, password = Password, licenseTier = "Pro" }));
+        Assert.True(reg.GetProperty("pendingApproval").GetBoolean());
+        Assert.Equal(403, (await cloud.SendAsync(HttpMethod.Post, "/api/auth/login", new { email, password = Password })).Status);
     }
 
     [Fact]

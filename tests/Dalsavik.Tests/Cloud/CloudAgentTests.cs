@@ -42,7 +42,7 @@ public sealed class CloudAgentTests(CloudStandInFixture cloud)
             Assert.True(provisioned is not null, error);
             ids.Add(provisioned!.TokenId);
             apiKey = provisioned.AgentToken;
-            await cloud.ReportHeartbeatAsync(provisioned.TokenId);
+            await cloud.ReportHeartbeatAsync(apiKey);
         }
         var (capped, capError) = await export.ProvisionRuntimeInstanceAsync(null, token, "line-3");
         Assert.Null(capped);
@@ -73,5 +73,30 @@ public sealed class CloudAgentTests(CloudStandInFixture cloud)
         Assert.Equal(404, (await auth.ForwardAsync(HttpMethod.Delete, $"/api/agents/{ids[0]}", null, token)).StatusCode);
         var (again, _) = await export.ProvisionRuntimeInstanceAsync(null, token, "line-4");
         Assert.NotNull(again);
+    }
+
+    [Fact]
+    public async Task Paired_agents_heartbeat_up_to_the_free_cap_and_a_deleted_agents_token_is_refused()
+    {
+        var (email, _) = await cloud.RegisterAsync("Free");
+        var token = (await cloud.LoginAsync(email, "Passw0rd!x")).GetProperty("token").GetString()!;
+        var ids = Enumerable.Range(0, 4).Select(i => $"agent-{i}-{Guid.NewGuid():N}"[..20]).ToArray();
+        var tokens = new List<string>();
+        foreach (var id in ids[..3])
+        {
+            var (paired, pair) = await cloud.SendAsync(HttpMethod.Post, "/api/auth/agent-pair", new { agentId = id }, token);
+            Assert.Equal(200, paired);
+            tokens.Add(pair.GetProperty("token").GetString()!);
+            Assert.Equal(200, (await cloud.SendAsync(HttpMethod.Post, "/api/agents/heartbeat", new { agentId = id, status = "Idle" }, tokens[^1])).Status);
+        }
+        var (capped, refusal) = await cloud.SendAsync(HttpMethod.Post, "/api/auth/agent-pair", new { agentId = ids[3] }, token);
+        Assert.Equal(403, capped);
+        Assert.Contains("Agent limit reached for your Free plan", refusal.GetProperty("error").GetString());
+
+        // Deleting an agent frees its place and ends its session at once.
+        Assert.Equal(200, (await cloud.SendAsync(HttpMethod.Delete, $"/api/agents/{ids[0]}", bearer: token)).Status);
+        Assert.Equal(401, (await cloud.SendAsync(HttpMethod.Get, "/api/auth/me", bearer: tokens[0])).Status);
+        Assert.Equal(401, (await cloud.SendAsync(HttpMethod.Post, "/api/agents/heartbeat", new { agentId = ids[0] }, tokens[0])).Status);
+        Assert.Equal(200, (await cloud.SendAsync(HttpMethod.Post, "/api/auth/agent-pair", new { agentId = ids[3] }, token)).Status);
     }
 }

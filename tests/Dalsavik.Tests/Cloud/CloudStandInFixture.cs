@@ -99,17 +99,17 @@ public sealed class CloudStandInFixture : IAsyncLifetime
     {
         var r = await SendAsync(HttpMethod.Post, "/api/instances",
             new { displayName, workflowId = 7, generateApiKeyIfMissing = true, rotateApiKey = true }, token);
-        if (r.Status == 200) await ReportHeartbeatAsync(r.Body.GetProperty("instanceId").GetString()!);
+        if (r.Status == 200) await ReportHeartbeatAsync(r.Body.GetProperty("apiKey").GetString()!);
         return r;
     }
 
-    /// <summary>Agents that never reported are purged when the plan's slots are counted; this records one heartbeat.</summary>
-    public async Task ReportHeartbeatAsync(string instanceId)
+    /// <summary>Agents that never reported are purged when the plan's slots are counted; this reports one heartbeat with the instance's API key, as an exported Runtime does.</summary>
+    public async Task ReportHeartbeatAsync(string apiKey)
     {
-        using var scope = App.Services.CreateScope();
-        var db = scope.ServiceProvider.GetRequiredService<Dalsavik.Cloud.Data.DalsavikCloudDbContext>();
-        db.RuntimeSnapshots.Add(new Dalsavik.Cloud.Data.RuntimeSnapshot { InstanceId = instanceId, Status = "Online", LastHeartbeatAt = DateTime.UtcNow });
-        await db.SaveChangesAsync();
+        using var req = new HttpRequestMessage(HttpMethod.Post, "/api/agents/heartbeat") { Content = JsonContent.Create(new { agentId = "runtime", status = "Idle" }) };
+        req.Headers.Add("X-Agent-Token", apiKey);
+        using var resp = await Http.SendAsync(req);
+        Assert.True(resp.IsSuccessStatusCode, await resp.Content.ReadAsStringAsync());
     }
 
     public async Task<string> UserIdAsync(string email)
