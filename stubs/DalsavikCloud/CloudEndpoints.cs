@@ -17,7 +17,8 @@ public static class CloudEndpoints
     public static void Map(WebApplication app)
     {
         // ── auth ──────────────────────────────────────────────
-        app.MapPost("/api/auth/login", async (JsonElement body, UserManager<CloudUser> users, CloudSessionService sessions) =>
+        app.MapPost("/api/auth/login", async (JsonElement body, UserManager<CloudUser> users, CloudSessionService sessions,
+            AgentInstanceBindingService binding) =>
         {
             var user = await users.FindByEmailAsync(Str(body, "email") ?? "");
             if (user is null || !await users.CheckPasswordAsync(user, Str(body, "password") ?? ""))
@@ -35,6 +36,9 @@ public static class CloudEndpoints
                 return Results.Json(new { error = "This account is deactivated." }, statusCode: 403);
             user.LastLoginAt = DateTime.UtcNow;
             await users.UpdateAsync(user);
+            // A Runtime pairing with the password sends clientType "agent": it gets agent credentials, as from agent-pair.
+            if (string.Equals(Str(body, "clientType"), "agent", StringComparison.OrdinalIgnoreCase) && !string.IsNullOrWhiteSpace(Str(body, "agentId")))
+                return await PairAgentAsync(user, body, binding, sessions);
             var (session, refresh) = sessions.CreateSessionWithRefresh(user.Id, user.DisplayName, user.IsAdmin);
             return Results.Ok(AuthJson(user, session, refresh));
         });
@@ -70,15 +74,7 @@ public static class CloudEndpoints
         // A runtime agent pairs with the signed-in user: the agent is bound (plan cap) and gets its own session.
         app.MapPost("/api/auth/agent-pair", async (HttpContext ctx, JsonElement body, UserManager<CloudUser> users,
             AgentInstanceBindingService binding, CloudSessionService sessions) =>
-            await WithUserAsync(ctx, users, async (user, _) =>
-            {
-                var bound = await binding.EnsureBoundAsync(user, Str(body, "agentId") ?? "", Str(body, "displayName"),
-                    Str(body, "packageId"), Str(body, "bindingMode"));
-                if (bound.Instance is null)
-                    return Results.Json(new { error = bound.Error, used = bound.Used, limit = bound.Limit }, statusCode: bound.StatusCode);
-                var (session, refresh) = sessions.CreateAgentSessionWithRefresh(user.Id, user.DisplayName, user.IsAdmin, bound.Instance.InstanceId);
-                return Results.Ok(AuthJson(user, session, refresh));
-            }));
+            await WithUserAsync(ctx, users, (user, _) => PairAgentAsync(user, body, binding, sessions)));
 
         app.MapPost("/api/auth/register", async (JsonElement body, CloudRegistrationService registration) =>
         {
@@ -495,6 +491,17 @@ public static class CloudEndpoints
     {
         var user = await users.FindByIdAsync(id);
         return user is not null && (IsPlatformAdmin(ctx, admin) || user.Id == admin.Id || user.OwnerUserId == admin.Id) ? user : null;
+    }
+
+    /// <summary>Binds the agent to the user (plan cap) and issues its own session.</summary>
+    private static async Task<IResult> PairAgentAsync(CloudUser user, JsonElement body, AgentInstanceBindingService binding, CloudSessionService sessions)
+    {
+        var bound = await binding.EnsureBoundAsync(user, Str(body, "agentId") ?? "", Str(body, "displayName"),
+            Str(body, "packageId"), Str(body, "bindingMode"));
+        if (bound.Instance is null)
+            return Results.Json(new { error = bound.Error, used = bound.Used, limit = bound.Limit }, statusCode: bound.StatusCode);
+        var (session, refresh) = sessions.CreateAgentSessionWithRefresh(user.Id, user.DisplayName, user.IsAdmin, bound.Instance.InstanceId);
+        return Results.Ok(AuthJson(user, session, refresh));
     }
 
     private static object AuthJson(CloudUser user, CloudSession session, string? refreshToken) => new

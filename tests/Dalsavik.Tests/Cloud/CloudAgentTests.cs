@@ -84,12 +84,13 @@ public sealed class CloudAgentTests(CloudStandInFixture cloud)
         var tokens = new List<string>();
         foreach (var id in ids[..3])
         {
-            var (paired, pair) = await cloud.SendAsync(HttpMethod.Post, "/api/auth/agent-pair", new { agentId = id }, token);
+            // A Runtime pairs by signing in as an agent.
+            var (paired, pair) = await cloud.SendAsync(HttpMethod.Post, "/api/auth/login", new { email, password = "Passw0rd!x", clientType = "agent", agentId = id });
             Assert.Equal(200, paired);
             tokens.Add(pair.GetProperty("token").GetString()!);
             Assert.Equal(200, (await cloud.SendAsync(HttpMethod.Post, "/api/agents/heartbeat", new { agentId = id, status = "Idle" }, tokens[^1])).Status);
         }
-        var (capped, refusal) = await cloud.SendAsync(HttpMethod.Post, "/api/auth/agent-pair", new { agentId = ids[3] }, token);
+        var (capped, refusal) = await cloud.SendAsync(HttpMethod.Post, "/api/auth/login", new { email, password = "Passw0rd!x", clientType = "agent", agentId = ids[3] });
         Assert.Equal(403, capped);
         Assert.Contains("Agent limit reached for your Free plan", refusal.GetProperty("error").GetString());
 
