@@ -1,6 +1,6 @@
 // Stand-in for the Dalsavik cloud control plane: the routes the Api's CloudAuthClient, CloudExportClient,
-// CloudShareLinkService and CloudConnectionHelper call, the Runtime's heartbeats and the admin licence approval. Each one hands
-// the request to the 001 service (or Identity) that does the work.
+// CloudShareLinkService and CloudConnectionHelper call, the Runtime's pairing and heartbeats, and the admin
+// licence approval. Each one hands the request to the 001 service (or Identity) that does the work.
 using System.Security.Cryptography;
 using System.Text.Json;
 using Dalsavik.Cloud.Data;
