@@ -28,10 +28,10 @@ public sealed class AwsApiServer : IAsyncDisposable
 
     private AwsApiServer(WebApplication app) { _app = app; BaseUrl = app.Urls.First(); }
 
-    public static async Task<AwsApiServer> StartAsync(string accessKey = "AKIDTEST")
+    public static async Task<AwsApiServer> StartAsync(string accessKey = "AKIDTEST", int port = 0)
     {
         var builder = WebApplication.CreateSlimBuilder();
-        builder.WebHost.UseUrls("http://127.0.0.1:0");
+        builder.WebHost.UseUrls($"http://127.0.0.1:{port}");
         var app = builder.Build();
         AwsApiServer? self = null;
         app.Use(async (c, next) =>

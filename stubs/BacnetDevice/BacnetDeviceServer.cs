@@ -11,13 +11,17 @@ namespace Dalsavik.Stubs.BacnetDevice;
 
 public sealed class BacnetDeviceServer : IDisposable
 {
-    private readonly UdpClient _udp = new(new IPEndPoint(IPAddress.Loopback, 0));
+    private readonly UdpClient _udp;
     private readonly CancellationTokenSource _stop = new();
     public int Port => ((IPEndPoint)_udp.Client.LocalEndPoint!).Port;
     /// <summary>Encoded application-tagged values by (object type, instance, property id).</summary>
     public ConcurrentDictionary<(uint Type, uint Instance, uint Property), byte[]> Properties { get; } = new();
 
-    public BacnetDeviceServer() => _ = Task.Run(LoopAsync);
+    public BacnetDeviceServer(int port = 0)
+    {
+        _udp = new(new IPEndPoint(IPAddress.Loopback, port));
+        _ = Task.Run(LoopAsync);
+    }
 
     /// <summary>Sets a REAL (application tag 4) property, as a device's analog present value.</summary>
     public void SetReal(uint type, uint instance, uint property, float value)

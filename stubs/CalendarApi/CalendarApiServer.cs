@@ -21,10 +21,10 @@ public sealed class CalendarApiServer : IAsyncDisposable
 
     private CalendarApiServer(WebApplication app) { _app = app; BaseUrl = app.Urls.First(); }
 
-    public static async Task<CalendarApiServer> StartAsync(string accessToken = "cal-test-token")
+    public static async Task<CalendarApiServer> StartAsync(string accessToken = "cal-test-token", int port = 0)
     {
         var builder = WebApplication.CreateSlimBuilder();
-        builder.WebHost.UseUrls("http://127.0.0.1:0");
+        builder.WebHost.UseUrls($"http://127.0.0.1:{port}");
         var app = builder.Build();
         CalendarApiServer? self = null;
         app.Use(async (c, next) =>

@@ -28,10 +28,10 @@ public sealed class ChatPlatformServer : IAsyncDisposable
     public ConcurrentQueue<JsonObject> WebhookPosts { get; } = new();
     public string BaseUrl { get; private set; } = "";
 
-    private ChatPlatformServer(string token)
+    private ChatPlatformServer(string token, int port)
     {
         var builder = WebApplication.CreateSlimBuilder();
-        builder.WebHost.UseUrls("http://127.0.0.1:0");
+        builder.WebHost.UseUrls($"http://127.0.0.1:{port}");
         _app = builder.Build();
         bool Authed(HttpContext c) => c.Request.Headers.Authorization.ToString() == "Bearer " + token;
         IResult NotAuthed() => Results.Json(new { ok = false, error = "not_authed" }, statusCode: 401);
@@ -91,10 +91,10 @@ public sealed class ChatPlatformServer : IAsyncDisposable
         });
     }
 
-    /// <summary>Starts the server on a free 127.0.0.1 port; API calls must carry "Bearer {token}".</summary>
-    public static async Task<ChatPlatformServer> StartAsync(string token)
+    /// <summary>Starts the server on 127.0.0.1 at <paramref name="port"/> (a free one for 0); API calls must carry "Bearer {token}".</summary>
+    public static async Task<ChatPlatformServer> StartAsync(string token, int port = 0)
     {
-        var s = new ChatPlatformServer(token);
+        var s = new ChatPlatformServer(token, port);
         await s._app.StartAsync();
         s.BaseUrl = s._app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
         return s;

@@ -47,10 +47,10 @@ public sealed class ECommerceShopServer : IAsyncDisposable
         return p;
     }
 
-    private ECommerceShopServer(Credentials cred)
+    private ECommerceShopServer(Credentials cred, int port)
     {
         var builder = WebApplication.CreateSlimBuilder();
-        builder.WebHost.UseUrls("http://127.0.0.1:0");
+        builder.WebHost.UseUrls($"http://127.0.0.1:{port}");
         _app = builder.Build();
         string Basic(string u, string p) => "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes($"{u}:{p}"));
         _app.Use(async (c, next) =>
@@ -221,9 +221,9 @@ public sealed class ECommerceShopServer : IAsyncDisposable
         return post;
     }
 
-    public static async Task<ECommerceShopServer> StartAsync(Credentials cred)
+    public static async Task<ECommerceShopServer> StartAsync(Credentials cred, int port = 0)
     {
-        var s = new ECommerceShopServer(cred);
+        var s = new ECommerceShopServer(cred, port);
         await s._app.StartAsync();
         return s;
     }

@@ -27,10 +27,10 @@ public sealed class ElasticsearchServer : IAsyncDisposable
 
     private ElasticsearchServer(WebApplication app, string apiKey) { _app = app; ApiKey = apiKey; BaseUrl = app.Urls.First(); }
 
-    public static async Task<ElasticsearchServer> StartAsync(string apiKey = "es-test-key")
+    public static async Task<ElasticsearchServer> StartAsync(string apiKey = "es-test-key", int port = 0)
     {
         var builder = WebApplication.CreateSlimBuilder();
-        builder.WebHost.UseUrls("http://127.0.0.1:0");
+        builder.WebHost.UseUrls($"http://127.0.0.1:{port}");
         builder.Services.AddRequestDecompression();   // the client gzips request bodies
         var app = builder.Build();
         app.UseRequestDecompression();

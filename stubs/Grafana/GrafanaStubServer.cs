@@ -30,10 +30,10 @@ public sealed class GrafanaStubServer : IAsyncDisposable
     public const string DatasourceUid = "stub-prom";
     public string BaseUrl { get; private set; } = "";
 
-    private GrafanaStubServer(string apiKey)
+    private GrafanaStubServer(string apiKey, int port)
     {
         var builder = WebApplication.CreateSlimBuilder();
-        builder.WebHost.UseUrls("http://127.0.0.1:0");
+        builder.WebHost.UseUrls($"http://127.0.0.1:{port}");
         _app = builder.Build();
         _app.Use(async (c, next) =>
         {
@@ -123,10 +123,10 @@ public sealed class GrafanaStubServer : IAsyncDisposable
     private static Dictionary<string, string> ParseLabels(string text) =>
         Regex.Matches(text, @"(\w+)=""([^""]*)""").ToDictionary(m => m.Groups[1].Value, m => m.Groups[2].Value);
 
-    /// <summary>Starts the server on a free 127.0.0.1 port; calls must carry "Bearer {apiKey}".</summary>
-    public static async Task<GrafanaStubServer> StartAsync(string apiKey)
+    /// <summary>Starts the server on 127.0.0.1 at <paramref name="port"/> (a free one for 0); calls must carry "Bearer {apiKey}".</summary>
+    public static async Task<GrafanaStubServer> StartAsync(string apiKey, int port = 0)
     {
-        var s = new GrafanaStubServer(apiKey);
+        var s = new GrafanaStubServer(apiKey, port);
         await s._app.StartAsync();
         s.BaseUrl = s._app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
         return s;

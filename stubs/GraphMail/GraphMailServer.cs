@@ -22,10 +22,10 @@ public sealed class GraphMailServer : IAsyncDisposable
 
     private GraphMailServer(WebApplication app) { _app = app; BaseUrl = app.Urls.First(); }
 
-    public static async Task<GraphMailServer> StartAsync(string clientId, string clientSecret)
+    public static async Task<GraphMailServer> StartAsync(string clientId, string clientSecret, int port = 0)
     {
         var builder = WebApplication.CreateSlimBuilder();
-        builder.WebHost.UseUrls("http://127.0.0.1:0");
+        builder.WebHost.UseUrls($"http://127.0.0.1:{port}");
         var app = builder.Build();
         GraphMailServer? self = null;
 

@@ -20,10 +20,10 @@ public sealed class GrpcEchoServer : IAsyncDisposable
 
     private GrpcEchoServer(WebApplication app) => _app = app;
 
-    public static async Task<GrpcEchoServer> StartAsync()
+    public static async Task<GrpcEchoServer> StartAsync(int port = 0)
     {
         var builder = WebApplication.CreateSlimBuilder();
-        builder.WebHost.ConfigureKestrel(k => k.Listen(System.Net.IPAddress.Loopback, 0, l => l.Protocols = HttpProtocols.Http2));
+        builder.WebHost.ConfigureKestrel(k => k.Listen(System.Net.IPAddress.Loopback, port, l => l.Protocols = HttpProtocols.Http2));
         var app = builder.Build();
         app.MapPost("/{service}/{method}", async (HttpContext c, string service, string method) =>
         {

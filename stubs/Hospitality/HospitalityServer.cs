@@ -43,10 +43,10 @@ public sealed class HospitalityServer : IAsyncDisposable
     public string BaseUrl => _app.Urls.First();
     public string HostPort => new Uri(BaseUrl).Authority;
 
-    private HospitalityServer(string token)
+    private HospitalityServer(string token, int port)
     {
         var builder = WebApplication.CreateSlimBuilder();
-        builder.WebHost.UseUrls("http://127.0.0.1:0");
+        builder.WebHost.UseUrls($"http://127.0.0.1:{port}");
         _app = builder.Build();
         _app.Use(async (c, next) =>
         {
@@ -122,9 +122,9 @@ public sealed class HospitalityServer : IAsyncDisposable
         lock (l.Log) l.Log.Add(new JsonObject { ["action"] = action, ["name"] = name, ["date"] = DateTime.UtcNow.ToString("O") });
     }
 
-    public static async Task<HospitalityServer> StartAsync(string token)
+    public static async Task<HospitalityServer> StartAsync(string token, int port = 0)
     {
-        var s = new HospitalityServer(token);
+        var s = new HospitalityServer(token, port);
         await s._app.StartAsync();
         return s;
     }

@@ -14,10 +14,10 @@ public sealed class HttpEchoServer : IAsyncDisposable
 
     private HttpEchoServer(WebApplication app) { _app = app; BaseUrl = app.Urls.First(); }
 
-    public static async Task<HttpEchoServer> StartAsync()
+    public static async Task<HttpEchoServer> StartAsync(int port = 0)
     {
         var builder = WebApplication.CreateSlimBuilder();
-        builder.WebHost.UseUrls("http://127.0.0.1:0");
+        builder.WebHost.UseUrls($"http://127.0.0.1:{port}");
         var app = builder.Build();
         app.MapPost("/oauth/token", async (HttpContext c) =>
         {

@@ -20,10 +20,10 @@ public sealed class HubSpotApiServer : IAsyncDisposable
 
     private HubSpotApiServer(WebApplication app) { _app = app; BaseUrl = app.Urls.First(); }
 
-    public static async Task<HubSpotApiServer> StartAsync(string accessToken = "hs-test-token")
+    public static async Task<HubSpotApiServer> StartAsync(string accessToken = "hs-test-token", int port = 0)
     {
         var builder = WebApplication.CreateSlimBuilder();
-        builder.WebHost.UseUrls("http://127.0.0.1:0");
+        builder.WebHost.UseUrls($"http://127.0.0.1:{port}");
         var app = builder.Build();
         HubSpotApiServer? self = null;
         app.Use(async (c, next) =>

@@ -14,7 +14,7 @@ public sealed class IdentityApiServer : IAsyncDisposable
     private readonly WebApplication _app;
     public string BaseUrl { get; }
     /// <summary>Okta API token accepted in the SSWS header.</summary>
-    public string OktaToken { get; init; } = "okta-test-token";
+    public string OktaToken { get; set; } = "okta-test-token";
     /// <summary>Azure AD app registrations: client id to secret.</summary>
     public ConcurrentDictionary<string, string> AzureClients { get; } = new();
     public ConcurrentDictionary<string, JsonElement> OktaUsers { get; } = new();
@@ -23,10 +23,10 @@ public sealed class IdentityApiServer : IAsyncDisposable
 
     private IdentityApiServer(WebApplication app) { _app = app; BaseUrl = app.Urls.First(); }
 
-    public static async Task<IdentityApiServer> StartAsync()
+    public static async Task<IdentityApiServer> StartAsync(int port = 0)
     {
         var builder = WebApplication.CreateSlimBuilder();
-        builder.WebHost.UseUrls("http://127.0.0.1:0");
+        builder.WebHost.UseUrls($"http://127.0.0.1:{port}");
         var app = builder.Build();
         IdentityApiServer? self = null;
 

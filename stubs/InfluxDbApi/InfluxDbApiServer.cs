@@ -27,10 +27,10 @@ public sealed class InfluxDbApiServer : IAsyncDisposable
 
     public void CreateBucket(string name) => Buckets.TryAdd(name, new List<Point>());
 
-    public static async Task<InfluxDbApiServer> StartAsync(string token = "influx-test-token", string org = "dalsavik")
+    public static async Task<InfluxDbApiServer> StartAsync(string token = "influx-test-token", string org = "dalsavik", int port = 0)
     {
         var builder = WebApplication.CreateSlimBuilder();
-        builder.WebHost.UseUrls("http://127.0.0.1:0");
+        builder.WebHost.UseUrls($"http://127.0.0.1:{port}");
         var app = builder.Build();
         InfluxDbApiServer? self = null;
         static IResult Error(int status, string code, string message) => Results.Json(new { code, message }, statusCode: status);

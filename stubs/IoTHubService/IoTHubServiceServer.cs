@@ -29,11 +29,11 @@ public sealed class IoTHubServiceServer : IAsyncDisposable
     public string BaseUrl => _app.Urls.First();
     public string ConnectionString(string keyName, string key) => $"HostName={HostName};SharedAccessKeyName={keyName};SharedAccessKey={key}";
 
-    private IoTHubServiceServer(string hostName, string keyName, string key)
+    private IoTHubServiceServer(string hostName, string keyName, string key, int port)
     {
         HostName = hostName;
         var builder = WebApplication.CreateSlimBuilder();
-        builder.WebHost.UseUrls("http://127.0.0.1:0");
+        builder.WebHost.UseUrls($"http://127.0.0.1:{port}");
         _app = builder.Build();
         _app.Use(async (c, next) =>
         {
@@ -103,9 +103,9 @@ public sealed class IoTHubServiceServer : IAsyncDisposable
         return sig == Convert.ToBase64String(hmac.ComputeHash(Encoding.UTF8.GetBytes($"{Uri.EscapeDataString(sr)}\n{se}")));
     }
 
-    public static async Task<IoTHubServiceServer> StartAsync(string hostName, string keyName, string key)
+    public static async Task<IoTHubServiceServer> StartAsync(string hostName, string keyName, string key, int port = 0)
     {
-        var s = new IoTHubServiceServer(hostName, keyName, key);
+        var s = new IoTHubServiceServer(hostName, keyName, key, port);
         await s._app.StartAsync();
         return s;
     }

@@ -22,10 +22,10 @@ public sealed class McpStubServer : IAsyncDisposable
     public ConcurrentQueue<string> Calls { get; } = new();
     public string Url { get; private set; } = "";
 
-    private McpStubServer()
+    private McpStubServer(int port)
     {
         var builder = WebApplication.CreateSlimBuilder();
-        builder.WebHost.UseUrls("http://127.0.0.1:0");
+        builder.WebHost.UseUrls($"http://127.0.0.1:{port}");
         _app = builder.Build();
         _app.MapPost("/mcp", async (HttpContext c) =>
         {
@@ -76,10 +76,10 @@ public sealed class McpStubServer : IAsyncDisposable
         _ => throw new InvalidOperationException($"Method not found: {method}")
     };
 
-    /// <summary>Starts the server on a free 127.0.0.1 port; Url is the JSON-RPC endpoint.</summary>
-    public static async Task<McpStubServer> StartAsync()
+    /// <summary>Starts the server on 127.0.0.1 at <paramref name="port"/> (a free one for 0); Url is the JSON-RPC endpoint.</summary>
+    public static async Task<McpStubServer> StartAsync(int port = 0)
     {
-        var s = new McpStubServer();
+        var s = new McpStubServer(port);
         await s._app.StartAsync();
         s.Url = s._app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First() + "/mcp";
         return s;

@@ -21,10 +21,10 @@ public sealed class ObjectStorageServer : IAsyncDisposable
 
     private ObjectStorageServer(WebApplication app) { _app = app; BaseUrl = app.Urls.First(); }
 
-    public static async Task<ObjectStorageServer> StartAsync()
+    public static async Task<ObjectStorageServer> StartAsync(int port = 0)
     {
         var builder = WebApplication.CreateSlimBuilder();
-        builder.WebHost.UseUrls("http://127.0.0.1:0");
+        builder.WebHost.UseUrls($"http://127.0.0.1:{port}");
         var app = builder.Build();
         ObjectStorageServer? self = null;
 

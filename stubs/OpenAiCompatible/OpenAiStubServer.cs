@@ -21,10 +21,10 @@ public sealed class OpenAiStubServer : IAsyncDisposable
     public ConcurrentQueue<JsonObject> Requests { get; } = new();
     public string BaseUrl { get; private set; } = "";
 
-    private OpenAiStubServer(string apiKey)
+    private OpenAiStubServer(string apiKey, int port)
     {
         var builder = WebApplication.CreateSlimBuilder();
-        builder.WebHost.UseUrls("http://127.0.0.1:0");
+        builder.WebHost.UseUrls($"http://127.0.0.1:{port}");
         _app = builder.Build();
         _app.MapPost("/v1/chat/completions", async (HttpContext c) =>
         {
@@ -109,10 +109,10 @@ public sealed class OpenAiStubServer : IAsyncDisposable
         return (sentence.Success ? sentence.Value : user).Trim();
     }
 
-    /// <summary>Starts the server on a free 127.0.0.1 port; BaseUrl ends in /v1. Calls must carry "Bearer {apiKey}".</summary>
-    public static async Task<OpenAiStubServer> StartAsync(string apiKey)
+    /// <summary>Starts the server on 127.0.0.1 at <paramref name="port"/> (a free one for 0); BaseUrl ends in /v1. Calls must carry "Bearer {apiKey}".</summary>
+    public static async Task<OpenAiStubServer> StartAsync(string apiKey, int port = 0)
     {
-        var s = new OpenAiStubServer(apiKey);
+        var s = new OpenAiStubServer(apiKey, port);
         await s._app.StartAsync();
         s.BaseUrl = s._app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First() + "/v1";
         return s;

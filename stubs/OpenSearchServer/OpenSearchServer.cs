@@ -34,10 +34,10 @@ public sealed class OpenSearchServer : IAsyncDisposable
     public bool HasIndex(string name) { lock (_gate) return _indices.ContainsKey(name); }
     public JsonObject? GetDocument(string index, string id) { lock (_gate) return _indices.GetValueOrDefault(index)?.Docs.GetValueOrDefault(id); }
 
-    public static async Task<OpenSearchServer> StartAsync()
+    public static async Task<OpenSearchServer> StartAsync(int port = 0)
     {
         var builder = WebApplication.CreateSlimBuilder();
-        builder.WebHost.UseUrls("http://127.0.0.1:0");
+        builder.WebHost.UseUrls($"http://127.0.0.1:{port}");
         var app = builder.Build();
         OpenSearchServer? self = null;
         app.Use(async (c, next) =>

@@ -20,10 +20,10 @@ public sealed class SalesforceApiServer : IAsyncDisposable
 
     private SalesforceApiServer(WebApplication app, string token) { _app = app; AccessToken = token; BaseUrl = app.Urls.First(); }
 
-    public static async Task<SalesforceApiServer> StartAsync(string accessToken = "sf-test-token")
+    public static async Task<SalesforceApiServer> StartAsync(string accessToken = "sf-test-token", int port = 0)
     {
         var builder = WebApplication.CreateSlimBuilder();
-        builder.WebHost.UseUrls("http://127.0.0.1:0");
+        builder.WebHost.UseUrls($"http://127.0.0.1:{port}");
         var app = builder.Build();
         SalesforceApiServer? self = null;
         app.Use(async (c, next) =>

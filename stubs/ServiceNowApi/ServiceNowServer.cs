@@ -28,10 +28,10 @@ public sealed class ServiceNowServer : IAsyncDisposable
 
     private ServiceNowServer(WebApplication app) { _app = app; BaseUrl = app.Urls.First(); }
 
-    public static async Task<ServiceNowServer> StartAsync(string clientId, string clientSecret, string username, string password)
+    public static async Task<ServiceNowServer> StartAsync(string clientId, string clientSecret, string username, string password, int port = 0)
     {
         var builder = WebApplication.CreateSlimBuilder();
-        builder.WebHost.UseUrls("http://127.0.0.1:0");
+        builder.WebHost.UseUrls($"http://127.0.0.1:{port}");
         var app = builder.Build();
         ServiceNowServer? self = null;
 

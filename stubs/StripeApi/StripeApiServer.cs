@@ -19,10 +19,10 @@ public sealed class StripeApiServer : IAsyncDisposable
 
     private StripeApiServer(WebApplication app, string key) { _app = app; SecretKey = key; BaseUrl = app.Urls.First(); }
 
-    public static async Task<StripeApiServer> StartAsync(string secretKey = "sk_test_standin")
+    public static async Task<StripeApiServer> StartAsync(string secretKey = "sk_test_standin", int port = 0)
     {
         var builder = WebApplication.CreateSlimBuilder();
-        builder.WebHost.UseUrls("http://127.0.0.1:0");
+        builder.WebHost.UseUrls($"http://127.0.0.1:{port}");
         var app = builder.Build();
         StripeApiServer? self = null;
         string NextId(string prefix) => $"{prefix}_{Interlocked.Increment(ref self!._next):D8}";

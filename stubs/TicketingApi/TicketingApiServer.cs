@@ -32,10 +32,10 @@ public sealed class TicketingApiServer : IAsyncDisposable
         return plain.EndsWith(":" + token);
     }
 
-    public static async Task<TicketingApiServer> StartAsync(string token = "tk-test")
+    public static async Task<TicketingApiServer> StartAsync(string token = "tk-test", int port = 0)
     {
         var builder = WebApplication.CreateSlimBuilder();
-        builder.WebHost.UseUrls("http://127.0.0.1:0");
+        builder.WebHost.UseUrls($"http://127.0.0.1:{port}");
         var app = builder.Build();
         TicketingApiServer? self = null;
         app.Use(async (c, next) =>

@@ -15,10 +15,10 @@ public sealed class TtnApplicationServer : IAsyncDisposable
     private readonly ConcurrentDictionary<string, List<JsonElement>> _queues = new();
     public string BaseUrl => _app.Urls.First();
 
-    private TtnApplicationServer(string apiKey)
+    private TtnApplicationServer(string apiKey, int port)
     {
         var builder = WebApplication.CreateSlimBuilder();
-        builder.WebHost.UseUrls("http://127.0.0.1:0");
+        builder.WebHost.UseUrls($"http://127.0.0.1:{port}");
         _app = builder.Build();
         _app.Use(async (c, next) =>
         {
@@ -44,9 +44,9 @@ public sealed class TtnApplicationServer : IAsyncDisposable
         lock (q) return q.ToList();
     }
 
-    public static async Task<TtnApplicationServer> StartAsync(string apiKey)
+    public static async Task<TtnApplicationServer> StartAsync(string apiKey, int port = 0)
     {
-        var s = new TtnApplicationServer(apiKey);
+        var s = new TtnApplicationServer(apiKey, port);
         await s._app.StartAsync();
         return s;
     }

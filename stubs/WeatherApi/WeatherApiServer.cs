@@ -40,10 +40,10 @@ public sealed class WeatherApiServer : IAsyncDisposable
 
     private static double F(double c) => Math.Round(c * 9 / 5 + 32, 1);
 
-    public static async Task<WeatherApiServer> StartAsync(string apiKey = "weather-test-key")
+    public static async Task<WeatherApiServer> StartAsync(string apiKey = "weather-test-key", int port = 0)
     {
         var builder = WebApplication.CreateSlimBuilder();
-        builder.WebHost.UseUrls("http://127.0.0.1:0");
+        builder.WebHost.UseUrls($"http://127.0.0.1:{port}");
         var app = builder.Build();
         WeatherApiServer? self = null;
 

@@ -1,6 +1,7 @@
 // Stand-in for the Z-Wave JS UI REST API used by the Z-Wave connector (059): a node table kept in
 // memory; GET /api/nodes, GET /api/nodes/{id}, POST /api/nodes/{id}/values (the written value shows
-// up in later GETs). With an API key set, requests must carry it as a Bearer token.
+// up in later GETs), GET /api/settings (the hub's version) and POST /api/controller/inclusion (turns
+// inclusion on). With an API key set, requests must carry it as a Bearer token.
 using System.Collections.Concurrent;
 using System.Text.Json;
 using Microsoft.AspNetCore.Builder;
@@ -22,11 +23,13 @@ public sealed class ZWaveJsUiServer : IAsyncDisposable
     private readonly WebApplication _app;
     public ConcurrentDictionary<int, ZNode> Nodes { get; } = new();
     public string BaseUrl => _app.Urls.First();
+    public string Version { get; set; } = typeof(ZWaveJsUiServer).Assembly.GetName().Version!.ToString(3);
+    public bool InclusionActive { get; private set; }
 
-    private ZWaveJsUiServer(string? apiKey)
+    private ZWaveJsUiServer(string? apiKey, int port)
     {
         var builder = WebApplication.CreateSlimBuilder();
-        builder.WebHost.UseUrls("http://127.0.0.1:0");
+        builder.WebHost.UseUrls($"http://127.0.0.1:{port}");
         _app = builder.Build();
         _app.Use(async (c, next) =>
         {
@@ -42,13 +45,15 @@ public sealed class ZWaveJsUiServer : IAsyncDisposable
             n.Values[key] = body.GetProperty("value").Clone();
             return Results.Json(new { success = true, valueId = key });
         });
+        _app.MapGet("/api/settings", () => new { version = Version, inclusionActive = InclusionActive });
+        _app.MapPost("/api/controller/inclusion", () => { InclusionActive = true; return new { success = true, inclusionActive = InclusionActive }; });
     }
 
     private static object View(ZNode n) => new { id = n.Id, name = n.Name, status = n.Status, values = n.Values };
 
-    public static async Task<ZWaveJsUiServer> StartAsync(string? apiKey = null)
+    public static async Task<ZWaveJsUiServer> StartAsync(string? apiKey = null, int port = 0)
     {
-        var s = new ZWaveJsUiServer(apiKey);
+        var s = new ZWaveJsUiServer(apiKey, port);
         await s._app.StartAsync();
         return s;
     }

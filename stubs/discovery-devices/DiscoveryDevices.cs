@@ -13,11 +13,12 @@ namespace Dalsavik.Stubs.DiscoveryDevices;
 
 public sealed class SsdpResponder : IDisposable
 {
-    private readonly UdpClient _udp = new(new IPEndPoint(IPAddress.Loopback, 0));
+    private readonly UdpClient _udp;
     private readonly CancellationTokenSource _stop = new();
 
-    public SsdpResponder(string server, string usn, string location)
+    public SsdpResponder(string server, string usn, string location, int port = 0)
     {
+        _udp = new(new IPEndPoint(IPAddress.Loopback, port));
         _ = Task.Run(async () =>
         {
             while (!_stop.IsCancellationRequested)
@@ -112,11 +113,12 @@ public static class TuyaBeacon
 
 public sealed class RawPrinter : IDisposable
 {
-    private readonly TcpListener _listener = new(IPAddress.Loopback, 0);
+    private readonly TcpListener _listener;
     private readonly CancellationTokenSource _stop = new();
 
-    public RawPrinter(string model)
+    public RawPrinter(string model, int port = 0)
     {
+        _listener = new(IPAddress.Loopback, port);
         _listener.Start();
         _ = Task.Run(async () =>
         {

@@ -26,12 +26,13 @@ public sealed class ModbusUnit
 
 public sealed class ModbusTcpServer : IDisposable
 {
-    private readonly TcpListener _listener = new(IPAddress.Loopback, 0);
+    private readonly TcpListener _listener;
     private readonly CancellationTokenSource _stop = new();
 
-    /// <summary>Starts listening on 127.0.0.1 at a free port; each unit id gets tables of <paramref name="size"/> entries.</summary>
-    public ModbusTcpServer(IEnumerable<byte> unitIds, int size = 100)
+    /// <summary>Starts listening on 127.0.0.1 at <paramref name="port"/> (a free one for 0); each unit id gets tables of <paramref name="size"/> entries.</summary>
+    public ModbusTcpServer(IEnumerable<byte> unitIds, int size = 100, int port = 0)
     {
+        _listener = new(IPAddress.Loopback, port);
         foreach (var id in unitIds) Units[id] = new ModbusUnit(size);
         _listener.Start();
         _ = Task.Run(AcceptLoopAsync);

@@ -231,7 +231,7 @@ public sealed class ApiJobTests
         Assert.Contains("ean13", jobs[0].GetRawText());
     }
     [Fact]
-    public async Task Zwave_diagnostics_report_a_reachable_hub_and_an_unreachable_port()
+    public async Task Zwave_diagnostics_report_the_hub_version_and_started_inclusion_and_an_unreachable_port()
     {
         await using var hub = await Dalsavik.Stubs.ZWaveJsUi.ZWaveJsUiServer.StartAsync();
         hub.Nodes[2] = new Dalsavik.Stubs.ZWaveJsUi.ZWaveJsUiServer.ZNode { Id = 2, Name = "hall-sensor" };
@@ -241,6 +241,10 @@ public sealed class ApiJobTests
         var ready = await api.JsonAsync(await api.Http.GetAsync($"/api/zwave/diagnostics?zwavePort={port}"));
         Assert.Equal("ready", ready.GetProperty("hubState").GetString());
         Assert.False(ready.GetProperty("inclusionActive").GetBoolean());
+        Assert.Equal(hub.Version, ready.GetProperty("technical").GetProperty("version").GetString());
+        var started = await api.JsonAsync(await api.Http.PostAsync($"/api/zwave/start-inclusion?zwavePort={port}", null));
+        Assert.Equal("ready", started.GetProperty("hubState").GetString());
+        Assert.True((await api.JsonAsync(await api.Http.GetAsync($"/api/zwave/diagnostics?zwavePort={port}"))).GetProperty("inclusionActive").GetBoolean());
 
         var down = await api.JsonAsync(await api.Http.GetAsync("/api/zwave/diagnostics?zwavePort=9"));
         Assert.Equal("unreachable", down.GetProperty("hubState").GetString());
