@@ -5,6 +5,7 @@
 // runs until Ctrl+C. The README lists each stand-in's settings and the node settings that reach it.
 //   dotnet run --project stubs/Launcher -- WeatherApi --Port=6401 --ApiKey=k --Stations:0:Name=Bergen ...
 using System.Net;
+using System.Runtime.InteropServices;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Dalsavik.Stubs.AwsApi;
@@ -127,8 +128,8 @@ var (server, address) = args.FirstOrDefault() switch
 
 Console.WriteLine($"{args[0]} listening on {address}");
 var stop = new TaskCompletionSource();
-Console.CancelKeyPress += (_, e) => { e.Cancel = true; stop.TrySetResult(); };
-AppDomain.CurrentDomain.ProcessExit += (_, _) => stop.TrySetResult();
+using var onInt = PosixSignalRegistration.Create(PosixSignal.SIGINT, c => { c.Cancel = true; stop.TrySetResult(); });
+using var onTerm = PosixSignalRegistration.Create(PosixSignal.SIGTERM, c => { c.Cancel = true; stop.TrySetResult(); });
 await stop.Task;
 if (server is IAsyncDisposable a) await a.DisposeAsync(); else (server as IDisposable)?.Dispose();
 
