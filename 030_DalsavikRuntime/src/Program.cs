@@ -85,8 +85,10 @@ if (bundleManifest.Warnings.Count > 0)
 var builder = WebApplication.CreateBuilder(args);
 
 // Later sources win: command line over RUNTIME_ environment variables, over
-// appsettings.Production.json, over appsettings.json.
+// appsettings.Production.json, over appsettings.json. The files are read beside the executable
+// (bin/), where the export writes them, whatever the service's working directory.
 builder.Configuration
+    .SetBasePath(AppContext.BaseDirectory)
     .AddJsonFile("appsettings.json", optional: true, reloadOnChange: false)
     .AddJsonFile("appsettings.Production.json", optional: true, reloadOnChange: false)
     .AddEnvironmentVariables(prefix: "RUNTIME_")
@@ -572,7 +574,9 @@ app.UseMiddleware<RuntimeDashboardAuthMiddleware>();
 app.UseRuntimeSwagger();
 app.MapControllers();
 StripeWebhookEndpoint.Map(app);
-FormEndpoints.Map(app);
+// Forms pass the dashboard login; a form with requireAuth asks it here (open while login is off).
+FormEndpoints.Map(app, http => !http.RequestServices.GetRequiredService<RuntimeDashboardAuthService>().IsEnabled
+    || http.Items.ContainsKey("RuntimeDashboardUserSession"));
 app.MapControllerRoute(
     name:    "default",
     pattern: "{controller=Dashboard}/{action=Index}/{id?}");

@@ -11,6 +11,7 @@ using Dalsavik.Api.Services.Activity;
 using Dalsavik.Api.Services.Notifications;
 using Dalsavik.Api.Services.Workflows;
 using Dalsavik.Connector.Business.FormInput;
+using Dalsavik.Core.Engine;
 using Dalsavik.Cloud.Services.Auth;
 using Microsoft.AspNetCore.Cors.Infrastructure;
 using Microsoft.AspNetCore.Mvc;
@@ -246,7 +247,7 @@ public class Program
         app.UseAuthorization();
         app.MapControllers();
         app.MapHub<WorkflowHub>("/hubs/workflow");
-        FormEndpoints.Map(app);
+        FormEndpoints.Map(app, http => AuthorizationHelper.Require(http.Request, http.RequestServices.GetRequiredService<IUserSessionService>()).denied is null);
 
         // Liveness/readiness probe for Docker HEALTHCHECK and orchestrators.
         // Anonymous-access — no workflow data, just "process is up."

@@ -51,12 +51,31 @@ public sealed class ModbusTcpClient : IDisposable
     {
         _endianness = endianness;
         _tcp = new TcpClient(remoteEndpoint.AddressFamily);
-        if (!_tcp.ConnectAsync(remoteEndpoint.Address, remoteEndpoint.Port).Wait(Math.Max(ReadTimeout, 1)))
+        // A non-blocking connect waited on with Poll: no thread-pool thread has to complete it, so
+        // a busy pool cannot make a listening server look absent.
+        var socket = _tcp.Client;
+        socket.Blocking = false;
+        try
+        {
+            socket.Connect(remoteEndpoint);
+        }
+        catch (SocketException ex) when (ex.SocketErrorCode is SocketError.WouldBlock or SocketError.InProgress)
+        {
+        }
+
+        if (!socket.Poll(TimeSpan.FromMilliseconds(Math.Max(ReadTimeout, 1)), SelectMode.SelectWrite))
         {
             _tcp.Dispose();
             throw new TimeoutException($"Connecting to {remoteEndpoint} timed out.");
         }
 
+        if (socket.GetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Error) is int error && error != 0)
+        {
+            _tcp.Dispose();
+            throw new SocketException(error);
+        }
+
+        socket.Blocking = true;
         _stream = _tcp.GetStream();
         _stream.ReadTimeout = ReadTimeout;
         _stream.WriteTimeout = WriteTimeout;

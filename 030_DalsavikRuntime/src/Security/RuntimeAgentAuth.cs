@@ -132,7 +132,7 @@ public sealed class RuntimeDashboardAuthMiddleware(RequestDelegate next, ILogger
     private static readonly string[] ExemptPrefixes =
     [
         "/login", "/register", "/auth/", "/pair", "/api/auth/me", "/api/agent/event", "/api/agent/in", "/api/agent/resume",
-        "/api/agent/pair", "/api/business-approvals",
+        "/api/agent/pair", "/api/business-approvals", "/api/forms/",
         "/api/runtime/info", "/webhooks/stripe", "/swagger", "/css/", "/js/", "/lib/", "/favicon",
     ];
 

@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Text.Json;
 
 namespace Dalsavik.Api.Services.ZWave;
@@ -14,7 +15,8 @@ public sealed record ZWaveDiagnosticsResult(string HubState, bool InclusionActiv
 public sealed class ZWaveDiagnosticsService
 {
     private readonly ILogger<ZWaveDiagnosticsService> _log;
-    private bool _inclusionActive;
+    // Inclusion started through this service, per hub base URL.
+    private readonly ConcurrentDictionary<string, bool> _inclusionActive = new(StringComparer.OrdinalIgnoreCase);
 
     public ZWaveDiagnosticsService(ILogger<ZWaveDiagnosticsService> logger) => _log = logger;
 
@@ -53,7 +55,7 @@ public sealed class ZWaveDiagnosticsService
             _log.LogDebug(ex, "[ZWave] No version from {Url}.", baseUrl);
         }
 
-        return new ZWaveDiagnosticsResult("ready", _inclusionActive, new ZWaveTechnicalInfo(version, nodeCount));
+        return new ZWaveDiagnosticsResult("ready", _inclusionActive.GetValueOrDefault(baseUrl.TrimEnd('/')), new ZWaveTechnicalInfo(version, nodeCount));
     }
 
     /// <summary>Asks the hub to start inclusion (<c>POST /api/controller/inclusion</c>).</summary>
@@ -63,8 +65,8 @@ public sealed class ZWaveDiagnosticsService
         try
         {
             using var resp = await http.PostAsync(baseUrl.TrimEnd('/') + "/api/controller/inclusion", null, ct);
-            _inclusionActive = resp.IsSuccessStatusCode;
-            return new ZWaveDiagnosticsResult(resp.IsSuccessStatusCode ? "ready" : "error", _inclusionActive, null);
+            _inclusionActive[baseUrl.TrimEnd('/')] = resp.IsSuccessStatusCode;
+            return new ZWaveDiagnosticsResult(resp.IsSuccessStatusCode ? "ready" : "error", resp.IsSuccessStatusCode, null);
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
         {

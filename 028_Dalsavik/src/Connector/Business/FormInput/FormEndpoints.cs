@@ -14,20 +14,23 @@ namespace Dalsavik.Connector.Business.FormInput
     {
         public sealed record FormSubmission(JsonElement Data, string? SubmitterName);
 
-        public static void Map(IEndpointRouteBuilder app)
+        /// <param name="isSignedIn">The program's own sign-in check, asked only for a form created with requireAuth.</param>
+        public static void Map(IEndpointRouteBuilder app, Func<HttpContext, bool> isSignedIn)
         {
-            app.MapGet("/api/forms/{formId}", async (string formId) =>
-                await FormStore.Instance.GetFormStatusAsync(formId) is { } form
-                    ? Results.Ok(form)
-                    : Results.NotFound(new { error = "Form not found." }));
+            app.MapGet("/api/forms/{formId}", async (string formId, HttpContext http) =>
+                await FormStore.Instance.GetFormStatusAsync(formId) is not { } form
+                    ? Results.NotFound(new { error = "Form not found." })
+                    : SignInRequired(form, http, isSignedIn) ? Results.Unauthorized() : Results.Ok(form));
 
-            app.MapPost("/api/forms/{formId}", async (string formId, FormSubmission submission) =>
+            app.MapPost("/api/forms/{formId}", async (string formId, FormSubmission submission, HttpContext http) =>
             {
                 if (submission.Data.ValueKind != JsonValueKind.Object)
                     return Results.BadRequest(new { error = "data must be a JSON object of the form's fields." });
                 var form = await FormStore.Instance.GetFormStatusAsync(formId);
                 if (form is null)
                     return Results.NotFound(new { error = "Form not found." });
+                if (SignInRequired(form, http, isSignedIn))
+                    return Results.Unauthorized();
                 // An expired form, or one that holds its maxSubmissions, takes no more.
                 if (JsonSerializer.SerializeToElement(form).GetProperty("status").GetString() == "closed")
                     return Results.Conflict(new { error = "The form is closed." });
@@ -35,5 +38,11 @@ namespace Dalsavik.Connector.Business.FormInput
                 return Results.Ok(new { submissionId, formId, ok = true });
             });
         }
+
+        // requireAuth lives only inside the stored definition (CreateFormExecutor).
+        private static bool SignInRequired(object form, HttpContext http, Func<HttpContext, bool> isSignedIn) =>
+            JsonSerializer.SerializeToElement(form).GetProperty("definition") is { ValueKind: JsonValueKind.Object } definition
+            && definition.TryGetProperty("requireAuth", out var requireAuth) && requireAuth.ValueKind == JsonValueKind.True
+            && !isSignedIn(http);
     }
 }
