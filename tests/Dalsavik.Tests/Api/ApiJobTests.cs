@@ -245,6 +245,9 @@ public sealed class ApiJobTests
         var started = await api.JsonAsync(await api.Http.PostAsync($"/api/zwave/start-inclusion?zwavePort={port}", null));
         Assert.Equal("ready", started.GetProperty("hubState").GetString());
         Assert.True((await api.JsonAsync(await api.Http.GetAsync($"/api/zwave/diagnostics?zwavePort={port}"))).GetProperty("inclusionActive").GetBoolean());
+        // Inclusion is each hub's own: a second hub still reports it off.
+        await using var other = await Dalsavik.Stubs.ZWaveJsUi.ZWaveJsUiServer.StartAsync();
+        Assert.False((await api.JsonAsync(await api.Http.GetAsync($"/api/zwave/diagnostics?zwavePort={new Uri(other.BaseUrl).Port}"))).GetProperty("inclusionActive").GetBoolean());
 
         var down = await api.JsonAsync(await api.Http.GetAsync("/api/zwave/diagnostics?zwavePort=9"));
         Assert.Equal("unreachable", down.GetProperty("hubState").GetString());

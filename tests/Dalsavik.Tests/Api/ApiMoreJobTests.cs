@@ -273,6 +273,14 @@ public sealed class ApiMoreJobTests
             ("formInput.getSubmissions", new { formId = form.GetProperty("formId").GetString() })) }));
         var submissions = read.GetProperty("nodeOutputs").GetProperty("n1").GetProperty("submissions");
         Assert.Equal(["salad", "soup"], submissions.EnumerateArray().Select(x => x.GetProperty("data").GetProperty("dish").GetString()));
+
+        // A form created with requireAuth takes a submission only from a signed-in user.
+        var locked = await api.JsonAsync(await api.Http.PostAsJsonAsync("/api/workflows/run", new { name = "locked", graphJson = Graph(("trigger.manual", new { }),
+            ("formInput.createForm", new { title = "Payroll", fields = "[{\"name\":\"dish\",\"type\":\"text\"}]", requireAuth = "true" })) }));
+        var lockedUrl = locked.GetProperty("nodeOutputs").GetProperty("n1").GetProperty("formUrl").GetString()!;
+        Assert.Equal(HttpStatusCode.Unauthorized, (await api.Http.PostAsJsonAsync(lockedUrl, new { data = new { dish = "tea" } })).StatusCode);
+        api.SignIn("ann@example.test");
+        Assert.Equal(HttpStatusCode.OK, (await api.Http.PostAsJsonAsync(lockedUrl, new { data = new { dish = "tea" } })).StatusCode);
     }
 
     [Fact]

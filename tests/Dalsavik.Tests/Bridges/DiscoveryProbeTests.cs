@@ -98,8 +98,9 @@ public class DiscoveryProbeTests
             });
             var tuyaProbe = ProbeAsync(new TuyaUdpDiscoveryProbe(NullLogger<TuyaUdpDiscoveryProbe>.Instance), new DiscoveryOptions
             {
-                ExtraOptions = new() { ["tuya.ports"] = tuyaPort.ToString(), ["tuya.listenSeconds"] = "1" },
+                ExtraOptions = new() { ["tuya.ports"] = tuyaPort.ToString(), ["tuya.listenSeconds"] = "3" },
             });
+            // The beacon goes out once; the listen window leaves room for a busy machine.
             await Task.Delay(300);
             await TuyaBeacon.SendAsync(tuyaPort, "bf1234567890abcdef", "keyplug");
             var tuyaFound = await tuyaProbe;

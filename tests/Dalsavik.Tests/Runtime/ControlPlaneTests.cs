@@ -58,7 +58,9 @@ public sealed class ControlPlaneTests(CloudStandInFixture cloud)
         await using var api = await ApiHost.StartAsync($"Cloud:ControlPlaneUrl={cloud.BaseUrl}");
         var at = DateTime.UtcNow.AddHours(-3);
         var manifest = JsonNode.Parse(RuntimeHost.ExampleManifestJson)!.AsObject();
-        manifest["graphJson"] = Graph(("metrics.publish", new { name = "line.pressure", value = "4.5", timestamp = at.ToString("O") }));
+        manifest["graphJson"] = Graph(("metrics.publish", new { name = "line.pressure", value = "4.5", timestamp = at.ToString("O") }),
+            ("formInput.createForm", new { title = "Shift report", fields = "[{\"name\":\"shift\",\"type\":\"text\"}]", requireAuth = "true" }),
+            ("formInput.createForm", new { title = "Visitor log", fields = "[{\"name\":\"shift\",\"type\":\"text\"}]" }));
         manifest.Remove("dashboardConfigSchemaJson");
         var dir = RuntimeHost.PackManifest(manifest.ToJsonString());
         var data = Directory.CreateTempSubdirectory("dalsavik-cp-data-").FullName;
@@ -78,6 +80,18 @@ public sealed class ControlPlaneTests(CloudStandInFixture cloud)
             var status = await rt.GetJsonAsync("/api/agent/pair/status");
             Assert.True(status.GetProperty("isPaired").GetBoolean(), status.ToString());
             agentId = status.GetProperty("agentId").GetString()!;
+
+            // Forms pass the dashboard login: one created with requireAuth takes a submission from a signed-in user only, the other from anyone.
+            rt.Http.DefaultRequestHeaders.Add("X-Agent-Token", "line-token");
+            using (var run = await rt.Http.PostAsync("/api/agent/event", JsonContent.Create(new { workflowId = 1 })))
+                Assert.Equal(HttpStatusCode.Accepted, run.StatusCode);
+            var job = await rt.WaitForJobAsync(j => j.GetProperty("state").GetString() == "Completed");
+            var urls = (await rt.StepsAsync(job.GetProperty("jobId").GetString()!, 4)).EnumerateArray().Where(x => x.GetProperty("nodeId").GetString() is "n1" or "n2")
+                .Select(x => JsonDocument.Parse(x.GetProperty("output").GetString()!).RootElement.GetProperty("formUrl").GetString()!).ToArray();
+            using var anonymous = new HttpClient { BaseAddress = rt.Http.BaseAddress };
+            Assert.Equal(HttpStatusCode.Unauthorized, (await anonymous.PostAsJsonAsync(urls[0], new { data = new { shift = "late" } })).StatusCode);
+            Assert.Equal(HttpStatusCode.OK, (await rt.Http.PostAsJsonAsync(urls[0], new { data = new { shift = "late" } })).StatusCode);
+            Assert.Equal(HttpStatusCode.OK, (await anonymous.PostAsJsonAsync(urls[1], new { data = new { shift = "late" } })).StatusCode);
         }
 
         // Restarted on the same data: the paired agent heartbeats with its session at once.
@@ -144,7 +158,8 @@ public sealed class ControlPlaneTests(CloudStandInFixture cloud)
         string[] args = [$"--Runtime:DataDirectory={Directory.CreateTempSubdirectory("dalsavik-pkg-data-").FullName}"];
 
         string agentId;
-        await using (var rt = await RuntimeHost.StartDllAsync(dll, manifestPath, args))
+        // The package's bin/appsettings.json turns dashboard login on; the job list is read without it here.
+        await using (var rt = await RuntimeHost.StartDllAsync(dll, manifestPath, [.. args, "--Runtime:DashboardAuthEnabled=false"]))
         {
             rt.Http.DefaultRequestHeaders.Add("X-Agent-Token", token);
             using (var run = await rt.Http.PostAsync("/api/agent/event", JsonContent.Create(new { type = "order.created" })))
@@ -163,7 +178,11 @@ public sealed class ControlPlaneTests(CloudStandInFixture cloud)
         var queued = await api.Http.PostAsJsonAsync($"/api/agents/{agentId}/commands", new { commandType = "Pause" });
         Assert.Equal(HttpStatusCode.Accepted, queued.StatusCode);
         await using (var rt2 = await RuntimeHost.StartDllAsync(dll, manifestPath, args))
+        {
+            // Started outside bin/, as the service units do, it still reads the package's settings.
+            Assert.Equal(HttpStatusCode.Unauthorized, (await rt2.Http.GetAsync("/api/jobs")).StatusCode);
             await EventuallyJsonAsync(() => AgentAsync(api, agentId, "Paused"), 20);
+        }
         Directory.Delete(dir, recursive: true);
         var commands = await api.JsonAsync(await api.Http.GetAsync($"/api/agents/{agentId}/commands"));
         Assert.True(commands[0].GetProperty("success").GetBoolean());
