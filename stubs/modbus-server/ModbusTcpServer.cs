@@ -28,6 +28,7 @@ public sealed class ModbusTcpServer : IDisposable
 {
     private readonly TcpListener _listener;
     private readonly CancellationTokenSource _stop = new();
+    private readonly List<TcpClient> _clients = new();
 
     /// <summary>Starts listening on 127.0.0.1 at <paramref name="port"/> (a free one for 0); each unit id gets tables of <paramref name="size"/> entries.</summary>
     public ModbusTcpServer(IEnumerable<byte> unitIds, int size = 100, int port = 0)
@@ -35,35 +36,38 @@ public sealed class ModbusTcpServer : IDisposable
         _listener = new(IPAddress.Loopback, port);
         foreach (var id in unitIds) Units[id] = new ModbusUnit(size);
         _listener.Start();
-        _ = Task.Run(AcceptLoopAsync);
+        new Thread(AcceptLoop) { IsBackground = true }.Start();
     }
 
     public Dictionary<byte, ModbusUnit> Units { get; } = new();
     public int Port => ((IPEndPoint)_listener.LocalEndpoint).Port;
 
-    private async Task AcceptLoopAsync()
+    // Its own threads and blocking sockets, not the thread pool: like a real device, the server
+    // answers in time however busy the calling process is.
+    private void AcceptLoop()
     {
         while (!_stop.IsCancellationRequested)
         {
             TcpClient client;
-            try { client = await _listener.AcceptTcpClientAsync(_stop.Token); } catch { return; }
-            _ = Task.Run(() => ServeAsync(client));
+            try { client = _listener.AcceptTcpClient(); } catch { return; }
+            lock (_clients) _clients.Add(client);
+            new Thread(() => Serve(client)) { IsBackground = true }.Start();
         }
     }
 
-    private async Task ServeAsync(TcpClient client)
+    private void Serve(TcpClient client)
     {
         using (client)
         {
-            var stream = client.GetStream();
             var header = new byte[7];
             try
             {
+                var stream = client.GetStream();
                 while (!_stop.IsCancellationRequested)
                 {
-                    await stream.ReadExactlyAsync(header, _stop.Token);
+                    stream.ReadExactly(header);
                     var pdu = new byte[BinaryPrimitives.ReadUInt16BigEndian(header.AsSpan(4)) - 1];
-                    await stream.ReadExactlyAsync(pdu, _stop.Token);
+                    stream.ReadExactly(pdu);
                     byte[] reply;
                     lock (Units) reply = Handle(header[6], pdu);
                     var frame = new byte[7 + reply.Length];
@@ -71,11 +75,13 @@ public sealed class ModbusTcpServer : IDisposable
                     BinaryPrimitives.WriteUInt16BigEndian(frame.AsSpan(4), (ushort)(reply.Length + 1));
                     frame[6] = header[6];
                     reply.CopyTo(frame, 7);
-                    await stream.WriteAsync(frame, _stop.Token);
+                    stream.Write(frame);
                 }
             }
-            catch (Exception ex) when (ex is IOException or EndOfStreamException or OperationCanceledException or ObjectDisposedException) { }
+            catch (Exception ex) when (ex is IOException or EndOfStreamException or ObjectDisposedException or InvalidOperationException) { }
         }
+
+        lock (_clients) _clients.Remove(client);
     }
 
     private byte[] Handle(byte unitId, byte[] pdu)
@@ -133,5 +139,8 @@ public sealed class ModbusTcpServer : IDisposable
     {
         _stop.Cancel();
         _listener.Stop();
+        lock (_clients)
+            foreach (var client in _clients)
+                client.Close();
     }
 }
