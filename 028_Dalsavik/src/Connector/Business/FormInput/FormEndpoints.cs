@@ -20,7 +20,7 @@ namespace Dalsavik.Connector.Business.FormInput
             app.MapGet("/api/forms/{formId}", async (string formId, HttpContext http) =>
                 await FormStore.Instance.GetFormStatusAsync(formId) is not { } form
                     ? Results.NotFound(new { error = "Form not found." })
-                    : SignInRequired(form, http, isSignedIn) ? Results.Unauthorized() : Results.Ok(form));
+                    : SignInRequired(JsonSerializer.SerializeToElement(form), http, isSignedIn) ? Results.Unauthorized() : Results.Ok(form));
 
             app.MapPost("/api/forms/{formId}", async (string formId, FormSubmission submission, HttpContext http) =>
             {
@@ -29,10 +29,11 @@ namespace Dalsavik.Connector.Business.FormInput
                 var form = await FormStore.Instance.GetFormStatusAsync(formId);
                 if (form is null)
                     return Results.NotFound(new { error = "Form not found." });
-                if (SignInRequired(form, http, isSignedIn))
+                var status = JsonSerializer.SerializeToElement(form);
+                if (SignInRequired(status, http, isSignedIn))
                     return Results.Unauthorized();
                 // An expired form, or one that holds its maxSubmissions, takes no more.
-                if (JsonSerializer.SerializeToElement(form).GetProperty("status").GetString() == "closed")
+                if (status.GetProperty("status").GetString() == "closed")
                     return Results.Conflict(new { error = "The form is closed." });
                 var submissionId = await FormStore.Instance.SaveSubmissionAsync(formId, submission.Data.GetRawText(), submission.SubmitterName);
                 return Results.Ok(new { submissionId, formId, ok = true });
@@ -40,8 +41,8 @@ namespace Dalsavik.Connector.Business.FormInput
         }
 
         // requireAuth lives only inside the stored definition (CreateFormExecutor).
-        private static bool SignInRequired(object form, HttpContext http, Func<HttpContext, bool> isSignedIn) =>
-            JsonSerializer.SerializeToElement(form).GetProperty("definition") is { ValueKind: JsonValueKind.Object } definition
+        private static bool SignInRequired(JsonElement form, HttpContext http, Func<HttpContext, bool> isSignedIn) =>
+            form.GetProperty("definition") is { ValueKind: JsonValueKind.Object } definition
             && definition.TryGetProperty("requireAuth", out var requireAuth) && requireAuth.ValueKind == JsonValueKind.True
             && !isSignedIn(http);
     }
