@@ -78,7 +78,9 @@ public sealed class AgentInstanceBindingService
                 return new BindResult(existing, null, 200, LicenseTier: owner.LicenseTier);
             }
 
-            if (existing.IsActive && !IsCatalogClaim(bindingMode, catalogPackageId))
+            if (existing.IsActive
+                && !(IsCatalogClaim(bindingMode, catalogPackageId)
+                    && IsCatalogClaim(existing.BindingMode, existing.CatalogPackageId)))
             {
                 return new BindResult(
                     null,
