@@ -117,6 +117,6 @@ public sealed class CloudAgentFileLogStore : IAgentLogStore
     {
         var invalid = Path.GetInvalidFileNameChars();
         var safe = new string(agentId.Select(c => invalid.Contains(c) ? '_' : c).ToArray()).Trim();
-        return string.IsNullOrWhiteSpace(safe) ? "unknown-agent" : safe;
+        return string.IsNullOrWhiteSpace(safe.Trim('.')) ? "unknown-agent" : safe;
     }
 }

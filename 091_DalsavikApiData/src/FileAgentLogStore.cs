@@ -159,8 +159,8 @@ public sealed class FileAgentLogStore : IAgentLogStore
     {
         var invalid = Path.GetInvalidFileNameChars();
         // Invalid characters become '_', so distinct ids can share a folder; an id that is blank
-        // after trimming maps to "unknown-agent".
+        // or only dots after trimming maps to "unknown-agent".
         var safe = new string(agentId.Select(c => invalid.Contains(c) ? '_' : c).ToArray()).Trim();
-        return string.IsNullOrWhiteSpace(safe) ? "unknown-agent" : safe;
+        return string.IsNullOrWhiteSpace(safe.Trim('.')) ? "unknown-agent" : safe;
     }
 }
