@@ -129,7 +129,7 @@ public sealed class CloudRegistrationService
             Email = normalizedEmail,
             DisplayName = name,
             CreatedAt = DateTime.UtcNow,
-            EmailConfirmed = true
+            EmailConfirmed = !requiresApproval
         };
 
         await _tierDefaults.ApplyNewSelfRegistrationAsync(user, tier);
