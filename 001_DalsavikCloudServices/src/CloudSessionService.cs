@@ -253,6 +253,18 @@ public sealed partial class CloudSessionService
                 continue;
             _sessions[kv.Key] = WithRole(kv.Value, isAdmin);
         }
+
+        foreach (var kv in _interactiveRefresh.ToArray())
+        {
+            if (kv.Value.UserId == userId)
+                _interactiveRefresh.TryUpdate(kv.Key, kv.Value with { IsAdmin = isAdmin }, kv.Value);
+        }
+
+        using var scope = _scopeFactory.CreateScope();
+        var db = scope.ServiceProvider.GetRequiredService<DalsavikCloudDbContext>();
+        foreach (var row in db.CloudAgentSessions.Where(s => s.UserId == userId && !s.IsRevoked).ToList())
+            row.Role = isAdmin ? "Admin" : "Operator";
+        db.SaveChanges();
     }
 
     private static CloudSession WithRole(CloudSession session, bool isAdmin) =>
