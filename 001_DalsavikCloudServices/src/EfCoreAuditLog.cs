@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.ChangeTracking;
 using Microsoft.Extensions.Logging;
 using Dalsavik.Cloud.Data;
 using Dalsavik.Cloud.Services.Audit;
@@ -31,9 +32,10 @@ public sealed class EfCoreAuditLog
     /// </summary>
     public void TryRecord(AuditEvent e)
     {
+        EntityEntry<CloudAuditEvent>? entry = null;
         try
         {
-            _db.CloudAuditEvents.Add(new CloudAuditEvent
+            entry = _db.CloudAuditEvents.Add(new CloudAuditEvent
             {
                 TimestampUtc = e.TimestampUtc,
                 UserId       = e.UserId       ?? string.Empty,
@@ -51,6 +53,7 @@ public sealed class EfCoreAuditLog
         }
         catch (Exception ex)
         {
+            if (entry is not null) entry.State = EntityState.Detached;
             _logger.LogWarning(ex, "Failed to persist audit event {Action}", e.Action);
         }
     }
