@@ -65,6 +65,11 @@ public sealed class CloudScheduleService
 
         if (req.ScheduleType == "Recurring" && string.IsNullOrWhiteSpace(req.CronExpression))
             return CloudServiceResult.BadRequest(new { error = "CronExpression is required for Recurring schedules." });
+        if (req.ScheduleType == "Recurring")
+        {
+            try { Cronos.CronExpression.Parse(req.CronExpression!); }
+            catch (Cronos.CronFormatException) { return CloudServiceResult.BadRequest(new { error = "Invalid CronExpression." }); }
+        }
         // RoundtripKind keeps a trailing "Z" as Utc kind; a value without an offset or "Z" parses
         // as Unspecified kind and is used as is.
         if (!DateTime.TryParse(req.StartDateTimeUtc, null, System.Globalization.DateTimeStyles.RoundtripKind, out var startUtc))
