@@ -72,9 +72,13 @@ public sealed class StripeWebhookTrigger : ITrigger, IStripeWebhookDispatcher
         }
         finally
         {
-            // This removes the key even if a newer listener has replaced this channel under the
-            // same secret.
-            lock (_lock) _channels.Remove(signingSecret);
+            // This removes the key only while it still maps to this listener's channel, so a newer
+            // listener under the same secret keeps its entry.
+            lock (_lock)
+            {
+                if (_channels.TryGetValue(signingSecret, out var current) && current == channel)
+                    _channels.Remove(signingSecret);
+            }
             // Completing the writer makes any TryWrite that raced the removal return false, so the
             // event is not left stranded.
             channel.Writer.TryComplete();
