@@ -89,7 +89,7 @@ public sealed class LoRaWanEventTrigger : ITrigger
         // unread events pile up in memory.
         var handler = (MqttApplicationMessageReceivedEventArgs e) =>
         {
-            var payload = e.ApplicationMessage.ConvertPayloadToString();
+            var payload = e.ApplicationMessage.ConvertPayloadToString() ?? string.Empty;
             object parsedPayload = payload;
             JsonElement? rootOpt = null;
 

@@ -56,7 +56,7 @@ public sealed class MqttSubscribeExecutor : CapabilityExecutor
             {
                 // TrySetResult keeps only the first message; later ones arriving before disconnect
                 // are ignored.
-                tcs.TrySetResult((e.ApplicationMessage.Topic, e.ApplicationMessage.ConvertPayloadToString()!));
+                tcs.TrySetResult((e.ApplicationMessage.Topic, e.ApplicationMessage.ConvertPayloadToString() ?? string.Empty));
                 return Task.CompletedTask;
             };
 
