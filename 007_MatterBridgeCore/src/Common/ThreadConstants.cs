@@ -21,7 +21,7 @@ public static class ThreadMeshCopTlvTypes
     public const byte MeshLocalPrefix = 0x07;
     public const byte SecurityPolicy = 0x0C;
     public const byte ActiveTimestamp = 0x0E;
-    public const byte ChannelMask = 0x0F;
+    public const byte ChannelMask = 0x35;
     public const byte PendingTimestamp = 0x33;
 }
 
