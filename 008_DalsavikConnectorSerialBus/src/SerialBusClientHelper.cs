@@ -81,7 +81,7 @@ internal static class SerialBusClientHelper
         if (!string.IsNullOrEmpty(legacyInterface))
             cfg = cfg with { Interface = legacyInterface, Operation = "read" };
 
-        var operation = ResolveOperation(node);
+        var operation = string.IsNullOrEmpty(legacyInterface) ? ResolveOperation(node) : cfg.Operation;
         // Anything other than "read" or "write" falls back to the parsed operation setting.
         if (operation is not ("read" or "write"))
             operation = cfg.Operation;
@@ -304,7 +304,7 @@ internal static class SerialBusClientHelper
     /// </summary>
     private static byte[] ReadAllBytes(SerialPort sp)
     {
-        Thread.Sleep(Math.Min(sp.ReadTimeout, 200));
+        Thread.Sleep(sp.ReadTimeout == SerialPort.InfiniteTimeout ? 200 : Math.Min(sp.ReadTimeout, 200));
         var available = sp.BytesToRead;
         if (available <= 0)
             return [];

@@ -100,7 +100,7 @@ internal static class SerialBusClientHelper
         // The node's trimmed "operation" wins when it is "read" or "write". Any other value falls
         // back to cfg.Operation, which may itself be some other word, and then anything but
         // "write" reads.
-        var operation = ResolveOperation(node);
+        var operation = string.IsNullOrEmpty(legacyInterface) ? ResolveOperation(node) : cfg.Operation;
         var operationValid = operation is "read" or "write";
         if (!operationValid)
             operation = cfg.Operation;
@@ -273,7 +273,7 @@ internal static class SerialBusClientHelper
     {
         // Waits the smaller of ReadTimeout and 200 ms, then takes only what has arrived by then.
         // If nothing has arrived, it returns an empty array rather than throwing.
-        Thread.Sleep(Math.Min(sp.ReadTimeout, 200));
+        Thread.Sleep(sp.ReadTimeout == SerialPort.InfiniteTimeout ? 200 : Math.Min(sp.ReadTimeout, 200));
         var n = sp.BytesToRead;
         if (n <= 0) return [];
         var buffer = new byte[n];
