@@ -62,6 +62,7 @@ internal static class LdapClient
     {
         using var connection = CreateConnection(options);
         connection.Timeout = TimeSpan.FromSeconds(10);
+        connection.AuthType = AuthType.Basic;
         connection.Bind(new NetworkCredential(options.BindDn, options.BindPassword));
         return Task.CompletedTask;
     }
@@ -71,6 +72,7 @@ internal static class LdapClient
     {
         using var connection = CreateConnection(options);
         connection.Timeout = TimeSpan.FromSeconds(10);
+        connection.AuthType = AuthType.Basic;
         try
         {
             connection.Bind(new NetworkCredential(userDn, password));
@@ -95,7 +97,15 @@ internal static class LdapClient
         var req = new SearchRequest(distinguishedName, "(objectClass=*)", SearchScope.Base,
             attributes is { Length: > 0 } ? attributes : new[] { "*" });
 
-        var resp = (SearchResponse)connection.SendRequest(req);
+        SearchResponse resp;
+        try
+        {
+            resp = (SearchResponse)connection.SendRequest(req);
+        }
+        catch (DirectoryOperationException ex) when (ex.Response?.ResultCode == ResultCode.NoSuchObject)
+        {
+            return Task.FromResult<LdapEntryDto?>(null);
+        }
         // Returns the first entry, or null below when the response is empty.
         foreach (SearchResultEntry entry in resp.Entries)
             return Task.FromResult<LdapEntryDto?>(ParseEntry(entry));
@@ -221,8 +231,8 @@ internal static class LdapClient
         {
             var values = entry.Attributes[name];
             var list = new List<string>();
-            foreach (object v in values)
-                list.Add(v?.ToString() ?? string.Empty);
+            for (int i = 0; i < values.Count; i++)
+                list.Add(values[i] is byte[] bytes ? Convert.ToBase64String(bytes) : values[i]?.ToString() ?? string.Empty);
             attrs[name] = list.ToArray();
         }
         return new LdapEntryDto { DistinguishedName = entry.DistinguishedName, Attributes = attrs };

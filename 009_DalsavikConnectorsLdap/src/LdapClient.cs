@@ -54,9 +54,17 @@ internal static class LdapClient
     {
         using var connection = CreateBoundConnection(options);
         var request = new SearchRequest(distinguishedName, "(objectClass=*)", SearchScope.Base, attributes);
-        var response = (SearchResponse)connection.SendRequest(request);
-        // Returns null only when the response holds no entries. Errors from the server are left to
-        // propagate.
+        SearchResponse response;
+        try
+        {
+            response = (SearchResponse)connection.SendRequest(request);
+        }
+        catch (DirectoryOperationException ex) when (ex.Response?.ResultCode == ResultCode.NoSuchObject)
+        {
+            return null;
+        }
+        // Returns null when the entry does not exist or the response holds no entries. Other
+        // errors from the server are left to propagate.
         if (response.Entries.Count == 0)
         {
             return null;
