@@ -31,6 +31,7 @@ public sealed class LdapCreateUserExecutor : CapabilityExecutor
         // attributesJson is optional here. An empty string is passed through to
         // ParseAttributesJson, so an entry can be created with object classes alone.
         var attributes = LdapExecutorHelpers.ParseAttributesJson(LdapExecutorHelpers.Get(settings, "attributesJson", ""));
+        var objectClasses = LdapExecutorHelpers.ParseObjectClasses(settings);
         // Dry run returns before any connection is built, so a dry run never contacts the
         // directory server. Settings are still parsed first, which means a missing entryDn or bad
         // attributesJson fails the preview the same way it would fail a real run.
@@ -41,7 +42,7 @@ public sealed class LdapCreateUserExecutor : CapabilityExecutor
         {
             var conn = LdapExecutorHelpers.BuildConnection(settings);
             var result = await LdapClient.AddEntryAsync(conn, entryDn,
-                LdapExecutorHelpers.ParseObjectClasses(settings), attributes, ct).ConfigureAwait(false);
+                objectClasses, attributes, ct).ConfigureAwait(false);
             return result.Success
                 ? LdapExecutorHelpers.Ok(node, new { Succeeded = true, result.DistinguishedName })
                 : LdapExecutorHelpers.Fail(node, result.Error ?? "Create user failed.");
