@@ -85,7 +85,7 @@ internal static class BarcodeFormatDetector
             : barcode[..3];
 
         return int.TryParse(prefix, out var code)
-            ? (code switch
+            ? ((code / 10) switch
             {
                 >= 0 and <= 19 => "US / Canada",
                 >= 20 and <= 29 => "Restricted",
