@@ -44,17 +44,19 @@ public class BarcodeScanTrigger : ITrigger
         // Unbounded, so scans queue without loss when the consumer is slow, with no limit on
         // memory.
         var channel = Channel.CreateUnbounded<TriggerEvent>();
+        var cts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
         _ = Task.Run(async () =>
         {
-            while (!cancellationToken.IsCancellationRequested)
+            while (!cts.Token.IsCancellationRequested)
             {
                 try
                 {
-                    // A ReadTimeout of -1 blocks indefinitely, so cancellation is only noticed
-                    // after the next line arrives or the port fails.
+                    // A ReadTimeout of -1 blocks indefinitely, so cancellation closes the port
+                    // to end the pending read.
                     using var sp = new SerialPort(port, baud) { ReadTimeout = -1 };
+                    using var reg = cts.Token.Register(() => sp.Close());
                     sp.Open();
-                    while (!cancellationToken.IsCancellationRequested)
+                    while (!cts.Token.IsCancellationRequested)
                     {
                         var line = sp.ReadLine();
                         // Blank lines such as a lone CR are dropped; others are trimmed before
@@ -75,14 +77,18 @@ public class BarcodeScanTrigger : ITrigger
                         "[BarcodeScanTrigger] Serial port '{Port}' error — retrying in 2s.", port);
                     // Retries every 2 s by reopening the port; cancelling during the wait ends the
                     // loop.
-                    try { await Task.Delay(2000, cancellationToken); } catch (OperationCanceledException) { break; }
+                    try { await Task.Delay(2000, cts.Token); } catch (OperationCanceledException) { break; }
                 }
             }
             // Completing the channel ends the await foreach below once queued events are drained.
             channel.Writer.TryComplete();
-        }, cancellationToken);
+        }, cts.Token);
 
-        await foreach (var evt in channel.Reader.ReadAllAsync(cancellationToken))
-            yield return evt;
+        try
+        {
+            await foreach (var evt in channel.Reader.ReadAllAsync(cancellationToken))
+                yield return evt;
+        }
+        finally { cts.Cancel(); }
     }
 }
