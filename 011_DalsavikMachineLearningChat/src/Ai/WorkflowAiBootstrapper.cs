@@ -99,7 +99,9 @@ public sealed class WorkflowAiBootstrapper
                 _logger.LogInformation("Studio Workflow AI bootstrap using Hugging Face GGUF (CDN unavailable or stub).");
             }
 
-            var destPath = Path.Combine(dir, fileName);
+            var destPath = Path.GetFullPath(Path.Combine(dir, fileName));
+            if (!string.Equals(Path.GetDirectoryName(destPath), Path.TrimEndingDirectorySeparator(Path.GetFullPath(dir)), StringComparison.Ordinal))
+                throw new InvalidOperationException($"Invalid model file name '{fileName}'.");
 
             if (!File.Exists(destPath) || new FileInfo(destPath).Length < 1024)
             {
