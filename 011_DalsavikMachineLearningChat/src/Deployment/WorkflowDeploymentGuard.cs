@@ -37,7 +37,7 @@ public sealed class WorkflowDeploymentGuard
 
         // Transport issues are checked independently of node availability and can block validation
         // on their own.
-        var transportIssues = DiscoverTransportIssues(slots);
+        var transportIssues = _availability.IsCloud ? DiscoverTransportIssues(slots) : Array.Empty<string>();
         if (blocked.Count == 0 && transportIssues.Count == 0)
         {
             // The shared Ok instance is returned when nothing is blocked; callers should not
@@ -130,7 +130,7 @@ public sealed class WorkflowDeploymentGuard
             (string.Equals(slots.McpTransport, "stdio", StringComparison.OrdinalIgnoreCase) ||
              !string.IsNullOrEmpty(slots.McpCommand)))
         {
-            // This issue is added whatever the deployment, and the text contains "stdio", which
+            // This issue is checked only in cloud mode, and the text contains "stdio", which
             // ClearBlockedSlotSignals looks for.
             issues.Add(
                 "**MCP stdio transport** (local `npx` / process spawn) is on-premises only. " +
