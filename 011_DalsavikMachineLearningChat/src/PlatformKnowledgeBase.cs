@@ -2293,7 +2293,7 @@ public static class PlatformKnowledgeBase
         new(
             [
                 "bluetooth",
-                "ble",
+                " ble",
                 "bluetooth connector",
                 "bluetooth le",
                 "bluetooth node",
@@ -4321,7 +4321,7 @@ public static class PlatformKnowledgeBase
             {
                 // The OrdinalIgnoreCase comparison also covers phrases that contain capitals, such
                 // as "s7.readTag", even though the message has already been lowercased.
-                if (lower.Contains(phrase, StringComparison.OrdinalIgnoreCase))
+                if ((" " + lower).Contains(phrase, StringComparison.OrdinalIgnoreCase))
                     return new KnowledgeAnswer(Personalize(entry.Answer, ctx), entry.Suggestions);
             }
         }
@@ -4337,8 +4337,8 @@ public static class PlatformKnowledgeBase
     /// </summary>
     private static KnowledgeAnswer? TryAnswerActionIntent(string lower, ContextHints? ctx)
     {
-        // Build-intent wins over UI automation.
-        if (IsWorkflowBuildRequest(lower))
+        // Build-intent wins over UI automation, except for direct commands on the open workflow.
+        if (IsWorkflowBuildRequest(lower) && !IsOpenWorkflowCommand(lower))
             return null;
 
         // In cloud mode, device and Zigbee commands are redirected before any action branch can
@@ -4473,7 +4473,8 @@ public static class PlatformKnowledgeBase
              lower.Contains("search device") || lower.Contains("detect device") ||
              lower.Contains("scaneaza") || lower.Contains("cauta dispozitiv")) &&
             !lower.Contains("how") && !lower.Contains("cum") &&
-            !lower.Contains("what is") && !lower.Contains("ce este"))
+            !lower.Contains("what is") && !lower.Contains("ce este") &&
+            !IsExplicitHelpQuery(lower))
         {
             // The broad "scan" or "discover" match returns the start_discovery action. Questions
             // phrased with "how" or "what is" are excluded and fall through to the FAQ.
@@ -4538,7 +4539,8 @@ public static class PlatformKnowledgeBase
         // Activate lifecycle
         if ((lower.Contains("activate") || lower.Contains("activeaza") ||
              lower.Contains("make active") || lower.Contains("make it active")) &&
-            !lower.Contains("how") && !lower.Contains("cum"))
+            !lower.Contains("how") && !lower.Contains("cum") &&
+            !lower.Contains("deactivate") && !lower.Contains("dezactiv"))
         {
             // Activation needs a selected workflow id. Without one, a plain notice is returned
             // with no action.
@@ -4558,6 +4560,7 @@ public static class PlatformKnowledgeBase
         // Delete
         if ((lower.Contains("delete") || lower.Contains("sterge") || lower.Contains("remove")) &&
             (lower.Contains("workflow") || lower.Contains("this")) &&
+            !Regex.IsMatch(lower, @"\b(?:delete|sterge|remove)\s+(?:this|the|that)\s+(?!(?:workflow|entire|whole|current)\b)\w") &&
             !lower.Contains("how") && !lower.Contains("cum"))
         {
             // Delete needs both a delete verb and "workflow" or "this", so that "remove the node"
@@ -4694,7 +4697,7 @@ public static class PlatformKnowledgeBase
 
         // Because "run", "save", "execute" and "send" are in this list, a message containing them
         // is classified as a build request. TryAnswerActionIntent returns null for it before any
-        // command branch.
+        // command branch, unless it is a direct command on the open workflow.
         return Regex.IsMatch(
             lower,
             @"\b(every|each|hour|minute|second|daily|weekly|cron|schedule|when\b" +
@@ -4759,7 +4762,7 @@ public static class PlatformKnowledgeBase
         (lower.Contains("scan") || lower.Contains("discover") || lower.Contains("find device") ||
          lower.Contains("scaneaza") || lower.Contains("cauta dispozitiv")) &&
         !lower.Contains("how") && !lower.Contains("cum") &&
-        !lower.Contains("what is") && !lower.Contains("ce este");
+        !lower.Contains("what is") && !lower.Contains("ce este") && !IsExplicitHelpQuery(lower);
 
     /// <summary>
     /// Must list the same phrases as the start-Zigbee action branch, or cloud sessions could
@@ -4777,4 +4780,17 @@ public static class PlatformKnowledgeBase
         lower.Contains("stop zigbee") || lower.Contains("opreste zigbee") ||
         lower.Contains("stop hub") || lower.Contains("stop the zigbee") ||
         lower.Contains("disable zigbee");
+
+    /// <summary>
+    /// Direct run, dry-run, save and Zigbee service commands. The build vocabulary also matches
+    /// them, so TryAnswerActionIntent lets these reach its command branches.
+    /// </summary>
+    private static bool IsOpenWorkflowCommand(string lower) =>
+        Regex.IsMatch(
+            lower,
+            @"\b(?:dry[\s-]?run|dryrun|simulate run|test run this)\b|⚗️|▶" +
+            @"|\b(?:run|execute|start|save|salveaza)\s+(?:(?:this|the|current)\s+)*(?:workflow|template)\b" +
+            @"|\b(?:run|execute|start)\s+(?:this|it|now|current)\b" +
+            @"|\b(?:save|salveaza)\s+(?:it|this|asta)\W*$") ||
+        IsStartZigbeeIntent(lower) || IsStopZigbeeIntent(lower);
 }
