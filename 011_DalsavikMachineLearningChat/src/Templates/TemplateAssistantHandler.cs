@@ -116,7 +116,7 @@ public sealed class TemplateAssistantHandler
                 var similarQuery = $"{anchor.Category} {ExtractNameKeywords(anchor.Name)} {context}".Trim();
                 return await BuildSearchResponseAsync(
                     similarQuery,
-                    userMessage,
+                    similarQuery,
                     isCloud,
                     session,
                     heading: $"Templates related to **{anchor.Name}**:",
