@@ -1079,9 +1079,17 @@ namespace Dalsavik.MachineLearning.Chat
                     // affects the label.
                     cron = slots.CronExpression; // preserve original expression (e.g. "0 9 * * *")
                 }
+                else if (interval >= 86400 && interval % 86400 == 0)
+                {
+                    cron = $"0 0 */{Math.Min(31, interval / 86400)} * *"; // every N days
+                }
+                else if (interval >= 3600 && interval % 3600 == 0)
+                {
+                    cron = $"0 */{Math.Min(23, interval / 3600)} * * *"; // every N hours
+                }
                 else if (interval >= 60)
                 {
-                    cron = $"*/{Math.Max(1, interval / 60)} * * * *"; // every N minutes
+                    cron = $"*/{Math.Min(59, Math.Max(1, interval / 60))} * * * *"; // every N minutes
                 }
                 else
                 {
@@ -2276,7 +2284,7 @@ namespace Dalsavik.MachineLearning.Chat
                         AdaptorId = "filesystem.writeFile", Label = "Write to File",
                         Config = new Dictionary<string, object>
                         {
-                            ["path"] = slots.OutputFilePath ?? slots.FolderPath?.Replace("input", "output") ?? "output.txt"
+                            ["path"] = slots.OutputFilePath ?? (slots.FolderPath?.Contains("input") == true ? slots.FolderPath.Replace("input", "output") : null) ?? "output.txt"
                         }
                     }
                 },
