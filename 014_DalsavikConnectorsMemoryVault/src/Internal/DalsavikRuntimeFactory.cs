@@ -56,6 +56,8 @@ internal static class DalsavikRuntimeFactory
             adaptedConfig.LazyChat,
             adaptedConfig.SearchOnly,
             adaptedConfig.TimeZoneId ?? "",
+            adaptedConfig.DefaultUserId,
+            adaptedConfig.DefaultWorkspaceId,
             binding?.Source ?? "",
             binding?.Profile ?? "");
         // The first configuration built for a key wins; later calls with the same key get that
