@@ -19,6 +19,12 @@ internal static class MemoryVaultOperations
         var metadata = ReadString(context, "metadata");
 
         // Multi-file batch: filePaths / paths / files may point to many uploads.
+        var requestedPath = ReadString(context, "filePath", "path", "sourcePath", "file");
+        if (!string.IsNullOrWhiteSpace(requestedPath) && !File.Exists(requestedPath))
+        {
+            throw new FileNotFoundException($"File not found: {requestedPath}", requestedPath);
+        }
+
         var paths = ReadPaths(context).ToList();
         var stored = new List<global::MemoryVault.Core.Models.MemoryItem>();
         var duplicates = 0;
