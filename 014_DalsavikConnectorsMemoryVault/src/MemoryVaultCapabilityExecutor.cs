@@ -152,7 +152,7 @@ public abstract class MemoryVaultCapabilityExecutor : CapabilityExecutor
                 foreach (var prop in element.EnumerateObject())
                 {
                     if (prop.Name.Equals("passThrough", StringComparison.OrdinalIgnoreCase))
-                        MergeInto(map, JsonValue(prop.Value));
+                        MergeInto(map, prop.Value.ValueKind == JsonValueKind.Object ? (object?)prop.Value : JsonValue(prop.Value));
                     else
                         map[prop.Name] = JsonValue(prop.Value);
                 }
