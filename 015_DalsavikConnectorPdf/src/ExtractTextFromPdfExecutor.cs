@@ -48,7 +48,7 @@ namespace Dalsavik.Connector.Pdf
                                 filePath = innerPath.GetString();
                         }
                     }
-                    catch (JsonException jex)
+                    catch (Exception jex) when (jex is JsonException || jex is InvalidOperationException)
                     {
                         Logger.LogDebug(jex, "[pdf.extractText] Input JSON parse failed for node '{Id}'.", node.NodeId);
                         // not JSON or unexpected shape — leave filePath unchanged.
