@@ -89,7 +89,7 @@ public class GrafanaConnectorDefinition : DeviceConnectorDefinition
         new()
         {
             CapabilityId = "grafanaDashboard", DisplayName = "Create/Update Dashboard", Icon = "\U0001F5A5️", Color = "#F46800",
-            Category = "action", CapabilityType = CapabilityType.PushData, SecurityLevel = SecurityLevel.Standard,
+            Category = "action", CapabilityType = CapabilityType.PushData, SecurityLevel = SecurityLevel.Write,
             HasInput = true, HasOutput = true,
             Description = "Creates or updates a Grafana dashboard programmatically from JSON.",
             Settings =
