@@ -97,25 +97,17 @@ public ref struct TlvReader
         }
         else if (elementType is TlvElementType.Utf8String or TlvElementType.ByteString)
         {
-            int payloadLength;
-            // The size field is two bits, so this branch is always taken and the field itself is
-            // the payload length (0-3 bytes).
-            if (valueSizeField <= 3)
+            // The size field gives the width of the length prefix (0-3 give 1, 2, 4 or 8 bytes);
+            // the prefix holds the payload length.
+            var prefixLength = TlvControlByte.GetLengthPrefixSize(valueSizeField);
+            if (cursor + prefixLength > span.Length)
             {
-                payloadLength = valueSizeField;
+                return false;
             }
-            else
-            {
-                var prefixLength = TlvControlByte.GetLengthPrefixSize(valueSizeField);
-                if (cursor + prefixLength > span.Length)
-                {
-                    return false;
-                }
 
-                var prefixSpan = span.Slice(cursor, prefixLength);
-                payloadLength = ReadLengthPrefix(prefixSpan, prefixLength);
-                cursor += prefixLength;
-            }
+            var prefixSpan = span.Slice(cursor, prefixLength);
+            var payloadLength = ReadLengthPrefix(prefixSpan, prefixLength);
+            cursor += prefixLength;
 
             // Bounds check on the payload so a truncated buffer yields false instead of an
             // exception.

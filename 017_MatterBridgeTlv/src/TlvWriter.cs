@@ -105,11 +105,12 @@ public ref struct TlvWriter
     {
         ArgumentNullException.ThrowIfNull(value);
         var utf8Length = System.Text.Encoding.UTF8.GetByteCount(value);
-        // Strings of 0-3 bytes store their length in the size field with no prefix; an empty
-        // string writes only the header and tag.
+        // Strings of 0-3 bytes take a 1-byte length prefix (size field 0); an empty
+        // string writes only the header, tag and a zero length.
         if (utf8Length <= 3)
         {
-            WriteControl(TlvElementType.Utf8String, tag, utf8Length);
+            WriteControl(TlvElementType.Utf8String, tag, 0);
+            WriteVariableLengthPrefix(utf8Length, 0);
             if (utf8Length > 0)
             {
                 EnsureCapacity(utf8Length);
@@ -135,10 +136,11 @@ public ref struct TlvWriter
     /// </summary>
     public void WriteByteString(TlvTag tag, ReadOnlySpan<byte> value)
     {
-        // Same short-form rule as strings: 0-3 bytes need no length prefix.
+        // Same rule as strings: 0-3 bytes take a 1-byte length prefix.
         if (value.Length <= 3)
         {
-            WriteControl(TlvElementType.ByteString, tag, value.Length);
+            WriteControl(TlvElementType.ByteString, tag, 0);
+            WriteVariableLengthPrefix(value.Length, 0);
             if (value.Length > 0)
             {
                 EnsureCapacity(value.Length);
