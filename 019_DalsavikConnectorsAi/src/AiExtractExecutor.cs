@@ -27,8 +27,10 @@ public sealed class AiExtractExecutor : AiExecutorBase
             {
                 // Dry runs return each top-level schema key with a null value. If the schema is
                 // not a JSON object, the step still succeeds with no fields.
-                foreach (var prop in JsonDocument.Parse(fieldsJson).RootElement.EnumerateObject())
-                    dryFields[prop.Name] = null;
+                var root = JsonDocument.Parse(fieldsJson).RootElement;
+                if (root.ValueKind == JsonValueKind.Object)
+                    foreach (var prop in root.EnumerateObject())
+                        dryFields[prop.Name] = null;
             }
             catch (JsonException ex)
             {
