@@ -89,6 +89,8 @@ public sealed class McpClient : IAsyncDisposable
         };
 
         _process = Process.Start(psi) ?? throw new InvalidOperationException($"Failed to start MCP server: {_command}");
+        // Drain stderr continuously so server log output cannot fill the pipe and block the server.
+        _process.BeginErrorReadLine();
         // Linked to the caller's token so cancelling the connect also stops the reader;
         // DisposeAsync cancels it too.
         _readCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
