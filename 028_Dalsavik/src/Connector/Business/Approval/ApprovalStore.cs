@@ -117,11 +117,11 @@ CREATE INDEX IF NOT EXISTS IX_Approvals_Approver ON Approvals(Approver);";
 VALUES (@id, @title, @desc, @approver, @priority, @category, @context, 'pending', @created, @expires)";
                 cmd.Parameters.AddWithValue("@id", approvalId);
                 cmd.Parameters.AddWithValue("@title", title);
-                cmd.Parameters.AddWithValue("@desc", description);
+                cmd.Parameters.AddWithValue("@desc", (object?)description ?? DBNull.Value);
                 cmd.Parameters.AddWithValue("@approver", approver);
                 cmd.Parameters.AddWithValue("@priority", priority);
                 cmd.Parameters.AddWithValue("@category", category);
-                cmd.Parameters.AddWithValue("@context", contextData);
+                cmd.Parameters.AddWithValue("@context", (object?)contextData ?? DBNull.Value);
                 cmd.Parameters.AddWithValue("@created", createdAt);
                 // An empty expiry is stored as NULL so the request never expires.
                 cmd.Parameters.AddWithValue("@expires", string.IsNullOrEmpty(expiresAt) ? DBNull.Value : expiresAt);
@@ -154,7 +154,7 @@ VALUES (@id, @title, @desc, @approver, @priority, @category, @context, 'pending'
             {
                 approvalId = r.ApprovalId,
                 status = r.Status,
-                decidedBy = r.Approver,
+                decidedBy = r.DecidedBy ?? "",
                 decidedAt = r.DecidedAt ?? "",
                 comments = r.Comments ?? "",
                 found = true
