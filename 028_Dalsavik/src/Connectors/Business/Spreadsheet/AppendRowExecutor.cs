@@ -130,6 +130,7 @@ public sealed class AppendRowExecutor : CapabilityExecutor
         var fileExists = File.Exists(path);
         var headers = row.Keys.ToList();
         var existingRows = 0;
+        var writeHeader = !fileExists;
 
         if (fileExists)
         {
@@ -152,14 +153,23 @@ public sealed class AppendRowExecutor : CapabilityExecutor
                 mergedHeaders.AddRange(existingHeaders);
                 mergedHeaders.AddRange(headers.Except(existingHeaders));
                 headers = mergedHeaders;
+                if (headers.Count > existingHeaders.Count())
+                {
+                    lines[0] = string.Join(",", headers.Select(WriteSpreadsheetExecutor.EscapeCsvField));
+                    File.WriteAllLines(path, lines, new UTF8Encoding(false));
+                }
+            }
+            else
+            {
+                writeHeader = true;
             }
         }
 
         // Append new row
         var csv = new StringBuilder();
-        // The header line is written only when the file is new. Widened columns are never written
-        // back, so older lines keep their shorter header.
-        if (!fileExists)
+        // The header line is written here when the file is new or empty. A widened header replaces
+        // the first line above, so older lines keep their shorter field count.
+        if (writeHeader)
         {
             csv.AppendLine(string.Join(",", headers.Select(WriteSpreadsheetExecutor.EscapeCsvField)));
         }
