@@ -111,7 +111,7 @@ public sealed class AppendRowExecutor : CapabilityExecutor
             {
                 file = resolvedPath,
                 rowsAppended = appended,
-                simulated = true,
+                simulated = false,
             }));
         }
         catch (Exception ex)

@@ -110,7 +110,7 @@ public sealed class QuerySpreadsheetExecutor : CapabilityExecutor
                 results = filtered,
                 matchCount = filtered.Count,
                 totalRows = rows.Count,
-                simulated = true,
+                simulated = false,
             }));
         }
         catch (Exception ex)
