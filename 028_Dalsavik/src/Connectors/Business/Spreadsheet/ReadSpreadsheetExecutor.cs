@@ -14,7 +14,7 @@ public sealed class ReadSpreadsheetExecutor : CapabilityExecutor
     public override string ConnectorId => "spreadsheet";
     public override string CapabilityId => "readSpreadsheet";
 
-    public override Task<StepOutcome> ExecuteAsync(NodeInstance node, DeviceInstance device, ExecutionContext ctx, CancellationToken ct)
+    public override Task<StepOutcome> ExecuteAsync(NodeInstance node, DeviceInstance device, Dalsavik.Core.Engine.ExecutionContext ctx, CancellationToken ct)
     {
         var settings = node.Settings;
         var filePath = settings.GetValueOrDefault("filePath")?.ToString() ?? "";
@@ -196,9 +196,9 @@ public sealed class ReadSpreadsheetExecutor : CapabilityExecutor
         }
         else
         {
-            // Without headers, the column count comes from the first sheet row, not the row after
-            // skipRows; longer later rows lose their extra cells.
-            var colCount = matrix.Count > 0 ? matrix[0].Length : 0;
+            // Without headers, the column count comes from the first row after skipRows; longer
+            // later rows lose their extra cells.
+            var colCount = lineIndex < matrix.Count ? matrix[lineIndex].Length : 0;
             columns = Enumerable.Range(1, colCount).Select(i => $"Column{i}").ToArray();
         }
 
