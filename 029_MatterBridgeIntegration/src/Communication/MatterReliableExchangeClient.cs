@@ -17,7 +17,7 @@ namespace MatterBridge.Integration.Communication
         private const byte InitiatorMessageFlag = 0x01;
         private const byte AcknowledgementMessageFlag = 0x02;
         private const byte RequestAcknowledgementFlag = 0x04;
-        private const uint OutboundReliabilityFlag = 0x08u;
+        private const uint OutboundReliabilityFlag = RequestAcknowledgementFlag;
 
         /// <summary>
         /// Static, so the highest counter seen per peer, session, protocol and exchange is shared
