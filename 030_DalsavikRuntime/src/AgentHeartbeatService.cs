@@ -46,6 +46,7 @@ public sealed class AgentHeartbeatService : BackgroundService
 
     private readonly ConcurrentQueue<AgentCommandResult> _pendingResults = new();
     private readonly ConcurrentQueue<AgentActivityEvent> _pendingActivity = new();
+    private List<AgentLogLine>? _unsentLogLines;
 
     private volatile bool _loggedUnpairedHeartbeatHint;
 
@@ -273,14 +274,15 @@ public sealed class AgentHeartbeatService : BackgroundService
             DeviceHealth = DeviceHealthRollup.NullIfEmpty(DeviceHealthRollup.FromRegistry(_devices)),
         };
 
-        // Pending results and activity are dequeued here, once per heartbeat. A command result
-        // therefore appears in exactly one payload, including the 401 retry below, which reuses
-        // this payload.
+        // Pending results and activity are dequeued here, once per heartbeat, and are queued again
+        // if the heartbeat is not delivered. The 401 retry below reuses this payload.
         payload.CommandResults = DrainPendingResults();
         payload.ActivityEvents = DrainPendingActivity();
         // At most 200 new log lines are taken per heartbeat. Any remainder is left for later
-        // heartbeats.
-        payload.LogLines = _logTail.DrainNewLines(200).ToList();
+        // heartbeats; lines of an undelivered heartbeat are sent again first.
+        payload.LogLines = _unsentLogLines ?? _logTail.DrainNewLines(200).ToList();
+        _unsentLogLines = null;
+        var delivered = false;
 
         try
         {
@@ -340,6 +342,7 @@ public sealed class AgentHeartbeatService : BackgroundService
                         // response.
                         if (retryResp.IsSuccessStatusCode)
                         {
+                            delivered = true;
                             await DispatchCommandsAsync(retryResp, status, ct).ConfigureAwait(false);
                             return;
                         }
@@ -395,6 +398,7 @@ public sealed class AgentHeartbeatService : BackgroundService
             // Clearing the flag means that if the agent becomes unpaired again later, the one-time
             // hint is shown again.
             _loggedUnpairedHeartbeatHint = false;
+            delivered = true;
             _agentLocalLog.WriteHttp("POST", url, (int)resp.StatusCode,
                 $"elapsedMs={sw.ElapsedMilliseconds} status={status} workflow={_manifest.WorkflowName}");
             await DispatchCommandsAsync(resp, status, ct).ConfigureAwait(false);
@@ -420,6 +424,23 @@ public sealed class AgentHeartbeatService : BackgroundService
                 _heartbeatConfig.ControlPlaneUrl);
             _agentLocalLog.WriteException("HEARTBEAT", ex, $"url={_heartbeatConfig.ControlPlaneUrl}/api/agents/heartbeat");
         }
+        finally
+        {
+            if (!delivered)
+                RequeueTelemetry(payload);
+        }
+    }
+
+    private void RequeueTelemetry(RuntimeAgentHeartbeat payload)
+    {
+        if (payload.CommandResults is not null)
+            foreach (var r in payload.CommandResults)
+                _pendingResults.Enqueue(r);
+        if (payload.ActivityEvents is not null)
+            foreach (var e in payload.ActivityEvents)
+                _pendingActivity.Enqueue(e);
+        if (payload.LogLines is { Count: > 0 })
+            _unsentLogLines = payload.LogLines;
     }
 
     private async Task<List<WorkflowStatusEntry>> ResolveWorkflowStatusesAsync()
