@@ -241,6 +241,12 @@ public sealed class AgentPairingController : Controller
             return BadRequest(new { Error = "Monitoring is not configured." });
         }
 
+        var remoteIp = HttpContext.Connection.RemoteIpAddress;
+        if (remoteIp is null || !System.Net.IPAddress.IsLoopback(remoteIp))
+        {
+            return StatusCode(StatusCodes.Status403Forbidden, new { Error = "Unlinking is only available locally on this agent." });
+        }
+
         var wasPaired = _agentSessions.HasSession;
         _agentSessions.Clear();
         return Ok(new { IsUnpaired = true, WasPaired = wasPaired, AgentId = _identity.AgentId });
