@@ -151,7 +151,7 @@ public sealed class DashboardAuthController : Controller
         _auth.SetSessionCookie(HttpContext, effectiveSession.Token, rememberMe: false);
         // The generic success message is written only when no linking error was recorded above.
         // This keeps the two banners from both appearing.
-        if (TempData["ControlError"] == null)
+        if (TempData.Peek("ControlError") == null)
         {
             TempData["ControlSuccess"] = _agentSessions.HasSession
                 ? "Account created. Agent linked to the control plane."
