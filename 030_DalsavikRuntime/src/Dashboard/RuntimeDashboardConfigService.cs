@@ -195,7 +195,7 @@ public sealed class RuntimeDashboardConfigService
     }
 
     private static bool IsRequired(DashboardConfigField field)
-        => field.Schema.TryGetValue("required", out var r) && r is true;
+        => field.Schema.TryGetValue("required", out var r) && (r is true || r is JsonElement { ValueKind: JsonValueKind.True });
 
     private static string GetTitle(DashboardConfigField field)
         => field.Schema.TryGetValue("title", out var t) ? t?.ToString() ?? field.SettingKey : field.SettingKey;
