@@ -136,6 +136,11 @@ public sealed class RuntimeEventRouter : IEventRouter
             _log.LogDebug(ex, "[EventRouter] Run start wait timed out — using placeholder runId.");
             runId = "(starting…)";
         }
+        catch (Exception)
+        {
+            // The background run has already logged the failure.
+            return EventRouterResult.Rejected("Workflow run failed.");
+        }
 
         return EventRouterResult.Accepted("trigger", runId);
     }
