@@ -81,7 +81,15 @@ public sealed class RuntimeFileWatchIngressService : BackgroundService
             // gone.
             foreach (var cts in _debounceTokens.Values)
             {
-                cts.Cancel();
+                try
+                {
+                    cts.Cancel();
+                }
+                catch (ObjectDisposedException)
+                {
+                    // the debounced task already completed and released its token source
+                }
+
                 cts.Dispose();
             }
 
@@ -144,7 +152,15 @@ public sealed class RuntimeFileWatchIngressService : BackgroundService
         // is routed, 400 ms after it arrives.
         if (_debounceTokens.TryRemove(debounceKey, out var previous))
         {
-            previous.Cancel();
+            try
+            {
+                previous.Cancel();
+            }
+            catch (ObjectDisposedException)
+            {
+                // the earlier debounced task already completed and released its token source
+            }
+
             previous.Dispose();
         }
 
