@@ -83,13 +83,13 @@ public class SqliteJobStore : IJobStore
         Exec(conn, """
             CREATE INDEX IF NOT EXISTS IX_Jobs_WorkflowId_IdempotencyKey ON Jobs(WorkflowId, IdempotencyKey);
             """);
-        // Every job with a key, in any state, counts against this unique index, so a Failed or
-        // Cancelled job still blocks a new insert with the same key. CreateAsync then looks for a
-        // live job, finds none and rethrows.
+        // Failed, Cancelled and DeadLettered jobs are left out of this unique index, as they are
+        // from CreateAsync's lookup, so their key can start a new job.
         Exec(conn, """
+            DROP INDEX IF EXISTS IX_Jobs_WorkflowId_IdempotencyKey_Active;
             CREATE UNIQUE INDEX IF NOT EXISTS IX_Jobs_WorkflowId_IdempotencyKey_Active
             ON Jobs(WorkflowId, IdempotencyKey)
-            WHERE IdempotencyKey IS NOT NULL;
+            WHERE IdempotencyKey IS NOT NULL AND State NOT IN ('Failed','Cancelled','DeadLettered');
             """);
 
         // Concurrency settings are applied once here at startup, and again on every connection by

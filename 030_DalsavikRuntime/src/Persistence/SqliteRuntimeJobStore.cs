@@ -45,9 +45,10 @@ CREATE INDEX IF NOT EXISTS IX_Jobs_State      ON Jobs(State);
 CREATE INDEX IF NOT EXISTS IX_Jobs_RunId       ON Jobs(json_extract(ExecutionContextJson,'$.runId'));
 CREATE INDEX IF NOT EXISTS IX_Jobs_RunId_Legacy ON Jobs(json_extract(ExecutionContextJson,'$.RunId'));
 CREATE INDEX IF NOT EXISTS IX_Jobs_WorkflowId_IdempotencyKey ON Jobs(WorkflowId, IdempotencyKey);
+DROP INDEX IF EXISTS IX_Jobs_WorkflowId_IdempotencyKey_Active;
 CREATE UNIQUE INDEX IF NOT EXISTS IX_Jobs_WorkflowId_IdempotencyKey_Active
 ON Jobs(WorkflowId, IdempotencyKey)
-WHERE IdempotencyKey IS NOT NULL;
+WHERE IdempotencyKey IS NOT NULL AND State NOT IN ('Failed','Cancelled','DeadLettered');
 
 CREATE TABLE IF NOT EXISTS DeadLetterQueue (
     Id            INTEGER PRIMARY KEY AUTOINCREMENT,
@@ -89,9 +90,9 @@ VALUES
         }
         catch (SqliteException ex) when (IsIdempotencyConflict(ex) && !string.IsNullOrEmpty(job.IdempotencyKey))
         {
-            // A conflicting row can exist but still come back null here, because this lookup skips
-            // Failed, Cancelled and DeadLettered jobs; in that case the original exception is
-            // rethrown rather than hidden.
+            // A conflicting row can still come back null here, for example when it moved to Failed,
+            // Cancelled or DeadLettered after the insert failed; in that case the original exception
+            // is rethrown rather than hidden.
             var existing = await GetByIdempotencyKeyAsync(job.WorkflowId, job.IdempotencyKey!);
             if (existing is not null) return existing;
             throw;
