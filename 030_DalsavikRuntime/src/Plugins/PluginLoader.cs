@@ -213,58 +213,69 @@ public static class PluginLoader
             break;
          }
 
-         // Checks against both earlier registrations and connectors found earlier in this same
-         // DLL.
-         if (usedConnectorIds.Contains(instance.ConnectorId) || pluginConnectorIds.Contains(instance.ConnectorId))
+         try
          {
-            logger.LogError(
-               "[Runtime] Plugin '{File}': connector '{Type}' has duplicate ConnectorId '{Id}' — plugin skipped.",
-               fileName, type.FullName, instance.ConnectorId);
-            hasError = true;
-            break;
-         }
-
-         if (instance.Capabilities.Count == 0)
-         {
-            logger.LogError(
-               "[Runtime] Plugin '{File}': connector '{Id}' declares no capabilities — plugin skipped.",
-               fileName, instance.ConnectorId);
-            hasError = true;
-            break;
-         }
-
-         // A break here only leaves the capability loop; hasError carries the failure out to the
-         // connector loop below.
-         foreach (var cap in instance.Capabilities)
-         {
-            if (string.IsNullOrWhiteSpace(cap.CapabilityId))
+            // Checks against both earlier registrations and connectors found earlier in this same
+            // DLL.
+            if (usedConnectorIds.Contains(instance.ConnectorId) || pluginConnectorIds.Contains(instance.ConnectorId))
             {
                logger.LogError(
-                  "[Runtime] Plugin '{File}': connector '{Id}' has a capability with empty CapabilityId — plugin skipped.",
+                  "[Runtime] Plugin '{File}': connector '{Type}' has duplicate ConnectorId '{Id}' — plugin skipped.",
+                  fileName, type.FullName, instance.ConnectorId);
+               hasError = true;
+               break;
+            }
+
+            if (instance.Capabilities.Count == 0)
+            {
+               logger.LogError(
+                  "[Runtime] Plugin '{File}': connector '{Id}' declares no capabilities — plugin skipped.",
                   fileName, instance.ConnectorId);
                hasError = true;
                break;
             }
 
-            // Casting any integer to an enum compiles, so undefined values are rejected
-            // explicitly.
-            if (!Enum.IsDefined(typeof(CapabilityType), cap.CapabilityType))
+            // A break here only leaves the capability loop; hasError carries the failure out to the
+            // connector loop below.
+            foreach (var cap in instance.Capabilities)
             {
-               logger.LogError(
-                  "[Runtime] Plugin '{File}': connector '{Id}' capability '{Cap}' has unknown CapabilityType — plugin skipped.",
-                  fileName, instance.ConnectorId, cap.CapabilityId);
-               hasError = true;
-               break;
-            }
+               if (string.IsNullOrWhiteSpace(cap.CapabilityId))
+               {
+                  logger.LogError(
+                     "[Runtime] Plugin '{File}': connector '{Id}' has a capability with empty CapabilityId — plugin skipped.",
+                     fileName, instance.ConnectorId);
+                  hasError = true;
+                  break;
+               }
 
-            if (!Enum.IsDefined(typeof(SecurityLevel), cap.SecurityLevel))
-            {
-               logger.LogError(
-                  "[Runtime] Plugin '{File}': connector '{Id}' capability '{Cap}' has unknown SecurityLevel — plugin skipped.",
-                  fileName, instance.ConnectorId, cap.CapabilityId);
-               hasError = true;
-               break;
+               // Casting any integer to an enum compiles, so undefined values are rejected
+               // explicitly.
+               if (!Enum.IsDefined(typeof(CapabilityType), cap.CapabilityType))
+               {
+                  logger.LogError(
+                     "[Runtime] Plugin '{File}': connector '{Id}' capability '{Cap}' has unknown CapabilityType — plugin skipped.",
+                     fileName, instance.ConnectorId, cap.CapabilityId);
+                  hasError = true;
+                  break;
+               }
+
+               if (!Enum.IsDefined(typeof(SecurityLevel), cap.SecurityLevel))
+               {
+                  logger.LogError(
+                     "[Runtime] Plugin '{File}': connector '{Id}' capability '{Cap}' has unknown SecurityLevel — plugin skipped.",
+                     fileName, instance.ConnectorId, cap.CapabilityId);
+                  hasError = true;
+                  break;
+               }
             }
+         }
+         catch (Exception ex)
+         {
+            logger.LogError(ex,
+               "[Runtime] Plugin '{File}': connector '{Type}' failed validation — plugin skipped.",
+               fileName, type.FullName);
+            hasError = true;
+            break;
          }
 
          if (hasError)
@@ -280,9 +291,13 @@ public static class PluginLoader
          foreach (var type in executorTypes)
          {
             CapabilityExecutor instance;
+            string key;
             try
             {
                instance = (CapabilityExecutor)Activator.CreateInstance(type)!;
+               // The key format matches the existing executor keys, e.g. connector "mqtt" and
+               // capability "publish" give "mqtt.publish".
+               key = $"{instance.ConnectorId}.{instance.CapabilityId}";
             }
             catch (Exception ex)
             {
@@ -292,10 +307,6 @@ public static class PluginLoader
                hasError = true;
                break;
             }
-
-            // The key format matches the existing executor keys, e.g. connector "mqtt" and
-            // capability "publish" give "mqtt.publish".
-            var key = $"{instance.ConnectorId}.{instance.CapabilityId}";
 
             if (usedExecutorKeys.Contains(key) || pluginExecutorKeys.Contains(key))
             {
