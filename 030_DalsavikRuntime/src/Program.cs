@@ -286,9 +286,9 @@ services.AddSingleton<IDeviceInstanceRegistry>(sp =>
         // Inject top-level broker host if present
         if (!string.IsNullOrWhiteSpace(manifest.MqttBrokerHost))
         {
-            // A top-level broker host overwrites any host the device itself declares, for every
-            // device and not only MQTT ones.
-            devConfig["host"] = manifest.MqttBrokerHost;
+            // A top-level broker host fills in the host only for devices that declare none of their
+            // own; the heartbeat broker host is set for every device.
+            devConfig.TryAdd("host", manifest.MqttBrokerHost);
             devConfig["heartbeat:mqtt:host"] = manifest.MqttBrokerHost;
         }
 
