@@ -287,9 +287,9 @@ public sealed class RuntimeWebhookListener : BackgroundService
 
             // Deserialise optional JSON body
             object? payload = null;
-            // A chunked request reports ContentLength64 as -1 and takes the query-string branch,
-            // so its body is not read.
-            if (req.ContentLength64 > 0)
+            // A chunked request reports ContentLength64 as -1, so HasEntityBody is checked as well
+            // to read its body.
+            if (req.ContentLength64 > 0 || req.HasEntityBody)
             {
                 using var reader = new StreamReader(req.InputStream, req.ContentEncoding ?? Encoding.UTF8);
                 // Read with cancellation so a slow/abandoned upload cannot pin the handler.
@@ -309,9 +309,9 @@ public sealed class RuntimeWebhookListener : BackgroundService
             {
                 // No body — expose query params as a dictionary
                 var qs = req.QueryString;
-                // The count can include "token" when it was given as a query parameter; with the
-                // token in the path, a single other parameter is not copied into the payload.
-                if (qs.Count > 1) // > 1 because "token" is already consumed
+                // The count can include "token" when it was given as a query parameter; it is
+                // skipped below, and the payload stays null if no other parameter remains.
+                if (qs.Count > 0)
                 {
                     var dict = new Dictionary<string, object?>();
                     foreach (string? key in qs.Keys)
@@ -319,7 +319,7 @@ public sealed class RuntimeWebhookListener : BackgroundService
                         if (key is null or "token") continue;
                         dict[key] = qs[key];
                     }
-                    payload = dict;
+                    payload = dict.Count > 0 ? dict : null;
                 }
             }
 
