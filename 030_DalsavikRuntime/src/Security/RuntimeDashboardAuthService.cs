@@ -641,13 +641,18 @@ public sealed class RuntimeDashboardAuthService
         var bearer = bearerToken.Trim();
         agentId = agentId.Trim();
 
-        // Reuse a still-valid monitoring session for the same agent instead of pairing again. The
-        // bearer token passed in is not used in this case.
+        // Reuse a still-valid monitoring session for the same agent instead of pairing again, but
+        // only when the bearer token is that session's token or belongs to the same user.
         var existingMonitoring = _agentSessions.Current;
         if (existingMonitoring is not null
             && string.Equals(existingMonitoring.AgentId, agentId, StringComparison.Ordinal)
             && !string.IsNullOrWhiteSpace(existingMonitoring.Token)
-            && existingMonitoring.AccessTokenExpiresAt > DateTime.UtcNow)
+            && existingMonitoring.AccessTokenExpiresAt > DateTime.UtcNow
+            && (string.Equals(existingMonitoring.Token, bearer, StringComparison.Ordinal)
+                || (_cache.TryGetValue(bearer, out var bearerCached)
+                    && bearerCached.Expires > DateTime.UtcNow
+                    && !string.IsNullOrWhiteSpace(bearerCached.Session.UserId)
+                    && string.Equals(bearerCached.Session.UserId, existingMonitoring.UserId, StringComparison.Ordinal))))
         {
             var reused = new RuntimeDashboardUserSession
             {
@@ -986,8 +991,7 @@ public sealed class RuntimeDashboardAuthService
             Role = ParseRole(record.Role)
         };
 
-        // Cache only for the token's remaining life, though CacheSession raises anything under 5
-        // minutes to 5 minutes.
+        // Cache only for the token's remaining life.
         var ttl = record.AccessTokenExpiresAt - DateTime.UtcNow;
         CacheSession(session, ttl);
 
@@ -997,13 +1001,14 @@ public sealed class RuntimeDashboardAuthService
     private void CacheSession(RuntimeDashboardUserSession session, TimeSpan? ttl = null)
     {
         var cacheTtl = ttl ?? TimeSpan.FromHours(1);
-        // Clamp the cache lifetime to between 5 minutes and 12 hours. Example: a token with 20
-        // hours left is cached for 12 hours, and one with 2 minutes left is cached for 5 minutes,
-        // so the entry can outlive the token.
+        // A token that has already expired is not cached.
+        if (cacheTtl <= TimeSpan.Zero)
+            return;
+        // Cap the cache lifetime at 12 hours. Example: a token with 20 hours left is cached for 12
+        // hours, and one with 2 minutes left for those 2 minutes, so the entry never outlives the
+        // token.
         if (cacheTtl > TimeSpan.FromHours(12))
             cacheTtl = TimeSpan.FromHours(12);
-        if (cacheTtl < TimeSpan.FromMinutes(5))
-            cacheTtl = TimeSpan.FromMinutes(5);
 
         var expires = DateTime.UtcNow.Add(cacheTtl);
         // Keyed by the raw token string, so caching the same token again replaces the entry and
@@ -1024,12 +1029,10 @@ public sealed class RuntimeDashboardAuthService
 
             if (expires is not null)
             {
-                // A token expiring in 5 minutes or less falls through to the one-hour default. The
-                // clamp in CacheSession still applies, so that one hour stands. Example: expiresAt
-                // 3 minutes away gives a one-hour cache entry.
+                // The remaining lifetime is returned as is; a passed expiry yields zero so the
+                // session is not cached.
                 var ttl = expires.Value - DateTime.UtcNow;
-                if (ttl > TimeSpan.FromMinutes(5))
-                    return ttl;
+                return ttl > TimeSpan.Zero ? ttl : TimeSpan.Zero;
             }
         }
 
