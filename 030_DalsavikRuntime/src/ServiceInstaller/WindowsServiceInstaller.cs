@@ -182,7 +182,7 @@ $BinDir = Split-Path $BinPath -Parent
 Write-Host ""  Configuring log folder permissions...""
 try {{
     Set-DalsavikOperatorLogAccess -WorkDir $WorkDir -BinDir $BinDir -LogsDir $LogsDir
-    Protect-DalsavikManifestFiles -ManifestPaths @($ManifestRoot, $BundleRoot)
+    Protect-DalsavikManifestFiles -ManifestPaths @($ManifestRoot, $BundleRoot, $ManifestConfig, $BundleConfig)
 }} catch {{
     Write-Host ""  ERROR: Could not configure log folder permissions: $($_.Exception.Message)"" -ForegroundColor Red
     exit 1
