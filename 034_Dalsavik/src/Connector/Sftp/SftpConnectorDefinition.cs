@@ -59,7 +59,7 @@ public class SftpConnectorDefinition : DeviceConnectorDefinition
             Color = "#0ea5e9",
             Category = "action",
             CapabilityType = CapabilityType.SideEffect,
-            SecurityLevel = SecurityLevel.ReadOnly,
+            SecurityLevel = SecurityLevel.Write,
             HasInput = true,
             HasOutput = true,
             Description = "Uploads content to a file on a remote SFTP server. Uses pipeline input if content is empty.",
