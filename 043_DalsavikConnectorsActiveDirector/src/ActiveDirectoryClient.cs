@@ -285,9 +285,13 @@ internal static class ActiveDirectoryClient
         {
             using var connection = CreateBoundConnection(options);
             // A null or blank newCn keeps the entry's current RDN under the new parent (the new
-            // RDN is required by LDAP, so it is passed as it stands).
-            var comma = userDn.IndexOf(',');
-            var cn = string.IsNullOrWhiteSpace(newCn) ? (comma > 0 ? userDn[..comma] : userDn) : $"CN={newCn}";
+            // RDN is required by LDAP, so it is passed as it stands, up to its first unescaped comma).
+            var comma = 0;
+            while (comma < userDn.Length && userDn[comma] != ',')
+                comma += userDn[comma] == '\\' ? 2 : 1;
+            var cn = string.IsNullOrWhiteSpace(newCn)
+                ? (comma > 0 && comma < userDn.Length ? userDn[..comma] : userDn)
+                : $"CN={ActiveDirectoryExecutorHelpers.EscapeRdnValue(newCn)}";
             var request = new ModifyDNRequest(userDn, newParentDn, cn)
             {
                 DeleteOldRdn = true
@@ -345,15 +349,18 @@ internal static class ActiveDirectoryClient
 
     private static string ExtractCn(string dn)
     {
-        // Only the first RDN is used, split at the first comma. An escaped comma inside the CN
-        // cuts the name short. A DN starting with a comma, or with none, is used whole.
-        var commaIndex = dn.IndexOf(',');
-        var firstRdn = commaIndex > 0 ? dn[..commaIndex] : dn;
-        // For example, "CN=Jo Smith,OU=Users,DC=x" gives "Jo Smith". A first RDN with another
-        // type, such as "OU=...", comes back with its prefix unchanged.
-        return firstRdn.StartsWith("CN=", StringComparison.OrdinalIgnoreCase)
-            ? firstRdn[3..]
-            : firstRdn;
+        // Only the first RDN is used, split at the first comma that is not escaped, and its
+        // escaped characters are unescaped. A DN starting with a comma, or with none, is used whole.
+        var commaIndex = 0;
+        while (commaIndex < dn.Length && dn[commaIndex] != ',')
+            commaIndex += dn[commaIndex] == '\\' ? 2 : 1;
+        var firstRdn = commaIndex > 0 && commaIndex < dn.Length ? dn[..commaIndex] : dn;
+        // For example, "CN=Jo Smith,OU=Users,DC=x" gives "Jo Smith" and "CN=Smith\, Jo,OU=Users"
+        // gives "Smith, Jo". A first RDN with another type, such as "OU=...", comes back with its
+        // prefix unchanged.
+        return System.Text.RegularExpressions.Regex.Replace(
+            firstRdn.StartsWith("CN=", StringComparison.OrdinalIgnoreCase) ? firstRdn[3..] : firstRdn,
+            @"\\([,+""\\<>;=# ])", "$1");
     }
 
     private static Task<ActiveDirectoryModifyResult> ModifyGroupMemberAsync(

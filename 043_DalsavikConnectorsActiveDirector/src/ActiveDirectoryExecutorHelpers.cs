@@ -1,6 +1,7 @@
 using System.Globalization;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text;
 using System.Text.Json;
 using Dalsavik.Core.Connectors;
 
@@ -197,8 +198,8 @@ internal static class ActiveDirectoryExecutorHelpers
     }
 
     /// <summary>
-    /// A direct userDn wins; otherwise the DN is composed as CN={cn},{parentOu} with cn inserted
-    /// unescaped.
+    /// A direct userDn wins; otherwise the DN is composed as CN={cn},{parentOu} with cn escaped
+    /// as an RDN value.
     /// </summary>
     public static string BuildUserDn(Dictionary<string, object> settings)
     {
@@ -208,7 +209,7 @@ internal static class ActiveDirectoryExecutorHelpers
 
         var cn = Require(settings, "cn");
         var parentOu = Require(settings, "parentOu");
-        return $"CN={cn},{parentOu}";
+        return $"CN={EscapeRdnValue(cn)},{parentOu}";
     }
 
     /// <summary>
@@ -222,6 +223,21 @@ internal static class ActiveDirectoryExecutorHelpers
 
         var cn = Require(settings, "cn");
         var parentOu = Require(settings, "parentOu");
-        return $"CN={cn},{parentOu}";
+        return $"CN={EscapeRdnValue(cn)},{parentOu}";
+    }
+
+    internal static string EscapeRdnValue(string value)
+    {
+        var sb = new StringBuilder(value.Length);
+        for (var i = 0; i < value.Length; i++)
+        {
+            var c = value[i];
+            if (c is ',' or '+' or '"' or '\\' or '<' or '>' or ';' or '='
+                || (i == 0 && (c == ' ' || c == '#'))
+                || (i == value.Length - 1 && c == ' '))
+                sb.Append('\\');
+            sb.Append(c);
+        }
+        return sb.ToString();
     }
 }
