@@ -168,9 +168,10 @@ public sealed class ExecuteQueryExecutor : CapabilityExecutor
         }
         catch (JsonException ex)
         {
-            // If the JSON is invalid, the statement still runs. Parameters added before the bad
-            // token stay bound, and the message goes to a null logger, so nothing is recorded.
-            NullLogger.Instance.LogDebug(ex, "[ExternalDatabase] Query params JSON invalid — continuing without binding.");
+            // If the JSON is invalid, the exception is passed on to the caller, so the statement
+            // does not run with missing parameters.
+            NullLogger.Instance.LogDebug(ex, "[ExternalDatabase] Query params JSON invalid.");
+            throw;
         }
     }
 }
