@@ -61,11 +61,11 @@ internal static class KafkaConnectionHelper
     private static void ApplySecurity(NodeInstance node, ClientConfig config)
     {
         // An unparsable protocol leaves SecurityProtocol at the library default.
-        if (Enum.TryParse<SecurityProtocol>(S(node, "securityProtocol", "PLAINTEXT"), true, out var security))
+        if (Enum.TryParse<SecurityProtocol>(S(node, "securityProtocol", "PLAINTEXT").Replace("_", ""), true, out var security))
             config.SecurityProtocol = security;
 
         var mechanism = S(node, "saslMechanism", "");
-        if (!string.IsNullOrWhiteSpace(mechanism) && Enum.TryParse<SaslMechanism>(mechanism, true, out var parsedMech))
+        if (!string.IsNullOrWhiteSpace(mechanism) && Enum.TryParse<SaslMechanism>(mechanism.Replace("-", "").Replace("_", ""), true, out var parsedMech))
             config.SaslMechanism = parsedMech;
 
         var user = S(node, "saslUsername", "");
