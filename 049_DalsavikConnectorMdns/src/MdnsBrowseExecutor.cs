@@ -175,8 +175,8 @@ public sealed class MdnsBrowseExecutor : CapabilityExecutor
     }
 
     /// <summary>
-    /// Returns the first label of the name after the question section. Returns null for short
-    /// packets, queries, compressed names or any parse error.
+    /// Returns the first label of the PTR data in the first answer. Returns null for short
+    /// packets, queries, non-PTR answers or any parse error.
     /// </summary>
     private string? TryExtractFirstLabel(byte[] data)
     {
@@ -205,6 +205,20 @@ public sealed class MdnsBrowseExecutor : CapabilityExecutor
                 pos++; // end-of-name
                 pos += 4; // QTYPE + QCLASS
             }
+
+            // Skip the first answer's owner name, then TYPE, CLASS, TTL and RDLENGTH, so that
+            // the position is at the PTR data (the instance name)
+            var ancount = (data[6] << 8) | data[7];
+            if (ancount == 0) return null;
+            while (pos < data.Length && data[pos] != 0 && (data[pos] & 0xC0) != 0xC0)
+                pos += data[pos] + 1;
+            pos += (pos < data.Length && (data[pos] & 0xC0) == 0xC0) ? 2 : 1;
+            if (pos + 10 > data.Length) return null;
+            if (((data[pos] << 8) | data[pos + 1]) != 12) return null; // not a PTR answer
+            pos += 10;
+            // Follow one compression pointer at the start of the PTR data
+            if (pos + 1 < data.Length && (data[pos] & 0xC0) == 0xC0)
+                pos = ((data[pos] & 0x3F) << 8) | data[pos + 1];
 
             // Extract the first label at the current position
             if (pos < data.Length && (data[pos] & 0xC0) == 0)
