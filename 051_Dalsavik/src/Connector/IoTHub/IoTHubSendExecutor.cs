@@ -102,7 +102,7 @@ public sealed class IoTHubSendExecutor : CapabilityExecutor
                 foreach (var p in props.EnumerateObject())
                     msg.Properties[p.Name] = p.Value.GetString() ?? string.Empty;
             }
-            catch (JsonException ex)
+            catch (Exception ex) when (ex is JsonException or InvalidOperationException)
             {
                 // Malformed property JSON drops all properties but the message is still sent.
                 Logger.LogDebug(ex, "[{ConnectorId}.{CapabilityId}] messageProps JSON invalid — skipping properties.", ConnectorId, CapabilityId);
