@@ -21,8 +21,10 @@ public static class ImapEmailReader
         await client.ConnectAsync(connection.Host, connection.Port, connection.UseSsl, cancellationToken).ConfigureAwait(false);
         await client.AuthenticateAsync(connection.Username, connection.Password, cancellationToken).ConfigureAwait(false);
 
-        // If the named folder lookup returns null, the inbox is read instead.
-        var folder = await client.GetFolderAsync(options.Folder, cancellationToken).ConfigureAwait(false) ?? client.Inbox;
+        // If the named folder lookup returns null or finds no folder, the inbox is read instead.
+        IMailFolder folder;
+        try { folder = await client.GetFolderAsync(options.Folder, cancellationToken).ConfigureAwait(false) ?? client.Inbox; }
+        catch (FolderNotFoundException) { folder = client.Inbox; }
         // Read-write access is needed so the Seen flag can be set when MarkAsRead is on.
         await folder.OpenAsync(FolderAccess.ReadWrite, cancellationToken).ConfigureAwait(false);
 

@@ -18,8 +18,10 @@ public static class ImapEmailReader
         await client.ConnectAsync(connection.Host, connection.Port, connection.UseSsl, cancellationToken).ConfigureAwait(false);
         await client.AuthenticateAsync(connection.Username, connection.Password, cancellationToken).ConfigureAwait(false);
 
-        // Falls back to the inbox when the named folder lookup yields null.
-        var folder = await client.GetFolderAsync(options.Folder, cancellationToken).ConfigureAwait(false) ?? client.Inbox;
+        // Falls back to the inbox when the named folder lookup yields null or finds no folder.
+        IMailFolder folder;
+        try { folder = await client.GetFolderAsync(options.Folder, cancellationToken).ConfigureAwait(false) ?? client.Inbox; }
+        catch (FolderNotFoundException) { folder = client.Inbox; }
         // Opened read-write so matched messages can be flagged as seen.
         await folder.OpenAsync(FolderAccess.ReadWrite, cancellationToken).ConfigureAwait(false);
 

@@ -24,9 +24,20 @@ public static class ImapEmailReader
         await client.AuthenticateAsync(connection.Username, connection.Password, cancellationToken)
             .ConfigureAwait(false);
 
-        // If the named folder lookup yields null, the Inbox is used so the read still runs.
-        var folder = await client.GetFolderAsync(options.Folder, cancellationToken).ConfigureAwait(false)
-                     ?? client.Inbox;
+        // If no folder is named or the named folder is not found, the Inbox is used so the read still runs.
+        IMailFolder folder = client.Inbox;
+        if (!string.IsNullOrEmpty(options.Folder))
+        {
+            try
+            {
+                folder = await client.GetFolderAsync(options.Folder, cancellationToken).ConfigureAwait(false)
+                         ?? client.Inbox;
+            }
+            catch (FolderNotFoundException)
+            {
+                folder = client.Inbox;
+            }
+        }
         // Opened read-write because messages may be flagged as seen further down.
         await folder.OpenAsync(FolderAccess.ReadWrite, cancellationToken).ConfigureAwait(false);
 
