@@ -15,7 +15,7 @@ public sealed class YahooOutboundSendEmailExecutor : CapabilityExecutor
         // validates or sends.
         var settings = EmailExecutorHelpers.MergeSettings(node, device);
         if (ctx.ExecutionMode == ExecutionMode.DryRun)
-            return EmailExecutorHelpers.Ok(node, new { success = true, messageId = "dry-run", dryRun = true });
+            return EmailExecutorHelpers.Ok(node, new { ok = true, messageId = "dry-run", dryRun = true });
 
         try
         {
