@@ -85,7 +85,7 @@ public sealed class GenerateAccessCodeExecutor : CapabilityExecutor
                 pin         = pin,
                 validFrom   = validFrom,
                 validUntil  = validUntil,
-                allowedDays = 13
+                allowedDays = 127
             });
 
             using var http = HospitalityHttp.Create(15);
