@@ -96,7 +96,7 @@ public sealed class CheckPowerThresholdExecutor : CapabilityExecutor
         var brand = settings.GetValueOrDefault("meterBrand")?.ToString() ?? "shelly";
         var channel = int.TryParse(settings.GetValueOrDefault("channel")?.ToString(), out var ch) ? ch : 0;
         // An unparsable or absent threshold falls back to 5000 W.
-        var threshold = double.TryParse(settings.GetValueOrDefault("threshold")?.ToString(), out var th) ? th : 5000.0;
+        var threshold = double.TryParse(settings.GetValueOrDefault("threshold")?.ToString(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var th) ? th : 5000.0;
 
         double? power = null;
         // Power supplied by the previous step's output takes priority. The meter is only queried

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Net.Http.Json;
 using System.Text.Json;
 using Dalsavik.Core.Connectors;
@@ -198,9 +199,9 @@ public sealed class SetTemperatureExecutor : CapabilityExecutor
         var apiEndpoint = settings.GetValueOrDefault("apiEndpoint")?.ToString() ?? "";
         var apiToken = settings.GetValueOrDefault("apiToken")?.ToString() ?? "";
         var zoneId = settings.GetValueOrDefault("zoneId")?.ToString() ?? "";
-        // An unparseable temperature falls back to 21. double.TryParse uses the current culture,
-        // so "21.5" may not parse where the comma is the decimal separator.
-        var temperature = double.TryParse(settings.GetValueOrDefault("temperature")?.ToString(), out var temp) ? temp : 21.0;
+        // An unparseable temperature falls back to 21. The value is parsed with the invariant
+        // culture, so "21.5" parses regardless of the server's decimal separator.
+        var temperature = double.TryParse(settings.GetValueOrDefault("temperature")?.ToString(), NumberStyles.Float, CultureInfo.InvariantCulture, out var temp) ? temp : 21.0;
         // A missing or non-integer duration gives 0, which means permanent.
         var duration = int.TryParse(settings.GetValueOrDefault("durationMinutes")?.ToString(), out var dur) ? dur : 0;
 

@@ -109,8 +109,8 @@ public sealed class CatalogCreateProductExecutor : CapabilityExecutor
         {
             product = new Dictionary<string, object?>
             {
-                ["sku"] = sku, ["name"] = name, ["price"] = decimal.TryParse(price, out var p) ? p : 0m, ["status"] = status == "publish" ? 1 : 0,
-                ["attribute_set_id"] = 4, ["type_id"] = "simple", ["weight"] = decimal.TryParse(weight, out var w) ? w : 0m
+                ["sku"] = sku, ["name"] = name, ["price"] = decimal.TryParse(price, System.Globalization.CultureInfo.InvariantCulture, out var p) ? p : 0m, ["status"] = status == "publish" ? 1 : 0,
+                ["attribute_set_id"] = 4, ["type_id"] = "simple", ["weight"] = decimal.TryParse(weight, System.Globalization.CultureInfo.InvariantCulture, out var w) ? w : 0m
             }
         };
         var (ok, _, respBody, _) = await ECommerceHttpHelper.SendAsync("POST", $"{baseUrl}/products", body, auth, timeout, ct);

@@ -65,7 +65,7 @@ public sealed class CatalogUpdateProductExecutor : CapabilityExecutor
                 return StepOutcome.Fail(node.NodeId, node.NodeType, node.Label, "At least one field must be provided for update.");
 
             if (!string.IsNullOrEmpty(regularPrice))
-                payload[platform == "woocommerce" ? "regular_price" : "price"] = platform == "magento" && decimal.TryParse(regularPrice, out var mp) ? mp : (object)regularPrice;
+                payload[platform == "woocommerce" ? "regular_price" : "price"] = platform == "magento" && decimal.TryParse(regularPrice, System.Globalization.CultureInfo.InvariantCulture, out var mp) ? mp : (object)regularPrice;
 
             string url;
             object? bodyContent;
