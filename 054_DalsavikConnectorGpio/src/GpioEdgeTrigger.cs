@@ -78,6 +78,10 @@ public sealed class GpioEdgeTrigger : ITrigger
         // consumer reads them.
         var channel = System.Threading.Channels.Channel.CreateUnbounded<TriggerEvent>();
 
+        // Linked so the watch loop also stops when the consumer stops enumerating early.
+        var cts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+        cancellationToken = cts.Token;
+
         // The watch loop runs apart from the consumer, so a controller failure restarts the loop
         // instead of ending the stream.
         _ = Task.Run(async () =>
@@ -171,7 +175,15 @@ public sealed class GpioEdgeTrigger : ITrigger
             channel.Writer.TryComplete();
         }, cancellationToken);
 
-        await foreach (var e in channel.Reader.ReadAllAsync(cancellationToken))
-            yield return e;
+        try
+        {
+            await foreach (var e in channel.Reader.ReadAllAsync(cancellationToken))
+                yield return e;
+        }
+        finally
+        {
+            cts.Cancel();
+            cts.Dispose();
+        }
     }
 }
