@@ -251,14 +251,16 @@ public abstract class HttpMethodExecutorBase : CapabilityExecutor
 
     /// <summary>
     /// This is a shallow merge in which b's top-level keys overwrite a's, so {"x":1,"y":2} with
-    /// {"y":3} gives {"x":1,"y":3}. A root that is not an object is dropped, so an array input
-    /// yields only a's keys.
+    /// {"y":3} gives {"x":1,"y":3}. An a that is not an object is returned unchanged; a b that is
+    /// not an object is dropped, so an array input yields only a's keys.
     /// </summary>
     private string MergeJson(string a, string b)
     {
         try
         {
             var ea = JsonDocument.Parse(a).RootElement;
+            if (ea.ValueKind != JsonValueKind.Object)
+                return a;
             var eb = JsonDocument.Parse(b).RootElement;
             var obj = new Dictionary<string, JsonElement>();
             if (ea.ValueKind == JsonValueKind.Object)

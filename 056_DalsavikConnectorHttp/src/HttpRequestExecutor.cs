@@ -248,6 +248,8 @@ public sealed class HttpRequestExecutor : CapabilityExecutor
         try
         {
             var b = System.Text.Json.JsonDocument.Parse(body).RootElement;
+            if (b.ValueKind != System.Text.Json.JsonValueKind.Object)
+                return body;
             var i = System.Text.Json.JsonDocument.Parse(inputJson).RootElement;
             var dict = new Dictionary<string, System.Text.Json.JsonElement>();
 
