@@ -133,6 +133,13 @@ public sealed class LoRaWanEventTrigger : ITrigger
         try
         {
             mqttClient.ApplicationMessageReceivedAsync += handler;
+            // A lost connection ends the event stream with an error instead of leaving it open.
+            mqttClient.DisconnectedAsync += e =>
+            {
+                channel.Writer.TryComplete(e.Exception ?? new InvalidOperationException(
+                    $"[LoRaWanEventTrigger] MQTT connection lost ({e.Reason})."));
+                return Task.CompletedTask;
+            };
 
             var opts = new MqttClientOptionsBuilder()
                 .WithTcpServer(host, port)

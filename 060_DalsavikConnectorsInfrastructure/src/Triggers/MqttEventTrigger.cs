@@ -65,6 +65,14 @@ public class MqttEventTrigger : ITrigger
             return Task.CompletedTask;
         };
 
+        // A lost connection ends the event stream with an error instead of leaving it open.
+        mqttClient.DisconnectedAsync += e =>
+        {
+            channel.Writer.TryComplete(e.Exception ?? new InvalidOperationException(
+                $"[MqttEventTrigger] MQTT connection lost ({e.Reason})."));
+            return Task.CompletedTask;
+        };
+
         var opts = new MqttClientOptionsBuilder()
             .WithTcpServer(host, port)
             .WithClientId(clientId);
