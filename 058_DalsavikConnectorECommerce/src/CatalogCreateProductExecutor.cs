@@ -38,11 +38,11 @@ public sealed class CatalogCreateProductExecutor : CapabilityExecutor
         if (resolvedInput is JsonElement inputEl && inputEl.ValueKind == JsonValueKind.Object)
         {
             if (string.IsNullOrEmpty(name) && inputEl.TryGetProperty("name", out var n))
-                name = n.GetString() ?? name;
+                name = n.ToString();
             if (string.IsNullOrEmpty(regularPrice) && inputEl.TryGetProperty("price", out var p))
                 regularPrice = p.ToString();
             if (string.IsNullOrEmpty(sku) && inputEl.TryGetProperty("sku", out var s))
-                sku = s.GetString() ?? sku;
+                sku = s.ToString();
         }
 
         // Design mode returns a sample before any credential check or network call, so an

@@ -33,7 +33,7 @@ public sealed class CatalogGetProductExecutor : CapabilityExecutor
             // Settings win over step input: the input's productId or sku is used only when the
             // setting is empty.
             if (string.IsNullOrEmpty(productId) && el.TryGetProperty("productId", out var pid)) productId = pid.ToString();
-            if (string.IsNullOrEmpty(sku) && el.TryGetProperty("sku", out var sku2)) sku = sku2.GetString() ?? sku;
+            if (string.IsNullOrEmpty(sku) && el.TryGetProperty("sku", out var sku2)) sku = sku2.ToString();
         }
 
         // Test mode returns canned data before any validation, so it succeeds even with no
@@ -61,6 +61,8 @@ public sealed class CatalogGetProductExecutor : CapabilityExecutor
         // by SKU alone.
         if (string.IsNullOrWhiteSpace(productId) && string.IsNullOrWhiteSpace(sku))
             return StepOutcome.Fail(node.NodeId, node.NodeType, node.Label, "Product ID or SKU is required.");
+        if (string.IsNullOrWhiteSpace(productId) && platform != "woocommerce" && platform != "magento")
+            return StepOutcome.Fail(node.NodeId, node.NodeType, node.Label, "Product ID is required for this platform.");
 
         try
         {

@@ -29,7 +29,7 @@ public sealed class CatalogListProductsExecutor : CapabilityExecutor
         var inputObj = ResolveInput(node, ctx);
         // Input search is used only when the search setting is empty.
         if (inputObj is JsonElement inputElement && inputElement.ValueKind == JsonValueKind.Object && string.IsNullOrEmpty(search) && inputElement.TryGetProperty("search", out var sc))
-            search = sc.GetString() ?? search;
+            search = sc.ToString();
 
         // Test mode returns two fixed sample products before any validation.
         if (ctx.ExecutionMode == ExecutionMode.Test)
