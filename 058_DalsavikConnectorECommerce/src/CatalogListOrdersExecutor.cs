@@ -28,9 +28,12 @@ public sealed class CatalogListOrdersExecutor : CapabilityExecutor
         var perPage = s.GetValueOrDefault("perPage")?.ToString() ?? "25";
         var inputObj = ResolveInput(node, ctx);
         // Input orderStatus is used only when the setting is empty; GetString throws for a
-        // non-string value, which the catch below turns into a failure.
+        // non-string value, which the catch here turns into a failure.
         if (inputObj is JsonElement inputElement && inputElement.ValueKind == JsonValueKind.Object && string.IsNullOrEmpty(orderStatus) && inputElement.TryGetProperty("orderStatus", out var osIn))
-            orderStatus = osIn.GetString() ?? orderStatus;
+        {
+            try { orderStatus = osIn.GetString() ?? orderStatus; }
+            catch (InvalidOperationException ex) { return FailUser(node, "Unable to list orders. Check platform credentials and query settings.", ex); }
+        }
 
         // Test mode returns one sample order dated one day before now, ahead of any validation.
         if (ctx.ExecutionMode == ExecutionMode.Test)
