@@ -44,20 +44,21 @@ public sealed class MagentoUpdateStockExecutor : CapabilityExecutor
             ?? ECommerceHttpHelper.ResolveField(resolvedInput, "sku")
             ?? ECommerceHttpHelper.ResolveField(resolvedInput, "productCode");
 
-        // With no quantity anywhere, "0" is used, so an absolute update writes zero stock.
+        // With no quantity anywhere, an absolute update fails and a delta update adds zero.
         var rawQty = s.GetValueOrDefault("quantity")?.ToString()
-            ?? ECommerceHttpHelper.ResolveField(resolvedInput, "quantity")
-            ?? "0";
+            ?? ECommerceHttpHelper.ResolveField(resolvedInput, "quantity");
 
         // Only the exact lowercase string "true" turns delta mode on; "True" or "1" do not.
         var isDelta = s.GetValueOrDefault("delta")?.ToString() == "true";
 
         if (string.IsNullOrWhiteSpace(sku))
             return StepOutcome.Fail(node.NodeId, node.NodeType, node.Label, "Magento: 'sku' is required.");
+        if (rawQty is null && !isDelta)
+            return StepOutcome.Fail(node.NodeId, node.NodeType, node.Label, "Magento: 'quantity' is required.");
 
         // The invariant culture fixes '.' as the decimal separator regardless of host locale, e.g.
         // "2.5" parses as 2.5.
-        if (!double.TryParse(rawQty, NumberStyles.Any, CultureInfo.InvariantCulture, out var quantity))
+        if (!double.TryParse(rawQty ?? "0", NumberStyles.Any, CultureInfo.InvariantCulture, out var quantity))
             return StepOutcome.Fail(node.NodeId, node.NodeType, node.Label, $"Magento: invalid quantity value: '{rawQty}'.");
 
         // The SKU is escaped because it sits in the path; the trailing 1 is a fixed segment sent

@@ -47,17 +47,18 @@ public sealed class OpenCartUpdateStockExecutor : CapabilityExecutor
         var productId = s.GetValueOrDefault("productId")?.ToString()
                         ?? ECommerceHttpHelper.ResolveField(input, "productId")
                         ?? ECommerceHttpHelper.ResolveField(input, "product_id");
-        // With no quantity in settings or input the value defaults to "0", so an absolute update
-        // with nothing supplied sets stock to zero.
+        // With no quantity in settings or input, an absolute update fails and a delta update adds
+        // zero.
         var quantityStr = s.GetValueOrDefault("quantity")?.ToString()
-                          ?? ECommerceHttpHelper.ResolveField(input, "quantity")
-                          ?? "0";
+                          ?? ECommerceHttpHelper.ResolveField(input, "quantity");
 
         if (string.IsNullOrWhiteSpace(productId))
             return StepOutcome.Fail(node.NodeId, node.NodeType, node.Label, "OpenCart: 'productId' is required.");
+        if (quantityStr is null && !isDelta)
+            return StepOutcome.Fail(node.NodeId, node.NodeType, node.Label, "OpenCart: 'quantity' is required.");
         // The quantity must parse as an int, so "5.0" or "5 units" fails here; negative values
         // pass and in delta mode reduce stock.
-        if (!int.TryParse(quantityStr, out int quantity))
+        if (!int.TryParse(quantityStr ?? "0", out int quantity))
             return StepOutcome.Fail(node.NodeId, node.NodeType, node.Label,
                 $"OpenCart: invalid quantity value: '{quantityStr}'.");
 

@@ -44,15 +44,16 @@ public sealed class PrestaShopUpdateStockExecutor : CapabilityExecutor
         var productId = s.GetValueOrDefault("productId")?.ToString()
                         ?? ECommerceHttpHelper.ResolveField(input, "productId")
                         ?? ECommerceHttpHelper.ResolveField(input, "product_id");
-        // A missing quantity defaults to "0", so an absolute update with nothing supplied sets
-        // stock to zero.
+        // With no quantity in settings or input, an absolute update fails and a delta update adds
+        // zero.
         var quantityStr = s.GetValueOrDefault("quantity")?.ToString()
-                          ?? ECommerceHttpHelper.ResolveField(input, "quantity")
-                          ?? "0";
+                          ?? ECommerceHttpHelper.ResolveField(input, "quantity");
 
         if (string.IsNullOrWhiteSpace(productId))
             return StepOutcome.Fail(node.NodeId, node.NodeType, node.Label, "PrestaShop: 'productId' is required.");
-        if (!int.TryParse(quantityStr, out int quantity))
+        if (quantityStr is null && !isDelta)
+            return StepOutcome.Fail(node.NodeId, node.NodeType, node.Label, "PrestaShop: 'quantity' is required.");
+        if (!int.TryParse(quantityStr ?? "0", out int quantity))
             return StepOutcome.Fail(node.NodeId, node.NodeType, node.Label,
                 $"PrestaShop: invalid quantity value: '{quantityStr}'.");
 

@@ -49,15 +49,16 @@ public sealed class WooCommerceStockExecutor : CapabilityExecutor
         var sku          = s.GetValueOrDefault("sku")?.ToString()
                          ?? ECommerceHttpHelper.ResolveField(input, "sku");
         var qtyStr       = s.GetValueOrDefault("quantity")?.ToString()
-                         ?? ECommerceHttpHelper.ResolveField(input, "quantity")
-                         ?? "0";
+                         ?? ECommerceHttpHelper.ResolveField(input, "quantity");
         // Only the exact lowercase string "true" turns on delta mode; "True" or a boolean that
         // stringifies as "True" leaves it off.
         var isDelta      = s.GetValueOrDefault("delta")?.ToString() == "true";
 
-        // A missing quantity defaults to "0", so without delta the product's stock is set to zero
-        // rather than the step failing.
-        if (!int.TryParse(qtyStr, out var quantity))
+        // With no quantity, an absolute update fails rather than setting stock to zero, and a
+        // delta update adds zero.
+        if (qtyStr is null && !isDelta)
+            return StepOutcome.Fail(node.NodeId, node.NodeType, node.Label, "WooCommerce: 'quantity' is required.");
+        if (!int.TryParse(qtyStr ?? "0", out var quantity))
             return StepOutcome.Fail(node.NodeId, node.NodeType, node.Label,
                 $"WooCommerce: invalid quantity value: '{qtyStr}'.");
 
