@@ -92,8 +92,8 @@ public sealed class MagentoUpdateStockExecutor : CapabilityExecutor
                 return StepOutcome.Fail(node.NodeId, node.NodeType, node.Label,
                     $"Magento: failed to read current stock — {fetchErr}");
 
-            // Stays 0 when "qty" is missing or unparseable, so the delta then acts as an absolute
-            // value.
+            // A missing or unparseable "qty" fails the step instead of writing the delta itself
+            // as the stock level.
             var currentQty = 0.0;
             try
             {
@@ -102,8 +102,10 @@ public sealed class MagentoUpdateStockExecutor : CapabilityExecutor
                 // no properties.
                 using var doc = System.Text.Json.JsonDocument.Parse(
                     System.Text.Json.JsonSerializer.Serialize(fetchResult, ECommerceHttpHelper.JsonOpts));
-                if (doc.RootElement.TryGetProperty("qty", out var qtyEl))
-                    double.TryParse(qtyEl.GetRawText(), NumberStyles.Any, CultureInfo.InvariantCulture, out currentQty);
+                if (!(doc.RootElement.TryGetProperty("qty", out var qtyEl) &&
+                      double.TryParse(qtyEl.GetRawText(), NumberStyles.Any, CultureInfo.InvariantCulture, out currentQty)))
+                    return StepOutcome.Fail(node.NodeId, node.NodeType, node.Label,
+                        "Magento: current stock quantity is missing or not a number.");
             }
             catch (System.Text.Json.JsonException ex)
             {

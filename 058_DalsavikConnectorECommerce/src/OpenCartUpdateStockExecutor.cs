@@ -103,9 +103,14 @@ public sealed class OpenCartUpdateStockExecutor : CapabilityExecutor
                     int.TryParse(qty.ValueKind == JsonValueKind.String ? qty.GetString() : qty.GetRawText(),
                         out int current))
                 {
-                    // If quantity is absent or not an int, finalQuantity stays equal to the delta
-                    // itself, so delta -3 would set stock to -3.
+                    // If quantity is absent or not an int, the step fails instead of writing the
+                    // delta itself as the stock level.
                     finalQuantity = current + quantity;
+                }
+                else
+                {
+                    return StepOutcome.Fail(node.NodeId, node.NodeType, node.Label,
+                        "OpenCart: current stock quantity is missing or not an integer.");
                 }
             }
             catch (JsonException ex)

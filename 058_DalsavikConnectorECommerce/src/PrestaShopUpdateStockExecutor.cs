@@ -96,10 +96,12 @@ public sealed class PrestaShopUpdateStockExecutor : CapabilityExecutor
                 // The id may come back as a string or a number; GetRawText keeps a numeric id in
                 // its text form.
                 stockId    = first.TryGetProperty("id", out var id) ? id.ValueKind == JsonValueKind.String ? id.GetString() : id.GetRawText() : null;
-                // A missing or unparsable quantity leaves currentQty at 0, so a delta then acts as
-                // an absolute value.
-                if (first.TryGetProperty("quantity", out var q))
-                    _ = int.TryParse(q.ValueKind == JsonValueKind.String ? q.GetString() : q.GetRawText(), out currentQty);
+                // A missing or unparsable quantity fails a delta update instead of writing the
+                // delta itself as the stock level.
+                if (!(first.TryGetProperty("quantity", out var q) &&
+                      int.TryParse(q.ValueKind == JsonValueKind.String ? q.GetString() : q.GetRawText(), out currentQty)) && isDelta)
+                    return StepOutcome.Fail(node.NodeId, node.NodeType, node.Label,
+                        "PrestaShop: current stock quantity is missing or not an integer.");
             }
         }
         catch (JsonException ex)
