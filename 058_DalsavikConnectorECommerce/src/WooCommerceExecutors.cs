@@ -143,7 +143,7 @@ public sealed class WooCommerceStockExecutor : CapabilityExecutor
                 using var getDoc  = JsonDocument.Parse(JsonSerializer.Serialize(getBody, ECommerceHttpHelper.JsonOpts));
                 var prodRoot      = getDoc.RootElement;
                 if (prodRoot.TryGetProperty("stock_quantity", out var sqEl))
-                    currentStock = sqEl.TryGetInt32(out var v) ? v : 0;
+                    currentStock = sqEl.ValueKind == JsonValueKind.Number && sqEl.TryGetInt32(out var v) ? v : 0;
             }
             catch (JsonException ex) { Logger.LogDebug(ex, "[{ConnectorId}.{CapabilityId}] Current stock parse failed — using delta quantity.", ConnectorId, CapabilityId); }
 
@@ -220,9 +220,12 @@ public sealed class WooCommerceGetStockExecutor : CapabilityExecutor
             return StepOutcome.Ok(node.NodeId, node.NodeType, node.Label, replayResult);
         }
 
+        if (string.IsNullOrWhiteSpace(productId) && string.IsNullOrWhiteSpace(sku))
+            return StepOutcome.Fail(node.NodeId, node.NodeType, node.Label,
+                "WooCommerce: either 'productId' or 'sku' is required.");
+
         var baseApi = $"{siteUrl}/wp-json/wc/v3/products";
-        // productId takes precedence over sku. With neither set, the query is "?sku=" with an
-        // empty value.
+        // productId takes precedence over sku. With neither set, the step fails above.
         var url     = !string.IsNullOrWhiteSpace(productId)
             ? $"{baseApi}/{productId}"
             : $"{baseApi}?sku={Uri.EscapeDataString(sku ?? "")}";
