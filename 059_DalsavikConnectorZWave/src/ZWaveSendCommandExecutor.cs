@@ -46,6 +46,8 @@ public sealed class ZWaveSendCommandExecutor : CapabilityExecutor
         // Determine typed value
         object typedValue = bool.TryParse(value, out var b) ? b
             : int.TryParse(value, out var n) ? n
+            : double.TryParse(value, System.Globalization.NumberStyles.Float,
+                System.Globalization.CultureInfo.InvariantCulture, out var d) && double.IsFinite(d) ? d
             : value;
 
         // The endpoint defaults to 0 when it is missing or not an integer; for example "abc" is
