@@ -153,9 +153,11 @@ public class NodeRegistry : INodeRegistry
         var dangerousNodes  = new List<string>();
         var armedRequired   = new List<string>();
 
-        // Node ids are compared with ordinal case sensitivity. A duplicate NodeId collapses here,
-        // but it would make the ToDictionary for inDegree below throw.
+        // Node ids are compared with ordinal case sensitivity. A duplicate NodeId collapses here
+        // and is reported as an error.
         var validNodeIds = workflow.Nodes.Select(n => n.NodeId).ToHashSet();
+        if (validNodeIds.Count < workflow.Nodes.Count)
+            errors.Add("Workflow contains duplicate node ids.");
 
         // Unknown node types
         foreach (var node in workflow.Nodes)
@@ -174,7 +176,7 @@ public class NodeRegistry : INodeRegistry
         }
 
         // Cycle detection (Kahn's algorithm)
-        var inDegree   = workflow.Nodes.ToDictionary(n => n.NodeId, _ => 0);
+        var inDegree   = validNodeIds.ToDictionary(id => id, _ => 0);
         // Edges whose source is not a known node still get an adjacency entry, but they are never
         // dequeued, so they have no effect.
         var adjacency  = workflow.Edges.GroupBy(e => e.Source)
@@ -198,7 +200,7 @@ public class NodeRegistry : INodeRegistry
 
         // Nodes left unvisited sit on or behind a cycle. For example, A→B→A plus a standalone C
         // visits only C, and 1 < 3 reports a cycle.
-        if (visited < workflow.Nodes.Count)
+        if (visited < validNodeIds.Count)
             errors.Add("Workflow graph contains a cycle. Execution would never terminate.");
 
         // Dangerous node detection + side-effect warnings
