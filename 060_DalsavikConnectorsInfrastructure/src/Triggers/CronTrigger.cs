@@ -87,12 +87,15 @@ public class CronTrigger : ITrigger
             // Recomputing from the current time each pass means a slow consumer skips missed
             // occurrences instead of firing a backlog.
             var delay = next.Value - now;
+            var maxDelay = TimeSpan.FromMilliseconds(int.MaxValue);
             if (delay > TimeSpan.Zero)
             {
                 // Cancellation during the wait ends the stream quietly rather than throwing to the
                 // consumer.
-                try   { await Task.Delay(delay, cancellationToken); }
+                try   { await Task.Delay(delay > maxDelay ? maxDelay : delay, cancellationToken); }
                 catch (OperationCanceledException) { break; }
+                // Waits longer than a single delay allows are split; recompute after each part.
+                if (delay > maxDelay) continue;
             }
 
             yield return new TriggerEvent
