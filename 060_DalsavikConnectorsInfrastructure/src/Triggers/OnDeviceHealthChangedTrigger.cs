@@ -77,21 +77,29 @@ public sealed class OnDeviceHealthChangedTrigger : ITrigger
         // Events pass through the channel so the registry's callback never blocks on the consumer;
         // the channel is unbounded, so events queue up for as long as the consumer lags, and
         // TryWrite on an unbounded writer fails only once the writer is completed.
-        await foreach (var evt in channel.Reader.ReadAllAsync(cancellationToken))
+        try
         {
-            yield return new TriggerEvent
+            await foreach (var evt in channel.Reader.ReadAllAsync(cancellationToken))
             {
-                TriggerTypeId = TypeId,
-                Payload = new DeviceHealthTriggerPayload
+                yield return new TriggerEvent
                 {
-                    DeviceInstanceId = evt.DeviceInstanceId,
-                    DisplayName = evt.DisplayName,
-                    PreviousStatus = evt.PreviousStatus.ToString(),
-                    CurrentStatus = evt.CurrentStatus.ToString(),
-                    Timestamp = evt.Timestamp,
-                    Reason = evt.Reason
-                }
-            };
+                    TriggerTypeId = TypeId,
+                    Payload = new DeviceHealthTriggerPayload
+                    {
+                        DeviceInstanceId = evt.DeviceInstanceId,
+                        DisplayName = evt.DisplayName,
+                        PreviousStatus = evt.PreviousStatus.ToString(),
+                        CurrentStatus = evt.CurrentStatus.ToString(),
+                        Timestamp = evt.Timestamp,
+                        Reason = evt.Reason
+                    }
+                };
+            }
+        }
+        finally
+        {
+            // Once the listener ends, the callback's writes are rejected instead of queued.
+            channel.Writer.TryComplete();
         }
     }
 }
