@@ -120,7 +120,7 @@ public sealed class TriggerConnectorDefinition : DeviceConnectorDefinition
                 new SettingDefinition { Name="port",     Label="Port",        Type="number",   DefaultValue="1883" },
                 new SettingDefinition { Name="topic",    Label="Topic",       Type="text",     Required=true, Placeholder="zigbee2mqtt/+/availability" },
                 new SettingDefinition { Name="username", Label="Username",    Type="text" },
-                new SettingDefinition { Name="password", Label="Password",    Type="password" },
+                new SettingDefinition { Name="password", Label="Password",    Type="password", IsSecret=true },
             ]
         },
         new CapabilityContract
@@ -139,7 +139,7 @@ public sealed class TriggerConnectorDefinition : DeviceConnectorDefinition
                 new SettingDefinition { Name="groupId",          Label="Consumer Group",    Type="text", Required=true, DefaultValue="dalsavik-trigger" },
                 new SettingDefinition { Name="securityProtocol", Label="Security Protocol", Type="text", DefaultValue="PLAINTEXT" },
                 new SettingDefinition { Name="saslUsername",     Label="SASL Username",     Type="text" },
-                new SettingDefinition { Name="saslPassword",     Label="SASL Password",     Type="password" },
+                new SettingDefinition { Name="saslPassword",     Label="SASL Password",     Type="password", IsSecret=true },
             ]
         },
         new CapabilityContract
