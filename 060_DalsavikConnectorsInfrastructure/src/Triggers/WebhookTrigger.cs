@@ -77,9 +77,13 @@ public class WebhookTrigger : ITrigger, IWebhookDispatcher
         }
         finally
         {
-            // The token is removed before the channel is completed, so new dispatches stop finding
-            // this channel first.
-            lock (_lock) _channels.Remove(token);
+            // The token is removed (if it still maps to this channel) before the channel is
+            // completed, so new dispatches stop finding this channel first.
+            lock (_lock)
+            {
+                if (_channels.TryGetValue(token, out var current) && ReferenceEquals(current, channel))
+                    _channels.Remove(token);
+            }
             channel.Writer.TryComplete();
         }
     }
