@@ -129,7 +129,7 @@ public sealed class AggregatorExecutor : CapabilityExecutor
                 }
             }
 
-            if (el.TryGetDouble(out double d))
+            if (el.ValueKind == JsonValueKind.Number && el.TryGetDouble(out double d))
             {
                 return d;
             }
