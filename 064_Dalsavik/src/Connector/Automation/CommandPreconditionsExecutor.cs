@@ -50,7 +50,8 @@ public sealed class CommandPreconditionsExecutor : CapabilityExecutor {
 
         List<ConditionEntry>? entries;
         try {
-            entries = JsonSerializer.Deserialize<List<ConditionEntry>>(conditions);
+            entries = JsonSerializer.Deserialize<List<ConditionEntry>>(conditions,
+                new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
         } catch (JsonException ex) {
             Logger.LogWarning(ex, "[{ConnectorId}.{CapabilityId}] 'conditions' setting is not valid JSON.", ConnectorId, CapabilityId);
             return Task.FromResult(StepOutcome.Fail(node.NodeId, node.NodeType, node.Label,
@@ -146,8 +147,8 @@ public sealed class CommandPreconditionsExecutor : CapabilityExecutor {
     }
 
     /// <summary>
-    /// Empty, "false", "0" and "null" are falsy; anything else, including "False", is truthy.
+    /// Empty, "false" (any casing, such as "False"), "0" and "null" are falsy; anything else is truthy.
     /// </summary>
     private static bool IsTruthy(string? v) =>
-        !string.IsNullOrEmpty(v) && v != "false" && v != "0" && v != "null";
+        !string.IsNullOrEmpty(v) && !string.Equals(v, "false", StringComparison.OrdinalIgnoreCase) && v != "0" && v != "null";
 }
