@@ -116,8 +116,8 @@ public sealed class ConditionExecutor : CapabilityExecutor {
     }
 
     /// <summary>
-    /// Empty, "false", "0" and "null" are falsy; anything else, including "False", is truthy.
+    /// Empty, "false" in any letter case, "0" and "null" are falsy; anything else is truthy.
     /// </summary>
     private static bool IsTruthy(string? v) =>
-        !string.IsNullOrEmpty(v) && v != "false" && v != "0" && v != "null";
+        !string.IsNullOrEmpty(v) && !string.Equals(v, "false", StringComparison.OrdinalIgnoreCase) && v != "0" && v != "null";
 }
