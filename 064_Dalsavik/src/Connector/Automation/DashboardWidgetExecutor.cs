@@ -108,7 +108,7 @@ public sealed class DashboardWidgetExecutor : CapabilityExecutor
             // Numbers come back as double and everything else as the element's text. For example,
             // {"metrics":{"cpu":42}} with "metrics.cpu" gives 42.0, while a string gives its text
             // without quotes.
-            return el.TryGetDouble(out double d) ? d : (object?)el.ToString();
+            return el.ValueKind == JsonValueKind.Number && el.TryGetDouble(out double d) ? d : (object?)el.ToString();
         }
         catch (JsonException ex)
         {
