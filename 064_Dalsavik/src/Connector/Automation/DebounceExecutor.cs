@@ -20,6 +20,9 @@ public sealed class DebounceExecutor : CapabilityExecutor
     // Key = workflowId:nodeId:fieldValue  Value = last accepted UTC time
     private static readonly ConcurrentDictionary<string,DateTime> _lastPassed = new();
 
+    // Largest window seen by any node sharing the table; expiry eviction never goes below it.
+    private static int _maxWindowMs;
+
     public override Task<StepOutcome> ExecuteAsync(
         NodeInstance node, DeviceInstance? device, ExecutionContext ctx, CancellationToken ct)
     {
@@ -133,8 +136,11 @@ public sealed class DebounceExecutor : CapabilityExecutor
 
     private static void EvictExpiredEntries(int windowMs)
     {
-        // Example: windowMs 5000 gives a cutoff 10 s before now.
-        var cutoff = DateTime.UtcNow.AddMilliseconds(-windowMs * 2);
+        int seen;
+        while (windowMs > (seen = Volatile.Read(ref _maxWindowMs))
+            && Interlocked.CompareExchange(ref _maxWindowMs, windowMs, seen) != seen) { }
+        // Example: a largest window of 5000 ms gives a cutoff 10 s before now.
+        var cutoff = DateTime.UtcNow.AddMilliseconds(-2.0 * Math.Max(windowMs, Volatile.Read(ref _maxWindowMs)));
         foreach (var kv in _lastPassed)
         {
             if (kv.Value < cutoff)
