@@ -134,9 +134,8 @@ public sealed class AggregatorExecutor : CapabilityExecutor
                 return d;
             }
 
-            // Fallback for numbers stored as JSON strings, e.g. "\"42.5\"" becomes 42.5; parsing
-            // uses the current culture.
-            if (double.TryParse(el.GetRawText().Trim('"'), out double d2))
+            // Fallback for numbers stored as JSON strings, e.g. "\"42.5\"" becomes 42.5.
+            if (double.TryParse(el.GetRawText().Trim('"'), System.Globalization.CultureInfo.InvariantCulture, out double d2))
             {
                 return d2;
             }

@@ -54,7 +54,7 @@ public sealed class EnergyCalculatorExecutor : CapabilityExecutor
         var keyField     = s.GetValueOrDefault("keyField")?.ToString() ?? "deviceId";
         // A missing, unparsable, zero or negative rate gives 0, and 0 leaves the cost fields out
         // of the output.
-        var costPerKwh   = double.TryParse(s.GetValueOrDefault("costPerKwh")?.ToString(), out var cpkwh) && cpkwh > 0
+        var costPerKwh   = double.TryParse(s.GetValueOrDefault("costPerKwh")?.ToString(), System.Globalization.CultureInfo.InvariantCulture, out var cpkwh) && cpkwh > 0
                             ? cpkwh : 0.0;
         var currency     = s.GetValueOrDefault("currency")?.ToString() ?? "EUR";
 
@@ -163,7 +163,9 @@ public sealed class EnergyCalculatorExecutor : CapabilityExecutor
             if (element.ValueKind == System.Text.Json.JsonValueKind.Number && element.TryGetDouble(out var d)) return d;
             // Also accepts numbers sent as JSON strings, such as "230.5", by removing the quotes
             // before parsing.
-            if (double.TryParse(element.GetRawText().Trim('"'), out var raw)) return raw;
+            if (double.TryParse(element.GetRawText().Trim('"'),
+                    System.Globalization.NumberStyles.Float | System.Globalization.NumberStyles.AllowThousands,
+                    System.Globalization.CultureInfo.InvariantCulture, out var raw)) return raw;
         }
         catch (System.Text.Json.JsonException ex) { Logger.LogDebug(ex, "[automation.energyCalculator] Numeric field parse failed."); }
         return null;

@@ -139,7 +139,8 @@ public sealed class LoopWhileExecutor : CapabilityExecutor
 
         // When both sides parse as numbers, numeric rules take over. Text operators such as
         // contains then always return false.
-        if (double.TryParse(fieldValue, out var numField) && double.TryParse(compareValue, out var numCmp))
+        if (double.TryParse(fieldValue, System.Globalization.CultureInfo.InvariantCulture, out var numField)
+            && double.TryParse(compareValue, System.Globalization.CultureInfo.InvariantCulture, out var numCmp))
             return op switch
             {
                 ">"  => numField > numCmp,
