@@ -142,7 +142,7 @@ public sealed class MathExecutor : CapabilityExecutor
             int i => i,
             long l => l,
             string s => double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out var v) ? v : throw new InvalidOperationException($"Cannot parse '{s}' as a number."),
-            JsonElement je => je.TryGetDouble(out var v) ? v : (je.ValueKind == JsonValueKind.String && double.TryParse(je.GetString(), NumberStyles.Float, CultureInfo.InvariantCulture, out var s2) ? s2 : throw new InvalidOperationException($"JsonElement is not a number: {je}")),
+            JsonElement je => je.ValueKind == JsonValueKind.Number && je.TryGetDouble(out var v) ? v : (je.ValueKind == JsonValueKind.String && double.TryParse(je.GetString(), NumberStyles.Float, CultureInfo.InvariantCulture, out var s2) ? s2 : throw new InvalidOperationException($"JsonElement is not a number: {je}")),
             _ => throw new InvalidOperationException("No fieldPath and input is not a scalar number.")
         };
     }
@@ -160,7 +160,7 @@ public sealed class MathExecutor : CapabilityExecutor
         el = prop;
     }
 
-    if (el.TryGetDouble(out var result))
+    if (el.ValueKind == JsonValueKind.Number && el.TryGetDouble(out var result))
         return result;
     // Numeric strings such as "3.5" are accepted as operands.
     if (el.ValueKind == JsonValueKind.String && double.TryParse(el.GetString(), NumberStyles.Float, CultureInfo.InvariantCulture, out var parsed))
@@ -180,7 +180,7 @@ public sealed class MathExecutor : CapabilityExecutor
             {
                 var dict = new Dictionary<string, object>();
                 foreach (var prop in doc2.RootElement.EnumerateObject())
-                    dict[prop.Name] = prop.Value.Clone().ToString();
+                    dict[prop.Name] = prop.Value.Clone();
                 // A field that already has the output name is overwritten by the result.
                 dict[outputField] = result;
                 return dict;
