@@ -70,7 +70,8 @@ public sealed class PayloadNormalizerExecutor : CapabilityExecutor
                 try
                 {
                     var conversions = System.Text.Json.JsonSerializer.Deserialize<List<UnitConversion>>(
-                                          conversionsJson) ?? [];
+                                          conversionsJson,
+                                          new System.Text.Json.JsonSerializerOptions { PropertyNameCaseInsensitive = true }) ?? [];
                     foreach (var c in conversions)
                     {
                         if (string.IsNullOrWhiteSpace(c.Field)) continue;
