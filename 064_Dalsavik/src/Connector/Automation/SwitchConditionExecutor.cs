@@ -182,10 +182,10 @@ public sealed class SwitchConditionExecutor : CapabilityExecutor
     }
 
     /// <summary>
-    /// Only exact lower-case "false", "0" and "null" count as false; "False" or "0.0" are truthy.
+    /// Only "false" in any letter case, "0" and lower-case "null" count as false; "0.0" is truthy.
     /// </summary>
     private static bool IsTruthy(string? v)
-        => !string.IsNullOrEmpty(v) && v != "false" && v != "0" && v != "null";
+        => !string.IsNullOrEmpty(v) && !string.Equals(v, "false", StringComparison.OrdinalIgnoreCase) && v != "0" && v != "null";
 
     // ── Cases JSON parser ─────────────────────────────────────────────────
     private record SwitchCase(string Id, string Label, string Operator, string CaseValue);
@@ -200,13 +200,13 @@ public sealed class SwitchConditionExecutor : CapabilityExecutor
         {
             if (node is null) continue;
             // A missing id gets a random six-character handle that changes on every run, so no
-            // fixed downstream connection can refer to it. GetValue<string> throws for a
-            // non-string value such as a numeric caseValue, and the caller then drops every case.
+            // fixed downstream connection can refer to it. A non-string value such as a numeric
+            // caseValue is taken as its JSON text.
             results.Add(new SwitchCase(
-                Id:        node["id"]?.GetValue<string>()       ?? Guid.NewGuid().ToString("N")[..6],
-                Label:     node["label"]?.GetValue<string>()    ?? string.Empty,
-                Operator:  node["operator"]?.GetValue<string>() ?? "==",
-                CaseValue: node["caseValue"]?.GetValue<string>() ?? string.Empty));
+                Id:        node["id"]?.ToString()       ?? Guid.NewGuid().ToString("N")[..6],
+                Label:     node["label"]?.ToString()    ?? string.Empty,
+                Operator:  node["operator"]?.ToString() ?? "==",
+                CaseValue: node["caseValue"]?.ToString() ?? string.Empty));
         }
         return results;
     }
