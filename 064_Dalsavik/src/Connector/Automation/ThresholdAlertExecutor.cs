@@ -89,7 +89,8 @@ public sealed class ThresholdAlertExecutor : CapabilityExecutor
             // "reading.tempF" will not find a property serialized as "Reading".
             if (!string.IsNullOrWhiteSpace(fieldPath))
                 foreach (var part in fieldPath.Split('.'))
-                    if (!element.TryGetProperty(part, out element)) return null;
+                    if (element.ValueKind != System.Text.Json.JsonValueKind.Object
+                        || !element.TryGetProperty(part, out element)) return null;
 
             // Example: a JSON number 112 and a JSON string "112" both yield 112.0; true or an
             // object yields null.
