@@ -73,7 +73,7 @@ public sealed class WebSocketFetchMessagesExecutor : CapabilityExecutor
         {
             // normal — timeout reached
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested)
         {
             Logger.LogWarning(ex, "[websocket.fetchMessages] Connection dropped for node '{NodeId}'.", node.NodeId);
             await ws.CloseAsync();
