@@ -32,9 +32,9 @@ public sealed class BleSensorGattProfile : IBleGattProfile
         semanticCommandId switch
         {
             "read_sensor"      => new BleGattCommand(BleOperation.Read,      EnvSvcUuid, TempChar,
-                                                      ValueHex: null, Encoding: "uint16"),
+                                                      ValueHex: null, Encoding: "int16"),
             "telemetry_stream" => new BleGattCommand(BleOperation.Subscribe, EnvSvcUuid, TempChar,
-                                                      ValueHex: null, Encoding: "uint16"),
+                                                      ValueHex: null, Encoding: "int16"),
             _                  => null,
         };
 }
