@@ -31,19 +31,16 @@ public sealed class DurableMessageBus : IMessageBus, IDisposable
         _logger = logger;
     }
 
-    public Task PublishAsync(string topic, WorkflowMessage message, CancellationToken ct = default)
+    public async Task PublishAsync(string topic, WorkflowMessage message, CancellationToken ct = default)
     {
         // A null rowId means no outbox row exists. The message is still published but has no
         // record to replay after a restart.
         var rowId = _outbox.TryWrite(topic, message);
-        var publishTask = _inner.PublishAsync(topic, message, ct);
+        await _inner.PublishAsync(topic, message, ct);
 
-        // The row is marked delivered right after the in-memory publish has been issued,
-        // without awaiting the returned task.
+        // The row is marked delivered only after the awaited in-memory publish has completed.
         if (rowId.HasValue)
             _outbox.TryMarkDelivered(rowId.Value);
-
-        return publishTask;
     }
 
     public IAsyncEnumerable<WorkflowMessage> SubscribeAsync(string topic, CancellationToken ct = default)
