@@ -125,10 +125,10 @@ public sealed class CloudMirroredSessionService : IUserSessionService
         _agentStore.DeleteByAccessToken(existing.Token);
 
         var newRefresh = Guid.NewGuid().ToString("N");
-        // The user is rebuilt from the old session, so MustChangePassword falls back to the User
-        // default rather than the old session's value.
+        // The user is rebuilt from the old session, carrying over the old session's
+        // MustChangePassword value.
         var session = InsertSession(
-            new User { UserId = existing.UserId, Role = existing.Role, DisplayName = existing.DisplayName },
+            new User { UserId = existing.UserId, Role = existing.Role, DisplayName = existing.DisplayName, MustChangePassword = existing.MustChangePassword },
             SessionKind.Agent,
             agentId!.Trim(),
             existing.ClientFingerprint,
