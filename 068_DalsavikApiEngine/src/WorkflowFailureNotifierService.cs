@@ -159,10 +159,16 @@ public sealed class WorkflowFailureNotifierService : BackgroundService
                         job.ExecutionContextJson, _jsonOpts);
                     // Both PascalCase and camelCase keys are accepted. A missing key or an
                     // unparsable context leaves run_id null, and the alert is still sent.
-                    if (ctx.TryGetProperty("RunId", out var ridProp) ||
-                        ctx.TryGetProperty("runId",  out ridProp))
+                    if (ctx.ValueKind == JsonValueKind.Object &&
+                        (ctx.TryGetProperty("RunId", out var ridProp) ||
+                         ctx.TryGetProperty("runId",  out ridProp)))
                     {
-                        runId = ridProp.GetString();
+                        runId = ridProp.ValueKind switch
+                        {
+                            JsonValueKind.String => ridProp.GetString(),
+                            JsonValueKind.Number => ridProp.GetRawText(),
+                            _                    => null
+                        };
                     }
                 }
                 catch (JsonException ex)
