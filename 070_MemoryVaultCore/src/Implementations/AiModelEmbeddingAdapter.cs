@@ -42,11 +42,11 @@ public sealed class AiModelEmbeddingAdapter : IEmbeddingProvider
     {
         try
         {
-            // Any exception except none is caught, including cancellation, so a cancelled call
-            // still reaches the fallback with the same token.
+            // Any exception is caught when the fallback's size matches the reported size, including
+            // cancellation, so a cancelled call still reaches the fallback with the same token.
             return await _model.EmbedAsync(text, cancellationToken).ConfigureAwait(false);
         }
-        catch (Exception ex)
+        catch (Exception ex) when (Dimensions == _fallback.Dimensions)
         {
             // Only the message is logged; the stack trace is dropped.
             _logger.Warn($"GGUF embedding '{_model.Id}' failed ({ex.Message}); using lexical fallback.");
