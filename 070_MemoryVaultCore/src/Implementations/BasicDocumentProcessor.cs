@@ -213,11 +213,11 @@ public sealed class BasicDocumentProcessor : IDocumentProcessor
         metadata["documentKind"] = "spreadsheet";
         metadata["extractor"] = "exceldatareader";
 
+        MemoryStream? buffered = null;
         try
         {
             // Spreadsheet readers need a seekable stream (API uploads are often non-seekable).
             Stream readStream = content;
-            MemoryStream? buffered = null;
             if (!content.CanSeek)
             {
                 buffered = new MemoryStream();
@@ -306,19 +306,20 @@ public sealed class BasicDocumentProcessor : IDocumentProcessor
             metadata["extractorError"] = ex.Message;
             _logger.Warn($"Spreadsheet extract failed for '{fileName}': {ex.Message}. Falling back when possible.");
 
-            // The fallback rewinds only seekable input. For a non-seekable upload the bytes were
-            // already drained into the buffer, which is disposed by now, so the fallback reads an
-            // exhausted stream.
+            // For a non-seekable upload the bytes were already drained into the buffer, so the
+            // fallback reads a copy of the buffered bytes instead of the original stream.
+            using var fallback = buffered is null ? null : new MemoryStream(buffered.ToArray());
+            var source = fallback ?? content;
             if (ext is ".xlsx" or ".xlsm")
             {
-                if (content.CanSeek) content.Position = 0;
-                return ExtractXlsxAllSheets(content, fileName, metadata);
+                if (source.CanSeek) source.Position = 0;
+                return ExtractXlsxAllSheets(source, fileName, metadata);
             }
 
             if (ext == ".csv")
             {
-                if (content.CanSeek) content.Position = 0;
-                using var reader = new StreamReader(content, detectEncodingFromByteOrderMarks: true, leaveOpen: true);
+                if (source.CanSeek) source.Position = 0;
+                using var reader = new StreamReader(source, detectEncodingFromByteOrderMarks: true, leaveOpen: true);
                 var raw = reader.ReadToEnd();
                 metadata["extractor"] = "csv-plaintext-fallback";
                 return new DocumentExtraction
@@ -351,14 +352,15 @@ public sealed class BasicDocumentProcessor : IDocumentProcessor
         try
         {
             using var zip = new ZipArchive(content, ZipArchiveMode.Read, leaveOpen: true);
-            // Slide entries are sorted by name as ordinal text, so slide10.xml comes before
-            // slide2.xml. "Slide N" numbers follow that sorted order, not the deck order.
+            // Slide entries are sorted by the number in their file name, so slide2.xml comes
+            // before slide10.xml. "Slide N" numbers follow that sorted order.
             var slides = zip.Entries
                 .Where(e =>
                     e.FullName.StartsWith("ppt/slides/slide", StringComparison.OrdinalIgnoreCase)
                     && e.FullName.EndsWith(".xml", StringComparison.OrdinalIgnoreCase)
                     && !e.FullName.Contains("_rels", StringComparison.OrdinalIgnoreCase))
-                .OrderBy(e => e.FullName, StringComparer.OrdinalIgnoreCase)
+                .OrderBy(e => PartOrder(e.FullName))
+                .ThenBy(e => e.FullName, StringComparer.OrdinalIgnoreCase)
                 .ToList();
 
             var pages = new List<DocumentPage>();
@@ -404,15 +406,25 @@ public sealed class BasicDocumentProcessor : IDocumentProcessor
         }
     }
 
+    /// <summary>The number after the five-letter "slide" or "sheet" prefix of a part name.</summary>
+    private static int PartOrder(string fullName)
+    {
+        var name = Path.GetFileNameWithoutExtension(fullName);
+        var digits = name.Length > 5 ? name[5..] : string.Empty;
+        return int.TryParse(digits, NumberStyles.None, CultureInfo.InvariantCulture, out var n) ? n : int.MaxValue;
+    }
+
     private DocumentExtraction ExtractXlsxAllSheets(Stream content, string fileName, Dictionary<string, string> metadata)
     {
         using var zip = new ZipArchive(content, ZipArchiveMode.Read, leaveOpen: true);
         var shared = ReadZipEntryText(zip, "xl/sharedStrings.xml");
-        // Worksheet entries are sorted as ordinal text too, so sheet10 comes before sheet2.
+        // Worksheet entries are sorted by the number in their file name too, so sheet2 comes
+        // before sheet10.
         var sheetEntries = zip.Entries
             .Where(e => e.FullName.StartsWith("xl/worksheets/sheet", StringComparison.OrdinalIgnoreCase)
                      && e.FullName.EndsWith(".xml", StringComparison.OrdinalIgnoreCase))
-            .OrderBy(e => e.FullName, StringComparer.OrdinalIgnoreCase)
+            .OrderBy(e => PartOrder(e.FullName))
+            .ThenBy(e => e.FullName, StringComparer.OrdinalIgnoreCase)
             .ToList();
 
         var pages = new List<DocumentPage>();
