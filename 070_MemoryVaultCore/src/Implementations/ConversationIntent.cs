@@ -147,7 +147,7 @@ public static class ConversationIntentParser
         // The field name must come first, then up to 40 characters, then a linking word in English
         // or Romanian; the value stops at a newline or comma and is capped at 80 characters.
         var m = System.Text.RegularExpressions.Regex.Match(message,
-            @"\b(?<field>total|cost|amount|cnp|nationalId|iban|invoiceNumber|currency|vendor|expiryDate|documentNumber)\b.{0,40}?\b(?:is|e|este|=|to|la|:)\s*(?<val>[^\n,]{1,80})",
+            @"\b(?<field>total|cost|amount|cnp|nationalId|iban|invoiceNumber|currency|vendor|expiryDate|documentNumber)\b.{0,40}?(?:\b(?:is|e|este|to|la)\b|=|:)\s*(?<val>[^\n,]{1,80})",
             System.Text.RegularExpressions.RegexOptions.IgnoreCase);
         if (m.Success)
         {
