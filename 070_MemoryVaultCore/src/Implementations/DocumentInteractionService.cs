@@ -319,8 +319,8 @@ public sealed class DocumentInteractionService
     }
 
     /// <summary>
-    /// Tries the document reference, then an item id. With no match, or a blank reference, it falls
-    /// back to the newest file-backed item among the first 30 non-deleted items returned.
+    /// Tries the document reference, then an item id, and returns null when neither matches. With a
+    /// blank reference it falls back to the newest file-backed item among the first 30 non-deleted items returned.
     /// </summary>
     private async Task<MemoryItem?> ResolveAsync(
         string userId,
@@ -342,10 +342,11 @@ public sealed class DocumentInteractionService
             {
                 return byId;
             }
+
+            return null;
         }
 
-        // This fallback also runs when a non-blank reference matches nothing, so an unknown name
-        // can still resolve to some recent file.
+        // This fallback runs only for a blank reference and resolves to the most recent file.
         var items = await _store.QueryAsync(
                 userId,
                 workspaceId,
