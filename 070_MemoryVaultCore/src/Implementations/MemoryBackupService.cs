@@ -96,10 +96,11 @@ public sealed class MemoryBackupService
                 string? relativeFileName = null;
                 if (!string.IsNullOrWhiteSpace(item.FilePath) && File.Exists(item.FilePath))
                 {
-                    // Only the bare file name is kept, so two items with the same name in
-                    // different folders overwrite each other in files/, while both manifest
-                    // entries point to the one surviving copy.
+                    // The bare file name is kept; a name already used in files/ gets a numeric
+                    // prefix so each manifest entry points to its own copy.
                     var name = Path.GetFileName(item.FilePath);
+                    for (var n = 1; File.Exists(Path.Combine(filesDir, name)); n++)
+                        name = $"{n}-{Path.GetFileName(item.FilePath)}";
                     var dest = Path.Combine(filesDir, name);
                     File.Copy(item.FilePath, dest, overwrite: true);
                     relativeFileName = "files/" + name;
