@@ -1489,7 +1489,7 @@ public sealed class MemoryConversationService
         {
             paths = remainingPaths.Take(limit).ToList();
             stillRemaining = remainingPaths.Skip(limit).ToList();
-            stillHitCap = hitScanCap && stillRemaining.Count == 0;
+            stillHitCap = hitScanCap;
         }
         else
         {
@@ -2299,12 +2299,15 @@ public sealed class MemoryConversationService
             target = matches.FirstOrDefault();
         }
 
-        target ??= (await _store.QueryAsync(
-                userId,
-                workspaceId,
-                new MemoryQuery { TopN = 1, SortBy = "updated" },
-                cancellationToken)
-            .ConfigureAwait(false)).FirstOrDefault();
+        if (string.IsNullOrWhiteSpace(docRef))
+        {
+            target = (await _store.QueryAsync(
+                    userId,
+                    workspaceId,
+                    new MemoryQuery { TopN = 1, SortBy = "updated" },
+                    cancellationToken)
+                .ConfigureAwait(false)).FirstOrDefault();
+        }
         if (target is null)
         {
             return DocumentNotFoundResult("correctField", docRef, decision.Source);
