@@ -204,7 +204,7 @@ public sealed class MemoryIngestService
             {
                 try
                 {
-                    await _files.DeleteAsync(savedPath, cancellationToken).ConfigureAwait(false);
+                    await _files.DeleteAsync(savedPath, CancellationToken.None).ConfigureAwait(false);
                 }
                 catch (Exception cleanupEx)
                 {
@@ -593,9 +593,9 @@ public sealed class MemoryIngestService
         {
             try
             {
-                await _chunks.DeleteForItemAsync(userId, workspaceId, stored.Id, cancellationToken).ConfigureAwait(false);
-                await _relations.DeleteForItemAsync(userId, workspaceId, stored.Id, cancellationToken).ConfigureAwait(false);
-                await _store.DeleteAsync(userId, workspaceId, stored.Id, cancellationToken).ConfigureAwait(false);
+                await _chunks.DeleteForItemAsync(userId, workspaceId, stored.Id, CancellationToken.None).ConfigureAwait(false);
+                await _relations.DeleteForItemAsync(userId, workspaceId, stored.Id, CancellationToken.None).ConfigureAwait(false);
+                await _store.DeleteAsync(userId, workspaceId, stored.Id, CancellationToken.None).ConfigureAwait(false);
             }
             catch (Exception cleanupEx)
             {
@@ -813,7 +813,7 @@ public sealed class MemoryIngestService
                     : el.Value.GetRawText();
             }
         }
-        catch (JsonException)
+        catch (Exception ex) when (ex is JsonException or InvalidOperationException)
         {
             // Non-JSON input, including a JSON value that is not an object, is kept whole as the
             // utterance.

@@ -242,10 +242,10 @@ public sealed class RuleBasedEntityExtractor : IEntityExtractor
                     };
                 }
             }
-            catch (JsonException)
+            catch (Exception ex) when (ex is JsonException or InvalidOperationException)
             {
-                // Unparseable input is kept under "raw"; properties already added before the
-                // failure stay too.
+                // Unparseable input, including a JSON value that is not an object, is kept under
+                // "raw"; properties already added before the failure stay too.
                 merged["raw"] = existingJson;
             }
         }
