@@ -252,7 +252,7 @@ public sealed class MemorySearchService
         }
 
         // A quoted span of two or more characters wins over every other pattern.
-        var quoted = Regex.Match(question, "[\"“”']([^\"“”']{2,})[\"“”']");
+        var quoted = Regex.Match(question, "(?:[\"“”]|(?<!\\p{L})')([^\"“”']{2,})[\"“”']");
         if (quoted.Success)
         {
             return quoted.Groups[1].Value.Trim();
