@@ -273,15 +273,16 @@ public sealed class MySqlMemoryStore : IMemoryStore
         // The soft-delete state lives in the metadata JSON, so this predicate is built against
         // that column. It must stay before ORDER BY and LIMIT.
         sql += ItemLifecycle.SoftDeleteMySqlPredicate("metadata", query.Deleted);
+        var filterInMemory = query.MetadataFilters is { Count: > 0 } || !string.IsNullOrWhiteSpace(query.Text);
         sql += string.Equals(query.SortBy, "updated", StringComparison.OrdinalIgnoreCase)
-            ? " ORDER BY updated_at DESC LIMIT @top;"
-            : " ORDER BY created_at DESC LIMIT @top;";
+            ? " ORDER BY updated_at DESC"
+            : " ORDER BY created_at DESC";
+        sql += filterInMemory ? ";" : " LIMIT @top;";
         command.CommandText = sql;
         command.Parameters.AddWithValue("@user_id", userId);
         command.Parameters.AddWithValue("@workspace_id", workspaceId);
-        // Zero or negative TopN still returns one row. LIMIT applies before the in-memory metadata
-        // and text filters, so the result can hold fewer than TopN items even when more rows would
-        // match.
+        // Zero or negative TopN still returns one row. When metadata or text filters are present,
+        // the row count is capped after those in-memory filters instead of by LIMIT.
         command.Parameters.AddWithValue("@top", Math.Max(1, query.TopN));
 
         var rows = ReadAll(command);
@@ -299,7 +300,7 @@ public sealed class MySqlMemoryStore : IMemoryStore
                 ContainsIgnoreCase(item.Metadata, needle)).ToList();
         }
 
-        return Task.FromResult<IReadOnlyList<MemoryItem>>(rows);
+        return Task.FromResult<IReadOnlyList<MemoryItem>>(rows.Take(Math.Max(1, query.TopN)).ToList());
     }
 
     /// <summary>Deterministic keyword search: whole-phrase LIKE over item text and linked chunks, newest items first.</summary>

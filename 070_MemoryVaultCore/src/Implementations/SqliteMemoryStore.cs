@@ -173,9 +173,11 @@ WHERE user_id = $user_id AND workspace_id = $workspace_id";
 
         // Any SortBy other than "updated" (case-insensitive), including null, sorts by creation
         // time.
+        var filterInMemory = query.MetadataFilters is { Count: > 0 } || !string.IsNullOrWhiteSpace(query.Text);
         sql += string.Equals(query.SortBy, "updated", StringComparison.OrdinalIgnoreCase)
-            ? " ORDER BY updated_at DESC LIMIT $top;"
-            : " ORDER BY created_at DESC LIMIT $top;";
+            ? " ORDER BY updated_at DESC"
+            : " ORDER BY created_at DESC";
+        sql += filterInMemory ? ";" : " LIMIT $top;";
 
         command.CommandText = sql;
         command.Parameters.AddWithValue("$user_id", userId);
@@ -183,8 +185,8 @@ WHERE user_id = $user_id AND workspace_id = $workspace_id";
         // TopN values of zero or below are raised to 1, so at least one row can be returned.
         command.Parameters.AddWithValue("$top", Math.Max(1, query.TopN));
 
-        // Metadata and text filters run in memory after the SQL LIMIT has been applied. The result
-        // can therefore hold fewer than TopN items even when more matching rows exist.
+        // When metadata or text filters are present, they run in memory and the row count is
+        // capped after them instead of by LIMIT.
         var items = ReadAll(command);
         if (query.MetadataFilters is { Count: > 0 })
         {
@@ -200,7 +202,7 @@ WHERE user_id = $user_id AND workspace_id = $workspace_id";
                 || ContainsIgnoreCase(item.Metadata, needle)).ToList();
         }
 
-        return Task.FromResult<IReadOnlyList<MemoryItem>>(items);
+        return Task.FromResult<IReadOnlyList<MemoryItem>>(items.Take(Math.Max(1, query.TopN)).ToList());
     }
 
     public Task<IReadOnlyList<MemoryItem>> SearchByKeywordAsync(string userId, string workspaceId, string keyword, int topN = 10, CancellationToken cancellationToken = default)
