@@ -49,10 +49,10 @@ public sealed class OllamaModelProvider : IModelProvider
             // like a network failure.
             throw new JsonException("Ollama generate response missing 'response'.");
         }
-        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or JsonException)
+        catch (Exception ex) when ((ex is HttpRequestException or TaskCanceledException or JsonException) && !cancellationToken.IsCancellationRequested)
         {
-            // Only HTTP, cancellation/timeout and JSON errors mark the service offline. Other
-            // exceptions propagate to the caller.
+            // Only HTTP, timeout and JSON errors mark the service offline. Caller cancellation and
+            // other exceptions propagate to the caller.
             OllamaAvailability.MarkOffline();
             _logger.Warn("Ollama chat unavailable (" + ex.Message + "); using extractive fallback.");
             return await _fallback.GenerateAsync(systemPrompt, userPrompt, cancellationToken).ConfigureAwait(false);
