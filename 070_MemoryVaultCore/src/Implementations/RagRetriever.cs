@@ -294,8 +294,8 @@ public sealed class RagRetriever : IRetriever
             // separator fails and the item is skipped.
             cost = costEl.ValueKind == JsonValueKind.Number
                 ? costEl.GetDecimal()
-                : decimal.Parse(costEl.GetString() ?? "0", CultureInfo.InvariantCulture);
-            if (doc.RootElement.TryGetProperty("currency", out var currEl))
+                : decimal.Parse(costEl.GetString() ?? "0", NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture);
+            if (doc.RootElement.TryGetProperty("currency", out var currEl) && currEl.ValueKind == JsonValueKind.String)
                 currency = currEl.GetString();
             return true;
         }
@@ -315,6 +315,7 @@ public sealed class RagRetriever : IRetriever
                 // The metadata "date" decides the year when it parses; otherwise the item's
                 // creation year is used.
                 if (doc.RootElement.TryGetProperty("date", out var dateEl)
+                    && dateEl.ValueKind == JsonValueKind.String
                     && DateTimeOffset.TryParse(dateEl.GetString(), out var dt))
                     return dt.Year == year;
             }
