@@ -9,7 +9,7 @@ public sealed record ReminderRequest(string Title, DateTimeOffset DueUtc, string
 public static class ReminderIntent
 {
     private static readonly Regex Cue = new(
-    @"\b(remind me(?:\s+to)?|remember to|rappelle[- ]moi|erinnere mich|recuérdame|aminte[sș]te-?mi(?:\s+s[aă])?|adu-?mi aminte(?:\s+s[aă])?|ricordami(?:\s+di)?|lembra[- ]me(?:\s+de)?|przypomnij(?:\s+mi)?|herinner mij|напомни(?:\s+мне)?|нагадай(?:\s+мені)?|hatırlat|ذكرني|提醒我)\b",
+    @"\b(remind me(?:\s+to)?|remember to|rappelle[- ]moi|erinnere mich|recuérdame|aminte[sș]te-?mi(?:\s+s[aă])?|adu-?mi aminte(?:\s+s[aă])?|ricordami(?:\s+di)?|lembra[- ]me(?:\s+de)?|przypomnij(?:\s+mi)?|herinner mij|напомни(?:\s+мне)?|нагадай(?:\s+мені)?|hatırlat|ذكرني|提醒我)(?:\b|(?<=提醒我))",
     RegexOptions.Compiled | RegexOptions.CultureInvariant | RegexOptions.IgnoreCase);
 
     public static bool TryParse(string? utterance, out ReminderRequest? request)
@@ -64,16 +64,20 @@ public static class ReminderIntent
         if (hours.Success && int.TryParse(hours.Groups[1].Value, out var h)) return local.AddHours(h).ToUniversalTime();
         if (Regex.IsMatch(text, @"\b(now|right now|acum)\b", RegexOptions.IgnoreCase)) return local.ToUniversalTime();
 
-        if (DateTimeOffset.TryParse(text, CultureInfo.InvariantCulture, DateTimeStyles.None, out var explicitDate) ||
-            DateTimeOffset.TryParse(text, CultureInfo.CurrentCulture, DateTimeStyles.None, out explicitDate))
+        var dateMatch = Regex.Match(text, @"\d{1,4}[-/.]\d{1,2}[-/.]\d{1,4}(?:[T ]\d{1,2}:\d{2}(?::\d{2}(?:\.\d+)?)?)?(?:\s*(?:Z|[+-]\d{2}:?\d{2}))?", RegexOptions.IgnoreCase);
+        var dateText = dateMatch.Success ? dateMatch.Value : text;
+        if (DateTimeOffset.TryParse(dateText, CultureInfo.InvariantCulture, DateTimeStyles.None, out var explicitDate) ||
+            DateTimeOffset.TryParse(dateText, CultureInfo.CurrentCulture, DateTimeStyles.None, out explicitDate))
         {
             // A parsed offset of zero counts as real UTC only if the text has a 'Z' or a trailing
             // numeric offset; otherwise the wall-clock value is read as local time in the target
             // zone.
-            var converted = explicitDate.Offset == TimeSpan.Zero && !text.Contains('Z', StringComparison.OrdinalIgnoreCase) &&
-                            !Regex.IsMatch(text, @"[+-]\d{2}:?\d{2}\s*$")
+            var converted = explicitDate.Offset == TimeSpan.Zero && !dateText.Contains('Z', StringComparison.OrdinalIgnoreCase) &&
+                            !Regex.IsMatch(dateText, @"[+-]\d{2}:?\d{2}\s*$")
                 ? new DateTimeOffset(DateTime.SpecifyKind(explicitDate.DateTime, DateTimeKind.Unspecified), timeZone.GetUtcOffset(DateTime.SpecifyKind(explicitDate.DateTime, DateTimeKind.Unspecified)))
                 : TimeZoneInfo.ConvertTime(explicitDate, timeZone);
+            // A date without a time of day takes the parsed clock time, or 09:00 if none.
+            if (dateMatch.Success && !dateText.Contains(':')) converted = DateAt(explicitDate.Date, time, timeZone);
             // An explicit date that is not later than now is ignored and the default of tomorrow
             // applies instead.
             if (converted > local) return converted.ToUniversalTime();
@@ -87,11 +91,17 @@ public static class ReminderIntent
     {
         var match = Regex.Match(
             text,
-            @"\b(?:at|la)\s+(\d{1,2})(?::(\d{2}))?\b",
+            @"\b(?:at|la)\s+(\d{1,2})(?::(\d{2}))?(?:\s*([ap])\.?m\b\.?|\b)",
             RegexOptions.IgnoreCase);
         if (!match.Success) return null;
         var hours = int.Parse(match.Groups[1].Value, CultureInfo.InvariantCulture);
         var minutes = match.Groups[2].Success ? int.Parse(match.Groups[2].Value, CultureInfo.InvariantCulture) : 0;
+        if (match.Groups[3].Success)
+        {
+            var pm = match.Groups[3].Value.Equals("p", StringComparison.OrdinalIgnoreCase);
+            if (hours == 12) hours = pm ? 12 : 0;
+            else if (pm) hours += 12;
+        }
         // Out-of-range clock values such as "at 25" give null, so the 09:00 default applies.
         if (hours is < 0 or > 23 || minutes is < 0 or > 59) return null;
         return new TimeSpan(hours, minutes, 0);
