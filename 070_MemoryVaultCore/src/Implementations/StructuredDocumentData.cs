@@ -58,6 +58,7 @@ public static class StructuredDocumentData
         try
         {
             using var doc = JsonDocument.Parse(item.Metadata);
+            if (doc.RootElement.ValueKind != JsonValueKind.Object) return result;
             foreach (var property in doc.RootElement.EnumerateObject())
             {
                 // These keys are dropped even though TechnicalMetaKeys also lists them. Matching
@@ -106,7 +107,7 @@ public static class StructuredDocumentData
     {
         // When no fields are passed in, they are read without a key, so protected values are not
         // decrypted with one here.
-        fields ??= ReadFields(item);
+        fields = MergeNestedFields(fields ?? ReadFields(item));
         var kind = fields.TryGetValue("documentType", out var dt) ? dt?.ToString() : null;
         if (kind is null)
         {
@@ -232,7 +233,7 @@ public static class StructuredDocumentData
     public static string? AnswerFieldQuestion(MemoryItem item, string question,
         IReadOnlyDictionary<string, object>? fields = null)
     {
-        fields ??= ReadFields(item);
+        fields = MergeNestedFields(fields ?? ReadFields(item));
         if (fields.Count == 0) return null;
 
         // This matches only whole words: "cât" matches, but "câte" does not.
@@ -262,6 +263,17 @@ public static class StructuredDocumentData
             return $"Passport / document number: {num}";
 
         return null;
+    }
+
+    internal static IReadOnlyDictionary<string, object> MergeNestedFields(IReadOnlyDictionary<string, object> fields)
+    {
+        if (!fields.TryGetValue("fields", out var nested) || nested is not IReadOnlyDictionary<string, object> rn)
+            return fields;
+        var merged = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+        foreach (var (k, v) in fields) merged[k] = v;
+        merged.Remove("fields");
+        foreach (var (k, v) in rn) merged[k] = v;
+        return merged;
     }
 
     private static IEnumerable<string> PreferredKeys(string kind)

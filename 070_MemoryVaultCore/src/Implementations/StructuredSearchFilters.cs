@@ -93,7 +93,7 @@ public static class StructuredSearchFilters
     public static bool MatchesAmount(MemoryItem item, decimal? minTotal, decimal? maxTotal)
     {
         if (!minTotal.HasValue && !maxTotal.HasValue) return true;
-        var fields = StructuredDocumentData.ReadFields(item);
+        var fields = StructuredDocumentData.MergeNestedFields(StructuredDocumentData.ReadFields(item));
         // When an amount filter is set, an item with no readable total is excluded instead of
         // passing.
         if (!TryGetTotal(fields, out var total)) return false;
