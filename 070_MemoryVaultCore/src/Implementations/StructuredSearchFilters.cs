@@ -27,11 +27,11 @@ public static class StructuredSearchFilters
     /// Thousands separators such as "1,500.00" only capture "1,500", which becomes 1.5.
     /// </summary>
     private static readonly Regex AmountOver = new(
-        @"\b(?:over|above|peste|mai\s+mare\s+(?:de|dec[aâ]t)|greater\s+than|>)\s*(?<n>\d+(?:[.,]\d+)?)\s*(?<c>lei|ron|eur|usd|€|\$)?",
+        @"(?:\b(?:over|above|peste|mai\s+mare\s+(?:de|dec[aâ]t)|greater\s+than)|>)\s*(?<n>\d+(?:[.,]\d+)?)\s*(?<c>lei|ron|eur|usd|€|\$)?",
         RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
     private static readonly Regex AmountUnder = new(
-        @"\b(?:under|below|sub|mai\s+mic\s+(?:de|dec[aâ]t)|less\s+than|<)\s*(?<n>\d+(?:[.,]\d+)?)\s*(?<c>lei|ron|eur|usd|€|\$)?",
+        @"(?:\b(?:under|below|sub|mai\s+mic\s+(?:de|dec[aâ]t)|less\s+than)|<)\s*(?<n>\d+(?:[.,]\d+)?)\s*(?<c>lei|ron|eur|usd|€|\$)?",
         RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
     private static readonly Regex RecentCue = new(
