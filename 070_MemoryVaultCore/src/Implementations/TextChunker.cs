@@ -48,7 +48,7 @@ public static class TextChunker
 
             // The step stays at least 1 so the loop always ends. With length 1200 and overlap 160
             // the next chunk starts 1040 characters later.
-            start += Math.Max(1, length - overlap);
+            start += Math.Max(1, length - Math.Min(overlap, length / 2));
         }
 
         return chunks;
