@@ -158,11 +158,11 @@ public static class VaultLifecycleMentions
             return (null, null);
         }
 
-        // The names are matched lazily so the last "to/as/in" separator and the closing quotes
-        // stay outside the names.
+        // The source name is matched greedily so the last "to/as/in" separator is used, and the
+        // new name lazily so the closing quotes stay outside the names.
         var match = Regex.Match(
             message,
-            @"\b(?:rename|retitle|redenum[eē]?[șs]?te|redenumește|schimb[aă] (?:titlul|numele)(?:\s+(?:pentru|la|for))?)\s+[""']?(?<from>.+?)[""']?\s+(?:to|as|în|in|ca)\s+[""']?(?<to>.+?)[""']?\s*$",
+            @"\b(?:rename|retitle|redenum[eē]?[șs]?te|redenumește|schimb[aă] (?:titlul|numele)(?:\s+(?:pentru|la|for))?)\s+[""']?(?<from>.+)[""']?\s+(?:to|as|în|in|ca)\s+[""']?(?<to>.+?)[""']?\s*$",
             RegexOptions.IgnoreCase);
 
         return match.Success
@@ -270,7 +270,7 @@ public static class VaultLifecycleMentions
         {
             var afterVerb = Regex.Match(
                 working,
-                @"\b(?:download|export|descarc[aă]|export[aă]|copy|copiaz[aă]|save (?:a )?copy of)\s+(?:the\s+)?(?:documentul|fi[șs]ierul|document|file|pdf)?\s*(?:with\s+(?:the\s+)?(?:name|title)|named|called)?\s*[""']?(?<name>.+?)[""']?\s*(?:to|into|at|pe|la|în|in)?\s*$",
+                @"\b(?:download|export|descarc[aă]|export[aă]|copy|copiaz[aă]|save (?:a )?copy of)\s+(?:the\s+)?(?:documentul|fi[șs]ierul|document|file|pdf)?\s*(?:with\s+(?:the\s+)?(?:name|title)|named|called)?\s*[""']?(?<name>.+?)[""']?(?:\s+(?:to|into|at|pe|la|în|in))?\s*$",
                 RegexOptions.IgnoreCase);
             if (afterVerb.Success)
             {
