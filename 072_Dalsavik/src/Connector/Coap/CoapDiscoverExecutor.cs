@@ -45,10 +45,10 @@ public sealed class CoapDiscoverExecutor : CapabilityExecutor
 
         // Resources are returned in CoRE Link Format: <uri>,<uri>,...
         var linkFormat = System.Text.Encoding.UTF8.GetString(payload);
-        // Only angle brackets at the two ends are trimmed, so attributes stay attached:
-        // "</a>;rt=x" becomes "/a>;rt=x". An empty payload yields one empty entry.
+        // Attributes after ';' are dropped and the angle brackets trimmed:
+        // "</a>;rt=x" becomes "/a". An empty payload yields one empty entry.
         var resources  = linkFormat.Split(',')
-            .Select(r => r.Trim('<', '>'))
+            .Select(r => r.Split(';')[0].Trim().Trim('<', '>'))
             .ToArray();
 
         return StepOutcome.Ok(node.NodeId, node.NodeType, node.Label,
