@@ -92,9 +92,15 @@ internal static class CoapClient
 
         try
         {
-            var receiveTask = udp.ReceiveAsync(cts.Token);
-            var result = await receiveTask;
-            return ParseResponse(result.Buffer);
+            while (true)
+            {
+                var receiveTask = udp.ReceiveAsync(cts.Token);
+                var result = await receiveTask;
+                // An empty ACK (type 2, code 0.00) means the response follows separately, so keep waiting.
+                if (result.Buffer.Length >= HeaderSize && result.Buffer[1] == 0 && ((result.Buffer[0] >> 4) & 0x03) == 2)
+                    continue;
+                return ParseResponse(result.Buffer);
+            }
         }
         catch (OperationCanceledException)
         {
@@ -106,6 +112,10 @@ internal static class CoapClient
     {
         if (data.Length < HeaderSize)
             return (null, 0, "Response too short.");
+
+        // A Reset (type 3) means the server rejected the request.
+        if (((data[0] >> 4) & 0x03) == 3)
+            return (null, 0, "CoAP request was reset by the server.");
 
         var code  = data[1];
         var rc    = code >> CodeClassShift;
