@@ -156,6 +156,8 @@ public sealed class MetricsController(
     [HttpDelete("dashboards/{id}")]
     public async Task<IActionResult> DeleteDashboard(string id, CancellationToken ct)
     {
+        var (_, denied) = AuthorizationHelper.Require(Request, _sessions, UserRole.Operator, UserRole.Admin);
+        if (denied is not null) return denied;
         await _store.DeleteDashboardAsync(id, ct);
         return Ok(new { ok = true });
     }
@@ -181,6 +183,8 @@ public sealed class MetricsController(
     [HttpPost("samples/delete")]
     public async Task<IActionResult> DeleteSamples([FromBody] DeleteSamplesDto body, CancellationToken ct)
     {
+        var (_, denied) = AuthorizationHelper.Require(Request, _sessions, UserRole.Operator, UserRole.Admin);
+        if (denied is not null) return denied;
         if (body?.Names is null || body.Names.Count == 0)
             return BadRequest("Names is required.");
         var deleted = await _store.DeleteSamplesAsync(body.Names, ct);
