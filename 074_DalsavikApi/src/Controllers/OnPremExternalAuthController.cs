@@ -510,9 +510,10 @@ public sealed class OnPremExternalAuthController : ControllerBase
         if (string.IsNullOrWhiteSpace(returnUrl))
             return "/";
 
-        // Site-relative paths are accepted as-is. A leading "//" is protocol-relative and would
-        // name another host, so it goes through the absolute checks instead.
-        if (returnUrl.StartsWith('/') && !returnUrl.StartsWith("//", StringComparison.Ordinal))
+        // Site-relative paths are accepted as-is. A leading "//" or "/\" is protocol-relative and
+        // would name another host, so it goes through the absolute checks instead.
+        if (returnUrl.StartsWith('/') && !returnUrl.StartsWith("//", StringComparison.Ordinal)
+            && !returnUrl.StartsWith("/\\", StringComparison.Ordinal))
             return returnUrl;
 
         if (!Uri.TryCreate(returnUrl, UriKind.Absolute, out var uri))
