@@ -36,6 +36,9 @@ public class GlobalVariablesController : ControllerBase
     [HttpGet]
     public async Task<IActionResult> List(CancellationToken ct)
     {
+        var (actor, forbid) = AuthorizationHelper.Require(Request, _sessions);
+        if (forbid is not null || actor is null) return forbid ?? Unauthorized(new { error = "Authentication required." });
+
         var vars = await _variableStore.ListAsync(0, ct);
         return Ok(vars.Select(v => new { key = v.Key, value = v.Value, updatedAt = v.UpdatedAt }));
     }
@@ -45,6 +48,9 @@ public class GlobalVariablesController : ControllerBase
     [HttpGet("{key}")]
     public async Task<IActionResult> Get(string key, CancellationToken ct)
     {
+        var (actor, forbid) = AuthorizationHelper.Require(Request, _sessions);
+        if (forbid is not null || actor is null) return forbid ?? Unauthorized(new { error = "Authentication required." });
+
         var val = await _variableStore.GetAsync(0, key, ct);
         return val is null ? NotFound() : Ok(new { key, value = val, scope = "global" });
     }

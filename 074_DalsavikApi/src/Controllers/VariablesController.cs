@@ -34,6 +34,10 @@ public class VariablesController : ControllerBase
     [HttpGet]
     public async Task<IActionResult> List(int workflowId, CancellationToken ct)
     {
+        var (actor, authFail) = AuthorizationHelper.Require(Request, _sessions);
+        if (authFail != null || actor == null)
+            return authFail ?? Unauthorized(new { error = "Authentication required." });
+
         var wf = await _workflowRepo.GetByIdAsync(workflowId);
         if (wf == null)
             return NotFound(new { error = $"Workflow {workflowId} not found." });
@@ -47,6 +51,10 @@ public class VariablesController : ControllerBase
     [HttpGet("{key}")]
     public async Task<IActionResult> Get(int workflowId, string key, CancellationToken ct)
     {
+        var (actor, authFail) = AuthorizationHelper.Require(Request, _sessions);
+        if (authFail != null || actor == null)
+            return authFail ?? Unauthorized(new { error = "Authentication required." });
+
         var wf = await _workflowRepo.GetByIdAsync(workflowId);
         if (wf == null)
             return NotFound(new { error = $"Workflow {workflowId} not found." });
