@@ -56,7 +56,7 @@ public class WebhooksController : ControllerBase
         }
 
         object? payload = null;
-        if (Request.ContentLength > 0)
+        if (Request.ContentLength != 0)
         {
             using var reader = new StreamReader(Request.Body);
             var raw = await reader.ReadToEndAsync();
