@@ -153,8 +153,8 @@ public sealed class CloudScheduleService
     private static readonly ILogger _log = NullLogger.Instance;
 
     /// <summary>
-    /// A recurring schedule ignores startUtc and takes the next cron occurrence after the current
-    /// time. A one-time schedule whose start has passed gets no next run.
+    /// A recurring schedule takes the next cron occurrence from startUtc while it lies ahead,
+    /// otherwise after the current time. A one-time schedule whose start has passed gets no next run.
     /// </summary>
     private static DateTime? CalcInitialNextRun(UpsertScheduleInput req, DateTime startUtc, DateTime now)
     {
@@ -167,7 +167,8 @@ public sealed class CloudScheduleService
                 // An unknown time zone id falls back to UTC instead of failing the request.
                 try { tz = TimeZoneInfo.FindSystemTimeZoneById(req.TimeZone ?? "UTC"); }
                 catch (Exception ex) { _log.LogDebug(ex, "[CloudScheduleService] Unknown timezone '{Timezone}' — using UTC.", req.TimeZone ?? "UTC"); tz = TimeZoneInfo.Utc; }
-                return cron.GetNextOccurrence(DateTimeOffset.UtcNow, tz)?.UtcDateTime;
+                var from = startUtc > now ? new DateTimeOffset(DateTime.SpecifyKind(startUtc, DateTimeKind.Utc)) : DateTimeOffset.UtcNow;
+                return cron.GetNextOccurrence(from, tz, inclusive: startUtc > now)?.UtcDateTime;
             }
             catch (Exception ex) { _log.LogDebug(ex, "[CloudScheduleService] Cron expression '{Expression}' invalid.", req.CronExpression); return null; }
         }

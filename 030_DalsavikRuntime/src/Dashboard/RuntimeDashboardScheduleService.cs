@@ -226,9 +226,12 @@ public sealed class RuntimeDashboardScheduleService
         {
             var cron = CronExpression.Parse(req.CronExpression!, CronFormat.Standard);
             var tz = ResolveTimeZone(req.TimeZone);
-            // Recurring runs are computed from the current time, not from startUtc, so the start
-            // time does not delay the first run.
-            var next = cron.GetNextOccurrence(DateTimeOffset.UtcNow, tz, inclusive: false);
+            // Recurring runs are computed from startUtc while it lies ahead, so no run fires before
+            // the start; otherwise from the current time.
+            var from = startUtc > now
+                ? new DateTimeOffset(DateTime.SpecifyKind(startUtc, DateTimeKind.Utc))
+                : DateTimeOffset.UtcNow;
+            var next = cron.GetNextOccurrence(from, tz, inclusive: startUtc > now);
             return next?.UtcDateTime;
         }
         catch { return null; }

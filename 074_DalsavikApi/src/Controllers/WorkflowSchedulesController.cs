@@ -196,7 +196,10 @@ public class WorkflowSchedulesController : ControllerBase
                 _log.LogDebug(tzEx, "[Schedule] Unknown timezone '{Tz}'; using UTC.", req.TimeZone ?? "UTC");
                 tz = TimeZoneInfo.Utc;
             }
-            DateTimeOffset?       next       = expression.GetNextOccurrence(DateTimeOffset.UtcNow, tz);
+            DateTimeOffset        from       = startUtc > now
+                ? new DateTimeOffset(DateTime.SpecifyKind(startUtc, DateTimeKind.Utc))
+                : DateTimeOffset.UtcNow;
+            DateTimeOffset?       next       = expression.GetNextOccurrence(from, tz, inclusive: startUtc > now);
             return next?.UtcDateTime;
         }
         catch (Exception ex)
