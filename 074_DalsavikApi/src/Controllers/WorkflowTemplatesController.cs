@@ -37,7 +37,7 @@ public class WorkflowTemplatesController : ControllerBase
             total    = result.TotalCount,
             page     = result.Page,
             pageSize = result.PageSize,
-            items    = result.Items.Select(MapSummary)
+            items    = await MapSummariesAsync(result.Items)
         });
     }
 
@@ -88,7 +88,23 @@ public class WorkflowTemplatesController : ControllerBase
         });
     }
 
-    private object MapSummary(WorkflowTemplateSummary s) => new
+    private async Task<List<object>> MapSummariesAsync(IEnumerable<WorkflowTemplateSummary> summaries)
+    {
+        var mapped = new List<object>();
+        foreach (var s in summaries)
+        {
+            var stored = await _templates.GetAsync(s.Id);
+            mapped.Add(stored is not null
+                ? MapSummary(s, ComputeCloudReady(stored))
+                : MapSummary(s));
+        }
+        return mapped;
+    }
+
+    private object MapSummary(WorkflowTemplateSummary s) =>
+        MapSummary(s, ComputeCloudReady(s.Id, s.OnPremOnly));
+
+    private object MapSummary(WorkflowTemplateSummary s, bool cloudReady) => new
     {
         id          = s.Id,
         name        = s.Name,
@@ -96,7 +112,7 @@ public class WorkflowTemplatesController : ControllerBase
         category    = s.Category,
         createdAt   = s.CreatedAt,
         onPremOnly  = s.OnPremOnly,
-        cloudReady  = ComputeCloudReady(s.Id, s.OnPremOnly)
+        cloudReady  = cloudReady
     };
 
     private bool ComputeCloudReady(WorkflowTemplate t) =>
