@@ -1,5 +1,6 @@
 using System.Security.AccessControl;
 using System.Security.Cryptography;
+using System.Security.Principal;
 using System.Text;
 using System.Text.Json.Nodes;
 using Microsoft.Extensions.Configuration;
@@ -239,8 +240,12 @@ public static class AppSettingsProtection
         {
             var info = new FileInfo(path);
             var security = info.GetAccessControl();
-            // Drops inherited entries without copying them, leaving only the file's explicit
-            // rules.
+            // Grants the current user explicit full control, then drops inherited entries without
+            // copying them, leaving only the file's explicit rules.
+            var user = WindowsIdentity.GetCurrent().User;
+            if (user is null)
+                return;
+            security.AddAccessRule(new FileSystemAccessRule(user, FileSystemRights.FullControl, AccessControlType.Allow));
             security.SetAccessRuleProtection(isProtected: true, preserveInheritance: false);
             info.SetAccessControl(security);
         }
