@@ -49,11 +49,13 @@ public sealed class CryptoDecryptExecutor : CapabilityExecutor
                 "Key, IV, and Ciphertext must all be valid base64.");
         }
 
-        // Only the key length is checked. An IV that does not decode to 16 bytes makes the aes.IV
-        // assignment below throw, and that exception is outside the CryptographicException catch.
+        // The key and IV lengths are checked here, before either is assigned to the aes instance.
         if (keyBytes.Length != 32)
             return StepOutcome.Fail(node.NodeId, node.NodeType, node.Label,
                 "Key must decode to 32 bytes (AES-256).");
+        if (ivBytes.Length != 16)
+            return StepOutcome.Fail(node.NodeId, node.NodeType, node.Label,
+                "IV must decode to 16 bytes.");
 
         // Validation runs before this check, so simulated runs still fail on bad settings. Only
         // the decryption itself is skipped, and plaintext is returned empty.
