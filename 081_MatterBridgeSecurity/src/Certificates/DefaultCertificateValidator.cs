@@ -20,8 +20,13 @@ public sealed class DefaultCertificateValidator : ICertificateValidator
                 return false;
             }
 
-            // With no issuing certificate the check is skipped and any non-empty payload is
-            // accepted.
+            // Without an issuing certificate there is no root of trust, so the payload is rejected.
+            if (issuingCertificate.IsEmpty)
+            {
+                error = "Issuing certificate is empty.";
+                return false;
+            }
+
             if (!issuingCertificate.IsEmpty)
             {
                 using var chainRoot = new X509Certificate2(issuingCertificate.ToArray());
