@@ -14,7 +14,7 @@ internal static class MatterEllipticCurveP256
     private static readonly BigInteger Order = ParseHex("FFFFFFFF00000000FFFFFFFFFFFFFFFFBCE6FAADA7179E84F3B9CAC2FC632551");
     private static readonly P256Point Generator = new(
         ParseHex("6B17D1F2E12C4247F8BCE6E563A440F277037D812DEB33A0F4A13945D898C296"),
-        ParseHex("4FE342E2FE1A7F9B8EE7EB4A7C0F0E642BCBDE6551B3937EC230AA378DBCC8DD"));
+        ParseHex("4FE342E2FE1A7F9B8EE7EB4A7C0F9E162BCE33576B315ECECBB6406837BF51F5"));
 
     public static P256Point FromUncompressed(ReadOnlySpan<byte> encoded)
     {
@@ -25,7 +25,14 @@ internal static class MatterEllipticCurveP256
 
         BigInteger x = new(encoded.Slice(1, 32), isUnsigned: true, isBigEndian: true);
         BigInteger y = new(encoded.Slice(33, 32), isUnsigned: true, isBigEndian: true);
-        return new P256Point(ModP(x), ModP(y));
+        x = ModP(x);
+        y = ModP(y);
+        if (ModP(y * y) != ModP(x * x * x + CurveA * x + CurveB))
+        {
+            throw new ArgumentException("Point is not on the P-256 curve.", nameof(encoded));
+        }
+
+        return new P256Point(x, y);
     }
 
     public static byte[] ToUncompressed(in P256Point point)
@@ -159,7 +166,7 @@ internal static class MatterEllipticCurveP256
 
     private static BigInteger ParseHex(string hex)
     {
-        return BigInteger.Parse(hex, NumberStyles.HexNumber);
+        return BigInteger.Parse("0" + hex, NumberStyles.HexNumber);
     }
 
     private static void WriteFixed32(Span<byte> destination, BigInteger value)
