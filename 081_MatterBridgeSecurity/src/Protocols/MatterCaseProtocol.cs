@@ -135,6 +135,10 @@ public sealed class MatterCaseProtocol : IMatterCaseProtocol
                 return new CaseResult(session, context, ReadOnlyMemory<byte>.Empty, false, "Sigma2", certError ?? "Responder operational certificate validation failed.");
             }
         }
+        else
+        {
+            return new CaseResult(session, context, ReadOnlyMemory<byte>.Empty, false, "Sigma2", "Responder operational certificate cannot be validated: no certificate validator or credential provider configured.");
+        }
 
         byte[] sessionKeyInput = CombineBytes(context.AttestationChallenge.Span, responderRandom, transcriptHash);
         byte[] sessionKey = MatterCryptoHelpers.HkdfSha256(sharedSecret, sessionKeyInput, SessionKeysInfo, 16);
