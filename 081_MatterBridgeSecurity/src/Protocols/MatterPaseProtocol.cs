@@ -68,9 +68,15 @@ public sealed class MatterPaseProtocol : IMatterPaseProtocol
             return new PaseResult(session, context, ReadOnlyMemory<byte>.Empty, false, "PBKDFParamResponse", "Invalid PBKDF iteration count.");
         }
 
+        uint passcode = SecurityContextMetadata.GetPasscode(context, 0u);
+        if (passcode == 0u)
+        {
+            return new PaseResult(session, context, ReadOnlyMemory<byte>.Empty, false, "PBKDFParamResponse", "PASE passcode is not configured.");
+        }
+
         byte[] salt = parsed.Salt;
         var derived = MatterSpake2Plus.DeriveVerifier(
-            SecurityContextMetadata.GetPasscode(context, 20202021u),
+            passcode,
             salt,
             (int)iterations);
 
