@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 
@@ -112,9 +113,9 @@ public static class DashboardConfigMerger
         if (uiType == "number" || jsonType == "number" || jsonType == "integer")
         {
             // Tries integer before double, so "72" becomes 72 and "72.5" becomes 72.5. Both parse
-            // in the current culture.
-            if (long.TryParse(raw, out var l)) return JsonValue.Create(l)!;
-            if (double.TryParse(raw, out var d)) return JsonValue.Create(d)!;
+            // in the invariant culture.
+            if (long.TryParse(raw, NumberStyles.Integer, CultureInfo.InvariantCulture, out var l)) return JsonValue.Create(l)!;
+            if (double.TryParse(raw, NumberStyles.Float, CultureInfo.InvariantCulture, out var d)) return JsonValue.Create(d)!;
         }
 
         return JsonValue.Create(raw)!;
