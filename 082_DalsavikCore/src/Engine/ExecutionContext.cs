@@ -69,10 +69,10 @@ public class ExecutionContext
     /// <summary>
     /// Distinguishes manual / scheduled / retry / resume runs for policy decisions
     /// (e.g. retry policies aren't applied to scheduled runs) and audit display.
-    /// Defaults to <see cref="ExecutionMode.Manual"/> so any caller that doesn't
+    /// Defaults to <see cref="ExecutionMode.Real"/> so any caller that doesn't
     /// set it explicitly behaves like a direct operator-triggered run.
     /// </summary>
-    public ExecutionMode ExecutionMode { get; set; } = ExecutionMode.Manual;
+    public ExecutionMode ExecutionMode { get; set; } = ExecutionMode.Real;
 
     /// <summary>
     /// Live variable store for this run.
