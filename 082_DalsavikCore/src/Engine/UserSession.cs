@@ -29,9 +29,9 @@ public sealed class UserSession
 
     /// <summary>
     /// Distinguishes interactive admin/user sessions from short-lived sessions bound to a single
-    /// agent. Defaults to <see cref="SessionKind.User"/>.
+    /// agent. Defaults to <see cref="SessionKind.Interactive"/>.
     /// </summary>
-    public SessionKind Kind { get; set; } = SessionKind.User;
+    public SessionKind Kind { get; set; } = SessionKind.Interactive;
 
     /// <summary>
     /// For <see cref="SessionKind.Agent"/> sessions, the AgentId this session is permitted to act
