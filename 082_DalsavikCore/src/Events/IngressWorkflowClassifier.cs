@@ -129,9 +129,10 @@ public static class IngressWorkflowClassifier
                 }
 
                 var nodeType = nodeTypeEl.GetString() ?? string.Empty;
-                // Only nodes whose type starts with "trigger." are collected, so "gpio.edge" in
-                // the background node set is never returned by this scan.
-                if (nodeType.StartsWith("trigger.", StringComparison.Ordinal))
+                // Nodes whose type starts with "trigger." are collected, along with any other
+                // node type in the background node set such as "gpio.edge".
+                if (nodeType.StartsWith("trigger.", StringComparison.Ordinal)
+                    || BackgroundTriggerNodeTypes.Contains(nodeType))
                 {
                     triggerTypes.Add(nodeType);
                 }
