@@ -267,7 +267,16 @@ namespace Dalsavik.Connector.Tuya
                 {
                     // The loop connects with a fixed 5 s timeout, independent of the timeouts
                     // callers pass to commands.
-                    bool connected = await TryConnectAsync(5000, ct);
+                    bool connected;
+                    try { await _commandGate.WaitAsync(ct); } catch (OperationCanceledException) { break; }
+                    try
+                    {
+                        connected = IsConnected || await TryConnectAsync(5000, ct);
+                    }
+                    finally
+                    {
+                        _commandGate.Release();
+                    }
                     if (!connected)
                     {
                         _log.LogDebug("[Tuya:{Id}] Connect failed. Backoff {Sec}s.", _deviceId, backoff.TotalSeconds);
@@ -289,7 +298,9 @@ namespace Dalsavik.Connector.Tuya
                 }
                 else
                 {
-                    Disconnect();
+                    // Dropped under the gate, so a command in flight keeps its socket until it ends.
+                    try { await _commandGate.WaitAsync(ct); } catch (OperationCanceledException) { break; }
+                    try { Disconnect(); } finally { _commandGate.Release(); }
                     // No delay is taken here; the next iteration reconnects at once, and only a
                     // failed connect applies backoff.
                     continue; // Reconnect on next iteration.
@@ -456,6 +467,9 @@ namespace Dalsavik.Connector.Tuya
 
         private TuyaResponse TryDecryptAndParse(byte[] data, byte[] key, uint retCode)
         {
+            if (data.Length == 0 && retCode == 0)
+                return new TuyaResponse(true, null, new Dictionary<string, JsonElement>(), string.Empty);
+
             byte[]? decrypted = TryDecrypt(data, key);
 
             // Fallback: strip leading 15-byte version prefix.
