@@ -74,9 +74,9 @@ internal static class BacnetConnectionHelper
         if (typeLower.StartsWith("binary", StringComparison.Ordinal))
         {
             if (bool.TryParse(value, out var boolVal))
-                return new BacnetValue(boolVal ? 1u : 0u);
+                return new BacnetValue(BacnetApplicationTags.BACNET_APPLICATION_TAG_ENUMERATED, boolVal ? 1u : 0u);
             if (uint.TryParse(value, NumberStyles.Integer, CultureInfo.InvariantCulture, out var intVal))
-                return new BacnetValue(intVal);
+                return new BacnetValue(BacnetApplicationTags.BACNET_APPLICATION_TAG_ENUMERATED, intVal);
         }
 
         if (typeLower.StartsWith("multi", StringComparison.Ordinal))

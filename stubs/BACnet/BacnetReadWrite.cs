@@ -33,10 +33,15 @@ public readonly struct BacnetObjectId
     public override string ToString() => $"{Type}:{Instance}";
 }
 
-/// <summary>One application-tagged value: float → REAL, uint → UNSIGNED, int → SIGNED, bool → BOOLEAN, string → CHARSTRING.</summary>
+public enum BacnetApplicationTags : uint { BACNET_APPLICATION_TAG_UNSIGNED_INT = 2, BACNET_APPLICATION_TAG_ENUMERATED = 9 }
+
+/// <summary>One application-tagged value: float → REAL, uint → UNSIGNED, int → SIGNED, bool → BOOLEAN, string → CHARSTRING,
+/// or the tag given (ENUMERATED takes a uint).</summary>
 public readonly struct BacnetValue
 {
     public BacnetValue(object value) { Value = value; }
+    public BacnetValue(BacnetApplicationTags tag, object value) { Tag = tag; Value = value; }
+    public BacnetApplicationTags? Tag { get; }
     public object Value { get; }
     public override string ToString() => Value?.ToString() ?? "";
 }
@@ -69,7 +74,7 @@ public sealed partial class BacnetClient
     private bool Write(BacnetAddress adr, BacnetObjectId objectId, BacnetPropertyIds propertyId, IEnumerable<BacnetValue> values, byte? priority)
     {
         var body = new List<byte>(ObjectAndProperty(objectId, propertyId)) { 0x3E };
-        foreach (var v in values) body.AddRange(EncodeValue(v.Value));
+        foreach (var v in values) body.AddRange(EncodeValue(v.Tag == BacnetApplicationTags.BACNET_APPLICATION_TAG_ENUMERATED ? new Enumerated((uint)v.Value) : v.Value));
         body.Add(0x3F);
         if (priority is { } pr) body.AddRange([0x49, pr]);
         var reply = Confirmed(adr, 15, [.. body]);
@@ -133,12 +138,15 @@ public sealed partial class BacnetClient
         {
             bool bv => [(byte)(0x10 | (bv ? 1 : 0))],
             uint u => Tagged(2, Minimal(u)),
+            Enumerated e => Tagged(9, Minimal(e.Value)),
             int i => Tagged(3, BitConverter.GetBytes(BinaryPrimitives.ReverseEndianness(i))),
             float f => Tagged(4, BitConverter.GetBytes(BinaryPrimitives.ReverseEndianness(BitConverter.SingleToInt32Bits(f)))),
             double d => Tagged(5, BitConverter.GetBytes(BinaryPrimitives.ReverseEndianness(BitConverter.DoubleToInt64Bits(d)))),
             _ => Tagged(7, [0x00, .. Encoding.UTF8.GetBytes(value.ToString() ?? "")]),
         };
     }
+
+    private readonly record struct Enumerated(uint Value);
 
     internal static BacnetValue DecodeValue(byte[] b, ref int p)
     {
