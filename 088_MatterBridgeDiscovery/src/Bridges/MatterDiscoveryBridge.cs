@@ -62,6 +62,7 @@ public sealed class MatterDiscoveryBridge : IMatterDiscoveryBridge
         // suffixes.
         var serviceTypes = serviceQueries
             .Where(s => !string.IsNullOrWhiteSpace(s))
+            .Distinct(StringComparer.OrdinalIgnoreCase)
             .ToDictionary(s => s, s => s, StringComparer.OrdinalIgnoreCase);
 
         var state = new DnsParseState();
@@ -96,11 +97,11 @@ public sealed class MatterDiscoveryBridge : IMatterDiscoveryBridge
 
         // Queries are resent every two seconds without a reply, so devices slow to answer still
         // get asked again.
+        var receiveTask = client.ReceiveAsync(linkedCts.Token);
         while (!linkedCts.Token.IsCancellationRequested)
         {
             try
             {
-                var receiveTask = client.ReceiveAsync(linkedCts.Token);
                 var delayTask = Task.Delay(TimeSpan.FromSeconds(2), linkedCts.Token);
 
                 var winner = await Task.WhenAny(receiveTask, delayTask).ConfigureAwait(false);
@@ -117,7 +118,9 @@ public sealed class MatterDiscoveryBridge : IMatterDiscoveryBridge
                     continue;
                 }
 
-                var receiveResult = await receiveTask.ConfigureAwait(false);
+                var completedReceive = receiveTask;
+                receiveTask = client.ReceiveAsync(linkedCts.Token);
+                var receiveResult = await completedReceive.ConfigureAwait(false);
                 if (receiveResult.Buffer.Length == 0)
                 {
                     continue;
