@@ -81,7 +81,7 @@ public sealed class OtBorderRouterRestGateway : IThreadBorderRouterGateway
         // A configured BaseUrl takes precedence over the advertised address, so every router would
         // be queried at that one URL.
         if (!string.IsNullOrWhiteSpace(_options.BaseUrl) &&
-            Uri.TryCreate(_options.BaseUrl.TrimEnd('/'), UriKind.Absolute, out Uri? configured))
+            Uri.TryCreate(_options.BaseUrl.TrimEnd('/') + "/", UriKind.Absolute, out Uri? configured))
         {
             baseUri = configured;
             return true;
