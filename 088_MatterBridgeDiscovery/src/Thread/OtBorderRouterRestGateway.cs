@@ -96,7 +96,7 @@ public sealed class OtBorderRouterRestGateway : IThreadBorderRouterGateway
             ? $"[{borderRouter.Address}]"
             : borderRouter.Address.ToString();
 
-        // Out-of-range ports abort URI building; the default 0 passes this check.
+        // Out-of-range ports abort URI building.
         if (_options.RestPort is < 0 or > 65535)
         {
             return false;

@@ -8,9 +8,9 @@ public sealed record OtBorderRouterRestOptions
     public string? BaseUrl { get; init; }
 
     /// <summary>
-    /// Default is 0, used as-is when building the address unless BaseUrl is set.
+    /// Default is 8081, used as-is when building the address unless BaseUrl is set.
     /// </summary>
-    public int RestPort { get; init; }
+    public int RestPort { get; init; } = 8081;
 
     public string ActiveDatasetPath { get; init; } = "/node/dataset/active";
 
