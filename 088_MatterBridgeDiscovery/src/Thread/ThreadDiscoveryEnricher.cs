@@ -44,9 +44,9 @@ public sealed class ThreadDiscoveryEnricher
                 .ConfigureAwait(false);
             // Empty TLVs are not parsed; a failed parse leaves the dataset null so the TXT
             // fallback below can fill it.
-            if (!activeTlv.IsEmpty)
+            if (!activeTlv.IsEmpty && !_datasetParser.TryParseActive(activeTlv.Span, out active))
             {
-                _datasetParser.TryParseActive(activeTlv.Span, out active);
+                active = null;
             }
 
             // Pending is fetched after active and independently, so either may be present without
@@ -54,9 +54,9 @@ public sealed class ThreadDiscoveryEnricher
             ReadOnlyMemory<byte> pendingTlv = await _borderRouterGateway
                 .GetPendingOperationalDatasetTlvAsync(borderRouter, cancellationToken)
                 .ConfigureAwait(false);
-            if (!pendingTlv.IsEmpty)
+            if (!pendingTlv.IsEmpty && !_datasetParser.TryParsePending(pendingTlv.Span, out pending))
             {
-                _datasetParser.TryParsePending(pendingTlv.Span, out pending);
+                pending = null;
             }
         }
 
