@@ -31,11 +31,16 @@ public sealed class RepositoryTemplateCatalog : ITemplateCatalog
             Sort     = string.IsNullOrWhiteSpace(search.Trim()) ? "newest" : "name",
         });
 
-        var entries = page.Items
-            .Select(s => ToEntry(s.Id, s.Name, s.Description, s.Category, s.OnPremOnly, null))
-            .Where(e => !cloudOnly || e.CloudReady)
-            .Take(maxResults)
-            .ToList();
+        var entries = new List<TemplateCatalogEntry>();
+        foreach (var s in page.Items)
+        {
+            if (entries.Count >= maxResults)
+                break;
+            var graphJson = s.OnPremOnly ? null : (await _templates.GetAsync(s.Id))?.GraphJson;
+            var e = ToEntry(s.Id, s.Name, s.Description, s.Category, s.OnPremOnly, graphJson);
+            if (!cloudOnly || e.CloudReady)
+                entries.Add(e);
+        }
 
         return entries;
     }
