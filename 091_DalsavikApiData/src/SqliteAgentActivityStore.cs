@@ -112,7 +112,7 @@ public sealed class SqliteAgentActivityStore : IAgentActivityStore
                     EventType = reader.GetString(reader.GetOrdinal("EventType")),
                     Message   = reader.GetString(reader.GetOrdinal("Message")),
                     Severity  = reader.GetString(reader.GetOrdinal("Severity")),
-                    Timestamp = DateTime.Parse(reader.GetString(reader.GetOrdinal("Timestamp"))),
+                    Timestamp = DateTime.Parse(reader.GetString(reader.GetOrdinal("Timestamp")), null, System.Globalization.DateTimeStyles.RoundtripKind),
                     CommandId = reader.IsDBNull(reader.GetOrdinal("CommandId"))
                                     ? null
                                     : reader.GetInt64(reader.GetOrdinal("CommandId")),
@@ -156,7 +156,7 @@ public sealed class SqliteAgentActivityStore : IAgentActivityStore
                     EventType = reader.GetString(reader.GetOrdinal("EventType")),
                     Message   = reader.GetString(reader.GetOrdinal("Message")),
                     Severity  = reader.GetString(reader.GetOrdinal("Severity")),
-                    Timestamp = DateTime.Parse(reader.GetString(reader.GetOrdinal("Timestamp"))),
+                    Timestamp = DateTime.Parse(reader.GetString(reader.GetOrdinal("Timestamp")), null, System.Globalization.DateTimeStyles.RoundtripKind),
                     CommandId = reader.IsDBNull(reader.GetOrdinal("CommandId"))
                                     ? null
                                     : reader.GetInt64(reader.GetOrdinal("CommandId")),

@@ -236,7 +236,7 @@ public sealed class SqliteAgentCommandStore : IAgentCommandStore
         AgentId         = r.GetString(r.GetOrdinal("AgentId")),
         CommandType     = r.GetString(r.GetOrdinal("CommandType")),
         Payload         = r.IsDBNull(r.GetOrdinal("Payload")) ? null : r.GetString(r.GetOrdinal("Payload")),
-        CreatedAt       = DateTime.Parse(r.GetString(r.GetOrdinal("CreatedAt"))),
+        CreatedAt       = DateTime.Parse(r.GetString(r.GetOrdinal("CreatedAt")), null, System.Globalization.DateTimeStyles.RoundtripKind),
         CreatedByUserId = r.IsDBNull(r.GetOrdinal("CreatedByUserId")) ? null : r.GetString(r.GetOrdinal("CreatedByUserId")),
         PickedUpAt      = r.IsDBNull(r.GetOrdinal("PickedUpAt")) ? null : DateTime.Parse(r.GetString(r.GetOrdinal("PickedUpAt"))),
         CompletedAt     = r.IsDBNull(r.GetOrdinal("CompletedAt")) ? null : DateTime.Parse(r.GetString(r.GetOrdinal("CompletedAt"))),

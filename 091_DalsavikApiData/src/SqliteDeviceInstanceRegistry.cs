@@ -3,6 +3,7 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using Dalsavik.Core.Connectors;
 using Dalsavik.Core.Engine;
+using System.Globalization;
 using System.Text.Json;
 
 namespace Dalsavik.Api.Data;
@@ -290,10 +291,12 @@ public sealed class SqliteDeviceInstanceRegistry : IDeviceInstanceRegistry
                         ?? new Dictionary<string, object>(),
         CurrentState = r.GetString(r.GetOrdinal("CurrentState")),
         HealthStatus = (DeviceHealthStatus)r.GetInt32(r.GetOrdinal("HealthStatus")),
-        LastSeenAt = DateTime.Parse(r.GetString(r.GetOrdinal("LastSeenAt"))),
+        LastSeenAt = DateTime.Parse(r.GetString(r.GetOrdinal("LastSeenAt")),
+                            CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind),
         HealthChangedAt = r.IsDBNull(r.GetOrdinal("HealthChangedAt"))
                             ? null
-                            : DateTime.Parse(r.GetString(r.GetOrdinal("HealthChangedAt"))),
+                            : DateTime.Parse(r.GetString(r.GetOrdinal("HealthChangedAt")),
+                                CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind),
         HealthReason = r.IsDBNull(r.GetOrdinal("HealthReason"))
                             ? null
                             : r.GetString(r.GetOrdinal("HealthReason")),

@@ -357,7 +357,7 @@ public sealed class SqliteRuntimeAgentRegistry : IRuntimeAgentRegistry
                             ? s : AgentStatus.Offline,
         ActiveJobId      = r.IsDBNull(r.GetOrdinal("ActiveJobId"))       ? null : r.GetString(r.GetOrdinal("ActiveJobId")),
         ActiveJobStartedAt = r.IsDBNull(r.GetOrdinal("ActiveJobStartedAt"))
-                            ? (DateTime?)null : DateTime.Parse(r.GetString(r.GetOrdinal("ActiveJobStartedAt"))),
+                            ? (DateTime?)null : StudioDateTime.AsUtc(DateTime.Parse(r.GetString(r.GetOrdinal("ActiveJobStartedAt")))),
         DashboardUrl      = r.IsDBNull(r.GetOrdinal("DashboardUrl"))      ? null : r.GetString(r.GetOrdinal("DashboardUrl")),
         DashboardUrlLocal = TryGetString(r, "DashboardUrlLocal"),
         RegisteredAt     = StudioDateTime.AsUtc(DateTime.Parse(r.GetString(r.GetOrdinal("RegisteredAt")))),
