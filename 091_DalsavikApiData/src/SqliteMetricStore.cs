@@ -757,11 +757,11 @@ public sealed class SqliteMetricStore : IMetricStore
                 (Name, BucketStart, BucketSize, TagsHash, SumValue, SampleCount, MinValue, MaxValue, LastValue, Unit)
             VALUES ($name, $start, $size, '', $sum, $count, $min, $max, $last, $unit)
             ON CONFLICT(Name, BucketStart, BucketSize, TagsHash) DO UPDATE SET
-                SumValue = SumValue + excluded.SumValue,
-                SampleCount = SampleCount + excluded.SampleCount,
-                MinValue = MIN(MinValue, excluded.MinValue),
-                MaxValue = MAX(MaxValue, excluded.MaxValue),
-                LastValue = excluded.LastValue,
+                SumValue = CASE WHEN excluded.SampleCount >= SampleCount THEN excluded.SumValue ELSE SumValue END,
+                SampleCount = MAX(SampleCount, excluded.SampleCount),
+                MinValue = CASE WHEN excluded.SampleCount >= SampleCount THEN excluded.MinValue ELSE MinValue END,
+                MaxValue = CASE WHEN excluded.SampleCount >= SampleCount THEN excluded.MaxValue ELSE MaxValue END,
+                LastValue = CASE WHEN excluded.SampleCount >= SampleCount THEN excluded.LastValue ELSE LastValue END,
                 Unit = COALESCE(Unit, excluded.Unit);
             """;
         cmd.Parameters.AddWithValue("$name", name);
