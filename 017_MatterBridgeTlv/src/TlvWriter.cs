@@ -52,7 +52,15 @@ public ref struct TlvWriter
     /// </summary>
     public void BeginList()
     {
-        WriteControl(TlvElementType.List, TlvTag.Anonymous);
+        BeginList(TlvTag.Anonymous);
+    }
+
+    /// <summary>
+    /// Opens a list container with the given tag.
+    /// </summary>
+    public void BeginList(TlvTag tag)
+    {
+        WriteControl(TlvElementType.List, tag);
         _containerDepth++;
     }
 

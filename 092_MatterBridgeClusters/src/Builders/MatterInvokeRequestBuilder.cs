@@ -28,8 +28,8 @@ internal static class MatterInvokeRequestBuilder
             TlvTag.Context(1),
             false);
 
-        // The list stays untagged, though the parser looks for the response list under tag 2.
-        writer.BeginList();
+        // The list carries context tag 2, matching where the parser looks for the response list.
+        writer.BeginList(TlvTag.Context(2));
 
         writer.BeginStructure();
 
