@@ -11,5 +11,5 @@ public static class MatterNetworkCommissioningCommands
     public const uint RemoveNetwork = 0x04;
     public const uint ReorderNetwork = 0x08;
     public const uint AddOrUpdateWiFiNetwork = 0x02;
-    public const uint AddOrUpdateThreadNetwork = 0x09;
+    public const uint AddOrUpdateThreadNetwork = 0x03;
 }

@@ -7,7 +7,7 @@ using MatterBridge.Tlv.Models;
 namespace MatterBridge.Clusters.Builders;
 
 /// <summary>
-/// Builds Thread commands on cluster 0x31: 0x09 adds or updates a dataset, and 0x06 connects to a
+/// Builds Thread commands on cluster 0x31: 0x03 adds or updates a dataset, and 0x06 connects to a
 /// network.
 /// </summary>
 public sealed class MatterThreadNetworkCommissioningBuilder : IMatterThreadNetworkCommissioningBuilder
@@ -49,7 +49,7 @@ public sealed class MatterThreadNetworkCommissioningBuilder : IMatterThreadNetwo
                 payloadBuffer,
                 endpointId,
                 0x31,
-                0x09,
+                0x03,
                 (ref TlvWriter writer) =>
                 {
                     writer.WriteByteString(
