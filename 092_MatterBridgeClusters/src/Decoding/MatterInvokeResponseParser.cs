@@ -50,10 +50,11 @@ public static class MatterInvokeResponseParser
             reader.TryRead(out tag) &&
             tag.ElementType != TlvElementType.EndOfContainer)
         {
-            // Only lists are looked at; other top-level elements are passed over without being
-            // skipped explicitly.
+            // Only lists are looked at; other top-level elements are skipped whole.
             if (tag.ElementType != TlvElementType.List)
             {
+                reader.SkipCurrentElement();
+
                 continue;
             }
 
@@ -83,6 +84,10 @@ public static class MatterInvokeResponseParser
                 // Leaving the list here brings the reader back to the outer structure before the
                 // loop goes on.
                 reader.ExitContainer();
+            }
+            else
+            {
+                reader.SkipCurrentElement();
             }
         }
 
