@@ -57,7 +57,7 @@ internal static class CanBusExecutorHelpers
 
     public static IReadOnlyList<CanBusIdFilter>? GetIdFilters(NodeInstance node, DeviceInstance device)
         => GetJson<List<IdFilterSetting>>(node, device, "idFilters")?
-            .Select(f => new CanBusIdFilter { Id = ParseCanId(f.Id.ToString()), Mask = f.Mask ?? 0x7FF, IsExtended = f.IsExtended })
+            .Select(f => new CanBusIdFilter { Id = ParseCanId(f.Id.ToString()), Mask = f.Mask ?? (f.IsExtended ? 0x1FFFFFFFu : 0x7FFu), IsExtended = f.IsExtended })
             .ToArray();
 
     /// <summary>Simulation when the node asks for it, when the host registered it (CanBus:ForceSimulation), or off Linux.</summary>

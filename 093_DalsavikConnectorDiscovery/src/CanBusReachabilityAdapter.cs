@@ -68,11 +68,11 @@ public sealed class CanBusReachabilityAdapter : HeartbeatAdapterBase
         IReadOnlyList<CanBusIdFilter>? filters = null;
         if (_canId is { } canId)
         {
-            // A mask of 0x7FF compares only the low 11 bits, the standard-ID width, even though
-            // extended IDs are accepted.
+            // A configured ID above 0x7FF is an extended 29-bit ID: extended frames are compared on
+            // all 29 bits; otherwise a mask of 0x7FF compares the low 11 bits, the standard-ID width.
             filters = new[]
             {
-                new CanBusIdFilter { Id = canId, Mask = 0x7FF },
+                new CanBusIdFilter { Id = canId, Mask = canId > 0x7FFu ? 0x1FFFFFFFu : 0x7FFu, IsExtended = canId > 0x7FFu },
             };
         }
 
