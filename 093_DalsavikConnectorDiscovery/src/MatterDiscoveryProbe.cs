@@ -120,6 +120,7 @@ public sealed class MatterDiscoveryProbe : IDiscoveryProbe, IDiscoveryProbeMetad
                 {
                     Timeout = TimeSpan.FromMilliseconds(Math.Max(timeoutMs / 2, 8000))
                 };
+                scanCts.CancelAfter(TimeSpan.FromMilliseconds(Math.Max(timeoutMs / 2, 8000) + 10000));
                 found = await components.Discovery.DiscoverDevicesAsync(retryRequest, scanCts.Token).ConfigureAwait(false);
             }
         }
