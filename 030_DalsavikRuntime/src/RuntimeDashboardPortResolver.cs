@@ -128,7 +128,8 @@ public static class RuntimeDashboardPortResolver
         string[] parts = urls.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
         foreach (string part in parts)
         {
-            if (!Uri.TryCreate(part, UriKind.Absolute, out Uri? uri))
+            string candidate = part.Replace("://*", "://localhost").Replace("://+", "://localhost");
+            if (!Uri.TryCreate(candidate, UriKind.Absolute, out Uri? uri))
                 continue;
             if (uri.Port > 0)
                 return uri.Port;

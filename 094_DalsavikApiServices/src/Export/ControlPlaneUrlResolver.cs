@@ -38,12 +38,12 @@ public static class ControlPlaneUrlResolver
         var urls = config["Urls"] ?? config["ASPNETCORE_URLS"] ?? "http://localhost:5010";
         foreach (var part in urls.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
         {
-            if (Uri.TryCreate(part, UriKind.Absolute, out var uri) && uri.Port > 0)
+            var candidate = part.Replace("://*", "://localhost").Replace("://+", "://localhost");
+            if (Uri.TryCreate(candidate, UriKind.Absolute, out var uri) && uri.Port > 0)
                 return uri.Port;
         }
 
-        // This is reached when every entry fails to parse, such as a wildcard host that Uri
-        // rejects.
+        // This is reached when every entry fails to parse.
         return 5010;
     }
 
