@@ -62,9 +62,20 @@ public sealed class RuntimeAgentOfflineMonitor : BackgroundService
                         agent.AgentId,
                         OfflineTimeout.TotalSeconds);
 
-                    // Pushes are awaited one after another. An exception from SendAsync is not
-                    // caught here, so it ends ExecuteAsync and stops all later sweeps.
-                    await PushAgentStatusChangedAsync(agent, previousStatus.ToString());
+                    // Pushes are awaited one after another. An exception from SendAsync is
+                    // logged here, and the sweep continues with the next agent.
+                    try
+                    {
+                        await PushAgentStatusChangedAsync(agent, previousStatus.ToString());
+                    }
+                    catch (Exception ex) when (!(ex is OperationCanceledException && stoppingToken.IsCancellationRequested))
+                    {
+                        _log.LogError(
+                            ex,
+                            "[AgentMonitor] Failed to push status change for agent '{Name}' ({Id}).",
+                            agent.DisplayName,
+                            agent.AgentId);
+                    }
                 }
             }
         }
