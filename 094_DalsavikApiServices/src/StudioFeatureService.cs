@@ -134,9 +134,11 @@ public sealed class StudioFeatureService : IStudioFeatureService
             }
             finally
             {
-                // Each waiter removes the shared source when it finishes. A waiter that arrives
-                // later then creates a fresh one, and the loop re-checks state after every wake.
-                _waiters.TryRemove(featureKey, out _);
+                // A waiter removes the shared source only once it has completed, so other waiters
+                // still await it. A waiter that arrives later then creates a fresh one, and the
+                // loop re-checks state after every wake.
+                if (tcs.Task.IsCompleted)
+                    _waiters.TryRemove(new KeyValuePair<string, TaskCompletionSource>(featureKey, tcs));
             }
         }
     }
