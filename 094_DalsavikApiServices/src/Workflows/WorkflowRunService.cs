@@ -71,14 +71,14 @@ public sealed class WorkflowRunService
         Dalsavik.Core.Connectors.WorkflowDefinition def;
         try
         {
-            // Secrets are decrypted before parsing, so any parse error message may be built from
-            // decrypted graph text.
+            // Secrets are decrypted before parsing, so a parse error message may be built from
+            // decrypted graph text; it is only logged.
             def = _engine.ParseWorkflow(_secrets.DecryptSecrets(saved.GraphJson));
         }
         catch (Exception ex)
         {
             _log.LogWarning(ex, "Workflow {Id}: graph parse error", workflowId);
-            return ServiceResult.BadRequest("Graph parse error: " + ex.Message);
+            return ServiceResult.BadRequest("Graph parse error.");
         }
 
         // Identity and version come from the stored record and overwrite whatever the parsed graph
@@ -121,14 +121,14 @@ public sealed class WorkflowRunService
         string name, string graphJson, bool dryRun, string userId, string userRole,
         CancellationToken ct)
     {
-        // Whitespace-only graphs are rejected before decryption and parsing.
+        // Whitespace-only graphs are rejected before parsing.
         if (string.IsNullOrWhiteSpace(graphJson))
             return ServiceResult.BadRequest("GraphJson is required.");
 
         Dalsavik.Core.Connectors.WorkflowDefinition def;
         try
         {
-            def = _engine.ParseWorkflow(_secrets.DecryptSecrets(graphJson));
+            def = _engine.ParseWorkflow(graphJson);
         }
         catch (Exception ex)
         {
@@ -272,7 +272,7 @@ public sealed class WorkflowRunService
             {
                 _log.LogWarning(ex, "Workflow {Id}: graph parse error on continue after approve, RunId={RunId}",
                     workflowId, runId);
-                return ServiceResult.BadRequest(new { error = "Graph parse error on continue: " + ex.Message });
+                return ServiceResult.BadRequest(new { error = "Graph parse error on continue." });
             }
 
             defContinue.WorkflowId = workflowId;
@@ -431,7 +431,7 @@ public sealed class WorkflowRunService
             {
                 _log.LogWarning(ex, "Workflow {Id}: graph parse error on continue after arm, RunId={RunId}",
                     workflowId, runId);
-                return ServiceResult.BadRequest(new { error = "Graph parse error on continue: " + ex.Message });
+                return ServiceResult.BadRequest(new { error = "Graph parse error on continue." });
             }
 
             defArm.WorkflowId = workflowId;
@@ -577,7 +577,7 @@ public sealed class WorkflowRunService
         catch (Exception ex)
         {
             _log.LogWarning(ex, "Workflow {Id}: graph parse error on DLQ replay", workflowId);
-            return ServiceResult.BadRequest("Graph parse error: " + ex.Message);
+            return ServiceResult.BadRequest("Graph parse error.");
         }
 
         def.WorkflowId = workflowId;
