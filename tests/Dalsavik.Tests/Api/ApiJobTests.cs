@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace Dalsavik.Tests.Api;
 
@@ -350,5 +351,13 @@ public sealed class ApiJobTests
         var points = series.GetProperty("points");
         Assert.Equal(1, points.GetArrayLength());
         Assert.Equal(25.0, points[0].GetProperty("value").GetDouble(), 3);
+
+        // Each retention pass compacts the same raw samples again; the minute rollup still counts them once.
+        await api.JsonAsync(await api.Http.PostAsJsonAsync("/api/metrics/samples", new[] { new { name = "line.flow", value = 5.0, timestampUtc = DateTime.UtcNow.AddMinutes(-10) } }));
+        var store = api.App.Services.GetRequiredService<Dalsavik.Core.Metrics.IMetricStore>();
+        await store.ApplyRetentionAsync(new Dalsavik.Core.Metrics.MetricRetentionPolicy());
+        await store.ApplyRetentionAsync(new Dalsavik.Core.Metrics.MetricRetentionPolicy());
+        var counted = await api.JsonAsync(await api.Http.GetAsync("/api/metrics/query?name=line.flow&agg=COUNT&bucket=1m&range=1h"));
+        Assert.Equal(1.0, counted.GetProperty("points")[0].GetProperty("value").GetDouble());
     }
 }

@@ -89,6 +89,28 @@ public sealed class CloudAccountTests(CloudStandInFixture cloud)
     }
 
     [Fact]
+    public async Task A_user_demoted_from_admin_gets_operator_sessions_on_refresh()
+    {
+        var admin = await cloud.AdminTokenAsync();
+        var email = $"lead-{Guid.NewGuid():N}@example.test";
+        var (s, created) = await cloud.SendAsync(HttpMethod.Post, "/api/users", new { email, password = Password }, admin);
+        Assert.Equal(200, s);
+        var roleUrl = $"/api/users/{created.GetProperty("userId").GetString()}/role";
+        Assert.Equal(200, (await cloud.SendAsync(HttpMethod.Put, roleUrl, new { role = "Admin" }, admin)).Status);
+        var login = await cloud.LoginAsync(email, Password);
+        var (_, agent) = await cloud.SendAsync(HttpMethod.Post, "/api/auth/agent-pair",
+            new { agentId = "agent-" + Guid.NewGuid().ToString("N")[..8] }, login.GetProperty("token").GetString());
+        Assert.Equal("Admin", agent.GetProperty("role").GetString());
+
+        Assert.Equal(200, (await cloud.SendAsync(HttpMethod.Put, roleUrl, new { role = "Operator" }, admin)).Status);
+        var (_, rotated) = await cloud.SendAsync(HttpMethod.Post, "/api/auth/refresh", new { refreshToken = login.GetProperty("refreshToken").GetString() });
+        Assert.Equal("Operator", rotated.GetProperty("role").GetString());
+        var (_, agentRotated) = await cloud.SendAsync(HttpMethod.Post, "/api/auth/refresh",
+            new { refreshToken = agent.GetProperty("refreshToken").GetString(), agentId = agent.GetProperty("agentId").GetString() });
+        Assert.Equal("Operator", agentRotated.GetProperty("role").GetString());
+    }
+
+    [Fact]
     public async Task Renewal_and_plan_change_wait_for_approval_and_a_downgrade_over_the_agent_cap_is_refused()
     {
         var (email, id) = await cloud.RegisterAsync("Pro");

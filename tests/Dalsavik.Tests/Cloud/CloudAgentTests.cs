@@ -100,4 +100,22 @@ public sealed class CloudAgentTests(CloudStandInFixture cloud)
         Assert.Equal(401, (await cloud.SendAsync(HttpMethod.Post, "/api/agents/heartbeat", new { agentId = ids[0] }, tokens[0])).Status);
         Assert.Equal(200, (await cloud.SendAsync(HttpMethod.Post, "/api/auth/agent-pair", new { agentId = ids[3] }, token)).Status);
     }
+
+    [Fact]
+    public async Task An_agent_paired_by_one_account_stays_with_it_when_another_pairs_it_from_a_catalog_package()
+    {
+        var agentId = "agent-" + Guid.NewGuid().ToString("N")[..12];
+        var (owner, ownerId) = await cloud.RegisterAsync("Free");
+        var ownerToken = (await cloud.LoginAsync(owner, "Passw0rd!x")).GetProperty("token").GetString()!;
+        Assert.Equal(200, (await cloud.SendAsync(HttpMethod.Post, "/api/auth/agent-pair", new { agentId }, ownerToken)).Status);
+
+        var (other, _) = await cloud.RegisterAsync("Free");
+        var otherToken = (await cloud.LoginAsync(other, "Passw0rd!x")).GetProperty("token").GetString()!;
+        var (s, _) = await cloud.SendAsync(HttpMethod.Post, "/api/auth/agent-pair",
+            new { agentId, packageId = "pkg-" + Guid.NewGuid().ToString("N")[..8], bindingMode = "catalogClaimable" }, otherToken);
+        Assert.Equal(409, s);
+        using var scope = cloud.App.Services.CreateScope();
+        var db = scope.ServiceProvider.GetRequiredService<DalsavikCloudDbContext>();
+        Assert.Equal(ownerId, (await db.RuntimeInstances.SingleAsync(r => r.InstanceId == agentId)).OwnerId);
+    }
 }
