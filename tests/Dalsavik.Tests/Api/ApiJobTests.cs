@@ -182,6 +182,10 @@ public sealed class ApiJobTests
         Assert.Equal("north", read.GetProperty("value").GetString());
         Assert.True((await api.Http.DeleteAsync("/api/global-variables/plant")).IsSuccessStatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await api.Http.GetAsync("/api/global-variables/plant")).StatusCode);
+
+        // Values are read by signed-in users only.
+        api.Http.DefaultRequestHeaders.Authorization = null;
+        Assert.Equal(HttpStatusCode.Unauthorized, (await api.Http.GetAsync("/api/global-variables")).StatusCode);
     }
 
     [Fact]
@@ -230,6 +234,21 @@ public sealed class ApiJobTests
         }
         Assert.True(jobs[0].GetProperty("state").GetString() == "Completed", jobs[0].GetRawText());
         Assert.Contains("ean13", jobs[0].GetRawText());
+
+        // A chunked body carries no Content-Length; it is the payload all the same.
+        using var chunked = new HttpRequestMessage(HttpMethod.Post, $"/api/webhooks/{token}")
+        {
+            Content = new StringContent("{\"barcode\":\"9780306406157\"}", System.Text.Encoding.UTF8, "application/json"),
+        };
+        chunked.Headers.TransferEncodingChunked = true;
+        Assert.True((await api.Http.SendAsync(chunked)).IsSuccessStatusCode);
+        for (var i = 0; i < 40; i++)
+        {
+            jobs = await api.JsonAsync(await api.Http.GetAsync($"/api/workflows/{id}/jobs"));
+            if (jobs.GetArrayLength() > 1 && jobs[0].GetProperty("state").GetString() is "Completed" or "Failed") break;
+            await Task.Delay(250);
+        }
+        Assert.Contains("9780306406157", jobs[0].GetRawText());
     }
     [Fact]
     public async Task Zwave_diagnostics_report_the_hub_version_and_started_inclusion_and_an_unreachable_port()
@@ -359,5 +378,11 @@ public sealed class ApiJobTests
         await store.ApplyRetentionAsync(new Dalsavik.Core.Metrics.MetricRetentionPolicy());
         var counted = await api.JsonAsync(await api.Http.GetAsync("/api/metrics/query?name=line.flow&agg=COUNT&bucket=1m&range=1h"));
         Assert.Equal(1.0, counted.GetProperty("points")[0].GetProperty("value").GetDouble());
+        // Samples are deleted by a signed-in operator, not by an anonymous caller.
+        Assert.Equal(HttpStatusCode.Unauthorized, (await api.Http.PostAsJsonAsync("/api/metrics/samples/delete", new { names = new[] { "line.temp" } })).StatusCode);
+        api.SignIn("ops@example.test", role: "Operator");
+        await api.JsonAsync(await api.Http.PostAsJsonAsync("/api/metrics/samples/delete", new { names = new[] { "line.temp" } }));
+        series = await api.JsonAsync(await api.Http.GetAsync("/api/metrics/query?name=line.temp&agg=AVG&bucket=1h&range=1h"));
+        Assert.Equal(0, series.GetProperty("points").GetArrayLength());
     }
 }

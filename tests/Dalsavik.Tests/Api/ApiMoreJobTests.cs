@@ -165,6 +165,12 @@ public sealed class ApiMoreJobTests
         Assert.False((await api.JsonAsync(await api.Http.GetAsync($"/api/workflows/{id}/schedule"))).GetProperty("isEnabled").GetBoolean());
         Assert.True((await api.Http.DeleteAsync($"/api/workflows/{id}/schedule")).IsSuccessStatusCode);
         Assert.Equal(HttpStatusCode.NoContent, (await api.Http.GetAsync($"/api/workflows/{id}/schedule")).StatusCode);
+
+        // A start two days ahead: the first run is the start itself, not the next minute.
+        var start = DateTime.UtcNow.Date.AddDays(2).AddHours(9);
+        var later = await api.JsonAsync(await api.Http.PostAsJsonAsync($"/api/workflows/{id}/schedule",
+            new { scheduleType = "Recurring", cronExpression = "0 9 * * *", startDateTimeUtc = start.ToString("yyyy-MM-ddTHH:mm:ssZ") }));
+        Assert.Equal(start, later.GetProperty("nextRunAt").GetDateTime().ToUniversalTime());
     }
 
     [Fact]
