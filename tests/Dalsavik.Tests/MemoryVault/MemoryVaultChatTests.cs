@@ -183,6 +183,32 @@ public class MemoryVaultChatTests
     }
 
     [Fact]
+    public async Task Extract_and_correction_naming_a_missing_document_leave_the_stored_one_alone()
+    {
+        using var h = new EngineHarness();
+        var title = await StoreInvoice(h);
+
+        var extract = await Chat(h, "extract the data from \"garden-plan\"");
+        var corrected = await Chat(h, "No, the total on \"garden-plan\" is 150");
+        var invoice = await Chat(h, $"extract the data from {title}");
+
+        Assert.Contains("could not find", Answer(extract));
+        Assert.NotEqual(true, corrected["updated"]);
+        Assert.Contains("Total: 650", Answer(invoice));
+    }
+
+    [Fact]
+    public async Task Reminder_with_a_date_and_pm_time_is_due_then()
+    {
+        using var h = new EngineHarness();
+
+        var reminder = await Chat(h, "remind me on 2030-05-20 at 5pm to renew the passport");
+
+        var local = new DateTime(2030, 5, 20, 17, 0, 0);
+        Assert.Equal(new DateTimeOffset(local, TimeZoneInfo.Local.GetUtcOffset(local)), DateTimeOffset.Parse(reminder["reminderDueAt"]!.ToString()!));
+    }
+
+    [Fact]
     public async Task Empty_message_fails_the_step_and_the_vault_answers_it_with_help()
     {
         using var h = new EngineHarness();
