@@ -35,6 +35,21 @@ public class HttpConnectorTests
     }
 
     [Fact]
+    public async Task Array_body_is_sent_as_configured_when_input_is_merged()
+    {
+        await using var echo = await HttpEchoServer.StartAsync();
+        using var h = new EngineHarness();
+        var ctx = await h.RunAsync(EngineHarness.Chain(
+            ("http.request", new() { ["url"] = $"{echo.BaseUrl}/batch", ["method"] = "POST", ["body"] = "[1,2]" }),
+            ("http.postRequest", new() { ["url"] = $"{echo.BaseUrl}/batch", ["body"] = "[3]" })),
+            new Dictionary<string, object?> { ["id"] = "42" });
+
+        Assert.Equal(WorkflowRunState.Completed, ctx.State);
+        Assert.Equal("[1,2]", ctx.Out("n1").GetProperty("body").GetProperty("body").GetRawText());
+        Assert.Equal("[3]", ctx.Out("n2").GetProperty("body").GetProperty("body").GetRawText());
+    }
+
+    [Fact]
     public async Task Error_status_and_refused_connection_fail_the_run()
     {
         await using var echo = await HttpEchoServer.StartAsync();
