@@ -95,6 +95,14 @@ public sealed class AutomationTests : IDisposable
         var mild = await _h.RunAsync(SwitchGraph(), new { temp = 12 });
         Assert.True(mild.NodeOutputs.ContainsKey("other"));
         Assert.False(mild.NodeOutputs.ContainsKey("hot") || mild.NodeOutputs.ContainsKey("cold"));
+
+        // A JSON false counts as false, and the conditions array uses the form's camelCase keys.
+        var gate = await _h.RunAsync(EngineHarness.Chain(
+            ("automation.condition", S(("fieldPath", "armed"), ("operator", "isFalse"))),
+            ("automation.commandPreconditions", S(("conditions", "[{\"fieldPath\":\"temp\",\"operator\":\">\",\"compareValue\":\"20\"}]")))),
+            new { armed = false, temp = 25 });
+        Assert.Equal(WorkflowRunState.Completed, gate.State);
+        Assert.True(Out(gate, "n2").GetProperty("passed").GetBoolean());
     }
 
     [Fact]
@@ -183,6 +191,11 @@ public sealed class AutomationTests : IDisposable
         Assert.Equal(70.6, Out(ctx, "n2").GetProperty("rounded").GetDouble());
         Assert.Equal("boost", Out(ctx, "n3").GetProperty("modeName").GetString());
         Assert.Contains("BOOST", Out(ctx, "n4").GetRawText());
+
+        var norm = await _h.RunAsync(EngineHarness.Chain(
+            ("automation.payloadNormalizer", S(("unitConversions", "[{\"field\":\"c\",\"factor\":1.8,\"offset\":32}]")))),
+            new { c = 20 });
+        Assert.Equal(68, JsonDocument.Parse(Out(norm, "n1").GetString()!).RootElement.GetProperty("c").GetDouble());
     }
 
     [Fact]
