@@ -115,6 +115,17 @@ public class ECommerceConnectorTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task Stock_update_without_quantity_fails_and_keeps_the_stock()
+    {
+        var cap = _shop.Add("CAP-2", "Cap", "15.00", 8);
+        using var h = new EngineHarness();
+        var ctx = await h.RunApprovedAsync(EngineHarness.Chain(("ecommerce.magento.updateStock", new()
+            { ["baseUrl"] = _shop.BaseUrl, ["adminToken"] = "mage-token", ["sku"] = "CAP-2" })));
+        Assert.Equal(WorkflowRunState.DeadLettered, ctx.State);
+        Assert.Equal(8, cap.Stock);
+    }
+
+    [Fact]
     public async Task Wrong_credentials_and_unknown_sku_fail()
     {
         using var h = new EngineHarness();

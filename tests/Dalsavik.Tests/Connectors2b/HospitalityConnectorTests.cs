@@ -68,6 +68,25 @@ public class HospitalityConnectorTests
     }
 
     [Fact]
+    public async Task Thermostat_set_point_is_read_the_same_on_a_german_host()
+    {
+        await using var srv = await HospitalityServer.StartAsync(Token);
+        srv.Zones["302"] = new() { Measured = 19.5 };
+        var tado = new Dictionary<string, object?> { ["brand"] = "tado", ["apiEndpoint"] = srv.BaseUrl, ["apiToken"] = Token, ["zoneId"] = "302" };
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+        try
+        {
+            using var h = new EngineHarness();
+            var ctx = await h.RunApprovedAsync(EngineHarness.Chain(
+                ("thermostat.setTemperature", new(tado) { ["temperature"] = "22.5" }),
+                ("thermostat.getCurrentClimate", new(tado))));
+            Assert.Equal(22.5, ctx.Out("n2").GetProperty("targetTemp").GetDouble());
+        }
+        finally { System.Globalization.CultureInfo.CurrentCulture = culture; }
+    }
+
+    [Fact]
     public async Task Meter_power_passes_the_threshold_and_total_is_in_kwh()
     {
         await using var srv = await HospitalityServer.StartAsync(Token);
