@@ -171,6 +171,38 @@ public class CanBusConnectorTests
     }
 
     [Fact]
+    public async Task Heartbeat_for_an_extended_id_ignores_other_frames_with_the_same_low_bits()
+    {
+        var adapter = new CanBusReachabilityAdapter("dev-2", new Dictionary<string, object?>
+        {
+            ["heartbeat:canbus:interface"] = "vcan-hbx", ["heartbeat:canbus:forceSimulation"] = "true", ["heartbeat:canbus:canId"] = "0x18FF0180",
+        });
+
+        using (var stop = new CancellationTokenSource())
+        {
+            var pump = PumpAsync("vcan-hbx", stop.Token, (0x180, [1]));
+            await adapter.SyncReachabilityAsync(CancellationToken.None);
+            stop.Cancel();
+            await pump;
+        }
+        Assert.Equal(DeviceHealthStatus.Unknown, adapter.EvaluateHealth(DateTime.UtcNow));
+
+        using var stopOwn = new CancellationTokenSource();
+        var own = Task.Run(async () =>
+        {
+            while (!stopOwn.IsCancellationRequested)
+            {
+                SimulatedCanSocketAdapter.InjectFrame("vcan-hbx", new RawCanFrame { Id = 0x18FF0180, Data = [1], IsExtended = true });
+                try { await Task.Delay(100, stopOwn.Token); } catch (OperationCanceledException) { }
+            }
+        });
+        await adapter.SyncReachabilityAsync(CancellationToken.None);
+        stopOwn.Cancel();
+        await own;
+        Assert.Equal(DeviceHealthStatus.Healthy, adapter.EvaluateHealth(DateTime.UtcNow));
+    }
+
+    [Fact]
     public async Task Missing_interface_and_bad_payload_fail_the_step()
     {
         using var h = Harness();

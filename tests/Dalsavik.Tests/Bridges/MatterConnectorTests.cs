@@ -56,6 +56,21 @@ public class MatterConnectorTests
     }
 
     [Fact]
+    public async Task Discover_with_a_service_query_listed_twice_finds_the_peer()
+    {
+        int mdnsPort = FreeUdpPort();
+        using var peer = new MatterPeer("dalsavik-twice", mdnsPort, Txt);
+        using var h = new EngineHarness();
+
+        var discovered = await h.RunOnceAsync(EngineHarness.Chain(
+            ("matter.discoverDevices", new() { ["mdnsPort"] = mdnsPort.ToString(), ["timeoutMs"] = "1000", ["serviceQueries"] = "_matterc._udp.local,_MATTERC._udp.local" })));
+
+        Assert.Equal(WorkflowRunState.Completed, discovered.State);
+        var device = Assert.Single(discovered.Out("n1").GetProperty("devices").EnumerateArray());
+        Assert.Equal("dalsavik-twice._matterc._udp.local", device.GetProperty("instanceName").GetString());
+    }
+
+    [Fact]
     public async Task Probe_and_heartbeat_report_the_peer_until_it_stops()
     {
         int mdnsPort = FreeUdpPort();
