@@ -62,6 +62,15 @@ public class LdapConnectorTests
     }
 
     [Fact]
+    public async Task GetEntry_OfAMissingDn_IsNotFound()
+    {
+        using var h = new EngineHarness();
+        var ctx = await h.RunOnceAsync(EngineHarness.Chain(Node("getEntry", new { distinguishedName = "uid=nobody," + _ou })));
+        Assert.True(ctx.State == WorkflowRunState.Completed, ctx.ErrorMessage);
+        Assert.False(ctx.Out("n1").GetProperty("found").GetBoolean());
+    }
+
+    [Fact]
     public async Task EntryChangedTrigger_StartsARunForANewEntry()
     {
         using var h = new EngineHarness();
