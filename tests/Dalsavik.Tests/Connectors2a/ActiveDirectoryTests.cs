@@ -70,6 +70,19 @@ public class ActiveDirectoryTests
     }
 
     [Fact]
+    public async Task Creates_a_group_whose_common_name_has_a_comma()
+    {
+        using var h = new EngineHarness();
+        var id = Guid.NewGuid().ToString("N")[..6];
+        var ctx = await RunOnce(h, EngineHarness.Chain(
+            ("activeDirectory.createGroup", Conn(("cn", $"Team, {id}"), ("parentOu", Users))),
+            ("activeDirectory.searchGroups", Conn(("ldapFilter", $"(cn=Team, {id})"), ("attributes", "cn")))));
+        Completed(ctx);
+        Assert.Equal($@"CN=Team\, {id},{Users}", Out(ctx, "n1").GetProperty("groupDn").GetString());
+        Assert.Equal($"Team, {id}", Assert.Single(Out(ctx, "n2").GetProperty("found").EnumerateArray()).GetProperty("cn").GetString());
+    }
+
+    [Fact]
     public async Task User_and_group_changed_triggers_start_runs_for_changed_entries()
     {
         using var h = new EngineHarness();
