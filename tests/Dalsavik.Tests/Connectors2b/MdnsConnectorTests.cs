@@ -27,6 +27,7 @@ public class MdnsConnectorTests
         var browse = ctx.Out("n1");
         Assert.Equal(1, browse.GetProperty("hostCount").GetInt32());
         Assert.Equal("127.0.0.1", browse.GetProperty("hosts")[0].GetProperty("ip").GetString());
+        Assert.Equal("Lobby Printer", browse.GetProperty("hosts")[0].GetProperty("serviceName").GetString());
         Assert.Equal(0, ctx.Out("n2").GetProperty("hostCount").GetInt32());
         var resolve = ctx.Out("n3");
         Assert.True(resolve.GetProperty("resolved").GetBoolean());
