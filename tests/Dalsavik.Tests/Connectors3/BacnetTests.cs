@@ -36,6 +36,15 @@ public sealed class BacnetTests : IDisposable
     }
 
     [Fact]
+    public async Task Writing_a_binary_value_sends_an_enumerated_present_value()
+    {
+        var ctx = await _h.RunAsync(EngineHarness.Chain(
+            ("bacnet.writeProperty", At("binaryValue", "3", ("value", "true")))), new { });
+        Assert.Equal(WorkflowRunState.Completed, ctx.State);
+        Assert.Equal(new byte[] { 0x91, 0x01 }, _device.Properties[(5, 3, 85)]);   // application tag 9 (enumerated), active
+    }
+
+    [Fact]
     public async Task Reading_an_unknown_object_fails()
     {
         var ctx = await RunOnceAsync(_h, EngineHarness.Chain(("bacnet.readProperty", At("binaryInput", "9"))), new { });
