@@ -29,6 +29,7 @@ public sealed class CoapTests : IDisposable
         Assert.Equal("2.01", Out(ctx, "n1").GetProperty("responseCode").GetString());
         Assert.Equal("21.5", Out(ctx, "n2").GetProperty("value").GetString());
         Assert.Contains("sensors/t1", Out(ctx, "n3").GetProperty("linkFormat").GetString());
+        Assert.Contains("/sensors/t1", Out(ctx, "n3").GetProperty("resources").EnumerateArray().Select(r => r.GetString()));
     }
 
     [Fact]
