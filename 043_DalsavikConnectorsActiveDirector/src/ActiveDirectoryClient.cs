@@ -286,11 +286,8 @@ internal static class ActiveDirectoryClient
             using var connection = CreateBoundConnection(options);
             // A null or blank newCn keeps the entry's current RDN under the new parent (the new
             // RDN is required by LDAP, so it is passed as it stands, up to its first unescaped comma).
-            var comma = 0;
-            while (comma < userDn.Length && userDn[comma] != ',')
-                comma += userDn[comma] == '\\' ? 2 : 1;
             var cn = string.IsNullOrWhiteSpace(newCn)
-                ? (comma > 0 && comma < userDn.Length ? userDn[..comma] : userDn)
+                ? FirstRdn(userDn)
                 : $"CN={ActiveDirectoryExecutorHelpers.EscapeRdnValue(newCn)}";
             var request = new ModifyDNRequest(userDn, newParentDn, cn)
             {
@@ -347,14 +344,22 @@ internal static class ActiveDirectoryClient
         return Encoding.Unicode.GetBytes(quoted);
     }
 
+    /// <summary>
+    /// The DN up to its first comma that is not escaped. A DN starting with a comma, or with
+    /// none, is used whole.
+    /// </summary>
+    private static string FirstRdn(string dn)
+    {
+        var comma = 0;
+        while (comma < dn.Length && dn[comma] != ',')
+            comma += dn[comma] == '\\' ? 2 : 1;
+        return comma > 0 && comma < dn.Length ? dn[..comma] : dn;
+    }
+
     private static string ExtractCn(string dn)
     {
-        // Only the first RDN is used, split at the first comma that is not escaped, and its
-        // escaped characters are unescaped. A DN starting with a comma, or with none, is used whole.
-        var commaIndex = 0;
-        while (commaIndex < dn.Length && dn[commaIndex] != ',')
-            commaIndex += dn[commaIndex] == '\\' ? 2 : 1;
-        var firstRdn = commaIndex > 0 && commaIndex < dn.Length ? dn[..commaIndex] : dn;
+        // Only the first RDN is used, and its escaped characters are unescaped.
+        var firstRdn = FirstRdn(dn);
         // For example, "CN=Jo Smith,OU=Users,DC=x" gives "Jo Smith" and "CN=Smith\, Jo,OU=Users"
         // gives "Smith, Jo". A first RDN with another type, such as "OU=...", comes back with its
         // prefix unchanged.

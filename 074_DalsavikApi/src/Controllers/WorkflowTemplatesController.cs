@@ -90,19 +90,12 @@ public class WorkflowTemplatesController : ControllerBase
 
     private async Task<List<object>> MapSummariesAsync(IEnumerable<WorkflowTemplateSummary> summaries)
     {
+        // cloudReady is judged on the stored graph, as in GetOne.
         var mapped = new List<object>();
         foreach (var s in summaries)
-        {
-            var stored = await _templates.GetAsync(s.Id);
-            mapped.Add(stored is not null
-                ? MapSummary(s, ComputeCloudReady(stored))
-                : MapSummary(s));
-        }
+            mapped.Add(MapSummary(s, ComputeCloudReady(s.Id, s.OnPremOnly, (await _templates.GetAsync(s.Id))?.GraphJson)));
         return mapped;
     }
-
-    private object MapSummary(WorkflowTemplateSummary s) =>
-        MapSummary(s, ComputeCloudReady(s.Id, s.OnPremOnly));
 
     private object MapSummary(WorkflowTemplateSummary s, bool cloudReady) => new
     {

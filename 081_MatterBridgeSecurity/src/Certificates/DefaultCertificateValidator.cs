@@ -27,31 +27,28 @@ public sealed class DefaultCertificateValidator : ICertificateValidator
                 return false;
             }
 
-            if (!issuingCertificate.IsEmpty)
+            using var chainRoot = new X509Certificate2(issuingCertificate.ToArray());
+            using var chainLeaf = new X509Certificate2(certificate.ToArray());
+            using var chain = new X509Chain();
+            chain.ChainPolicy.ExtraStore.Add(chainRoot);
+            // Unknown roots are tolerated because the fabric root is not in the system store;
+            // issuer binding is instead checked by thumbprint below.
+            chain.ChainPolicy.VerificationFlags = X509VerificationFlags.AllowUnknownCertificateAuthority;
+            chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
+            if (!chain.Build(chainLeaf))
             {
-                using var chainRoot = new X509Certificate2(issuingCertificate.ToArray());
-                using var chainLeaf = new X509Certificate2(certificate.ToArray());
-                using var chain = new X509Chain();
-                chain.ChainPolicy.ExtraStore.Add(chainRoot);
-                // Unknown roots are tolerated because the fabric root is not in the system store;
-                // issuer binding is instead checked by thumbprint below.
-                chain.ChainPolicy.VerificationFlags = X509VerificationFlags.AllowUnknownCertificateAuthority;
-                chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
-                if (!chain.Build(chainLeaf))
-                {
-                    // ChainStatus can be empty on failure, in which case the default element has
-                    // no text and the fixed message is used.
-                    error = chain.ChainStatus.FirstOrDefault().StatusInformation ?? "Certificate chain validation failed.";
-                    return false;
-                }
+                // ChainStatus can be empty on failure, in which case the default element has
+                // no text and the fixed message is used.
+                error = chain.ChainStatus.FirstOrDefault().StatusInformation ?? "Certificate chain validation failed.";
+                return false;
+            }
 
-                // Skip(1) drops the leaf, so a certificate equal to the issuing one does not count
-                // as issued by it.
-                if (!chain.ChainElements.Cast<X509ChainElement>().Skip(1).Any(element => element.Certificate.Thumbprint == chainRoot.Thumbprint))
-                {
-                    error = "Certificate is not issued by the supplied issuing certificate.";
-                    return false;
-                }
+            // Skip(1) drops the leaf, so a certificate equal to the issuing one does not count
+            // as issued by it.
+            if (!chain.ChainElements.Cast<X509ChainElement>().Skip(1).Any(element => element.Certificate.Thumbprint == chainRoot.Thumbprint))
+            {
+                error = "Certificate is not issued by the supplied issuing certificate.";
+                return false;
             }
 
             return true;

@@ -140,7 +140,7 @@ public sealed class DebounceExecutor : CapabilityExecutor
         while (windowMs > (seen = Volatile.Read(ref _maxWindowMs))
             && Interlocked.CompareExchange(ref _maxWindowMs, windowMs, seen) != seen) { }
         // Example: a largest window of 5000 ms gives a cutoff 10 s before now.
-        var cutoff = DateTime.UtcNow.AddMilliseconds(-2.0 * Math.Max(windowMs, Volatile.Read(ref _maxWindowMs)));
+        var cutoff = DateTime.UtcNow.AddMilliseconds(-2.0 * Volatile.Read(ref _maxWindowMs));
         foreach (var kv in _lastPassed)
         {
             if (kv.Value < cutoff)

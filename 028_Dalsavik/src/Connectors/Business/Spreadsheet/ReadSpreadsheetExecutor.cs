@@ -14,7 +14,7 @@ public sealed class ReadSpreadsheetExecutor : CapabilityExecutor
     public override string ConnectorId => "spreadsheet";
     public override string CapabilityId => "readSpreadsheet";
 
-    public override Task<StepOutcome> ExecuteAsync(NodeInstance node, DeviceInstance device, Dalsavik.Core.Engine.ExecutionContext ctx, CancellationToken ct)
+    public override Task<StepOutcome> ExecuteAsync(NodeInstance node, DeviceInstance device, ExecutionContext ctx, CancellationToken ct)
     {
         var settings = node.Settings;
         var filePath = settings.GetValueOrDefault("filePath")?.ToString() ?? "";
