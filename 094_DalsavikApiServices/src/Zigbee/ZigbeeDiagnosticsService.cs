@@ -46,7 +46,7 @@ ZigbeeTechnicalInfo? technical = null;
 int? deviceCount = null;
 // The handler runs on the MQTT client's thread, so the captured locals are only read after the
 // wait below. A message arriving later could still overwrite them.
-var tcs = new TaskCompletionSource<bool>();
+var tcs = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
 client.ApplicationMessageReceivedAsync += e =>
 {
 // bridge/info is the authoritative source for permit_join, coordinator,
@@ -138,7 +138,7 @@ var options = new MQTTnet.MqttClientOptionsBuilder()
 .Build();
 await client.ConnectAsync(options, ct);
 bool pairingActive = false;
-var responseTcs = new TaskCompletionSource<bool>();
+var responseTcs = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
 // Listen for explicit response AND retained bridge/info echo (Z2M may not respond).
 client.ApplicationMessageReceivedAsync += e =>
 {
