@@ -1,8 +1,8 @@
 using Dalsavik.Core.Engine;
 using Dalsavik.Tests.Engine;
-using static Dalsavik.Tests.Connectors2a.MailTests;
+using static Dalsavik.Tests.Connectors.MailTests;
 
-namespace Dalsavik.Tests.Connectors2a;
+namespace Dalsavik.Tests.Connectors;
 
 /// <summary>
 /// 043 Active Directory against slapd with the AD-lite schema (stubs/ActiveDirectoryLdap), set up by

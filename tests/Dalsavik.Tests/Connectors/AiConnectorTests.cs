@@ -3,7 +3,7 @@ using Dalsavik.Tests.Engine;
 using Stubs.McpServer;
 using Stubs.OpenAiCompatible;
 
-namespace Dalsavik.Tests.Connectors1b;
+namespace Dalsavik.Tests.Connectors;
 
 public class AiConnectorTests
 {

@@ -6,7 +6,7 @@ using Dalsavik.Tests.Engine;
 using Microsoft.Extensions.DependencyInjection;
 using ExecutionContext = Dalsavik.Core.Engine.ExecutionContext;
 
-namespace Dalsavik.Tests.Connectors3;
+namespace Dalsavik.Tests.Connectors;
 
 /// <summary>The automation.* logic nodes, each in a workflow run by the engine.</summary>
 public sealed class AutomationTests : IDisposable

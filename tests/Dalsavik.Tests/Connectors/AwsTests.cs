@@ -3,9 +3,9 @@ using System.Text.Json;
 using Dalsavik.Core.Engine;
 using Dalsavik.Stubs.AwsApi;
 using Dalsavik.Tests.Engine;
-using static Dalsavik.Tests.Connectors3.AutomationTests;
+using static Dalsavik.Tests.Connectors.AutomationTests;
 
-namespace Dalsavik.Tests.Connectors3;
+namespace Dalsavik.Tests.Connectors;
 
 /// <summary>aws.* against the AWS stand-in, reached through AWS_ENDPOINT_URL_&lt;SERVICE&gt;; keys are always set.</summary>
 public sealed class AwsTests : IAsyncLifetime

@@ -1,9 +1,9 @@
 using Dalsavik.Core.Engine;
 using Dalsavik.Stubs.BacnetDevice;
 using Dalsavik.Tests.Engine;
-using static Dalsavik.Tests.Connectors3.AutomationTests;
+using static Dalsavik.Tests.Connectors.AutomationTests;
 
-namespace Dalsavik.Tests.Connectors3;
+namespace Dalsavik.Tests.Connectors;
 
 /// <summary>bacnet.* over BACnet/IP on loopback against the device stand-in.</summary>
 // Shares a collection with the discovery probe tests: both BACnet clients bind UDP 47808.

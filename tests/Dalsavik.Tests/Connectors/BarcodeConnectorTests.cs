@@ -3,7 +3,7 @@ using Dalsavik.Core.Triggers;
 using Dalsavik.Tests.Engine;
 using Microsoft.Extensions.DependencyInjection;
 
-namespace Dalsavik.Tests.Connectors1a;
+namespace Dalsavik.Tests.Connectors;
 
 /// <summary>barcode.barcodeRead / barcodeParse and BarcodeScanTrigger against a socat pty pair standing in for the scanner.</summary>
 public class BarcodeConnectorTests

@@ -1,9 +1,9 @@
 using Dalsavik.Core.Engine;
 using Dalsavik.Stubs.CalendarApi;
 using Dalsavik.Tests.Engine;
-using static Dalsavik.Tests.Connectors3.AutomationTests;
+using static Dalsavik.Tests.Connectors.AutomationTests;
 
-namespace Dalsavik.Tests.Connectors3;
+namespace Dalsavik.Tests.Connectors;
 
 /// <summary>calendar.* against the Graph/Google calendar stand-in, reached through apiBaseUrl.</summary>
 public sealed class CalendarTests : IDisposable

@@ -2,7 +2,7 @@ using Dalsavik.Core.Engine;
 using Dalsavik.Stubs.ObjectStorage;
 using Dalsavik.Tests.Engine;
 
-namespace Dalsavik.Tests.Connectors1a;
+namespace Dalsavik.Tests.Connectors;
 
 /// <summary>cloudStorage.uploadFile / downloadFile / deleteFile / listFiles: local, and S3/GCS/Azure against stubs/ObjectStorage.</summary>
 public class CloudStorageConnectorTests

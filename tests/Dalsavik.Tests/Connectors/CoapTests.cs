@@ -1,8 +1,8 @@
 using Dalsavik.Core.Engine;
 using Dalsavik.Tests.Engine;
-using static Dalsavik.Tests.Connectors3.AutomationTests;
+using static Dalsavik.Tests.Connectors.AutomationTests;
 
-namespace Dalsavik.Tests.Connectors3;
+namespace Dalsavik.Tests.Connectors;
 
 /// <summary>coap.* against Debian's coap-server-notls (libcoap3-bin); -d lets a PUT create resources.</summary>
 public sealed class CoapTests : IDisposable

@@ -1,20 +1,20 @@
 using MQTTnet;
 
-namespace Dalsavik.Tests.Connectors2b;
+namespace Dalsavik.Tests.Connectors;
 
 /// <summary>A plain MQTTnet client on the Debian mosquitto at 127.0.0.1:1883, to play the device side.</summary>
-internal sealed class Mqtt2b : IAsyncDisposable
+internal sealed class DeviceMqttClient : IAsyncDisposable
 {
     public const string Host = "127.0.0.1";
     public const int Port = 1883;
     private readonly IMqttClient _client = new MqttClientFactory().CreateMqttClient();
     private readonly List<MqttApplicationMessage> _received = new();
 
-    public static async Task<Mqtt2b> ConnectAsync(params string[] subscribe)
+    public static async Task<DeviceMqttClient> ConnectAsync(params string[] subscribe)
     {
-        var m = new Mqtt2b();
+        var m = new DeviceMqttClient();
         m._client.ApplicationMessageReceivedAsync += e => { lock (m._received) m._received.Add(e.ApplicationMessage); return Task.CompletedTask; };
-        await m._client.ConnectAsync(new MqttClientOptionsBuilder().WithTcpServer(Host, Port).WithClientId($"c2b-{Guid.NewGuid():N}").Build());
+        await m._client.ConnectAsync(new MqttClientOptionsBuilder().WithTcpServer(Host, Port).WithClientId($"device-{Guid.NewGuid():N}").Build());
         foreach (var t in subscribe) await m._client.SubscribeAsync(t);
         return m;
     }

@@ -2,7 +2,7 @@ using Dalsavik.Core.Engine;
 using Dalsavik.Stubs.ECommerceShop;
 using Dalsavik.Tests.Engine;
 
-namespace Dalsavik.Tests.Connectors2b;
+namespace Dalsavik.Tests.Connectors;
 
 /// <summary>E-commerce, product catalog, WordPress and Shopify nodes against the stubs/ECommerceShop stand-in.</summary>
 public class ECommerceConnectorTests : IAsyncLifetime
@@ -70,7 +70,7 @@ public class ECommerceConnectorTests : IAsyncLifetime
         var wp = new Dictionary<string, object?> { ["siteUrl"] = _shop.BaseUrl, ["username"] = "editor", ["appPassword"] = "app pass" };
         var dataDir = Path.Combine(AppContext.BaseDirectory, "data");
         Directory.CreateDirectory(dataDir);
-        var file = $"c2b-{Guid.NewGuid():N}.png";
+        var file = $"upload-{Guid.NewGuid():N}.png";
         await File.WriteAllBytesAsync(Path.Combine(dataDir, file), [0x89, 0x50, 0x4E, 0x47]);
         using var h = new EngineHarness();
         var post = await h.RunApprovedAsync(EngineHarness.Chain(("wordpress.wp.createPost", new(wp) { ["title"] = "Spring Sale", ["content"] = "20% off" })));

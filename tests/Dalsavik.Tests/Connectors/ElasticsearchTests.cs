@@ -3,9 +3,9 @@ using Dalsavik.Core.Triggers;
 using Microsoft.Extensions.DependencyInjection;
 using Dalsavik.Stubs.ElasticsearchServer;
 using Dalsavik.Tests.Engine;
-using static Dalsavik.Tests.Connectors3.AutomationTests;
+using static Dalsavik.Tests.Connectors.AutomationTests;
 
-namespace Dalsavik.Tests.Connectors3;
+namespace Dalsavik.Tests.Connectors;
 
 /// <summary>elastic.* through the Elastic.Clients.Elasticsearch transport against the cluster stand-in.</summary>
 public sealed class ElasticsearchTests : IDisposable

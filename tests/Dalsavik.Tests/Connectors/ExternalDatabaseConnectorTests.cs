@@ -2,7 +2,7 @@ using System.Data.Common;
 using Dalsavik.Core.Engine;
 using Dalsavik.Tests.Engine;
 
-namespace Dalsavik.Tests.Connectors2b;
+namespace Dalsavik.Tests.Connectors;
 
 /// <summary>
 /// externalDb against the Debian servers on 127.0.0.1: postgresql (role/db dalsavik_extdb, password extdb)
@@ -55,7 +55,7 @@ public class ExternalDatabaseConnectorTests
     public async Task Refused_connection_and_mutating_query_are_reported()
     {
         using var h = new EngineHarness();
-        var closed = $"Host=127.0.0.1;Port={Json2b.ClosedPort()};Username=x;Password=y;Database=z;Timeout=3";
+        var closed = $"Host=127.0.0.1;Port={WorkflowGraphs.ClosedPort()};Username=x;Password=y;Database=z;Timeout=3";
         var ctx = await h.RunOnceAsync(EngineHarness.Chain(("externalDb.testConnection", new() { ["connectionString"] = closed })));
         Assert.False(ctx.Out("n1").GetProperty("success").GetBoolean());
 

@@ -1,9 +1,9 @@
 using System.Diagnostics;
 using Dalsavik.Core.Engine;
 using Dalsavik.Tests.Engine;
-using static Dalsavik.Tests.Connectors2a.MailTests;
+using static Dalsavik.Tests.Connectors.MailTests;
 
-namespace Dalsavik.Tests.Connectors2a;
+namespace Dalsavik.Tests.Connectors;
 
 /// <summary>042 FileSystem: local files, the file-changed trigger, and readSerial over a socat pty pair.</summary>
 public class FileSystemTests

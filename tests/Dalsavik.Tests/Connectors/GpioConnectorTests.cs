@@ -2,7 +2,7 @@ using System.Text.Json;
 using Dalsavik.Core.Engine;
 using Dalsavik.Tests.Engine;
 
-namespace Dalsavik.Tests.Connectors2b;
+namespace Dalsavik.Tests.Connectors;
 
 /// <summary>GPIO: no GPIO chip exists here, so only the pass-through node and the trigger's no-device paths run.</summary>
 public class GpioConnectorTests

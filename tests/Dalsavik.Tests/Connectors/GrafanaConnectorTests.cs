@@ -2,7 +2,7 @@ using Dalsavik.Core.Engine;
 using Dalsavik.Tests.Engine;
 using Stubs.Grafana;
 
-namespace Dalsavik.Tests.Connectors1b;
+namespace Dalsavik.Tests.Connectors;
 
 public class GrafanaConnectorTests
 {

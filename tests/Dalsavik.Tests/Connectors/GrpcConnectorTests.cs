@@ -3,7 +3,7 @@ using Dalsavik.Core.Engine;
 using Dalsavik.Stubs.GrpcEcho;
 using Dalsavik.Tests.Engine;
 
-namespace Dalsavik.Tests.Connectors2b;
+namespace Dalsavik.Tests.Connectors;
 
 /// <summary>grpc.call and the gRPC stream trigger against the stubs/GrpcEcho h2c server.</summary>
 public class GrpcConnectorTests
@@ -53,7 +53,7 @@ public class GrpcConnectorTests
         using var h = new EngineHarness();
         var ctx = await h.RunOnceAsync(EngineHarness.Chain(("grpc.call", new() { ["endpoint"] = srv.Endpoint, ["useTls"] = "false", ["service"] = "shop.Orders", ["method"] = "Nope" })));
         Assert.Equal(WorkflowRunState.DeadLettered, ctx.State);
-        ctx = await h.RunOnceAsync(EngineHarness.Chain(("grpc.call", new() { ["endpoint"] = $"127.0.0.1:{Json2b.ClosedPort()}", ["useTls"] = "false", ["service"] = "s", ["method"] = "Echo" })));
+        ctx = await h.RunOnceAsync(EngineHarness.Chain(("grpc.call", new() { ["endpoint"] = $"127.0.0.1:{WorkflowGraphs.ClosedPort()}", ["useTls"] = "false", ["service"] = "s", ["method"] = "Echo" })));
         Assert.Contains("Unable to complete the gRPC call", ctx.ErrorMessage);
     }
 }

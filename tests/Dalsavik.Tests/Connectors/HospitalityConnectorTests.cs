@@ -4,7 +4,7 @@ using Dalsavik.Stubs.Hospitality;
 using Dalsavik.Stubs.Zigbee2Mqtt;
 using Dalsavik.Tests.Engine;
 
-namespace Dalsavik.Tests.Connectors2b;
+namespace Dalsavik.Tests.Connectors;
 
 /// <summary>
 /// Hospitality connectors against stubs/Hospitality (booking, Nuki, Tado, Shelly, HTTP sensors) and, for the
@@ -27,7 +27,7 @@ public class HospitalityConnectorTests
         var booking = new { source = "booking.com", apiEndpoint = srv.BaseUrl, apiKey = Token, propertyId = "p1", unitName = "Room 3", windowHours = "24" };
         var nuki = new { lockBrand = "nuki", apiEndpoint = srv.BaseUrl, apiToken = Token, lockId = "lock-3" };
         using var h = new EngineHarness();
-        var ctx = await h.RunApprovedAsync(Json2b.Graph(
+        var ctx = await h.RunApprovedAsync(WorkflowGraphs.Graph(
             [("start", "trigger.manual", new { }), ("res", "booking.getCurrentReservation", booking), ("guest", "booking.getGuestDetails", booking),
              ("next", "booking.getUpcomingCheckIns", booking), ("code", "smartLock.generateAccessCode", nuki), ("revoke", "smartLock.revokeAccessCode", nuki),
              ("log", "smartLock.getAccessLog", nuki), ("state", "smartLock.checkLockState", nuki)],
@@ -112,10 +112,10 @@ public class HospitalityConnectorTests
         srv.Sensors["smoke-1"] = new JsonObject { ["smoke"] = true };
         var motion = $"motion-{Guid.NewGuid():N}"[..14];
         var leak = $"leak-{Guid.NewGuid():N}"[..12];
-        await using var z2m = await Zigbee2MqttStandIn.StartAsync(Mqtt2b.Host, Mqtt2b.Port,
+        await using var z2m = await Zigbee2MqttStandIn.StartAsync(DeviceMqttClient.Host, DeviceMqttClient.Port,
             new Dictionary<string, string> { [motion] = "{\"occupancy\":true,\"battery\":71}" });
         await z2m.StartFrontendAsync(8080);
-        await using (var device = await Mqtt2b.ConnectAsync($"zigbee2mqtt/{leak}"))
+        await using (var device = await DeviceMqttClient.ConnectAsync($"zigbee2mqtt/{leak}"))
         {
             await device.PublishAsync($"zigbee2mqtt/{leak}", "{\"water_leak\":true,\"battery\":55}");
             Assert.NotNull(await device.NextAsync(t => t == $"zigbee2mqtt/{leak}")); // delivered, so the bridge saw it too

@@ -2,7 +2,7 @@ using Dalsavik.Core.Engine;
 using Dalsavik.Stubs.HttpEcho;
 using Dalsavik.Tests.Engine;
 
-namespace Dalsavik.Tests.Connectors2b;
+namespace Dalsavik.Tests.Connectors;
 
 public class HttpConnectorTests
 {
@@ -58,7 +58,7 @@ public class HttpConnectorTests
         Assert.Equal(WorkflowRunState.DeadLettered, ctx.State);
         Assert.False(ctx.NodeOutputs.ContainsKey("n1"));
 
-        ctx = await h.RunOnceAsync(EngineHarness.Chain(("http.deleteRequest", new() { ["url"] = $"http://127.0.0.1:{Json2b.ClosedPort()}/x" })));
+        ctx = await h.RunOnceAsync(EngineHarness.Chain(("http.deleteRequest", new() { ["url"] = $"http://127.0.0.1:{WorkflowGraphs.ClosedPort()}/x" })));
         Assert.Equal(WorkflowRunState.DeadLettered, ctx.State);
         Assert.Contains("check the URL", ctx.ErrorMessage);
     }

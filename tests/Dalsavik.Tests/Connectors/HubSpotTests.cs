@@ -1,9 +1,9 @@
 using Dalsavik.Core.Engine;
 using Dalsavik.Stubs.HubSpotApi;
 using Dalsavik.Tests.Engine;
-using static Dalsavik.Tests.Connectors3.AutomationTests;
+using static Dalsavik.Tests.Connectors.AutomationTests;
 
-namespace Dalsavik.Tests.Connectors3;
+namespace Dalsavik.Tests.Connectors;
 
 /// <summary>hubspot.* against the HubSpot CRM stand-in, reached through the apiBaseUrl setting.</summary>
 public sealed class HubSpotTests : IDisposable

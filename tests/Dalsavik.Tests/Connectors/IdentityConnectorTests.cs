@@ -2,7 +2,7 @@ using Dalsavik.Core.Engine;
 using Dalsavik.Stubs.IdentityApi;
 using Dalsavik.Tests.Engine;
 
-namespace Dalsavik.Tests.Connectors1c;
+namespace Dalsavik.Tests.Connectors;
 
 /// <summary>Identity (036): Okta and Azure AD against the stand-in in stubs/IdentityApi.</summary>
 public class IdentityConnectorTests

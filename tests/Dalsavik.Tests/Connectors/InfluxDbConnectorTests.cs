@@ -2,7 +2,7 @@ using Dalsavik.Core.Engine;
 using Dalsavik.Stubs.InfluxDbApi;
 using Dalsavik.Tests.Engine;
 
-namespace Dalsavik.Tests.Connectors1a;
+namespace Dalsavik.Tests.Connectors;
 
 /// <summary>influxdb.writePoint / writeLineProtocol / queryFlux against the InfluxDB 2 stand-in (stubs/InfluxDbApi).</summary>
 public class InfluxDbConnectorTests

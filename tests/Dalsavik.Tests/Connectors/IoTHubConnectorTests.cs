@@ -3,7 +3,7 @@ using Dalsavik.Core.Engine;
 using Dalsavik.Stubs.IoTHubService;
 using Dalsavik.Tests.Engine;
 
-namespace Dalsavik.Tests.Connectors2b;
+namespace Dalsavik.Tests.Connectors;
 
 /// <summary>
 /// IoT Hub nodes through stubs/Microsoft.Azure.Devices (REST) against the stubs/IoTHubService hub stand-in,
@@ -17,7 +17,7 @@ public class IoTHubConnectorTests : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        _hub = await IoTHubServiceServer.StartAsync("c2b-hub.azure-devices.net", "service", Key);
+        _hub = await IoTHubServiceServer.StartAsync("test-hub.azure-devices.net", "service", Key);
         Environment.SetEnvironmentVariable("IOTHUB_ENDPOINT_URL", _hub.BaseUrl);
         foreach (var id in new[] { "pump-1", "pump-2", "pump-3", "pump-4" }) _hub.Devices[id] = new();
         _hub.Devices["pump-4"].Online = false;

@@ -1,7 +1,7 @@
 using Dalsavik.Core.Engine;
 using Dalsavik.Tests.Engine;
 
-namespace Dalsavik.Tests.Connectors1b;
+namespace Dalsavik.Tests.Connectors;
 
 public class JwtConnectorTests
 {

@@ -4,7 +4,7 @@ using Dalsavik.Core.Engine;
 using Dalsavik.Stubs.KafkaMockCluster;
 using Dalsavik.Tests.Engine;
 
-namespace Dalsavik.Tests.Connectors2b;
+namespace Dalsavik.Tests.Connectors;
 
 /// <summary>
 /// Kafka nodes and trigger against stubs/KafkaMockCluster (librdkafka's mock cluster on 127.0.0.1; Debian has no
@@ -36,7 +36,7 @@ public class KafkaConnectorTests : IDisposable
     {
         var topic = $"events-{Guid.NewGuid():N}";
         using var h = new EngineHarness();
-        var graph = Json2b.Graph([("t", "trigger.kafka", new { bootstrapServers = _kafka.BootstrapServers, topic, groupId = $"g-{Guid.NewGuid():N}" })]);
+        var graph = WorkflowGraphs.Graph([("t", "trigger.kafka", new { bootstrapServers = _kafka.BootstrapServers, topic, groupId = $"g-{Guid.NewGuid():N}" })]);
         using (var producer = new ProducerBuilder<string, string>(new ProducerConfig { BootstrapServers = _kafka.BootstrapServers }).Build())
             await producer.ProduceAsync(topic, new Message<string, string> { Key = "door", Value = "{\"open\":true}" });
         var ctx = await h.RunFromTriggerAsync(graph, TimeSpan.FromSeconds(20));

@@ -2,7 +2,7 @@ using System.Text.Json;
 using Dalsavik.Core.Engine;
 using Dalsavik.Tests.Engine;
 
-namespace Dalsavik.Tests.Connectors1b;
+namespace Dalsavik.Tests.Connectors;
 
 /// <summary>
 /// Needs Debian slapd on 127.0.0.1:389 with suffix dc=dalsavik,dc=test and admin cn=admin / "admin".

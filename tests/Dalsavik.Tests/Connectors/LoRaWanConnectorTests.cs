@@ -3,7 +3,7 @@ using Dalsavik.Core.Engine;
 using Dalsavik.Stubs.TtnLoRaWan;
 using Dalsavik.Tests.Engine;
 
-namespace Dalsavik.Tests.Connectors2b;
+namespace Dalsavik.Tests.Connectors;
 
 /// <summary>LoRaWAN against the Debian mosquitto (127.0.0.1:1883) and the stubs/TtnLoRaWan application server.</summary>
 public class LoRaWanConnectorTests
@@ -20,14 +20,14 @@ public class LoRaWanConnectorTests
     {
         var app = $"farm{Guid.NewGuid():N}"[..12];
         await using var ttn = await TtnApplicationServer.StartAsync("NNSXS.key");
-        await using var device = await Mqtt2b.ConnectAsync();
+        await using var device = await DeviceMqttClient.ConnectAsync();
         using var h = new EngineHarness();
         var graph = JsonSerializer.Serialize(new
         {
             nodes = new object[]
             {
                 new { id = "up", position = new { x = 0, y = 0 }, data = new { nodeType = "trigger.lorawan", label = "up",
-                    settings = new { applicationId = app, host = Mqtt2b.Host, port = Mqtt2b.Port } } },
+                    settings = new { applicationId = app, host = DeviceMqttClient.Host, port = DeviceMqttClient.Port } } },
                 new { id = "down", position = new { x = 200, y = 0 }, data = new { nodeType = "lorawan.downlink", label = "down",
                     settings = new { applicationId = app, deviceId = "{{deviceId}}", payload = "{{frmPayload}}", fPort = "3", apiKey = "NNSXS.key", clusterHost = ttn.BaseUrl } } },
             },
@@ -49,13 +49,13 @@ public class LoRaWanConnectorTests
     public async Task Decoded_chirpstack_uplink_is_answered_by_an_mqtt_downlink()
     {
         var app = Guid.NewGuid().ToString("N")[..8];
-        await using var gateway = await Mqtt2b.ConnectAsync($"application/{app}/device/+/command/down");
+        await using var gateway = await DeviceMqttClient.ConnectAsync($"application/{app}/device/+/command/down");
         using var h = new EngineHarness();
         var uplink = new { deviceInfo = new { devEui = "a1b2c3d4e5f60708", deviceName = "valve", applicationId = app }, fPort = 5, data = "AAE=" };
         var ctx = await h.RunAsync(EngineHarness.Chain(
             ("lorawan.decode", new()),
             ("lorawan.downlink", new() { ["provider"] = "chirpstack", ["transport"] = "mqtt", ["applicationId"] = app, ["devEui"] = "{{devEui}}",
-                ["host"] = Mqtt2b.Host, ["port"] = Mqtt2b.Port.ToString(), ["payload"] = "ff00", ["payloadEncoding"] = "hex", ["fPort"] = "{{fPort}}" })),
+                ["host"] = DeviceMqttClient.Host, ["port"] = DeviceMqttClient.Port.ToString(), ["payload"] = "ff00", ["payloadEncoding"] = "hex", ["fPort"] = "{{fPort}}" })),
             uplink);
 
         Assert.Equal(WorkflowRunState.Completed, ctx.State);

@@ -2,9 +2,9 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using Dalsavik.Core.Engine;
 using Dalsavik.Tests.Engine;
-using static Dalsavik.Tests.Connectors3.AutomationTests;
+using static Dalsavik.Tests.Connectors.AutomationTests;
 
-namespace Dalsavik.Tests.Connectors3;
+namespace Dalsavik.Tests.Connectors;
 
 /// <summary>Circuit breaker, crypto, CSV and Excel: local connectors run through the engine.</summary>
 public sealed class LocalConnectorTests : IDisposable

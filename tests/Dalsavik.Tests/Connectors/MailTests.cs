@@ -3,7 +3,7 @@ using Dalsavik.Core.Engine;
 using Dalsavik.Tests.Engine;
 using ExecutionContext = Dalsavik.Core.Engine.ExecutionContext;
 
-namespace Dalsavik.Tests.Connectors2a;
+namespace Dalsavik.Tests.Connectors;
 
 /// <summary>
 /// Email family (038 Generic, 039 iCloud, 052 Yahoo, 055 Gmail, 026 Outlook) against dovecot + postfix

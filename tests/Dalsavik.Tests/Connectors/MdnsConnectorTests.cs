@@ -3,7 +3,7 @@ using Dalsavik.Core.Engine;
 using Dalsavik.Stubs.MdnsResponder;
 using Dalsavik.Tests.Engine;
 
-namespace Dalsavik.Tests.Connectors2b;
+namespace Dalsavik.Tests.Connectors;
 
 /// <summary>mDNS browse/resolve against the stubs/MdnsResponder in a private network namespace.</summary>
 public class MdnsConnectorTests

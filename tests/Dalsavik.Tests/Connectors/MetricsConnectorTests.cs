@@ -6,7 +6,7 @@ using Dalsavik.Tests.Engine;
 using Microsoft.Extensions.DependencyInjection;
 using ExecutionContext = Dalsavik.Core.Engine.ExecutionContext;
 
-namespace Dalsavik.Tests.Connectors1b;
+namespace Dalsavik.Tests.Connectors;
 
 public class MetricsConnectorTests
 {

@@ -1,7 +1,7 @@
 using Dalsavik.Core.Engine;
 using Dalsavik.Tests.Engine;
 
-namespace Dalsavik.Tests.Connectors1a;
+namespace Dalsavik.Tests.Connectors;
 
 /// <summary>mqtt.publish / mqtt.subscribe against the Debian mosquitto broker on 127.0.0.1:1883.</summary>
 public class MqttConnectorTests

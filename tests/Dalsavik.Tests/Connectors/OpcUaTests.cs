@@ -1,9 +1,9 @@
 using Dalsavik.Core.Engine;
 using Dalsavik.Tests.Engine;
 using Opc.Ua.Client;
-using static Dalsavik.Tests.Connectors3.AutomationTests;
+using static Dalsavik.Tests.Connectors.AutomationTests;
 
-namespace Dalsavik.Tests.Connectors3;
+namespace Dalsavik.Tests.Connectors;
 
 /// <summary>opcUa.* against the in-process address space of the OPC UA client stand-in.</summary>
 public sealed class OpcUaTests : IDisposable

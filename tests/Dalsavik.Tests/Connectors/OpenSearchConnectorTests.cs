@@ -6,7 +6,7 @@ using Dalsavik.Tests.Engine;
 using Microsoft.Extensions.DependencyInjection;
 using ExecutionContext = Dalsavik.Core.Engine.ExecutionContext;
 
-namespace Dalsavik.Tests.Connectors1c;
+namespace Dalsavik.Tests.Connectors;
 
 /// <summary>OpenSearch (032) against the REST stand-in in stubs/OpenSearchServer.</summary>
 public class OpenSearchConnectorTests

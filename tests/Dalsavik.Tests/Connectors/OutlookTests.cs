@@ -1,9 +1,9 @@
 using Dalsavik.Core.Engine;
 using Dalsavik.Stubs.GraphMail;
 using Dalsavik.Tests.Engine;
-using static Dalsavik.Tests.Connectors2a.MailTests;
+using static Dalsavik.Tests.Connectors.MailTests;
 
-namespace Dalsavik.Tests.Connectors2a;
+namespace Dalsavik.Tests.Connectors;
 
 /// <summary>026 Outlook over Microsoft Graph (stubs/GraphMail) and over SMTP/IMAP (dovecot + postfix).</summary>
 public class OutlookTests

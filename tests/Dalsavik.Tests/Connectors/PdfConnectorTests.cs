@@ -1,7 +1,7 @@
 using Dalsavik.Core.Engine;
 using Dalsavik.Tests.Engine;
 
-namespace Dalsavik.Tests.Connectors1b;
+namespace Dalsavik.Tests.Connectors;
 
 /// <summary>PDFs go to data/&lt;folder&gt; beside the test assembly, one fresh folder per test.</summary>
 public sealed class PdfConnectorTests : IDisposable

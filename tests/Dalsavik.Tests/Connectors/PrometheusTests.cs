@@ -3,9 +3,9 @@ using Dalsavik.Core.Engine;
 using Dalsavik.Core.Triggers;
 using Microsoft.Extensions.DependencyInjection;
 using Dalsavik.Tests.Engine;
-using static Dalsavik.Tests.Connectors3.AutomationTests;
+using static Dalsavik.Tests.Connectors.AutomationTests;
 
-namespace Dalsavik.Tests.Connectors3;
+namespace Dalsavik.Tests.Connectors;
 
 /// <summary>prometheus.* against Debian's prometheus, which also serves its own /metrics as the scrape target.</summary>
 public sealed class PrometheusTests : IDisposable

@@ -1,6 +1,6 @@
 using System.Diagnostics;
 
-namespace Dalsavik.Tests.Connectors1a;
+namespace Dalsavik.Tests.Connectors;
 
 /// <summary>
 /// A linked pair of pseudo-terminals from Debian's socat: the connector opens <see cref="PortA"/>,

@@ -3,7 +3,7 @@ using Dalsavik.Core.Engine;
 using Dalsavik.Tests.Engine;
 using RabbitMQ.Client;
 
-namespace Dalsavik.Tests.Connectors1b;
+namespace Dalsavik.Tests.Connectors;
 
 /// <summary>Needs Debian rabbitmq-server on 127.0.0.1:5672 (guest/guest).</summary>
 public class RabbitMqConnectorTests

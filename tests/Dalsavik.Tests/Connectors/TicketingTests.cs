@@ -1,9 +1,9 @@
 using Dalsavik.Core.Engine;
 using Dalsavik.Stubs.TicketingApi;
 using Dalsavik.Tests.Engine;
-using static Dalsavik.Tests.Connectors3.AutomationTests;
+using static Dalsavik.Tests.Connectors.AutomationTests;
 
-namespace Dalsavik.Tests.Connectors3;
+namespace Dalsavik.Tests.Connectors;
 
 /// <summary>ticketing.* against the Jira/GitHub/Azure DevOps/Zendesk stand-in.</summary>
 public sealed class TicketingTests : IDisposable

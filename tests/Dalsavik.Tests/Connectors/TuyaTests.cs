@@ -2,9 +2,9 @@ using System.Text.Json;
 using Dalsavik.Core.Engine;
 using Dalsavik.Stubs.TuyaDevice;
 using Dalsavik.Tests.Engine;
-using static Dalsavik.Tests.Connectors3.AutomationTests;
+using static Dalsavik.Tests.Connectors.AutomationTests;
 
-namespace Dalsavik.Tests.Connectors3;
+namespace Dalsavik.Tests.Connectors;
 
 /// <summary>tuya.* over protocol 3.3 against the device stand-in on 127.0.0.7:6668.</summary>
 public sealed class TuyaTests : IAsyncLifetime

@@ -2,7 +2,7 @@ using Dalsavik.Core.Engine;
 using Dalsavik.Stubs.WeatherApi;
 using Dalsavik.Tests.Engine;
 
-namespace Dalsavik.Tests.Connectors1a;
+namespace Dalsavik.Tests.Connectors;
 
 /// <summary>weather.current against the weather-provider stand-in (stubs/WeatherApi) through the baseUrl setting.</summary>
 public class WeatherConnectorTests

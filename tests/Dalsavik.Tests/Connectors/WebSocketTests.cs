@@ -1,8 +1,8 @@
 using Dalsavik.Core.Engine;
 using Dalsavik.Tests.Engine;
-using static Dalsavik.Tests.Connectors3.AutomationTests;
+using static Dalsavik.Tests.Connectors.AutomationTests;
 
-namespace Dalsavik.Tests.Connectors3;
+namespace Dalsavik.Tests.Connectors;
 
 /// <summary>wsClient.* against Debian's websocketd running cat, an echo server.</summary>
 public sealed class WebSocketTests : IDisposable

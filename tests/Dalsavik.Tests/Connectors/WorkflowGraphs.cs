@@ -5,9 +5,9 @@ using Dalsavik.Tests.Engine;
 using Microsoft.Extensions.DependencyInjection;
 using ExecutionContext = Dalsavik.Core.Engine.ExecutionContext;
 
-namespace Dalsavik.Tests.Connectors2b;
+namespace Dalsavik.Tests.Connectors;
 
-internal static class Json2b
+internal static class WorkflowGraphs
 {
     /// <summary>
     /// Starts the graph's trigger as RuntimeTriggerService does (config derived from the graph, trigger

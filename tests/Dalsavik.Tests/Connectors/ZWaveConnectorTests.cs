@@ -2,7 +2,7 @@ using Dalsavik.Core.Engine;
 using Dalsavik.Stubs.ZWaveJsUi;
 using Dalsavik.Tests.Engine;
 
-namespace Dalsavik.Tests.Connectors2b;
+namespace Dalsavik.Tests.Connectors;
 
 /// <summary>Z-Wave nodes against the stubs/ZWaveJsUi stand-in.</summary>
 public class ZWaveConnectorTests

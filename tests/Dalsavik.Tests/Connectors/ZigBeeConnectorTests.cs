@@ -3,7 +3,7 @@ using Dalsavik.Core.Engine;
 using Dalsavik.Stubs.Zigbee2Mqtt;
 using Dalsavik.Tests.Engine;
 
-namespace Dalsavik.Tests.Connectors2b;
+namespace Dalsavik.Tests.Connectors;
 
 /// <summary>ZigBee nodes against the Debian mosquitto (127.0.0.1:1883) and the stubs/Zigbee2Mqtt bridge stand-in.</summary>
 [Collection("zigbee2mqtt")] // the bridge stand-ins share the retained zigbee2mqtt/bridge/* topics on one broker
@@ -13,10 +13,10 @@ public class ZigBeeConnectorTests
     public async Task Toggle_then_read_and_list_through_the_bridge_with_the_runtime_broker_host()
     {
         var lamp = $"lamp-{Guid.NewGuid():N}"[..13];
-        await using var z2m = await Zigbee2MqttStandIn.StartAsync(Mqtt2b.Host, Mqtt2b.Port,
+        await using var z2m = await Zigbee2MqttStandIn.StartAsync(DeviceMqttClient.Host, DeviceMqttClient.Port,
             new Dictionary<string, string> { [lamp] = "{\"state\":\"OFF\",\"brightness\":10}" });
         using var h = new EngineHarness();
-        var broker = new Dictionary<string, object?> { ["mqttHost"] = Mqtt2b.Host, ["mqttPort"] = Mqtt2b.Port.ToString(), ["timeoutMs"] = "5000" };
+        var broker = new Dictionary<string, object?> { ["mqttHost"] = DeviceMqttClient.Host, ["mqttPort"] = DeviceMqttClient.Port.ToString(), ["timeoutMs"] = "5000" };
         // The Runtime sets 060's bridge host (Runtime:MqttBrokerHost); a node without mqttHost must use it.
         // "0:0:0:0:0:0:0:1" is the IPv6 loopback that mosquitto also listens on, not one the resolver treats as local.
         MqttBrokerHostResolver.DefaultBridgeHost = "0:0:0:0:0:0:0:1";
@@ -25,7 +25,7 @@ public class ZigBeeConnectorTests
             var ctx = await h.RunApprovedAsync(EngineHarness.Chain(
                 ("zigbee.sendCommand", new(broker) { ["deviceName"] = lamp, ["command"] = "toggle" }),
                 ("zigbee.readSensor", new(broker) { ["deviceName"] = lamp, ["valueField"] = "state" }),
-                ("zigbee.deviceList", new() { ["mqttPort"] = Mqtt2b.Port.ToString() })));
+                ("zigbee.deviceList", new() { ["mqttPort"] = DeviceMqttClient.Port.ToString() })));
 
             Assert.Equal(WorkflowRunState.Completed, ctx.State);
             Assert.Equal($"zigbee2mqtt/{lamp}/set", ctx.Out("n1").GetProperty("topic").GetString());
@@ -41,10 +41,10 @@ public class ZigBeeConnectorTests
     {
         using var h = new EngineHarness();
         var ctx = await h.RunOnceAsync(EngineHarness.Chain(("zigbee.readSensor", new()
-            { ["mqttHost"] = Mqtt2b.Host, ["deviceName"] = $"ghost-{Guid.NewGuid():N}", ["timeoutMs"] = "500" })));
+            { ["mqttHost"] = DeviceMqttClient.Host, ["deviceName"] = $"ghost-{Guid.NewGuid():N}", ["timeoutMs"] = "500" })));
         Assert.Equal(WorkflowRunState.DeadLettered, ctx.State);
         Assert.Contains("Timeout: no message", ctx.ErrorMessage);
-        ctx = await h.RunOnceAsync(EngineHarness.Chain(("zigbee.sendCommand", new() { ["mqttHost"] = Mqtt2b.Host, ["command"] = "on" })));
+        ctx = await h.RunOnceAsync(EngineHarness.Chain(("zigbee.sendCommand", new() { ["mqttHost"] = DeviceMqttClient.Host, ["command"] = "on" })));
         Assert.Contains("Device name is required", ctx.ErrorMessage);
     }
 }

@@ -1,5 +1,5 @@
 #!/usr/bin/env bash
-# Local mail servers for the Connectors2a email tests (dovecot IMAP/POP3 + postfix SMTP, 127.0.0.1 only).
+# Local mail servers for the email connector tests (dovecot IMAP/POP3 + postfix SMTP, 127.0.0.1 only).
 # Needs: apt-get install -y dovecot-imapd dovecot-pop3d postfix openssl ca-certificates
 # Mailbox: alice@dalsavik.test / secret. Ports: IMAP 143/993, POP3 110/995, SMTP 25 (plain), 587 (STARTTLS).
 # A self-signed certificate is trusted so the provider presets (implicit TLS 993, STARTTLS 587) validate "localhost".
