@@ -1,6 +1,6 @@
 namespace Dalsavik.Cloud.Data;
 
-/// <summary>Canonical UTC instants for persistence and wire formatting (M-06).</summary>
+/// <summary>Canonical UTC instants for persistence and wire formatting.</summary>
 public static class CloudDateTime
 {
     /// <summary>

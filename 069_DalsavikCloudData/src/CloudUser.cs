@@ -11,7 +11,7 @@ public class CloudUser : IdentityUser
     public bool IsAdmin { get; set; }
 
     /// <summary>
-    /// Parent account id (H-04) — the <c>Id</c> of the account owner this team member acts on behalf of.
+    /// Parent account id — the <c>Id</c> of the account owner this team member acts on behalf of.
     /// Null for account owners.
     /// </summary>
     [MaxLength(450)]
