@@ -110,8 +110,7 @@ public abstract class MemoryVaultCapabilityExecutor : CapabilityExecutor
     /// </summary>
     internal static IReadOnlyDictionary<string, object?> FlattenInput(object? input)
     {
-        var comparer = StringComparer.OrdinalIgnoreCase;
-        var map = new Dictionary<string, object?>(comparer);
+        var map = new Dictionary<string, object?>(StringComparer.OrdinalIgnoreCase);
         MergeInto(map, input);
         return map;
     }

@@ -41,28 +41,27 @@ internal static class DalsavikRuntimeFactory
         };
         // Every setting that changes runtime behaviour must be in this key, or two different
         // configurations would share one cached runtime.
-        var adaptedConfig = resolved;
         var key = string.Join("|",
-            adaptedConfig.StorageKind,
-            adaptedConfig.DataDirectory,
-            adaptedConfig.SqlitePath,
-            adaptedConfig.MySqlConnectionString ?? "",
-            adaptedConfig.ChatModel,
-            adaptedConfig.EmbeddingModel,
-            adaptedConfig.OllamaBaseUrl,
-            adaptedConfig.GpuBackend,
-            adaptedConfig.GpuLayerCount,
-            adaptedConfig.OcrLanguages,
-            adaptedConfig.LazyChat,
-            adaptedConfig.SearchOnly,
-            adaptedConfig.TimeZoneId ?? "",
-            adaptedConfig.DefaultUserId,
-            adaptedConfig.DefaultWorkspaceId,
+            resolved.StorageKind,
+            resolved.DataDirectory,
+            resolved.SqlitePath,
+            resolved.MySqlConnectionString ?? "",
+            resolved.ChatModel,
+            resolved.EmbeddingModel,
+            resolved.OllamaBaseUrl,
+            resolved.GpuBackend,
+            resolved.GpuLayerCount,
+            resolved.OcrLanguages,
+            resolved.LazyChat,
+            resolved.SearchOnly,
+            resolved.TimeZoneId ?? "",
+            resolved.DefaultUserId,
+            resolved.DefaultWorkspaceId,
             binding?.Source ?? "",
             binding?.Profile ?? "");
         // The first configuration built for a key wins; later calls with the same key get that
         // runtime and ignore their own logger.
-        return Cache.GetOrAdd(key, _ => MemoryVaultRuntime.Create(adaptedConfig, new DalsavikLoggerAdapter(logger)));
+        return Cache.GetOrAdd(key, _ => MemoryVaultRuntime.Create(resolved, new DalsavikLoggerAdapter(logger)));
     }
 
     public static (MemoryVaultRuntime Runtime, ModelBindingSettings.Resolved Binding) CreateWithModelBinding(
