@@ -45,8 +45,7 @@ public sealed class LexicalEmbeddingProvider : IEmbeddingProvider
     {
         cancellationToken.ThrowIfCancellationRequested();
         var v = new float[Size];
-        var normalized = text ?? string.Empty;
-        foreach (var token in Tokenize(normalized))
+        foreach (var token in Tokenize(text ?? string.Empty))
         {
             // A synonym hit adds 2 to the shared group slot, so "bill" and "invoice" overlap
             // strongly even though their hash slots differ.
