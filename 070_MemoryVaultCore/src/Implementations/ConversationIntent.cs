@@ -190,12 +190,12 @@ public static class ConversationIntentParser
         if (string.IsNullOrWhiteSpace(text)) return fromAttachment ? null : "Note";
         // An introducing phrase such as "this is my apartment lease" wins, giving "Apartment
         // lease" once the possessive is dropped and the first letter is capitalised.
-        var asta = Regex.Match(text,
+        var intro = Regex.Match(text,
             @"\b(?:uite[,:\s]+)?(?:asta e|acesta e|this is|here'?s|here is|voici|hier ist|este es)\s+(?:my |the |our |mon |le |mein |der |mi |el )?(?<title>.+)$",
             RegexOptions.IgnoreCase);
-        if (asta.Success)
+        if (intro.Success)
         {
-            var t = asta.Groups["title"].Value.Trim().Trim(':', '-', ',', '.', '!', '?');
+            var t = intro.Groups["title"].Value.Trim().Trim(':', '-', ',', '.', '!', '?');
             t = Regex.Replace(t, @"\s+", " ");
             // Titles shorter than 3 or longer than 80 characters are rejected here and the next
             // strategy is tried.

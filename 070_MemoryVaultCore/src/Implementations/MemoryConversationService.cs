@@ -540,14 +540,14 @@ public sealed class MemoryConversationService
                 .Select(m => m.Value).ToList();
             if (mentioned.Count > 0 && PathMentions.LooksLikeStoreFromPath(message))
             {
-                var notEx = "I couldn't upload that file — the path is not readable from this machine (" +
+                var unreadableMessage = "I couldn't upload that file — the path is not readable from this machine (" +
                             string.Join(", ", mentioned) +
                             "). Check the path, or attach the file in chat.";
                 return new ConversationTurnResult
                 {
                     Intent = "store",
-                    Message = notEx,
-                    Answer = notEx,
+                    Message = unreadableMessage,
+                    Answer = unreadableMessage,
                     DecisionSource = decision.Source,
                     Subject = "Upload failed"
                 };
@@ -2427,9 +2427,9 @@ public sealed class MemoryConversationService
                 && (docRef is not null || Regex.IsMatch(message, @"\b(invoice|factur|passport|pa[sș]aport|buletin|identity|cnp)\b",
                     RegexOptions.IgnoreCase))))
         {
-            var ext = await _documents.ExtractDataAsync(userId, workspaceId, docRef, message, cancellationToken)
+            var extracted = await _documents.ExtractDataAsync(userId, workspaceId, docRef, message, cancellationToken)
                 .ConfigureAwait(false);
-            return FromDocumentInteraction(ext, decisionSource);
+            return FromDocumentInteraction(extracted, decisionSource);
         }
 
         if (docRef is not null)
