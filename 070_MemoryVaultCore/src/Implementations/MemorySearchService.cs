@@ -191,7 +191,7 @@ public sealed class MemorySearchService
         // Scores only the first 200 items the store returns; an item beyond that can never match.
         var items = await _store.QueryAsync(userId, workspaceId, new MemoryQuery { TopN = 200, Deleted = deleted }, cancellationToken).ConfigureAwait(false);
         // Items with no signal (score 0) are dropped; ties go to the newest item.
-        var scored = items
+        return items
             .Select(item => new { Item = item, Score = ScoreDocMatch(item, needle, fileName) })
             .Where(x => x.Score > 0f)
             .OrderByDescending(x => x.Score)
@@ -199,8 +199,6 @@ public sealed class MemorySearchService
             .Take(Math.Max(1, topN))
             .Select(x => x.Item)
             .ToList();
-
-        return scored;
     }
 
     public async Task<IReadOnlyList<RetrievalHit>> LoadDocumentChunksAsync(string userId, string workspaceId, MemoryItem item, int topN = 8, CancellationToken cancellationToken = default)
