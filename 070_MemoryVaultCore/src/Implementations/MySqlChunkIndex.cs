@@ -26,7 +26,7 @@ public sealed class MySqlChunkIndex : IChunkIndex
         using var transaction = connection.BeginTransaction();
         using (var delete = connection.CreateCommand())
         {
-            delete.Transaction = (MySqlTransaction)transaction;
+            delete.Transaction = transaction;
             delete.CommandText = "DELETE FROM MemoryVault_memory_chunks WHERE item_id = @item_id AND user_id = @user_id AND workspace_id = @workspace_id;";
             delete.Parameters.AddWithValue("@item_id", itemId);
             delete.Parameters.AddWithValue("@user_id", userId);
@@ -37,7 +37,7 @@ public sealed class MySqlChunkIndex : IChunkIndex
         foreach (var chunk in chunks)
         {
             using var command = connection.CreateCommand();
-            command.Transaction = (MySqlTransaction)transaction;
+            command.Transaction = transaction;
             command.CommandText = @"INSERT INTO MemoryVault_memory_chunks (id, user_id, workspace_id, item_id, chunk_index, page, text, text_search, embedding_vector)
 VALUES (@id, @user_id, @workspace_id, @item_id, @chunk_index, @page, @text, @text_search, @embedding_vector);";
             // A blank chunk id gets a fresh 32-char hex GUID.
