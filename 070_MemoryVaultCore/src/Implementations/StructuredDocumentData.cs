@@ -168,7 +168,7 @@ public static class StructuredDocumentData
 
         var ocr = new Dictionary<string, object?>(StringComparer.OrdinalIgnoreCase);
         // The OCR block is built from the raw metadata keys, which the "fields" map leaves out.
-        if (fields.TryGetValue("ocr", out var eng) && eng is not null) ocr["engine"] = eng.ToString();
+        if (fields.TryGetValue("ocr", out var engine) && engine is not null) ocr["engine"] = engine.ToString();
         if (fields.TryGetValue("ocrPipeline", out var pipeline) && pipeline is not null) ocr["pipeline"] = pipeline.ToString();
         if (fields.TryGetValue("ocrConfidence", out var conf) && conf is not null)
         {
