@@ -1,3 +1,4 @@
+using CanBusBridge.Core.Common;
 using CanBusBridge.Core.Models.Workflow;
 
 namespace CanBusBridge.Core.Validation;
@@ -23,7 +24,7 @@ public static class CanBusWorkflowRequestValidator
         CanBusGuard.ValidCanId(request.Id, request.IsExtended);
         // Classic frames carry at most 8 data bytes and CAN FD frames at most 64; the parsed bytes
         // are discarded, since only validation is wanted.
-        CanBusGuard.ParseDataHex(request.DataHex, request.UseCanFd ? 64 : 8);
+        CanBusGuard.ParseDataHex(request.DataHex, request.UseCanFd ? CanBusProtocolDefaults.CanFdMaxDataLength : CanBusProtocolDefaults.StandardCanMaxDataLength);
     }
 
     /// <summary>Validates a receive request.</summary>
@@ -77,6 +78,6 @@ public static class CanBusWorkflowRequestValidator
         ArgumentNullException.ThrowIfNull(request.Schema);
         // Decode allows up to 64 bytes whatever the frame type, because the request has no CAN FD
         // flag.
-        CanBusGuard.ParseDataHex(request.DataHex, 64);
+        CanBusGuard.ParseDataHex(request.DataHex, CanBusProtocolDefaults.CanFdMaxDataLength);
     }
 }
