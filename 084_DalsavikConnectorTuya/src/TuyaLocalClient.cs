@@ -185,14 +185,14 @@ internal static class TuyaLocalClient
         var seqNum  = Interlocked.Increment(ref _seqNo);
         // The length field covers payload, CRC and suffix. For a 47-byte payload it is 55 and the
         // frame is 71 bytes.
-        var crcLen  = payload.Length + 8; // crc(4) + suffix(4)
+        var lengthField = payload.Length + 8; // crc(4) + suffix(4)
         var frame   = new byte[16 + payload.Length + 8];
         var span    = frame.AsSpan();
 
         BinaryPrimitives.WriteUInt32BigEndian(span[..], PrefixMagic);
         BinaryPrimitives.WriteUInt32BigEndian(span[4..], seqNum);
         BinaryPrimitives.WriteUInt32BigEndian(span[8..], command);
-        BinaryPrimitives.WriteUInt32BigEndian(span[12..], (uint)crcLen);
+        BinaryPrimitives.WriteUInt32BigEndian(span[12..], (uint)lengthField);
         payload.CopyTo(span[16..]);
 
         // The CRC covers the header and payload only, from the prefix through the last payload
@@ -257,15 +257,15 @@ internal static class TuyaLocalClient
         {
             // Trailing NULs are trimmed before parsing, and a body without a "dps" object still
             // gives Ok with an empty dictionary.
-            var nullTerminated = Encoding.UTF8.GetString(plain).TrimEnd('\0');
-            using var doc = JsonDocument.Parse(nullTerminated);
+            var json = Encoding.UTF8.GetString(plain).TrimEnd('\0');
+            using var doc = JsonDocument.Parse(json);
             var dps = new Dictionary<string, JsonElement>();
             if (doc.RootElement.TryGetProperty("dps", out var dpsEl) && dpsEl.ValueKind == JsonValueKind.Object)
             {
                 foreach (var prop in dpsEl.EnumerateObject())
                     dps[prop.Name] = prop.Value.Clone();
             }
-            return new TuyaResponse(true, null, dps, nullTerminated);
+            return new TuyaResponse(true, null, dps, json);
         }
         catch (Exception ex)
         {
