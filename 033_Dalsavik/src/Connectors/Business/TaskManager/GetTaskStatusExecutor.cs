@@ -55,8 +55,7 @@ public sealed class GetTaskStatusExecutor : CapabilityExecutor
 
         try
         {
-            var store = TaskStore.Instance;
-            var task = await store.GetTaskAsync(taskId);
+            var task = await TaskStore.Instance.GetTaskAsync(taskId);
             if (task == null)
                 return StepOutcome.Fail(node.NodeId, node.NodeType, node.Label, $"Task not found: {taskId}");
 
