@@ -173,19 +173,19 @@ public sealed class OutputDestinationCatalog : IOutputDestinationCatalog
 
     private static bool ContainsWholeToken(string haystackLower, string tokenLower)
     {
-        string nlow = tokenLower.ToLowerInvariant();
+        string needle = tokenLower.ToLowerInvariant();
         int idx = 0;
-        while ((idx = haystackLower.IndexOf(nlow, idx, StringComparison.Ordinal)) >= 0)
+        while ((idx = haystackLower.IndexOf(needle, idx, StringComparison.Ordinal)) >= 0)
         {
             // Letters and digits on either side reject partial hits, so "post" inside
             // "composition" does not count.
             bool boundaryBefore = idx == 0 || !char.IsLetterOrDigit(haystackLower[idx - 1]);
-            int end = idx + nlow.Length;
+            int end = idx + needle.Length;
             bool boundaryAfter = end >= haystackLower.Length || !char.IsLetterOrDigit(haystackLower[end]);
             if (boundaryBefore && boundaryAfter) return true;
             // Skipping past the whole match avoids rescanning the same position forever;
             // overlapping later hits starting inside it are not checked.
-            idx += nlow.Length;
+            idx += needle.Length;
         }
         return false;
     }
