@@ -200,13 +200,13 @@ public sealed class TemplateRecommendationService
         if (templateName.Contains(query, StringComparison.OrdinalIgnoreCase))
             return 60;
 
-        var qt = TokenizeForSearch(query);
-        if (qt.Count == 0) return 0;
+        var queryTokens = TokenizeForSearch(query);
+        if (queryTokens.Count == 0) return 0;
         var nameTokens = TokenizeForSearch(templateName);
-        var matched = qt.Count(t => nameTokens.Any(n => n.Equals(t, StringComparison.OrdinalIgnoreCase) ||
-                                                        n.StartsWith(t, StringComparison.OrdinalIgnoreCase)));
+        var matched = queryTokens.Count(t => nameTokens.Any(n => n.Equals(t, StringComparison.OrdinalIgnoreCase) ||
+                                                                n.StartsWith(t, StringComparison.OrdinalIgnoreCase)));
         if (matched == 0) return 0;
-        return matched == qt.Count ? 40 + matched : 10 + matched;
+        return matched == queryTokens.Count ? 40 + matched : 10 + matched;
     }
 
     /// <summary>Strip Studio load prefixes so FTS queries match template names.</summary>
