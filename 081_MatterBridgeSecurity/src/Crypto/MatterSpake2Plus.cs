@@ -209,10 +209,10 @@ public static class MatterSpake2Plus
         using var ecd = ECDiffieHellman.Create(ECCurve.NamedCurves.nistP256);
         ecd.ImportECPrivateKey(exportedKey, out _);
         var padded = new byte[32];
-        var pkcs8 = ecd.ExportECPrivateKey();
+        var ecPrivateKey = ecd.ExportECPrivateKey();
         // Takes the last 32 bytes of the re-exported encoding as the scalar; this holds only when
         // the scalar sits at the end of that encoding.
-        pkcs8.AsSpan(pkcs8.Length - 32).CopyTo(padded);
+        ecPrivateKey.AsSpan(ecPrivateKey.Length - 32).CopyTo(padded);
         return padded;
     }
 }
