@@ -18,7 +18,7 @@ public sealed class LoRaWanDecodeExecutor : CapabilityExecutor
         NodeInstance node, DeviceInstance device, ExecutionContext ctx, CancellationToken ct)
     {
         // Falls back to "auto" when no provider is set.
-        var provider = LoRaWanShared.S((Dictionary<string, object?>)node.Settings, "provider", "auto");
+        var provider = LoRaWanShared.S(node.Settings, "provider", "auto");
         var input = ResolveInput(node, ctx);
         // A missing uplink becomes a failed step rather than an exception.
         if (input is null)
