@@ -40,16 +40,16 @@ internal static class ModbusTcpClientHelper
         if (ushort.TryParse(settings.GetValueOrDefault("startAddress")?.ToString(), out var addr))
             return addr;
         // Accept common Modbus-style references like 40001/30001/10001.
-        if (int.TryParse(settings.GetValueOrDefault("startAddress")?.ToString(), out var n1))
+        if (int.TryParse(settings.GetValueOrDefault("startAddress")?.ToString(), out var reference))
         {
             // Checks run from the highest prefix down, so 40010 maps to 9 and never reaches the
             // 30001 or 10001 branches.
-            if (n1 >= 40001) return (ushort)(n1 - 40001);
-            if (n1 >= 30001) return (ushort)(n1 - 30001);
-            if (n1 >= 10001) return (ushort)(n1 - 10001);
+            if (reference >= 40001) return (ushort)(reference - 40001);
+            if (reference >= 30001) return (ushort)(reference - 30001);
+            if (reference >= 10001) return (ushort)(reference - 10001);
             // Values that fit none of these ranges, including negatives and non-numbers, end up as
             // address 0.
-            if (n1 >= 1 && n1 <= 9999) return (ushort)(n1 - 1);
+            if (reference >= 1 && reference <= 9999) return (ushort)(reference - 1);
         }
         return 0;
     }
