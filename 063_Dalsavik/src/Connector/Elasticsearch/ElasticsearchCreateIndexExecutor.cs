@@ -33,7 +33,7 @@ public sealed class ElasticsearchCreateIndexExecutor : CapabilityExecutor
                         node.Settings.GetValueOrDefault("settings")?.ToString())
                 }, ct).ConfigureAwait(false);
 
-                return (object)new { index = result.Index, acknowledged = result.Acknowledged };
+                return new { index = result.Index, acknowledged = result.Acknowledged };
             },
             new { index = "dry-index", acknowledged = true, dryRun = true },
             ct);

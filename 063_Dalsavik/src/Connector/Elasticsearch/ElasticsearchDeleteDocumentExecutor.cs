@@ -31,7 +31,7 @@ public sealed class ElasticsearchDeleteDocumentExecutor : CapabilityExecutor
                 }, ct).ConfigureAwait(false);
 
                 // The dry-run payload always reports "deleted", whatever the cluster would answer.
-                return (object)new { result = result.Result };
+                return new { result = result.Result };
             },
             new { result = "deleted", dryRun = true },
             ct);

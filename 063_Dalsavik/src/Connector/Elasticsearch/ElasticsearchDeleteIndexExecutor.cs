@@ -29,7 +29,7 @@ public sealed class ElasticsearchDeleteIndexExecutor : CapabilityExecutor
                     Index = ElasticsearchExecutorHelpers.Require(node, "index")
                 }, ct).ConfigureAwait(false);
 
-                return (object)new { index = result.Index, acknowledged = result.Acknowledged };
+                return new { index = result.Index, acknowledged = result.Acknowledged };
             },
             new { index = "dry-index", acknowledged = true, dryRun = true },
             ct);

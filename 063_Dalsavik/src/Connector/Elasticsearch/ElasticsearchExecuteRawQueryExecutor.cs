@@ -48,7 +48,7 @@ public sealed class ElasticsearchExecuteRawQueryExecutor : CapabilityExecutor
                     source = h.Document
                 }).ToArray();
 
-                return (object)new
+                return new
                 {
                     hits,
                     aggregations = result.Aggregations,

@@ -31,7 +31,7 @@ public sealed class ElasticsearchGetDocumentExecutor : CapabilityExecutor
                     Id = ElasticsearchExecutorHelpers.Require(node, "id")
                 }, ct).ConfigureAwait(false);
 
-                return (object)new { id = result.Id, document = result.Document };
+                return new { id = result.Id, document = result.Document };
             },
             new { id = "dry-id", document = new { }, dryRun = true },
             ct);

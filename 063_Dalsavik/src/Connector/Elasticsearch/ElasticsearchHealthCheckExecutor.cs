@@ -26,7 +26,7 @@ public sealed class ElasticsearchHealthCheckExecutor : CapabilityExecutor
                 // leaves out the shard counts that the live result includes.
                 var result = await client.GetClusterHealthAsync(ct).ConfigureAwait(false);
 
-                return (object)new
+                return new
                 {
                     clusterName = result.ClusterName,
                     status = result.Status,

@@ -55,7 +55,7 @@ public sealed class ElasticsearchSearchDocumentsExecutor : CapabilityExecutor
                     source = d.Document
                 }).ToArray();
 
-                return (object)new
+                return new
                 {
                     totalHits = result.TotalHits,
                     documents,

@@ -42,7 +42,7 @@ public sealed class ElasticsearchUpdateDocumentExecutor : CapabilityExecutor
                         && upsert
                 }, ct).ConfigureAwait(false);
 
-                return (object)new { result = result.Result };
+                return new { result = result.Result };
             },
             new { result = "updated", dryRun = true },
             ct);
