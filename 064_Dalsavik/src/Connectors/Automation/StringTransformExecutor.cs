@@ -170,14 +170,12 @@ public sealed class StringTransformExecutor : CapabilityExecutor
 
             case "replace":
             {
-                var result = ApplyReplace(current, s);
-                return (result, null);
+                return (ApplyReplace(current, s), null);
             }
 
             case "replaceRegex":
             {
-                var result = ApplyReplaceRegex(current, s);
-                return (result, null);
+                return (ApplyReplaceRegex(current, s), null);
             }
 
             case "prepend":
@@ -196,32 +194,27 @@ public sealed class StringTransformExecutor : CapabilityExecutor
             {
                 // concat ignores the running text and builds a fresh string from the full pipeline
                 // input, which discards every earlier operation in the chain.
-                var result = ApplyConcat(s, pipelineInput);
-                return (result, null);
+                return (ApplyConcat(s, pipelineInput), null);
             }
 
             case "truncate":
             {
-                var result = ApplyTruncate(current, s);
-                return (result, null);
+                return (ApplyTruncate(current, s), null);
             }
 
             case "padLeft":
             {
-                var result = ApplyPad(current, s, left: true);
-                return (result, null);
+                return (ApplyPad(current, s, left: true), null);
             }
 
             case "padRight":
             {
-                var result = ApplyPad(current, s, left: false);
-                return (result, null);
+                return (ApplyPad(current, s, left: false), null);
             }
 
             case "substring":
             {
-                var result = ApplySubstring(current, s);
-                return (result, null);
+                return (ApplySubstring(current, s), null);
             }
 
             case "split":
