@@ -52,7 +52,7 @@ public sealed class AggregatorExecutor : CapabilityExecutor
         // concurrent adds.
         if (_states.Count > MaxStates)
         {
-            EvictOldestStates();
+            EvictQuarterOfStates();
         }
 
         // State is kept per workflow and node, so the same node id in two workflows aggregates
@@ -151,7 +151,7 @@ public sealed class AggregatorExecutor : CapabilityExecutor
     /// <summary>
     /// Removes a quarter of the tracked aggregation states in a single O(n) pass, keeping the dictionary below the cap.
     /// </summary>
-    private static void EvictOldestStates()
+    private static void EvictQuarterOfStates()
     {
         // Dictionary key order is unspecified, so the removed quarter is arbitrary rather than the
         // oldest; evicted nodes restart from zero.
