@@ -175,11 +175,11 @@ public sealed class MathExecutor : CapabilityExecutor
         var jsonStr = input is string s ? s : JsonSerializer.Serialize(input);
         try
         {
-            using var doc2 = JsonDocument.Parse(jsonStr);
-            if (doc2.RootElement.ValueKind == JsonValueKind.Object)
+            using var doc = JsonDocument.Parse(jsonStr);
+            if (doc.RootElement.ValueKind == JsonValueKind.Object)
             {
                 var dict = new Dictionary<string, object>();
-                foreach (var prop in doc2.RootElement.EnumerateObject())
+                foreach (var prop in doc.RootElement.EnumerateObject())
                     dict[prop.Name] = prop.Value.Clone();
                 // A field that already has the output name is overwritten by the result.
                 dict[outputField] = result;
