@@ -57,7 +57,7 @@ public sealed class DatabaseUpsertExecutor : CapabilityExecutor
         var settings = node.Settings;
         var dbPath = settings.GetValueOrDefault("dbPath")?.ToString() ?? string.Empty;
         var tableName = settings.GetValueOrDefault("tableName")?.ToString() ?? string.Empty;
-        var columnMap = settings.GetValueOrDefault("columnMap")?.ToString() ?? string.Empty;
+        var columnMapJson = settings.GetValueOrDefault("columnMap")?.ToString() ?? string.Empty;
         var conflictKeysRaw = settings.GetValueOrDefault("conflictKeys")?.ToString() ?? string.Empty;
         // Any value other than "true", such as "false" or "1", turns the flag off. Only an absent
         // setting defaults to true.
@@ -79,7 +79,7 @@ public sealed class DatabaseUpsertExecutor : CapabilityExecutor
         Dictionary<string, string> colMap;
         // Both a blank map and "{}" fall back to the default map, which stores the whole input in
         // "data" and the time in "recorded_at".
-        if (string.IsNullOrWhiteSpace(columnMap) || columnMap.Trim() is "{}" or "")
+        if (string.IsNullOrWhiteSpace(columnMapJson) || columnMapJson.Trim() is "{}" or "")
         {
             colMap = new Dictionary<string, string> { ["data"] = "__input_json__", ["recorded_at"] = "_timestamp" };
         }
@@ -89,7 +89,7 @@ public sealed class DatabaseUpsertExecutor : CapabilityExecutor
             {
                 // A JSON null deserialises to null and is turned into an empty map, which the
                 // count check below then rejects.
-                colMap = JsonSerializer.Deserialize<Dictionary<string, string>>(columnMap) ?? new();
+                colMap = JsonSerializer.Deserialize<Dictionary<string, string>>(columnMapJson) ?? new();
             }
             catch (JsonException ex)
             {
@@ -147,8 +147,8 @@ public sealed class DatabaseUpsertExecutor : CapabilityExecutor
             return StepOutcome.Ok(node.NodeId, node.NodeType, node.Label,
                 new { db_path = "dry_run", upsert_rows = 0, table = tableName, dry_run = true });
 
-        var strDs = $"Data Source={dbPath}";
-        await using var sqliteCon = new SqliteConnection(strDs);
+        var connectionString = $"Data Source={dbPath}";
+        await using var sqliteCon = new SqliteConnection(connectionString);
         await sqliteCon.OpenAsync(ct);
 
         if (autoCreate)
