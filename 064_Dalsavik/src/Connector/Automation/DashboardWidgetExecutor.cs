@@ -58,7 +58,7 @@ public sealed class DashboardWidgetExecutor : CapabilityExecutor
 
         // Store in the variables dict under a reserved key prefix
         string descriptorKey = $"__widget_{widgetId}";
-        ((Dictionary<string, object?>)ctx.Variables)[descriptorKey] = JsonSerializer.Serialize(widgetDescriptor);
+        ctx.Variables[descriptorKey] = JsonSerializer.Serialize(widgetDescriptor);
 
         // The step output takes its own UtcNow reading, so it can differ slightly from the
         // descriptor's updatedAt.
