@@ -100,9 +100,9 @@ namespace Dalsavik.Connector.Automation
             try
             {
                 using var doc = JsonDocument.Parse(input is string s ? s : JsonSerializer.Serialize(input));
-                var dict = doc.RootElement;
-                if (dict.ValueKind != JsonValueKind.Object) return template;
-                foreach (var prop in dict.EnumerateObject())
+                var root = doc.RootElement;
+                if (root.ValueKind != JsonValueKind.Object) return template;
+                foreach (var prop in root.EnumerateObject())
                     template = template.Replace("{{" + prop.Name + "}}", prop.Value.ToString());
             }
             catch (JsonException ex) { Logger.LogDebug(ex, "[{ConnectorId}.{CapabilityId}] Template substitution JSON parse failed.", ConnectorId, CapabilityId); }
