@@ -4,7 +4,7 @@ namespace Dalsavik.Connector.ECommerce;
 
 /// <summary>
 /// Manifest definition for the E-Commerce connector.
-/// 5a: stock management capabilities across WooCommerce, Magento, OpenCart, PrestaShop.
+/// Stock management capabilities across WooCommerce, Magento, OpenCart, PrestaShop.
 /// </summary>
 public sealed class ECommerceConnectorDefinition : DeviceConnectorDefinition
 {

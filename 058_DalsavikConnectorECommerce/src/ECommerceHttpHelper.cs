@@ -8,7 +8,7 @@ using Dalsavik.Core.Connectors;
 namespace Dalsavik.Connector.ECommerce;
 
 /// <summary>
-/// Shared HTTP utilities for the E-Commerce connector. All 5a capability executors
+/// Shared HTTP utilities for the E-Commerce connector. All capability executors
 /// (WooCommerce, Magento, OpenCart, PrestaShop) route through these helpers so
 /// timeout handling, auth injection, and response parsing live in one place.
 /// </summary>
