@@ -13,24 +13,24 @@ public sealed class CatalogCreateProductExecutor : CapabilityExecutor
 
     public override async Task<StepOutcome> ExecuteAsync(NodeInstance node, DeviceInstance device, ExecutionContext ctx, CancellationToken ct)
     {
-        var wf = node.Settings;
-        var platform = wf.GetValueOrDefault("platform")?.ToString() ?? "";
-        var siteUrl = wf.GetValueOrDefault("siteUrl")?.ToString() ?? "";
-        var apiKey = wf.GetValueOrDefault("apiKey")?.ToString() ?? "";
-        var apiSecret = wf.GetValueOrDefault("apiSecret")?.ToString() ?? "";
+        var settings = node.Settings;
+        var platform = settings.GetValueOrDefault("platform")?.ToString() ?? "";
+        var siteUrl = settings.GetValueOrDefault("siteUrl")?.ToString() ?? "";
+        var apiKey = settings.GetValueOrDefault("apiKey")?.ToString() ?? "";
+        var apiSecret = settings.GetValueOrDefault("apiSecret")?.ToString() ?? "";
         // A missing or non-numeric timeout falls back to 15000 ms; a parsed zero or negative value
         // is passed through unchanged.
-        var timeoutMs = int.TryParse(wf.GetValueOrDefault("timeoutMs")?.ToString(), out var tm) ? tm : 15000;
-        var name = wf.GetValueOrDefault("name")?.ToString() ?? "";
-        var description = wf.GetValueOrDefault("description")?.ToString() ?? "";
-        var shortDescription = wf.GetValueOrDefault("shortDescription")?.ToString() ?? "";
-        var sku = wf.GetValueOrDefault("sku")?.ToString() ?? "";
-        var regularPrice = wf.GetValueOrDefault("regularPrice")?.ToString() ?? "";
-        var salePrice = wf.GetValueOrDefault("salePrice")?.ToString() ?? "";
+        var timeoutMs = int.TryParse(settings.GetValueOrDefault("timeoutMs")?.ToString(), out var tm) ? tm : 15000;
+        var name = settings.GetValueOrDefault("name")?.ToString() ?? "";
+        var description = settings.GetValueOrDefault("description")?.ToString() ?? "";
+        var shortDescription = settings.GetValueOrDefault("shortDescription")?.ToString() ?? "";
+        var sku = settings.GetValueOrDefault("sku")?.ToString() ?? "";
+        var regularPrice = settings.GetValueOrDefault("regularPrice")?.ToString() ?? "";
+        var salePrice = settings.GetValueOrDefault("salePrice")?.ToString() ?? "";
         // Only a missing setting becomes "draft"; an empty string is kept as empty and sent as is.
-        var productStatus = wf.GetValueOrDefault("productStatus")?.ToString() ?? "draft";
-        var categories = wf.GetValueOrDefault("categories")?.ToString() ?? "";
-        var weight = wf.GetValueOrDefault("weight")?.ToString() ?? "";
+        var productStatus = settings.GetValueOrDefault("productStatus")?.ToString() ?? "draft";
+        var categories = settings.GetValueOrDefault("categories")?.ToString() ?? "";
+        var weight = settings.GetValueOrDefault("weight")?.ToString() ?? "";
 
         var resolvedInput = ResolveInput(node, ctx);
         // Incoming data only fills fields left empty in settings, so a configured value always
