@@ -8,8 +8,9 @@ using Dalsavik.Core.Discovery;
 namespace Dalsavik.Connector.Discovery;
 
 /// <summary>
-/// DNS-SD browse over mDNS (the multicast client, query builder and packet parser of 088): PTR
-/// queries for each service type in mdns.serviceTypes, answers collected for mdns.listenSeconds.
+/// DNS-SD browse over mDNS (the multicast client, query builder and packet parser of
+/// MatterBridge.Discovery): PTR queries for each service type in mdns.serviceTypes, answers
+/// collected for mdns.listenSeconds.
 /// </summary>
 public sealed class MdnsDiscoveryProbe : IDiscoveryProbe, IDiscoveryProbeMetadata
 {

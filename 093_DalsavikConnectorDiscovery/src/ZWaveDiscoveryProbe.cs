@@ -14,7 +14,7 @@ namespace Dalsavik.Connector.Discovery;
 /// Primary path (online and active): queries the Z-Wave JS UI REST API
 /// ({@code GET /api/nodes}) on the configured port (default 8091) to enumerate
 /// actively paired nodes. Returns multiple {@link DiscoveredDevice} entries —
-/// one per node — per require.md FR4, recorded in DEVIATIONS.md D027.
+/// one per node.
 /// </para>
 ///
 /// <para>
@@ -24,8 +24,7 @@ namespace Dalsavik.Connector.Discovery;
 /// intent — serial port enumeration alone cannot confirm a Z-Wave stick is
 /// physically attached, but it is the correct fallback when Z-Wave JS UI
 /// has never been started. Only one device per active port is returned
-/// (controller candidate). This is an explicit fallback documented in
-/// DEVIATIONS.md D021/D027 per require.md FR4.
+/// (controller candidate). This is an explicit fallback.
 /// </para>
 ///
 /// <para>
@@ -47,7 +46,7 @@ public sealed class ZWaveDiscoveryProbe : IDiscoveryProbe, IDiscoveryProbeMetada
     public string Icon        => "\uD83D\uDCF3"; // 📳
     public string BadgeColor  => "bg-violet-100 text-violet-700";
 
-    // One-key domain-object filter per D012/D027.
+    // One-key domain-object filter.
     // Serial port filter is declared for the fallback enumeration path (Z-Wave
     // controller candidates). The node count is discovered from the REST API.
     public IReadOnlyList<DiscoveryOptionDescriptor> SupportedOptions =>
@@ -237,7 +236,7 @@ public sealed class ZWaveDiscoveryProbe : IDiscoveryProbe, IDiscoveryProbeMetada
 
     /// <summary>
     /// Z-Wave JS UI REST API /api/nodes response.
-    /// Returns array of nodes with nodeId, name, and deviceClass fields (SR-064).
+    /// Returns array of nodes with nodeId, name, and deviceClass fields.
     /// </summary>
     private sealed class ZWaveNodesResponse
     {
@@ -251,7 +250,7 @@ public sealed class ZWaveDiscoveryProbe : IDiscoveryProbe, IDiscoveryProbeMetada
     /// <summary>
     /// Individual Z-Wave node from /api/nodes response.
     /// Captures nodeId (mandatory), name (preferred display), label (fallback),
-    /// and deviceClass (used to classify actuators and sensors per SR-064).
+    /// and deviceClass (used to classify actuators and sensors).
     /// </summary>
     private sealed class ZWaveNode
     {
@@ -283,7 +282,7 @@ public sealed class ZWaveDiscoveryProbe : IDiscoveryProbe, IDiscoveryProbeMetada
         public ZWaveDeviceClass? DeviceClass { get; set; }
     }
 
-    /// <summary>Z-Wave device class as reported by Z-Wave JS UI (SR-064).</summary>
+    /// <summary>Z-Wave device class as reported by Z-Wave JS UI.</summary>
     private sealed class ZWaveDeviceClass
     {
         /// <summary>Basic device class: Binary Switch, Multilevel Switch, Binary Sensor, Analog Sensor, etc.</summary>
