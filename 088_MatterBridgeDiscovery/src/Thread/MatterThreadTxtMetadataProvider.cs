@@ -12,13 +12,13 @@ public class MatterThreadTxtMetadataProvider : IThreadMetadataProvider
     {
         cancellationToken.ThrowIfCancellationRequested();
 
-        var empty = new Dictionary<string, string>
+        var metadata = new Dictionary<string, string>
         {
             ["thread.host"] = hostName,
             ["thread.note"] = "Use MatterDiscoveryOptions.EnableThreadDiscovery for full ThreadMetadata on devices.",
         };
 
-        return ValueTask.FromResult<IReadOnlyDictionary<string, string>>(empty);
+        return ValueTask.FromResult<IReadOnlyDictionary<string, string>>(metadata);
     }
 
     /// <summary>
