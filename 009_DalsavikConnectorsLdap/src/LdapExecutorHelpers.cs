@@ -110,7 +110,7 @@ internal static class LdapExecutorHelpers
 
     /// <summary>
     /// attributesJson (a JSON object of attribute name to a value or an array of values) as
-    /// attribute values; blank gives none. Same rules as ActiveDirectoryExecutorHelpers.ParseAttributesJson (043).
+    /// attribute values; blank gives none. Same rules as ActiveDirectoryExecutorHelpers.ParseAttributesJson.
     /// </summary>
     public static Dictionary<string, string[]> ParseAttributesJson(string json)
     {
