@@ -101,8 +101,7 @@ public sealed class WpCreatePostExecutor : CapabilityExecutor
         // On failure the helper's error text becomes the message as is, with no prefix.
         if (!ok) return StepOutcome.Fail(node.NodeId, node.NodeType, node.Label, err);
 
-        var result = ExtractPostResult(resBody);
-        return StepOutcome.Ok(node.NodeId, node.NodeType, node.Label, result);
+        return StepOutcome.Ok(node.NodeId, node.NodeType, node.Label, ExtractPostResult(resBody));
     }
 
     /// <summary>
