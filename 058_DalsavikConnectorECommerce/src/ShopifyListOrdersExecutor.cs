@@ -19,11 +19,11 @@ public sealed class ShopifyListOrdersExecutor : CapabilityExecutor
         string os = s.GetValueOrDefault("orderStatus")?.ToString() ?? "any";
         string fs = s.GetValueOrDefault("financialStatus")?.ToString() ?? "";
         string lim = s.GetValueOrDefault("limit")?.ToString() ?? "50";
-        string cb = s.GetValueOrDefault("createdAtMin")?.ToString() ?? "";
+        string createdAtMin = s.GetValueOrDefault("createdAtMin")?.ToString() ?? "";
         object? input = ResolveInput(node, ctx);
         // Input overrides orderStatus only while the setting is still the default "any", and
         // createdAtMin only when the setting is empty; settings otherwise take precedence.
-        if (input is JsonElement je && je.ValueKind == JsonValueKind.Object) { if (os == "any" && je.TryGetProperty("orderStatus", out var o)) os = o.GetString() ?? os; if (string.IsNullOrEmpty(cb) && je.TryGetProperty("createdAtMin", out var c)) cb = c.GetString() ?? cb; }
+        if (input is JsonElement je && je.ValueKind == JsonValueKind.Object) { if (os == "any" && je.TryGetProperty("orderStatus", out var o)) os = o.GetString() ?? os; if (string.IsNullOrEmpty(createdAtMin) && je.TryGetProperty("createdAtMin", out var c)) createdAtMin = c.GetString() ?? createdAtMin; }
 
         // Dry run answers with two fixed orders, with creation times one day ago and now, before
         // credentials are checked.
@@ -36,7 +36,7 @@ public sealed class ShopifyListOrdersExecutor : CapabilityExecutor
         if (!string.IsNullOrEmpty(fs)) qp.Add($"financial_status={fs}");
         // Only created_at_min is URL-escaped, because timestamps such as "+02:00" contain
         // characters that break a query string.
-        if (!string.IsNullOrEmpty(cb)) qp.Add($"created_at_min={Uri.EscapeDataString(cb)}");
+        if (!string.IsNullOrEmpty(createdAtMin)) qp.Add($"created_at_min={Uri.EscapeDataString(createdAtMin)}");
 
         string url = ShopifyHelper.BaseUrl(d, v) + "/orders.json?" + string.Join("&", qp);
         var (ok, _, resp, err) = await ECommerceHttpHelper.SendAsync("GET", url, null, c => ShopifyHelper.Auth(c, t), timeout, ct);
