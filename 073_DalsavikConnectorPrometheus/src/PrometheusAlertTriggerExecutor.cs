@@ -117,7 +117,7 @@ public sealed class PrometheusAlertTriggerExecutor : CapabilityExecutor
 
                 // Holds the alert name: labels.alertname first, then a root alertname, else
                 // "unknown".
-                var labels      = GetLabel(el, "alertname") ?? "unknown";
+                var name        = GetLabel(el, "alertname") ?? "unknown";
                 // A missing or null status counts as "firing". Missing or null times become empty
                 // strings.
                 var status      = el.TryGetProperty("status", out var s) ? s.GetString() ?? "firing" : "firing";
@@ -126,7 +126,7 @@ public sealed class PrometheusAlertTriggerExecutor : CapabilityExecutor
                 var startsAt    = el.TryGetProperty("startsAt", out var st) ? st.GetString() ?? "" : "";
                 var endsAt      = el.TryGetProperty("endsAt",   out var et) ? et.GetString() ?? "" : "";
 
-                alert = new PrometheusAlertPayload(labels, status, labelsObj, annotsObj, startsAt, endsAt);
+                alert = new PrometheusAlertPayload(name, status, labelsObj, annotsObj, startsAt, endsAt);
                 return true;
             }
 
