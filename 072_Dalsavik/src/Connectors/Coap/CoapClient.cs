@@ -94,8 +94,7 @@ internal static class CoapClient
         {
             while (true)
             {
-                var receiveTask = udp.ReceiveAsync(cts.Token);
-                var result = await receiveTask;
+                var result = await udp.ReceiveAsync(cts.Token);
                 // An empty ACK (type 2, code 0.00) means the response follows separately, so keep waiting.
                 if (result.Buffer.Length >= HeaderSize && result.Buffer[1] == 0 && ((result.Buffer[0] >> 4) & 0x03) == 2)
                     continue;
