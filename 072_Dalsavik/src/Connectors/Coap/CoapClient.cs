@@ -234,12 +234,12 @@ internal static class CoapClient
         var len = value.Length;
         // Values above 12 use nibble 13 plus one extra byte of value - 13. For example, a length
         // of 20 gives nibble 13 followed by the byte 7.
-        var dNibble = delta <= 12 ? delta : 13;
-        var lNibble = len   <= 12 ? len   : 13;
+        var dNibble = delta <= 12 ? delta : Extended1ByteNibble;
+        var lNibble = len   <= 12 ? len   : Extended1ByteNibble;
 
         bw.Write((byte)((dNibble << 4) | lNibble));
-        if (dNibble == 13) bw.Write((byte)(delta - 13));
-        if (lNibble == 13) bw.Write((byte)(len - 13));
+        if (dNibble == Extended1ByteNibble) bw.Write((byte)(delta - Extended1ByteOffset));
+        if (lNibble == Extended1ByteNibble) bw.Write((byte)(len - Extended1ByteOffset));
         bw.Write(value);
     }
 }
