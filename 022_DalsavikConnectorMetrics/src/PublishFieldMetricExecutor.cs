@@ -121,10 +121,10 @@ public sealed class PublishFieldMetricExecutor : CapabilityExecutor
             // Each candidate path is tried in this order: as given, with "payload." prepended,
             // then with every "payload." removed. Distinct drops duplicates, so "payload.power"
             // tries "payload.power" then "power".
-            foreach (var segment in new[] { path, path.StartsWith("payload.", StringComparison.OrdinalIgnoreCase) ? path : "payload." + path, path.Replace("payload.", "", StringComparison.OrdinalIgnoreCase) }.Distinct(StringComparer.OrdinalIgnoreCase))
+            foreach (var candidatePath in new[] { path, path.StartsWith("payload.", StringComparison.OrdinalIgnoreCase) ? path : "payload." + path, path.Replace("payload.", "", StringComparison.OrdinalIgnoreCase) }.Distinct(StringComparer.OrdinalIgnoreCase))
             {
                 // Cloned, as the element must outlive the document disposed below.
-                if (Navigate(doc.RootElement, segment, out el)) { el = el.Clone(); return true; }
+                if (Navigate(doc.RootElement, candidatePath, out el)) { el = el.Clone(); return true; }
             }
             // Bindings often resolve to an outer envelope { topic, payload: "{\"power\":4.6}" }
             if (doc.RootElement.ValueKind == JsonValueKind.Object &&
