@@ -76,14 +76,14 @@ public sealed class CanDiscoveryBridge : ICanDiscoveryBridge
     {
         CanBusWorkflowRequestValidator.Validate(request);
 
-        IReadOnlyList<CanBusInterfaceInfo> running = DiscoverInterfaces(request);
+        IReadOnlyList<CanBusInterfaceInfo> interfaces = DiscoverInterfaces(request);
         // Keyed by adapter, frame format and identifier, so the same numeric identifier on two
         // adapters, or as standard and extended, counts as separate entries.
         ConcurrentDictionary<string, MutableDevice> devices = new();
 
         // Adapters are listened to one after another, so the total time is the listen duration
         // times the number of running adapters.
-        foreach (CanBusInterfaceInfo iface in running.Where(i => i.IsUp))
+        foreach (CanBusInterfaceInfo iface in interfaces.Where(i => i.IsUp))
         {
             await PassiveListenAsync(iface.Name, request, devices, cancellationToken).ConfigureAwait(false);
         }
