@@ -13,10 +13,6 @@ public class TicketingConnectorDefinition : DeviceConnectorDefinition
     public override string Icon => "🎫";
     public override string Color => "#7c3aed";
     public override string Description => "Create issues in Jira, GitHub, Azure DevOps, and Zendesk.";
-    /// <summary>
-    /// Only the Jira action has an executor in this connector; the other three contracts describe
-    /// settings only.
-    /// </summary>
     public override bool SupportsCloudExecution => true;
 
     public override IReadOnlyList<CapabilityContract> Capabilities =>
