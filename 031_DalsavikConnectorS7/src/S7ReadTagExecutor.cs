@@ -3,7 +3,7 @@
  *
  * Role: Read a tag from a Siemens S7 PLC executor (s7/readTag)
  * Exports: S7ReadTagExecutor
- * Depends on: Dalsavik.Core.Connectors, Dalsavik.Core.Engine, S7.Net (external NuGet), helpers/S7SettingsMapper.cs
+ * Depends on: Dalsavik.Core.Connectors, Dalsavik.Core.Engine, S7.Net (external NuGet), S7SettingsMapper.cs
  *
  * Security:  declares SideEffectFree = true (from S7ConnectorDefinition) — a
  *            tag read has no physical side effects and is safe to auto-run.

@@ -5,7 +5,7 @@
  *   (s7/writeTag)
  * Exports: S7WriteTagExecutor
  * Depends on: Dalsavik.Core.Connectors, Dalsavik.Core.Engine,
- *             S7.Net (external NuGet), helpers/S7SettingsMapper.cs
+ *             S7.Net (external NuGet), S7SettingsMapper.cs
  *
  * Security:  classification:normal — standard executor.
  *            Security level is declared on the CAPABILITY contract
