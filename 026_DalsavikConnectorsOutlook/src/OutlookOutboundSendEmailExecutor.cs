@@ -37,11 +37,11 @@ public sealed class OutlookOutboundSendEmailExecutor : CapabilityExecutor
             // including a misspelling, falls through to Graph.
             if (string.Equals(sendMethod, "Smtp", StringComparison.OrdinalIgnoreCase))
             {
-                var host = ProviderMailDefaults.OutlookSmtp(
+                var smtp = ProviderMailDefaults.OutlookSmtp(
                     EmailExecutorHelpers.Require(s, "mailboxUser"),
                     EmailExecutorHelpers.Require(s, "password"));
-                host = host with { Host = EmailExecutorHelpers.Get(s, "smtpHost", host.Host) };
-                result = await SmtpEmailSender.SendAsync(host, sendOptions, ct).ConfigureAwait(false);
+                smtp = smtp with { Host = EmailExecutorHelpers.Get(s, "smtpHost", smtp.Host) };
+                result = await SmtpEmailSender.SendAsync(smtp, sendOptions, ct).ConfigureAwait(false);
             }
             else
             {
