@@ -1,6 +1,6 @@
 namespace Dalsavik.Core.Engine;
 
-/// <summary>Result reported by an agent after leasing a command (WO3.5).</summary>
+/// <summary>Result reported by an agent after leasing a command.</summary>
 public sealed class AgentCommandResult
 {
     /// <summary>

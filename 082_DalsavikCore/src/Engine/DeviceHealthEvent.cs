@@ -4,11 +4,10 @@ namespace Dalsavik.Core.Engine;
 
 /// <summary>
 /// A device health transition, broadcast on the event bus when a device instance's
-/// <see cref="DeviceHealthStatus"/> changes (WO1 of the device-health-bus plan).
-/// Routed to workflows via trigger.deviceHealth at match time — see
-/// docs/design/device-connector-lifecycle-plan.md §3.4, Layer 4.
+/// <see cref="DeviceHealthStatus"/> changes.
+/// Routed to workflows via trigger.deviceHealth at match time.
 /// Firing should be deliberately small; vibration/sensor noise must be tamed at the
-/// optional IHealthReporter (Layer 5), not here — see PRODUCTION_READINESS.md OPEN-5.
+/// optional IHealthReporter, not here.
 /// </summary>
 public sealed class DeviceHealthEvent
 {

@@ -1,8 +1,8 @@
 namespace Dalsavik.Core.Engine;
 
 /// <summary>
-/// Narrow, observational rollup of device instance health (WO1 of the device-health-bus plan).
-/// Collection-only — no firing or summary wiring here; see plan §6 WO2.
+/// Narrow, observational rollup of device instance health.
+/// Collection-only — no firing or summary wiring here.
 /// </summary>
 public sealed class DeviceHealthRollup
 {
@@ -22,8 +22,7 @@ public sealed class DeviceHealthRollup
     /// Computes the rollup from the in-memory registry. Excludes
     /// <see cref="Connectors.DeviceInstance.Unbound"/> from all three counts, and groups
     /// by <see cref="Connectors.DeviceInstance.HealthStatus"/> — the shared denominator
-    /// enabling "N of M healthy" framing, consistent with connector.releaseGate's formula
-    /// (plan §5 #5).
+    /// enabling "N of M healthy" framing, consistent with connector.releaseGate's formula.
     /// </summary>
     public static DeviceHealthRollup FromRegistry(IDeviceInstanceRegistry registry)
     {
