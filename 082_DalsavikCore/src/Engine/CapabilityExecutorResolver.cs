@@ -13,13 +13,9 @@ public class CapabilityExecutorResolver : ICapabilityExecutorResolver
         {
             if (executor is CapabilityExecutor typedExecutor)
             {
-                // loggerType is computed but not used; the logger comes from CreateLogger(Type)
-                // instead.
-                var loggerType = typeof(ILogger<>).MakeGenericType(executor.GetType());
                 // Only inject a logger if the executor has a Logger property assignment available (always true for CapabilityExecutor)
                 // We use CreateLogger(executor.GetType()) which returns ILogger
-                var logger = loggerFactory.CreateLogger(executor.GetType());
-                typedExecutor.Logger = logger;
+                typedExecutor.Logger = loggerFactory.CreateLogger(executor.GetType());
             }
         }
 
