@@ -51,7 +51,7 @@ public static class GlobalVariableSettingResolver
                 var key = match.Groups[1].Value;
                 // Scope 0 is tried before the workflow's id, so a value stored under 0 wins over a
                 // workflow value with the same key.
-                var scopedValue = await store.GetAsync(0, key, ct)
+                var scopedValue = await store.GetAsync(GlobalVariableScope.WorkflowId, key, ct)
                     ?? await store.GetAsync(workflowId, key, ct);
                 if (scopedValue is not null)
                 {
