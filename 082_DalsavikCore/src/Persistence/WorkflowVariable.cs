@@ -1,7 +1,7 @@
 namespace Dalsavik.Core.Persistence;
 
 /// <summary>
-/// A key/value pair scoped to a single <see cref="WorkflowRecord"/>, with the time it was
+/// A key/value pair scoped to a single <see cref="SavedWorkflow"/>, with the time it was
 /// last updated.
 /// </summary>
 public record WorkflowVariable(int WorkflowId, string Key, string Value, DateTime UpdatedAt);
