@@ -35,8 +35,7 @@ public sealed class ExportPluginCollector
     /// </summary>
     public IReadOnlyList<string> CollectForManifest(ExportManifest manifest)
     {
-        var paths = CollectForGraphs(CollectGraphsFromManifest(manifest));
-        return paths;
+        return CollectForGraphs(CollectGraphsFromManifest(manifest));
     }
 
     /// <summary>
@@ -46,8 +45,7 @@ public sealed class ExportPluginCollector
     {
         // Graphs from all bundle workflows are flattened into one scan, so a DLL shared by several
         // workflows is returned once.
-        var paths = CollectForGraphs(bundle.Workflows.SelectMany(CollectGraphsFromManifest).ToList());
-        return paths;
+        return CollectForGraphs(bundle.Workflows.SelectMany(CollectGraphsFromManifest).ToList());
     }
 
     private IEnumerable<string> CollectGraphsFromManifest(ExportManifest manifest)
