@@ -446,9 +446,9 @@ public sealed class WorkflowExportService
             result.Add(new ExportedVariable { WorkflowId = v.WorkflowId, Key = v.Key, Value = v.Value });
 
         // Global variables (workflow_id = 0)
-        var globalVars = await _variables.ListAsync(0, ct);
+        var globalVars = await _variables.ListAsync(GlobalVariableScope.WorkflowId, ct);
         foreach (var v in globalVars)
-            result.Add(new ExportedVariable { WorkflowId = 0, Key = v.Key, Value = v.Value });
+            result.Add(new ExportedVariable { WorkflowId = GlobalVariableScope.WorkflowId, Key = v.Key, Value = v.Value });
 
         _log.LogInformation("Collected {Count} variable(s) for export ({WfCount} workflow, {GCount} global).",
             result.Count, wfVars.Count, globalVars.Count);
