@@ -9,7 +9,7 @@ using Dalsavik.Core.Triggers;
 namespace Dalsavik.Api.Services.Export;
 
 /// <summary>
-/// Computes deploy-time routing preview — never writes the intake index (FR-E07, FR-E15).
+/// Computes deploy-time routing preview — never writes the intake index.
 /// </summary>
 public sealed class ExportIngressPreviewService
 {
