@@ -205,13 +205,13 @@ await client.DisconnectAsync();
 _log.LogInformation("[Zigbee] Pairing requested. Active={Active}", pairingActive);
 return new ZigbeeDiagnosticsResult("ready", pairingActive, seconds, null, null);
 }
-catch (Exception httpEx) when (
-httpEx is System.Net.Http.HttpRequestException ||
-httpEx is TaskCanceledException ||
-httpEx is OperationCanceledException ||
-httpEx is MQTTnet.Exceptions.MqttCommunicationException)
+catch (Exception ex) when (
+ex is System.Net.Http.HttpRequestException ||
+ex is TaskCanceledException ||
+ex is OperationCanceledException ||
+ex is MQTTnet.Exceptions.MqttCommunicationException)
 {
-_log.LogWarning(httpEx, "[Zigbee] Cannot connect to MQTT broker to enable pairing: {Msg}", httpEx.Message);
+_log.LogWarning(ex, "[Zigbee] Cannot connect to MQTT broker to enable pairing: {Msg}", ex.Message);
 return new ZigbeeDiagnosticsResult("unreachable", false, null, null, null);
 }
 }
