@@ -35,7 +35,7 @@ public static class CloudDatabaseBootstrap
             }
             catch (Exception ex)
             {
-                // If the DB already had these objects out-of-band, MIGRATIONS_TABLE may be missing rows.
+                // If the DB already had these objects out-of-band, __EFMigrationsHistory may be missing rows.
                 // The patch list below is idempotent so the app can still start.
                 logger.LogWarning(ex, "[CloudDb] EF Migrate failed; continuing with idempotent schema patches.");
             }

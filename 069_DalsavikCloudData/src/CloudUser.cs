@@ -26,7 +26,7 @@ public class CloudUser : IdentityUser
     public System.DateTime LicenseExpiresAt { get; set; } = System.DateTime.UtcNow.AddYears(1);
 
     /// <summary>
-    /// Registration approval status; until approved, the account cannot use the application (PAR-01).
+    /// Registration approval status; until approved, the account cannot use the application.
     /// </summary>
     [MaxLength(20)]
     public string LicenseApprovalStatus { get; set; } = "Approved";
@@ -53,7 +53,7 @@ public class CloudUser : IdentityUser
     [MaxLength(50)]
     public string? LicenseTier { get; set; } = "Free";
     /// <summary>
-    /// Per-user instance ceiling (PRO-03). Null falls back to the tier default in <see cref="TierLimits"/>.
+    /// Per-user instance ceiling. Null falls back to the tier default in <see cref="TierLimits"/>.
     /// </summary>
     public int? MaxInstances { get; set; }
     public System.DateTime? LastLoginAt { get; set; }
