@@ -10,9 +10,6 @@ public sealed class BleSensorGattProfile : IBleGattProfile
 {
     // Bluetooth SIG standard 128-bit UUIDs for the Environmental Sensing Service
     private const string EnvSvcUuid  = "0000181a-0000-1000-8000-00805f9b34fb";
-    /// <summary>
-    /// The UUID stays declared here even though Resolve never uses it.
-    /// </summary>
     private const string TempChar    = "00002a6e-0000-1000-8000-00805f9b34fb"; // Temperature
     /// <summary>
     /// No command reads humidity: both commands below use the temperature characteristic.
