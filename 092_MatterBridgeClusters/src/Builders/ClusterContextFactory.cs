@@ -1,3 +1,4 @@
+using MatterBridge.Core.Common;
 using MatterBridge.Core.Models;
 
 namespace MatterBridge.Clusters.Builders;
@@ -17,8 +18,8 @@ public static class ClusterContextFactory
             sessionId,
             messageCounter,
             exchangeId,
-            1,
-            0x08);
+            MatterInteractionModel.ProtocolId,
+            MatterInteractionModel.InvokeRequestOpcode);
     }
 
     public static MatterMessageContext Create(

@@ -1,4 +1,5 @@
 using MatterBridge.Clusters.Encoding;
+using MatterBridge.Core.Common;
 using MatterBridge.Core.Models;
 using MatterBridge.Tlv;
 using MatterBridge.Tlv.Models;
@@ -34,7 +35,7 @@ public sealed class MatterBasicInformationClusterBuilder : IMatterBasicInformati
             MatterInvokeRequestBuilder.BuildInvokeRequestPayload(
                 payloadBuffer,
                 endpointId,
-                0x28,
+                MatterClusterIds.BasicInformation,
                 ReadVendorNameCommandId,
                 argumentWriter: null);
 

@@ -1,4 +1,5 @@
 using MatterBridge.Clusters.Encoding;
+using MatterBridge.Core.Common;
 using MatterBridge.Core.Models;
 using MatterBridge.Tlv;
 using MatterBridge.Tlv.Models;
@@ -37,7 +38,7 @@ public sealed class MatterIdentifyClusterBuilder :
             MatterInvokeRequestBuilder.BuildInvokeRequestPayload(
                 payloadBuffer,
                 endpointId,
-                0x03,
+                MatterClusterIds.Identify,
                 IdentifyCommandId,
                 (ref TlvWriter writer) =>
                     writer.WriteContextUInt(

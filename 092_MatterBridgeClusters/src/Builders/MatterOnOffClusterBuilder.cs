@@ -1,4 +1,5 @@
 using MatterBridge.Clusters.Encoding;
+using MatterBridge.Core.Common;
 using MatterBridge.Core.Models;
 using MatterBridge.Tlv;
 using MatterBridge.Tlv.Models;
@@ -72,7 +73,7 @@ public sealed class MatterOnOffClusterBuilder : IMatterOnOffClusterBuilder
             MatterInvokeRequestBuilder.BuildInvokeRequestPayload(
                 payloadBuffer,
                 endpointId,
-                0x06,
+                MatterClusterIds.OnOff,
                 commandId);
 
         return _encoder.Encode(

@@ -1,4 +1,5 @@
 using MatterBridge.Clusters.Encoding;
+using MatterBridge.Core.Common;
 using MatterBridge.Core.Models;
 using MatterBridge.Core.Models.Thread;
 using MatterBridge.Tlv;
@@ -48,8 +49,8 @@ public sealed class MatterThreadNetworkCommissioningBuilder : IMatterThreadNetwo
             MatterInvokeRequestBuilder.BuildInvokeRequestPayload(
                 payloadBuffer,
                 endpointId,
-                0x31,
-                0x03,
+                MatterClusterIds.NetworkCommissioning,
+                MatterNetworkCommissioningCommands.AddOrUpdateThreadNetwork,
                 (ref TlvWriter writer) =>
                 {
                     writer.WriteByteString(
@@ -101,8 +102,8 @@ public sealed class MatterThreadNetworkCommissioningBuilder : IMatterThreadNetwo
             MatterInvokeRequestBuilder.BuildInvokeRequestPayload(
                 payloadBuffer,
                 endpointId,
-                0x31,
-                0x06,
+                MatterClusterIds.NetworkCommissioning,
+                MatterNetworkCommissioningCommands.ConnectNetwork,
                 (ref TlvWriter writer) =>
                 {
                     writer.WriteByteString(

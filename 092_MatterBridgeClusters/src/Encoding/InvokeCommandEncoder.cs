@@ -1,3 +1,4 @@
+using MatterBridge.Core.Common;
 using MatterBridge.Core.Models;
 using MatterBridge.Protocol.Codecs;
 
@@ -37,8 +38,8 @@ public sealed class InvokeCommandEncoder
         // opcode.
         var exchange = context.Exchange with
         {
-            ProtocolId = 1,
-            Opcode = 0x08
+            ProtocolId = MatterInteractionModel.ProtocolId,
+            Opcode = MatterInteractionModel.InvokeRequestOpcode
         };
 
         var messageContext = context with
