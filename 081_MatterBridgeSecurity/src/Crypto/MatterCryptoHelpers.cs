@@ -27,10 +27,10 @@ public static class MatterCryptoHelpers
         uint messageCounter,
         ulong sourceNodeId)
     {
-        Span<byte> nonce = stackalloc byte[13];
+        Span<byte> nonce = stackalloc byte[MatterAesCcm.NonceSize];
         nonce[0] = securityFlags;
         BinaryPrimitives.WriteUInt32LittleEndian(nonce[1..5], messageCounter);
-        BinaryPrimitives.WriteUInt64LittleEndian(nonce[5..13], sourceNodeId);
+        BinaryPrimitives.WriteUInt64LittleEndian(nonce[5..MatterAesCcm.NonceSize], sourceNodeId);
         return nonce.ToArray();
     }
 

@@ -2,6 +2,7 @@ using MatterBridge.Core.Common;
 using MatterBridge.Core.Crypto;
 using MatterBridge.Core.Models;
 using MatterBridge.Protocol.Codecs;
+using MatterBridge.Protocol.Messages;
 using MatterBridge.Security.Certificates;
 using MatterBridge.Security.Crypto;
 using MatterBridge.Tlv;
@@ -60,7 +61,7 @@ public sealed class MatterCaseProtocol : IMatterCaseProtocol
         writer.WriteByteString(TlvTag.Context(4), localPub);
         writer.EndStructure();
 
-        byte[] datagram = MatterSecureChannelEncoder.EncodeUnsecured(_codec, session, exchange, 48, payloadSpan[..writer.WrittenCount]);
+        byte[] datagram = MatterSecureChannelEncoder.EncodeUnsecured(_codec, session, exchange, MatterSecureChannelProtocol.Sigma1Opcode, payloadSpan[..writer.WrittenCount]);
         IReadOnlyDictionary<string, object?> metadata = SecurityContextMetadata.Merge(context,
             ("case.nonce", random.ToArray()),
             ("case.ecdh.private", localPriv),
@@ -81,7 +82,7 @@ public sealed class MatterCaseProtocol : IMatterCaseProtocol
     {
         cancellationToken.ThrowIfCancellationRequested();
 
-        if (!MatterSecureChannelEncoder.TryDecodeApplicationPayload(_codec, response, out byte opcode, out ReadOnlySpan<byte> payload) || opcode != 49)
+        if (!MatterSecureChannelEncoder.TryDecodeApplicationPayload(_codec, response, out byte opcode, out ReadOnlySpan<byte> payload) || opcode != MatterSecureChannelProtocol.Sigma2Opcode)
         {
             return new CaseResult(session, context, ReadOnlyMemory<byte>.Empty, false, "Sigma2", "Invalid Sigma2 frame.");
         }
@@ -190,7 +191,7 @@ public sealed class MatterCaseProtocol : IMatterCaseProtocol
         payloadWriter.WriteByteString(TlvTag.Context(1), sigma3Encrypted);
         payloadWriter.EndStructure();
 
-        byte[] datagram = MatterSecureChannelEncoder.EncodeUnsecured(_codec, session, exchange, 50, sigma3Payload[..payloadWriter.WrittenCount]);
+        byte[] datagram = MatterSecureChannelEncoder.EncodeUnsecured(_codec, session, exchange, MatterSecureChannelProtocol.Sigma3Opcode, sigma3Payload[..payloadWriter.WrittenCount]);
 
         MatterSessionContext updatedSession = session with
         {
@@ -204,7 +205,7 @@ public sealed class MatterCaseProtocol : IMatterCaseProtocol
 
     private static MatterExchangeContext CreateDefaultExchange(MatterSessionContext session)
     {
-        return new MatterExchangeContext(1, 0, 0x30, session.MessageCounter, true);
+        return new MatterExchangeContext(1, MatterSecureChannelProtocol.ProtocolId, MatterSecureChannelProtocol.Sigma1Opcode, session.MessageCounter, true);
     }
 
     private static byte[] ExportUncompressedPublicKey(ECParameters parameters)
@@ -347,7 +348,7 @@ public sealed class MatterCaseProtocol : IMatterCaseProtocol
     {
         plaintext = Array.Empty<byte>();
 
-        byte[] dest = new byte[encrypted2.Length - 16];
+        byte[] dest = new byte[encrypted2.Length - MatterAesCcm.TagSize];
         bool ok = MatterAesCcm.TryDecrypt(sigma2Key, Sigma2Nonce, encrypted2, ReadOnlySpan<byte>.Empty, dest);
         if (!ok)
         {

@@ -5,6 +5,7 @@ using System.Threading;
 using MatterBridge.Core.Common;
 using MatterBridge.Core.Models;
 using MatterBridge.Protocol.Codecs;
+using MatterBridge.Protocol.Messages;
 using MatterBridge.Security.Crypto;
 using MatterBridge.Tlv;
 using MatterBridge.Tlv.Models;
@@ -40,7 +41,7 @@ public sealed class MatterPaseProtocol : IMatterPaseProtocol
         writer.WriteContextUInt(1, 16);
         writer.EndStructure();
 
-        byte[] wire = MatterSecureChannelEncoder.EncodeUnsecured(_codec, session, exchange, 32, buffer[..writer.WrittenCount]);
+        byte[] wire = MatterSecureChannelEncoder.EncodeUnsecured(_codec, session, exchange, MatterSecureChannelProtocol.PbkdfParamRequestOpcode, buffer[..writer.WrittenCount]);
         var updatedMetadata = SecurityContextMetadata.Merge(context, ("pbkdf.iterations", 1000u));
         MatterSecurityContext updated = context with
         {
@@ -56,7 +57,7 @@ public sealed class MatterPaseProtocol : IMatterPaseProtocol
         cancellationToken.ThrowIfCancellationRequested();
 
         if (!MatterSecureChannelEncoder.TryDecodeApplicationPayload(_codec, response, out byte opcode, out ReadOnlySpan<byte> payload) ||
-            opcode != 33)
+            opcode != MatterSecureChannelProtocol.PbkdfParamResponseOpcode)
         {
             return new PaseResult(session, context, ReadOnlyMemory<byte>.Empty, false, "PBKDFParamResponse", "Invalid PBKDF param response frame.");
         }
@@ -123,7 +124,7 @@ public sealed class MatterPaseProtocol : IMatterPaseProtocol
             _codec,
             session,
             exchange,
-            34,
+            MatterSecureChannelProtocol.PasePake1Opcode,
             buffer[..writer.WrittenCount]);
 
         return new PaseResult(session, context with { Metadata = updatedMetadata }, wire, false, "PASE_Pake1");
@@ -134,7 +135,7 @@ public sealed class MatterPaseProtocol : IMatterPaseProtocol
         cancellationToken.ThrowIfCancellationRequested();
 
         if (!MatterSecureChannelEncoder.TryDecodeApplicationPayload(_codec, response, out byte opcode, out ReadOnlySpan<byte> payload) ||
-            opcode != 35)
+            opcode != MatterSecureChannelProtocol.PasePake2Opcode)
         {
             return new PaseResult(session, context, ReadOnlyMemory<byte>.Empty, false, "PASE_Pake2", "Invalid PASE_Pake2 frame.");
         }
@@ -203,7 +204,7 @@ public sealed class MatterPaseProtocol : IMatterPaseProtocol
             _codec,
             session,
             exchange,
-            36,
+            MatterSecureChannelProtocol.PasePake3Opcode,
             buffer[..writer.WrittenCount]);
 
         return new PaseResult(session, context, wire, false, "PASE_Pake3");
@@ -227,7 +228,7 @@ public sealed class MatterPaseProtocol : IMatterPaseProtocol
             _codec,
             session,
             exchange,
-            37,
+            MatterSecureChannelProtocol.PaseFinishOpcode,
             empty[..writer.WrittenCount]);
 
         MatterSessionContext updatedSession = session with { SessionKey = sessionKey, MessageCounter = session.MessageCounter + 1 };
@@ -249,8 +250,8 @@ public sealed class MatterPaseProtocol : IMatterPaseProtocol
     private static MatterExchangeContext CreateDefaultExchange(MatterSessionContext session)
         => new(
             ExchangeId: 1,
-            ProtocolId: 0u,
-            Opcode: 34,
+            ProtocolId: MatterSecureChannelProtocol.ProtocolId,
+            Opcode: MatterSecureChannelProtocol.PasePake1Opcode,
             MessageCounter: session.MessageCounter,
             IsInitiator: true);
 

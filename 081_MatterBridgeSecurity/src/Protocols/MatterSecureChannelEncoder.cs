@@ -1,6 +1,7 @@
 using System;
 using MatterBridge.Core.Models;
 using MatterBridge.Protocol.Codecs;
+using MatterBridge.Protocol.Messages;
 
 namespace MatterBridge.Security.Protocols;
 
@@ -22,7 +23,7 @@ internal static class MatterSecureChannelEncoder
 
         MatterExchangeContext updatedExchange = exchange with
         {
-            ProtocolId = 0u,
+            ProtocolId = MatterSecureChannelProtocol.ProtocolId,
             Opcode = opcode
         };
 
@@ -49,7 +50,7 @@ internal static class MatterSecureChannelEncoder
             return false;
         }
 
-        if (decoded.ProtocolId != 0u)
+        if (decoded.ProtocolId != MatterSecureChannelProtocol.ProtocolId)
         {
             return false;
         }
