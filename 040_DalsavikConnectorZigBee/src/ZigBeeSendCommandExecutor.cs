@@ -76,7 +76,7 @@ public sealed class ZigBeeSendCommandExecutor : CapabilityExecutor
         if (ctx.ExecutionMode == ExecutionMode.WhatIf)
         {
             return StepOutcome.Ok(node.NodeId, node.NodeType, node.Label,
-                (object)new { device = deviceName, topic, payload = jsonPayload, publishedAtUtc = DateTime.UtcNow, isSimulated = true });
+                new { device = deviceName, topic, payload = jsonPayload, publishedAtUtc = DateTime.UtcNow, isSimulated = true });
         }
 
         // Merge input: string = raw JSON body; object = serialise then deep-merge over preset
@@ -119,7 +119,7 @@ public sealed class ZigBeeSendCommandExecutor : CapabilityExecutor
             await client.DisconnectAsync(cancellationToken: CancellationToken.None);
 
             return StepOutcome.Ok(node.NodeId, node.NodeType, node.Label,
-                (object)new { device = deviceName, topic, payload = jsonPayload, publishedAtUtc = DateTime.UtcNow });
+                new { device = deviceName, topic, payload = jsonPayload, publishedAtUtc = DateTime.UtcNow });
         }
         catch (Exception ex)
         {
