@@ -1,5 +1,6 @@
 using System;
 using System.Buffers.Binary;
+using MatterBridge.Protocol.Messages;
 
 namespace MatterBridge.Protocol.Encoding;
 
@@ -57,7 +58,7 @@ internal static class MatterPacketHeaderCodec
         offset += 4;
 
         // Bit 0x04 of the message flags marks an 8-byte source node id.
-        if ((header.MessageFlags & 0x04) != 0 && header.SourceNodeId is not null)
+        if ((header.MessageFlags & MatterPacketMessageFlags.SourceNodeIdPresent) != 0 && header.SourceNodeId is not null)
         {
             BinaryPrimitives.WriteUInt64LittleEndian(destination.Slice(offset, 8), header.SourceNodeId.Value);
             offset += 8;
@@ -65,13 +66,13 @@ internal static class MatterPacketHeaderCodec
 
         // The low two bits select the destination: 1 is an 8-byte node id, 2 is a 2-byte group id,
         // and 0 or 3 write none.
-        int destinationSize = header.MessageFlags & 0x03;
-        if (destinationSize == 1 && header.DestinationNodeId is not null)
+        int destinationSize = header.MessageFlags & MatterPacketMessageFlags.DestinationSizeMask;
+        if (destinationSize == MatterPacketMessageFlags.DestinationSizeNodeId64 && header.DestinationNodeId is not null)
         {
             BinaryPrimitives.WriteUInt64LittleEndian(destination.Slice(offset, 8), header.DestinationNodeId.Value);
             offset += 8;
         }
-        else if (destinationSize == 2 && header.DestinationGroupId is not null)
+        else if (destinationSize == MatterPacketMessageFlags.DestinationSizeGroupId16 && header.DestinationGroupId is not null)
         {
             BinaryPrimitives.WriteUInt16LittleEndian(destination.Slice(offset, 2), header.DestinationGroupId.Value);
             offset += 2;
@@ -102,7 +103,7 @@ internal static class MatterPacketHeaderCodec
         offset += 4;
 
         ulong? sourceNodeId = null;
-        if ((messageFlags & 0x04) != 0)
+        if ((messageFlags & MatterPacketMessageFlags.SourceNodeIdPresent) != 0)
         {
             if (offset + 8 > packet.Length)
                 return false;
@@ -113,9 +114,9 @@ internal static class MatterPacketHeaderCodec
 
         ulong? destinationNodeId = null;
         ushort? destinationGroupId = null;
-        int destinationSize = messageFlags & 0x03;
+        int destinationSize = messageFlags & MatterPacketMessageFlags.DestinationSizeMask;
 
-        if (destinationSize == 1)
+        if (destinationSize == MatterPacketMessageFlags.DestinationSizeNodeId64)
         {
             if (offset + 8 > packet.Length)
                 return false;
@@ -123,7 +124,7 @@ internal static class MatterPacketHeaderCodec
             destinationNodeId = BinaryPrimitives.ReadUInt64LittleEndian(packet.Slice(offset, 8));
             offset += 8;
         }
-        else if (destinationSize == 2)
+        else if (destinationSize == MatterPacketMessageFlags.DestinationSizeGroupId16)
         {
             if (offset + 2 > packet.Length)
                 return false;
@@ -146,10 +147,10 @@ internal static class MatterPacketHeaderCodec
     /// </summary>
     public static byte BuildMessageFlags(byte version, bool sourceNodeIdPresent, byte destinationSize)
     {
-        byte flags = (byte)(version << 4);
+        byte flags = (byte)(version << MatterPacketMessageFlags.VersionShift);
         if (sourceNodeIdPresent)
-            flags |= 0x04;
-        flags |= (byte)(destinationSize & 0x03);
+            flags |= MatterPacketMessageFlags.SourceNodeIdPresent;
+        flags |= (byte)(destinationSize & MatterPacketMessageFlags.DestinationSizeMask);
         return flags;
     }
 
@@ -159,6 +160,6 @@ internal static class MatterPacketHeaderCodec
     /// </summary>
     public static bool IsEncrypted(ushort sessionId, byte securityFlags)
     {
-        return (securityFlags & 0x03) != 0 || sessionId != 0;
+        return (securityFlags & MatterPacketSecurityFlags.SessionTypeMask) != 0 || sessionId != MatterSessionIds.Unsecured;
     }
 }
