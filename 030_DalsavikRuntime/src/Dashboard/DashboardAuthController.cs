@@ -180,12 +180,12 @@ public sealed class DashboardAuthController : Controller
             return Redirect("/login?paired=1");
         }
 
-        var current2 = await _auth.GetCurrentUserAsync(HttpContext, ct);
-        if (current2 != null)
+        var signedInUser = await _auth.GetCurrentUserAsync(HttpContext, ct);
+        if (signedInUser != null)
         {
             // The raw cookie token is preferred, and the user's session token is the fallback. The
             // pairing call needs whichever bearer token actually authenticated this browser.
-            var userToken = _auth.ReadSessionToken(HttpContext) ?? current2.Token;
+            var userToken = _auth.ReadSessionToken(HttpContext) ?? signedInUser.Token;
             var (paired, pairError) = await _auth.PairWithExistingSessionAsync(userToken, _identity.AgentId, ct);
             if (paired != null)
             {
@@ -204,8 +204,8 @@ public sealed class DashboardAuthController : Controller
         ViewBag.AgentId = _identity.AgentId;
         ViewBag.ExternalProviders = await _auth.GetExternalProvidersAsync(ct);
         ViewBag.FromLogin = fromLogin;
-        ViewBag.SignedInUser = current2;
-        ViewBag.Email = current2?.Email ?? current2?.UserId;
+        ViewBag.SignedInUser = signedInUser;
+        ViewBag.Email = signedInUser?.Email ?? signedInUser?.UserId;
         ViewBag.IsCatalogPackage = IsCatalogPackage();
         ViewBag.AccountRecoveryUrl = RuntimeAccountRecovery.ResolveCloudAppUrl(_config);
         ViewBag.ForgotPasswordUrl = RuntimeAccountRecovery.ResolveForgotPasswordUrl(_config);
