@@ -3,7 +3,6 @@ using Microsoft.AspNetCore.Mvc;
 using Dalsavik.Connector.Business.Approval;
 using Dalsavik.Connectors.Business.Approval;
 using Dalsavik.Runtime.Events;
-using ActionResultApp = Microsoft.AspNetCore.Mvc.IActionResult;
 
 namespace Dalsavik.Runtime.BusinessApprovals;
 
@@ -16,7 +15,7 @@ public sealed class BusinessApprovalsController : ControllerBase
     public BusinessApprovalsController(EventIngressAuth auth) => _auth = auth;
 
     [HttpGet]
-    public async Task<ActionResultApp> List(
+    public async Task<IActionResult> List(
         [FromQuery] string? approver = null,
         [FromQuery] string? status = "pending",
         [FromQuery] int maxResults = 50)
@@ -36,7 +35,7 @@ public sealed class BusinessApprovalsController : ControllerBase
     }
 
     [HttpGet("{approvalId}")]
-    public async Task<ActionResultApp> Get(string approvalId)
+    public async Task<IActionResult> Get(string approvalId)
     {
         if (!IsAuthorized())
             return Unauthorized(new { error = "Unauthorized." });
@@ -52,7 +51,7 @@ public sealed class BusinessApprovalsController : ControllerBase
     }
 
     [HttpPost("{approvalId}/decide")]
-    public async Task<ActionResultApp> Decide(string approvalId, [FromBody] DecideApprovalRequest? body)
+    public async Task<IActionResult> Decide(string approvalId, [FromBody] DecideApprovalRequest? body)
     {
         if (!IsAuthorized())
             return Unauthorized(new { error = "Unauthorized." });
