@@ -121,10 +121,10 @@ public sealed class AgentMetricsReportingService : BackgroundService
         };
 
         // Prefer the agent access token; fall back to the session token, then the static agent token.
-        var disk = await _agentAuth.GetHeartbeatAccessTokenAsync(ct).ConfigureAwait(false);
+        var accessToken = await _agentAuth.GetHeartbeatAccessTokenAsync(ct).ConfigureAwait(false);
         // An empty string from the auth service is not null, so it blocks the session fallback and
         // then fails the blank check below, moving on to the static token.
-        var token = disk ?? _sessions.Token;
+        var token = accessToken ?? _sessions.Token;
         if (!string.IsNullOrWhiteSpace(token))
         {
             req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
