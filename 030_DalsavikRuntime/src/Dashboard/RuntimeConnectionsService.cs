@@ -295,8 +295,8 @@ public sealed class RuntimeConnectionsService
     {
         // Split with limit 2 keeps colons in the message body; a warning with no colon uses the
         // whole text as the area, which usually maps to no key.
-        var colon = warning.Split(':', 2);
-        var area = colon[0].Trim().ToUpperInvariant();
+        var parts = warning.Split(':', 2);
+        var area = parts[0].Trim().ToUpperInvariant();
         var key = area switch
         {
             "ZIGBEE" => "zigbee",
