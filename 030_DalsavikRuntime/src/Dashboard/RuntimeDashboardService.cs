@@ -353,10 +353,10 @@ public sealed class RuntimeDashboardService
             return $"Run '{runId}' has no pending approval node.";
 
         // A node that already has an operator approval on the audit log cannot be approved again.
-        var alreadyApprovedByCaller = ctx.AuditLog.Any(e =>
+        var alreadyApproved = ctx.AuditLog.Any(e =>
             e.NodeId == nodeId && e.Action == "Approved"
             && !string.IsNullOrEmpty(e.OperatorId));
-        if (alreadyApprovedByCaller)
+        if (alreadyApproved)
             return $"Node '{nodeId}' has already been approved for run '{runId}'.";
 
         var wf = ResolveWorkflow(job.WorkflowId);
