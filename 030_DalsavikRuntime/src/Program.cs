@@ -363,7 +363,7 @@ services.AddHostedService<MetricBufferHostedService>();
 services.AddHostedService<MetricRetentionHostedService>();
 
 // Variable store backed by SQLite — survives restarts, seeded from manifest
-services.AddSingleton<IVariableStore>(_ =>
+services.AddSingleton<IVariableStore>(sp =>
 {
     var varStore = new SqliteRuntimeVariableStore(dbPath);
 
@@ -381,7 +381,7 @@ services.AddSingleton<IVariableStore>(_ =>
         varStore.SetAsync(v.WorkflowId, v.Key, v.Value).GetAwaiter().GetResult();
     }
 
-    var varLogger = _.GetRequiredService<ILogger<SqliteRuntimeVariableStore>>();
+    var varLogger = sp.GetRequiredService<ILogger<SqliteRuntimeVariableStore>>();
     varLogger.LogInformation("[Runtime] Seeded {Count} variable(s) from manifest.", manifestVars.Count);
 
     return varStore;
