@@ -343,10 +343,10 @@ public sealed class RuntimeDashboardAuthService
                 var root = doc.RootElement;
                 // controlPlaneUrl takes precedence over baseUrl. If neither is present, or on
                 // timeout or error, the call falls back to the configured Studio URL.
-                var candidates = ReadString(root, "controlPlaneUrl")
+                var candidate = ReadString(root, "controlPlaneUrl")
                     ?? ReadString(root, "baseUrl");
-                if (!string.IsNullOrWhiteSpace(candidates))
-                    return ChallengeBase(candidates);
+                if (!string.IsNullOrWhiteSpace(candidate))
+                    return ChallengeBase(candidate);
             }
         }
         catch (Exception ex)
