@@ -166,10 +166,9 @@ public sealed class UploadFileExecutor : CapabilityExecutor
         switch (provider)
         {
             case "s3":
-                var s3Url = Endpoint(node) is { } s3Endpoint
+                uploadUrl = Endpoint(node) is { } s3Endpoint
                     ? $"{s3Endpoint}/{bucket}/{Uri.EscapeDataString(dest)}"
                     : $"https://{bucket}.s3.amazonaws.com/{Uri.EscapeDataString(dest)}";
-                uploadUrl = s3Url;
                 request = new HttpRequestMessage(HttpMethod.Put, uploadUrl)
                 {
                     Content = new ByteArrayContent(fileBytes)
@@ -178,8 +177,7 @@ public sealed class UploadFileExecutor : CapabilityExecutor
                 break;
 
             case "azure":
-                var azureUrl = $"{accessKey.TrimEnd('/')}/{bucket}/{Uri.EscapeDataString(dest)}";
-                uploadUrl = azureUrl;
+                uploadUrl = $"{accessKey.TrimEnd('/')}/{bucket}/{Uri.EscapeDataString(dest)}";
                 request = new HttpRequestMessage(HttpMethod.Put, uploadUrl)
                 {
                     Content = new ByteArrayContent(fileBytes)
@@ -188,8 +186,7 @@ public sealed class UploadFileExecutor : CapabilityExecutor
                 break;
 
             case "gcs":
-                var gcsUrl = $"{Endpoint(node) ?? "https://storage.googleapis.com"}/upload/storage/v1/b/{bucket}/o?uploadType=media&name={Uri.EscapeDataString(dest)}";
-                uploadUrl = gcsUrl;
+                uploadUrl = $"{Endpoint(node) ?? "https://storage.googleapis.com"}/upload/storage/v1/b/{bucket}/o?uploadType=media&name={Uri.EscapeDataString(dest)}";
                 request = new HttpRequestMessage(HttpMethod.Put, uploadUrl)
                 {
                     Content = new ByteArrayContent(fileBytes)
