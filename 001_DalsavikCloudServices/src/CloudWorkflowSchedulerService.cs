@@ -309,8 +309,7 @@ public sealed class CloudWorkflowSchedulerService : BackgroundService
             // The round-trip through file time gives a UTC offset of zero when fromUtc is UTC. For
             // example, 2024-03-01 12:00 UTC in a zone at UTC+1 with "0 13 * * *" gives 2024-03-01
             // 12:00 UTC.
-            var next      = cron.GetNextOccurrence(DateTimeOffset.FromFileTime(fromUtc.ToFileTime()), tz);
-            return next?.UtcDateTime;
+            return cron.GetNextOccurrence(DateTimeOffset.FromFileTime(fromUtc.ToFileTime()), tz)?.UtcDateTime;
         }
         catch (Exception ex)
         {
