@@ -73,8 +73,8 @@ public class SqliteWorkflowRepository : IWorkflowRepository
             SafeMigrate(conn, "CREATE INDEX IF NOT EXISTS IX_Workflows_OwnerId ON Workflows(OwnerId);");
         }
 
-        using var cmd2 = conn.CreateCommand();
-        cmd2.CommandText = """
+        using var versionsCmd = conn.CreateCommand();
+        versionsCmd.CommandText = """
             CREATE TABLE IF NOT EXISTS WorkflowVersions (
                 WorkflowId  INTEGER NOT NULL,
                 Version     INTEGER NOT NULL,
@@ -85,7 +85,7 @@ public class SqliteWorkflowRepository : IWorkflowRepository
                 FOREIGN KEY (WorkflowId) REFERENCES Workflows(Id) ON DELETE CASCADE
             );
             """;
-        cmd2.ExecuteNonQuery();
+        versionsCmd.ExecuteNonQuery();
     }
 
     private static void Exec(SqliteConnection conn, string sql) => SqliteSchemaHelper.Exec(conn, sql);
