@@ -28,7 +28,7 @@ public sealed class BundleExportRequest
 
     /// <summary>
     /// A pre-approved, scoped bearer token the runtime presents on every
-    /// check-in/poll request (registry-resources/registry-metrics-api.md §4.8) —
+    /// check-in/poll request —
     /// the Level 2 cloud-integrated path. Normally filled by the Export dialog from
     /// the cloud-connect state, alongside <see cref="ControlPlaneUrl"/>.
     /// </summary>

@@ -29,18 +29,18 @@ public class ChatMessageResponse
 
     /// <summary>
     /// Intent label chosen by the deterministic router. Present on both
-    /// clarification AND definitive responses — contract v3.
+    /// clarification AND definitive responses.
     /// </summary>
     public string? DetectedIntent { get; set; }
 
     /// <summary>
-    /// Intent classifier confidence for analytics/tuning. Additive contract v3.
+    /// Intent classifier confidence for analytics/tuning.
     /// </summary>
     public float IntentConfidence { get; set; }
 
     /// <summary>
     /// Distinguishes DSL-derived graphs from purely AI-fabricated previews.
-    /// Session contract v4 final authority: this is true whenever AI authored,
+    /// This is true whenever AI authored,
     /// replaced, repaired, inspired, or warranted the current graph/answer.
     /// </summary>
     public bool AiGeneratedDraft { get; set; }
@@ -59,7 +59,7 @@ public class ChatMessageResponse
 
     /// <summary>
     /// Null | "propose" | "execute" — propose produces a confirmation request;
-    /// execute runs a confirmed, safety-gated action. Additive contract v4.
+    /// execute runs a confirmed, safety-gated action.
     /// </summary>
     public string? ActionIntent { get; set; }
 
