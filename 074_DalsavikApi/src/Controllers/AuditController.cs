@@ -75,10 +75,10 @@ public class AuditController : ControllerBase
     {
         // Delete requires Owner, stricter than Query's Administrator minimum. user is non-null
         // whenever no failure result returns, which the ! below relies on.
-        var (user, audit) = await AuthorizationHelper.RequireAsync(Request, _sessions, _users, UserRole.Owner);
-        if (audit is not null)
+        var (user, auditAuthFail) = await AuthorizationHelper.RequireAsync(Request, _sessions, _users, UserRole.Owner);
+        if (auditAuthFail is not null)
         {
-            return audit;
+            return auditAuthFail;
         }
 
         // An id that is absent gives 404, and no deletion event is recorded.

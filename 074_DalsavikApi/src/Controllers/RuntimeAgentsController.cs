@@ -239,10 +239,10 @@ public class RuntimeAgentsController : ControllerBase
         if (maxDevices > 0)
             return Ok(new { maxDevices, planName = (string?)null });
 
-        var owner = _registry.GetAll(CloudAuthDefaults.SystemOwnerId)
+        var agents = _registry.GetAll(CloudAuthDefaults.SystemOwnerId)
             .Where(a => !RuntimeAgentRelocation.IsStaleWrongLocalCloudId(a))
             .ToList();
-        var count = owner.Count;
+        var count = agents.Count;
         return Ok(new { maxDevices = Math.Max(1, count), planName = (string?)null });
     }
 

@@ -532,7 +532,7 @@ public class WorkflowsController : ControllerBase
     [HttpPost("{id:int}/deactivate")]
     public async Task<IActionResult> Deactivate(int id)
     {
-        var (deactivator2, err) = AuthorizationHelper.Require(Request, _sessions,
+        var (deactivator, err) = AuthorizationHelper.Require(Request, _sessions,
             Dalsavik.Core.Engine.UserRole.Administrator);
         if (err is not null) return err;
 
