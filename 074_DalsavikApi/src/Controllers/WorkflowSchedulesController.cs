@@ -199,8 +199,7 @@ public class WorkflowSchedulesController : ControllerBase
             DateTimeOffset        from       = startUtc > now
                 ? new DateTimeOffset(DateTime.SpecifyKind(startUtc, DateTimeKind.Utc))
                 : DateTimeOffset.UtcNow;
-            DateTimeOffset?       next       = expression.GetNextOccurrence(from, tz, inclusive: startUtc > now);
-            return next?.UtcDateTime;
+            return expression.GetNextOccurrence(from, tz, inclusive: startUtc > now)?.UtcDateTime;
         }
         catch (Exception ex)
         {
@@ -231,8 +230,7 @@ public class WorkflowSchedulesController : ControllerBase
                 tz = TimeZoneInfo.Utc;
             }
             DateTimeOffset        from       = new DateTimeOffset(fromUtc, TimeSpan.Zero);
-            DateTimeOffset?       next       = expression.GetNextOccurrence(from, tz);
-            return next?.UtcDateTime;
+            return expression.GetNextOccurrence(from, tz)?.UtcDateTime;
         }
         catch (Exception ex)
         {

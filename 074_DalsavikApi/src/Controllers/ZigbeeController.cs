@@ -121,8 +121,6 @@ public class ZigbeeController : ControllerBase
         [FromBody] RemoveDeviceRequest request,
         CancellationToken ct = default)
     {
-        var baseUrl = "http://localhost:8080";
-
         var result = await _diagnostics.RemoveDeviceAsync(request.IeeeAddress, request.Force, ct);
         if (result.Success)
             return Ok(new { status = "removed" });
