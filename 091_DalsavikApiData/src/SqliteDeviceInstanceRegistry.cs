@@ -264,8 +264,6 @@ public sealed class SqliteDeviceInstanceRegistry : IDeviceInstanceRegistry
         cmd.Parameters.AddWithValue("@id", d.DeviceInstanceId);
         cmd.Parameters.AddWithValue("@conn", d.ConnectorId);
         cmd.Parameters.AddWithValue("@name", d.DisplayName);
-        // Configuration must actually be a Dictionary<string, object>; any other implementation
-        // makes this cast throw before anything is written.
         cmd.Parameters.AddWithValue("@cfg", JsonSerializer.Serialize((Dictionary<string, object>)d.Configuration));
         cmd.Parameters.AddWithValue("@state", d.CurrentState);
         cmd.Parameters.AddWithValue("@health", (int)d.HealthStatus);
