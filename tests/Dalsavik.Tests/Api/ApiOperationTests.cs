@@ -5,8 +5,8 @@ using Microsoft.Extensions.DependencyInjection;
 
 namespace Dalsavik.Tests.Api;
 
-/// <summary>More jobs of the Api program over real HTTP against Program.BuildApp.</summary>
-public sealed class ApiMoreJobTests
+/// <summary>Chat, runs and approvals, the palette, schedules, devices, activity, restore, forms and plug-ins of the Api program over real HTTP against Program.BuildApp.</summary>
+public sealed class ApiOperationTests
 {
     [Fact]
     public async Task Chat_conversation_confirmed_builds_a_workflow_graph()
