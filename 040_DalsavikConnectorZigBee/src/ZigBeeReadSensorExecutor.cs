@@ -22,8 +22,6 @@ public sealed class ZigBeeReadSensorExecutor : CapabilityExecutor
         NodeInstance node, DeviceInstance device, ExecutionContext ctx, CancellationToken ct)
     {
         var s = node.Settings;
-        // The cast throws if the device configuration is another dictionary type; that exception
-        // escapes before the try below.
         string host   = MqttBrokerHostResolver.Resolve(s, (Dictionary<string, object>)device.Configuration);
         // A missing or non-numeric port falls back to 1883, the usual unencrypted MQTT port.
         int    port   = int.TryParse(s.GetValueOrDefault("mqttPort")?.ToString(), out var p) ? p : 1883;

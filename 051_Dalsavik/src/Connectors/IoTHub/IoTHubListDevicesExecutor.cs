@@ -21,7 +21,7 @@ public sealed class IoTHubListDevicesExecutor : CapabilityExecutor
     {
         var s  = node.Settings;
         // Node settings win; the device configuration is only consulted when the node has no
-        // connection string. The cast throws if Configuration is not that dictionary type.
+        // connection string.
         var cs = s.GetValueOrDefault("connectionString")?.ToString()
               ?? ((Dictionary<string, object>)device.Configuration).GetValueOrDefault("connectionString")?.ToString();
 
