@@ -109,7 +109,7 @@ public sealed class RuntimeDashboardService
     public async Task<IReadOnlyList<WorkflowVariable>> GetVariablesAsync(CancellationToken ct = default)
     {
         var workflowVars = await _variables.ListAsync(_manifest.WorkflowId, ct);
-        var globalVars   = await _variables.ListAsync(0, ct);
+        var globalVars   = await _variables.ListAsync(GlobalVariableScope.WorkflowId, ct);
 
         return workflowVars
             .Concat(globalVars)

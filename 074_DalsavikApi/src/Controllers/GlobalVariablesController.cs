@@ -39,7 +39,7 @@ public class GlobalVariablesController : ControllerBase
         var (actor, forbid) = AuthorizationHelper.Require(Request, _sessions);
         if (forbid is not null || actor is null) return forbid ?? Unauthorized(new { error = "Authentication required." });
 
-        var vars = await _variableStore.ListAsync(0, ct);
+        var vars = await _variableStore.ListAsync(GlobalVariableScope.WorkflowId, ct);
         return Ok(vars.Select(v => new { key = v.Key, value = v.Value, updatedAt = v.UpdatedAt }));
     }
 
@@ -51,7 +51,7 @@ public class GlobalVariablesController : ControllerBase
         var (actor, forbid) = AuthorizationHelper.Require(Request, _sessions);
         if (forbid is not null || actor is null) return forbid ?? Unauthorized(new { error = "Authentication required." });
 
-        var val = await _variableStore.GetAsync(0, key, ct);
+        var val = await _variableStore.GetAsync(GlobalVariableScope.WorkflowId, key, ct);
         return val is null ? NotFound() : Ok(new { key, value = val, scope = "global" });
     }
 
@@ -68,7 +68,7 @@ public class GlobalVariablesController : ControllerBase
         if (string.IsNullOrWhiteSpace(key)) return BadRequest(new { error = "Key is required." });
 
         var value = body?.Value ?? string.Empty;
-        await _variableStore.SetAsync(0, key.Trim(), value, ct);
+        await _variableStore.SetAsync(GlobalVariableScope.WorkflowId, key.Trim(), value, ct);
 
         _logger.LogInformation("[GlobalVariables] Set key='{Key}' by {User}", key, actor.UserId);
         _auditLog.TryRecord(new AuditEvent
@@ -95,10 +95,10 @@ public class GlobalVariablesController : ControllerBase
                 Dalsavik.Core.Engine.UserRole.ReadWrite, Dalsavik.Core.Engine.UserRole.Admin);
             if (forbid is not null || actor is null) return forbid ?? Unauthorized(new { error = "Authentication required." });
 
-        var existing = await _variableStore.GetAsync(0, key, ct);
+        var existing = await _variableStore.GetAsync(GlobalVariableScope.WorkflowId, key, ct);
         if (existing is null) return NotFound(new { error = $"Global variable '{key}' not found." });
 
-        await _variableStore.DeleteAsync(0, key, ct);
+        await _variableStore.DeleteAsync(GlobalVariableScope.WorkflowId, key, ct);
 
         _auditLog.TryRecord(new AuditEvent
         {
@@ -124,9 +124,9 @@ public class GlobalVariablesController : ControllerBase
                 Dalsavik.Core.Engine.UserRole.ReadWrite, Dalsavik.Core.Engine.UserRole.Admin);
             if (forbid is not null || actor is null) return forbid ?? Unauthorized(new { error = "Authentication required." });
 
-        var vars = await _variableStore.ListAsync(0, ct);
+        var vars = await _variableStore.ListAsync(GlobalVariableScope.WorkflowId, ct);
         foreach (var v in vars)
-            await _variableStore.DeleteAsync(0, v.Key, ct);
+            await _variableStore.DeleteAsync(GlobalVariableScope.WorkflowId, v.Key, ct);
 
         _auditLog.TryRecord(new AuditEvent
         {

@@ -2,6 +2,7 @@ using System.Text.Json;
 using Microsoft.Extensions.Logging;
 using Dalsavik.Core.Connectors;
 using Dalsavik.Core.Engine;
+using Dalsavik.Core.Persistence;
 using ExecutionContext = Dalsavik.Core.Engine.ExecutionContext;
 
 namespace Dalsavik.Connector.Automation;
@@ -110,7 +111,7 @@ public sealed class JsonComposerExecutor : CapabilityExecutor
             if (ctx.VariableStore is not null)
             {
                 // Try the shared scope (0) first, then the workflow-scoped value.
-                var stored = await ctx.VariableStore.GetAsync(0, varName, ct);
+                var stored = await ctx.VariableStore.GetAsync(GlobalVariableScope.WorkflowId, varName, ct);
                 stored ??= await ctx.VariableStore.GetAsync(ctx.WorkflowId, varName, ct);
                 return stored;
             }
