@@ -18,10 +18,9 @@ public static class ExternalAuthClaims
     /// </summary>
     public static ExternalAuthProfile? ReadProfile(ClaimsPrincipal principal, string provider, string providerKey)
     {
-        // Claim order matters: the standard email claim wins, then preferred_username, then the
-        // raw "email" claim.
+        // Claim order matters: the standard email claim wins, then the raw "email" claim.
+        // preferred_username is not read: the user chooses it, so it proves no address.
         var email = principal.FindFirstValue(ClaimTypes.Email)
-            ?? principal.FindFirstValue("preferred_username")
             ?? principal.FindFirstValue("email");
         if (string.IsNullOrWhiteSpace(email))
             return null;
