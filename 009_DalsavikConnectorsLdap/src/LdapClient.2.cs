@@ -70,6 +70,9 @@ internal static class LdapClient
     public static Task<LdapAuthenticateResult> AuthenticateAsync(
         LdapConnectionOptions options, string userDn, string password, System.Threading.CancellationToken ct)
     {
+        // An empty password would make the bind an unauthenticated one that succeeds.
+        if (string.IsNullOrEmpty(password))
+            return Task.FromResult(new LdapAuthenticateResult { Authenticated = false, Error = "Password is required." });
         using var connection = CreateConnection(options);
         connection.Timeout = TimeSpan.FromSeconds(10);
         connection.AuthType = AuthType.Basic;

@@ -77,6 +77,9 @@ internal static class LdapClient
     {
         try
         {
+            // An empty password would make the bind an unauthenticated one that succeeds.
+            if (string.IsNullOrEmpty(password))
+                return new LdapAuthenticateResult { Authenticated = false, Error = "Password is required." };
             // This connection is not bound with the service account, so the bind below is made
             // with the user's own credentials.
             using var connection = CreateConnection(options);
