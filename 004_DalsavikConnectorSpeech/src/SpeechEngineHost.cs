@@ -20,6 +20,7 @@ public sealed class SpeechEngineHost
     private WhisperFactory? _whisperFactory;
     private string? _loadedWhisperModel;
     private readonly object _whisperLock = new();
+    private readonly SemaphoreSlim _whisperUse = new(1, 1);
 
     public SpeechEngineHost(ILogger<SpeechEngineHost> log)
     {
@@ -35,31 +36,41 @@ public sealed class SpeechEngineHost
         _log.LogDebug("[speech] TranscribeAsync — audio='{AudioPath}' model='{ModelPath}' language={Language}",
             audioPath, modelPath, language);
 
-        // Loads or reuses the shared factory before it is dereferenced below.
-        EnsureWhisperModel(modelPath);
-
-        await using var fileStream = File.OpenRead(audioPath);
-        var sb = new StringBuilder();
-
-        var builder = _whisperFactory!.CreateBuilder();
-        if (!string.Equals(language, "auto", StringComparison.OrdinalIgnoreCase))
+        // The whole use of the shared factory holds _whisperUse, so a call with another model path
+        // cannot dispose it while this one still builds or runs its processor.
+        await _whisperUse.WaitAsync(ct);
+        try
         {
-            builder.WithLanguage(language!);
+            // Loads or reuses the shared factory before it is dereferenced below.
+            EnsureWhisperModel(modelPath);
+
+            await using var fileStream = File.OpenRead(audioPath);
+            var sb = new StringBuilder();
+
+            var builder = _whisperFactory!.CreateBuilder();
+            if (!string.Equals(language, "auto", StringComparison.OrdinalIgnoreCase))
+            {
+                builder.WithLanguage(language!);
+            }
+
+            using var processor = builder.Build();
+
+            // Non-blank segments are trimmed and joined with one space; the final Trim drops the
+            // trailing space, so no speech yields "".
+            await foreach (var segment in processor.ProcessAsync(fileStream, ct))
+            {
+                if (!string.IsNullOrWhiteSpace(segment.Text))
+                    sb.Append(segment.Text.Trim()).Append(' ');
+            }
+
+            var result = sb.ToString().Trim();
+            _log.LogDebug("[speech] TranscribeAsync completed — {CharCount} characters.", result.Length);
+            return result;
         }
-
-        using var processor = builder.Build();
-
-        // Non-blank segments are trimmed and joined with one space; the final Trim drops the
-        // trailing space, so no speech yields "".
-        await foreach (var segment in processor.ProcessAsync(fileStream, ct))
+        finally
         {
-            if (!string.IsNullOrWhiteSpace(segment.Text))
-                sb.Append(segment.Text.Trim()).Append(' ');
+            _whisperUse.Release();
         }
-
-        var result = sb.ToString().Trim();
-        _log.LogDebug("[speech] TranscribeAsync completed — {CharCount} characters.", result.Length);
-        return result;
     }
 
     public string ResolveWhisperModelPath(string modelsRoot, string profileId)
