@@ -392,10 +392,10 @@ public class RuntimeAgentsController : ControllerBase
     public async Task<IActionResult> Delete(string agentId)
     {
         var sessionUser = await AccountAccess.TryGetSessionUserAsync(HttpContext, _sessions, _users);
-        var localAgent = sessionUser is not null
-            ? await FindAgentForUserAsync(sessionUser, agentId)
-            : null;
-        var canControl = sessionUser is null || AccountAccess.CanControlAgent(sessionUser, localAgent);
+        if (sessionUser is null)
+            return Unauthorized(new { error = "Sign in required." });
+        var localAgent = await FindAgentForUserAsync(sessionUser, agentId);
+        var canControl = AccountAccess.CanControlAgent(sessionUser, localAgent);
 
         var cloud = await TryDeleteCloudAgentAsync(agentId);
         if (cloud.Outcome == CloudDeleteOutcome.Failed)

@@ -333,6 +333,8 @@ public sealed class ApiJobTests
         await api.JsonAsync(await api.Http.PostAsJsonAsync("/api/agents/rt-1/commands", new { commandType = "run" }));
         var next = await api.JsonAsync(await agent.PostAsJsonAsync("/api/agents/heartbeat", beat));
         Assert.Equal("Run", next.GetProperty("commands")[0].GetProperty("type").GetString());
+        // Removing an agent takes a signed-in user; the agent token alone does not do.
+        Assert.Equal(HttpStatusCode.Unauthorized, (await agent.DeleteAsync("/api/agents/rt-1")).StatusCode);
         Directory.Delete(bin, recursive: true);
     }
     [Fact]
