@@ -626,10 +626,15 @@ public class WorkflowsController : ControllerBase
         return Ok(entries);
     }
 
-    /// <summary>Delete a single DLQ entry by its Id.</summary>
+    /// <summary>Delete a single DLQ entry of this workflow by its Id.</summary>
     [HttpDelete("{id:int}/dlq/{dlqId:long}")]
     public async Task<IActionResult> DeleteDlq(int id, long dlqId)
     {
+        var (_, err) = AuthorizationHelper.Require(Request, _sessions,
+            Dalsavik.Core.Engine.UserRole.Operator, Dalsavik.Core.Engine.UserRole.Administrator);
+        if (err is not null) return err;
+        if (!(await _jobs.GetDeadLetterAsync(id, int.MaxValue)).Any(e => e.Id == dlqId))
+            return NotFound($"DLQ entry {dlqId} not found for workflow {id}.");
         await _jobs.DeleteDeadLetterAsync(dlqId);
         return NoContent();
     }

@@ -74,6 +74,8 @@ public sealed class ApiOperationTests
         Assert.Equal("DeadLettered", approved.GetProperty("state").GetString());
         var dlq = await api.JsonAsync(await api.Http.GetAsync($"/api/workflows/{id}/dlq"));
         Assert.Contains("valid base64-encoded .xlsx", dlq[0].GetProperty("errorMessage").GetString());
+        // An entry is deleted only under the route of its own workflow.
+        Assert.Equal(HttpStatusCode.NotFound, (await api.Http.DeleteAsync($"/api/workflows/{id + 1}/dlq/{dlq[0].GetProperty("id").GetInt64()}")).StatusCode);
 
         // The replay re-submits the original trigger payload as a new run, which waits for approval again.
         var replay = await api.JsonAsync(await api.Http.PostAsJsonAsync($"/api/workflows/{id}/dlq/{dlq[0].GetProperty("id").GetInt64()}/replay", new { }));
