@@ -612,6 +612,9 @@ public class WorkflowsController : ControllerBase
     [HttpPost("{id:int}/jobs/{jobId}/cancel")]
     public async Task<IActionResult> CancelJob(int id, string jobId)
     {
+        var (_, err) = AuthorizationHelper.Require(Request, _sessions,
+            Dalsavik.Core.Engine.UserRole.Operator, Dalsavik.Core.Engine.UserRole.Administrator);
+        if (err is not null) return err;
         var result = await _runs.CancelJobAsync(id, jobId);
         return result.ToActionResult();
     }

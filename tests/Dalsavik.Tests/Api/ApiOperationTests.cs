@@ -84,6 +84,8 @@ public sealed class ApiOperationTests
         var jobs = await api.JsonAsync(await api.Http.GetAsync($"/api/workflows/{id}/jobs"));
         var job = Assert.Single(jobs.EnumerateArray(), j => j.GetProperty("jobId").GetString() == replayId);
         Assert.Equal("A-1", JsonDocument.Parse(job.GetProperty("triggerPayload").GetString()!).RootElement.GetProperty("sku").GetString());
+        using var anonymous = new HttpClient { BaseAddress = api.Http.BaseAddress };
+        Assert.Equal(HttpStatusCode.Unauthorized, (await anonymous.PostAsync($"/api/workflows/{id}/jobs/{replayId}/cancel", null)).StatusCode);
         var cancel = await api.Http.PostAsync($"/api/workflows/{id}/jobs/{replayId}/cancel", null);
         var after = await api.JsonAsync(await api.Http.GetAsync($"/api/workflows/{id}/jobs/{replayId}"));
         Assert.Equal("Cancelled", after.GetProperty("state").GetString());
