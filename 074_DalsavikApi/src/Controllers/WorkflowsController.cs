@@ -351,6 +351,10 @@ public class WorkflowsController : ControllerBase
     [HttpPost("{id:int}/lifecycle/validate")]
     public async Task<IActionResult> LifecycleValidate(int id, [FromBody] LifecycleTransitionRequest req)
     {
+        var (_, err) = AuthorizationHelper.Require(Request, _sessions,
+            Dalsavik.Core.Engine.UserRole.Operator, Dalsavik.Core.Engine.UserRole.Administrator);
+        if (err is not null) return err;
+
         var workflow = await _repo.GetByIdAsync(id);
         if (workflow is null)
             return NotFound($"Workflow {id} not found.");

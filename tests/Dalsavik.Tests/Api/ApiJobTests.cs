@@ -114,6 +114,9 @@ public sealed class ApiJobTests
         Assert.NotEqual(id, importedId);
         var copy = await api.JsonAsync(await api.Http.GetAsync($"/api/workflows/{importedId}"));
         Assert.Contains("barcode.barcodeParse", copy.GetProperty("graphJson").GetString());
+        // The imported copy is a Draft; it is validated by a signed-in operator, not anonymously.
+        using var anonymous = new HttpClient { BaseAddress = api.Http.BaseAddress };
+        Assert.Equal(HttpStatusCode.Unauthorized, (await anonymous.PostAsJsonAsync($"/api/workflows/{importedId}/lifecycle/validate", new { })).StatusCode);
 
         await api.JsonAsync(await api.Http.PostAsJsonAsync($"/api/workflows/{id}/lifecycle/validate", new { }));
         var promoted = await api.JsonAsync(await api.Http.PostAsJsonAsync($"/api/workflows/{id}/lifecycle/promote", new { }));
