@@ -82,6 +82,8 @@ public sealed class MetricsController(
     [HttpPut("datasets/{name}")]
     public async Task<IActionResult> PutDataset(string name, [FromBody] JsonElement body, CancellationToken ct)
     {
+        var (_, denied) = AuthorizationHelper.Require(Request, _sessions, UserRole.Operator, UserRole.Admin);
+        if (denied is not null) return denied;
         var snapshot = new DatasetSnapshot
         {
             Name = name,

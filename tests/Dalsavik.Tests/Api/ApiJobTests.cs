@@ -383,9 +383,11 @@ public sealed class ApiJobTests
         await store.ApplyRetentionAsync(new Dalsavik.Core.Metrics.MetricRetentionPolicy());
         var counted = await api.JsonAsync(await api.Http.GetAsync("/api/metrics/query?name=line.flow&agg=COUNT&bucket=1m&range=1h"));
         Assert.Equal(1.0, counted.GetProperty("points")[0].GetProperty("value").GetDouble());
-        // Samples are deleted by a signed-in operator, not by an anonymous caller.
+        // Samples are deleted, and datasets written, by a signed-in operator, not by an anonymous caller.
         Assert.Equal(HttpStatusCode.Unauthorized, (await api.Http.PostAsJsonAsync("/api/metrics/samples/delete", new { names = new[] { "line.temp" } })).StatusCode);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await api.Http.PutAsJsonAsync("/api/metrics/datasets/shift", new[] { 1 })).StatusCode);
         api.SignIn("ops@example.test", role: "Operator");
+        await api.JsonAsync(await api.Http.PutAsJsonAsync("/api/metrics/datasets/shift", new[] { 1 }));
         await api.JsonAsync(await api.Http.PostAsJsonAsync("/api/metrics/samples/delete", new { names = new[] { "line.temp" } }));
         series = await api.JsonAsync(await api.Http.GetAsync("/api/metrics/query?name=line.temp&agg=AVG&bucket=1h&range=1h"));
         Assert.Equal(0, series.GetProperty("points").GetArrayLength());
