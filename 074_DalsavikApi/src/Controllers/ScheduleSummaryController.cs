@@ -26,6 +26,8 @@ public class ScheduleSummaryController : ControllerBase
     [HttpGet("summary")]
     public async Task<IActionResult> Summary()
     {
+        var (_, denied) = AuthorizationHelper.Require(Request, _sessions);
+        if (denied is not null) return denied;
         System.Collections.Generic.IReadOnlyList<WorkflowSchedule> all = await _store.GetAllAsync();
         var rows = all.Select(s => new
         {

@@ -155,6 +155,10 @@ public sealed class ApiOperationTests
             new { scheduleType = "Recurring", cronExpression = "* * * * *", startDateTimeUtc = DateTime.UtcNow.ToString("O") }));
         var next = saved.GetProperty("nextRunAt").GetDateTime();
         Assert.InRange(next, DateTime.UtcNow, DateTime.UtcNow.AddMinutes(1));
+        var summary = await api.JsonAsync(await api.Http.GetAsync("/api/schedules/summary"));
+        Assert.Equal(id, Assert.Single(summary.GetProperty("schedules").EnumerateArray()).GetProperty("workflowId").GetInt32());
+        using var anonymous = new HttpClient { BaseAddress = api.Http.BaseAddress };
+        Assert.Equal(HttpStatusCode.Unauthorized, (await anonymous.GetAsync("/api/schedules/summary")).StatusCode);
 
         // The minute comes: the stored next run falls due, as it would when the clock passes it.
         await api.App.Services.GetRequiredService<Dalsavik.Core.Engine.IWorkflowScheduleStore>()
