@@ -42,6 +42,15 @@ public class ActiveDirectoryTests
     }
 
     [Fact]
+    public async Task A_search_matching_more_than_maxResults_returns_the_first_entries()
+    {
+        using var h = new EngineHarness();
+        var ctx = await RunOnce(h, EngineHarness.Chain(("activeDirectory.searchUsers", Conn(("ldapFilter", "(objectClass=*)"), ("maxResults", "2")))));
+        Completed(ctx);
+        Assert.Equal(2, Out(ctx, "n1").GetProperty("found").GetArrayLength());
+    }
+
+    [Fact]
     public async Task Creates_changes_groups_and_moves_a_user()
     {
         using var h = new EngineHarness();
