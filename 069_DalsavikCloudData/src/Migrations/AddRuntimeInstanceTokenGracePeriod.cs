@@ -1,8 +1,11 @@
 using System;
+using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
 
 namespace Dalsavik.Cloud.Data.Migrations;
 
+[DbContext(typeof(DalsavikCloudDbContext))]
+[Migration("20260608160000_AddRuntimeInstanceTokenGracePeriod")]
 public class AddRuntimeInstanceTokenGracePeriod : Migration
 {
     protected override void Up(MigrationBuilder migrationBuilder)

@@ -52,4 +52,25 @@ public sealed class CloudPlatformTests(CloudStandInFixture cloud)
         Assert.Null(await catalog.GetByIdAsync(onPremOnly.Id, cloudOnly: true));
         Assert.All(await catalog.SearchAsync("", cloudOnly: true, maxResults: 20), e => Assert.True(e.CloudReady));
     }
+
+    [Fact]
+    public async Task Migrate_adds_the_previous_key_columns_to_a_database_at_the_two_earlier_migrations()
+    {
+        var csb = new MySqlConnector.MySqlConnectionStringBuilder(Environment.GetEnvironmentVariable("DALSAVIK_CLOUD_TEST_DB")
+            ?? "Server=127.0.0.1;Port=3306;Database=dalsavik_cloud_test;User=dalsavik_cloud;Password=dalsavik_cloud");
+        csb.Database += "_migrate";
+        await using var sp = new ServiceCollection().AddDalsavikCloudData(csb.ConnectionString).BuildServiceProvider();
+        var db = sp.CreateScope().ServiceProvider.GetRequiredService<DalsavikCloudDbContext>();
+        await db.Database.EnsureDeletedAsync();
+        await db.Database.EnsureCreatedAsync();
+        // The schema as the two earlier migrations left it: both recorded, the previous-key columns not there yet.
+        await db.Database.ExecuteSqlRawAsync("""
+            ALTER TABLE RuntimeInstances DROP COLUMN PreviousApiKeyHash, DROP COLUMN PreviousApiKeyExpiresAt;
+            CREATE TABLE __EFMigrationsHistory (MigrationId varchar(150) PRIMARY KEY, ProductVersion varchar(32) NOT NULL);
+            INSERT INTO __EFMigrationsHistory VALUES ('20260608120000_AddLicenseApprovalStatus', '9.0.23'), ('20260608140000_AddLicenseTierDefaultsAndPendingReason', '9.0.23')
+            """);
+        await db.Database.MigrateAsync();
+        Assert.Equal(0, await db.RuntimeInstances.CountAsync(i => i.PreviousApiKeyExpiresAt != null));
+        await db.Database.EnsureDeletedAsync();
+    }
 }
