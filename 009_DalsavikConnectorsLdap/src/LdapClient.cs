@@ -30,7 +30,17 @@ internal static class LdapClient
         {
             SizeLimit = Math.Clamp(maxResults, 1, 500)
         };
-        var response = (SearchResponse)connection.SendRequest(request);
+        SearchResponse response;
+        try
+        {
+            response = (SearchResponse)connection.SendRequest(request);
+        }
+        // Past the size limit the server ends the search with sizeLimitExceeded; the entries it
+        // sent up to the limit come with that error and are the result.
+        catch (DirectoryOperationException ex) when (ex.Response is SearchResponse { ResultCode: ResultCode.SizeLimitExceeded } partial)
+        {
+            response = partial;
+        }
         var entries = new List<LdapEntryDto>();
         foreach (SearchResultEntry entry in response.Entries)
         {

@@ -71,6 +71,17 @@ public class LdapConnectorTests
     }
 
     [Fact]
+    public async Task SearchPastMaxResults_ReturnsTheFirstEntries()
+    {
+        using var h = new EngineHarness();
+        var ctx = await h.RunOnceAsync(EngineHarness.Chain(
+            Node("createGroup", new { entryDn = _ou, objectClasses = "top,organizationalUnit", attributesJson = $"{{\"ou\":\"{_ou[3..15]}\"}}" }),
+            Node("searchUsers", new { ldapFilter = "(objectClass=*)", maxResults = "1" })));
+        Assert.True(ctx.State == WorkflowRunState.Completed, ctx.ErrorMessage);
+        Assert.Equal(1, ctx.Out("n2").GetProperty("count").GetInt32());
+    }
+
+    [Fact]
     public async Task EntryChangedTrigger_StartsARunForANewEntry()
     {
         using var h = new EngineHarness();
