@@ -69,4 +69,11 @@ public sealed class BusinessConnectorTests : IDisposable
         Assert.True(status.State == WorkflowRunState.Completed, status.ErrorMessage);
         Assert.Contains("Equipment request", Out(status, "n1"));
     }
+
+    [Fact]
+    public void CreateForm_IsReportedAsAWriteToPersistentStorage()
+    {
+        var wf = _harness.Engine.ParseWorkflow(EngineHarness.Chain(("formInput.createForm", new() { ["title"] = "T", ["fields"] = "[]" })));
+        Assert.Contains(_harness.Registry.AnalyzeWorkflowSafety(wf).RequiredConfirmations, c => c.Contains("persistent storage"));
+    }
 }

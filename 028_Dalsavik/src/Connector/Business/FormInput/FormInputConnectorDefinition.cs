@@ -73,16 +73,15 @@ namespace Dalsavik.Connector.Business.FormInput
         {
             new CapabilityContract
             {
-                // createForm writes a row to the store, yet it is declared as a Query with
-                // ReadOnly security and does not set IsSideEffectFree, unlike the other two
-                // capabilities.
+                // createForm writes a row to the store, so it is declared as a persistent write
+                // and does not set IsSideEffectFree, unlike the other two capabilities.
                 CapabilityId = "createForm",
                 DisplayName = "Create Form",
                 Icon = "📝",
                 Color = "#059669",
                 Category = "business",
-                CapabilityType = CapabilityType.Query,
-                SecurityLevel = SecurityLevel.ReadOnly,
+                CapabilityType = CapabilityType.PersistentWrite,
+                SecurityLevel = SecurityLevel.Write,
                 HasInput = true,
                 HasOutput = true,
                 Description = "Creates a web form for collecting user input. Define fields with types " +
