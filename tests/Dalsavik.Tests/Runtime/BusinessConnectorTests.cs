@@ -76,4 +76,15 @@ public sealed class BusinessConnectorTests : IDisposable
         var wf = _harness.Engine.ParseWorkflow(EngineHarness.Chain(("formInput.createForm", new() { ["title"] = "T", ["fields"] = "[]" })));
         Assert.Contains(_harness.Registry.AnalyzeWorkflowSafety(wf).RequiredConfirmations, c => c.Contains("persistent storage"));
     }
+
+    [Fact]
+    public async Task Approval_ForAPlainName_IsNotDecidedByAnEmailWithThatLocalPart()
+    {
+        var store = Dalsavik.Connector.Business.Approval.ApprovalStore.Instance;
+        var id = "appr-" + Guid.NewGuid().ToString("N")[..16];
+        await store.CreateApprovalAsync(id, "Pay invoice 7", "", "carol", "high", "finance", "{}", DateTime.UtcNow.ToString("o"), null);
+        var headless = new Dalsavik.Connectors.Business.Approval.ApproverDecisionContext(null, null, null, null, true, true);
+        Assert.False((await store.DecideAsync(id, "approved", "carol@elsewhere.test", null, headless))!.Ok);
+        Assert.True((await store.DecideAsync(id, "approved", "Carol", null, headless))!.Ok);
+    }
 }

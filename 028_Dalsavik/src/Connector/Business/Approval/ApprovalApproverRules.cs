@@ -51,8 +51,10 @@ public static class ApprovalApproverRules
                 return true;
             }
 
-            if (!designated.Contains('@') && candidate.Contains('@') &&
-                string.Equals(designated, candidate.Split('@')[0], StringComparison.OrdinalIgnoreCase))
+            // A plain name matches only a plain id or name, not the local part of an e-mail,
+            // which any domain can carry.
+            if (!designated.Contains('@') && !candidate.Contains('@') &&
+                string.Equals(designated, candidate, StringComparison.OrdinalIgnoreCase))
             {
                 return true;
             }
