@@ -24,9 +24,9 @@ public sealed class OutlookOutboundSendEmailExecutor : CapabilityExecutor
         var sendMethod = EmailExecutorHelpers.Get(s, "sendMethod", "Graph");
 
         // The dry-run check comes before any Require call, so a dry run succeeds even when
-        // credentials are missing, and it reports sent = true.
+        // credentials are missing, and it reports ok = true.
         if (ctx.ExecutionMode == Dalsavik.Core.Engine.ExecutionMode.DryRun)
-            return EmailExecutorHelpers.Ok(node, new { sent = true, messageId = "dry-run", dryRun = true });
+            return EmailExecutorHelpers.Ok(node, new { ok = true, messageId = "dry-run", dryRun = true });
 
         try
         {
@@ -58,7 +58,7 @@ public sealed class OutlookOutboundSendEmailExecutor : CapabilityExecutor
             }
 
             // Success is reported from the sender's result rather than forced to true.
-            return EmailExecutorHelpers.Ok(node, new { sent = result.Success, messageId = result.MessageId });
+            return EmailExecutorHelpers.Ok(node, new { ok = result.Success, messageId = result.MessageId });
         }
         catch (Exception ex)
         {

@@ -27,7 +27,7 @@ public class OutlookTests
         var ctx = await h.RunAsync(EngineHarness.Chain(("outlookOutbound.sendEmail", send), ("outlookInbound.readEmails", read)));
 
         Completed(ctx);
-        Assert.True(Out(ctx, "n1").GetProperty("sent").GetBoolean());
+        Assert.True(Out(ctx, "n1").GetProperty("ok").GetBoolean());
         var mail = Out(ctx, "n2").GetProperty("emails")[0];
         Assert.Equal("Disk full on srv-7", mail.GetProperty("subject").GetString());
         Assert.Equal(3, mail.GetProperty("priorityRank").GetInt32());
