@@ -9,14 +9,14 @@ public interface IStripeTriggerConfigProvider
 }
 
 /// <summary>
-/// Hands an inbound webhook to the live listener whose signing secret
-/// matches.
+/// Hands an inbound webhook to the live listener of the workflow whose
+/// signing secret verified it.
 /// </summary>
 public interface IStripeWebhookDispatcher
 {
     /// <summary>
-    /// This returns false when no listener holds the secret or the channel is already completed, so
-    /// the caller can tell that the event was not delivered.
+    /// This returns false when no listener holds the workflow id or the channel is already completed,
+    /// so the caller can tell that the event was not delivered.
     /// </summary>
-    bool Dispatch(string signingSecret, StripeWebhookPayload payload);
+    bool Dispatch(string workflowId, StripeWebhookPayload payload);
 }

@@ -14,7 +14,7 @@ public sealed class StripeTriggerNodeConfig
     public required int WorkflowId { get; init; }
 
     /// <summary>
-    /// The trigger routes inbound events by this value, so it also acts as the listener's key.
+    /// The endpoint checks each inbound event's signature against this value.
     /// </summary>
     public required string WebhookSigningSecret { get; init; }
 

@@ -7,8 +7,8 @@ namespace Dalsavik.Connector.Stripe;
 
 /// <summary>
 /// Push trigger fired by <c>POST /webhooks/stripe</c>.
-/// Routes one HTTP request to the listener that claimed its account by
-/// signing secret.
+/// Routes one HTTP request to the listener of each workflow whose signing
+/// secret verifies it.
 /// </summary>
 public sealed class StripeWebhookTrigger : ITrigger, IStripeWebhookDispatcher
 {
@@ -38,7 +38,7 @@ public sealed class StripeWebhookTrigger : ITrigger, IStripeWebhookDispatcher
         },
     ];
 
-    // Channel per active listener, keyed by the signing secret the
+    // Channel per active listener, keyed by the workflow id the
     // dispatcher routes on.
     private readonly Dictionary<string, Channel<StripeWebhookPayload>> _channels
         = new(StringComparer.Ordinal);
@@ -57,9 +57,11 @@ public sealed class StripeWebhookTrigger : ITrigger, IStripeWebhookDispatcher
             throw new ArgumentException("stripe.webhookEvent requires 'webhookSigningSecret'.");
 
         var channel = Channel.CreateUnbounded<StripeWebhookPayload>();
-        // A second listener with the same secret replaces the first one's channel. The first then
+        // The host adds the workflow id, so workflows that share a secret keep their own channels.
+        // A second listener of the same workflow replaces the first one's channel. The first then
         // stops receiving events.
-        lock (_lock) _channels[signingSecret] = channel;
+        var workflowId = config.GetValueOrDefault("workflowId")?.ToString() ?? "";
+        lock (_lock) _channels[workflowId] = channel;
 
         try
         {
@@ -73,11 +75,11 @@ public sealed class StripeWebhookTrigger : ITrigger, IStripeWebhookDispatcher
         finally
         {
             // This removes the key only while it still maps to this listener's channel, so a newer
-            // listener under the same secret keeps its entry.
+            // listener of the same workflow keeps its entry.
             lock (_lock)
             {
-                if (_channels.TryGetValue(signingSecret, out var current) && current == channel)
-                    _channels.Remove(signingSecret);
+                if (_channels.TryGetValue(workflowId, out var current) && current == channel)
+                    _channels.Remove(workflowId);
             }
             // Completing the writer makes any TryWrite that raced the removal return false, so the
             // event is not left stranded.
@@ -85,12 +87,12 @@ public sealed class StripeWebhookTrigger : ITrigger, IStripeWebhookDispatcher
         }
     }
 
-    public bool Dispatch(string signingSecret, StripeWebhookPayload payload)
+    public bool Dispatch(string workflowId, StripeWebhookPayload payload)
     {
         Channel<StripeWebhookPayload>? channel;
         // Only the lookup is locked. The write happens outside the lock because channel writes are
         // thread-safe.
-        lock (_lock) _channels.TryGetValue(signingSecret, out channel);
+        lock (_lock) _channels.TryGetValue(workflowId, out channel);
         return channel?.Writer.TryWrite(payload) ?? false;
     }
 }

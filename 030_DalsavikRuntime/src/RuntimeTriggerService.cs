@@ -159,6 +159,11 @@ public sealed class RuntimeTriggerService : IHostedService, IAsyncDisposable
             return;
         }
 
+        // The Stripe trigger keys its listener by the workflow id, which the webhook endpoint
+        // dispatches on.
+        if (trigger is Dalsavik.Connector.Stripe.IStripeWebhookDispatcher)
+            triggerConfig["workflowId"] = wf.WorkflowId;
+
         // ── Build execution policy ────────────────────────────────────────
         ExecutionPolicy policy;
         try

@@ -48,7 +48,7 @@ public static class StripeWebhookEndpoint
                 if (!StripeSignatureValidator.PassesEventFilter(parsed.EventType, cfg.EventTypeFilter))
                     continue;
 
-                if (dispatcher.Dispatch(cfg.WebhookSigningSecret, parsed))
+                if (dispatcher.Dispatch(cfg.WorkflowId.ToString(), parsed))
                     accepted++;
             }
 

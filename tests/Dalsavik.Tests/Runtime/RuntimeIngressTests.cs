@@ -116,8 +116,11 @@ public sealed class RuntimeIngressTests(RuntimeFixture fx)
             Assert.Equal(HttpStatusCode.BadRequest, missing.StatusCode);
 
         var good = await PostStripeAsync(body, $"t={ts},v1={sig}");
-        Assert.Equal(1, good.GetProperty("workflowsTriggered").GetInt32());
-        await AssertVariableSetAsync("stripeSeen");
+        Assert.Equal(2, good.GetProperty("workflowsTriggered").GetInt32());
+        // Workflows 5 and 8 share the secret; each stores its own value.
+        foreach (var (node, key) in new[] { ("5:s1", "stripeSeen"), ("8:s1", "stripeSeenToo") })
+            await RuntimeHost.EventuallyAsync(async () => (await Host.Http.GetStringAsync($"/settings?tab=values&node={node}"))
+                .Contains($"<td class=\"mono\">{key}</td>") ? "ok" : null);
     }
 
     [Fact]
