@@ -3,23 +3,27 @@ using MatterBridge.Tlv.Models;
 namespace MatterBridge.Tlv;
 
 /// <summary>
-/// Splits and builds the one-byte header: tag control in bits 7-5, value-size field in bits 5-4,
-/// element type in bits 3-0.
+/// Splits and builds the one-byte header: tag control in bits 7-5, element type in bits 4-0, whose
+/// low two bits are the value-size field for integers, strings and byte strings (and the value of a
+/// boolean).
 /// </summary>
 internal static class TlvControlByte
 {
-    private const byte ElementTypeMask = 0b0000_1111;
-    private const byte ValueSizeMask = 0b0011_0000;
+    private const byte ElementTypeMask = 0b0001_1111;
+    private const byte ValueSizeMask = 0b0000_0011;
     private const byte TagControlMask = 0b1110_0000;
 
     public static TlvElementType GetElementType(byte control)
     {
-        return (TlvElementType)(control & ElementTypeMask);
+        // Types below Null carry the size field, so it is cleared; 0x0A and 0x0B (floats) keep
+        // theirs and stay unknown.
+        var type = control & ElementTypeMask;
+        return (TlvElementType)(type < (byte)TlvElementType.Null && type is not (0x0A or 0x0B) ? type & ~ValueSizeMask : type);
     }
 
     public static int GetValueSizeField(byte control)
     {
-        return (control & ValueSizeMask) >> 4;
+        return control & ValueSizeMask;
     }
 
     public static TlvTagControl GetTagControl(byte control)
@@ -31,7 +35,7 @@ internal static class TlvControlByte
     {
         // Only the low two bits of valueSizeField are kept, so any larger value wraps into the 0-3
         // range.
-        return (byte)(((byte)tagControl << 5) | ((valueSizeField & 0b11) << 4) | ((byte)elementType & ElementTypeMask));
+        return (byte)(((byte)tagControl << 5) | (valueSizeField & ValueSizeMask) | ((byte)elementType & ElementTypeMask));
     }
 
     public static int GetIntegerValueLength(int valueSizeField)

@@ -6,19 +6,20 @@ namespace MatterBridge.Tlv.Models;
 public enum TlvElementType : byte
 {
     /// <summary>
-    /// Values match the low four bits of the control byte that GetElementType extracts.
+    /// Values match the low five bits of the control byte that GetElementType extracts, with the
+    /// size field of integers, strings and booleans cleared.
     /// </summary>
     SignedInt = 0x00,
-    UnsignedInt = 0x01,
-    Boolean = 0x02,
-    Utf8String = 0x03,
-    ByteString = 0x04,
-    Null = 0x05,
-    Structure = 0x06,
-    Array = 0x07,
-    List = 0x08,
+    UnsignedInt = 0x04,
+    Boolean = 0x08,
+    Utf8String = 0x0C,
+    ByteString = 0x10,
+    Null = 0x14,
+    Structure = 0x15,
+    Array = 0x16,
+    List = 0x17,
     /// <summary>
     /// Marks the close of the innermost open Structure, Array or List.
     /// </summary>
-    EndOfContainer = 0x0F
+    EndOfContainer = 0x18
 }

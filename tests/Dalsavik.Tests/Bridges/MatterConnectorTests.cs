@@ -4,13 +4,16 @@ using Dalsavik.Core.Discovery;
 using Dalsavik.Core.Engine;
 using Dalsavik.Stubs.MatterPeer;
 using Dalsavik.Tests.Engine;
+using MatterBridge.Tlv;
+using MatterBridge.Tlv.Models;
 using Microsoft.Extensions.Logging.Abstractions;
 
 namespace Dalsavik.Tests.Bridges;
 
 /// <summary>
 /// matter.* through the engine against stubs/matter-peer: its mDNS responder on a port of the
-/// test's own (multicast 224.0.0.251 on the default interface) and its UDP peer on 127.0.0.1.
+/// test's own (multicast 224.0.0.251 on the default interface) and its UDP peer on 127.0.0.1;
+/// and the Matter TLV, PASE and CASE code the bridge carries.
 /// </summary>
 public class MatterConnectorTests
 {
@@ -114,5 +117,24 @@ public class MatterConnectorTests
         Assert.Contains("Invalid device address", badAddress.ErrorMessage);
         Assert.Equal(WorkflowRunState.DeadLettered, badPayload.State);
         Assert.Contains("Invalid payloadHex", badPayload.ErrorMessage);
+    }
+
+    [Fact]
+    public void Tlv_context_tagged_and_four_byte_integers_read_back_as_written()
+    {
+        var buffer = new byte[16];
+        var writer = new TlvWriter(buffer);
+        writer.BeginStructure();
+        writer.WriteContextUInt(1, 7);
+        writer.WriteUInt32(TlvTag.Anonymous, 100_000);
+        writer.EndStructure();
+        var reader = new TlvReader(buffer.AsMemory(0, writer.WrittenCount));
+        reader.TryRead(out _);
+        reader.TryRead(out var first);
+        reader.TryRead(out var second);
+
+        Assert.Equal((TlvTag.Context(1), "07"), (first.Tag, Convert.ToHexString(first.Value.Span)));
+        Assert.Equal((TlvTag.Anonymous, "A0860100"), (second.Tag, Convert.ToHexString(second.Value.Span)));
+        Assert.Equal("1524010706A086010018", Convert.ToHexString(buffer, 0, writer.WrittenCount));
     }
 }
