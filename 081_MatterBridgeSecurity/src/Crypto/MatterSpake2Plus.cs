@@ -182,14 +182,16 @@ public static class MatterSpake2Plus
     }
 
     /// <summary>
-    /// Computes the confirmation HMAC using HKDF with info "CHIP PAKE V2 Key Confirmation".
+    /// Computes the confirmation HMAC using HKDF with info "CHIP PAKE V2 Key Confirmation"; the
+    /// commissioner's cA is keyed with the first 16 bytes (KcA) and the device's cB with the last 16
+    /// (KcB), so the two differ.
     /// </summary>
-    public static byte[] ComputeKeyConfirmation(ReadOnlySpan<byte> sharedSecret, ReadOnlySpan<byte> salt, ReadOnlySpan<byte> transcript)
+    public static byte[] ComputeKeyConfirmation(ReadOnlySpan<byte> sharedSecret, ReadOnlySpan<byte> salt, ReadOnlySpan<byte> transcript, bool responder = false)
     {
         // Uses a different info string from the session keys, so the confirmation key never equals
         // any session key bytes.
         var kc = MatterCryptoHelpers.HkdfSha256(sharedSecret, salt, KeyConfirmationInfo, 32);
-        var hmac = HMACSHA256.HashData(kc, transcript);
+        var hmac = HMACSHA256.HashData(kc.AsSpan(responder ? 16 : 0, 16), transcript);
         // The confirmation key is wiped once the HMAC is computed; only the truncated tag leaves
         // this method.
         CryptographicOperations.ZeroMemory(kc);

@@ -156,7 +156,8 @@ public sealed class MatterPaseProtocol : IMatterPaseProtocol
         byte[] expectedCa = MatterSpake2Plus.ComputeKeyConfirmation(
             shared,
             context.AttestationChallenge.Span,
-            transcript);
+            transcript,
+            responder: true);
 
         if (!CryptographicOperations.FixedTimeEquals(expectedCa, cB))
         {

@@ -4,8 +4,14 @@ using Dalsavik.Core.Discovery;
 using Dalsavik.Core.Engine;
 using Dalsavik.Stubs.MatterPeer;
 using Dalsavik.Tests.Engine;
+using MatterBridge.Core.Models;
+using MatterBridge.Protocol.Codecs;
+using MatterBridge.Protocol.Messages;
+using MatterBridge.Security.Crypto;
+using MatterBridge.Security.Protocols;
 using MatterBridge.Tlv;
 using MatterBridge.Tlv.Models;
+using System.Security.Cryptography;
 using Microsoft.Extensions.Logging.Abstractions;
 
 namespace Dalsavik.Tests.Bridges;
@@ -136,5 +142,32 @@ public class MatterConnectorTests
         Assert.Equal((TlvTag.Context(1), "07"), (first.Tag, Convert.ToHexString(first.Value.Span)));
         Assert.Equal((TlvTag.Anonymous, "A0860100"), (second.Tag, Convert.ToHexString(second.Value.Span)));
         Assert.Equal("1524010706A086010018", Convert.ToHexString(buffer, 0, writer.WrittenCount));
+    }
+
+    [Fact]
+    public void Pase_accepts_the_device_confirmation_and_answers_with_its_own()
+    {
+        byte[] salt = "SPAKE2P Key Salt"u8.ToArray();
+        var verifier = MatterSpake2Plus.DeriveVerifier(20202021, salt);
+        var session = new MatterSessionContext(0, 1, ReadOnlyMemory<byte>.Empty);
+        var pase = new MatterPaseProtocol();
+        var pake1 = pase.CreatePasePake1(session, new MatterSecurityContext(default, default, salt, "PASE", new Dictionary<string, object?> { ["spake2.w0"] = verifier.W0 }), default);
+        var pA = (byte[])pake1.SecurityContext.Metadata!["spake2.pA"]!;
+        var device = MatterSpake2Plus.ProcessRound1(pA, verifier.W0, verifier.W1);
+        var kc = HKDF.DeriveKey(HashAlgorithmName.SHA256, device.SharedSecret, 32, salt, "CHIP PAKE V2 Key Confirmation"u8.ToArray());
+        string Confirm(byte[] key) => Convert.ToHexString(HMACSHA256.HashData(key, pA.Concat(device.PB).ToArray()), 0, 16);
+        var payload = new byte[128];
+        var writer = new TlvWriter(payload);
+        writer.BeginStructure();
+        writer.WriteByteString(TlvTag.Context(1), device.PB);
+        writer.WriteByteString(TlvTag.Context(2), Convert.FromHexString(Confirm(kc[16..])));
+        writer.EndStructure();
+
+        var pake2 = pase.ProcessPasePake2(session, pake1.SecurityContext, new MatterMessageCodec().EncodeMessage(0, 2, 1, MatterSecureChannelProtocol.ProtocolId, MatterSecureChannelProtocol.PasePake2Opcode, 0, payload.AsSpan(0, writer.WrittenCount)), default);
+        Assert.Null(pake2.Error);
+        var pake3 = Convert.ToHexString(pase.CreatePasePake3(session, pake2.SecurityContext, default).OutboundPayload.Span);
+
+        Assert.Contains(Confirm(kc[..16]), pake3);
+        Assert.DoesNotContain(Confirm(kc[16..]), pake3);
     }
 }
