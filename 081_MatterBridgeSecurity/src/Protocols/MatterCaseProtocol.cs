@@ -115,7 +115,8 @@ public sealed class MatterCaseProtocol : IMatterCaseProtocol
         }
 
         byte[] transcriptHash = MatterCryptoHelpers.Sha256(CombineBytes(sigma1Payload, payload));
-        byte[] tbsInput = CombineBytes(context.AttestationChallenge.Span, responderRandom, responderEphPubKey, transcriptHash);
+        // The Sigma2 key can only cover Sigma1: the payload hashed above holds the data it encrypts.
+        byte[] tbsInput = CombineBytes(context.AttestationChallenge.Span, responderRandom, responderEphPubKey, MatterCryptoHelpers.Sha256(sigma1Payload));
         byte[] sigma2Key = MatterCryptoHelpers.HkdfSha256(sharedSecret, tbsInput, Sigma2KeyInfo, 16);
 
         if (!TryDecryptSigma2Encrypted(encrypted2, sigma2Key, out byte[] sigma2Plaintext))
