@@ -8,6 +8,7 @@ using MatterBridge.Security.Crypto;
 using MatterBridge.Tlv;
 using MatterBridge.Tlv.Models;
 using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Buffers.Binary;
 
 namespace MatterBridge.Security.Protocols;
@@ -124,7 +125,7 @@ public sealed class MatterCaseProtocol : IMatterCaseProtocol
             return new CaseResult(session, context, ReadOnlyMemory<byte>.Empty, false, "Sigma2", "Sigma2 encrypted payload authentication failed.");
         }
 
-        if (!TryDecryptSigma2Encrypted(encrypted2, sigma2Key, out byte[] tbeData) || !TryReadSigma2TbeData(tbeData, out byte[] responderNoc, out byte[] resumptionId))
+        if (!TryDecryptSigma2Encrypted(encrypted2, sigma2Key, out byte[] tbeData) || !TryReadSigma2TbeData(tbeData, out byte[] responderNoc, out byte[] signature, out byte[] resumptionId))
         {
             return new CaseResult(session, context, ReadOnlyMemory<byte>.Empty, false, "Sigma2", "Invalid Sigma2 encrypted payload structure.");
         }
@@ -140,6 +141,24 @@ public sealed class MatterCaseProtocol : IMatterCaseProtocol
         else
         {
             return new CaseResult(session, context, ReadOnlyMemory<byte>.Empty, false, "Sigma2", "Responder operational certificate cannot be validated: no certificate validator or credential provider configured.");
+        }
+
+        // The responder proves it holds the NOC's key by signing its NOC and both ephemeral keys.
+        byte[] sigma2Tbs = new byte[responderNoc.Length + 160];
+        TlvWriter tbsWriter = new(sigma2Tbs);
+        tbsWriter.BeginStructure();
+        tbsWriter.WriteByteString(TlvTag.Context(1), responderNoc);
+        tbsWriter.WriteByteString(TlvTag.Context(3), responderEphPubKey);
+        tbsWriter.WriteByteString(TlvTag.Context(4), SecurityContextMetadata.GetByteArray(context, "case.ecdh.public"));
+        tbsWriter.EndStructure();
+
+        using (X509Certificate2 noc = X509CertificateLoader.LoadCertificate(responderNoc))
+        using (ECDsa? nocKey = noc.GetECDsaPublicKey())
+        {
+            if (nocKey is null || !nocKey.VerifyData(sigma2Tbs.AsSpan(0, tbsWriter.WrittenCount), signature, HashAlgorithmName.SHA256))
+            {
+                return new CaseResult(session, context, ReadOnlyMemory<byte>.Empty, false, "Sigma2", "Responder signature verification failed.");
+            }
         }
 
         byte[] sessionKeyInput = CombineBytes(context.AttestationChallenge.Span, responderRandom, transcriptHash);
@@ -360,9 +379,10 @@ public sealed class MatterCaseProtocol : IMatterCaseProtocol
         return true;
     }
 
-    private static bool TryReadSigma2TbeData(ReadOnlySpan<byte> payload, out byte[] responderNoc, out byte[] resumptionId)
+    private static bool TryReadSigma2TbeData(ReadOnlySpan<byte> payload, out byte[] responderNoc, out byte[] signature, out byte[] resumptionId)
     {
         responderNoc = Array.Empty<byte>();
+        signature = Array.Empty<byte>();
         resumptionId = Array.Empty<byte>();
 
         TlvReader reader = new(payload.ToArray());
@@ -385,6 +405,10 @@ public sealed class MatterCaseProtocol : IMatterCaseProtocol
                 if (element.Tag.Value == 1)
                 {
                     responderNoc = element.Value.ToArray();
+                }
+                else if (element.Tag.Value == 3)
+                {
+                    signature = element.Value.ToArray();
                 }
                 else if (element.Tag.Value == 4)
                 {

@@ -4,14 +4,17 @@ using Dalsavik.Core.Discovery;
 using Dalsavik.Core.Engine;
 using Dalsavik.Stubs.MatterPeer;
 using Dalsavik.Tests.Engine;
+using MatterBridge.Core.Crypto;
 using MatterBridge.Core.Models;
 using MatterBridge.Protocol.Codecs;
 using MatterBridge.Protocol.Messages;
+using MatterBridge.Security.Certificates;
 using MatterBridge.Security.Crypto;
 using MatterBridge.Security.Protocols;
 using MatterBridge.Tlv;
 using MatterBridge.Tlv.Models;
 using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using Microsoft.Extensions.Logging.Abstractions;
 
 namespace Dalsavik.Tests.Bridges;
@@ -169,5 +172,50 @@ public class MatterConnectorTests
 
         Assert.Contains(Confirm(kc[..16]), pake3);
         Assert.DoesNotContain(Confirm(kc[16..]), pake3);
+    }
+
+    [Fact]
+    public void Case_takes_a_sigma2_only_when_signed_with_the_key_of_its_certificate()
+    {
+        using var rootKey = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        var rootRequest = new CertificateRequest("CN=Fabric root", rootKey, HashAlgorithmName.SHA256);
+        rootRequest.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
+        using var root = rootRequest.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1));
+        using ECDsa nodeKey = ECDsa.Create(ECCurve.NamedCurves.nistP256), otherKey = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        using var nocCert = new CertificateRequest("CN=Node", nodeKey, HashAlgorithmName.SHA256).Create(root, DateTimeOffset.UtcNow.AddHours(-1), DateTimeOffset.UtcNow.AddHours(1), [1, 2, 3, 4]);
+        var caseProtocol = new MatterCaseProtocol(null, new DefaultCertificateValidator(), new FabricCredentials(root.RawData));
+        var session = new MatterSessionContext(0, 1, ReadOnlyMemory<byte>.Empty);
+        var fabric = new MatterFabricContext(1, 2, 0xFFF1, "Test");
+        var sigma1 = caseProtocol.CreateSigma1(session, fabric, new MatterSecurityContext(default, default, default, "CASE"), default).SecurityContext;
+        var initiatorPub = (byte[])sigma1.Metadata!["case.ecdh.public"]!;
+
+        string? Sigma2(ECDsa signer)
+        {
+            using var eph = ECDiffieHellman.Create(ECCurve.NamedCurves.nistP256);
+            using var initiator = ECDiffieHellman.Create(new ECParameters { Curve = ECCurve.NamedCurves.nistP256, Q = new ECPoint { X = initiatorPub[1..33], Y = initiatorPub[33..] } });
+            var q = eph.ExportParameters(false).Q;
+            byte[] ephPub = [0x04, .. q.X!, .. q.Y!], random = RandomNumberGenerator.GetBytes(32), buffer = new byte[2048];
+            var key = HKDF.DeriveKey(HashAlgorithmName.SHA256, eph.DeriveKeyMaterial(initiator.PublicKey), 16, [.. sigma1.AttestationChallenge.Span, .. random, .. ephPub, .. SHA256.HashData((byte[])sigma1.Metadata!["case.sigma1.payload"]!)], "Sigma2"u8.ToArray());
+            var w = new TlvWriter(buffer);
+            w.BeginStructure(); w.WriteByteString(TlvTag.Context(1), nocCert.RawData); w.WriteByteString(TlvTag.Context(3), ephPub); w.WriteByteString(TlvTag.Context(4), initiatorPub); w.EndStructure();
+            var signature = signer.SignData(buffer, 0, w.WrittenCount, HashAlgorithmName.SHA256);
+            w = new TlvWriter(buffer);
+            w.BeginStructure(); w.WriteByteString(TlvTag.Context(1), nocCert.RawData); w.WriteByteString(TlvTag.Context(3), signature); w.WriteByteString(TlvTag.Context(4), new byte[16]); w.EndStructure();
+            var encrypted = MatterAesCcm.Encrypt(key, "NCASE_Sigma2N"u8, buffer.AsSpan(0, w.WrittenCount), default);
+            w = new TlvWriter(buffer);
+            w.BeginStructure(); w.WriteByteString(TlvTag.Context(1), random); w.WriteContextUInt(2, 0x1234); w.WriteByteString(TlvTag.Context(3), ephPub); w.WriteByteString(TlvTag.Context(4), encrypted); w.EndStructure();
+            var frame = new MatterMessageCodec().EncodeMessage(0, 2, 1, MatterSecureChannelProtocol.ProtocolId, MatterSecureChannelProtocol.Sigma2Opcode, 0, buffer.AsSpan(0, w.WrittenCount));
+            return caseProtocol.ProcessSigma2(session, fabric, sigma1, frame, default).Error;
+        }
+
+        Assert.Null(Sigma2(nodeKey));
+        Assert.Equal("Responder signature verification failed.", Sigma2(otherKey));
+    }
+
+    private sealed class FabricCredentials(byte[] root) : IOperationalCredentialProvider
+    {
+        public ReadOnlyMemory<byte> GetNodeOperationalCertificate() => default;
+        public ReadOnlyMemory<byte> GetIntermediateCertificate() => default;
+        public ReadOnlyMemory<byte> GetRootCertificate() => root;
     }
 }
