@@ -85,8 +85,9 @@ public static class PathMentions
         // The page size is kept within 1 to the scan cap of 500.
         take = Math.Clamp(take, 1, IngestScanCap);
         // The scan window is forced above the page size so one extra file can show that more
-        // exist. Example: take = 100 with the default scanCap gives a window of 500.
-        scanCap = Math.Clamp(Math.Max(scanCap, take + 1), take + 1, IngestScanCap);
+        // exist. Example: take = 100 with the default scanCap gives a window of 500, take = 500
+        // gives 501.
+        scanCap = Math.Clamp(Math.Max(scanCap, take + 1), take + 1, Math.Max(take + 1, IngestScanCap));
 
         var ordered = ResolveIngestFilePaths(message, scanCap, policy);
         var toImport = ordered.Take(take).ToList();
