@@ -160,8 +160,9 @@ public static class PathMentions
         if (string.IsNullOrWhiteSpace(message))
             return Array.Empty<string>();
 
-        // Out-of-range caps are clamped to 1–500 rather than rejected.
-        maxFiles = Math.Clamp(maxFiles, 1, IngestScanCap);
+        // A cap below 1 is raised to 1 rather than rejected; a batch scans past its skip, so the
+        // cap may exceed the 500 files a call returns.
+        maxFiles = Math.Max(maxFiles, 1);
         var filters = ExtractIngestFilters(message);
         var ordered = new List<string>();
         // Case-insensitive dedupe stops a file that was named directly and also found in its
