@@ -197,8 +197,9 @@ public static class PathMentions
                 try
                 {
                     // Enumeration is lazy, so only errors raised when the scan starts are caught
-                    // here.
-                    files = Directory.EnumerateFiles(full, "*", option);
+                    // here. Files come in name order, so a smaller cap keeps a prefix of a larger
+                    // one and batches resume where the last one stopped.
+                    files = Directory.EnumerateFiles(full, "*", option).Order(StringComparer.OrdinalIgnoreCase);
                 }
                 catch (Exception ex) when (ex is UnauthorizedAccessException or IOException)
                 {
@@ -215,8 +216,7 @@ public static class PathMentions
                     if (ordered.Count >= maxFiles)
                     {
                         // The early return sorts too, so both exits hand back the same ordering.
-                        // The sort orders only the kept files; which files were kept depends on
-                        // enumeration order.
+                        // The kept files are the first in name order of each folder.
                         ordered.Sort(StringComparer.OrdinalIgnoreCase);
                         return ordered;
                     }

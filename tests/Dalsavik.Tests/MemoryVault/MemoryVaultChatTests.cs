@@ -51,6 +51,25 @@ public class MemoryVaultChatTests
     }
 
     [Fact]
+    public void Folder_ingest_pages_through_every_file_once()
+    {
+        using var h = new EngineHarness();
+        var dir = Directory.CreateDirectory(Path.Combine(h.DataDir, "scans")).FullName;
+        for (var i = 0; i < 650; i++) File.WriteAllText(Path.Combine(dir, $"scan{i}.txt"), "x");
+        var message = $"save all files from {dir}";
+
+        var (page, _, more) = PathMentions.ResolveIngestPage(message, 500);
+        var seen = page.ToList();
+        while (more && seen.Count < 1000)
+        {
+            (var batch, more) = PathMentions.ResolveIngestBatch(message, seen.Count, 100);
+            seen.AddRange(batch);
+        }
+
+        Assert.Equal((650, 650), (seen.Count, seen.Distinct().Count()));
+    }
+
+    [Fact]
     public async Task Pdf_note_and_image_are_stored_with_their_fields_and_text()
     {
         using var h = new EngineHarness();
