@@ -192,7 +192,8 @@ public static class PathMentions
 
                 if (!Directory.Exists(full)) continue;
 
-                var option = filters.Recursive ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly;
+                // Unreadable subfolders are skipped; hidden ones are still scanned.
+                var option = new EnumerationOptions { RecurseSubdirectories = filters.Recursive, IgnoreInaccessible = true, AttributesToSkip = 0 };
                 IEnumerable<string> files;
                 try
                 {
