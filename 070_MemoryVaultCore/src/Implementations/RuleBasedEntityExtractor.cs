@@ -34,7 +34,7 @@ public sealed class RuleBasedEntityExtractor : IEntityExtractor
         RegexOptions.Compiled);
 
     private static readonly Regex InvoiceNumber = new(
-        @"\b(?:invoice\s*(?:no\.?|number|#|nr\.?)|factura\s*(?:nr\.?|number|#)?|inv\.?\s*#?)\s*[:#]?\s*(?<num>[A-Z0-9][A-Z0-9\-/]{2,20})",
+        @"\b(?:invoice\s*(?:no\.?|number|#|nr\.?)|factura\s*(?:nr\.?|number|#)?|inv(?![a-z])\.?\s*#?)\s*[:#]?\s*(?<num>[A-Z0-9][A-Z0-9\-/]{2,20})",
         RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
     private static readonly Regex VatTax = new(
