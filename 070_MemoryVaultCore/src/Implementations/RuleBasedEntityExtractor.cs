@@ -14,11 +14,11 @@ public sealed class RuleBasedEntityExtractor : IEntityExtractor
     /// <summary>
     /// Two alternatives allow the currency before or after the amount; both name their groups
     /// "amount" and "currency", so only the one that matched has a value. The first amount form
-    /// takes grouped thousands with cents ("1.234,56"), the second a plain number with optional
-    /// cents.
+    /// takes grouped thousands without cents ("1,234"), the second grouped thousands with cents
+    /// ("1.234,56"), the third a plain number with optional cents.
     /// </summary>
     private static readonly Regex Money = new(
-        @"(?<amount>\d{1,3}(?:[.,\s]\d{3})*(?:[.,]\d{2})|\d+(?:[.,]\d{2})?)\s*(?<currency>EUR|USD|RON|GBP|CHF|€|\$)|(?<currency>EUR|USD|RON|GBP|CHF|€|\$)\s*(?<amount>\d{1,3}(?:[.,\s]\d{3})*(?:[.,]\d{2})|\d+(?:[.,]\d{2})?)",
+        @"(?<amount>\d{1,3}(?:[.,]\d{3})+(?![.,]?\d)|\d{1,3}(?:[.,\s]\d{3})*(?:[.,]\d{2})|\d+(?:[.,]\d{2})?)\s*(?<currency>EUR|USD|RON|GBP|CHF|€|\$)|(?<currency>EUR|USD|RON|GBP|CHF|€|\$)\s*(?<amount>\d{1,3}(?:[.,]\d{3})+(?![.,]?\d)|\d{1,3}(?:[.,\s]\d{3})*(?:[.,]\d{2})|\d+(?:[.,]\d{2})?)",
         RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
     private static readonly Regex BelongsTo = new(
@@ -342,7 +342,7 @@ public sealed class RuleBasedEntityExtractor : IEntityExtractor
 
         var totalMatch = Regex.Match(
             text,
-            @"\b(?:total|amount\s*due|grand\s*total|suma|de\s*plat[aă])\s*[:#]?\s*(?<amount>\d{1,3}(?:[.,\s]\d{3})*(?:[.,]\d{2})|\d+(?:[.,]\d{2})?)\s*(?<currency>EUR|USD|RON|GBP|€|\$)?",
+            @"\b(?:total|amount\s*due|grand\s*total|suma|de\s*plat[aă])\s*[:#]?\s*(?<amount>\d{1,3}(?:[.,]\d{3})+(?![.,]?\d)|\d{1,3}(?:[.,\s]\d{3})*(?:[.,]\d{2})|\d+(?:[.,]\d{2})?)\s*(?<currency>EUR|USD|RON|GBP|€|\$)?",
             RegexOptions.IgnoreCase);
         if (totalMatch.Success && TryParseAmount(totalMatch.Groups["amount"].Value, out var total))
         {
@@ -544,20 +544,19 @@ public sealed class RuleBasedEntityExtractor : IEntityExtractor
     }
 
     /// <summary>
-    /// When both separators appear the dot is taken as thousands and the comma as decimal:
-    /// "1.234,56" becomes 1234.56. A single separator becomes the decimal point, so "1,234" reads
-    /// as 1.234.
+    /// A separator followed by the last two digits is the decimal point and every other one
+    /// groups thousands: "1.234,56" and "1,234.56" become 1234.56, "1,234" becomes 1234.
     /// </summary>
     private static bool TryParseAmount(string raw, out decimal amount)
     {
         var normalized = raw.Replace(" ", "").Replace("\u00A0", "");
-        if (normalized.Contains(',') && normalized.Contains('.'))
+        if (normalized.Length >= 3 && normalized[^3] is '.' or ',')
         {
-            normalized = normalized.Replace(".", "").Replace(',', '.');
+            normalized = normalized[..^3].Replace(".", "").Replace(",", "") + "." + normalized[^2..];
         }
         else
         {
-            normalized = normalized.Replace(',', '.');
+            normalized = normalized.Replace(".", "").Replace(",", "");
         }
 
         return decimal.TryParse(normalized, NumberStyles.Number, CultureInfo.InvariantCulture, out amount);
