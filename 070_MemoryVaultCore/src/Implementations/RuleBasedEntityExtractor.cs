@@ -565,15 +565,15 @@ public sealed class RuleBasedEntityExtractor : IEntityExtractor
     private static string? NormalizeDate(string raw)
     {
         raw = raw.Trim();
-        // Invariant culture reads "03/04/2024" month first (March 4); only strings it rejects fall
-        // to ro-RO, which reads day first, and then to the machine culture, so the result can
-        // differ by host.
-        if (DateTime.TryParse(raw, CultureInfo.InvariantCulture, DateTimeStyles.None, out var d1))
+        // ro-RO reads "03/04/2024" day first (3 April), as the date patterns are written; only
+        // strings it rejects fall to invariant culture and then to the machine culture, so the
+        // result can differ by host.
+        if (DateTime.TryParse(raw, new CultureInfo("ro-RO"), DateTimeStyles.None, out var d1))
         {
             return d1.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
         }
 
-        if (DateTime.TryParse(raw, new CultureInfo("ro-RO"), DateTimeStyles.None, out var d2))
+        if (DateTime.TryParse(raw, CultureInfo.InvariantCulture, DateTimeStyles.None, out var d2))
         {
             return d2.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
         }

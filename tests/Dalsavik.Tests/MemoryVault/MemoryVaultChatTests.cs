@@ -51,6 +51,18 @@ public class MemoryVaultChatTests
     }
 
     [Fact]
+    public async Task Invoice_fields_read_the_labelled_number_grouped_totals_and_a_day_first_date()
+    {
+        using var h = new EngineHarness();
+
+        var cents = await Chat(h, "Save this invoice", SavePdf(h, "invoice-acme.pdf", "Invoice no: 12345. Total: 1,234.50 EUR. Date: 05.03.2026."));
+        var whole = await Chat(h, "Save this invoice", SavePdf(h, "invoice-bolt.pdf", "Total: 2,500 EUR."));
+
+        Assert.Equal(("12345", "1234.50", "2026-03-05"), (cents["invoiceNumber"]?.ToString(), cents["total"]?.ToString(), cents["invoiceDate"]?.ToString()));
+        Assert.Equal("2500", whole["total"]?.ToString());
+    }
+
+    [Fact]
     public void Folder_ingest_pages_through_every_file_once()
     {
         using var h = new EngineHarness();
