@@ -107,7 +107,9 @@ public static class ConversationIntentParser
         if (hasAttachment)
             return new ConversationIntent(ConversationKind.Store, m, SuggestTitle(m, true), SuggestCategory(m), hasAttachment);
 
-        if (wantsStore && !string.IsNullOrWhiteSpace(m))
+        // A message that opens with a question word asks about what was stored ("where did I save
+        // my passport?") even though it names a store verb.
+        if (wantsStore && !string.IsNullOrWhiteSpace(m) && AskCue.Match(m) is not { Success: true, Index: 0 })
             return new ConversationIntent(ConversationKind.Store, m, SuggestTitle(m), SuggestCategory(m) ?? "note", hasAttachment);
 
         // Messages of 8 or more characters with no other cue are treated as questions; shorter

@@ -45,9 +45,12 @@ public class MemoryVaultChatTests
 
         var stored = await Chat(h, "Remember this note: the garage door code is 4711");
         var answer = await Chat(h, "What is the garage door code?");
+        var saved = await Chat(h, "Where did I save the garage door code?");
 
         Assert.Equal(true, stored["ok"]);
         Assert.Contains("4711", answer["answer"]?.ToString());
+        Assert.Equal("ask", saved["intent"]);
+        Assert.Contains("4711", Answer(saved));
     }
 
     [Fact]
