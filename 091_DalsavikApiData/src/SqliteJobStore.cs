@@ -51,8 +51,6 @@ public class SqliteJobStore : IJobStore
             );
             CREATE INDEX IF NOT EXISTS IX_Jobs_WorkflowId ON Jobs(WorkflowId);
             CREATE INDEX IF NOT EXISTS IX_Jobs_State      ON Jobs(State);
-            CREATE INDEX IF NOT EXISTS IX_Jobs_RunId       ON Jobs(json_extract(ExecutionContextJson,'$.runId'));
-            CREATE INDEX IF NOT EXISTS IX_Jobs_RunId_Legacy ON Jobs(json_extract(ExecutionContextJson,'$.RunId'));
 
             CREATE TABLE IF NOT EXISTS DeadLetterQueue (
                 Id            INTEGER PRIMARY KEY AUTOINCREMENT,
@@ -79,9 +77,11 @@ public class SqliteJobStore : IJobStore
         // and MapJob all depend on it, so this line must run on every startup.
         SafeMigrate(conn, "ALTER TABLE Jobs ADD COLUMN WorkflowVersion INTEGER NOT NULL DEFAULT 1;");
 
-        // Idempotency indexes
+        // Idempotency indexes, and the run id indexes, which need the migrated ExecutionContextJson
         Exec(conn, """
             CREATE INDEX IF NOT EXISTS IX_Jobs_WorkflowId_IdempotencyKey ON Jobs(WorkflowId, IdempotencyKey);
+            CREATE INDEX IF NOT EXISTS IX_Jobs_RunId       ON Jobs(json_extract(ExecutionContextJson,'$.runId'));
+            CREATE INDEX IF NOT EXISTS IX_Jobs_RunId_Legacy ON Jobs(json_extract(ExecutionContextJson,'$.RunId'));
             """);
         // Failed, Cancelled and DeadLettered jobs are left out of this unique index, as they are
         // from CreateAsync's lookup, so their key can start a new job.

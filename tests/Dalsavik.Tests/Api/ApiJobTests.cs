@@ -64,6 +64,21 @@ public sealed class ApiJobTests
     }
 
     [Fact]
+    public async Task Start_migrates_a_jobs_table_made_before_the_execution_context_column()
+    {
+        var db = Path.Combine(Directory.CreateTempSubdirectory("dalsavik-old-").FullName, "dalsavik.db");
+        using (var conn = new Microsoft.Data.Sqlite.SqliteConnection($"Data Source={db}"))
+        {
+            conn.Open();
+            using var cmd = conn.CreateCommand();
+            cmd.CommandText = "CREATE TABLE Jobs (JobId TEXT PRIMARY KEY, WorkflowId INTEGER NOT NULL, State TEXT NOT NULL, TriggerPayload TEXT NOT NULL DEFAULT '{}', StepResults TEXT NOT NULL DEFAULT '[]', AttemptNumber INTEGER NOT NULL DEFAULT 0, IdempotencyKey TEXT, ErrorMessage TEXT, CreatedAt TEXT NOT NULL, StartedAt TEXT, CompletedAt TEXT, UpdatedAt TEXT NOT NULL);";
+            cmd.ExecuteNonQuery();
+        }
+        await using var api = await ApiHost.StartAsync($"Sqlite:Path={db}");
+        Assert.Equal(0, (await api.JsonAsync(await api.Http.GetAsync("/api/workflows/1/jobs"))).GetArrayLength());
+    }
+
+    [Fact]
     public async Task Workflow_is_saved_taken_through_its_lifecycle_run_and_deleted()
     {
         await using var api = await ApiHost.StartAsync();
