@@ -123,6 +123,8 @@ WHERE IsRevoked = 0";
             }
         }
 
+        // The reader is closed before the UPDATE runs on the same connection.
+        reader.Close();
         if (link is null)
             return null;
 
@@ -136,13 +138,14 @@ WHERE IsRevoked = 0";
         if (link.MaxAccesses.HasValue && link.AccessCount >= link.MaxAccesses.Value)
             return null;
 
-        // The limit check and this increment are separate statements, so two concurrent calls can
-        // both pass the check before either writes.
+        // The increment checks the limit again in the same statement, so of two concurrent calls
+        // only one can take the last access.
         using var upd = conn.CreateCommand();
-        upd.CommandText = "UPDATE ShareLinks SET AccessCount = AccessCount + 1, LastAccessAt = @now WHERE Id = @id";
+        upd.CommandText = "UPDATE ShareLinks SET AccessCount = AccessCount + 1, LastAccessAt = @now WHERE Id = @id AND (MaxAccesses IS NULL OR AccessCount < MaxAccesses)";
         upd.Parameters.AddWithValue("@now", DateTime.UtcNow.ToString("o"));
         upd.Parameters.AddWithValue("@id", link.Id);
-        upd.ExecuteNonQuery();
+        if (upd.ExecuteNonQuery() == 0)
+            return null;
         // The in-memory count is bumped so the returned link matches the row after the update.
         link.AccessCount++;
 

@@ -79,6 +79,19 @@ public sealed class ApiJobTests
     }
 
     [Fact]
+    public async Task Share_link_with_one_access_is_passed_to_only_one_of_concurrent_validations()
+    {
+        await using var api = await ApiHost.StartAsync();
+        var links = api.App.Services.GetRequiredService<Dalsavik.Api.Data.SqliteShareLinkStore>();
+        for (var i = 0; i < 5; i++)
+        {
+            var link = links.Create(1, "view", "ops@example.test", maxAccesses: 1);
+            var passed = await Task.WhenAll(Enumerable.Range(0, 8).Select(_ => Task.Run(() => links.Validate(link.Token) is not null)));
+            Assert.Single(passed, p => p);
+        }
+    }
+
+    [Fact]
     public async Task Workflow_is_saved_taken_through_its_lifecycle_run_and_deleted()
     {
         await using var api = await ApiHost.StartAsync();
