@@ -205,7 +205,7 @@ public sealed class SqliteMetricStore : IMetricStore
         {
             // Rollups only cover untagged, all-agent series. Short windows fall
             // back to raw samples when no rollup exists yet.
-            var roll = QueryRollups(request.Name, from, to, request.Aggregation, rollupSize, ct);
+            var roll = QueryRollups(request.Name, from, to, request.Aggregation, rollupSize, request.Bucket, ct);
             // A rollup result is used if it has points, or if the window is over two hours even
             // when it is empty. For shorter windows an empty rollup result falls through to raw
             // samples, so data not yet compacted still shows.
@@ -541,6 +541,7 @@ public sealed class SqliteMetricStore : IMetricStore
         DateTime to,
         string aggregation,
         string bucketSize,
+        string? bucket,
         CancellationToken ct)
     {
         // A null aggregation is read as "AVG"; text is trimmed and upper-cased so "sum" and " Sum
@@ -565,6 +566,9 @@ public sealed class SqliteMetricStore : IMetricStore
 
             var points = new List<MetricPoint>();
             string? unit = null;
+            // Rollup rows are merged into the bucket asked for, or into one point when none is.
+            var span = ParseBucket(bucket);
+            var open = (Key: DateTime.MinValue, Sum: 0d, Count: 0L, Min: 0d, Max: 0d);
             using var reader = cmd.ExecuteReader();
             while (reader.Read())
             {
@@ -580,6 +584,13 @@ public sealed class SqliteMetricStore : IMetricStore
                 // The unit is taken from the first rollup row that has one.
                 if (!reader.IsDBNull(6) && unit == null)
                     unit = reader.GetString(6);
+                var key = span is null ? from : AlignBucket(ts, span.Value);
+                if (points.Count > 0 && open.Key == key)
+                {
+                    (sum, count, min, max) = (sum + open.Sum, count + open.Count, Math.Min(min, open.Min), Math.Max(max, open.Max));
+                    points.RemoveAt(points.Count - 1);
+                }
+                open = (key, sum, count, min, max);
 
                 // Unknown or missing aggregation names fall back to the average, and a bucket with
                 // zero samples yields 0 rather than dividing by zero.
@@ -592,7 +603,7 @@ public sealed class SqliteMetricStore : IMetricStore
                     "COUNT" => count,
                     _ => count > 0 ? sum / count : 0d
                 };
-                points.Add(new MetricPoint { TimestampUtc = ts, Value = v });
+                points.Add(new MetricPoint { TimestampUtc = span is null ? ts : key, Value = v });
             }
 
             return new MetricSeries

@@ -411,6 +411,15 @@ public sealed class ApiJobTests
         await store.ApplyRetentionAsync(new Dalsavik.Core.Metrics.MetricRetentionPolicy());
         var counted = await api.JsonAsync(await api.Http.GetAsync("/api/metrics/query?name=line.flow&agg=COUNT&bucket=1m&range=1h"));
         Assert.Equal(1.0, counted.GetProperty("points")[0].GetProperty("value").GetDouble());
+        // Minute rollups are summed into the bucket asked for, or into one point when none is.
+        var five = new DateTime(DateTime.UtcNow.AddMinutes(-20).Ticks / (5 * TimeSpan.TicksPerMinute) * (5 * TimeSpan.TicksPerMinute), DateTimeKind.Utc);
+        await api.JsonAsync(await api.Http.PostAsJsonAsync("/api/metrics/samples", new[] { new { name = "line.rate", value = 2.0, timestampUtc = five.AddMinutes(1) }, new { name = "line.rate", value = 4.0, timestampUtc = five.AddMinutes(3) } }));
+        await store.ApplyRetentionAsync(new Dalsavik.Core.Metrics.MetricRetentionPolicy());
+        foreach (var query in new[] { "bucket=5m&range=1h", "range=24h" })
+        {
+            var rate = await api.JsonAsync(await api.Http.GetAsync($"/api/metrics/query?name=line.rate&agg=SUM&{query}"));
+            Assert.Equal(6.0, Assert.Single(rate.GetProperty("points").EnumerateArray()).GetProperty("value").GetDouble());
+        }
         // Samples are deleted, and datasets written, by a signed-in operator, not by an anonymous caller.
         Assert.Equal(HttpStatusCode.Unauthorized, (await api.Http.PostAsJsonAsync("/api/metrics/samples/delete", new { names = new[] { "line.temp" } })).StatusCode);
         Assert.Equal(HttpStatusCode.Unauthorized, (await api.Http.PutAsJsonAsync("/api/metrics/datasets/shift", new[] { 1 })).StatusCode);
