@@ -1,3 +1,4 @@
+using System.Globalization;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
@@ -363,10 +364,10 @@ public class SqliteJobStore : IJobStore
         PendingApprovalNodeId = r["PendingApprovalNodeId"] as string,
         PendingArmNodeId = r["PendingArmNodeId"] as string,
         ExecutionContextJson = r["ExecutionContextJson"] as string,
-        CreatedAt = DateTime.Parse(r["CreatedAt"].ToString()!),
-        StartedAt = r["StartedAt"] is string s && !string.IsNullOrEmpty(s) ? DateTime.Parse(s) : null,
-        CompletedAt = r["CompletedAt"] is string c && !string.IsNullOrEmpty(c) ? DateTime.Parse(c) : null,
-        UpdatedAt = DateTime.Parse(r["UpdatedAt"].ToString()!),
+        CreatedAt = DateTime.Parse(r["CreatedAt"].ToString()!, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal),
+        StartedAt = r["StartedAt"] is string s && !string.IsNullOrEmpty(s) ? DateTime.Parse(s, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal) : null,
+        CompletedAt = r["CompletedAt"] is string c && !string.IsNullOrEmpty(c) ? DateTime.Parse(c, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal) : null,
+        UpdatedAt = DateTime.Parse(r["UpdatedAt"].ToString()!, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal),
     };
 
     private static DeadLetterEntry MapDlq(SqliteDataReader r) => new()
@@ -379,6 +380,6 @@ public class SqliteJobStore : IJobStore
         Payload = r["Payload"].ToString() ?? "{}",
         ErrorMessage = r["ErrorMessage"] as string,
         AttemptNumber = Convert.ToInt32(r["AttemptNumber"]),
-        CreatedAt = DateTime.Parse(r["CreatedAt"].ToString()!),
+        CreatedAt = DateTime.Parse(r["CreatedAt"].ToString()!, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal),
     };
 }

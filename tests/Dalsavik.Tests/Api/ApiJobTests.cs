@@ -117,6 +117,10 @@ public sealed class ApiJobTests
         var parsed = run.GetProperty("nodeOutputs").GetProperty("n1");
         Assert.Equal("ean13", parsed.GetProperty("format").GetString());
         Assert.True(parsed.GetProperty("isValid").GetBoolean());
+        // The job's times are read back in UTC, as they were written, whatever the server's time zone.
+        var job = (await api.App.Services.GetRequiredService<Dalsavik.Core.Engine.IJobStore>().ListAsync(id)).First();
+        Assert.InRange(job.UpdatedAt, DateTime.UtcNow.AddMinutes(-1), DateTime.UtcNow);
+        Assert.Equal(DateTimeKind.Utc, job.UpdatedAt.Kind);
 
         Assert.True((await api.Http.DeleteAsync($"/api/workflows/{id}")).IsSuccessStatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await api.Http.GetAsync($"/api/workflows/{id}")).StatusCode);
