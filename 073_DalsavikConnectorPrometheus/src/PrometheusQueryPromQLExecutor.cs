@@ -42,10 +42,10 @@ public sealed class PrometheusQueryPromQLExecutor : CapabilityExecutor
         {
             return Ok(node, new
             {
-                success = true,
+                ok = true,
                 resultType = "vector",
                 result = Array.Empty<object>(),
-                queryUsed = query,
+                query,
                 buildMode = true
             });
         }
@@ -97,10 +97,10 @@ public sealed class PrometheusQueryPromQLExecutor : CapabilityExecutor
 
             return Ok(node, new
             {
-                success = true,
+                ok = true,
                 resultType,
                 result,
-                queryUsed = query
+                query
             });
         }
         catch (TaskCanceledException ex)

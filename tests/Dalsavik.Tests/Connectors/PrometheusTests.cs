@@ -47,6 +47,9 @@ public sealed class PrometheusTests : IDisposable
         var q = Out(ctx, "n2");
         Assert.Equal("scalar", q.GetProperty("resultType").GetString());
         Assert.Equal("42", q.GetProperty("result")[1].GetString());
+        // The outputs the capabilities declare, which later steps reference by name.
+        Assert.True(q.GetProperty("ok").GetBoolean());
+        Assert.Equal("6 * 7", q.GetProperty("query").GetString());
         Assert.Contains("prometheus_build_info", Out(ctx, "n3").GetProperty("metrics").GetString());
     }
 
