@@ -33,8 +33,9 @@ public sealed class PrometheusScrapeMetricsExecutor : CapabilityExecutor
         {
             return Ok(node, new
             {
-                success = true,
+                ok = true,
                 metrics = "",
+                raw = "",
                 url,
                 buildMode = true
             });
@@ -57,8 +58,9 @@ public sealed class PrometheusScrapeMetricsExecutor : CapabilityExecutor
 
             return Ok(node, new
             {
-                success = true,
+                ok = true,
                 metrics = raw,
+                raw,
                 url
             });
         }

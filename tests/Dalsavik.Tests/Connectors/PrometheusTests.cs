@@ -51,6 +51,8 @@ public sealed class PrometheusTests : IDisposable
         Assert.True(q.GetProperty("ok").GetBoolean());
         Assert.Equal("6 * 7", q.GetProperty("query").GetString());
         Assert.Contains("prometheus_build_info", Out(ctx, "n3").GetProperty("metrics").GetString());
+        Assert.True(Out(ctx, "n3").GetProperty("ok").GetBoolean());
+        Assert.Contains("prometheus_build_info", Out(ctx, "n3").GetProperty("raw").GetString());
     }
 
     [Fact]
