@@ -30,11 +30,18 @@ public sealed class GrafanaStubServer : IAsyncDisposable
     public const string DatasourceUid = "stub-prom";
     public string BaseUrl { get; private set; } = "";
 
-    private GrafanaStubServer(string apiKey, int port)
+    private GrafanaStubServer(string apiKey, int port, string pathBase)
     {
         var builder = WebApplication.CreateSlimBuilder();
         builder.WebHost.UseUrls($"http://127.0.0.1:{port}");
         _app = builder.Build();
+        if (pathBase != "")
+        {
+            // Served from a sub path, as Grafana behind a proxy with serve_from_sub_path: other paths are not found.
+            _app.UsePathBase(pathBase);
+            _app.Use(async (c, next) => { if (c.Request.PathBase != pathBase) c.Response.StatusCode = 404; else await next(); });
+            _app.UseRouting();
+        }
         _app.Use(async (c, next) =>
         {
             if (c.Request.Headers.Authorization.ToString() != "Bearer " + apiKey)
@@ -123,10 +130,10 @@ public sealed class GrafanaStubServer : IAsyncDisposable
     private static Dictionary<string, string> ParseLabels(string text) =>
         Regex.Matches(text, @"(\w+)=""([^""]*)""").ToDictionary(m => m.Groups[1].Value, m => m.Groups[2].Value);
 
-    /// <summary>Starts the server on 127.0.0.1 at <paramref name="port"/> (a free one for 0); calls must carry "Bearer {apiKey}".</summary>
-    public static async Task<GrafanaStubServer> StartAsync(string apiKey, int port = 0)
+    /// <summary>Starts the server on 127.0.0.1 at <paramref name="port"/> (a free one for 0), under <paramref name="pathBase"/> if given; calls must carry "Bearer {apiKey}".</summary>
+    public static async Task<GrafanaStubServer> StartAsync(string apiKey, int port = 0, string pathBase = "")
     {
-        var s = new GrafanaStubServer(apiKey, port);
+        var s = new GrafanaStubServer(apiKey, port, pathBase);
         await s._app.StartAsync();
         s.BaseUrl = s._app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
         return s;

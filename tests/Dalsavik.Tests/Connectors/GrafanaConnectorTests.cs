@@ -35,6 +35,21 @@ public class GrafanaConnectorTests
     }
 
     [Fact]
+    public async Task PushAndAnnotation_KeepTheUrlPathPrefix()
+    {
+        await using var g = await GrafanaStubServer.StartAsync("glsa_test", pathBase: "/grafana");
+        using var h = new EngineHarness();
+        var conn = Conn(g);
+        conn["url"] = g.BaseUrl + "/grafana";
+        var ctx = await h.RunOnceAsync(EngineHarness.Chain(
+            ("grafana.grafanaPushMetrics", new(conn) { ["metricName"] = "boiler_temp", ["value"] = "70" }),
+            ("grafana.grafanaAnnotation", new(conn) { ["text"] = "Boiler serviced" })));
+        Assert.Equal(WorkflowRunState.Completed, ctx.State);
+        Assert.Equal(70, Assert.Single(g.Points).Value);
+        Assert.Single(g.Annotations);
+    }
+
+    [Fact]
     public async Task SnapshotOfUnknownDashboard_FailsTheRun()
     {
         await using var g = await GrafanaStubServer.StartAsync("glsa_test");

@@ -81,7 +81,7 @@ public sealed class GrafanaAnnotationExecutor : CapabilityExecutor
         try
         {
             var content = new StringContent(JsonSerializer.Serialize(payload), System.Text.Encoding.UTF8, "application/json");
-            var response = await http.PostAsync("/api/annotations", content, ct);
+            var response = await http.PostAsync("api/annotations", content, ct);
             var responseBody = await response.Content.ReadAsStringAsync(ct);
 
             if (!response.IsSuccessStatusCode)

@@ -77,7 +77,7 @@ public sealed class GrafanaDashboardExecutor : CapabilityExecutor
         try
         {
             var content = new StringContent(JsonSerializer.Serialize(payload), Encoding.UTF8, "application/json");
-            var response = await http.PostAsync("/api/dashboards/db", content, ct);
+            var response = await http.PostAsync("api/dashboards/db", content, ct);
             var responseBody = await response.Content.ReadAsStringAsync(ct);
 
             if (!response.IsSuccessStatusCode)

@@ -79,7 +79,7 @@ public sealed class GrafanaQueryExecutor : CapabilityExecutor
         try
         {
             var content = new StringContent(JsonSerializer.Serialize(payload), Encoding.UTF8, "application/json");
-            var response = await http.PostAsync("/api/ds/query", content, ct);
+            var response = await http.PostAsync("api/ds/query", content, ct);
             var responseBody = await response.Content.ReadAsStringAsync(ct);
 
             if (!response.IsSuccessStatusCode)

@@ -50,7 +50,7 @@ public sealed class GrafanaSnapshotExecutor : CapabilityExecutor
         try
         {
             // First we have to fetch the dashboard model for the /api/snapshots save call
-            var dashResp = await http.GetAsync($"/api/dashboards/uid/{dashboardUid}", ct);
+            var dashResp = await http.GetAsync($"api/dashboards/uid/{dashboardUid}", ct);
             var dashJson = await dashResp.Content.ReadAsStringAsync(ct);
             if (!dashResp.IsSuccessStatusCode)
             {
@@ -65,7 +65,7 @@ public sealed class GrafanaSnapshotExecutor : CapabilityExecutor
             var body = new StringContent(
                 JsonSerializer.Serialize(new { dashboard = dashInner, name, expires }),
                 Encoding.UTF8, "application/json");
-            var response = await http.PostAsync("/api/snapshots", body, ct);
+            var response = await http.PostAsync("api/snapshots", body, ct);
             var content = await response.Content.ReadAsStringAsync(ct);
 
             if (!response.IsSuccessStatusCode)

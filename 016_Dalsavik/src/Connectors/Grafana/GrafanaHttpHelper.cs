@@ -16,7 +16,7 @@ internal static class GrafanaHttpHelper
         // every other client using it.
         var http = new System.Net.Http.HttpClient(handler, disposeHandler: false)
         {
-            BaseAddress = new Uri(url.TrimEnd('/')),
+            BaseAddress = new Uri(url.TrimEnd('/') + "/"),
             Timeout = TimeSpan.FromMilliseconds(timeoutMs),
         };
         http.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));

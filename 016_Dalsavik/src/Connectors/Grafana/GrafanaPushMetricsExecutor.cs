@@ -35,8 +35,8 @@ public sealed class GrafanaPushMetricsExecutor : CapabilityExecutor
         var apiKey = await ResolveSettingWithGlobalVariablesAsync(s.GetValueOrDefault("apiKey")?.ToString(), input, ctx, ct);
         var basicUser = await ResolveSettingWithGlobalVariablesAsync(s.GetValueOrDefault("basicUser")?.ToString(), input, ctx, ct);
         var basicPass = await ResolveSettingWithGlobalVariablesAsync(s.GetValueOrDefault("basicPass")?.ToString(), input, ctx, ct);
-        // A null endpoint falls back to the default path; the value is relative to the client's
-        // base address.
+        // A null endpoint falls back to the default path; the value, with or without a leading
+        // slash, is relative to the client's base address and keeps its path.
         var endpoint = await ResolveSettingWithGlobalVariablesAsync(s.GetValueOrDefault("endpoint")?.ToString(), input, ctx, ct) ?? "/api/v1/push";
         
         var metricName = await ResolveSettingWithGlobalVariablesAsync(s.GetValueOrDefault("metricName")?.ToString(), input, ctx, ct);
@@ -73,7 +73,7 @@ public sealed class GrafanaPushMetricsExecutor : CapabilityExecutor
         try
         {
             var content = new StringContent(metricLine, System.Text.Encoding.UTF8, "text/plain");
-            var response = await http.PostAsync(endpoint, content, ct);
+            var response = await http.PostAsync(endpoint.TrimStart('/'), content, ct);
             var responseBody = await response.Content.ReadAsStringAsync(ct);
 
             if (!response.IsSuccessStatusCode)
