@@ -23,7 +23,7 @@ public sealed class TestConnectionExecutor : CapabilityExecutor
         if (ctx.ExecutionMode == Dalsavik.Core.Engine.ExecutionMode.Simulation)
         {
             return StepOutcome.Ok(node.NodeId, node.NodeType, node.Label,
-                new { success = true, serverVersion = "15.4 (dry-run)", elapsedMs = 12, dryRun = true, simulated = true });
+                new { success = true, connected = true, ok = true, serverVersion = "15.4 (dry-run)", latencyMs = 12, dryRun = true, simulated = true });
         }
 
         if (string.IsNullOrWhiteSpace(connectionString))
@@ -31,7 +31,7 @@ public sealed class TestConnectionExecutor : CapabilityExecutor
 
         try
         {
-            // The timing covers only creating and opening the connection, so elapsedMs measures
+            // The timing covers only creating and opening the connection, so latencyMs measures
             // connect time and no query.
             var sw = System.Diagnostics.Stopwatch.StartNew();
             await using var conn = ExecuteQueryExecutor.CreateConnection(provider, connectionString);
@@ -40,21 +40,26 @@ public sealed class TestConnectionExecutor : CapabilityExecutor
             return StepOutcome.Ok(node.NodeId, node.NodeType, node.Label, new
             {
                 success        = true,
+                connected      = true,
+                ok             = true,
                 serverVersion  = conn.ServerVersion,
-                elapsedMs      = sw.ElapsedMilliseconds,
+                latencyMs      = sw.ElapsedMilliseconds,
                 simulated      = false
             });
         }
         catch (Exception ex)
         {
-            // A failed connection still produces an Ok step, with success = false and a fixed
-            // message. The exception detail goes only to the log, not into the step output.
+            // A failed connection still produces an Ok step, with success and connected false, ok
+            // true (the test completed) and a fixed message. The exception detail goes only to the
+            // log, not into the step output.
             Logger.LogWarning(ex, "[externalDb.testConnection] Connection test failed for node '{NodeId}'.", node.NodeId);
             return StepOutcome.Ok(node.NodeId, node.NodeType, node.Label, new
             {
                 success       = false,
+                connected     = false,
+                ok            = true,
                 serverVersion = (string?)null,
-                elapsedMs     = 0,
+                latencyMs     = 0,
                 simulated     = false,
                 error         = "Unable to connect to the database. Check the connection string and network access."
             });

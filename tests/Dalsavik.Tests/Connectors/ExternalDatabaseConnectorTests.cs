@@ -42,6 +42,8 @@ public class ExternalDatabaseConnectorTests
             Assert.Equal(WorkflowRunState.Completed, ctx.State);
             Assert.True(ctx.Out("n1").GetProperty("success").GetBoolean());
             Assert.False(ctx.Out("n1").GetProperty("simulated").GetBoolean());
+            Assert.True(ctx.Out("n1").GetProperty("connected").GetBoolean());
+            Assert.True(ctx.Out("n1").GetProperty("latencyMs").GetInt64() >= 0);
             Assert.Equal(2, ctx.Out("n2").GetProperty("affectedRows").GetInt32());
             var q = ctx.Out("n3");
             Assert.Equal(1, q.GetProperty("rowCount").GetInt32());
@@ -58,6 +60,8 @@ public class ExternalDatabaseConnectorTests
         var closed = $"Host=127.0.0.1;Port={WorkflowGraphs.ClosedPort()};Username=x;Password=y;Database=z;Timeout=3";
         var ctx = await h.RunOnceAsync(EngineHarness.Chain(("externalDb.testConnection", new() { ["connectionString"] = closed })));
         Assert.False(ctx.Out("n1").GetProperty("success").GetBoolean());
+        Assert.False(ctx.Out("n1").GetProperty("connected").GetBoolean());
+        Assert.True(ctx.Out("n1").GetProperty("ok").GetBoolean());
 
         ctx = await h.RunOnceAsync(EngineHarness.Chain(("externalDb.executeQuery", new() { ["connectionString"] = closed, ["query"] = "SELECT 1" })));
         Assert.Equal(WorkflowRunState.DeadLettered, ctx.State);
