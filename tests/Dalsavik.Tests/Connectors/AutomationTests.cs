@@ -192,6 +192,14 @@ public sealed class AutomationTests : IDisposable
         Assert.Equal("boost", Out(ctx, "n3").GetProperty("modeName").GetString());
         Assert.Contains("BOOST", Out(ctx, "n4").GetRawText());
 
+        // A comma groups thousands beside a decimal point or another comma; alone it is a decimal comma.
+        var fields = await _h.RunAsync(EngineHarness.Chain(("automation.fieldExtractor", S(("fields",
+            """[{"name":"total","pattern":"Total: (\\S+)","type":"number"},{"name":"qty","pattern":"Qty: (\\S+)","type":"number"},{"name":"tax","pattern":"Tax: (\\S+)","type":"number"}]""")))),
+            new { text = "Total: 1,234.50 Qty: 1,000,000 Tax: 12,50" });
+        Assert.Equal(1234.5, Out(fields, "n1").GetProperty("total").GetDouble());
+        Assert.Equal(1000000, Out(fields, "n1").GetProperty("qty").GetDouble());
+        Assert.Equal(12.5, Out(fields, "n1").GetProperty("tax").GetDouble());
+
         var norm = await _h.RunAsync(EngineHarness.Chain(
             ("automation.payloadNormalizer", S(("unitConversions", "[{\"field\":\"c\",\"factor\":1.8,\"offset\":32}]")))),
             new { c = 20 });

@@ -109,7 +109,9 @@ public sealed class FieldExtractorExecutor : CapabilityExecutor
             {
                 value = fieldDef.Type?.ToLowerInvariant() switch
                 {
-                    "number" => double.TryParse(rawMatch.Replace(',', '.'),
+                    // A lone comma is a decimal comma ("12,50"); beside a point or another comma
+                    // it groups thousands ("1,234.50", "1,000,000").
+                    "number" => double.TryParse(rawMatch.Contains('.') || rawMatch.IndexOf(',') != rawMatch.LastIndexOf(',') ? rawMatch : rawMatch.Replace(',', '.'),
                                              System.Globalization.NumberStyles.Any,
                                              System.Globalization.CultureInfo.InvariantCulture, out var num) ? (object)num
                               : (object?)null,
