@@ -32,12 +32,12 @@ internal static class ModbusTcpClientHelper
     }
 
     /// <summary>
-    /// A plain value in 0–65535 is taken as a zero-based address as is, so only larger values reach
+    /// A plain value in 0–10000 is taken as a zero-based address as is, so only larger values reach
     /// the reference-style mapping below.
     /// </summary>
     internal static ushort ParseStartAddress(IReadOnlyDictionary<string, object> settings)
     {
-        if (ushort.TryParse(settings.GetValueOrDefault("startAddress")?.ToString(), out var addr))
+        if (ushort.TryParse(settings.GetValueOrDefault("startAddress")?.ToString(), out var addr) && addr < 10001)
             return addr;
         // Accept common Modbus-style references like 40001/30001/10001.
         if (int.TryParse(settings.GetValueOrDefault("startAddress")?.ToString(), out var reference))

@@ -39,7 +39,8 @@ public class ModbusTcpConnectorTests
             ("modbusTcp.request", Op(server, "readInputRegisters", 5, new() { ["count"] = "2", ["dataType"] = "uint32" })),
             ("modbusTcp.request", Op(server, "readInputRegisters", 5, new() { ["count"] = "2", ["dataType"] = "uint32", ["wordOrder"] = "wordSwap" })),
             ("modbusTcp.request", Op(server, "readInputRegisters", 7, new() { ["count"] = "2", ["dataType"] = "int32" })),
-            ("modbusTcp.request", Op(server, "readInputRegisters", 5, new() { ["dataType"] = "bool" }))));
+            ("modbusTcp.request", Op(server, "readInputRegisters", 5, new() { ["dataType"] = "bool" })),
+            ("modbusTcp.request", Op(server, "readHoldingRegisters", 40001, new() { ["dataType"] = "int16" }))));
 
         Assert.True(ctx.State == WorkflowRunState.Completed, ctx.ErrorMessage);
         Assert.Equal(Convert.ToBase64String([0b0000_1010]), ctx.Out("n1").GetProperty("coils").GetString());
@@ -50,6 +51,7 @@ public class ModbusTcpConnectorTests
         Assert.Equal(0x00020001u, ctx.Out("n6").GetProperty("values").GetUInt32());
         Assert.Equal(-2, ctx.Out("n7").GetProperty("values").GetInt32());
         Assert.True(ctx.Out("n8").GetProperty("values").GetBoolean());
+        Assert.Equal(-2, ctx.Out("n9").GetProperty("values").GetInt32()); // reference 40001 is holding register 0
     }
 
     [Fact]
