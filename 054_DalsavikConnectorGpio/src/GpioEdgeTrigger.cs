@@ -13,7 +13,9 @@ namespace Dalsavik.Connector.Gpio;
 /// </summary>
 public sealed class GpioEdgeTrigger : ITrigger
 {
-    private static readonly ILogger _log = NullLogger.Instance;
+    private readonly ILogger _log;
+
+    public GpioEdgeTrigger(ILogger<GpioEdgeTrigger>? log = null) => _log = (ILogger?)log ?? NullLogger.Instance;
 
     public string TypeId => "GpioEdgeTrigger";
     public string Title => "GPIO Edge";
@@ -148,7 +150,7 @@ public sealed class GpioEdgeTrigger : ITrigger
                 }
                 catch (Exception ex)
                 {
-                    _log.LogDebug(ex,
+                    _log.LogWarning(ex,
                         "[GpioEdgeTrigger] GPIO loop error on pin {Pin} — retrying in 2s.", pin);
                     // Back off before retrying so we don't spin on rapid errors.
                     try { await Task.Delay(2000, cancellationToken); }

@@ -1,6 +1,8 @@
 using System.Text.Json;
 using Dalsavik.Core.Engine;
 using Dalsavik.Tests.Engine;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
 
 namespace Dalsavik.Tests.Connectors;
 
@@ -26,11 +28,23 @@ public class GpioConnectorTests
         Assert.Equal("Rising", ctx.Out("log").GetProperty("edge").GetString());
     }
 
+    private sealed class LogLines : ILoggerProvider, ILogger
+    {
+        public readonly System.Collections.Concurrent.ConcurrentQueue<string> Lines = new();
+        public ILogger CreateLogger(string category) => this;
+        public IDisposable? BeginScope<TState>(TState state) where TState : notnull => null;
+        public bool IsEnabled(LogLevel level) => true;
+        public void Log<TState>(LogLevel level, EventId id, TState state, Exception? ex, Func<TState, Exception?, string> format) => Lines.Enqueue(format(state, ex));
+        public void Dispose() { }
+    }
+
     [Fact]
     public async Task Trigger_without_gpio_chip_or_pin_starts_no_run()
     {
-        using var h = new EngineHarness();
+        var log = new LogLines();
+        using var h = new EngineHarness(s => s.AddSingleton<ILoggerProvider>(log));
         Assert.Null(await h.RunFromTriggerAsync(Graph(new() { ["pin"] = 17, ["edge"] = "Rising" }), TimeSpan.FromSeconds(1)));
+        Assert.Contains(log.Lines, l => l.Contains("pin 17")); // the reason the pin cannot be opened is logged
         var sw = System.Diagnostics.Stopwatch.StartNew();
         Assert.Null(await h.RunFromTriggerAsync(Graph(new() { ["pin"] = "x" }), TimeSpan.FromSeconds(5)));
         Assert.True(sw.Elapsed < TimeSpan.FromSeconds(2)); // a bad pin ends the stream at once
