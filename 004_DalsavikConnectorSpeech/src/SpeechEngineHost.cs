@@ -157,17 +157,19 @@ public sealed class SpeechEngineHost
         proc.StandardInput.Write(text);
         proc.StandardInput.Close();
 
-        // Reads stderr to the end before waiting, so a full stderr pipe cannot block Piper while
-        // we wait on it.
-        var stderr = proc.StandardError.ReadToEnd();
+        // Starts reading stderr before waiting, so a full stderr pipe cannot block Piper while we
+        // wait on it and a hung Piper still reaches the timeout below.
+        var stderrTask = proc.StandardError.ReadToEndAsync();
         var exited = proc.WaitForExit(TimeSpan.FromMinutes(2));
 
         if (!exited)
         {
             _log.LogWarning("[speech] Piper process timed out after 2 minutes — killing pid {Pid}.", proc.Id);
             try { proc.Kill(entireProcessTree: true); } catch (Exception ex) { _log.LogDebug(ex, "[speech] Piper kill failed (best effort)."); }
-            throw new TimeoutException($"Piper TTS timed out after 2 minutes: {stderr.Trim()}");
+            throw new TimeoutException($"Piper TTS timed out after 2 minutes: {stderrTask.GetAwaiter().GetResult().Trim()}");
         }
+
+        var stderr = stderrTask.GetAwaiter().GetResult();
 
         // A zero exit code without an output file still counts as failure.
         if (proc.ExitCode != 0 || !File.Exists(outputPath))
