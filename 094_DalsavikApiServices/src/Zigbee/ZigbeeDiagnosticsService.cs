@@ -1,12 +1,18 @@
 using System.Text.Json;
 using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Options;
 using MQTTnet;
 using MQTTnet.Protocol;
 namespace Dalsavik.Api.Services.Zigbee;
 public sealed class ZigbeeDiagnosticsService
 {
 private readonly ILogger<ZigbeeDiagnosticsService> _log;
-public ZigbeeDiagnosticsService(ILogger<ZigbeeDiagnosticsService> logger) => _log = logger;
+private readonly int _mqttPort;
+public ZigbeeDiagnosticsService(ILogger<ZigbeeDiagnosticsService> logger, IOptions<Zigbee2MqttOptions> options)
+{
+_log = logger;
+_mqttPort = options.Value.MqttPort;
+}
 // ── Diagnostics via direct MQTT ────────────────────────────────────────────
 public async Task<ZigbeeDiagnosticsResult> GetDiagnosticsAsync(string z2mBaseUrl, CancellationToken ct)
 {
@@ -35,7 +41,7 @@ try
 var factory = new MqttClientFactory();
 using var client = factory.CreateMqttClient();
 var options = new MQTTnet.MqttClientOptionsBuilder()
-.WithTcpServer("127.0.0.1", 1883)
+.WithTcpServer("127.0.0.1", _mqttPort)
 .WithClientId($"dalsavik-diag-{Guid.NewGuid():N}")
 .WithCleanSession(true)
 .Build();
@@ -132,7 +138,7 @@ try
 var factory = new MqttClientFactory();
 using var client = factory.CreateMqttClient();
 var options = new MQTTnet.MqttClientOptionsBuilder()
-.WithTcpServer("127.0.0.1", 1883)
+.WithTcpServer("127.0.0.1", _mqttPort)
 .WithClientId($"dalsavik-pair-{Guid.NewGuid():N}")
 .WithCleanSession(true)
 .Build();
@@ -224,7 +230,7 @@ try
 var factory = new MqttClientFactory();
 using var client = factory.CreateMqttClient();
 var options = new MQTTnet.MqttClientOptionsBuilder()
-.WithTcpServer("127.0.0.1", 1883)
+.WithTcpServer("127.0.0.1", _mqttPort)
 .WithClientId($"dalsavik-remove-{Guid.NewGuid():N}")
 .WithCleanSession(true)
 .Build();

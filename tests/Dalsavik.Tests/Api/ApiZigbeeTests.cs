@@ -1,24 +1,34 @@
 using System.Net;
 using System.Net.Sockets;
+using Dalsavik.Api.Services.Zigbee;
 using Dalsavik.Stubs.Zigbee2Mqtt;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace Dalsavik.Tests.Api;
 
-/// <summary>Zigbee diagnostics (job 11) against stubs/Zigbee2Mqtt on the Debian mosquitto (127.0.0.1:1883).</summary>
+/// <summary>Zigbee diagnostics (job 11) against stubs/Zigbee2Mqtt on the Api's embedded broker, on a port other than 1883.</summary>
 [Collection("zigbee2mqtt")]
 public sealed class ApiZigbeeTests
 {
-    [Fact]
-    public async Task Zigbee_diagnostics_report_the_bridge_and_its_devices()
+    private static int FreePort()
     {
-        await using var z2m = await Zigbee2MqttStandIn.StartAsync("127.0.0.1", 1883, new Dictionary<string, string>
-            { ["hall-lamp"] = "{\"state\":\"OFF\"}", ["door-sensor"] = "{\"contact\":true}" });
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
         var port = ((IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();
+        return port;
+    }
+
+    [Fact]
+    public async Task Zigbee_diagnostics_report_the_bridge_and_its_devices()
+    {
+        var mqttPort = FreePort();
+        await using var api = await ApiHost.StartAsync($"Zigbee2Mqtt:MqttPort={mqttPort}", "Zigbee2Mqtt:MqttBindAddress=127.0.0.1");
+        await api.App.Services.GetRequiredService<EmbeddedMqttBrokerService>().StartAsync();
+        await using var z2m = await Zigbee2MqttStandIn.StartAsync("127.0.0.1", mqttPort, new Dictionary<string, string>
+            { ["hall-lamp"] = "{\"state\":\"OFF\"}", ["door-sensor"] = "{\"contact\":true}" });
+        var port = FreePort();
         await z2m.StartFrontendAsync(port);
-        await using var api = await ApiHost.StartAsync();
 
         var diag = await api.JsonAsync(await api.Http.GetAsync($"/api/zigbee/diagnostics?z2mPort={port}"));
         Assert.Equal("ready", diag.GetProperty("hubState").GetString());
