@@ -230,7 +230,7 @@ public sealed class RuleBasedEntityExtractor : IEntityExtractor
                 foreach (var property in doc.RootElement.EnumerateObject())
                 {
                     // Whole numbers stay longs and others doubles; arrays, objects and null are
-                    // kept as raw JSON text, so they are written back as strings on serialization.
+                    // kept as JSON elements, so they are written back unchanged on serialization.
                     merged[property.Name] = property.Value.ValueKind switch
                     {
                         JsonValueKind.String => property.Value.GetString(),
@@ -238,7 +238,7 @@ public sealed class RuleBasedEntityExtractor : IEntityExtractor
                         JsonValueKind.Number => property.Value.GetDouble(),
                         JsonValueKind.True => true,
                         JsonValueKind.False => false,
-                        _ => property.Value.GetRawText()
+                        _ => property.Value.Clone()
                     };
                 }
             }
