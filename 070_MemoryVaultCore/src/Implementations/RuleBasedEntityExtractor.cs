@@ -517,9 +517,9 @@ public sealed class RuleBasedEntityExtractor : IEntityExtractor
             return "identity";
         }
 
-        // Reminder and contract words are tested before invoice signs, so an invoice text with
-        // "due " is classed as a reminder.
-        if (text.Contains("reminder", StringComparison.OrdinalIgnoreCase) || text.Contains("due ", StringComparison.OrdinalIgnoreCase))
+        // Reminder and contract words are tested before invoice signs; "due " alone counts only
+        // outside an invoice, since an invoice's "Amount due" labels its total.
+        if (text.Contains("reminder", StringComparison.OrdinalIgnoreCase) || (kind != "invoice" && text.Contains("due ", StringComparison.OrdinalIgnoreCase)))
         {
             return "reminder";
         }

@@ -60,10 +60,12 @@ public class MemoryVaultChatTests
 
         var cents = await Chat(h, "Save this invoice", SavePdf(h, "invoice-acme.pdf", "Invoice no: 12345. Total: 1,234.50 EUR. Date: 05.03.2026."));
         var whole = await Chat(h, "Save this invoice", SavePdf(h, "invoice-bolt.pdf", "Total: 2,500 EUR."));
+        var due = await Chat(h, "Save this", SavePdf(h, "bolt-bill.pdf", "Invoice no: 556. Amount due 300 EUR."));
         const string nested = """{"tags":["tax"],"owner":{"name":"Ana"},"note":null}""";
 
         Assert.Equal(("12345", "1234.50", "2026-03-05"), (cents["invoiceNumber"]?.ToString(), cents["total"]?.ToString(), cents["invoiceDate"]?.ToString()));
         Assert.Equal("2500", whole["total"]?.ToString());
+        Assert.Equal("invoice", due["category"]);
         Assert.Equal(nested, RuleBasedEntityExtractor.MergeMetadata(nested, new EntityExtractionResult()));
     }
 
