@@ -252,8 +252,10 @@ public static class PathMentions
             if (string.IsNullOrWhiteSpace(e)) return;
             if (!e.StartsWith('.'))
                 e = "." + e;
-            // Only known extensions are kept. A word caught by "only the" becomes ".the" and is
-            // dropped here.
+            // Only known extensions are kept. A plural such as "pdfs" is read as ".pdf"; a word
+            // caught by "only the" becomes ".the" and is dropped here.
+            if (!KnownExtensions.Contains(e) && e.EndsWith('s') && KnownExtensions.Contains(e[..^1]))
+                e = e[..^1];
             if (!KnownExtensions.Contains(e)) return;
             if (!exts.Contains(e, StringComparer.OrdinalIgnoreCase))
                 exts.Add(e);

@@ -75,6 +75,7 @@ public class MemoryVaultChatTests
         using var h = new EngineHarness();
         var dir = Directory.CreateDirectory(Path.Combine(h.DataDir, "scans")).FullName;
         for (var i = 0; i < 650; i++) File.WriteAllText(Path.Combine(dir, $"scan{i}.txt"), "x");
+        File.WriteAllText(Path.Combine(dir, "scan.pdf"), "x");
         var message = $"save all files from {dir}";
 
         var (page, _, more) = PathMentions.ResolveIngestPage(message, 500);
@@ -85,7 +86,8 @@ public class MemoryVaultChatTests
             seen.AddRange(batch);
         }
 
-        Assert.Equal((650, 650), (seen.Count, seen.Distinct().Count()));
+        Assert.Equal((651, 651), (seen.Count, seen.Distinct().Count()));
+        Assert.Equal([Path.Combine(dir, "scan.pdf")], PathMentions.ResolveIngestPage($"save only pdfs from {dir}", 500).ToImport);
     }
 
     [Fact]
