@@ -555,12 +555,12 @@ public static class PathMentions
 
     // Full path ending in a file: C:\dir\file.pdf
     private static readonly Regex WindowsFilePath = new(
-        @"[""']?(?<path>[A-Za-z]:\\(?:[^""'\r\n,*?<>|]+\\)*[^""'\r\n,*?<>|]+\.[A-Za-z0-9]{1,8})[""']?",
+        @"[""']?(?<path>[A-Za-z]:\\(?:[^""'\r\n,*?<>|:]+\\)*[^""'\r\n,*?<>|:]+\.[A-Za-z0-9]{1,8})[""']?",
         RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
     // Full path ending in a folder: C:\dir\work\pics_v2
     private static readonly Regex WindowsAnyPath = new(
-        @"[""']?(?<path>[A-Za-z]:\\(?:[^""'\r\n,*?<>|]+\\)*[^""'\r\n,*?<>|\\]+\\?)[""']?",
+        @"[""']?(?<path>[A-Za-z]:\\(?:[^""'\r\n,*?<>|:]+\\)*[^""'\r\n,*?<>|:\\]+\\?)[""']?",
         RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
     // Unix file or folder: /home/user/file.pdf or /srv/docs/folder
