@@ -1,7 +1,6 @@
-using System.Net;
-using System.Net.Sockets;
 using Dalsavik.Api.Services.Zigbee;
 using Dalsavik.Stubs.Zigbee2Mqtt;
+using Dalsavik.Tests.Connectors;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace Dalsavik.Tests.Api;
@@ -10,24 +9,15 @@ namespace Dalsavik.Tests.Api;
 [Collection("zigbee2mqtt")]
 public sealed class ApiZigbeeTests
 {
-    private static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
-    }
-
     [Fact]
     public async Task Zigbee_diagnostics_report_the_bridge_and_its_devices()
     {
-        var mqttPort = FreePort();
+        var mqttPort = LocalServer.FreePort();
         await using var api = await ApiHost.StartAsync($"Zigbee2Mqtt:MqttPort={mqttPort}", "Zigbee2Mqtt:MqttBindAddress=127.0.0.1");
         await api.App.Services.GetRequiredService<EmbeddedMqttBrokerService>().StartAsync();
         await using var z2m = await Zigbee2MqttStandIn.StartAsync("127.0.0.1", mqttPort, new Dictionary<string, string>
             { ["hall-lamp"] = "{\"state\":\"OFF\"}", ["door-sensor"] = "{\"contact\":true}" });
-        var port = FreePort();
+        var port = LocalServer.FreePort();
         await z2m.StartFrontendAsync(port);
 
         var diag = await api.JsonAsync(await api.Http.GetAsync($"/api/zigbee/diagnostics?z2mPort={port}"));
